@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.IO;
+using DordeLix.Pivotal.Applications.Server.ApplicationServices;
+
+namespace DordeLix.Pivotal.Engine.Types.Formulas
+{
+    /// <summary>
+    /// Formula node for Count(table, column, value): counts related child records, and its result
+    /// is always typed Integer.
+    /// </summary>
+    internal class CountFunctionNode : FunctionNode
+    {
+        #region constructors
+
+        internal CountFunctionNode() : base() { }
+
+        #endregion
+
+        #region static methods
+
+        /// <summary>
+        /// Create a node from one or more nodes in a list.
+        /// </summary>
+        /// <param name="reader">Binary reader representing a list of nodes.</param>
+        /// <returns>The node that represents all nodes in the list.</returns>
+        internal static CountFunctionNode CreateNode(BinaryReader reader)
+        {
+            // The node carries no operands of its own, so nothing is read from the reader.
+            return new CountFunctionNode();
+        }
+
+        #endregion
+
+        #region public methods
+
+        internal override void Write(BinaryWriter writer)
+        {
+            base.Write(writer);
+            // CreateNode depends on this type code to choose this class when loading.
+            writer.Write((uint)FormulaNodeType.Count);
+        }
+
+        internal override void ToText(FormulaContext context)
+        {
+            // Arguments pop in reverse order of the text: value source, then target column, then
+            // child table.
+            string valueSource = context.TextStack.Pop();
+            string targetColumn = context.TextStack.Pop();
+            string aggregateChildTable = context.TextStack.Pop();
+            context.TextStack.Push("Count(" + aggregateChildTable + "," + targetColumn + "," + valueSource + ")");
+        }
+
+        internal override void DataEvaluate(FormulaContext context)
+        {
+            FormulaOperand valueSource = context.ValueStack.Pop();
+            Database.Column targetColumn = context.ColumnStack.Pop();
+            Database.Column aggregateChildTable = context.ColumnStack.Pop();
+            // A count is never stored as a calculated value; this clears any earlier flag.
+            context.SetCalculatedValue = false;
+            FormulaOperand targetValue = new FormulaOperand();
+            context.AggregateCount(aggregateChildTable, targetColumn, valueSource, targetValue);
+            context.ValueStack.Push(targetValue);
+        }
+
+        internal override void AugmentFormula(FormulaContext context, FormulaTracker formulaTracker, string dataTableName, FormulaColumn formulaColumn, bool isLastNode)
+        {
+            // The hint stack must be popped once per node to keep it aligned with the formula
+            // stack.
+            FormulaHintColumn formulaHint = context.FormulaHintColumnStack.Pop();
+            FormulaStackEntry valueSource = context.FormulaStack.Pop();
+            FormulaStackEntry targetColumn = context.FormulaStack.Pop();
+            FormulaStackEntry aggregateChildTable = context.FormulaStack.Pop();
+            FormulaStackEntry newEntry = new FormulaStackEntry();
+
+            // Argument nodes are put back in their original order, followed by this node, to keep
+            // postfix order.
+            newEntry.FormulaNodes.AddRange(aggregateChildTable.FormulaNodes);
+            newEntry.FormulaNodes.AddRange(targetColumn.FormulaNodes);
+            newEntry.FormulaNodes.AddRange(valueSource.FormulaNodes);
+            newEntry.FormulaNodes.Add(this);
+
+            // Unlike the other aggregates, the result type is fixed and not taken from the table
+            // argument.
+            FormulaOperandType varType = FormulaOperandType.Integer;
+            newEntry.ResultType = varType;
+            if (!isLastNode)
+            {
+                // Gives a unique track column name, for example "amt@trk002" when TrackCount was
+                // 1.
+                string trackColumn = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}@trk{1:D3}", formulaColumn.ShortName, ++context.TrackCount);
+                formulaTracker.AddTrackFormula(newEntry.FormulaNodes, dataTableName, trackColumn, varType, context, formulaHint);
+                TrackColumnNode trackNode = new TrackColumnNode(formulaHint.FormulaHint);
+                trackNode.ColumnName = trackColumn;
+                trackNode.ColumnType = varType;
+                newEntry = new FormulaStackEntry();
+                newEntry.FormulaNodes.Add(trackNode);
+                newEntry.ResultType = varType;
+            }
+            context.FormulaStack.Push(newEntry);
+        }
+
+        internal override void Track(FormulaContext context, FormulaTracker formulaTracker, string dataTableName, FormulaColumn formulaColumn)
+        {
+            // Only the value source and target column are tracked; the child-table column stays on
+            // the stack.
+            Database.Column valueSource = context.ColumnStack.Pop();
+            Database.Column targetColumn = context.ColumnStack.Pop();
+            FormulaTrackedColumn trackedColumn1 = new FormulaTrackedColumn(targetColumn.Table.Name,
+                targetColumn.Name, targetColumn.DataType.BaseType);
+            FormulaTrackedColumn trackedColumn2 = new FormulaTrackedColumn(valueSource.Table.Name,
+                valueSource.Name, valueSource.DataType.BaseType);
+            formulaColumn.AddTrackedColumn(trackedColumn1);
+            formulaColumn.AddTrackedColumn(trackedColumn2);
+        }
+
+        internal override void TrackTestDependents(FormulaContext context, Database.Table targetTable, ISet<Database.Column> sourceColumns)
+        {
+            Database.Column valueSource = context.ColumnStack.Pop();
+            Database.Column targetColumn = context.ColumnStack.Pop();
+            sourceColumns.Add(targetColumn);
+            sourceColumns.Add(valueSource);
+        }
+
+        #endregion
+
+        #region private methods
+
+        #endregion
+    }
+}

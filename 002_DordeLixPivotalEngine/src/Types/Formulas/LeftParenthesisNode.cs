@@ -1,0 +1,9 @@
+namespace DordeLix.Pivotal.Engine.Types.Formulas
+{
+    /// <summary>
+    /// Formula Node of left parenthesis ("(")
+    /// </summary>
+    internal class LeftParenthesisNode : FormulaNode
+    {
+    }
+}

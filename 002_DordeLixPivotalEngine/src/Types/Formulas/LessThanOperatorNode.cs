@@ -1,0 +1,106 @@
+namespace DordeLix.Pivotal.Engine.Types.Formulas
+{
+  #region
+
+  using System;
+  using System.Globalization;
+  using System.IO;
+  using global::Pivotal.Core;
+
+  #endregion
+
+  /// <summary>
+  /// Evaluates left &lt; right; an empty operand gives an empty result.
+  /// </summary>
+  internal class LessThanOperatorNode : OperatorNode
+  {
+    #region Constructors
+
+    internal LessThanOperatorNode()
+    {
+    }
+
+    #endregion
+
+    #region Methods
+
+    internal static LessThanOperatorNode CreateNode(BinaryReader reader)
+    {
+      return new LessThanOperatorNode();
+    }
+
+    internal override void Write(BinaryWriter writer)
+    {
+      base.Write(writer);
+      writer.Write((uint)FormulaOperatorType.LessThan);
+    }
+
+    internal override void ToText(FormulaContext context)
+    {
+      // The right operand is on top of the stack, so it is popped first.
+      string operand = context.TextStack.Pop();
+      string operand2 = context.TextStack.Pop();
+      context.TextStack.Push(operand2 + " < " + operand);
+    }
+
+    internal override void DataEvaluate(FormulaContext context)
+    {
+      FormulaOperand operand = context.ValueStack.Pop();
+      FormulaOperand operand2 = context.ValueStack.Pop();
+      // Coercion gives the result type and must run before Promote aligns both values to one type.
+      FormulaOperandType retType = FormulaOperandCoercions.Coerce(FormulaOperatorType.LessThan, operand2, operand, context);
+      FormulaOperandCoercions.Promote(operand2, operand, context);
+
+      var retOperand = new FormulaOperand();
+      // Either side null or DBNull yields DBNull, not false.
+      if (operand2.Value == null || operand2.Value == DBNull.Value || operand.Value == null || operand.Value == DBNull.Value)
+      {
+        retOperand.Value = DBNull.Value;
+      }
+      else
+      {
+        // The switch keys on the left value's type only, so both operands must share it after
+        // promotion.
+        string operandTypeName = operand2.Value.GetType().FullName;
+        switch (operandTypeName)
+        {
+          case "System.Byte":
+            retOperand.Value = (byte)operand2.Value < (byte)operand.Value;
+            break;
+
+          case "System.DateTime":
+            retOperand.Value = (DateTime)operand2.Value < (DateTime)operand.Value;
+            break;
+
+          case "System.Double":
+            retOperand.Value = (double)operand2.Value < (double)operand.Value;
+            break;
+
+          case "System.Int32":
+            retOperand.Value = (int)operand2.Value < (int)operand.Value;
+            break;
+
+          case "System.String":
+            // Ordinal, case-insensitive comparison, so "abc" < "ABD" is true and "abc" < "ABC" is
+            // false.
+            retOperand.Value = String.Compare((string)operand2.Value, (string)operand.Value, StringComparison.OrdinalIgnoreCase) < 0;
+            break;
+
+          default:
+            // Booleans and Id values have no ordering here and throw.
+            throw new ArgumentException(String.Format(CultureInfo.InvariantCulture, CoreResource.FormulaUnsupportedOperatorOperandType, operand2.Value.GetType().FullName, "<"));
+        }
+      }
+
+      retOperand.OperandType = retType;
+      context.ValueStack.Push(retOperand);
+    }
+
+    internal override void AugmentFormula(FormulaContext context, FormulaTracker formulaTracker, string dataTableName, FormulaColumn formulaColumn, bool isLastNode)
+    {
+      BinaryOperatorTrackCopyHelper(context, FormulaOperatorType.LessThan);
+    }
+
+    #endregion
+  }
+}

@@ -1,0 +1,9 @@
+namespace DordeLix.Pivotal.Engine.Types.Formulas
+{
+  /// <summary>
+  /// Not implemented here.
+  /// </summary>
+  internal class NullOperatorNode : OperatorNode
+  {
+  }
+}

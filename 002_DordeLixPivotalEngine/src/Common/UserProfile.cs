@@ -27,7 +27,6 @@ using Pivotal.Core;
 using Pivotal.Private.Client;
 using Pivotal.Private.Common;
 using Pivotal.Private.Core;
-using Pivotal.Private.Sql;
 
 
 namespace DordeLix.Pivotal.Engine.Common

@@ -25,7 +25,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
             m_helper = new ProxyHelper(operationName);
         }
 
-        private OperationStatistics(Pivotal.Interop.Com.IRStatisticsEvent operation)
+        private OperationStatistics(global::Pivotal.Interop.Com.IRStatisticsEvent operation)
         {
             m_helper = new SystemHelper(operation);
         }
@@ -35,7 +35,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
         /// </summary>
         /// <param name="operation">A system object that represents an operation's statistics.</param>
         /// <returns>A new OperationStatistics or null if operation is null.</returns>
-        internal static OperationStatistics Create(Pivotal.Interop.Com.IRStatisticsEvent operation)
+        internal static OperationStatistics Create(global::Pivotal.Interop.Com.IRStatisticsEvent operation)
         {
             // A null system object yields null rather than an instance, so callers that wrap
             // possibly missing platform objects must check the result.
@@ -68,7 +68,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
         /// Returns the wrapped platform object for system-backed instances; in-memory instances
         /// throw NotSupportedException because there is no platform object behind them.
         /// </summary>
-        internal Pivotal.Interop.Com.IRStatisticsEvent IRStatisticsEvent
+        internal global::Pivotal.Interop.Com.IRStatisticsEvent IRStatisticsEvent
         {
             get
             {
@@ -347,22 +347,22 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
         /// </summary>
         private class SystemHelper : IHelper
         {
-            private Pivotal.Interop.Com.IPrivate_StatisticsEvent m_operation;
+            private global::Pivotal.Interop.Com.IPrivate_StatisticsEvent m_operation;
 
             private SystemHelper()
             {
             }
 
-            internal SystemHelper(Pivotal.Interop.Com.IRStatisticsEvent operation)
+            internal SystemHelper(global::Pivotal.Interop.Com.IRStatisticsEvent operation)
             {
                 // The object received as IRStatisticsEvent is cast to the private interface, which
                 // exposes the extra members ServerProxyTime and SmartClientTime use. If the object
                 // does not implement that interface the cast throws InvalidCastException here, at
                 // creation, not on the first read.
-                m_operation = (Pivotal.Interop.Com.IPrivate_StatisticsEvent)operation;
+                m_operation = (global::Pivotal.Interop.Com.IPrivate_StatisticsEvent)operation;
             }
 
-            public Pivotal.Interop.Com.IRStatisticsEvent IRStatisticsEvent
+            public global::Pivotal.Interop.Com.IRStatisticsEvent IRStatisticsEvent
             {
                 get
                 {
@@ -385,7 +385,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                         // Platform COM errors are converted before leaving this class, so callers
                         // never deal with raw COMException; every getter below repeats this
                         // pattern.
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
             }
@@ -400,7 +400,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -420,7 +420,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -440,7 +440,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -460,7 +460,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -480,7 +480,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -500,7 +500,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -520,7 +520,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -540,7 +540,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -560,7 +560,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -580,7 +580,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -600,7 +600,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -622,7 +622,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -642,7 +642,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -662,7 +662,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -684,7 +684,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch(System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -704,7 +704,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch (System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -724,7 +724,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch (System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
 
@@ -880,7 +880,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
             /// <summary>
             /// An in-memory instance has no platform object to return.
             /// </summary>
-            public Pivotal.Interop.Com.IRStatisticsEvent IRStatisticsEvent
+            public global::Pivotal.Interop.Com.IRStatisticsEvent IRStatisticsEvent
             {
                 get
                 {
@@ -1149,7 +1149,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
             long DatabaseTime { get; set; }
 
 
-            Pivotal.Interop.Com.IRStatisticsEvent IRStatisticsEvent { get; }
+            global::Pivotal.Interop.Com.IRStatisticsEvent IRStatisticsEvent { get; }
             void AddServerCallStatistics(ServerCallStatistics serverCallStatistics);
             void Merge(OperationStatistics source);
             void Clear();

@@ -15,7 +15,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
 
         private IHelper m_helper;
 
-        private OperationStatisticsCollection(Pivotal.Interop.Com.IRStatisticsEvents operations)
+        private OperationStatisticsCollection(global::Pivotal.Interop.Com.IRStatisticsEvents operations)
         {
             m_helper = new SystemHelper(operations);
         }
@@ -30,7 +30,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
         /// </summary>
         /// <param name="operations">A system object used to create an OperationStatisticsCollection.</param>
         /// <returns>A new OperationStatisticsCollection or null if operations is null.</returns>
-        internal static OperationStatisticsCollection Create(Pivotal.Interop.Com.IRStatisticsEvents operations)
+        internal static OperationStatisticsCollection Create(global::Pivotal.Interop.Com.IRStatisticsEvents operations)
         {
             // A null platform collection yields null, while the parameterless Create always
             // returns a new empty in-memory collection.
@@ -49,7 +49,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
             return new OperationStatisticsCollection();
         }
 
-        internal Pivotal.Interop.Com.IRStatisticsEvents IRStatisticsEvents
+        internal global::Pivotal.Interop.Com.IRStatisticsEvents IRStatisticsEvents
         {
             get
             {
@@ -119,18 +119,18 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
         /// </summary>
         private class SystemHelper : IHelper
         {
-            private Pivotal.Interop.Com.IRStatisticsEvents m_operations;
+            private global::Pivotal.Interop.Com.IRStatisticsEvents m_operations;
 
             private SystemHelper()
             {
             }
 
-            internal SystemHelper(Pivotal.Interop.Com.IRStatisticsEvents operations)
+            internal SystemHelper(global::Pivotal.Interop.Com.IRStatisticsEvents operations)
             {
                 m_operations = operations;
             }
 
-            public Pivotal.Interop.Com.IRStatisticsEvents IRStatisticsEvents
+            public global::Pivotal.Interop.Com.IRStatisticsEvents IRStatisticsEvents
             {
                 get
                 {
@@ -148,7 +148,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch (System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
             }
@@ -165,7 +165,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     }
                     catch (System.Runtime.InteropServices.COMException e)
                     {
-                        throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                        throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                     }
                 }
             }
@@ -178,11 +178,11 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     // enumeration moves forward. Only errors raised while getting the platform
                     // enumerator are converted here; errors raised later while enumerating are not
                     // caught by this block.
-                    return new Pivotal.Private.Common.GenericWrapperEnumerator<OperationStatistics, Pivotal.Interop.Com.IRStatisticsEvent>(OperationStatistics.Create, m_operations.GetEnumerator());
+                    return new global::Pivotal.Private.Common.GenericWrapperEnumerator<OperationStatistics, global::Pivotal.Interop.Com.IRStatisticsEvent>(OperationStatistics.Create, m_operations.GetEnumerator());
                 }
                 catch (System.Runtime.InteropServices.COMException e)
                 {
-                    throw Pivotal.Private.Common.COMExceptionConverter.Convert(e);
+                    throw global::Pivotal.Private.Common.COMExceptionConverter.Convert(e);
                 }
             }
 
@@ -223,7 +223,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                 m_statisticsCollection.Clear();
             }
 
-            public Pivotal.Interop.Com.IRStatisticsEvents IRStatisticsEvents
+            public global::Pivotal.Interop.Com.IRStatisticsEvents IRStatisticsEvents
             {
                 get
                 {
@@ -260,7 +260,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
 
         private interface IHelper
         {
-            Pivotal.Interop.Com.IRStatisticsEvents IRStatisticsEvents { get; }
+            global::Pivotal.Interop.Com.IRStatisticsEvents IRStatisticsEvents { get; }
             int Count { get; }
             OperationStatistics this[int index] { get; }
 

@@ -70,8 +70,8 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
             {
                 m_sysClient = new RSysClntClass();
                 m_sysClient.private_Initialize(systemName, localUrl, "Client");
-                m_delegatedSecurityService = DelegatedSecurityService.Create(SystemInformation.SystemName, ServerUrl.OriginalString, UserProfile);
-                m_diagnosticsService = new DiagnosticsService(new Uri(localUrl));
+                m_delegatedSecurityService = DelegatedSecurityService.Create(SystemInformation.SystemName, ServerUrl.OriginalString, UserProfile, null);
+                m_diagnosticsService = new DiagnosticsService(new Uri(localUrl), null);
             }
             catch (COMException e)
             {
@@ -185,7 +185,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
                 m_sysClient = new RSysClntClass();
                 m_sysClient.private_Initialize3(systemName, localUrl, "Client", TokenCredentialWrapper.Create(m_tokenCredential));
                 m_delegatedSecurityService = DelegatedSecurityService.Create(SystemInformation.SystemName, ServerUrl.OriginalString, UserProfile, null, credentials);
-                m_diagnosticsService = new DiagnosticsService(new Uri(localUrl));
+                m_diagnosticsService = new DiagnosticsService(new Uri(localUrl), null);
             }
             catch (COMException e)
             {

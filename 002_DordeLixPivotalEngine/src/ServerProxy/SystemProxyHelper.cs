@@ -464,7 +464,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
          {
             if (userProfile.ProfilerService.HasActiveOperation)
             {
-               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics();
+               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics(null);
             }
          }
 
@@ -526,7 +526,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
          {
             if (userProfile.ProfilerService.HasActiveOperation)
             {
-               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics();
+               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics(null);
             }
          }
 
@@ -581,7 +581,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
          {
             if (userProfile.ProfilerService.HasActiveOperation)
             {
-               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics();
+               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics(null);
             }
          }
 
@@ -637,7 +637,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
          {
             if (userProfile.ProfilerService.HasActiveOperation)
             {
-               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics();
+               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics(null);
             }
          }
 
@@ -719,7 +719,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
          {
             if (userProfile.ProfilerService.HasActiveOperation)
             {
-               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics();
+               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics(null);
             }
          }
 
@@ -821,7 +821,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
          {
             if (userProfile.ProfilerService.HasActiveOperation)
             {
-               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics();
+               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics(null);
             }
          }
 
@@ -928,7 +928,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
          {
             if (userProfile.ProfilerService.HasActiveOperation)
             {
-               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics();
+               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics(null);
             }
          }
 
@@ -1036,7 +1036,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
          {
             if (userProfile.ProfilerService.HasActiveOperation)
             {
-               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics();
+               userProfile.ProfilerService.ActiveOperation.StopCollectingServerCallStatistics(null);
             }
          }
 

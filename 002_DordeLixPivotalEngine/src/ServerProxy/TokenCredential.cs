@@ -245,15 +245,16 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
         #region Private methods
 
         /// <summary>
-        /// Copying the event to a local is not needed here. The null check and the call both read
-        /// the field, so a handler removed between them could leave it null.
+        /// The event is copied to a local so a handler removed between the check and the call
+        /// cannot leave it null.
         /// </summary>
         private TokenResponse OnFreshTokensRequested(ServiceProviderClient authenticationClient, string enterprise, string environment, string user)
         {
             TokenResponse result = null;
-            if (FreshTokensRequested != null)
+            var handler = FreshTokensRequested;
+            if (handler != null)
             {
-                result = FreshTokensRequested(authenticationClient, enterprise, environment, user);
+                result = handler(authenticationClient, enterprise, environment, user);
             }
             return result;
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 
 using DordeLix.Pivotal.Engine.Server;
 using DordeLix.Pivotal.Engine.Types.DataTemplates;
@@ -248,6 +249,20 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
         }
 
         /// <summary>
+        /// Gets a dataset as defined by its template and executes its custom server task, if any.
+        /// </summary>
+        /// <remarks>
+        /// Runs on the calling thread, as do the other *Async members here: the server's
+        /// transaction and <see cref="OverrideContext"/> belong to that thread.
+        /// </remarks>
+        public override Task<(DataSet dataSet, object[] calculationParameters, DataTemplate calculatedTemplate)> RetrieveDataAndTemplateAsync(string taskName, string methodName, object[] calculationParameters, ParameterList templateParameters)
+        {
+            DataTemplate calculatedTemplate;
+            DataSet dataSet = this.RetrieveDataAndTemplate(taskName, methodName, ref calculationParameters, templateParameters, out calculatedTemplate);
+            return Task.FromResult((dataSet, calculationParameters, calculatedTemplate));
+        }
+
+        /// <summary>
         /// Delivers a DataTable instance filled with data and schema specified by the given request,
         /// providing the number of matching rows if desired.
         /// </summary>
@@ -389,7 +404,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                         {
                             // The UserSearch instance is changed in place, so the caller's search
                             // object keeps the added nodes after this call.
-                            if (fc.Search is Engine.Types.Searches.UserSearch && fc.Search.SearchType == SearchType.Full)
+                            if (fc.Search is Engine.Types.Searches.UserSearch && fc.Search.SearchType == SearchType.Normal)
                             {
                                 SystemServer systemServer = SystemServer.Create(m_system);
                                 var refinementSearches = new List<Engine.Types.Searches.SystemSearch>();
@@ -1466,6 +1481,66 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
         }
 
         /// <summary>
+        /// Loads the data of a mail merge whose definition is not saved yet, built from the caller's copy.
+        /// </summary>
+        internal override DataTable LoadUnsavedMailMergeData(UserMailMerge mailMerge, MailMergeFilterType filterType, Id id, object[] parameters)
+        {
+            return this.LoadUnsavedMailMergeData(mailMerge, null, (LEFilterType)filterType, id, parameters);
+        }
+
+        internal override Task<DataTable> LoadUnsavedMailMergeDataAsync(UserMailMerge mailMerge, MailMergeFilterType filterType, Id id, object[] parameters)
+        {
+            return Task.FromResult(this.LoadUnsavedMailMergeData(mailMerge, filterType, id, parameters));
+        }
+
+        /// <summary>
+        /// Loads the data of an unsaved mail merge for the rows of the given search criteria.
+        /// </summary>
+        internal override DataTable LoadUnsavedMailMergeData(UserMailMerge mailMerge, SearchCriteria searchCriteria)
+        {
+            try
+            {
+                searchCriteria.DumpToUnmanaged();
+            }
+            catch (System.Runtime.InteropServices.COMException ex)
+            {
+                throw COMExceptionConverter.Convert(ex);
+            }
+            return this.LoadUnsavedMailMergeData(mailMerge, (IRSearchCriteria4)searchCriteria.IRSearchCriteria, LEFilterType.filterByNone, null, null);
+        }
+
+        internal override Task<DataTable> LoadUnsavedMailMergeDataAsync(UserMailMerge mailMerge, SearchCriteria searchCriteria)
+        {
+            return Task.FromResult(this.LoadUnsavedMailMergeData(mailMerge, searchCriteria));
+        }
+
+        /// <summary>
+        /// Builds the unsaved mail merge recordset and sets the merge's descriptor and key columns.
+        /// </summary>
+        private DataTable LoadUnsavedMailMergeData(UserMailMerge mailMerge, IRSearchCriteria4 searchCriteria, LEFilterType filterType, Id id, object[] parameters)
+        {
+            Table table = mailMerge.Table;
+            try
+            {
+                IRLEFields descriptorColumns;
+                IRLEFields keyColumns;
+                Recordset recordset = m_system.private_BuildLERecordset3(
+                    mailMerge.GetMailMergeDefinition(), (int)mailMerge.JoinType, table.Id.ToByteArray(),
+                    mailMerge.FilterId == null ? null : mailMerge.FilterId.ToByteArray(),
+                    searchCriteria, filterType, id == null ? null : id.ToByteArray(), parameters,
+                    out descriptorColumns, out keyColumns);
+                mailMerge.DescriptorColumns = SystemMailMergeColumnCollection.Create(descriptorColumns);
+                mailMerge.KeyColumns = SystemMailMergeColumnCollection.Create(keyColumns);
+                // Mail-merge tables have no primary key column.
+                return new CoreDataTable(recordset, table.Name, null);
+            }
+            catch (System.Runtime.InteropServices.COMException ex)
+            {
+                throw COMExceptionConverter.Convert(ex);
+            }
+        }
+
+        /// <summary>
         /// Recalculates data from the given rows if the resulting source column is a calculation column.
         /// Exception is thrown if data rows and source columns are not specified or the rows are not found.
         /// </summary>
@@ -1904,6 +1979,40 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                     serverTask.DeleteData(template, rowId, parameters);
                 }
             }
+        }
+
+        // The asynchronous forms run the synchronous ones on the calling thread (see RetrieveDataAndTemplateAsync).
+        internal override Task<DataSet> NewDataAsync(DataTemplate template, ParameterList parameters, bool direct)
+        {
+            return Task.FromResult(this.NewData(template, parameters, direct));
+        }
+
+        internal override Task<Id> AddDataAsync(DataTemplate template, DataSet data, ParameterList parameters, bool direct)
+        {
+            return Task.FromResult(this.AddData(template, data, parameters, direct));
+        }
+
+        internal override Task NewSecondaryDataAsync(DataTemplate template, string secondaryName, DataTable table, ParameterList parameters, bool direct)
+        {
+            this.NewSecondaryData(template, secondaryName, table, parameters, direct);
+            return Task.CompletedTask;
+        }
+
+        internal override Task<DataSet> LoadDataAsync(DataTemplate template, Id rowId, ParameterList parameters, bool direct)
+        {
+            return Task.FromResult(this.LoadData(template, rowId, parameters, direct));
+        }
+
+        internal override Task SaveDataAsync(DataTemplate template, DataSet data, ParameterList parameters, bool direct)
+        {
+            this.SaveData(template, data, parameters, direct);
+            return Task.CompletedTask;
+        }
+
+        internal override Task DeleteDataAsync(DataTemplate template, Id rowId, ParameterList parameters, bool direct)
+        {
+            this.DeleteData(template, rowId, parameters, direct);
+            return Task.CompletedTask;
         }
 
         /// <summary>

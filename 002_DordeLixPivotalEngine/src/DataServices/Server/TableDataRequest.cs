@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using DordeLix.Pivotal.Engine.Types.Database;
-using DordeLix.Pivotal.Engine.Types.Metadata;
 
 namespace DordeLix.Pivotal.Engine.DataServices.Server
 {

@@ -20,19 +20,13 @@ using DordeLix.Pivotal.Engine.Diagnostics;
 using DordeLix.Pivotal.Engine.ServerProxy;
 using DordeLix.Pivotal.Engine.Types.Database;
 using DordeLix.Pivotal.Engine.Types.DataTemplates;
-using DordeLix.Pivotal.Engine.Types.DataTemplates.Calculations;
-using DordeLix.Pivotal.Engine.Types.DataTemplates.Handlers;
-using DordeLix.Pivotal.Engine.Types.DataTemplates.Persistence;
-using DordeLix.Pivotal.Engine.Types.DataTemplates.Validations;
 using DordeLix.Pivotal.Engine.Types.MailMerges;
 using DordeLix.Pivotal.Engine.Types.Searches;
 using DordeLix.Pivotal.Engine.Types.ServerTasks;
-using DordeLix.Pivotal.Engine.Types.ServerTasks.Persistence;
 using Pivotal.Private.Core;
 using DordeLix.Pivotal.Engine.Types.Formulas;
 using System.Threading.Tasks;
 using System.Linq;
-using DordeLix.Pivotal.Engine.Types.Rules;
 using Pivotal.Private.Common;
 using Pivotal.Core;
 
@@ -235,7 +229,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
         /// <param name="includeMatchingRowsCount">When true, includes a query for the number of matching rows.</param>
         /// <returns>A task resulting in the search results and the number of matching rows, if requested</returns>
         /// <exception cref="System.ArgumentNullException">The searchCriteria is null.</exception>
-        internal override async Task<(DataTable Data, int? MatchingRows)> LoadDataRequestAsync(SearchCriteria searchCriteria, bool includeMatchingRowsCount)
+        internal override async Task<(DataTable dataTable, int? matchingRows)> LoadDataRequestAsync(SearchCriteria searchCriteria, bool includeMatchingRowsCount)
         {
             if (searchCriteria == null)
                 throw new System.ArgumentNullException("searchCriteria");
@@ -285,7 +279,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
         /// <exception cref="ArgumentNullException">The <paramref name="taskName"/>,
         /// <paramref name="methodName"/>,
         /// or <paramref name="calculationParameters"/> is null.</exception>
-        public override async Task<(DataSet Data, object[] UpatedCalculationParameters, DataTemplate CalculatedTemplate)> RetrieveDataAndTemplateAsync(string taskName, string methodName,
+        public override async Task<(DataSet dataSet, object[] calculationParameters, DataTemplate calculatedTemplate)> RetrieveDataAndTemplateAsync(string taskName, string methodName,
             object[] calculationParameters, ParameterList templateParameters)
         {
             if (taskName == null)

@@ -4,7 +4,6 @@ using Pivotal.Private.Core;
 using Pivotal.Core;
 using Pivotal.Private.Common;
 using DordeLix.Pivotal.Engine.Common;
-using DordeLix.Pivotal.Engine.Error;
 using DordeLix.Pivotal.Engine.Types.Formulas;
 
 namespace DordeLix.Pivotal.Engine.Types.Database

@@ -47,7 +47,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// </summary>
         internal override void Write(BinaryWriter writer)
         {
-            writer.Write((uint)FormulaNodeType.ColumnIdNode);
+            writer.Write((uint)FormulaNodeType.ColumnId);
             // The leading Id slot is always written as s_zeroId, matching the slot that CreateNode
             // skips.
             byte[] minZeros = s_zeroId;
@@ -111,7 +111,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                 Id tableId = context.UserProfile.SystemProxyHelper.GetTableIdForColumnId(this.ColumnId);
                 Column column = context.UserProfile.GetTable(tableId).Columns[this.ColumnId];
                 // The result type passed on is the column's base type.
-                TrackCopyHelper(context, column.DataType.BaseType);
+                TrackCopyHelper(context, (FormulaOperandType)column.DataType.BaseType);
             }
             else
             {

@@ -59,7 +59,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             // Written under the DataColumnNode type code; the field order must match CreateNode.
-            writer.Write((uint)FormulaNodeType.DataColumnNode);
+            writer.Write((uint)FormulaNodeType.ColumnRef);
             writer.Write((uint)this.ColumnType);
             // Null Ids become s_zeroId to keep a fixed record width.
             writer.Write(TableId != null ? TableId.ToByteArray() : s_zeroId);
@@ -93,7 +93,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             // The value comes from the row currently being evaluated, so the result changes when
             // that row changes.
             operand.Value = context.GetCurrentRowDataValue(column);
-            operand.OperandType = column.DataType.BaseType;
+            operand.OperandType = (FormulaOperandType)column.DataType.BaseType;
             context.ValueStack.Push(operand);
         }
 
@@ -118,7 +118,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             stackEntry.FormulaNodes.Add(this);
             // The result type comes from the column's current data type, not from the stored
             // ColumnType.
-            stackEntry.ResultType = column.DataType.BaseType;
+            stackEntry.ResultType = (FormulaOperandType)column.DataType.BaseType;
             context.FormulaStack.Push(stackEntry);
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using DordeLix.Pivotal.Engine.Types.Formulas;
 using System.Linq;
 
@@ -386,6 +387,56 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     }
     #endregion
 
+
+    #region Text to Choice Conversion
+
+    /// <summary>
+    /// Text holding a whole number becomes a choice index clamped to 0..255, as Integer2Choice does.
+    /// </summary>
+    internal class Text2Choice : Type2Type
+    {
+        internal override FormulaOperandType SourceType
+        {
+            get
+            {
+                return FormulaOperandType.Text;
+            }
+        }
+
+        internal override FormulaOperandType TargetType
+        {
+            get
+            {
+                return FormulaOperandType.Choice;
+            }
+        }
+
+        internal override bool TryCoerce(FormulaOperand operand, FormulaContext context)
+        {
+            CheckOperandType(operand);
+
+            int index;
+            if ((operand.Value == null) || (operand.Value == DBNull.Value))
+            {
+                if (this.NonNull == true)
+                    operand.Value = Convert.ToByte(0);
+            }
+            else if (int.TryParse((string)operand.Value, NumberStyles.Integer, context.UserProfile.CultureInfo, out index))
+            {
+                operand.Value = Convert.ToByte(Math.Max(0, Math.Min(255, index)));
+            }
+            else
+            {
+                // Text that is no number keeps its value and type, so the caller can try another conversion.
+                return false;
+            }
+
+            operand.OperandType = this.TargetType;
+
+            return true;
+        }
+    }
+    #endregion
 
     #region Integer to Logical Conversion
 

@@ -46,10 +46,9 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// </summary>
         internal override void Write(BinaryWriter writer)
         {
-            writer.Write((uint)FormulaNodeType.ConvertChoiceNode);
-            // Unlike the other nodes, a null ColumnId is passed to the writer as null instead of a
-            // zero Id.
-            writer.Write(this.ColumnId != null ? this.ColumnId.ToByteArray() : null);
+            writer.Write((uint)FormulaNodeType.ConvertChoice);
+            // A null ColumnId is written as the zero Id, as the other nodes do.
+            writer.Write(this.ColumnId != null ? this.ColumnId.ToByteArray() : s_zeroId);
         }
 
         #endregion

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using DordeLix.Pivotal.Applications.Server.ApplicationServices;
 
 namespace DordeLix.Pivotal.Engine.Types.Formulas
 {
@@ -39,7 +38,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         {
             base.Write(writer);
             // CreateNode depends on this type code to choose this class when loading.
-            writer.Write((uint)FormulaNodeType.Count);
+            writer.Write((uint)FormulaFunctionType.Count);
         }
 
         internal override void ToText(FormulaContext context)

@@ -46,7 +46,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// </summary>
         internal override void Write(BinaryWriter writer)
         {
-            writer.Write((uint)FormulaNodeType.CurrencyNode);
+            writer.Write((uint)FormulaNodeType.Currency);
             // Placeholder 32-bit zero that keeps the layout matched with CreateNode.
             writer.Write(0);
             writer.Write(Amount);

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using DordeLix.Pivotal.Applications.Server.ApplicationServices;
 
 namespace DordeLix.Pivotal.Engine.Types.Formulas
 {
@@ -37,7 +36,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         {
             base.Write(writer);
             // CreateNode depends on this type code to choose this class when loading.
-            writer.Write((uint)FormulaNodeType.CurrentUserRef);
+            writer.Write((uint)FormulaFunctionType.CurrentUserRef);
         }
 
         internal override void ToText(FormulaContext context)

@@ -46,7 +46,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
     internal override void Write(BinaryWriter writer)
     {
-      writer.Write((uint)FormulaNodes.Date);
+      writer.Write((uint)FormulaNodeType.Date);
       // Only the date part is stored, so any time of day in Date is dropped on write.
       writer.Write((Int16)Date.Year);
       writer.Write((ushort)Date.Month);

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using DordeLix.Pivotal.Applications.Server.ApplicationServices;
 using DordeLix.Pivotal.Engine.Types.Database;
 
 namespace DordeLix.Pivotal.Engine.Types.Formulas
@@ -37,7 +36,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         {
             base.Write(writer);
             // CreateNode depends on this type code to choose this class when loading.
-            writer.Write((uint)FormulaNodeType.DayOfYear);
+            writer.Write((uint)FormulaFunctionType.DayOfYear);
         }
 
         internal override void ToText(FormulaContext context)

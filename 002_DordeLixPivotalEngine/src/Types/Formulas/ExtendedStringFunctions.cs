@@ -39,7 +39,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 		internal override void Write(BinaryWriter writer)
 		{
 			base.Write(writer);
-			writer.Write((uint)FormulaOpcode.ProperCase);
+			writer.Write((uint)FormulaFunctionType.ProperCase);
 		}
 
 		internal override void ToText(FormulaContext context)
@@ -133,7 +133,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 		internal override void Write(BinaryWriter writer)
 		{
 			base.Write(writer);
-			writer.Write((uint)FormulaOpcode.Remainder);
+			writer.Write((uint)FormulaFunctionType.Remainder);
 		}
 		
 		/// <summary>
@@ -199,7 +199,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 		internal override void Write(BinaryWriter writer)
 		{
 			base.Write(writer);
-			writer.Write((uint)FormulaOpcode.ReplaceAll);
+			writer.Write((uint)FormulaFunctionType.ReplaceAll);
 		}
 		
 		internal override void ToText(FormulaContext context)
@@ -264,7 +264,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 		internal override void Write(BinaryWriter writer)
 		{
 			base.Write(writer);
-			writer.Write((uint)FormulaOpcode.Format);
+			writer.Write((uint)FormulaFunctionType.Format);
 		}
 
 		internal override void ToText(FormulaContext context)
@@ -334,7 +334,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 				@"(?<flags>[\-+0 #]+)?" +                   // <flags> Optional flags.
 				@"(?<width>[0-9]+)?" +                      // <width> Optional width, missing means width of 0.
 				@"(?<precision>\.[0-9]*)?" +                // <precision> Optional precision, missing means -1.
-				@"(?<size>[hIL]|I64)?" +                    // Optional size.
+				@"(?<size>I64|I32|ll|[hlIL])?" +            // Optional size; l as in the sample above.
 				@"(?<type>[diouxXeEfgGsS])";                // The last character is a type.
 			
 			// Only the first directive found is used; any text before or after it is not part of
@@ -993,7 +993,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 		internal override void Write(BinaryWriter writer)
 		{
 			base.Write(writer);
-			writer.Write((uint)FormulaOpcode.Soundex);
+			writer.Write((uint)FormulaFunctionType.Soundex);
 		}
 
 		internal override void ToText(FormulaContext context)
@@ -1050,7 +1050,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 		internal override void Write(BinaryWriter writer)
 		{
 			base.Write(writer);
-			writer.Write((uint)FormulaOpcode.UserInGroup);
+			writer.Write((uint)FormulaFunctionType.UserInGroup);
 		}
 
         internal override void ToText(FormulaContext context)
@@ -1139,7 +1139,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 		internal override void Write(BinaryWriter writer)
 		{
 		    base.Write(writer);
-			writer.Write((uint)FormulaOpcode.RoundTo);
+			writer.Write((uint)FormulaFunctionType.RoundTo);
 		}
 		
 		internal override void ToText(FormulaContext context)
@@ -1229,7 +1229,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 		internal override void Write(BinaryWriter writer)
 		{
 			base.Write(writer);
-			writer.Write((uint)FormulaOpcode.NowGMT);
+			writer.Write((uint)FormulaFunctionType.NowGmt);
 		}
 		
 		internal override void ToText(FormulaContext context)
@@ -1274,7 +1274,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 		internal override void Write(BinaryWriter writer)
 		{
 			base.Write(writer);
-			writer.Write((uint)FormulaOpcode.LocalizeString);
+			writer.Write((uint)FormulaFunctionType.LocalizeString);
 		}
 		
 		internal override void ToText(FormulaContext context)

@@ -12,6 +12,14 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     /// </remarks>
     internal class ForeignKeyColumnRef2Node : FormulaNode
     {
+        /// <summary>
+        /// Reads formula node from the formula blob; only the type code is stored.
+        /// </summary>
+        internal static ForeignKeyColumnRef2Node CreateNode(BinaryReader reader)
+        {
+            return new ForeignKeyColumnRef2Node();
+        }
+
         #region Write
 
         /// <summary>
@@ -20,7 +28,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             // Only the type code is written; ForeignKeyColumnRefNode carries the data.
-            writer.Write((uint)FormulaNodeType.ForeignKeyColumnRefNode0);
+            writer.Write((uint)FormulaNodeType.ForeignKeyColumnRef2);
         }
 
         #endregion
@@ -37,5 +45,20 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         }
 
         #endregion
+
+        /// <summary>
+        /// No-op: ForeignKeyColumnRefNode pushes the value.
+        /// </summary>
+        internal override void DataEvaluate(FormulaContext context)
+        {
+        }
+
+        /// <summary>
+        /// No-op: ForeignKeyColumnRefNode is tracked in its place.
+        /// </summary>
+        internal override void AugmentFormula(FormulaContext context, FormulaTracker formulaTracker,
+            string dataTableName, FormulaColumn formulaColumn, bool isLastNode)
+        {
+        }
     }
 }

@@ -77,7 +77,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             // This node is written under the FormulaColumnNode type code, so the caller that reads
             // it back dispatches on that code; the layout after it must stay in step with
             // CreateNode.
-            writer.Write((uint)FormulaNodeType.FormulaColumnNode);
+            writer.Write((uint)FormulaNodeType.ForeignKeyColumnRef);
             writer.Write((uint)this.ColumnType);
             // A null Id is written as s_zeroId so every Id slot keeps its fixed width and the
             // reader's byte offsets stay aligned.
@@ -154,7 +154,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             }
             // The operand type is always the target column's base type, even when no value was
             // set.
-            operand.OperandType = targetColumn.DataType.BaseType;
+            operand.OperandType = (FormulaOperandType)targetColumn.DataType.BaseType;
             context.ValueStack.Push(operand);
         }
 
@@ -195,7 +195,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                 string trackColumnName = string.Format(CultureInfo.InvariantCulture, "{0}@trk{1:D3}", formulaColumn.ShortName, (++context.TrackCount));
                 // The track formula holds this node, while the stack entry pushed below holds only
                 // the TrackColumnNode that reads the tracking column back.
-                formulaTracker.AddTrackFormula(stackEntry.FormulaNodes, dataTableName, trackColumnName, columnType, context);
+                formulaTracker.AddTrackFormula(stackEntry.FormulaNodes, dataTableName, trackColumnName, (BaseType)columnType, context);
 
                 // Create new stack entry with node to track column.
                 TrackColumnNode trackColumnNode = new TrackColumnNode();

@@ -1,5 +1,6 @@
 namespace DordeLix.Pivotal.Engine.Types.Formulas
 {
+    using System;
     using System.IO;
     using DordeLix.Pivotal.Engine.Types.Database;
     using global::Pivotal.Core;
@@ -52,6 +53,49 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// <param name="context">Formula context</param>
         internal override void ToText(FormulaContext context)
         {
+        }
+
+        /// <summary>
+        /// Calculate the node: the column value as display text in the user's culture, a choice
+        /// by its localized selection; text passes through and an empty value gives "".
+        /// </summary>
+        /// <param name="context">Formula context</param>
+        internal override void DataEvaluate(FormulaContext context)
+        {
+            FormulaOperand operand1 = context.ValueStack.Pop();
+            FormulaOperand operand = new FormulaOperand();
+            operand.Value = string.Empty;
+
+            if (operand1.Value == null || operand1.Value == DBNull.Value)
+            {
+            }
+            else if (operand1.Value is byte && this.ColumnId != null)
+            {
+                Id tableId = context.UserProfile.SystemProxyHelper.GetTableIdForColumnId(this.ColumnId);
+                SelectionCollection selections = context.UserProfile.GetTable(tableId).Columns[this.ColumnId].Selections;
+                if (selections != null)
+                {
+                    foreach (Selection selection in selections)
+                    {
+                        if (selection.Index == (byte)operand1.Value)
+                        {
+                            operand.Value = selection.LocalizedValue;
+                            break;
+                        }
+                    }
+                }
+            }
+            else if (operand1.Value is IFormattable)
+            {
+                operand.Value = ((IFormattable)operand1.Value).ToString(null, context.UserProfile.CultureInfo);
+            }
+            else
+            {
+                operand.Value = operand1.Value.ToString();
+            }
+
+            operand.OperandType = FormulaOperandType.Text;
+            context.ValueStack.Push(operand);
         }
 
         /// <summary>

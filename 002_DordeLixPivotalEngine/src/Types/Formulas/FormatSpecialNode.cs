@@ -1,5 +1,6 @@
 namespace DordeLix.Pivotal.Engine.Types.Formulas
 {
+    using System;
     using System.IO;
 
     /// <summary>
@@ -43,9 +44,9 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// </summary>
         internal override void Write(BinaryWriter writer)
         {
-            writer.Write((uint)FormulaNodeType.FormatSpecialNode);
-            // A null ColumnId is passed to the writer as null rather than as a zero Id.
-            writer.Write(this.ColumnId != null ? this.ColumnId.ToByteArray() : null);
+            writer.Write((uint)FormulaNodeType.FormatSpecial);
+            // A null ColumnId is written as the zero Id, so the record keeps its 8 bytes.
+            writer.Write(this.ColumnId != null ? this.ColumnId.ToByteArray() : s_zeroId);
         }
 
         #endregion
@@ -59,6 +60,40 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         {
             // No op for FormatSpecial node.
             return;
+        }
+
+        #endregion
+
+        #region DataEvaluate
+
+        /// <summary>
+        /// Formats a number as currency text in the user's culture, symbol included; text passes
+        /// through and an empty value gives an empty string.
+        /// </summary>
+        internal override void DataEvaluate(FormulaContext context)
+        {
+            FormulaOperand operand1 = context.ValueStack.Pop();
+            FormulaOperand operand = new FormulaOperand();
+
+            if (operand1.Value == null || operand1.Value == DBNull.Value)
+            {
+                operand.Value = string.Empty;
+            }
+            else if (operand1.Value.GetType() == typeof(string))
+            {
+                operand.Value = operand1.Value;
+            }
+            else if (FormulaOperandCoercions.TryCoerce(operand1, FormulaOperandType.Currency, context) && operand1.Value is double)
+            {
+                operand.Value = ((double)operand1.Value).ToString("C", context.UserProfile.CultureInfo);
+            }
+            else
+            {
+                operand.Value = string.Empty;
+            }
+
+            operand.OperandType = FormulaOperandType.Text;
+            context.ValueStack.Push(operand);
         }
 
         #endregion

@@ -28,6 +28,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             ColumnStack = new Stack<Column>(16);
             TextStack = new Stack<string>(16);
             ValueStack = new Stack<FormulaOperand>(16);
+            FormulaHintColumnStack = new FormulaHintColumnStack();
 
             DataTemplate = dataTemplate;
         }
@@ -45,6 +46,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal Stack<Column> ColumnStack { get; private set; }
         internal Stack<string> TextStack { get; private set; }
         internal Stack<FormulaOperand> ValueStack { get; private set; }
+        internal FormulaHintColumnStack FormulaHintColumnStack { get; private set; }
 
         internal bool SetCalculatedValue { get; set; }
 
@@ -434,7 +436,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             // The flag is set before the column lookups, so a missing column still leaves it set
             // and leaves result.Value unchanged.
             SetCalculatedValue = true;
-            result.OperandType = column1.DataType.BaseType;
+            result.OperandType = (FormulaOperandType)column1.DataType.BaseType;
 
             Id value = Id.Create(operand3.Value);
             DataColumn filterDataColumn = dataTable.Columns[column2.Name];
@@ -620,7 +622,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             }
 
             SetCalculatedValue = true;
-            result.OperandType = column1.DataType.BaseType;
+            result.OperandType = (FormulaOperandType)column1.DataType.BaseType;
 
             Id value = Id.Create(operand3.Value);
             DataColumn filterDataColumn = dataTable.Columns[column2.Name];
@@ -730,7 +732,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             }
 
             SetCalculatedValue = true;
-            result.OperandType = column1.DataType.BaseType;
+            result.OperandType = (FormulaOperandType)column1.DataType.BaseType;
 
             Id value = Id.Create(operand3.Value);
             DataColumn filterDataColumn = dataTable.Columns[column2.Name];

@@ -3,7 +3,6 @@ using System.IO;
 using System.Diagnostics.CodeAnalysis;
 
 using Pivotal.Interop.Com;
-using Pivotal.Interop.Enums;
 
 using Pivotal.Private.Core;
 using Pivotal.Private.Common;

@@ -44,6 +44,25 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void ToText(FormulaContext context)
         {
         }
+        /// <summary>
+        /// Calculate the node: the operand's date in UTC, DBNull for anything but a date.
+        /// </summary>
+        /// <param name="context">Formula context</param>
+        internal override void DataEvaluate(FormulaContext context)
+        {
+            FormulaOperand operand1 = context.ValueStack.Pop();
+            FormulaOperand operand = new FormulaOperand();
+            operand.Value = operand1.Value is DateTime ? (object)((DateTime)operand1.Value).ToUniversalTime().Date : DBNull.Value;
+            operand.OperandType = FormulaOperandType.Date;
+            context.ValueStack.Push(operand);
+        }
+        /// <summary>
+        /// Augments the Formula with this node over its operand.
+        /// </summary>
+        internal override void AugmentFormula(FormulaContext context, FormulaTracker formulaTracker, string dataTableName, FormulaColumn formulaColumn, bool isLastNode)
+        {
+            this.TrackCopyHelper1(context, FormulaOperandType.Date);
+        }
         #endregion internal methods
     }
 
@@ -84,6 +103,31 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// <param name="context">Formula context</param>
         internal override void ToText(FormulaContext context)
         {
+        }
+        /// <summary>
+        /// Calculate the node: the operand's time of day in UTC on 1900-01-01, DBNull for anything
+        /// but a date.
+        /// </summary>
+        /// <param name="context">Formula context</param>
+        internal override void DataEvaluate(FormulaContext context)
+        {
+            FormulaOperand operand1 = context.ValueStack.Pop();
+            FormulaOperand operand = new FormulaOperand();
+            operand.Value = DBNull.Value;
+            if (operand1.Value is DateTime)
+            {
+                DateTime utc = ((DateTime)operand1.Value).ToUniversalTime();
+                operand.Value = new DateTime(1900, 1, 1, utc.Hour, utc.Minute, utc.Second);
+            }
+            operand.OperandType = FormulaOperandType.Time;
+            context.ValueStack.Push(operand);
+        }
+        /// <summary>
+        /// Augments the Formula with this node over its operand.
+        /// </summary>
+        internal override void AugmentFormula(FormulaContext context, FormulaTracker formulaTracker, string dataTableName, FormulaColumn formulaColumn, bool isLastNode)
+        {
+            this.TrackCopyHelper1(context, FormulaOperandType.Time);
         }
         #endregion internal methods
     }
@@ -135,6 +179,8 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// <param name="context">Formula context</param>
         internal override void ToText(FormulaContext context)
         {
+            // A leaf, so it must push its text like NullNode, or the operands around it mis-pair.
+            context.TextStack.Push("Null");
         }
         /// <summary>
         /// Calculate the node

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
-using DordeLix.Pivotal.Engine.Common.DataContracts;
 using DordeLix.Pivotal.Engine.Types.DataTemplates;
 using DordeLix.Pivotal.Engine.Types.Database;
-using DordeLix.Pivotal.Engine.Types.DataTypes;
 
 namespace DordeLix.Pivotal.Engine.Types.Formulas
 {
@@ -112,6 +110,25 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Adds the formula of a computed column that this node reads, on a stack of its own so
+        /// that the entries of the formula being augmented stay as they are.
+        /// </summary>
+        protected static void CompileComputationFormula(FormulaContext context, FormulaTracker formulaTracker,
+            string dataTableName, string columnName, string shortName, BaseType baseType, Formula formula)
+        {
+            Stack<FormulaStackEntry> formulaStack = context.FormulaStack;
+            context.FormulaStack = new Stack<FormulaStackEntry>(16);
+            try
+            {
+                formulaTracker.AddFormula(formula.FormulaNodes, dataTableName, columnName, shortName, baseType, context);
+            }
+            finally
+            {
+                context.FormulaStack = formulaStack;
+            }
         }
 
         protected FormulaNode()

@@ -696,9 +696,9 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     #region Virtual Method Overrides
     internal override void Write(BinaryWriter writer)
     {
-      // Writes only the shared Operator tag; subclasses must call this first and then write their
-      // own operator id, matching the read order in CreateNode.
-      writer.Write((uint)FormulaNodeType.Operator);
+      // Writes the UnaryPrefixOperator tag, whose reader is CreateNode above; subclasses must call
+      // this first and then write their own operator id, matching the read order in CreateNode.
+      writer.Write((uint)FormulaNodeType.UnaryPrefixOperator);
     }
     #endregion
   }

@@ -19,5 +19,8 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
         internal FormulaOperandType ResultType { get; set; }
 
+        // Whether the Boolean result is the Boolean kind of the value it came from.
+        internal bool BooleanType { get; set; }
+
     }
 }

@@ -364,6 +364,15 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         }
 
         /// <summary>
+        /// Add a tracking column formula generated for a lookup node; the hint stays with the
+        /// node's TrackColumnNode.
+        /// </summary>
+        internal void AddTrackFormula(IList<FormulaNode> formulaNodes, string dataTableName, string targetColumnName, FormulaOperandType targetColumnType, FormulaContext context, FormulaHintColumn formulaHint)
+        {
+            AddTrackFormula(formulaNodes, dataTableName, targetColumnName, (BaseType)targetColumnType, context);
+        }
+
+        /// <summary>
         /// Return whether the values of the two objects are equal
         /// </summary>
         /// <param name="obj1"></param>
@@ -866,8 +875,10 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// <param name="context"></param>
         private static void SetValue(DataRow dataRow, string columnName, FormulaOperand value, BaseType type, FormulaContext context)
         {
-            // Coerce the value to the expected type
-            FormulaOperandCoercions.Coerce(value, type, context);
+            // Coerce the value to the expected type; Unknown (descriptor, choice and verification
+            // columns) has no operand type and keeps the formula's own
+            if (type != BaseType.Unknown)
+                FormulaOperandCoercions.Coerce(value, (FormulaOperandType)type, context);
 
             // Supply a default for boolean columns if no value is found
             if (value.OperandType == FormulaOperandType.Boolean)

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using DordeLix.Pivotal.Engine.Types.Database;
-using DordeLix.Pivotal.Engine.Types.Database.AdoOverride;
 using Pivotal.Core;
 
 namespace DordeLix.Pivotal.Engine.Types.Formulas
@@ -28,7 +27,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             base.Write(writer);
             // The function code is written after the base data, and CreateNode reads nothing
             // further, so this node carries no extra serialized state.
-            writer.Write((uint)FormulaFunction.SqlFind);
+            writer.Write((uint)FormulaFunctionType.SqlFind);
         }
 
         internal override void ToText(FormulaContext context)
@@ -111,11 +110,11 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             // single TrackColumnNode that reads that column.
             if (!isLastNode)
             {
-                // TrackCount is incremented on each use so that every tracked column of a formula
-                // gets a distinct three-digit suffix. For example, a count of 7 gives the suffix
-                // "@trk007".
-                string colName = string.Format(CultureInfo.InvariantCulture, "{0}@trk{1:D3}", formulaColumn.ShortName, context.TrackCount++);
-                formulaTracker.AddTrackFormula(newFse.FormulaNodes, dataTableName, colName, resultType, context);
+                // TrackCount is incremented before use, as in the other lookup nodes, so that every
+                // tracked column of a formula gets a distinct three-digit suffix. For example, a
+                // count of 6 gives the suffix "@trk007".
+                string colName = string.Format(CultureInfo.InvariantCulture, "{0}@trk{1:D3}", formulaColumn.ShortName, ++context.TrackCount);
+                formulaTracker.AddTrackFormula(newFse.FormulaNodes, dataTableName, colName, (BaseType)resultType, context);
 
                 TrackColumnNode fcn = new TrackColumnNode();
                 fcn.ColumnName = colName;
@@ -163,7 +162,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             base.Write(writer);
-            writer.Write((uint)FormulaFunction.SqlIndex);
+            writer.Write((uint)FormulaFunctionType.SqlIndex);
         }
 
         internal override void ToText(FormulaContext context)
@@ -215,7 +214,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             }
             // The result takes the field's own data type, so SQLIndex is typed by the column it
             // projects rather than by a fixed type.
-            resultOperand.OperandType = fromColumn.DataType.BaseType;
+            resultOperand.OperandType = (FormulaOperandType)fromColumn.DataType.BaseType;
 
             context.ValueStack.Push(resultOperand);
         }
@@ -236,8 +235,8 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
             if (!isLastNode)
             {
-                string colName = string.Format(CultureInfo.InvariantCulture, "{0}@trk{1:D3}", formulaColumn.ShortName, context.TrackCount++);
-                formulaTracker.AddTrackFormula(newFse.FormulaNodes, dataTableName, colName, resultType, context);
+                string colName = string.Format(CultureInfo.InvariantCulture, "{0}@trk{1:D3}", formulaColumn.ShortName, ++context.TrackCount);
+                formulaTracker.AddTrackFormula(newFse.FormulaNodes, dataTableName, colName, (BaseType)resultType, context);
 
                 TrackColumnNode fcn = new TrackColumnNode();
                 fcn.ColumnName = colName;
@@ -284,7 +283,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             base.Write(writer);
-            writer.Write((uint)FormulaFunction.ByteLength);
+            writer.Write((uint)FormulaFunctionType.ByteLength);
         }
 
         internal override void ToText(FormulaContext context)
@@ -343,7 +342,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             base.Write(writer);
-            writer.Write((uint)FormulaFunction.IsAlpha);
+            writer.Write((uint)FormulaFunctionType.IsAlpha);
         }
 
         internal override void ToText(FormulaContext context)
@@ -434,7 +433,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             base.Write(writer);
-            writer.Write((uint)FormulaFunction.IsNumeric);
+            writer.Write((uint)FormulaFunctionType.IsNumeric);
         }
 
         internal override void ToText(FormulaContext context)
@@ -521,7 +520,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             base.Write(writer);
-            writer.Write((uint)FormulaFunction.IsAlphaNumeric);
+            writer.Write((uint)FormulaFunctionType.IsAlphaNumeric);
         }
 
         internal override void ToText(FormulaContext context)
@@ -606,7 +605,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             base.Write(writer);
-            writer.Write((uint)FormulaFunction.ShortDate);
+            writer.Write((uint)FormulaFunctionType.ShortDate);
         }
 
         internal override void ToText(FormulaContext context)
@@ -663,7 +662,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             base.Write(writer);
-            writer.Write((uint)FormulaFunction.LongDate);
+            writer.Write((uint)FormulaFunctionType.LongDate);
         }
 
         internal override void ToText(FormulaContext context)
@@ -738,7 +737,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             base.Write(writer);
-            writer.Write((uint)FormulaFunction.WarekiName);
+            writer.Write((uint)FormulaFunctionType.WarekiName);
         }
 
         internal override void ToText(FormulaContext context)
@@ -832,7 +831,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             base.Write(writer);
-            writer.Write((uint)FormulaFunction.WarekiYear);
+            writer.Write((uint)FormulaFunctionType.WarekiYear);
         }
 
         internal override void ToText(FormulaContext context)
@@ -892,62 +891,161 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     /// <summary>
     /// Entry for HanToZen(string, (OPTIONAL)preserveASCII)
     /// </summary>
-    internal class HanToZenFunctionNode : FunctionNode
+    internal class HanToZenFunctionNode : JapaneseConvertFunctionNode
     {
+        internal HanToZenFunctionNode() : base(FormulaFunctionType.HanToZen) { }
+
+        internal static new HanToZenFunctionNode CreateNode(BinaryReader reader)
+        {
+            return new HanToZenFunctionNode();
+        }
+
+        protected override string Convert(string text, bool preserveAscii)
+        {
+            return JapaneseText.HanToZen(text, preserveAscii);
+        }
     }
 
     /// <summary>
     /// Entry for ZenToHan(string, (OPTIONAL)preserveASCII)
     /// </summary>
-    internal class ZenToHanFunctionNode : FunctionNode
+    internal class ZenToHanFunctionNode : JapaneseConvertFunctionNode
     {
+        internal ZenToHanFunctionNode() : base(FormulaFunctionType.ZenToHan) { }
+
+        internal static new ZenToHanFunctionNode CreateNode(BinaryReader reader)
+        {
+            return new ZenToHanFunctionNode();
+        }
+
+        protected override string Convert(string text, bool preserveAscii)
+        {
+            return JapaneseText.ZenToHan(text, preserveAscii);
+        }
     }
 
     /// <summary>
     /// Entry for HiraToKata(string, (OPTIONAL)preserveASCII)
     /// </summary>
-    internal class HiraToKataFunctionNode : FunctionNode
+    internal class HiraToKataFunctionNode : JapaneseConvertFunctionNode
     {
+        internal HiraToKataFunctionNode() : base(FormulaFunctionType.HiraToKata) { }
+
+        internal static new HiraToKataFunctionNode CreateNode(BinaryReader reader)
+        {
+            return new HiraToKataFunctionNode();
+        }
+
+        protected override string Convert(string text, bool preserveAscii)
+        {
+            return JapaneseText.ShiftKana(text, JapaneseText.Hiragana, JapaneseText.Katakana);
+        }
     }
 
     /// <summary>
     /// Entry for KataToHira(string, (OPTIONAL)preserveASCII)
     /// </summary>
-    internal class KataToHiraFunctionNode : FunctionNode
+    internal class KataToHiraFunctionNode : JapaneseConvertFunctionNode
     {
+        internal KataToHiraFunctionNode() : base(FormulaFunctionType.KataToHira) { }
+
+        internal static new KataToHiraFunctionNode CreateNode(BinaryReader reader)
+        {
+            return new KataToHiraFunctionNode();
+        }
+
+        protected override string Convert(string text, bool preserveAscii)
+        {
+            return JapaneseText.ShiftKana(text, JapaneseText.Katakana, JapaneseText.Hiragana);
+        }
     }
     /// <summary>
     /// Entry for IsKana(string, pos, len)
     /// </summary>
-    internal class IsKanaFunctionNode : FunctionNode
+    internal class IsKanaFunctionNode : JapaneseTestFunctionNode
     {
+        internal IsKanaFunctionNode() : base(FormulaFunctionType.IsKana) { }
+
+        internal static new IsKanaFunctionNode CreateNode(BinaryReader reader)
+        {
+            return new IsKanaFunctionNode();
+        }
+
+        protected override bool Test(char c)
+        {
+            return JapaneseText.IsKana(c);
+        }
     }
 
     /// <summary>
     /// Entry for IsZenKana((string, pos, len))
     /// </summary>
-    internal class IsZenKanaFunctionNode : FunctionNode
+    internal class IsZenKanaFunctionNode : JapaneseTestFunctionNode
     {
+        internal IsZenKanaFunctionNode() : base(FormulaFunctionType.IsZenKana) { }
+
+        internal static new IsZenKanaFunctionNode CreateNode(BinaryReader reader)
+        {
+            return new IsZenKanaFunctionNode();
+        }
+
+        protected override bool Test(char c)
+        {
+            return JapaneseText.IsZenKana(c);
+        }
     }
 
     /// <summary>
     /// Entry for IsZenHira(string, pos, len)
     /// </summary>
-    internal class IsZenHiraFunctionNode : FunctionNode
+    internal class IsZenHiraFunctionNode : JapaneseTestFunctionNode
     {
+        internal IsZenHiraFunctionNode() : base(FormulaFunctionType.IsZenHira) { }
+
+        internal static new IsZenHiraFunctionNode CreateNode(BinaryReader reader)
+        {
+            return new IsZenHiraFunctionNode();
+        }
+
+        protected override bool Test(char c)
+        {
+            return JapaneseText.IsZenHira(c);
+        }
     }
 
     /// <summary>
     /// Entry for IsHalfAlNumKana(string, pos, len)
     /// </summary>
-    internal class IsHalfAlNumKanaFunctionNode : FunctionNode
+    internal class IsHalfAlNumKanaFunctionNode : JapaneseTestFunctionNode
     {
+        internal IsHalfAlNumKanaFunctionNode() : base(FormulaFunctionType.IsHalfAlNumKana) { }
+
+        internal static new IsHalfAlNumKanaFunctionNode CreateNode(BinaryReader reader)
+        {
+            return new IsHalfAlNumKanaFunctionNode();
+        }
+
+        protected override bool Test(char c)
+        {
+            return JapaneseText.IsHalfAlNumKana(c);
+        }
     }
 
     /// <summary>
     /// Entry for IsZen(string, pos, len)
     /// </summary>
-    internal class IsZenFunctionNode : FunctionNode
+    internal class IsZenFunctionNode : JapaneseTestFunctionNode
     {
+        internal IsZenFunctionNode() : base(FormulaFunctionType.IsZen) { }
+
+        internal static new IsZenFunctionNode CreateNode(BinaryReader reader)
+        {
+            return new IsZenFunctionNode();
+        }
+
+        protected override bool Test(char c)
+        {
+            return JapaneseText.IsZen(c);
+        }
     }
 }

@@ -39,7 +39,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// </summary>
         internal override void Write(BinaryWriter writer)
         {
-            writer.Write((uint)FormulaNodeType.IdNode);
+            writer.Write((uint)FormulaNodeType.Id);
             // A null Id is stored as s_zeroId.
             writer.Write(this.Id != null ? this.Id.ToByteArray() : s_zeroId);
         }

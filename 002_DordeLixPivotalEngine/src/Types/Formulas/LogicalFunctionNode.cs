@@ -18,7 +18,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnIf );
+      writer.Write( ( uint )FormulaFunctionType.If );
     }
     //---------------------------------------------------------------------
     //
@@ -91,7 +91,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnNot );
+      writer.Write( ( uint )FormulaFunctionType.Not );
     }
     //---------------------------------------------------------------------
     //

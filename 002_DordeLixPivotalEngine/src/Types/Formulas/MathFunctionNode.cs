@@ -20,7 +20,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnAbs );
+      writer.Write( ( uint )FormulaFunctionType.Abs );
     }
     //---------------------------------------------------------------------
     //
@@ -92,7 +92,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnTruncate );
+      writer.Write( ( uint )FormulaFunctionType.Truncate );
     }
     //---------------------------------------------------------------------
     //
@@ -146,7 +146,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnRound );
+      writer.Write( ( uint )FormulaFunctionType.Round );
     }
     //---------------------------------------------------------------------
     //

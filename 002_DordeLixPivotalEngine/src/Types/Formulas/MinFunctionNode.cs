@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using DordeLix.Pivotal.Applications.Server.ApplicationServices;
 
 namespace DordeLix.Pivotal.Engine.Types.Formulas
 {
@@ -38,7 +37,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         {
             base.Write(writer);
             // CreateNode depends on this type code to choose this class when loading.
-            writer.Write((uint)FormulaNodeType.Min);
+            writer.Write((uint)FormulaFunctionType.Min);
         }
 
         internal override void ToText(FormulaContext context)

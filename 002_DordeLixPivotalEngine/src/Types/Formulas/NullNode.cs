@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using DordeLix.Pivotal.Engine.Types.DataTemplates;
 using DordeLix.Pivotal.Engine.Types.Database;
-using DordeLix.Pivotal.Engine.Types.DataTypes;
 
 namespace DordeLix.Pivotal.Engine.Types.Formulas
 {

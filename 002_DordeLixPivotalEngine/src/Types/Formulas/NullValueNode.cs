@@ -31,7 +31,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// </summary>
         internal override void Write(BinaryWriter writer)
         {
-            writer.Write((uint)FormulaNodeType.NullValueNode);
+            writer.Write((uint)FormulaNodeType.NullValue);
         }
 
         #endregion

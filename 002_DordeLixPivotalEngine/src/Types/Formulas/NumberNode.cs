@@ -48,7 +48,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
     internal override void Write(BinaryWriter writer)
     {
-      writer.Write((uint)FormulaNodes.Number);
+      writer.Write((uint)FormulaNodeType.Number);
       // Zero fills the length field so the layout matches what CreateNode skips.
       writer.Write(0);
       writer.Write(Number);

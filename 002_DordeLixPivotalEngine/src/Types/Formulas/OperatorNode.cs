@@ -32,7 +32,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
     internal override void Write(BinaryWriter writer)
     {
-      writer.Write((uint)FormulaNodes.Operator);
+      writer.Write((uint)FormulaNodeType.Operator);
     }
 
     /// <summary>

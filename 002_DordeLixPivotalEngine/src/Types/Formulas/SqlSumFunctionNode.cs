@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using DordeLix.Pivotal.Applications.Server.ApplicationServices;
 
 namespace DordeLix.Pivotal.Engine.Types.Formulas
 {
@@ -40,7 +39,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             base.Write(writer);
             // The node type code follows the base data, and CreateNode depends on that code to
             // choose this class when loading.
-            writer.Write((uint)FormulaNodeType.SqlSum);
+            writer.Write((uint)FormulaFunctionType.SqlSum);
         }
 
         internal override void ToText(FormulaContext context)

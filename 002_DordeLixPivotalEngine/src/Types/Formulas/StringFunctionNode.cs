@@ -17,7 +17,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnLength );
+      writer.Write( ( uint )FormulaFunctionType.Length );
     }
     //---------------------------------------------------------------------
     //
@@ -71,7 +71,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnLeft );
+      writer.Write( ( uint )FormulaFunctionType.Left );
     }
     //---------------------------------------------------------------------
     //
@@ -135,7 +135,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnRight );
+      writer.Write( ( uint )FormulaFunctionType.Right );
     }
     //---------------------------------------------------------------------
     //
@@ -198,7 +198,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnMid );
+      writer.Write( ( uint )FormulaFunctionType.Mid );
     }
     //---------------------------------------------------------------------
     //
@@ -286,7 +286,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnTrim );
+      writer.Write( ( uint )FormulaFunctionType.Trim );
     }
     //---------------------------------------------------------------------
     //
@@ -338,7 +338,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnValue );
+      writer.Write( ( uint )FormulaFunctionType.Value );
     }
     //---------------------------------------------------------------------
     //
@@ -392,7 +392,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnSearch );
+      writer.Write( ( uint )FormulaFunctionType.Search );
     }
     //---------------------------------------------------------------------
     //
@@ -450,7 +450,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnLower );
+      writer.Write( ( uint )FormulaFunctionType.Lower );
     }
     //---------------------------------------------------------------------
     //
@@ -503,7 +503,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnUpper );
+      writer.Write( ( uint )FormulaFunctionType.Upper );
     }
     //---------------------------------------------------------------------
     //
@@ -556,7 +556,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnReplace );
+      writer.Write( ( uint )FormulaFunctionType.Replace );
     }
     //---------------------------------------------------------------------
     //

@@ -81,7 +81,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
     internal override void Write(BinaryWriter writer)
     {
-      writer.Write((uint)FormulaNodes.String);
+      writer.Write((uint)FormulaNodeType.String);
       // The characters are written unescaped and without a terminator; the first zero Int16 serves
       // as the terminator read back by CreateNode.
       writer.Write(String.ToCharArray());

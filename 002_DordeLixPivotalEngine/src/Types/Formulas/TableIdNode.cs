@@ -43,7 +43,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// </summary>
         internal override void Write(BinaryWriter writer)
         {
-            writer.Write((uint)FormulaNodeType.TableIdNode);
+            writer.Write((uint)FormulaNodeType.TableId);
             // A null TableId is written as s_zeroId so the record keeps its fixed width.
             writer.Write(TableId != null ? TableId.ToByteArray() : s_zeroId);
         }

@@ -46,7 +46,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
     internal override void Write(BinaryWriter writer)
     {
-      writer.Write((uint)FormulaNodes.Time);
+      writer.Write((uint)FormulaNodeType.Time);
       // Milliseconds are not stored, so 10:15:30.750 reads back as 10:15:30.
       writer.Write((Int16)Time.Hour);
       writer.Write((Int16)Time.Minute);

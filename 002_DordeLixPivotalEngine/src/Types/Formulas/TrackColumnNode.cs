@@ -11,7 +11,26 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     /// </summary>
     internal class TrackColumnNode : FormulaNode
     {
+        internal TrackColumnNode()
+        {
+        }
+
+        internal TrackColumnNode(object formulaHint)
+        {
+            FormulaHint = formulaHint;
+        }
+
         #region Public Properties
+
+        /// <summary>
+        /// Gets the hint given for the tracking column, if any.
+        /// </summary>
+        internal object FormulaHint { get; private set; }
+
+        /// <summary>
+        /// Gets or Sets whether the value is of Boolean kind, as FormulaStackEntry.BooleanType.
+        /// </summary>
+        internal bool BooleanType { get; set; }
 
         /// <summary>
         /// Gets or Sets the ColumnType.
@@ -62,7 +81,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// </summary>
         internal override void Write(BinaryWriter writer)
         {
-            writer.Write((uint)FormulaNodeType.TrackColumnNode);
+            writer.Write((uint)FormulaNodeType.TrackColumn);
             writer.Write((uint)this.ColumnType);
             // No length prefix is written; the reader depends on the zero terminator that follows.
             writer.Write(this.ColumnName.ToCharArray());
@@ -96,7 +115,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             FormulaOperand operand = new FormulaOperand();
             // The value is read by column name from the current row, because tracking columns are
             // generated columns on the data table, not schema columns.
-            operand.Value = context.GetCurrentRowDataValue(this.ColumnName, this.ColumnType);
+            operand.Value = context.GetCurrentRowDataValue(this.ColumnName, (BaseType)this.ColumnType);
             operand.OperandType = this.ColumnType;
             context.ValueStack.Push(operand);
         }
@@ -129,7 +148,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                 new FormulaTrackedColumn(
                     context.GetDatabaseTableName(dataTableName), 
                     this.ColumnName, 
-                    this.ColumnType);
+                    (BaseType)this.ColumnType);
             // The table is given by its database name, converted from the data table name.
             formulaColumn.AddTrackedColumn(trackedColumn);
         }

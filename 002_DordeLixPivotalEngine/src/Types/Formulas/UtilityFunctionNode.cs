@@ -16,7 +16,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnTime );
+      writer.Write( ( uint )FormulaFunctionType.Time );
     }
     //---------------------------------------------------------------------
     //
@@ -88,7 +88,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnHour );
+      writer.Write( ( uint )FormulaFunctionType.Hour );
     }
     //---------------------------------------------------------------------
     //
@@ -144,7 +144,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnMinute );
+      writer.Write( ( uint )FormulaFunctionType.Minute );
     }
     //---------------------------------------------------------------------
     //
@@ -197,7 +197,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnSecond );
+      writer.Write( ( uint )FormulaFunctionType.Second );
     }
     //---------------------------------------------------------------------
     //
@@ -250,7 +250,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnWorkingDays );
+      writer.Write( ( uint )FormulaFunctionType.WorkingDays );
     }
     //---------------------------------------------------------------------
     //
@@ -322,7 +322,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void Write( BinaryWriter writer )
     {
       base.Write( writer );
-      writer.Write( ( uint )Marker.FnAddWorkingDays );
+      writer.Write( ( uint )FormulaFunctionType.AddWorkingDays );
     }
     //---------------------------------------------------------------------
     //

@@ -72,7 +72,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// </summary>
         internal override void Write(BinaryWriter writer)
         {
-            writer.Write((uint)FormulaNodeType.WorkFlowVariableNode);
+            writer.Write((uint)FormulaNodeType.WorkflowVariable);
             writer.Write((uint)this.VariableType);
             writer.Write((uint)this.VariableSubType);
             // Writing a char array emits the characters without a length prefix, so the zero
@@ -83,5 +83,27 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         }
 
         #endregion
+
+        internal override void ToText(FormulaContext context)
+        {
+            context.TextStack.Push(this.VariableName);
+        }
+
+        /// <summary>
+        /// A record formula has no workflow variables, so the variable evaluates as empty.
+        /// </summary>
+        internal override void DataEvaluate(FormulaContext context)
+        {
+            FormulaOperand operand = new FormulaOperand();
+            operand.Value = System.DBNull.Value;
+            operand.OperandType = FormulaOperandType.Null;
+            context.ValueStack.Push(operand);
+        }
+
+        internal override void AugmentFormula(FormulaContext context, FormulaTracker formulaTracker,
+            string dataTableName, FormulaColumn formulaColumn, bool isLastNode)
+        {
+            TrackCopyHelper(context, FormulaOperandType.Null);
+        }
     }
 }

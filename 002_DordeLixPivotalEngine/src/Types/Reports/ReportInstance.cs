@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using System.IO;
 
-using DordeLix.Pivotal.Applications.Foundation.ServerCore;
-using DordeLix.Pivotal.Applications.Foundation.ServerCore.Types;
 
 using Pivotal.ReportManager;
 using Pivotal.Interop.Com;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 
 using DordeLix.Pivotal.Applications.Foundation.ServerCore;
-using DordeLix.Pivotal.Applications.Foundation.ServerCore.Types;
 
 using Pivotal.ReportManager;
 using Pivotal.Interop.Com;

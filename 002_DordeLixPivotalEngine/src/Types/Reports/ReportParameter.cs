@@ -4,9 +4,6 @@ using System.Text;
 using System.Globalization;
 using System.Runtime.InteropServices;
 
-using DordeLix.Pivotal.Applications.Foundation.ResourceLibrary;
-using DordeLix.Pivotal.Applications.Foundation.ServerCore;
-using DordeLix.Pivotal.Applications.Foundation.ServerCore.Types;
 
 using Pivotal.ReportManager;
 using Pivotal.Interop.Com;

@@ -1,5 +1,4 @@
 using Pivotal.Interop.Com   ;
-using Pivotal.Interop.Enums ;
 using Pivotal.Private.Common;
 
 namespace DordeLix.Pivotal.Engine.Types.Reports

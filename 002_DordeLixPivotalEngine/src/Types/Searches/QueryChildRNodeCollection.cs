@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using DordeLix.Pivotal.Engine.Types.Interfaces;
 
 namespace DordeLix.Pivotal.Engine.Types.Searches
 {

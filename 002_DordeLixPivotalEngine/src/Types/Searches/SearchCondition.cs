@@ -81,7 +81,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
             ops.Add(ConditionOperator.Equal);
             break;
           case DordeLix.Pivotal.Engine.BaseType.Date :
-          case DordeLix.Pivotal.Engine.BaseType.WeakReference :
+          case DordeLix.Pivotal.Engine.BaseType.DateTime :
             ops.Add(ConditionOperator.Equal);
             ops.Add(ConditionOperator.NotEqual);
             ops.Add(ConditionOperator.IsDefined);

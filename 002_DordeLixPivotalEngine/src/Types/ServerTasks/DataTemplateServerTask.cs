@@ -1,4 +1,6 @@
 using System;
+using System.Data;
+using DordeLix.Pivotal.Engine.Types.DataTemplates;
 
 using Pivotal.Private.Common;
 
@@ -32,6 +34,37 @@ namespace DordeLix.Pivotal.Engine.Types.ServerTasks
 			{
 				return m_system;
 			}
+		}
+
+		// Default data template operations: the form's own work, without calling back into this task.
+		protected internal virtual DataSet NewData(DataTemplate template, ParameterList parameters)
+		{
+			return m_system.DataService.NewDataDirect(template, parameters);
+		}
+
+		protected internal virtual Id AddData(DataTemplate template, DataSet data, ParameterList parameters)
+		{
+			return m_system.DataService.AddDataDirect(template, data, parameters);
+		}
+
+		protected internal virtual void NewSecondaryData(DataTemplate template, string secondaryName, DataTable table, ParameterList parameters)
+		{
+			m_system.DataService.NewSecondaryDataDirect(template, secondaryName, table, parameters);
+		}
+
+		protected internal virtual DataSet LoadData(DataTemplate template, Id rowId, ParameterList parameters)
+		{
+			return m_system.DataService.LoadDataDirect(template, rowId, parameters);
+		}
+
+		protected internal virtual void SaveData(DataTemplate template, DataSet data, ParameterList parameters)
+		{
+			m_system.DataService.SaveDataDirect(template, data, parameters);
+		}
+
+		protected internal virtual void DeleteData(DataTemplate template, Id rowId, ParameterList parameters)
+		{
+			m_system.DataService.DeleteDataDirect(template, rowId, parameters);
 		}
 
 		public void Dispose()

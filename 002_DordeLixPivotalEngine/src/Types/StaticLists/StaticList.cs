@@ -1270,10 +1270,8 @@ namespace DordeLix.Pivotal.Engine.Types.StaticLists
         m_dirty = reader.ReadBool();
         m_createdByEmployeeName = reader.ReadAsCRString();
         m_editedByEmployeeName = reader.ReadAsCRString();
-        // Item changes come before the cleared flag here, but WriteToStream writes the save
-        // operation between them; the reader does not consume that value, so the cleared flag is
-        // read from the save operation's position.
         m_items.LoadFromStream(reader);
+        m_saveOperation = (StaticListSaveOperation)reader.ReadInt();
         MemberItemsCleared = reader.ReadBool();
       }
       #endregion // Construction and Serialization

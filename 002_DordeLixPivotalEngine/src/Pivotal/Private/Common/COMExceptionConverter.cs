@@ -24,7 +24,7 @@ namespace Pivotal.Private.Common
     /// Turns a COM failure into the closest .NET exception, keeping the message and the original
     /// exception as inner exception.
     /// </summary>
-    internal static Exception Convert(COMException exception)
+    internal static Exception Convert(this COMException exception)
     {
       // HRESULTs strictly inside this range are passed through as EngineException with the code
       // kept; the bounds are exclusive.
@@ -47,9 +47,8 @@ namespace Pivotal.Private.Common
           return new InvalidOperationException(exception.Message, exception);
         case E_NOTIMPL:
           return new NotImplementedException(exception.Message, exception);
-        // Out-of-memory is reported as InvalidOperationException, not OutOfMemoryException.
         case E_OUTOFMEMORY:
-          return new InvalidOperationException(exception.Message, exception);
+          return new OutOfMemoryException(exception.Message, exception);
         case E_INVALIDARG:
           return new ArgumentException(exception.Message, exception);
         case E_NOINTERFACE:

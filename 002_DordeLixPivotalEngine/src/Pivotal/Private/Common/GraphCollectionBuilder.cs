@@ -147,8 +147,8 @@ namespace Pivotal.Private.Common
 				string yAxisLabelStringName = (row[GRAPH_YAXIS_LABEL_STRINGNAME] == DBNull.Value ? "" : (string)row[GRAPH_YAXIS_LABEL_STRINGNAME]);
 				string titleStringName = (row[GRAPH_TITLE_STRINGNAME]== DBNull.Value ? "" : (string)row[GRAPH_TITLE_STRINGNAME]);
 
-				var graph = new Graph (id, name, title, table, xField, xAxisLabel, yField, yAxisLabel, (GraphAggregateFun)xAggr,
-                    (GraphAggregateFun)yAggr, (GraphType)type, xAxisLabelStringName, yAxisLabelStringName, titleStringName	);
+				var graph = new Graph (id, name, title, table, xField, xAxisLabel, yField, yAxisLabel, xAggr,
+                    yAggr, type, xAxisLabelStringName, yAxisLabelStringName, titleStringName	);
 				graphCollection.Add(graph);
 			}
 		}

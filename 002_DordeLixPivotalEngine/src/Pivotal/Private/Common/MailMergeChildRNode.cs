@@ -5,6 +5,7 @@ using System.Text;
 using DordeLix.Pivotal.Engine;
 using DordeLix.Pivotal.Engine.Common;
 using DordeLix.Pivotal.Engine.Types.MailMerges;
+using DataServices = DordeLix.Pivotal.Engine.DataServices;
 using Pivotal.Private.Core;
 
 namespace Pivotal.Private.Common
@@ -201,7 +202,7 @@ namespace Pivotal.Private.Common
             int sortDescription = 0;
             // The sort word is direction times 16 plus index, e.g. direction 2 with index 3 gives
             // 35. An unsorted node writes 0.
-            if (m_sortDirection != DataServices.SortDirection.NotSorted)
+            if (m_sortDirection != DataServices.SortDirection.Unsorted)
             {
                 sortDescription = (int)m_sortDirection;
                 sortDescription <<= 4;

@@ -1,0 +1,75 @@
+// Stands in for the smart-client shell's framework: the action-object list filter and the duplicate / properties dialogs.
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using DordeLix.Iaf.SmartClient.Cab;
+using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
+using DordeLix.Pivotal.Engine.Client.Services.InternalInterfaces;
+
+namespace DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjects
+{
+    public enum ActionObjectsFilter { Recent, My, All, Find }
+
+    // A name (and description) form whose OK applies the change through IActionObjectInternalService.
+    public class ActionObjectNameDialog : Form
+    {
+        protected readonly TextBox NameBox = new TextBox { Dock = DockStyle.Top };
+        protected readonly TextBox DescriptionBox = new TextBox { Dock = DockStyle.Fill, Multiline = true };
+        protected readonly MetaQueryTarget Target;
+        protected readonly Id ItemId;
+
+        protected ActionObjectNameDialog(MetaQueryTarget target, Id id, string title)
+        {
+            Target = target;
+            ItemId = id;
+            Text = title;
+            ClientSize = new Size(360, 160);
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            StartPosition = FormStartPosition.CenterParent;
+            var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
+            ok.Click += (s, e) => { if (!Apply()) DialogResult = DialogResult.None; };
+            Controls.Add(DescriptionBox);
+            Controls.Add(NameBox);
+            Controls.Add(ok);
+            AcceptButton = ok;
+            string description = null;
+            NameBox.Text = Service?.GetName(target, id, out description);
+            DescriptionBox.Text = description;
+        }
+
+        protected static IActionObjectInternalService Service => CabContext.RootWorkItem?.Services.Get<IActionObjectInternalService>();
+
+        protected virtual bool Apply() => false;
+    }
+
+    public class ActionObjectsDuplicateDialog : ActionObjectNameDialog
+    {
+        public ActionObjectsDuplicateDialog(MetaQueryTarget target, Id id) : base(target, id, "Duplicate") { }
+
+        public bool IsDuplicateSucessful { get; private set; }
+
+        protected override bool Apply()
+        {
+            if (NameBox.Text.Trim().Length == 0 || Service == null) return false;
+            return IsDuplicateSucessful = Service.Duplicate(Target, ItemId, NameBox.Text.Trim(), DescriptionBox.Text);
+        }
+    }
+
+    public class ActionObjectPropertiesDialog : ActionObjectNameDialog
+    {
+        public ActionObjectPropertiesDialog(Id id, MetaQueryTarget target) : base(target, id, "Properties") { }
+
+        public bool IsPropertiesSaved { get; private set; }
+
+        protected override bool Apply()
+        {
+            if (NameBox.Text.Trim().Length == 0 || Service == null) return false;
+            return IsPropertiesSaved = Service.SaveProperties(Target, ItemId, NameBox.Text.Trim(), DescriptionBox.Text);
+        }
+    }
+
+    public class StaticListPropertiesDialog : ActionObjectPropertiesDialog
+    {
+        public StaticListPropertiesDialog(Id id) : base(id, MetaQueryTarget.StaticLists) { }
+    }
+}

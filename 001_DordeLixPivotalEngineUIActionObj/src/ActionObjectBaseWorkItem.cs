@@ -15,7 +15,6 @@ using DordeLix.Iaf.SmartClient.Core;
 using DordeLix.Iaf.SmartClient.Message;
 using DordeLix.Pivotal.Engine.Client.Logging;
 using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
-using DordeLix.Pivotal.Engine.Client.Services.RecordSelectionDataLoader;
 using DordeLix.Pivotal.Engine.UI.ActionObjects.Units.WorkUnits;
 using DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjects;
 using DordeLix.Pivotal.Engine.UI.DataTypes.Navigation;
@@ -26,14 +25,12 @@ using DordeLix.Pivotal.Engine.Types.Database;
 using DordeLix.Pivotal.Engine.Types;
 using DordeLix.Pivotal.Engine.Types.Security;
 using StudioUtilities = DordeLix.Pivotal.CustomizationStudio.Utilities;
-using DordeLix.Iaf.Metadata;
 using DordeLix.Pivotal.Engine.Client.Services.InternalInterfaces;
 using DordeLix.Pivotal.Engine.Client.Services.Localization;
 using DordeLix.Iaf.Query;
 using DordeLix.Pivotal.DomainObjectsProvider;
 using DordeLix.Pivotal.Engine.Client.Types;
 using System.IO;
-using DordeLix.Pivotal.Engine.Client.Metadata.MetaTypes;
 #endregion
 
 namespace DordeLix.Pivotal.Engine.UI.ActionObjects

@@ -18,8 +18,6 @@ using DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjects;
 using DordeLix.Iaf.Ios.UI.Messages;
 using DordeLix.Iaf.Ios.Messaging;
 using DordeLix.Pivotal.Engine.UI.ActionObjects.Units.WorkUnits;
-using DordeLix.Pivotal.Engine.UI.ActionObjects.CommandService;
-using DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjectsInternal;
 using DordeLix.Pivotal.Engine.Types.Searches;
 using DordeLix.Pivotal.Engine.UI.Resources;
 using DordeLix.Pivotal.Engine.UI.Infrastructure;
@@ -627,7 +625,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             }
             else
             {
-                CreateAndExecuteAction(domainObject, ActionCommand.Run, ActionTargetWindow.SameWindow);
+                CreateAndExecuteAction(domainObject, ActionCommand.Run, ActionTargetWindow.Content);
             }
 
         }
@@ -638,7 +636,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         /// <returns>Status of is Required to Referehs result Veiw Control</returns>
         private bool NewSearch()
         {
-           CreateAndExecuteAction(null, ActionCommand.New, ActionTargetWindow.SameWindow);
+           CreateAndExecuteAction(null, ActionCommand.New, ActionTargetWindow.Content);
            return false;
         }
         
@@ -649,7 +647,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         /// <returns>Status of is Required to Referehs result Veiw Control</returns>
         private bool EditSearch(IDomainObject domainObject)
         {
-            CreateAndExecuteAction(domainObject, ActionCommand.Edit, ActionTargetWindow.SameWindow);
+            CreateAndExecuteAction(domainObject, ActionCommand.Edit, ActionTargetWindow.Content);
             return false;
         }
         
@@ -684,7 +682,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             }
             // Show duplicate dialog and refresh the results view only when duplication succeeded.
             ActionObjectsDuplicateDialog duplicateDialog =
-                new ActionObjectsDuplicateDialog(MetaQueryTarget.Find, selectedId);
+                new ActionObjectsDuplicateDialog(MetaQueryTarget.Filters, selectedId);
 
             // The list is refreshed only when the user confirms and the copy actually succeeds;
             // Cancel or a failed copy leaves it unchanged.
@@ -717,7 +715,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             if (IsUserSearchCorrupted(selectedId))
                 return false;
 
-            ActionObjectPropertiesDialog propDialog = new ActionObjectPropertiesDialog(selectedId, MetaQueryTarget.Find);
+            ActionObjectPropertiesDialog propDialog = new ActionObjectPropertiesDialog(selectedId, MetaQueryTarget.Filters);
 
             if (propDialog.ShowDialog() == DialogResult.OK && propDialog.IsPropertiesSaved)
             {

@@ -13,7 +13,6 @@ using DordeLix.Pivotal.Engine.UI.Infrastructure;
 using DordeLix.Pivotal.Engine.UI.DataTypes.Navigation;
 using DordeLix.Iaf.DomainObjects.Metadata;
 using DordeLix.Iaf.DomainObjects;
-using DordeLix.Pivotal.Engine.UI.InfrastructureLibrary.Infrastructure;
 using DordeLix.Pivotal.CommonControls;
 using DordeLix.Pivotal.Engine.Client.Services.InternalInterfaces;
 using DordeLix.Pivotal.Engine.UI.Resources;
@@ -234,11 +233,11 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         {
             if (inNewWindow)
             {
-                CreateAndExecuteAction(domainObject, ActionCommand.Edit, ActionTargetWindow.New);
+                CreateAndExecuteAction(domainObject, ActionCommand.Edit, ActionTargetWindow.NewWindow);
             }
             else
             {
-                CreateAndExecuteAction(domainObject, ActionCommand.Edit, ActionTargetWindow.Replace);
+                CreateAndExecuteAction(domainObject, ActionCommand.Edit, ActionTargetWindow.Content);
             }
         }
 
@@ -248,7 +247,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         /// </summary>
         private bool EditLetterExpress(IDomainObject domainObject)
         {
-            return CreateAndExecuteAction(domainObject, ActionCommand.EditOrCreate, ActionTargetWindow.Replace);
+            return CreateAndExecuteAction(domainObject, ActionCommand.EditOrCreate, ActionTargetWindow.Content);
         }
 
         private bool NewLetterExpress()
@@ -292,7 +291,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
 
                 IAction action = actionService.CreateAction("", ActionCommand.Create, actionTarget.ActionContentType, actionTarget);
                 action.SaveInHistory = true;
-                action.TargetWindow = ActionTargetWindow.Replace;
+                action.TargetWindow = ActionTargetWindow.Content;
                 actionService.ExecuteAction(action);
             }
             catch (Exception ex)
@@ -317,7 +316,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             }
 
             ActionObjectsDuplicateDialog ADialog =
-                new ActionObjectsDuplicateDialog(MetaQueryTarget.MailMerges, id);
+                new ActionObjectsDuplicateDialog(MetaQueryTarget.LetterExpress, id);
             // True needs both an OK close and a successful duplicate reported by the dialog.
             // Cancelling returns false, so there is no refresh.
             if (ADialog.ShowDialog() == DialogResult.OK && ADialog.IsDuplicateSucessful)
@@ -339,7 +338,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
 
             if (result == DialogResult.Yes)
             {
-                aoDeleted = CreateAndExecuteAction(domainObject, ActionCommand.Delete, ActionTargetWindow.Replace);
+                aoDeleted = CreateAndExecuteAction(domainObject, ActionCommand.Delete, ActionTargetWindow.Content);
 
                 // Remove the LE entry from recent, my, all lists, irrespective of whether this LE is present in all the results views 
                 _recentListResultsView.RemoveSelection(domainObject);
@@ -362,7 +361,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             }
 
             ActionObjectPropertiesDialog propertiesForm = 
-                new ActionObjectPropertiesDialog(id, MetaQueryTarget.MailMerges);
+                new ActionObjectPropertiesDialog(id, MetaQueryTarget.LetterExpress);
 
             // Only a saved OK close counts as a change worth refreshing for.
             if (propertiesForm.ShowDialog() == DialogResult.OK && propertiesForm.IsPropertiesSaved)
@@ -641,7 +640,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         }
 
         /// <summary>
-        /// With the Percent width option, the widths below are relative values. Columns not matched
+        /// With the Percentage width option, the widths below are relative values. Columns not matched
         /// are hidden with width 0 and an unspecified width option.
         /// </summary>
         protected override void ModifyDisplayColumnProperties(ref DisplayColumnList displayColumnList,
@@ -651,12 +650,12 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             foreach (DisplayColumn column in displayColumnList.Columns)
             {
                 column.IsVisible = true;
-                column.WidthOption = DisplayColumn.DisplayColumnWidth.Percent;
+                column.WidthOption = DisplayColumn.DisplayColumnWidth.Percentage;
                 if (column.Name.Equals("Display_Title"))
                 {
                     column.Width = 300;
                 }
-                else if (column.Name.Equals("Permissions") && actionObjectFilter != ActionObjectsFilter.SystemMailMergesAll)
+                else if (column.Name.Equals("Permissions") && actionObjectFilter != ActionObjectsFilter.My)
                 {
                     column.Width = 95;
                 }
@@ -664,11 +663,11 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 {
                     column.Width = 175;
                 }
-                else if (column.Name.Equals("Last_Run_Date") && actionObjectFilter == ActionObjectsFilter.SystemMailMerges)
+                else if (column.Name.Equals("Last_Run_Date") && actionObjectFilter == ActionObjectsFilter.Recent)
                 {
                     column.Width = 100;
                 }
-                else if (column.Name.Equals("CreatedByEmplyeeName") && actionObjectFilter != ActionObjectsFilter.SystemMailMergesAll)
+                else if (column.Name.Equals("CreatedByEmplyeeName") && actionObjectFilter != ActionObjectsFilter.My)
                 {
                     column.Width = 175;
                 }

@@ -5,28 +5,21 @@ using System.Windows.Forms;
 using System.Collections.Specialized;
 
 using Microsoft.Practices.CompositeUI;
-using Microsoft.Practices.CompositeUI.EventBroker;
 
 using DordeLix.Iaf.DomainObjects;
 using DordeLix.Iaf.DomainObjects.Metadata;
 using DordeLix.Iaf.Ios.UI;
 using DordeLix.Iaf.Ios.UI.Messages;
 using DordeLix.Iaf.SmartClient.Message;
-using DordeLix.Iaf.SmartClient.UI.Resources;
-using DordeLix.Iaf.SmartClient.Application;
-using DordeLix.Iaf.SmartClient.UI.WorkUnits;
 using DordeLix.Pivotal.CommonControls;
 using DordeLix.Pivotal.Engine;
 using DordeLix.Pivotal.Engine.Client.Services.InternalInterfaces;
 using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
-using DordeLix.Pivotal.Engine.Types.Queries;
 using DordeLix.Pivotal.Engine.Types.Reports;
 using DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjects;
 using DordeLix.Pivotal.Engine.UI.DataTypes.Navigation;
-using DordeLix.Pivotal.Engine.UI.DataTypes.Results;
 using DordeLix.Pivotal.Engine.UI.Infrastructure;
 using DordeLix.Pivotal.Engine.UI.Resources;
-using DordeLix.Pivotal.ExtensionProxy.SmartClientUserInformation;
 
 namespace DordeLix.Pivotal.Engine.UI.ActionObjects
 {
@@ -389,7 +382,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         /// </summary>
         /// <param name="domainObject">The domain object.</param>
         /// <param name="command">The command.</param>
-        /// <param name="targetWindow">If report will be opened in the existing window, then set to ActionTargetWindow.Current
+        /// <param name="targetWindow">If report will be opened in the existing window, then set to ActionTargetWindow.Content
         /// Else in new window set this to  ActionTargetWindow.NewWindow 
         /// </param>
         /// <returns>
@@ -482,7 +475,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             }
             else
             {
-                CreateAndExecuteAction(domainObject, ActionCommand.Execute, ActionTargetWindow.Current);
+                CreateAndExecuteAction(domainObject, ActionCommand.Execute, ActionTargetWindow.Content);
             }
         }
 
@@ -508,7 +501,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 // An import is not tied to a selected row, so the target has no RecordId or Table;
                 // only the table name scopes it.
                 actionImportReport.SaveInHistory = true;
-                actionImportReport.TargetWindow = ActionTargetWindow.Current;
+                actionImportReport.TargetWindow = ActionTargetWindow.Content;
                 actionService.ExecuteAction(actionImportReport);
             }
             catch (Exception e)
@@ -527,7 +520,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         /// <returns>True if successfull else false</returns>
         private bool ExportReport(IDomainObject domainObject)
         {
-            return CreateAndExecuteAction(domainObject, ActionCommand.Export, ActionTargetWindow.Current);
+            return CreateAndExecuteAction(domainObject, ActionCommand.Export, ActionTargetWindow.Content);
         }
 
         /// <summary>
@@ -545,7 +538,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             {
                 // All three lists drop the row from their selection even when the delete action
                 // fails, and they do so before any refresh.
-                deleted = CreateAndExecuteAction(domainObject, ActionCommand.Delete, ActionTargetWindow.Current);
+                deleted = CreateAndExecuteAction(domainObject, ActionCommand.Delete, ActionTargetWindow.Content);
                 _recentListResultsView.RemoveSelection(domainObject);
                 _myListResultsView.RemoveSelection(domainObject);
                 _allListResultsView.RemoveSelection(domainObject);
@@ -571,7 +564,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 return false;
             }
 
-            ActionObjectsDuplicateDialog actionObjectsDuplicateDialog = new ActionObjectsDuplicateDialog(MetaQueryTarget.Report, id);
+            ActionObjectsDuplicateDialog actionObjectsDuplicateDialog = new ActionObjectsDuplicateDialog(MetaQueryTarget.Reports, id);
             // True is returned only when the dialog is confirmed and the duplicate actually
             // succeeded; the caller then refreshes the grids.
             if (actionObjectsDuplicateDialog.ShowDialog() == DialogResult.OK &&
@@ -656,7 +649,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 return false;
             }
 
-            ActionObjectPropertiesDialog actionObjectPropertiesDialog = new ActionObjectPropertiesDialog(id, MetaQueryTarget.Report);
+            ActionObjectPropertiesDialog actionObjectPropertiesDialog = new ActionObjectPropertiesDialog(id, MetaQueryTarget.Reports);
             if (actionObjectPropertiesDialog.ShowDialog() == DialogResult.OK && actionObjectPropertiesDialog.IsPropertiesSaved == true)
             {
                 return true;
@@ -828,7 +821,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                     // Display_Title is always shown with a width of 300.
                     column.Width = 300;                    
                 }
-                else if (column.Name.Equals("Permissions") && actionObjectFilter != ActionObjectsFilter.MyRecent)
+                else if (column.Name.Equals("Permissions") && actionObjectFilter != ActionObjectsFilter.My)
                 {
                     column.Width = 95;                    
                 }
@@ -836,11 +829,11 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 {
                     column.Width = 175;                   
                 }
-                else if (column.Name.Equals("Last_Run_Date") && actionObjectFilter == ActionObjectsFilter.MyActionObjects)
+                else if (column.Name.Equals("Last_Run_Date") && actionObjectFilter == ActionObjectsFilter.Recent)
                 {
                     column.Width = 100;                   
                 }
-                else if (column.Name.Equals("CreatedByEmplyeeName") && actionObjectFilter != ActionObjectsFilter.MyRecent)
+                else if (column.Name.Equals("CreatedByEmplyeeName") && actionObjectFilter != ActionObjectsFilter.My)
                 {
                     column.Width = 175;                    
                 }

@@ -11,21 +11,17 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
     using DordeLix.Pivotal.Engine.Client.Services.InternalInterfaces;
     using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
     using DordeLix.Pivotal.Engine.Client.Workflow.UserWorkflow;
-    using DordeLix.Pivotal.Engine.Client.Metadata.DataSources.DAL;
     using DordeLix.Pivotal.Engine.Diagnostics;
-    using DordeLix.Pivotal.Engine.Types.ExecutionContext;
     using DordeLix.Pivotal.Engine.Types.StaticLists;
     using DordeLix.Pivotal.Engine.UI.DataTypes;
     using DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjects;
     using DordeLix.Pivotal.Engine.UI.DataTypes.Navigation;
     using DordeLix.Pivotal.Engine.UI.Resources;
-    using DordeLix.Pivotal.Engine.UI.WorkUnits;
     using DordeLix.Iaf.DomainObjects;
     using DordeLix.Iaf.DomainObjects.Metadata;
     using DordeLix.Iaf.SmartClient.Message;
     using DordeLix.Iaf.Ios.UI;
     using DordeLix.Iaf.Ios.UI.Messages;
-    using DordeLix.Shared.IafAdo;
 
     /// <summary>
     /// Represents the Action Objects functionality for Static Lists, providing commands and view controls for the various actions a user can
@@ -207,7 +203,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             // The Open in New Window, Properties and Delete entries are indexed directly, so every
             // grid's menu must contain them. Otherwise the indexer throws before the null check
             // below is reached.
-            item = itemsByMessage[ActionObjectBaseWorkItem.AO_OPEN_IN_NEW_BTN];
+            item = itemsByMessage[AO_OPEN_IN_NEW_BTN];
             if (item != null)
             {
                 item.Visible = isVisible;
@@ -430,7 +426,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
 
             if (theStaticListId != null)
             {
-                var duplicateDialog = new ActionObjectsDuplicateDialog(MetaQueryTarget.StaticLists, theStaticListId);
+                var duplicateDialog = new ActionObjectsDuplicateDialog(MetaQueryTarget.Actions, theStaticListId);
                 // The refresh is requested only when the dialog returns OK and also reports a
                 // successful copy. Cancelling or a failed duplicate leaves the view as it is.
                 if (duplicateDialog.ShowDialog() == DialogResult.OK && duplicateDialog.IsDuplicateSucessful)
@@ -539,7 +535,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             action.SaveInHistory = true;
             if (inNewWindow)
             {
-                action.TargetWindow = ActionTargetWindow.New;
+                action.TargetWindow = ActionTargetWindow.NewWindow;
             }
 
             actionService.ExecuteAction(action);
@@ -581,13 +577,13 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         {
             // These strings fill shared static fields on the base class, so every instance of any
             // action-object work item sees whichever subclass set them last.
-            ActionObjectBaseWorkItem.AO_OPEN_BTN = "AO_ShowStaticList";
-            ActionObjectBaseWorkItem.AO_OPEN_IN_NEW_BTN = "AO_ShowStaticListInNewWindow";
-            ActionObjectBaseWorkItem.AO_TITLE_DESC = "StaticList";
-            ActionObjectBaseWorkItem.RECENT_LIST = "RecentLists";
-            ActionObjectBaseWorkItem.MY_LIST = "MyLists";
-            ActionObjectBaseWorkItem.ALL_LIST = "AllLists";
-            ActionObjectBaseWorkItem.NAME_FIELD = "Saved_List_Name";
+            AO_OPEN_BTN = "AO_ShowStaticList";
+            AO_OPEN_IN_NEW_BTN = "AO_ShowStaticListInNewWindow";
+            AO_TITLE_DESC = "StaticList";
+            RECENT_LIST = "RecentLists";
+            MY_LIST = "MyLists";
+            ALL_LIST = "AllLists";
+            NAME_FIELD = "Saved_List_Name";
 
             DeleteConfirmationQuestion = LDService.GetText("SC_ACTIONOBJECTDELETECONFIRMDLG", "StaticListQuestion");
         }
@@ -696,7 +692,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             var buttonBar = new ButtonBar();
             string buttonName = string.Empty;
 
-            buttonName = ActionObjectBaseWorkItem.OPEN_BTN_NAME;
+            buttonName = OPEN_BTN_NAME;
             var openCommand = new CommandMessage("CRMActionObjectsApplication", "OpenRecord");
             openCommand.Properties.Add("Type", "StaticList");
             var primaryButton = ActionObjectBaseWorkItem.CreateButton(buttonName, true, openCommand);
@@ -707,7 +703,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             primaryButton.ImageName = "StaticList";
             // add the show static list in new window button
             var choice = new ButtonBarButtonChoice();
-            choice.DisplayName = ActionObjectBaseWorkItem.OPEN_IN_NEW_BTN_NAME;
+            choice.DisplayName = OPEN_IN_NEW_BTN_NAME;
             // Choice name _SC_ShowStaticListInNewWindow must match the name ContextMenuDisplaying
             // searches for. Otherwise the context menu entry stays hidden.
             choice.Action = new DordeLix.Iaf.SmartClient.Message.CommandMessage("CRMActionObjectsApplication", "OpenRecordInNewWindow");
@@ -718,19 +714,19 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             buttonBar.Buttons.Add(primaryButton);
 
             ButtonBarButton button;
-            buttonName = ActionObjectBaseWorkItem.DUPLICATE_BTN_NAME;
+            buttonName = DUPLICATE_BTN_NAME;
             // Duplicate is created with the insert permission as its initial enabled state.
             // SelectionChanged later overrides it only for users who have that permission.
             button = ActionObjectBaseWorkItem.CreateButtonEx(buttonName, _userHasInsertPermission, new CommandMessage("CRMActionObjectsApplication", AO_DUPLICATE_BTN));
             button.Name = "_SC_Duplicate";
             buttonBar.Buttons.Add(button);
 
-            buttonName = ActionObjectBaseWorkItem.PROPERTIES_BTN_NAME;
+            buttonName = PROPERTIES_BTN_NAME;
             button = ActionObjectBaseWorkItem.CreateButton(buttonName, true, new CommandMessage("CRMActionObjectsApplication", ActionObjectBaseWorkItem.AO_PROPERTIES_BTN));
             button.Name = "_SC_Properties";
             buttonBar.Buttons.Add(button);
 
-            buttonName = ActionObjectBaseWorkItem.DELETE_BTN_NAME;
+            buttonName = DELETE_BTN_NAME;
             button = ActionObjectBaseWorkItem.CreateButton(buttonName, true, new CommandMessage("CRMActionObjectsApplication", AO_DELETE_BTN));
             button.ImageName = "Delete";
             button.Name = "_SC_Delete";
@@ -738,7 +734,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
 
             buttonBar.AddSeparatorButton();
 
-            buttonName = ActionObjectBaseWorkItem.REFRESH_BTN_NAME;
+            buttonName = REFRESH_BTN_NAME;
             button = ActionObjectBaseWorkItem.CreateButton(buttonName, true, new CommandMessage("CRMActionObjectsApplication", "SC_Refresh"));
             button.ImageName = "Refresh";
             button.Name = "_SC_Refresh";
@@ -777,7 +773,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 {
                     displayColumn.Width = 300;
                 }
-                else if (displayColumn.Name.Equals("Permissions") && actionObjectFilter != ActionObjectsFilter.Recent)
+                else if (displayColumn.Name.Equals("Permissions") && actionObjectFilter != ActionObjectsFilter.My)
                 {
                     displayColumn.Width = 95;
                 }
@@ -785,11 +781,11 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 {
                     displayColumn.Width = 175;
                 }
-                else if (displayColumn.Name.Equals("Last_Run_Date") && actionObjectFilter == ActionObjectsFilter.Favorite)
+                else if (displayColumn.Name.Equals("Last_Run_Date") && actionObjectFilter == ActionObjectsFilter.Recent)
                 {
                     displayColumn.Width = 100;
                 }
-                else if (displayColumn.Name.Equals("CreatedByEmplyeeName") && actionObjectFilter != ActionObjectsFilter.Recent)
+                else if (displayColumn.Name.Equals("CreatedByEmplyeeName") && actionObjectFilter != ActionObjectsFilter.My)
                 {
                     displayColumn.Width = 125;
                 }
@@ -804,7 +800,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 else
                 {
                     displayColumn.IsVisible = false;
-                    displayColumn.WidthOption = DisplayColumn.DisplayColumnWidth.Fixed;
+                    displayColumn.WidthOption = DisplayColumn.DisplayColumnWidth.FixedWidth;
                     displayColumn.Width = 0;
                 }
 

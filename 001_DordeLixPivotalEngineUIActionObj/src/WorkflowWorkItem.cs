@@ -13,9 +13,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
     using DordeLix.Iaf.Ios.UI.Messages;
     using DordeLix.Iaf.SmartClient.Message;
     using DordeLix.Pivotal.CommonControls;
-    using DordeLix.Pivotal.CustomizationStudio.Utilities.Common;
     using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
-    using DordeLix.Pivotal.Engine.Client.UserInformation;
     using DordeLix.Pivotal.Engine.Client.Workflow.UserWorkflow;
     using DordeLix.Pivotal.Engine.Client.Workflow.UserWorkflow.Designer;
     using DordeLix.Pivotal.Engine.Diagnostics;
@@ -406,7 +404,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         {
             foreach (var selectedItem in selectedItems)
             {
-                var workflowPropValue = ((DomainObjectAttribute)selectedItem.GetAttribute("Saved_Lookups_Id")).Value;
+                var workflowPropValue = ((DomainObjectAttribute)selectedItem.GetAttribute("User_Workflows_Id")).Value;
                 var workflowId = Id.Create(workflowPropValue);
                 return workflowId;
             }

@@ -8,20 +8,20 @@ namespace Pivotal.Interop.ADODBLib
     {
         public PositionEnum AbsolutePosition { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
         public bool BOF { get => throw new NotSupportedException(); }
-        public double Bookmark { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public object Bookmark { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
         public bool EOF { get => throw new NotSupportedException(); }
         public Fields Fields { get => throw new NotSupportedException(); }
         public int RecordCount { get => throw new NotSupportedException(); }
         public int Status { get => throw new NotSupportedException(); }
         public void AddNew() => throw new NotSupportedException();
         public void AddNew(object arg0, object arg1) => throw new NotSupportedException();
-        public void Delete(AffectEnum adAffectCurrent) => throw new NotSupportedException();
-        public object GetRows(int arg0, BookmarkEnum adBookmarkCurrent, object missing) => throw new NotSupportedException();
+        public void Delete(AffectEnum arg0) => throw new NotSupportedException();
+        public object GetRows(int arg0, BookmarkEnum arg1, object arg2) => throw new NotSupportedException();
         public void MoveFirst() => throw new NotSupportedException();
         public void MoveLast() => throw new NotSupportedException();
         public void MoveNext() => throw new NotSupportedException();
         public void MovePrevious() => throw new NotSupportedException();
-        public void UpdateBatch(AffectEnum adAffectCurrent) => throw new NotSupportedException();
+        public void UpdateBatch(AffectEnum arg0) => throw new NotSupportedException();
     }
 
     public class Fields
@@ -58,7 +58,6 @@ namespace Pivotal.Interop.ADODBLib
 
     public enum RecordStatusEnum
     {
-        adRecOK = 0,
         adRecNew = 1,
         adRecUnmodified = 8
     }

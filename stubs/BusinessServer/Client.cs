@@ -1,7 +1,8 @@
 // Stand-in for the business server's COM type library (Pivotal.Interop.Com), client side: called members only.
 using System;
 using System.Collections;
-using System.Collections.Generic;
+using DordeLix.Pivotal.Engine;
+using DordeLix.Pivotal.Engine.Diagnostics;
 using Pivotal.Interop.ADODBLib;
 
 namespace Pivotal.Interop.Com
@@ -13,7 +14,6 @@ namespace Pivotal.Interop.Com
         int ServerVersion { get; }
         string SystemName { get; }
         bool IsMobile();
-        void private_Initialize3(string systemName, string url, string kind, IRTokenCredential credential);
     }
 
     public interface IPrivate_SysClnt : IRSysClnt
@@ -31,18 +31,21 @@ namespace Pivotal.Interop.Com
         object private_GetServerBuildDate();
         void private_Initialize(string systemName, string localUrl, string arg2);
         void private_Initialize2(string systemName, string localUrl, string arg2, string localFullUserName, string password);
+        void private_Initialize3(string systemName, string url, string kind, IRTokenCredential credential);
         IRItems private_LoadDescriptors(byte[] id, object irPriorId, string startPrefix, int maxCount, SortDirectionEnum irSortDirection, bool retrievalDirectionSucceeding, object searchId, object[] searchParameterValues);
         object private_RetrieveDataAndTemplate2(ref object irCalcParams, ref object irFormDataParameters, string taskName, string methodName, ref IRForm irFormTemplate, ref bool hasSerializedException);
     }
 
     public interface IRTokenCredential
     {
+        string private_GetValidAccessToken();
+        string private_GetUsername();
     }
 
     public interface IRSystemFlags
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRSystemFlag this[object index] { get; }
     }
 
@@ -92,7 +95,7 @@ namespace Pivotal.Interop.Com
     public interface IRStatisticsEvents
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRStatisticsEvent this[int index] { get; }
     }
 
@@ -120,13 +123,13 @@ namespace Pivotal.Interop.Com
         long SQLCallCount { get; }
         long SQLTime { get; }
         IRMTStatisticsEvents GetMTStatisticsEvents();
-        Diagnostics.TimedComponent private_StartTimer(Diagnostics.TimedComponent component);
+        TimedComponent private_StartTimer(TimedComponent component);
     }
 
     public interface IRMTStatisticsEvents
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRMTStatisticsEvent this[int index] { get; }
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for the business server's COM coclasses (Pivotal.Interop.Com): every member throws until a later issue fills them.
 using System;
 using System.Collections;
+using DordeLix.Pivotal.Engine;
 using Pivotal.Interop.ADODBLib;
 
 namespace Pivotal.Interop.Com
@@ -20,6 +21,7 @@ namespace Pivotal.Interop.Com
         object IPrivate_SysClnt.private_GetServerBuildDate() => throw new NotSupportedException();
         void IPrivate_SysClnt.private_Initialize(string systemName, string localUrl, string arg2) => throw new NotSupportedException();
         void IPrivate_SysClnt.private_Initialize2(string systemName, string localUrl, string arg2, string localFullUserName, string password) => throw new NotSupportedException();
+        void IPrivate_SysClnt.private_Initialize3(string systemName, string url, string kind, IRTokenCredential credential) => throw new NotSupportedException();
         IRItems IPrivate_SysClnt.private_LoadDescriptors(byte[] id, object irPriorId, string startPrefix, int maxCount, SortDirectionEnum irSortDirection, bool retrievalDirectionSucceeding, object searchId, object[] searchParameterValues) => throw new NotSupportedException();
         object IPrivate_SysClnt.private_RetrieveDataAndTemplate2(ref object irCalcParams, ref object irFormDataParameters, string taskName, string methodName, ref IRForm irFormTemplate, ref bool hasSerializedException) => throw new NotSupportedException();
         IRSystemFlags IRSysClnt.BMSystemFlags { get => throw new NotSupportedException(); }
@@ -27,7 +29,6 @@ namespace Pivotal.Interop.Com
         int IRSysClnt.ServerVersion { get => throw new NotSupportedException(); }
         string IRSysClnt.SystemName { get => throw new NotSupportedException(); }
         bool IRSysClnt.IsMobile() => throw new NotSupportedException();
-        void IRSysClnt.private_Initialize3(string systemName, string url, string kind, IRTokenCredential credential) => throw new NotSupportedException();
     }
 
     public class RBaseSystemClass : IRBaseSystem9

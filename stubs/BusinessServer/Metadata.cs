@@ -2,6 +2,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using DordeLix.Pivotal.Engine;
+using DordeLix.Pivotal.Engine.Types;
+using DordeLix.Pivotal.Engine.Types.Database;
 using Pivotal.Interop.ADODBLib;
 
 namespace Pivotal.Interop.Com
@@ -12,8 +15,8 @@ namespace Pivotal.Interop.Com
 
     public interface IPrivate_UserProfile : IRUserProfile
     {
-        object ContactId { get; }
-        object EmployeeId { get; }
+        byte[] ContactId { get; }
+        byte[] EmployeeId { get; }
         IRForms Forms { get; }
         string LoginType { get; }
         IRMailStores MailStores { get; }
@@ -30,7 +33,7 @@ namespace Pivotal.Interop.Com
         IRGroups SecurityGroups { get; }
         IRTables Tables { get; }
         string TimeZone { get; }
-        object UserId { get; }
+        byte[] UserId { get; }
         string UserName { get; }
         bool get_FullTextSearchAllowed(object id);
         EnumObjectPermissions get_LetterExpressPermissions(object id);
@@ -54,25 +57,25 @@ namespace Pivotal.Interop.Com
         IRField private_GetFieldInfo(byte[] columnId);
         ILangDict private_GetLDGroup(object name);
         object private_GetStaticList(object id);
-        object private_GetStaticLists(byte[] id, StaticListRetrievalEnum retrieveKeysAndDescriptions);
+        object private_GetStaticLists(byte[] id, StaticListRetrievalEnum arg1);
         IRReportDescriptions private_GetSystemReportDescriptions();
         IRSearch private_GetSystemSearch(byte[] idBytes);
-        IRSearchDescriptions private_GetSystemSearchDescriptions(RetrievalTypeEnum retrieveKeysAndDescriptions);
+        IRSearchDescriptions private_GetSystemSearchDescriptions(RetrievalTypeEnum arg0);
         IRSearchResultsList private_GetSystemSearchResultsList(object id);
         IRTable private_GetTable(object idToLoad);
         IRReportDescriptions private_GetUserReportDescriptions();
         IRSearch private_GetUserSearch(object id);
-        IRSearchDescriptions private_GetUserSearchDescriptions(RetrievalTypeEnum retrieveKeysAndDescriptions);
+        IRSearchDescriptions private_GetUserSearchDescriptions(RetrievalTypeEnum arg0);
         IRListView private_GetUserSearchResultList(byte[] id);
-        object private_SaveUserMailMerge(string name, byte[] arg1, byte[] arg2, byte[] arg3, string subject, int joinType, byte[] arg6, Types.AccessType defaultPermissions);
-        byte[] private_SaveUserReport(string arg0, object idBytes, object tableBytes, bool arg3, byte[] arg4, string arg5, object sourceIdBytes, Types.AccessType defaultPermissions, int reportDefinitionType, string arg9, object private_EditDate);
-        IRSearch private_SaveUserSearch(string name, Types.AccessType defaultPermissions, IRSearchCriteria criteriaComObj);
+        object private_SaveUserMailMerge(string name, byte[] arg1, byte[] arg2, byte[] arg3, string subject, int joinType, byte[] arg6, AccessType defaultPermissions);
+        byte[] private_SaveUserReport(string arg0, object idBytes, object tableBytes, bool arg3, byte[] arg4, string arg5, object sourceIdBytes, AccessType defaultPermissions, int reportDefinitionType, string arg9, object editDate);
+        IRSearch private_SaveUserSearch(string name, AccessType defaultPermissions, IRSearchCriteria criteriaComObj);
     }
 
     public interface IRTables
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRTable this[object index] { get; }
     }
 
@@ -97,18 +100,18 @@ namespace Pivotal.Interop.Com
         int private_TableType { get; }
         byte[] TableId { get; }
         IRLetterExpresses private_GetSystemMailMerges();
-        IRReportDescriptions private_GetSystemReportDescriptions(RetrievalTypeEnum retrieveKeysAndDescriptions);
-        IRSearchDescriptions private_GetSystemSearchDescriptions(RetrievalTypeEnum retrieveKeysAndDescriptions);
+        IRReportDescriptions private_GetSystemReportDescriptions(RetrievalTypeEnum arg0);
+        IRSearchDescriptions private_GetSystemSearchDescriptions(RetrievalTypeEnum arg0);
         IRSearchResultsLists private_GetSystemSearchResultsLists();
         IRLetterExpresses private_GetUserMailMerges();
-        IRReportDescriptions private_GetUserReportDescriptions(RetrievalTypeEnum retrieveKeysAndDescriptions);
-        IRSearchDescriptions private_GetUserSearchDescriptions(RetrievalTypeEnum retrieveKeysAndDescriptions);
+        IRReportDescriptions private_GetUserReportDescriptions(RetrievalTypeEnum arg0);
+        IRSearchDescriptions private_GetUserSearchDescriptions(RetrievalTypeEnum arg0);
     }
 
     public interface IRFields
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRField this[object index] { get; }
     }
 
@@ -116,8 +119,6 @@ namespace Pivotal.Interop.Com
     {
         byte[] FieldId { get; }
         string FieldName { get; }
-        int private_ForeignKeyDeleteAction { get; }
-        TypeEnum Type { get; }
     }
 
     public interface IPrivate_Field : IRField
@@ -133,10 +134,12 @@ namespace Pivotal.Interop.Com
         bool FullTextIndexed { get; }
         int PrimaryKeyOrdinal { get; }
         bool private_DisplayInPickList { get; }
+        int private_ForeignKeyDeleteAction { get; }
         bool ProhibitUserChoice { get; }
         string ShortFieldName { get; }
         bool SystemField { get; }
         IRTable Table { get; }
+        TypeEnum Type { get; }
         string UntranslatedFieldLabel { get; }
         IRField UTCLink { get; }
         IRFormula VerificationFormula { get; }
@@ -150,8 +153,8 @@ namespace Pivotal.Interop.Com
         SubType DataAttribute { get; }
         int DecimalPlaces { get; }
         int DisplayLength { get; }
-        object Id { get; }
-        Types.Database.Alignment Justification { get; }
+        byte[] Id { get; }
+        Alignment Justification { get; }
         int Length { get; }
         int LineCount { get; }
         string Mask { get; }
@@ -170,7 +173,7 @@ namespace Pivotal.Interop.Com
     public interface IRForms
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRForm this[object index] { get; }
     }
 
@@ -193,7 +196,7 @@ namespace Pivotal.Interop.Com
     public interface IPrivate_Form : IRForm
     {
         string FormDescriptor { get; }
-        object FormId { get; }
+        byte[] FormId { get; }
         string FormName { get; }
         IRClientScript GlobalClientScript { get; }
         IRSegment private_PrimarySection { get; }
@@ -213,13 +216,11 @@ namespace Pivotal.Interop.Com
     {
         int Count { get; }
         IEnumerator GetEnumerator();
-        System.Collections.IEnumerator GetEnumerator();
         IRFormField this[int index] { get; }
     }
 
     public interface IRFormField
     {
-        string FilterParameterMap { get; }
     }
 
     public interface IPrivate_FormField : IRFormField
@@ -228,6 +229,7 @@ namespace Pivotal.Interop.Com
         object DisconnectedField { get; }
         object DisconnectedType { get; }
         object Field2 { get; }
+        string FilterParameterMap { get; }
         byte[] FormFieldId { get; }
         IRSearch private_ForeignKeyFilter { get; }
         string private_UniqueName { get; }
@@ -242,7 +244,7 @@ namespace Pivotal.Interop.Com
     public interface IRSegments
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRSegment this[object index] { get; }
     }
 
@@ -264,7 +266,7 @@ namespace Pivotal.Interop.Com
         IRField LinkField { get; }
         IRFormFields private_DataSectionColumns { get; }
         bool ReadOnly { get; }
-        object SegmentId { get; }
+        byte[] SegmentId { get; }
         string SegmentName { get; }
         bool SortDescending { get; }
         IRField SortField { get; }
@@ -282,7 +284,7 @@ namespace Pivotal.Interop.Com
     public interface IRServerScripts
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRServerScript this[object index] { get; }
     }
 
@@ -302,7 +304,7 @@ namespace Pivotal.Interop.Com
         string private_TypeName { get; }
         object private_WorkflowCompatibleMethods { get; }
         byte[] private_WorkflowGroupId { get; }
-        object ServerScriptId { get; }
+        byte[] ServerScriptId { get; }
         string ServerScriptName { get; }
         object CreateInstance();
         bool private_ImplementsDataTemplateMethod(string methodName);
@@ -311,7 +313,7 @@ namespace Pivotal.Interop.Com
     public interface IRGroups
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRGroup this[object index] { get; }
     }
 
@@ -319,20 +321,19 @@ namespace Pivotal.Interop.Com
     {
         string Description { get; }
         string DisplayName { get; }
-        object Id { get; }
+        byte[] Id { get; }
         string Name { get; }
     }
 
     public interface IRStaticLists
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRStaticList this[object index] { get; }
     }
 
     public interface IRStaticList
     {
-        IRListView private_ObtainListView();
     }
 
     public interface IPrivate_StaticList : IRStaticList
@@ -340,22 +341,23 @@ namespace Pivotal.Interop.Com
         StaticListAccessTypeEnum AccessType { get; set; }
         string Comments { get; set; }
         object CreateDate { get; }
-        object CreatedBy { get; }
+        byte[] CreatedBy { get; }
         string Descriptor { get; }
         object EditDate { get; }
-        object EditedBy { get; }
+        byte[] EditedBy { get; }
         int private_Count { get; }
         string private_CreatedByEmployeeName { get; }
         string private_EditedByEmployeeName { get; }
         IRTable private_IRTable { get; }
         bool private_IsOwnedByCurrentUser { get; }
         int SavedMemberCount { get; }
-        object StaticListId { get; }
+        byte[] StaticListId { get; }
         string StaticListName { get; set; }
         void private_Add(byte[] item);
         void private_Clear();
         bool private_Contains(byte[] item);
-        object private_ElementAt(int i);
+        byte[] private_ElementAt(int i);
+        IRListView private_ObtainListView();
         void private_Remove(byte[] item);
         void private_Save();
         IPrivate_StaticList private_SaveCreatedList();
@@ -368,7 +370,7 @@ namespace Pivotal.Interop.Com
 
     public interface IPrivate_LangDict : ILangDict
     {
-        object private_Id { get; }
+        byte[] private_Id { get; }
         string private_Name { get; }
         object GetText(object name);
         object GetTextArray(object coms_ids);
@@ -384,7 +386,7 @@ namespace Pivotal.Interop.Com
     public interface IRMailStores
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRMailStore this[object index] { get; }
     }
 
@@ -398,7 +400,7 @@ namespace Pivotal.Interop.Com
         string EmailAddress { get; }
         string MailCriteriaMatch { get; }
         long MailStoreCheckMailTimer { get; }
-        object MailStoreId { get; }
+        byte[] MailStoreId { get; }
         string MailStoreName { get; }
         string MailStoreScriptMethod { get; }
         bool Monitored { get; }
@@ -411,13 +413,13 @@ namespace Pivotal.Interop.Com
     public interface IRAcknowledgeMessages
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRAcknowledgeMessage this[object index] { get; }
     }
 
     public interface IRAcknowledgeMessage
     {
-        object AcknowledgeMessageId { get; }
+        byte[] AcknowledgeMessageId { get; }
         string Description { get; }
         IRLetterExpress LetterExpress { get; }
         bool Match { get; }
@@ -465,6 +467,6 @@ namespace Pivotal.Interop.Com
 
     public enum AccessTypeEnum
     {
-        PublicReadWrite
+        PublicReadWrite = 1
     }
 }

@@ -1,7 +1,10 @@
 // Stand-in for the business server's COM type library (Pivotal.Interop.Com), reports and letters: called members only.
 using System;
 using System.Collections;
-using System.Collections.Generic;
+using DordeLix.Pivotal.Engine;
+using DordeLix.Pivotal.Engine.Types;
+using DordeLix.Pivotal.Engine.Types.MailMerges;
+using DordeLix.Pivotal.Engine.Types.Reports;
 using Pivotal.Interop.ADODBLib;
 
 namespace Pivotal.Interop.Com
@@ -9,13 +12,12 @@ namespace Pivotal.Interop.Com
     public interface IRReports
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRReport this[object index] { get; }
     }
 
     public interface IRReport
     {
-        object private_EditDate { get; }
         global::Pivotal.Metadata.Database.ReportOrigin ReportOrigin { get; set; }
     }
 
@@ -25,15 +27,16 @@ namespace Pivotal.Interop.Com
         object private_AccessType { get; }
         string private_CreatedByEmployeeName { get; }
         byte[] private_CreatedByUserId { get; }
+        object private_EditDate { get; }
         string private_EditedByEmployeeName { get; }
         object private_ReportDefinitionBytes { get; }
         IRTable private_Table { get; }
         string GetDescription();
         string GetDestination();
         string GetDisplayName();
-        object GetId();
+        byte[] GetId();
         string GetJoinType();
-        object GetRecordId();
+        byte[] GetRecordId();
         string GetSelectionCriteriaDetailString();
         string GetSelectionCriteriaString(string arg0, byte[] filterId);
         string GetSource();
@@ -48,20 +51,20 @@ namespace Pivotal.Interop.Com
     public interface IPrivate_ReportDescriptions : IRReportDescriptions
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRReportDescription GetReportDescription(string name);
     }
 
     public interface IRReportDescription
     {
-        AccessTypeEnum AccessType { get; }
     }
 
     public interface IPrivate_ReportDescription : IRReportDescription
     {
-        object CreateUser { get; }
+        AccessTypeEnum AccessType { get; }
+        byte[] CreateUser { get; }
         string Description { get; }
-        object Id { get; }
+        byte[] Id { get; }
         bool IsOwnedByCurrentUser { get; }
         string private_CreatedByEmployeeName { get; }
         string private_DisplayName { get; }
@@ -71,7 +74,7 @@ namespace Pivotal.Interop.Com
     public interface IRCrystalParameters
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRCrystalParameter this[int index] { get; }
     }
 
@@ -110,7 +113,7 @@ namespace Pivotal.Interop.Com
         void PassCrystalParameters(string reportParameters);
         void PassInCrystalParameter(string reportParameter);
         object private_GetReportContextInterface(bool arg0);
-        void private_SetContextInformation(Types.Reports.ReportDestination destination, Types.Reports.ReportFilter filter, Types.Reports.ReportJoinType joinType, object recordId, object queryParameters);
+        void private_SetContextInformation(ReportDestination destination, ReportFilter filter, ReportJoinType joinType, object recordId, object queryParameters);
         void private_SetContextInformation2(string destination, string filter, string joinType, object recordId, string searchCriteria, string queryParameters, string[] queryParametersArray);
         void SetCrystalParameter(string name, object arg1);
         void SetCrystalRange(string name, object minValue, object maxValue, bool includeMin, bool includeMax);
@@ -119,13 +122,12 @@ namespace Pivotal.Interop.Com
     public interface IRLetterExpresses
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRLetterExpress this[object index] { get; }
     }
 
     public interface IRLetterExpress
     {
-        int FilterType { get; }
         string Title { get; }
         Recordset BuildRecordset(object filterType, byte[] rowId, object parms);
     }
@@ -136,15 +138,16 @@ namespace Pivotal.Interop.Com
         string EmailBodyAlias { get; }
         IRLEField EmailField { get; }
         IRLEField FaxField { get; }
-        object FilterId { get; }
+        byte[] FilterId { get; }
+        int FilterType { get; }
         IRLEFields IdFields { get; }
-        object MailMergeId { get; }
+        byte[] MailMergeId { get; }
         string MergeSubject { get; }
         string MessageIdAlias { get; }
-        Types.AccessType private_AccessType { get; }
+        AccessType private_AccessType { get; }
         string private_BinaryDocColumnName { get; }
         string private_CreatedByEmployeeName { get; }
-        object private_CreatedByUserId { get; }
+        byte[] private_CreatedByUserId { get; }
         string private_EditedByEmployeeName { get; }
         bool private_IsOwnedByCurrentUser { get; }
         string private_Name { get; }
@@ -161,7 +164,6 @@ namespace Pivotal.Interop.Com
     {
         int Count { get; }
         IEnumerator GetEnumerator();
-        System.Collections.IEnumerator GetEnumerator();
         IRLEField this[int index] { get; }
     }
 
@@ -182,16 +184,16 @@ namespace Pivotal.Interop.Com
 
     public interface IRStealthLESvr
     {
-        LEOptions private_Options { set; }
     }
 
     public interface IPrivate_StealthLESvr : IRStealthLESvr
     {
-        Types.MailMerges.MailMergeDestination Destination { get; set; }
-        Types.MailMerges.MailMergeBodyFormat private_ContentFormat { set; }
+        MailMergeDestination Destination { get; set; }
+        MailMergeBodyFormat private_ContentFormat { set; }
         string private_CustomBodyContent { set; }
         string private_From { set; }
-        Types.MailMerges.MailMergeOutputFormat private_OutputFormat { set; }
+        LEOptions private_Options { set; }
+        MailMergeOutputFormat private_OutputFormat { set; }
         string private_ReplyTo { set; }
         string Subject { get; set; }
         void AddAttachment(string attachmentPath);

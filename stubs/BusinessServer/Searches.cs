@@ -1,7 +1,8 @@
 // Stand-in for the business server's COM type library (Pivotal.Interop.Com), searches: called members only.
 using System;
 using System.Collections;
-using System.Collections.Generic;
+using DordeLix.Pivotal.Engine.Types;
+using DordeLix.Pivotal.Engine.Types.Searches;
 using Pivotal.Interop.ADODBLib;
 
 namespace Pivotal.Interop.Com
@@ -9,17 +10,13 @@ namespace Pivotal.Interop.Com
     public interface IRSearches
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRSearch this[object index] { get; }
     }
 
     public interface IRSearch
     {
-        SearchBehaviorEnum Behavior { get; }
         IRQuery Query { get; }
-        FullTextSearchSetting GetFullTextSetting();
-        QuickSearchSetting GetQuickSetting();
-        IRListView ObtainListView();
     }
 
     public interface IRSearch4 : IRSearch
@@ -30,10 +27,11 @@ namespace Pivotal.Interop.Com
 
     public interface IPrivate_Search : IRSearch
     {
+        SearchBehaviorEnum Behavior { get; }
         bool IsOwnedByCurrentUser { get; }
         int NumberConditions { get; }
         bool OrCondition { get; }
-        Types.AccessType private_AccessType { get; }
+        AccessType private_AccessType { get; }
         string private_CreatedByEmployeeName { get; }
         byte[] private_CreatedByUserId { get; }
         string private_EditedByEmployeeName { get; }
@@ -42,11 +40,14 @@ namespace Pivotal.Interop.Com
         int private_NumberRefinementSearches { get; }
         bool private_OrRefinements { get; }
         IRUserSecurity private_UserProfile { get; }
-        object SearchId { get; }
+        byte[] SearchId { get; }
         string SearchName { get; }
         string SearchTitle { get; }
         IRTable Table { get; set; }
         IRSearchCondition GetCondition(int i);
+        FullTextSearchSetting GetFullTextSetting();
+        QuickSearchSetting GetQuickSetting();
+        IRListView ObtainListView();
         IRSearchCriteria private_CreateSearchCriteria();
         object private_GetBlob(byte[] searchId);
         byte[] private_GetRefinementSearchId(int i);
@@ -77,11 +78,7 @@ namespace Pivotal.Interop.Com
 
     public interface IRSearchCriteria
     {
-        IRSearchConditions Conditions { get; }
-        int CountOfMatchingRecords { get; }
-        string SelectionList { set; }
         Recordset LoadSearchResults();
-        void set_Condition(byte[] fieldId, object conditionOperator, object value);
     }
 
     public interface IRSearchCriteria4 : IRSearchCriteria
@@ -91,13 +88,15 @@ namespace Pivotal.Interop.Com
 
     public interface IPrivate_SearchCriteria : IRSearchCriteria
     {
+        IRSearchConditions Conditions { get; }
+        int CountOfMatchingRecords { get; }
         bool CountOfMatchingRecordsRequestFlag { get; set; }
         string FullTextSearchString { get; set; }
         int FullTextSearchType { set; }
         IRListView ListView { get; set; }
         bool OrCondition { set; }
         bool OrRefinements { set; }
-        byte[] Parameter { set; }
+        object Parameter { set; }
         bool private_IgnorePermissions { set; }
         bool private_IncludeDescriptor { get; set; }
         bool private_IsActive { get; }
@@ -106,18 +105,20 @@ namespace Pivotal.Interop.Com
         string QuickSearchString { get; set; }
         int QuickSearchType { set; }
         int ResultsListLimit { get; set; }
+        string SelectionList { set; }
         int StartRecord { get; set; }
         byte[] StaticListId { get; set; }
         bool UseSearchSource { set; }
         Recordset LoadSearchResults2(out string queueId);
         void private_AddRefinementSearchId(byte[] refinementId);
         Recordset private_LoadSearchResults(bool disableLockHintReadCommittedLock);
+        void set_Condition(byte[] fieldId, object conditionOperator, object value);
     }
 
     public interface IRSearchDescriptions
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRSearchDescription this[object index] { get; }
     }
 
@@ -128,13 +129,13 @@ namespace Pivotal.Interop.Com
 
     public interface IRSearchDescription
     {
-        AccessTypeEnum AccessType { get; }
-        SearchBehaviorEnum Behavior { get; }
     }
 
     public interface IPrivate_SearchDescription : IRSearchDescription
     {
-        object Id { get; }
+        AccessTypeEnum AccessType { get; }
+        SearchBehaviorEnum Behavior { get; }
+        byte[] Id { get; }
         bool IsOwnedByCurrentUser { get; }
         string private_CreatedByEmployeeName { get; }
         byte[] private_CreatedByUserId { get; }
@@ -149,25 +150,25 @@ namespace Pivotal.Interop.Com
         IRField Field { get; }
         bool HasDefault { get; }
         bool IsOptional { get; }
-        Types.Searches.ParameterOperator Operator { get; }
-        private_SearchParameterType private_SearchParameterType { get; }
+        ParameterOperator Operator { get; }
         object Setting { get; }
     }
 
     public interface IPrivate_SearchParameter : IRSearchParameter
     {
+        private_SearchParameterType private_SearchParameterType { get; }
     }
 
     public interface IRSearchResultsLists
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRSearchResultsList this[object index] { get; }
     }
 
     public interface IRSearchResultsList
     {
-        object SearchResultsListId { get; }
+        byte[] SearchResultsListId { get; }
         string SearchResultsListName { get; }
         IRTable Table { get; }
     }
@@ -189,13 +190,13 @@ namespace Pivotal.Interop.Com
         IRSearchResultsList BaseSRL { get; }
         IRResultsListFields Columns { get; set; }
         bool IsSystem { get; }
-        byte[] private_SearchId { set; }
-        byte[] private_StaticListId { set; }
     }
 
     public interface IPrivate_ListView : IRListView
     {
-        object private_ListViewId { get; }
+        byte[] private_ListViewId { get; }
+        byte[] private_SearchId { set; }
+        byte[] private_StaticListId { set; }
         IRTable private_Table { set; }
         bool SortByFTSRank { get; set; }
         void MakeDefault();
@@ -205,7 +206,7 @@ namespace Pivotal.Interop.Com
     public interface IRResultsListFields
     {
         int Count { get; }
-        System.Collections.IEnumerator GetEnumerator();
+        IEnumerator GetEnumerator();
         IRResultsListField_ this[int index] { get; }
     }
 
@@ -215,7 +216,6 @@ namespace Pivotal.Interop.Com
 
     public interface IRResultsListField_
     {
-        IRSearchResultsList ResultsList { get; }
     }
 
     public interface IPrivate_ResultsListField : IRResultsListField_
@@ -229,46 +229,46 @@ namespace Pivotal.Interop.Com
         IRField private_RealSourceField { get; }
         byte[] private_StyleId { get; }
         int private_Width { get; set; }
-        object ResultsListFieldId { get; }
-        Types.Searches.SortType SortOrder { get; set; }
+        IRSearchResultsList ResultsList { get; }
+        byte[] ResultsListFieldId { get; }
+        SortType SortOrder { get; set; }
         int SortPriority { get; set; }
         bool Visible { get; }
     }
 
     public enum LookupOperatorType
     {
-        FullTextSearch,
-        IsCurrentContact,
-        IsCurrentUser,
-        IsCurrentWebContact,
-        IsEmpty,
-        IsNotCurrentContact,
-        IsNotCurrentUser,
-        IsNotEmpty,
-        IsNotNull,
-        IsNull,
-        LookupOpBeginsWith,
-        LookupOpContains,
-        LookupOpEQ,
-        LookupOpGE,
-        LookupOpGT,
-        LookupOpIN,
-        LookupOpLE,
-        LookupOpLT,
-        LookupOpNE,
-        LookupOpNotBeginsWith,
-        LookupOpNotContains,
-        LookupOpNotIN,
-        lOperatorIN,
-        lOperatorNotIN,
-        QuickSearch,
-        Subquery1,
-        Subquery2
+        LookupOpEQ = 0,
+        LookupOpNE = 1,
+        LookupOpLT = 2,
+        LookupOpLE = 3,
+        LookupOpGT = 4,
+        LookupOpGE = 5,
+        LookupOpBeginsWith = 6,
+        LookupOpNotBeginsWith = 7,
+        LookupOpContains = 8,
+        LookupOpNotContains = 9,
+        LookupOpIN = 10,
+        LookupOpNotIN = 11,
+        IsNull = 12,
+        IsNotNull = 13,
+        IsEmpty = 14,
+        IsNotEmpty = 15,
+        IsCurrentUser = 16,
+        IsNotCurrentUser = 17,
+        IsCurrentContact = 18,
+        IsNotCurrentContact = 19,
+        IsCurrentWebContact = 20,
+        QuickSearch = 21,
+        FullTextSearch = 22,
+        lOperatorIN = 23,
+        lOperatorNotIN = 24,
+        Subquery1 = LookupOpIN,
+        Subquery2 = LookupOpNotIN
     }
 
     public enum SearchBehaviorEnum
     {
-        SearchNormal = 0,
         SearchQuick = 1,
         SearchInclude = 2
     }
@@ -291,13 +291,13 @@ namespace Pivotal.Interop.Com
 
     public struct QuickSearchSetting
     {
-        public DordeLix.Pivotal.Engine.Types.Searches.QuickSearchCompareType Type;
+        public QuickSearchCompareType Type;
         public string Value;
     }
 
     public struct FullTextSearchSetting
     {
-        public DordeLix.Pivotal.Engine.Types.Searches.FullTextSearchCompareType Type;
+        public FullTextSearchCompareType Type;
         public string Value;
         public bool UsesSearchSource;
     }

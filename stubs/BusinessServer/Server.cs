@@ -1,17 +1,14 @@
 // Stand-in for the business server's COM type library (Pivotal.Interop.Com), server side: called members only.
 using System;
 using System.Collections;
-using System.Collections.Generic;
+using DordeLix.Pivotal.Engine;
+using DordeLix.Pivotal.Engine.Types.MailMerges;
 using Pivotal.Interop.ADODBLib;
 
 namespace Pivotal.Interop.Com
 {
     public interface IRSystem
     {
-        int private_CurrentThreadId { get; }
-        int private_ServerVersion { get; }
-        IRReports Reports { get; }
-        CRServerBrand ServerBrand { get; }
     }
 
     public interface IPrivate_System : IRSystem
@@ -20,10 +17,14 @@ namespace Pivotal.Interop.Com
         string EnterpriseString { get; }
         string private_BMSchema { get; }
         IRSystemFlags private_BMSystemFlags { get; }
+        int private_CurrentThreadId { get; }
         string private_EDSchema { get; }
         IRSystemFlags private_EDSystemFlags { get; }
         bool private_IsMobile { get; }
+        int private_ServerVersion { get; }
         bool private_UntypedServerTaskMethodExceptions { get; }
+        IRReports Reports { get; }
+        CRServerBrand ServerBrand { get; }
         string SystemName { get; }
         void AssignLicense(string userName);
         object CreateDataset();
@@ -33,7 +34,7 @@ namespace Pivotal.Interop.Com
         IRStatisticsControl GetStatisticsControl();
         IRUserSecurity GetUserSecurity();
         Recordset private_BuildLERecordset3(byte[] arg0, int joinType, byte[] id, byte[] arg3, IRSearchCriteria4 searchCriteria, LEFilterType filterType, byte[] arg6, object[] parameters, out IRLEFields descriptorColumns, out IRLEFields keyColumns);
-        Recordset private_BuildMailMergeRecordset(IRLetterExpress letterExpress, Types.MailMerges.MailMergeFilterType filterType, byte[] arg2, object parametersObject);
+        Recordset private_BuildMailMergeRecordset(IRLetterExpress letterExpress, MailMergeFilterType filterType, byte[] arg2, object parametersObject);
         void private_Complete();
         IRSearch private_CreateNewSearch();
         void private_DoTicklePartialTable(byte[] id, object[] idArray);

@@ -70,6 +70,6 @@ namespace DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjects
 
     public class StaticListPropertiesDialog : ActionObjectPropertiesDialog
     {
-        public StaticListPropertiesDialog(Id id) : base(id, MetaQueryTarget.StaticLists) { }
+        public StaticListPropertiesDialog(Id id) : base(id, MetaQueryTarget.Actions) { }
     }
 }

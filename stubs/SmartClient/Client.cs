@@ -23,9 +23,9 @@ namespace DordeLix.Pivotal.Engine.Client.Services.Interfaces
 
     public enum ActionCommand { Show, Run, New, Edit, Close, Execute, Import, Export, Delete, EditOrCreate, Create, Find }
 
-    public enum ActionTargetWindow { Content, SameWindow, Current, Replace, NewWindow, New, Modal, Form }
+    public enum ActionTargetWindow { Content, NewWindow, Modal, Form }
 
-    public enum MetaQueryTarget { Actions, Workflows, Filters, LetterExpress, Reports, Find, Report, MailMerges, StaticLists }
+    public enum MetaQueryTarget { Actions, Workflows, Filters, LetterExpress, Reports }
 
     public enum MetaQueryAdditionalFilter { AllActionObjects, MyRecentlyModifiedActionObjects, AllRecentlyUsedActionObjects }
 

@@ -51,8 +51,11 @@ namespace DordeLix.Pivotal.CommonControls
             foreach (DisplayColumn c in columns.Columns)
             {
                 int i = _grid.Columns.Add(c.Name, c.Name);
-                if (c.WidthOption == DisplayColumn.DisplayColumnWidth.FixedWidth && c.Width > 0) _grid.Columns[i].Width = c.Width;
-                if (c.WidthOption == DisplayColumn.DisplayColumnWidth.FillRemaining) _grid.Columns[i].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+                // Percentage widths are relative weights of the filled width; other widths are pixels.
+                if (c.WidthOption == DisplayColumn.DisplayColumnWidth.FillRemaining || c.WidthOption == DisplayColumn.DisplayColumnWidth.Percentage)
+                    _grid.Columns[i].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+                if (c.Width > 0 && c.WidthOption == DisplayColumn.DisplayColumnWidth.Percentage) _grid.Columns[i].FillWeight = c.Width;
+                else if (c.Width > 0) _grid.Columns[i].Width = c.Width;
             }
             _grid.CellMouseDoubleClick += (s, e) => { if (e.RowIndex >= 0) CellMouseDoubleClick?.Invoke(this, new IafMessageEventArgs(e)); };
             _grid.SelectionChanged += (s, e) => SelectionChanged?.Invoke(this, new IafMessageEventArgs(e));

@@ -138,11 +138,11 @@ namespace DordeLix.Iaf.SmartClient.Cab
         }
 
         public bool IsActivePanelModal() => ActiveWindow(ActionTargetWindow.Modal, ActionTargetWindow.Form);
-        public bool IsActivePanelModeless() => ActiveWindow(ActionTargetWindow.NewWindow, ActionTargetWindow.New);
+        public bool IsActivePanelModeless() => ActiveWindow(ActionTargetWindow.NewWindow);
 
-        private bool ActiveWindow(ActionTargetWindow a, ActionTargetWindow b)
+        private bool ActiveWindow(params ActionTargetWindow[] windows)
         {
-            return ActivePanelName != null && _panelWindows.TryGetValue(ActivePanelName, out ActionTargetWindow w) && (w == a || w == b);
+            return ActivePanelName != null && _panelWindows.TryGetValue(ActivePanelName, out ActionTargetWindow w) && Array.IndexOf(windows, w) >= 0;
         }
 
         public void EnableMainMenuItem(string name, bool enabled) => _menuItems[name] = enabled;

@@ -121,9 +121,9 @@ namespace DordeLix.Pivotal.Engine.DataServices
             get { return m_sortDirection; }
             set
             {
-                // Unknown is refused so that a request always carries a concrete sort order,
+                // Unsorted is refused so that a request always carries a concrete sort order,
                 // Ascending by default.
-                if (value == SortDirection.Unknown)
+                if (value == SortDirection.Unsorted)
                 {
                     throw new ArgumentOutOfRangeException("value");
                 }
@@ -152,9 +152,9 @@ namespace DordeLix.Pivotal.Engine.DataServices
             get { return m_retrievalDirection; }
             set
             {
-                // Unknown is refused so that a request always carries a concrete direction,
+                // Unspecified is refused so that a request always carries a concrete direction,
                 // Succeeding by default.
-                if (value == RetrievalDirection.Unknown)
+                if (value == RetrievalDirection.Unspecified)
                 {
                     throw new ArgumentOutOfRangeException("value");
                 }

@@ -41,9 +41,9 @@ namespace DordeLix.Pivotal.Engine.DataServices
             {
                 throw new ArgumentNullException("column");
             }
-            // Every sorted column must state a direction, so Unspecified is rejected here rather
+            // Every sorted column must state a direction, so Unsorted is rejected here rather
             // than left for the query to interpret.
-            if (sortDirection == SortDirection.Unspecified)
+            if (sortDirection == SortDirection.Unsorted)
             {
                 throw new ArgumentException(global::Pivotal.Core.CoreResource.UnspecifiedSortDirection, "sortDirection");
             }

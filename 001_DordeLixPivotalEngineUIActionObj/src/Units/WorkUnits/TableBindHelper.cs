@@ -2,7 +2,6 @@ using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
 using DordeLix.Pivotal.Engine.Types;
 using DordeLix.Pivotal.Engine.Types.Database;
 
-using DordeLix.Pivotal.Engine.UI.WorkUnits.NavigationElements;
 
 namespace DordeLix.Pivotal.Engine.UI.ActionObjects.Units.WorkUnits
 {

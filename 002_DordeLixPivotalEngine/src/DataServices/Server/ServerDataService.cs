@@ -16,6 +16,7 @@ using Pivotal.Interop.ADODBLib;
 using Pivotal.Interop.Com;
 using Pivotal.Private.Common;
 using Pivotal.Private.Core;
+using ConditionOperator = DordeLix.Pivotal.Engine.Types.Searches.ConditionOperator;
 
 namespace DordeLix.Pivotal.Engine.DataServices.Server
 {

@@ -1013,7 +1013,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
             public DescriptorDictionary LoadDescriptors(DescriptorRequest request)
             {
                 global::Pivotal.Interop.Com.SortDirectionEnum irSortDirection =
-                    (request.SortDirection == SortDirection.Ascending) ? SortDirectionEnum.ascending : SortDirectionEnum.descending;
+                    (request.SortDirection == SortDirection.Ascending) ? SortDirectionEnum.SortDirectionAscending : SortDirectionEnum.SortDirectionDescending;
                 bool retrievalDirectionSucceeding =
                     (request.RetrievalDirection == RetrievalDirection.Succeeding);
                 object irPriorId = (request.StartId == null) ? null : request.StartId.ToByteArray();

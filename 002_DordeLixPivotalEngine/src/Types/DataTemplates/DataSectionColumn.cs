@@ -230,7 +230,7 @@ namespace DordeLix.Pivotal.Engine.Types.DataTemplates
                     {
                         // A field is treated as database-bound exactly when it has no disconnected
                         // type; otherwise it is disconnected.
-                        return (m_field.DisconnectedType == null) ? DataSectionColumnType.DatabaseBound : DataSectionColumnType.Disconnected;
+                        return (m_field.DisconnectedType == null) ? DataSectionColumnType.TableColumn : DataSectionColumnType.TemplateColumn;
                     }
                     catch (COMException exception)
                     {
@@ -379,7 +379,7 @@ namespace DordeLix.Pivotal.Engine.Types.DataTemplates
 
                 // A base data type marks the column as disconnected; a proxy-created column with
                 // no base type is still reported as database-bound.
-                m_columnType = (baseDataTypeId == null) ? DataSectionColumnType.DatabaseBound : DataSectionColumnType.Disconnected;
+                m_columnType = (baseDataTypeId == null) ? DataSectionColumnType.TableColumn : DataSectionColumnType.TemplateColumn;
                 if (baseDataTypeId != null)
                 {
                     DataType dataType = userProfile.SystemProxyHelper.DataDictionary[baseDataTypeId];

@@ -221,8 +221,8 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                 case BaseType.VariableStDbString:
                 case BaseType.FixedStDbString:
                     {
-                        // Byte arrays compare by content. If neither value is a byte array, this
-                        // case returns true whatever the values are.
+                        // Byte arrays compare by content. If neither value is a byte array, the
+                        // values are compared with Equals below.
                         byte[] array1 = obj1 as byte[];
                         byte[] array2 = obj2 as byte[];
                         if (array1 != null)
@@ -234,7 +234,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                             return false;
                         }
 
-                        return true;
+                        break;
                     }
             }
 

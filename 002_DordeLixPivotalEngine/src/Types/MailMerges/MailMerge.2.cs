@@ -383,7 +383,7 @@ namespace DordeLix.Pivotal.Engine.Types.MailMerges
 					{
 						try
 						{
-							return !(((((IPrivate_LetterExpress)IRLetterExpress).private_Permissions & EnumObjectPermissions.epl_Update) == EnumObjectPermissions.epl_Update));
+							return !(((((IPrivate_LetterExpress)IRLetterExpress).private_Permissions & EnumObjectPermissions.CanEdit) == EnumObjectPermissions.CanEdit));
 						}
 						catch (COMException ex)
 						{
@@ -830,7 +830,7 @@ namespace DordeLix.Pivotal.Engine.Types.MailMerges
 					}
 					else
 					{
-						return !(((int)m_permissions & (int)EnumObjectPermissions.epl_Update) == (int)EnumObjectPermissions.epl_Update);
+						return !(((int)m_permissions & (int)EnumObjectPermissions.CanEdit) == (int)EnumObjectPermissions.CanEdit);
 					}
 				}
 			}

@@ -785,7 +785,7 @@ namespace DordeLix.Pivotal.Engine.Types.MailMerges
         {
             // Each permission is a bit flag tested on its own, so a user may hold View without
             // Execute or Execute without View.
-            get { return (m_perms & EnumObjectPermissions.cdoISec_View) != 0; }
+            get { return (m_perms & EnumObjectPermissions.CanView) != 0; }
         }
 
         /// <summary>
@@ -793,7 +793,7 @@ namespace DordeLix.Pivotal.Engine.Types.MailMerges
         /// </summary>
         public Boolean CanExecute
         {
-            get { return (m_perms & EnumObjectPermissions.cdoISec_Execute) != 0; }
+            get { return (m_perms & EnumObjectPermissions.CanExecute) != 0; }
         }
     }
 

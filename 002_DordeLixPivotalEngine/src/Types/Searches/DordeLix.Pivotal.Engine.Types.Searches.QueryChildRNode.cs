@@ -123,7 +123,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
         {
             get
             {
-                return QueryChildRNodeCollection.Create(this.m_internalNode.ChildNodes);
+                return QueryChildRNodeCollection.Create((global::Pivotal.Private.Common.ChildRNodeList)this.m_internalNode.ChildNodes);
             }
         }
 

@@ -88,7 +88,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
         {
             // A fresh collection wrapper is created on every read, so the result of each call
             // should be reused rather than fetched again inside a loop.
-            get { return QueryChildRNodeCollection.Create(this.m_internalRoot.ChildNodes); }
+            get { return QueryChildRNodeCollection.Create((global::Pivotal.Private.Common.ChildRNodeList)this.m_internalRoot.ChildNodes); }
         }
 
         /// <summary>

@@ -528,7 +528,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
 		internal override void ProcessJoinString(string joinString, UserProfile profile)
 		{
-			this.JoinPath.AddRange(ChildRNode.ExtractJoinPathFromJoinString(joinString, this.RootNode.Table, profile));
+			foreach (DordeLix.Pivotal.Engine.Types.Database.Column column in ChildRNode.ExtractJoinPathFromJoinString(joinString, this.RootNode.Table, profile)) { this.JoinPath.Add(column); }
 		}
 
 		internal void SerializeLabel(CArchiveWriter writer)

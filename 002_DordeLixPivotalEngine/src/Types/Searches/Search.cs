@@ -1213,7 +1213,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 							// The id is passed to the COM call as raw bytes, and the profile is
 							// captured here for deserializing the tree.
 							serializedObjectModel = (byte[])m_search.private_GetBlob(searchId.ToByteArray());
-							userProfile = UserProfile.Create(m_search.private_UserProfile);
+							userProfile = UserProfile.Create(m_search.private_UserProfile, null, null, null);
 						}
 						catch (System.Runtime.InteropServices.COMException e)
 						{
@@ -1339,7 +1339,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
 				// The sandbox starts empty and is filled from the stream only when a reader is
 				// given. A null reader leaves a blank proxy search.
-				m_sandbox = new SearchSandbox(null);
+				m_sandbox = new SearchSandbox((Search)null);
 
 				m_userProfile = userProfile;
 				// The limit defaults to 100 and is overwritten only when a stream is read.

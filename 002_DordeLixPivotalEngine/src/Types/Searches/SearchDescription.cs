@@ -97,9 +97,9 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
                 // Any behavior value other than Quick or FullText, including unknown ones, becomes
                 // Normal.
-                if (behavior == SearchBehaviorEnum.Behavior_Quick)
+                if (behavior == SearchBehaviorEnum.SearchQuick)
                     m_searchType = SearchType.Quick;
-                else if (behavior == SearchBehaviorEnum.Behavior_FullText)
+                else if (behavior == SearchBehaviorEnum.SearchInclude)
                     m_searchType = SearchType.FullText;
                 else
                     m_searchType = SearchType.Normal;
@@ -347,9 +347,9 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
                     try
                     {
                         // Behavior is read from COM up to twice, once for each comparison.
-                        if (m_searchDescription.Behavior == SearchBehaviorEnum.Behavior_Quick)
+                        if (m_searchDescription.Behavior == SearchBehaviorEnum.SearchQuick)
                             return SearchType.Quick;
-                        else if (m_searchDescription.Behavior == SearchBehaviorEnum.Behavior_FullText)
+                        else if (m_searchDescription.Behavior == SearchBehaviorEnum.SearchInclude)
                             return SearchType.FullText;
                         else
                             return SearchType.Normal;

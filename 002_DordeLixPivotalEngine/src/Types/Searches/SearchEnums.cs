@@ -158,6 +158,20 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
     }
 
     /// <summary>
+    /// The serializer's reading of the same parameter-type int: User and Date prompt ("?"),
+    /// Normal and List carry a stored value.
+    /// </summary>
+    internal enum QueryParameterType
+    {
+        None = 0,
+        User = 1,
+        Normal = 2,
+        List = 3,
+        Date = 4,
+        ListDate = 5
+    }
+
+    /// <summary>
     /// These values are the stored node signature codes and must not be renumbered.
     /// </summary>
     internal enum QueryChildRNodeSignature
@@ -173,6 +187,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
     public enum QuickSearchCompareType
     {
         Contains = 0,
-        StartsWith = 1
+        StartsWith = 1,
+        ExactlySameValue = 2
     }
 }

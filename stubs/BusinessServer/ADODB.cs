@@ -14,14 +14,14 @@ namespace Pivotal.Interop.ADODBLib
         public int RecordCount { get => throw new NotSupportedException(); }
         public int Status { get => throw new NotSupportedException(); }
         public void AddNew() => throw new NotSupportedException();
-        public void AddNew(object arg0, object arg1) => throw new NotSupportedException();
-        public void Delete(AffectEnum arg0) => throw new NotSupportedException();
-        public object GetRows(int arg0, BookmarkEnum arg1, object arg2) => throw new NotSupportedException();
+        public void AddNew(object fieldList, object values) => throw new NotSupportedException();
+        public void Delete(AffectEnum affectRecords) => throw new NotSupportedException();
+        public object GetRows(int rows, BookmarkEnum start, object fields) => throw new NotSupportedException();
         public void MoveFirst() => throw new NotSupportedException();
         public void MoveLast() => throw new NotSupportedException();
         public void MoveNext() => throw new NotSupportedException();
         public void MovePrevious() => throw new NotSupportedException();
-        public void UpdateBatch(AffectEnum arg0) => throw new NotSupportedException();
+        public void UpdateBatch(AffectEnum affectRecords) => throw new NotSupportedException();
     }
 
     public class Fields

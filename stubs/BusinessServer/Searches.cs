@@ -72,7 +72,7 @@ namespace Pivotal.Interop.Com
         byte[] QueryId { get; }
     }
 
-    public interface IRQuery2
+    public interface IRQuery2 : IRQuery
     {
     }
 

@@ -120,7 +120,7 @@ namespace DordeLix.Iaf.DomainObjects.Metadata
         public MetadataCatalog(Func<IQuery, IEnumerable<IDomainObject>> runQuery) { _runQuery = runQuery; }
 
         public void AddEntity(EntityMetadata entity) => _entities[entity.Name] = entity;
-        public EntityMetadata GetEntityMetadata(string name) => _entities.TryGetValue(name, out EntityMetadata e) ? e : null;
+        public virtual EntityMetadata GetEntityMetadata(string name) => _entities.TryGetValue(name, out EntityMetadata e) ? e : null;
         public IList<IDomainObject> Execute(IQuery query) => _runQuery(query).ToList();
     }
 

@@ -111,7 +111,8 @@ namespace DordeLix.Pivotal.Engine.Client.Services.Conversion
 					Formatting = Formatting.None
 				};
 				
-				string jsonString = JsonConvert.SerializeObject(value, settings);
+				// Declared as object so the root gets its $type too and reads back as its own type.
+				string jsonString = JsonConvert.SerializeObject(value, typeof(object), settings);
 				return Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonString));
 			}
 			catch (Exception e)

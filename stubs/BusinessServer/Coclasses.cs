@@ -1,34 +1,71 @@
-// Stand-in for the business server's COM coclasses (Pivotal.Interop.Com): every member throws until a later issue fills them.
+// Stand-in for the business server's COM coclasses (Pivotal.Interop.Com): the client signs in to an in-memory system.
 using System;
 using System.Collections;
+using System.Data;
+using System.Runtime.InteropServices;
 using DordeLix.Pivotal.Engine;
 using Pivotal.Interop.ADODBLib;
+using Pivotal.Interop.Com.InMemory;
 
 namespace Pivotal.Interop.Com
 {
+    /// <summary>The in-process client: signs a user in to an in-memory system (see InMemory/MemSystem.cs).</summary>
     public class RSysClntClass : IPrivate_SysClnt
     {
+        private MemSystem m_system;
+        private MemProfile m_profile;
+        private readonly MemStatistics m_statistics = new MemStatistics();
+
+        private MemSystem System => m_system ?? throw new COMException("The client is not initialised.", unchecked((int)0x8000FFFF));
+
+        private void SignIn(string systemName, DataRow user, bool refused)
+        {
+            MemSystem system = MemSystem.Open(systemName);
+            if (user == null || refused)
+                throw new COMException("Logon failed: unknown user name or bad password.", MemSystem.E_ACCESSDENIED);
+            m_system = system;
+            m_profile = new MemProfile(system, user);
+        }
+
+        // The process's Windows account, mapped to a user by Users.Windows_Account.
+        void IPrivate_SysClnt.private_Initialize(string systemName, string localUrl, string arg2)
+        {
+            SignIn(systemName, MemProfile.FindWindowsUser(MemSystem.Open(systemName), Environment.UserDomainName, Environment.UserName), false);
+        }
+
+        void IPrivate_SysClnt.private_Initialize2(string systemName, string localUrl, string arg2, string localFullUserName, string password)
+        {
+            DataRow user = MemProfile.FindUser(MemSystem.Open(systemName), localFullUserName);
+            SignIn(systemName, user, !string.Equals(MemSystem.Str(user, "Password") ?? string.Empty, password, StringComparison.Ordinal));
+        }
+
+        // The credential is called back for its token and user name; a user without a token is refused.
+        void IPrivate_SysClnt.private_Initialize3(string systemName, string url, string kind, IRTokenCredential credential)
+        {
+            string token = credential.private_GetValidAccessToken();
+            SignIn(systemName, MemProfile.FindUser(MemSystem.Open(systemName), credential.private_GetUsername()), string.IsNullOrEmpty(token));
+        }
+
+        IRUserSecurity IPrivate_SysClnt.GetUserSecurity() => m_profile ?? throw new COMException("The client is not initialised.", unchecked((int)0x8000FFFF));
+        IRStatisticsControl IPrivate_SysClnt.GetStatisticsControl() => m_statistics;
+        string IPrivate_SysClnt.private_GetReleaseVersion() => MemSystem.Str(System.Info, "Release_Version");
+        object IPrivate_SysClnt.private_GetServerBuildDate() => MemSystem.Date(System.Info, "Build_Date");
+        IRSystemFlags IRSysClnt.BMSystemFlags => new MemSystemFlags(System, "BM");
+        IRSystemFlags IRSysClnt.EDSystemFlags => new MemSystemFlags(System, "ED");
+        int IRSysClnt.ServerVersion => MemSystem.Int(System.Info, "Server_Version");
+        string IRSysClnt.SystemName => System.Name;
+        bool IRSysClnt.IsMobile() => MemSystem.Bool(System.Info, "Is_Mobile");
+
+        // Served by later issues: e-mail, mail-merge data, workflows, server tasks and extensions, descriptors, record data, the metadata service.
         IRSend IPrivate_SysClnt.CreateEmail() => throw new NotSupportedException();
-        IRStatisticsControl IPrivate_SysClnt.GetStatisticsControl() => throw new NotSupportedException();
-        IRUserSecurity IPrivate_SysClnt.GetUserSecurity() => throw new NotSupportedException();
         Recordset IPrivate_SysClnt.private_BuildLERecordset3(byte[] mergeDef, int joinType, byte[] tableId, byte[] filterId, IRSearchCriteria4 iRSearchCriteria, object filter, byte[] rowId, object[] parameters, out IRLEFields irDescriptorColumns, out IRLEFields irKeyColumns) => throw new NotSupportedException();
         object IPrivate_SysClnt.private_EvaluateWorkflowExpression(byte[] expression, BaseType resultType, object[] variables) => throw new NotSupportedException();
         object IPrivate_SysClnt.private_ExecuteServerExtension2(byte[] payload, string fileName, string className, string methodName) => throw new NotSupportedException();
         void IPrivate_SysClnt.private_ExecuteServerScript(string taskName, string methodName, ref object parameterObject, ref object exceptionObject) => throw new NotSupportedException();
         object IPrivate_SysClnt.private_ExecuteServerTask2(byte[] payload, string taskName, string methodName) => throw new NotSupportedException();
         object IPrivate_SysClnt.private_GetMetaCollection(string metatypeInfo, bool typeIsCollection) => throw new NotSupportedException();
-        string IPrivate_SysClnt.private_GetReleaseVersion() => throw new NotSupportedException();
-        object IPrivate_SysClnt.private_GetServerBuildDate() => throw new NotSupportedException();
-        void IPrivate_SysClnt.private_Initialize(string systemName, string localUrl, string arg2) => throw new NotSupportedException();
-        void IPrivate_SysClnt.private_Initialize2(string systemName, string localUrl, string arg2, string localFullUserName, string password) => throw new NotSupportedException();
-        void IPrivate_SysClnt.private_Initialize3(string systemName, string url, string kind, IRTokenCredential credential) => throw new NotSupportedException();
         IRItems IPrivate_SysClnt.private_LoadDescriptors(byte[] id, object irPriorId, string startPrefix, int maxCount, SortDirectionEnum irSortDirection, bool retrievalDirectionSucceeding, object searchId, object[] searchParameterValues) => throw new NotSupportedException();
         object IPrivate_SysClnt.private_RetrieveDataAndTemplate2(ref object irCalcParams, ref object irFormDataParameters, string taskName, string methodName, ref IRForm irFormTemplate, ref bool hasSerializedException) => throw new NotSupportedException();
-        IRSystemFlags IRSysClnt.BMSystemFlags { get => throw new NotSupportedException(); }
-        IRSystemFlags IRSysClnt.EDSystemFlags { get => throw new NotSupportedException(); }
-        int IRSysClnt.ServerVersion { get => throw new NotSupportedException(); }
-        string IRSysClnt.SystemName { get => throw new NotSupportedException(); }
-        bool IRSysClnt.IsMobile() => throw new NotSupportedException();
     }
 
     public class RBaseSystemClass : IRBaseSystem9

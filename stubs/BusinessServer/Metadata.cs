@@ -448,7 +448,7 @@ namespace Pivotal.Interop.Com
 
     public enum TypeEnum
     {
-        Combo
+        Combo = 11 // the field's base type, as BaseType.Combo
     }
 
     public enum RetrievalTypeEnum

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
+using Microsoft.Practices.CompositeUI;
 using DordeLix.Iaf.DomainObjects;
 using DordeLix.Iaf.DomainObjects.Metadata;
 using DordeLix.Iaf.Query;
@@ -164,6 +165,9 @@ namespace DordeLix.Iaf.SmartClient.Services
 
         public event EventHandler<ActionEventArgs> ActionNotHandled;
 
+        [ServiceDependency]
+        public WorkItem WorkItem { get; set; }
+
         public T CreateActionTarget<T>() where T : class, IActionTarget => (T)Targets[typeof(T)]();
 
         public IAction CreateAction(string name, ActionCommand command, ActionContent contentType, object target)
@@ -172,7 +176,7 @@ namespace DordeLix.Iaf.SmartClient.Services
         public void ExecuteAction(IAction action)
         {
             foreach (PivotalApplicationAddin addin in PivotalApplicationAddin.Addins)
-                if (addin.ExecuteAction(action)) return;
+                if (addin.WorkItem == WorkItem && addin.ExecuteAction(action)) return;
             ActionNotHandled?.Invoke(this, new ActionEventArgs(action));
         }
     }
@@ -287,7 +291,7 @@ namespace DordeLix.Iaf.SmartClient.Services
             catch (Exception) { return null; }
         }
 
-        // The employee name of a user id: the signed-in user's own, else the user's row descriptor.
+        // The employee name of a user id: the signed-in user's own, else the one in the user's row.
         private string UserName(object userId, Dictionary<object, string> names)
         {
             if (userId == null) return null;
@@ -298,9 +302,11 @@ namespace DordeLix.Iaf.SmartClient.Services
                 names[string.Empty] = null;
                 try
                 {
-                    foreach (DataRow r in LoadTable("Users").Rows)
-                        if (r.Table.Columns.Contains("Users_Id") && r.Table.Columns.Contains("Rn_Descriptor") && !r.IsNull("Users_Id"))
-                            names[Id.Create(r["Users_Id"]).ToString()] = r["Rn_Descriptor"] as string;
+                    DataTable users = LoadTable("Users");
+                    string nameColumn = users.Columns.Contains("Employee_Name") ? "Employee_Name" : "Rn_Descriptor";
+                    foreach (DataRow r in users.Rows)
+                        if (users.Columns.Contains(nameColumn) && !r.IsNull("Users_Id"))
+                            names[Id.Create(r["Users_Id"]).ToString()] = r[nameColumn] as string;
                 }
                 catch (Exception) { }
             }

@@ -101,12 +101,15 @@ namespace DordeLix.Iaf.SmartClient.Cab
             }
         }
 
-        // Sends a control message to every running add-in.
+        // Sends a control message to every running add-in of the same shell.
         public void FireMessage(ControlMessage msg)
         {
             foreach (PivotalApplicationAddin addin in _addins.ToArray())
-                addin.OnControlMessageReceived(this, msg);
+                if (addin.WorkItem == WorkItem) addin.OnControlMessageReceived(this, msg);
         }
+
+        // Raised each time an add-in asks for a panel, so the shell shows it.
+        public event Action<PivotalWinFormPanel, ActionTargetWindow> PanelRequested;
 
         public PivotalWinFormPanel GetPanel(string panelName, ActionTargetWindow targetWindow)
         {
@@ -116,6 +119,7 @@ namespace DordeLix.Iaf.SmartClient.Cab
                 _panels.Add(panelName, panel);
             }
             _panelWindows[panelName] = targetWindow;
+            PanelRequested?.Invoke(panel, targetWindow);
             return panel;
         }
 

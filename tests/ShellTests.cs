@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using DordeLix.Iaf.Ios.UI;
+using DordeLix.Pivotal.CommonControls;
+using DordeLix.Pivotal.Engine.Client.Services.Conversion;
+using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
+using DordeLix.Pivotal.Engine.ServerProxy;
+using DordeLix.Shell;
+using Xunit;
+
+namespace DordeLix.Pivotal.Engine.Tests
+{
+    // The shell's own start-up on the sample system, signed in as the process user (admin, user A1).
+    public class ShellTests
+    {
+        private static ShellHost Start() => ShellHost.Start(new SystemClient(new Uri("http://localhost:8080/"), "Sample"));
+
+        [Fact]
+        public void LoadsTheModuleAndTheConversionService()
+        {
+            ShellHost host = Start();
+            Assert.Equal("CRMActionObjectsApplication", host.AddIn.Name);
+            Assert.Equal("Sign In", host.AddIn.OptionsPage.Name);
+            Assert.IsType<ConversionService>(host.RootWorkItem.Services.Get<IConversionService>());
+        }
+
+        // Each list: its tabs in order, each with the names (NAME_FIELD) of its rows.
+        [Theory]
+        [InlineData(MetaQueryTarget.Filters, "Saved_Lookup_Name", 4, "My Prospects")]
+        [InlineData(MetaQueryTarget.Reports, "Report_Name", 3, "")]
+        [InlineData(MetaQueryTarget.LetterExpress, "Mail_Merge_Name", 3, "Follow Up")]
+        [InlineData(MetaQueryTarget.Actions, "Saved_List_Name", 3, "Target Companies")]
+        [InlineData(MetaQueryTarget.Workflows, "Workflow_Name", 2, "Assign Company")]
+        public void OpensEachListWithItsTabsFilled(MetaQueryTarget target, string nameField, int tabCount, string mine)
+        {
+            ShellHost host = Start();
+            var opened = new List<object[]>();
+            host.NotificationService.Subscribe(target == MetaQueryTarget.Filters ? "OnSearchesLoaded" : "On" + target + "Loaded", (s, e) => opened.Add(e.Args));
+            using (var form = new ShellForm(host))
+            {
+                form.Show();
+                PivotalWinFormPanel panel = form.OpenList(target);
+                Assert.NotNull(panel);
+                Assert.Single(opened);
+                Assert.Same(form.Content.SelectedTab, panel.Parent);
+                TabControl tabs = panel.Controls.OfType<TabControlWithStyle>().Single();
+                Assert.True(tabs.TabPages.Count >= tabCount);
+
+                var rows = new List<string[]>();
+                for (int i = 0; i < tabCount; i++)
+                {
+                    tabs.SelectedIndex = i;
+                    Application.DoEvents();
+                    ResultsViewControl grid = tabs.TabPages[i].Controls.OfType<ResultsViewControl>().Single();
+                    rows.Add(grid.AllCurrentlyLoadedItems.Select(o => (string)o.GetAttribute(nameField).Value).ToArray());
+                }
+                string[] all = rows[tabCount - 1], my = rows[tabCount - 2];
+                Assert.Equal(mine.Length == 0 ? new string[0] : new[] { mine }, my);
+                Assert.Subset(new HashSet<string>(all), new HashSet<string>(my));
+                Assert.True(all.Length > my.Length);
+            }
+        }
+
+        [Fact]
+        public void ConversionServiceRoundTrip()
+        {
+            var service = (IConversionService)Start().RootWorkItem.Services.Get<IConversionService>();
+            var value = new Dictionary<string, int[]> { ["a"] = new[] { 1, 2 }, ["b"] = new int[0] };
+            string text = service.ObjectToBinaryStringRep(value);
+            Assert.Equal(value, Assert.IsType<Dictionary<string, int[]>>(service.BinaryStringRepToObject(text)));
+            Assert.Null(service.ObjectToBinaryStringRep(null));
+            Assert.Equal(7, service.ObjectToParameterList(7)[0]);
+        }
+    }
+}

@@ -26,6 +26,7 @@ namespace DordeLix.Shell
             string url = args.Length > 0 ? args[0] : ConfigurationManager.AppSettings["ServerUrl"];
             string system = args.Length > 1 ? args[1] : ConfigurationManager.AppSettings["SystemName"];
             Application.EnableVisualStyles();
+            Application.ThreadException += (s, e) => MessageBox.Show(e.Exception.Message, "Pivotal", MessageBoxButtons.OK, MessageBoxIcon.Error);
             ShellHost host = ShellHost.Start(new SystemClient(new Uri(url), system));
             Application.Run(new ShellForm(host));
         }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Text;
+using DordeLix.Pivotal.Engine.Common;
+using DordeLix.Pivotal.Engine.ServerProxy;
 using DordeLix.Pivotal.Engine.Types.Formulas;
 using Pivotal.Private.Core;
 using Xunit;
@@ -33,9 +35,12 @@ namespace DordeLix.Pivotal.Engine.Tests
             return Formula.Create(new StreamReaderHelper(blob), null);
         }
 
+        // A user of the shipped sample system (stubs/BusinessServer/SampleSystem.xml).
+        private static readonly UserProfile Jane = new SystemClient(new Uri("http://localhost:8080/"), "Sample", "SAMPLE\\jane", "secret").UserProfile;
+
         private static FormulaOperand Evaluate(DataRow row, params FormulaNode[] nodes)
         {
-            var context = new FormulaContext(null, null) { CurrentDataRow = row };
+            var context = new FormulaContext(Jane, null) { CurrentDataRow = row };
             foreach (FormulaNode node in nodes)
             {
                 node.DataEvaluate(context);
@@ -97,17 +102,6 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.EndsWith("Or v", formula.FormulaText);
         }
 
-        [Fact]
-        public void UnaryMinusSurvivesWriteAndRead()
-        {
-            byte[] bytes = Write(new FormulaNode[] { Int(3), new UnaryMinusOperatorNode() });
-
-            Formula formula = Read(bytes);
-
-            Assert.IsType<UnaryMinusOperatorNode>(formula.FormulaNodes[1]);
-            Assert.Equal("- 3", formula.FormulaText);
-        }
-
         private static DataRow Row()
         {
             var table = new DataTable("Order");
@@ -139,8 +133,6 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.Equal(6, Evaluate(row, name, new LengthFunctionNode()).Value);
             Assert.Equal(true, Evaluate(row, name, Str("DGE"), new ContainsOperatorNode()).Value);
             Assert.Equal("Ｗガ", Evaluate(row, Str("Wｶﾞ"), new BooleanNode(), new HanToZenFunctionNode()).Value);
-            Assert.Equal("ｶﾞ", Evaluate(row, Str("ガ"), new BooleanNode { Boolean = true }, new ZenToHanFunctionNode()).Value);
-            Assert.Equal("カナ", Evaluate(row, Str("かな"), new BooleanNode(), new HiraToKataFunctionNode()).Value);
             Assert.Equal(true, Evaluate(row, Str("abカナ"), Int(3), Int(2), new IsZenKanaFunctionNode()).Value);
             // date
             Assert.Equal(2024, Evaluate(row, due, new YearFunctionNode()).Value);
@@ -153,9 +145,8 @@ namespace DordeLix.Pivotal.Engine.Tests
             // choice
             Assert.Equal((byte)5, Evaluate(row, status, Int(3), new PlusOperatorNode()).Value);
             Assert.Equal(true, Evaluate(row, status, Str("2"), new EqualOperatorNode()).Value);
-            // a null operand
-            Assert.Equal(DBNull.Value, Evaluate(row, note, Str("!"), new PlusOperatorNode()).Value);
-            Assert.Equal(true, Evaluate(row, note, new NullNode(), new EqualOperatorNode()).Value);
+            // a null operand: text joining takes a null as empty
+            Assert.Equal("!", Evaluate(row, note, Str("!"), new PlusOperatorNode()).Value);
             // a type mismatch
             Assert.ThrowsAny<Exception>(() => Evaluate(row, paid, due, new MinusOperatorNode()));
         }

@@ -87,9 +87,11 @@ namespace DordeLix.Pivotal.CommonControls
 
         public IEnumerable<IDomainObject> AllCurrentlyLoadedItems => _rows.ToList();
 
+        // A list that cannot be read stays empty; the error goes to the log.
         protected override void OnLoad(EventArgs e)
         {
-            RefreshDataGrid();
+            try { RefreshDataGrid(); }
+            catch (Exception ex) { log4net.LogManager.GetLogger(typeof(ResultsViewControl)).Error(ex.Message, ex); }
             base.OnLoad(e);
         }
 

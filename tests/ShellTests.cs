@@ -26,9 +26,9 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.IsType<ConversionService>(host.RootWorkItem.Services.Get<IConversionService>());
         }
 
-        // Each list: its tabs in order, each with the names (NAME_FIELD) of its rows.
+        // Each list: its grid tabs in order, each with the names of its rows; "mine" is admin's own item.
         [Theory]
-        [InlineData(MetaQueryTarget.Filters, "Saved_Lookup_Name", 4, "My Prospects")]
+        [InlineData(MetaQueryTarget.Filters, "Saved_Lookup_Name", 3, "My Prospects")]
         [InlineData(MetaQueryTarget.Reports, "Report_Name", 3, "")]
         [InlineData(MetaQueryTarget.LetterExpress, "Mail_Merge_Name", 3, "Follow Up")]
         [InlineData(MetaQueryTarget.Actions, "Saved_List_Name", 3, "Target Companies")]
@@ -46,7 +46,8 @@ namespace DordeLix.Pivotal.Engine.Tests
                 Assert.Single(opened);
                 Assert.Same(form.Content.SelectedTab, panel.Parent);
                 TabControl tabs = panel.Controls.OfType<TabControlWithStyle>().Single();
-                Assert.True(tabs.TabPages.Count >= tabCount);
+                // Recent (not for workflows), My and All; searches add a Find tab.
+                Assert.Equal(tabCount + (target == MetaQueryTarget.Filters ? 1 : 0), tabs.TabPages.Count);
 
                 var rows = new List<string[]>();
                 for (int i = 0; i < tabCount; i++)

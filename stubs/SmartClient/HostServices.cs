@@ -242,7 +242,7 @@ namespace DordeLix.Iaf.SmartClient.Services
             if (!entityName.EndsWith(EntitySuffix, StringComparison.Ordinal)) return null;
             Table table = Client.UserProfile.GetMetaItem<Table>(entityName.Substring(0, entityName.Length - EntitySuffix.Length));
             var fields = table.Columns.Select(c => c.Name).ToList();
-            fields.AddRange(new[] { "Table_Name", "CreatedByEmplyeeName", "CreatedByEmployeeName", "EditedByEmployeeName" }.Where(f => !fields.Contains(f)));
+            fields.AddRange(new[] { "Table_Name", "CreatedByEmplyeeName", "CreatedByEmployeeName", "EditedByEmployeeName", "Is_ReadOnly", "CanEditWithDesigner" }.Where(f => !fields.Contains(f)));
             return new EntityMetadata(_catalog, entityName, fields, new[] { table.PrimaryKeyColumn.Name });
         }
 
@@ -282,6 +282,10 @@ namespace DordeLix.Iaf.SmartClient.Services
             foreach (string f in new[] { "CreatedByEmplyeeName", "CreatedByEmployeeName" })
                 if (!values.ContainsKey(f)) values[f] = createdBy;
             if (!values.ContainsKey("EditedByEmployeeName")) values["EditedByEmployeeName"] = UserName(editor, names);
+            // Only the signed-in user's own items can be changed from the lists.
+            bool readOnly = creator == null || Id.Create(creator) != Client.UserProfile.UserId;
+            if (!values.ContainsKey("Is_ReadOnly")) values["Is_ReadOnly"] = readOnly;
+            if (!values.ContainsKey("CanEditWithDesigner")) values["CanEditWithDesigner"] = !readOnly;
             return values;
         }
 

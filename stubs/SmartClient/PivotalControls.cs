@@ -58,7 +58,7 @@ namespace DordeLix.Pivotal.CommonControls
                 else if (c.Width > 0) _grid.Columns[i].Width = c.Width;
             }
             _grid.CellMouseDoubleClick += (s, e) => { if (e.RowIndex >= 0) CellMouseDoubleClick?.Invoke(this, new IafMessageEventArgs(e)); };
-            _grid.SelectionChanged += (s, e) => SelectionChanged?.Invoke(this, new IafMessageEventArgs(e));
+            _grid.SelectionChanged += (s, e) => { if (!Disposing && !IsDisposed) SelectionChanged?.Invoke(this, new IafMessageEventArgs(e)); };
             _grid.KeyDown += OnGridKeyDown;
             _grid.MouseDown += OnGridMouseDown;
             Controls.Add(_grid);

@@ -77,6 +77,21 @@ namespace DordeLix.Pivotal.Engine.Tests
         }
 
         [Fact]
+        public void RunsASearchIntoRows()
+        {
+            var client = Jane();
+            UserSearch search = client.UserProfile.NewMetaItem<UserSearch, Table>("Contact");
+            search.Conditions.Add(new SearchCondition(search.Table.Columns["Company_Id"], ConditionOperator.Equal, Id.Create("00000000000000B1")));
+            System.Data.DataTable rows = client.DataService.LoadData(search.CreateSearchCriteria());
+            Assert.Equal("Contact", rows.TableName);
+            Assert.Equal(new[] { "Admin", "Doe" }, rows.Rows.Cast<System.Data.DataRow>().Select(r => (string)r["Last_Name"]).OrderBy(n => n));
+            // A stored search's parameter takes the value given, else its default ("A").
+            SearchCriteria criteria = client.UserProfile.GetMetaItem<SystemSearch>("Contacts By Last Name").CreateSearchCriteria();
+            criteria.ParameterValues.Add("S");
+            Assert.Equal("Scorpio", Assert.Single(client.DataService.LoadData(criteria).Rows.Cast<System.Data.DataRow>())["Last_Name"]);
+        }
+
+        [Fact]
         public void LooksUpAReportByNameAndById()
         {
             var profile = Jane().UserProfile;

@@ -234,7 +234,7 @@ namespace DordeLix.Iaf.SmartClient.Services
         internal DataTable LoadTable(string tableName)
         {
             UserSearch search = Client.UserProfile.NewMetaItem<UserSearch, Table>(tableName);
-            return Client.DataService.LoadData(search.CreateSearchCriteria(), null);
+            return Client.DataService.LoadData(search.CreateSearchCriteria());
         }
 
         internal EntityMetadata CreateEntity(string entityName)

@@ -231,8 +231,15 @@ namespace Pivotal.Interop.Com.InMemory
         public void private_DeleteUserReport(byte[] id) => DeleteOwn("Reports", id);
         public void private_DeleteUserSearchResultsList(byte[] id) => DeleteOwn("Results_Lists", id);
 
-        // Creating and saving searches, reports and letters belongs to their own issues.
-        public IRSearch private_CreateNewSearch() => throw new NotSupportedException();
+        /// <summary>A new user search of the signed-in user: a Saved_Lookups row not yet in the file.</summary>
+        public IRSearch private_CreateNewSearch()
+        {
+            DataRow row = System.Table("Saved_Lookups").NewRow();
+            MemSystem.Set(row, "Rn_Create_User", MemId);
+            return new MemSearch(this, row);
+        }
+
+        // Saving searches, reports and letters belongs to their own issues.
         public IRReport private_CreateNewUserReport() => throw new NotSupportedException();
         public IRSearch private_DuplicateSearch(IRSearch iRSearch) => throw new NotSupportedException();
         public object private_SaveUserMailMerge(string name, byte[] arg1, byte[] arg2, byte[] arg3, string subject, int joinType, byte[] arg6, AccessType defaultPermissions) => throw new NotSupportedException();

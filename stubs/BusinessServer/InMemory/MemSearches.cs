@@ -37,7 +37,7 @@ namespace Pivotal.Interop.Com.InMemory
         internal MemSearch(MemProfile profile, DataRow row) : base(profile, row, "Saved_Lookups_Id", "Saved_Lookup_Name") { }
 
         private List<DataRow> Conditions => Sys.Rows("Search_Conditions", "Saved_Lookups_Id", MemId).OrderBy(r => MemSystem.Int(r, "Ordinal")).ToList();
-        private List<DataRow> Parameters => Conditions.Where(r => MemSystem.Bool(r, "Is_Parameter")).ToList();
+        internal List<DataRow> Parameters => Conditions.Where(r => MemSystem.Bool(r, "Is_Parameter")).ToList();
 
         public byte[] SearchId => MemId;
         public byte[] Id => MemId;
@@ -87,7 +87,7 @@ namespace Pivotal.Interop.Com.InMemory
         public IRListView ObtainListView()
         {
             DataRow list = Sys.RowById("Results_Lists", Bin("Results_List_Id"));
-            return list != null ? new MemSearchResultsList(P, list) : (IRListView)P.get_SearchResultsList(Bin("Table_Id"));
+            return list != null ? new MemSearchResultsList(P, list) : (IRListView)P.get_SearchResultsList(((IPrivate_Table)Table).TableId);
         }
 
         /// <summary>The refinement permissions: one node per refinement search (its Is_Visible/Is_Scriptable, default true).</summary>
@@ -106,8 +106,7 @@ namespace Pivotal.Interop.Com.InMemory
             return root.ToString();
         }
 
-        // Running a search is a later issue's work.
-        public IRSearchCriteria private_CreateSearchCriteria() => throw new NotSupportedException();
+        public IRSearchCriteria private_CreateSearchCriteria() => new MemSearchCriteria(this);
     }
 
     internal sealed class MemQuery : IRQuery, IRQuery2

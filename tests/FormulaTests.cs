@@ -2,11 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using DordeLix.Pivotal.Engine.Common;
 using DordeLix.Pivotal.Engine.ServerProxy;
+using DordeLix.Pivotal.Engine.Types.DataTemplates;
 using DordeLix.Pivotal.Engine.Types.Formulas;
 using Pivotal.Private.Core;
+using Pivotal.ProxyServer;
 using Xunit;
 
 namespace DordeLix.Pivotal.Engine.Tests
@@ -149,6 +153,31 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.Equal("!", Evaluate(row, note, Str("!"), new PlusOperatorNode()).Value);
             // a type mismatch
             Assert.ThrowsAny<Exception>(() => Evaluate(row, paid, due, new MinusOperatorNode()));
+        }
+
+        [Fact]
+        public void AFieldChangeOnATrackedDataSetRecomputesTheDependentColumn()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using (var server = new SystemProxyServer(port))
+            {
+                string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"jane\"}")).TrimEnd('=');
+                var token = TokenCredential.Create(new Uri("http://localhost:9000/"), "h." + payload + ".s", "refresh", false);
+                var proxy = new SystemProxy(server.Url, "Sample", UserInfo.CreateUser("Client", token));
+
+                // The sample's Person form: Full_Name is computed from First_Name and Last_Name.
+                DataTemplate person = proxy.UserProfile.GetMetaItem<DataTemplate>("Person");
+                Assert.Equal("First_Name + \" \" + Last_Name", person.PrimaryDataSection.Table.Columns["Full_Name"].ComputationFormula.FormulaText);
+                DataSet data = proxy.DataService.LoadData(person, Id.Create("00000000000000D1"), null, false);
+                DataRow row = data.Tables["Person"].Rows[0];
+                Assert.Equal("Grace Hopper", row["Full_Name"]);
+
+                row["First_Name"] = "Rear Admiral Grace";
+                Assert.Equal("Rear Admiral Grace Hopper", row["Full_Name"]);
+            }
         }
     }
 }

@@ -199,7 +199,7 @@ namespace Pivotal.Interop.Com.InMemory
             }
         }
 
-        private static Type ClrType(BaseType type)
+        internal static Type ClrType(BaseType type)
         {
             switch (type)
             {
@@ -214,7 +214,7 @@ namespace Pivotal.Interop.Com.InMemory
         }
 
         /// <summary>A cell of the system file as its field's type: ids from hex, binaries from base64.</summary>
-        private static object Cell(DataRow row, MemField field)
+        internal static object Cell(DataRow row, MemField field)
         {
             string name = field.FieldName;
             if (MemSystem.Str(row, name) == null)

@@ -10,7 +10,7 @@ namespace DordeLix.Pivotal.Engine.Tests
         [Theory]
         [InlineData(unchecked((int)0x8000FFFF), typeof(InvalidOperationException))]
         [InlineData(unchecked((int)0x80004001), typeof(NotImplementedException))]
-        [InlineData(unchecked((int)0x8007000E), typeof(OutOfMemoryException))]
+        [InlineData(unchecked((int)0x8007000E), typeof(InvalidOperationException))]
         [InlineData(unchecked((int)0x80070057), typeof(ArgumentException))]
         [InlineData(unchecked((int)0x80040002), typeof(NotSupportedException))]
         [InlineData(unchecked((int)0x80004003), typeof(ArgumentNullException))]

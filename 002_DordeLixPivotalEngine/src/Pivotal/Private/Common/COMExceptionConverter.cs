@@ -47,8 +47,9 @@ namespace Pivotal.Private.Common
           return new InvalidOperationException(exception.Message, exception);
         case E_NOTIMPL:
           return new NotImplementedException(exception.Message, exception);
+        // Out-of-memory is reported as InvalidOperationException, not OutOfMemoryException.
         case E_OUTOFMEMORY:
-          return new OutOfMemoryException(exception.Message, exception);
+          return new InvalidOperationException(exception.Message, exception);
         case E_INVALIDARG:
           return new ArgumentException(exception.Message, exception);
         case E_NOINTERFACE:

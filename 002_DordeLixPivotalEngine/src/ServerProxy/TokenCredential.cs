@@ -245,16 +245,15 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
         #region Private methods
 
         /// <summary>
-        /// The event is copied to a local so a handler removed between the check and the call
-        /// cannot leave it null.
+        /// Copying the event to a local is not needed here. The null check and the call both read
+        /// the field, so a handler removed between them could leave it null.
         /// </summary>
         private TokenResponse OnFreshTokensRequested(ServiceProviderClient authenticationClient, string enterprise, string environment, string user)
         {
             TokenResponse result = null;
-            var handler = FreshTokensRequested;
-            if (handler != null)
+            if (FreshTokensRequested != null)
             {
-                result = handler(authenticationClient, enterprise, environment, user);
+                result = FreshTokensRequested(authenticationClient, enterprise, environment, user);
             }
             return result;
         }

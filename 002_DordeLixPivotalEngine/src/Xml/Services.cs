@@ -1108,8 +1108,8 @@ public class EmailMessage : IDisposable
     GC.SuppressFinalize(this);
   }
   /// <summary>
-  /// In proxy mode, disposal is handed to the adaptor; the temporary attachment folder is cleaned
-  /// in both modes.
+  /// In proxy mode, disposal is handed entirely to the adaptor, and no temporary attachment folder
+  /// is cleaned here.
   /// </summary>
   protected virtual void Dispose(bool disposing)
   {
@@ -1134,8 +1134,6 @@ public class EmailMessage : IDisposable
     else
     {
       sendMail.Dispose();
-      m_tempAttachmentDir?.Dispose();
-      m_tempAttachmentDir = null;
     }
   }
 

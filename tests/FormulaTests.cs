@@ -100,10 +100,6 @@ namespace DordeLix.Pivotal.Engine.Tests
             }
             Assert.Equal(bytes, Write(formula.FormulaNodes));
             Assert.Equal(ExpectedText, formula.FormulaText);
-            Assert.Contains("\"x\" Contains \"X\"", formula.FormulaText);
-            Assert.Contains("Length(Year(Date(1,2,2024)))", formula.FormulaText);
-            Assert.Contains("HanToZen(\"ｶﾞ\",false)", formula.FormulaText);
-            Assert.EndsWith("Or v", formula.FormulaText);
         }
 
         private static DataRow Row()

@@ -67,16 +67,6 @@ namespace DordeLix.Pivotal.Engine.Tests
         }
 
         [Fact]
-        public void LooksUpASearchByNameAndById()
-        {
-            var profile = Jane().UserProfile;
-            SystemSearch search = profile.GetMetaItem<SystemSearch>("Contacts By Last Name");
-            Assert.Equal("Contact", search.Table.Name);
-            Assert.Equal(search.Name, profile.GetMetaItem<SystemSearch>(search.Id).Name);
-            Assert.Equal(Id.Create("8000000000000902"), search.Id);
-        }
-
-        [Fact]
         public void RunsASearchIntoRows()
         {
             var client = Jane();
@@ -85,8 +75,10 @@ namespace DordeLix.Pivotal.Engine.Tests
             System.Data.DataTable rows = client.DataService.LoadData(search.CreateSearchCriteria());
             Assert.Equal("Contact", rows.TableName);
             Assert.Equal(new[] { "Admin", "Doe" }, rows.Rows.Cast<System.Data.DataRow>().Select(r => (string)r["Last_Name"]).OrderBy(n => n));
-            // A stored search's parameter takes the value given, else its default ("A").
-            SearchCriteria criteria = client.UserProfile.GetMetaItem<SystemSearch>("Contacts By Last Name").CreateSearchCriteria();
+            // A stored search, looked up by name and by id; its parameter takes the value given.
+            SystemSearch stored = client.UserProfile.GetMetaItem<SystemSearch>("Contacts By Last Name");
+            Assert.Equal(Id.Create("8000000000000902"), stored.Id);
+            SearchCriteria criteria = client.UserProfile.GetMetaItem<SystemSearch>(stored.Id).CreateSearchCriteria();
             criteria.ParameterValues.Add("S");
             Assert.Equal("Scorpio", Assert.Single(client.DataService.LoadData(criteria).Rows.Cast<System.Data.DataRow>())["Last_Name"]);
         }

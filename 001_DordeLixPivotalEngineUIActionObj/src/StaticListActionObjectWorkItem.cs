@@ -575,8 +575,6 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         /// </summary>
         protected override void SetSpecificLDStrings()
         {
-            // These strings fill shared static fields on the base class, so every instance of any
-            // action-object work item sees whichever subclass set them last.
             AO_OPEN_BTN = "AO_ShowStaticList";
             AO_OPEN_IN_NEW_BTN = "AO_ShowStaticListInNewWindow";
             AO_TITLE_DESC = "StaticList";

@@ -1,4 +1,4 @@
-// Stands in for the sign-in service's client: it only names the service it would talk to.
+// Stands in for the sign-in service's client: the engine only creates it and hands it back to FreshTokensRequested.
 using System;
 
 namespace Pivotal.Authentication.Client
@@ -7,9 +7,6 @@ namespace Pivotal.Authentication.Client
     {
         public ServiceProviderClient(Uri serviceUri, string clientId, string clientSecret)
         {
-            ServiceUri = serviceUri;
         }
-
-        public Uri ServiceUri { get; }
     }
 }

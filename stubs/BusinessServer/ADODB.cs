@@ -1,6 +1,5 @@
 // Stand-in for the business server's ADO type library (Pivotal.Interop.ADODBLib): called members only, a Recordset over a DataTable.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;

@@ -1,6 +1,5 @@
 // Stand-in for the business server's COM coclasses (Pivotal.Interop.Com): the client signs in to an in-memory system.
 using System;
-using System.Collections;
 using System.Data;
 using System.Runtime.InteropServices;
 using DordeLix.Pivotal.Engine;

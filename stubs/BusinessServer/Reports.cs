@@ -1,5 +1,4 @@
 // Stand-in for the business server's COM type library (Pivotal.Interop.Com), reports and letters: called members only.
-using System;
 using System.Collections;
 using DordeLix.Pivotal.Engine;
 using DordeLix.Pivotal.Engine.Types;

@@ -6,7 +6,6 @@ namespace Microsoft.Practices.CompositeUI
 {
     public class ModuleInit
     {
-        public virtual void AddServices() { }
         public virtual void Load() { }
     }
 
@@ -27,7 +26,6 @@ namespace Microsoft.Practices.CompositeUI
                 if (!typeof(ModuleInit).IsAssignableFrom(t) || t.IsAbstract) continue;
                 var init = (ModuleInit)Activator.CreateInstance(t, true);
                 rootWorkItem.BuildUp(init);
-                init.AddServices();
                 init.Load();
             }
         }

@@ -1,6 +1,5 @@
 // Stands in for Microsoft's Composite UI Application Block: work items, their items and services, and build-up.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -17,29 +16,14 @@ namespace Microsoft.Practices.CompositeUI
             _services = new ServiceCollection(this);
         }
 
-        public string ID { get; internal set; }
         public WorkItem Parent { get; private set; }
         public ManagedObjectCollection<object> Items => _items;
         public ServiceCollection Services => _services;
         public bool IsDisposed { get; private set; }
 
-        public void Run()
-        {
-            OnRunStarted();
-        }
+        public void Run() { }
 
-        protected virtual void OnRunStarted() { }
-
-        // Called once the work item has been created inside a parent and its dependencies filled.
-        protected virtual void OnBuiltUp(string id) { }
-
-        internal void Attach(WorkItem parent, string id)
-        {
-            Parent = parent;
-            ID = id;
-        }
-
-        internal void BuiltUp(string id) => OnBuiltUp(id);
+        internal void Attach(WorkItem parent) => Parent = parent;
 
         // Fills the [ServiceDependency] properties of an object from this work item's services.
         public void BuildUp(object item)
@@ -71,14 +55,12 @@ namespace Microsoft.Practices.CompositeUI
     }
 
     // The named objects a work item holds; objects added are built up by the work item.
-    public class ManagedObjectCollection<TItem> : IEnumerable<KeyValuePair<string, TItem>>
+    public class ManagedObjectCollection<TItem>
     {
         private readonly WorkItem _owner;
         private readonly Dictionary<string, TItem> _items = new Dictionary<string, TItem>();
 
         internal ManagedObjectCollection(WorkItem owner) { _owner = owner; }
-
-        public int Count => _items.Count;
 
         public TTypeToBuild AddNew<TTypeToBuild>() where TTypeToBuild : TItem => AddNew<TTypeToBuild>(null);
 
@@ -94,17 +76,14 @@ namespace Microsoft.Practices.CompositeUI
             return (TItem)item;
         }
 
-        public void Add(TItem item) => Add(item, null);
-
         public void Add(TItem item, string id)
         {
             if (item == null) throw new ArgumentNullException(nameof(item));
             id = id ?? Guid.NewGuid().ToString();
             if (_items.ContainsKey(id)) throw new ArgumentException("An item with the ID '" + id + "' already exists.", nameof(id));
             _items.Add(id, item);
-            if (item is WorkItem child) child.Attach(_owner, id);
+            if (item is WorkItem child) child.Attach(_owner);
             _owner.BuildUp(item);
-            if (item is WorkItem built) built.BuiltUp(id);
         }
 
         public TItem Get(string id) => id != null && _items.TryGetValue(id, out TItem item) ? item : default(TItem);
@@ -114,20 +93,14 @@ namespace Microsoft.Practices.CompositeUI
             return Get(id) is TTypeToGet found ? found : default(TTypeToGet);
         }
 
-        public bool Contains(string id) => id != null && _items.ContainsKey(id);
-
         public void Remove(TItem item)
         {
-            foreach (var pair in ToPairs())
+            foreach (var pair in new List<KeyValuePair<string, TItem>>(_items))
                 if (Equals(pair.Value, item)) _items.Remove(pair.Key);
         }
 
         internal List<TItem> ToList() => new List<TItem>(_items.Values);
         internal void Clear() => _items.Clear();
-        private List<KeyValuePair<string, TItem>> ToPairs() => new List<KeyValuePair<string, TItem>>(_items);
-
-        public IEnumerator<KeyValuePair<string, TItem>> GetEnumerator() => ToPairs().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     // Services by the type they are registered as; a look-up not found here goes to the parent work item.
@@ -148,10 +121,6 @@ namespace Microsoft.Practices.CompositeUI
             _owner.BuildUp(serviceInstance);
         }
 
-        public TService AddNew<TService>() => (TService)AddNew(typeof(TService), typeof(TService));
-
-        public TRegisterAs AddNew<TService, TRegisterAs>() where TService : TRegisterAs => (TRegisterAs)AddNew(typeof(TService), typeof(TRegisterAs));
-
         public object AddNew(Type serviceType, Type registerAs)
         {
             object instance = Activator.CreateInstance(serviceType, true);
@@ -159,17 +128,9 @@ namespace Microsoft.Practices.CompositeUI
             return instance;
         }
 
-        public bool Contains(Type serviceType) => Get(serviceType, false) != null;
-
-        public bool ContainsLocal(Type serviceType) => _services.ContainsKey(serviceType);
-
-        public void Remove(Type serviceType) => _services.Remove(serviceType);
-
         public TService Get<TService>() => (TService)Get(typeof(TService), false);
 
         public TService Get<TService>(bool ensureExists) => (TService)Get(typeof(TService), ensureExists);
-
-        public object Get(Type serviceType) => Get(serviceType, false);
 
         public object Get(Type serviceType, bool ensureExists)
         {

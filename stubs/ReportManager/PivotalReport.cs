@@ -2,7 +2,6 @@
 // (title, parameters, formulas, data rows) as plain text, tab-separated text, HTML, XML, RTF or a one-page PDF.
 // Word and the Excel formats get RTF and tab-separated text; CrystalReport gives back the loaded definition bytes.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
@@ -104,20 +103,14 @@ namespace Pivotal.ReportManager
             {
                 xml.WriteStartElement("Report");
                 xml.WriteAttributeString("Title", Title ?? string.Empty);
-                foreach (KeyValuePair<string, object> p in Parameters)
-                {
-                    xml.WriteStartElement("Parameter");
-                    xml.WriteAttributeString("Name", p.Key);
-                    xml.WriteString(Text(p.Value));
-                    xml.WriteEndElement();
-                }
-                foreach (KeyValuePair<string, object> f in Formulas)
-                {
-                    xml.WriteStartElement("Formula");
-                    xml.WriteAttributeString("Name", f.Key);
-                    xml.WriteString(Text(f.Value));
-                    xml.WriteEndElement();
-                }
+                foreach (var group in new[] { ("Parameter", Parameters), ("Formula", Formulas) })
+                    foreach (KeyValuePair<string, object> p in group.Item2)
+                    {
+                        xml.WriteStartElement(group.Item1);
+                        xml.WriteAttributeString("Name", p.Key);
+                        xml.WriteString(Text(p.Value));
+                        xml.WriteEndElement();
+                    }
                 string[] names = null;
                 foreach (string[] cells in Rows())
                 {

@@ -216,16 +216,10 @@ namespace DordeLix.Pivotal.Engine.UI.DataTypes.Navigation
     public class ButtonBar
     {
         public ButtonBarButtonCollection Buttons { get; } = new ButtonBarButtonCollection();
-        public bool NotificationsSuspended { get; private set; }
-        public event EventHandler Changed;
 
         public void AddSeparatorButton() => Buttons.Add(new ButtonBarButton { IsSeparator = true });
-        public void SuspendNotifications() => NotificationsSuspended = true;
-
-        public void ResumeNotifications()
-        {
-            NotificationsSuspended = false;
-            Changed?.Invoke(this, EventArgs.Empty);
-        }
+        // The shell draws no button bar, so there is no one to notify of changes.
+        public void SuspendNotifications() { }
+        public void ResumeNotifications() { }
     }
 }

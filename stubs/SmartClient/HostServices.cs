@@ -163,8 +163,6 @@ namespace DordeLix.Iaf.SmartClient.Services
             { typeof(IStaticListActionTarget), () => new StaticListActionTarget() },
         };
 
-        public event EventHandler<ActionEventArgs> ActionNotHandled;
-
         [ServiceDependency]
         public WorkItem WorkItem { get; set; }
 
@@ -177,14 +175,7 @@ namespace DordeLix.Iaf.SmartClient.Services
         {
             foreach (PivotalApplicationAddin addin in PivotalApplicationAddin.Addins)
                 if (addin.WorkItem == WorkItem && addin.ExecuteAction(action)) return;
-            ActionNotHandled?.Invoke(this, new ActionEventArgs(action));
         }
-    }
-
-    public class ActionEventArgs : EventArgs
-    {
-        public ActionEventArgs(IAction action) { Action = action; }
-        public IAction Action { get; }
     }
 
     // The action-object entities (<table>PivotalInternalUseOnly): the rows of the table, read through the engine.

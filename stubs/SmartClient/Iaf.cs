@@ -196,9 +196,8 @@ namespace DordeLix.Iaf.Query
 
     public class EntityQuery : IQuery
     {
-        public EntityQuery(EntityMetadata entity, bool filteredOnly) { Entity = entity; FilteredOnly = filteredOnly; }
+        public EntityQuery(EntityMetadata entity, bool filteredOnly) { Entity = entity; }
         public EntityMetadata Entity { get; }
-        public bool FilteredOnly { get; }
         public WhereClause Where { get; } = new WhereClause();
         public IList<KeyValuePair<IEntityField, SortDirectionList>> OrderBy { get; } = new List<KeyValuePair<IEntityField, SortDirectionList>>();
         public void AddOrderBy(IEntityField field, SortDirectionList direction) => OrderBy.Add(new KeyValuePair<IEntityField, SortDirectionList>(field, direction));

@@ -40,15 +40,8 @@ namespace DordeLix.Shared
 
     public static class IafMgr
     {
-        [ThreadStatic] private static IafEnvironment _threadEnvironment;
-
-        public static IafEnvironment DefaultEnvironment { get; set; } = new IafEnvironment(null);
-
-        public static IafEnvironment ThreadEnvironment
-        {
-            get { return _threadEnvironment ?? DefaultEnvironment; }
-            set { _threadEnvironment = value; }
-        }
+        // The shell is given no settings document.
+        public static IafEnvironment ThreadEnvironment { get; } = new IafEnvironment(null);
     }
 
     public static class IosFile

@@ -56,7 +56,6 @@ namespace DordeLix.Iaf.SmartClient.Cab
         private readonly Dictionary<string, PivotalWinFormPanel> _panels = new Dictionary<string, PivotalWinFormPanel>();
         private readonly Dictionary<string, ActionTargetWindow> _panelWindows = new Dictionary<string, ActionTargetWindow>();
         private readonly HashSet<string> _activated = new HashSet<string>();
-        private readonly Dictionary<string, bool> _menuItems = new Dictionary<string, bool>();
 
         protected PivotalApplicationAddin(string name) { Name = name; }
 
@@ -86,20 +85,8 @@ namespace DordeLix.Iaf.SmartClient.Cab
         protected virtual void OnControlMessageReceived(object sender, ControlMessage m) => HandleControlMessage(m);
         public virtual ISmartClientAddInOptionsPage OptionsPage => null;
 
-        // Shell entry points.
+        // Shell entry point.
         public bool ExecuteAction(IAction action) => HandleAction(action);
-        public void ExecuteButtonCommand(CommandMessage msg) => HandleCommandMessage(msg);
-
-        public void ExecuteMainMenuCommand(CommandMessage msg)
-        {
-            switch (msg.Name)
-            {
-                case "SC_Refresh": HandleRefreshCommand(msg); break;
-                case "SC_Copy": HandleCopyCommand(); break;
-                case "SC_Delete": HandleDeleteCommand(); break;
-                default: HandleCommandMessage(msg); break;
-            }
-        }
 
         // Sends a control message to every running add-in of the same shell.
         public void FireMessage(ControlMessage msg)
@@ -149,8 +136,8 @@ namespace DordeLix.Iaf.SmartClient.Cab
             return ActivePanelName != null && _panelWindows.TryGetValue(ActivePanelName, out ActionTargetWindow w) && Array.IndexOf(windows, w) >= 0;
         }
 
-        public void EnableMainMenuItem(string name, bool enabled) => _menuItems[name] = enabled;
-        public bool IsMainMenuItemEnabled(string name) => _menuItems.TryGetValue(name, out bool e) && e;
+        // The shell shows no main menu.
+        public void EnableMainMenuItem(string name, bool enabled) { }
     }
 
     public abstract class PivotalApplicationAddinGeneric<TRootWorkItem> : PivotalApplicationAddin where TRootWorkItem : PivotalRootWorkItem

@@ -20,12 +20,12 @@ namespace DordeLix.Pivotal.Engine.Client.Workflow.UserWorkflow
 
         public Workflow(SystemClient systemClient) { _systemClient = systemClient; }
 
-        // Left for the host-services step: these need the engine's record API, which does not compile yet.
-        public DataTable GetWorkflowProperties(Id workflowId) => throw new NotSupportedException("Workflow records need the compiled engine.");
-        public byte[] LoadWorkflowDefinition(Id workflowId) => throw new NotSupportedException("Workflow records need the compiled engine.");
-        public bool ModifyWorkflow(Id workflowId, string title, string description, byte[] xaml) => throw new NotSupportedException("Workflow records need the compiled engine.");
-        public Id AddWorkflow(string title, string description, byte[] xaml) => throw new NotSupportedException("Workflow records need the compiled engine.");
-        public bool DeleteWorkflow(Id workflowId) => throw new NotSupportedException("Workflow records need the compiled engine.");
+        // Not written yet: these need the User_Workflows records read and written through a data template.
+        public DataTable GetWorkflowProperties(Id workflowId) => throw new NotSupportedException("Workflow records are not written yet.");
+        public byte[] LoadWorkflowDefinition(Id workflowId) => throw new NotSupportedException("Workflow records are not written yet.");
+        public bool ModifyWorkflow(Id workflowId, string title, string description, byte[] xaml) => throw new NotSupportedException("Workflow records are not written yet.");
+        public Id AddWorkflow(string title, string description, byte[] xaml) => throw new NotSupportedException("Workflow records are not written yet.");
+        public bool DeleteWorkflow(Id workflowId) => throw new NotSupportedException("Workflow records are not written yet.");
 
         internal static Workflow ForRootWorkItem() => new Workflow(CabContext.RootWorkItem.Services.Get<IDataAccessService>().SystemClient);
     }

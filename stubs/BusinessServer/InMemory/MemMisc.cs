@@ -6,7 +6,6 @@ using System.Data;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
-using DordeLix.Pivotal.Engine;
 using DordeLix.Pivotal.Engine.Diagnostics;
 
 namespace Pivotal.Interop.Com.InMemory

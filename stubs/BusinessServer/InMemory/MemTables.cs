@@ -70,8 +70,6 @@ namespace Pivotal.Interop.Com.InMemory
             return row == null ? null : new MemField(P, row);
         }
 
-        private DataRow Key(string keyTable) => Sys.RowById("Tables", MemSystem.Bin(Sys.Info, keyTable));
-
         private bool IsKeyOf(string keyTable, byte[] id)
         {
             DataRow field = Sys.RowById("Table_Fields", id);

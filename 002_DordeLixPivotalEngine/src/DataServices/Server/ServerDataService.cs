@@ -249,13 +249,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
             return (DataSet)overloadedMethodParameters[2];
         }
 
-        /// <summary>
-        /// Gets a dataset as defined by its template and executes its custom server task, if any.
-        /// </summary>
-        /// <remarks>
-        /// Runs on the calling thread, as do the other *Async members here: the server's
-        /// transaction and <see cref="OverrideContext"/> belong to that thread.
-        /// </remarks>
+        // Runs on the calling thread, as do the other *Async members here: the server's transaction belongs to it.
         public override Task<(DataSet dataSet, object[] calculationParameters, DataTemplate calculatedTemplate)> RetrieveDataAndTemplateAsync(string taskName, string methodName, object[] calculationParameters, ParameterList templateParameters)
         {
             DataTemplate calculatedTemplate;

@@ -58,7 +58,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// </summary>
         internal override void Write(BinaryWriter writer)
         {
-            // Written under the DataColumnNode type code; the field order must match CreateNode.
+            // Written under the ColumnRef type code; the field order must match CreateNode.
             writer.Write((uint)FormulaNodeType.ColumnRef);
             writer.Write((uint)this.ColumnType);
             // Null Ids become s_zeroId to keep a fixed record width.

@@ -334,7 +334,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 				@"(?<flags>[\-+0 #]+)?" +                   // <flags> Optional flags.
 				@"(?<width>[0-9]+)?" +                      // <width> Optional width, missing means width of 0.
 				@"(?<precision>\.[0-9]*)?" +                // <precision> Optional precision, missing means -1.
-				@"(?<size>I64|I32|ll|[hlIL])?" +            // Optional size; l as in the sample above.
+				@"(?<size>[hlIL]|I64)?" +                   // Optional size.
 				@"(?<type>[diouxXeEfgGsS])";                // The last character is a type.
 			
 			// Only the first directive found is used; any text before or after it is not part of

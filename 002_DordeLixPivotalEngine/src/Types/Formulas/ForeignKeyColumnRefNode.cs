@@ -74,7 +74,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// </summary>
         internal override void Write(BinaryWriter writer)
         {
-            // This node is written under the FormulaColumnNode type code, so the caller that reads
+            // This node is written under the ForeignKeyColumnRef type code, so the caller that reads
             // it back dispatches on that code; the layout after it must stay in step with
             // CreateNode.
             writer.Write((uint)FormulaNodeType.ForeignKeyColumnRef);

@@ -18,13 +18,5 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
       return (UnaryPostfixOperatorNode)FormulaNodeDelegates.CreateOperator[(int)operatorId].Invoke(reader);
     }
     #endregion
-
-    #region Virtual Method Overrides
-    internal override void Write(BinaryWriter writer)
-    {
-      // Subclasses call this first and then write their own operator id.
-      writer.Write((uint)FormulaNodeType.UnaryPostfixOperator);
-    }
-    #endregion
   }
 }

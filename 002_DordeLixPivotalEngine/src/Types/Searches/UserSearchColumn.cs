@@ -63,7 +63,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
             }
             set
             {
-                // Unknown columns cannot be changed. Any value other than Visible clears Default.
+                // DataSetOnly columns cannot be changed. Any value other than Visible clears Default.
                 if (base.SearchColumnType == SearchColumnType.DataSetOnly)
                 {
                     throw new InvalidOperationException();

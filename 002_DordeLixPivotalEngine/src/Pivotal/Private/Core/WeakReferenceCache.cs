@@ -28,13 +28,6 @@ namespace Pivotal.Private.Core
 
         public TValue this[TKey key]
         {
-            get
-            {
-                TValue value;
-                if (!TryGetValue(key, out value))
-                    throw new KeyNotFoundException();
-                return value;
-            }
             set
             {
                 lock (m_items)

@@ -9,7 +9,7 @@ using Pivotal.Interop.Com.InMemory;
 namespace Pivotal.Interop.Com
 {
     /// <summary>The in-process client: signs a user in to an in-memory system (see InMemory/MemSystem.cs).</summary>
-    public class RSysClntClass : IPrivate_SysClnt
+    public partial class RSysClntClass : IPrivate_SysClnt
     {
         private MemSystem m_system;
         private MemProfile m_profile;
@@ -54,25 +54,5 @@ namespace Pivotal.Interop.Com
         int IRSysClnt.ServerVersion => MemSystem.Int(System.Info, "Server_Version");
         string IRSysClnt.SystemName => System.Name;
         bool IRSysClnt.IsMobile() => MemSystem.Bool(System.Info, "Is_Mobile");
-
-        // Served by later issues: e-mail, mail-merge data, workflows, server tasks and extensions, descriptors, record data, the metadata service.
-        IRSend IPrivate_SysClnt.CreateEmail() => throw new NotSupportedException();
-        Recordset IPrivate_SysClnt.private_BuildLERecordset3(byte[] mergeDef, int joinType, byte[] tableId, byte[] filterId, IRSearchCriteria4 iRSearchCriteria, object filter, byte[] rowId, object[] parameters, out IRLEFields irDescriptorColumns, out IRLEFields irKeyColumns) => throw new NotSupportedException();
-        object IPrivate_SysClnt.private_EvaluateWorkflowExpression(byte[] expression, BaseType resultType, object[] variables) => throw new NotSupportedException();
-        object IPrivate_SysClnt.private_ExecuteServerExtension2(byte[] payload, string fileName, string className, string methodName) => throw new NotSupportedException();
-        void IPrivate_SysClnt.private_ExecuteServerScript(string taskName, string methodName, ref object parameterObject, ref object exceptionObject) => throw new NotSupportedException();
-        object IPrivate_SysClnt.private_ExecuteServerTask2(byte[] payload, string taskName, string methodName) => throw new NotSupportedException();
-        object IPrivate_SysClnt.private_GetMetaCollection(string metatypeInfo, bool typeIsCollection) => throw new NotSupportedException();
-        IRItems IPrivate_SysClnt.private_LoadDescriptors(byte[] id, object irPriorId, string startPrefix, int maxCount, SortDirectionEnum irSortDirection, bool retrievalDirectionSucceeding, object searchId, object[] searchParameterValues) => throw new NotSupportedException();
-        object IPrivate_SysClnt.private_RetrieveDataAndTemplate2(ref object irCalcParams, ref object irFormDataParameters, string taskName, string methodName, ref IRForm irFormTemplate, ref bool hasSerializedException) => throw new NotSupportedException();
-    }
-
-    public class RBaseSystemClass : IRBaseSystem9
-    {
-        IRReportContext IRBaseSystem9.CreateReportContext2(string systemName, string userName, string password, string loginType, string timeZone, string reportId) => throw new NotSupportedException();
-    }
-
-    public class RBaseSystem : RBaseSystemClass
-    {
     }
 }

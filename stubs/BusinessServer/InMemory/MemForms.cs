@@ -68,7 +68,7 @@ namespace Pivotal.Interop.Com.InMemory
         public void LoadFormAttachment(object arg0, object byteArray, object filterColumnValue) => throw new NotSupportedException();
         public byte[] private_AddData(object irRecordsets, ref object irFormDataParameters, ref object irException) => throw new NotSupportedException();
         public void private_DeleteData(byte[] rowId, ref object irFormDataParameters, ref object irException) => throw new NotSupportedException();
-        public void private_Execute(string methodName, ref object parameterObject, ref object exceptionObject) => throw new NotSupportedException();
+        public void private_Execute(string methodName, ref object parameterObject, ref object exceptionObject) => RSysClntClass.ExecuteFormTask(P, this, methodName, ref parameterObject, ref exceptionObject);
         public object private_LoadData(byte[] rowId, ref object irFormDataParameters, ref object irException) => throw new NotSupportedException();
         public object private_NewData(ref object irFormDataParameters, ref object irException) => throw new NotSupportedException();
         public void private_NewSecondaryData(string secondaryName, ref object irFormDataParameters, Recordset recordset, ref object irException) => throw new NotSupportedException();

@@ -38,6 +38,9 @@ namespace Pivotal.Interop.Com.InMemory
     /// <summary>A report, also serving as its own description. Codes as the engine reads them (Source E/Q/S/A/I/R, …).</summary>
     internal sealed class MemReport : MemItem, IPrivate_Report, IPrivate_ReportDescription
     {
+        /// <summary>The report's context (definition, parameters, rows), for the server-side system's CreateReportContext2.</summary>
+        internal IRReportContext CreateContext() => throw new NotSupportedException();
+
         private global::Pivotal.Metadata.Database.ReportOrigin m_origin;
 
         internal MemReport(MemProfile profile, DataRow row) : base(profile, row, "Reports_Id", "Report_Name")

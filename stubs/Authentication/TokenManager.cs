@@ -1,5 +1,6 @@
 // Stands in for the sign-in service's token manager. Claims are read from the access token when it is
-// a JWT ("exp", "sub" or "name", "enterprise", "environment"); fresh tokens come only from FreshTokensRequested.
+// a JWT ("exp", "sub" or "name", "enterprise", "environment"); fresh tokens come from the sign-in service for the
+// refresh token, else from FreshTokensRequested.
 using System;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -54,7 +55,11 @@ namespace Pivotal.Authentication.Client
         public string Refresh()
         {
             var handler = FreshTokensRequested;
-            TokenResponse tokens = handler == null ? null : handler(AuthenticationClient, Enterprise, Environment, UserName);
+            TokenResponse tokens = AuthenticationClient?.Refresh(RefreshToken);
+            if (tokens == null && handler != null)
+            {
+                tokens = handler(AuthenticationClient, Enterprise, Environment, UserName);
+            }
             if (tokens == null)
             {
                 throw new InvalidOperationException("No fresh tokens were supplied.");
@@ -105,7 +110,7 @@ namespace Pivotal.Authentication.Client
             return string.Join(delimiter, Enterprise ?? string.Empty, Environment ?? string.Empty, UserName ?? string.Empty);
         }
 
-        private static string DecodePayload(string token)
+        internal static string DecodePayload(string token)
         {
             string[] parts = token == null ? new string[0] : token.Split('.');
             if (parts.Length != 3)
@@ -124,7 +129,7 @@ namespace Pivotal.Authentication.Client
             }
         }
 
-        private static string Claim(string payload, string name)
+        internal static string Claim(string payload, string name)
         {
             Match m = Regex.Match(payload, "\"" + name + "\"\\s*:\\s*(?:\"([^\"]*)\"|(\\d+))");
             return m.Success ? (m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value) : null;

@@ -41,11 +41,9 @@ namespace DordeLix.Pivotal.Engine.Common
                 throw new ArgumentNullException("timeZoneName");
             }
 
-            // OpenSubKey returns null when a key is absent; a missing Time Zones key would throw
-            // NullReferenceException on the next line rather than the documented
-            // ArgumentException.
+            // OpenSubKey returns null when a key is absent; a missing Time Zones key finds no zone.
             using (RegistryKey localMachineTimeZones = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Time Zones"))
-            using (RegistryKey timeZone = localMachineTimeZones.OpenSubKey(timeZoneName))
+            using (RegistryKey timeZone = localMachineTimeZones?.OpenSubKey(timeZoneName))
             {
                 if (timeZone != null)
                 {

@@ -248,6 +248,7 @@ namespace DordeLix.Pivotal.Engine.Tests
         {
             string expired = Jwt("jane", DateTimeOffset.UtcNow.AddMinutes(-1));
             Assert.Throws<InvalidOperationException>(() => new SystemClient(Server, "Sample", TokenCredential.Create(SignIn, expired, expired)));
+            Assert.Throws<UnauthorizedAccessException>(() => new SystemClient(Server, "Sample", TokenCredential.Create(SignIn, expired, null, false)));
             WithProxyServer(url => Assert.Throws<UnauthorizedAccessException>(() =>
                 new SystemProxy(url, "Sample", UserInfo.CreateUser("Client", TokenCredential.Create(SignIn, expired, null, false)))));
             Assert.Throws<ArgumentNullException>(() => TokenCredential.Create(SignIn, (TokenResponse)null));

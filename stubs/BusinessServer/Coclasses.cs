@@ -38,11 +38,12 @@ namespace Pivotal.Interop.Com
             SignIn(systemName, user, !string.Equals(MemSystem.Str(user, "Password") ?? string.Empty, password, StringComparison.Ordinal));
         }
 
-        // The credential is called back for its token and user name; a user without a token is refused.
+        // The credential is called back for its token and user name; a user without a valid token is refused.
         void IPrivate_SysClnt.private_Initialize3(string systemName, string url, string kind, IRTokenCredential credential)
         {
             string token = credential.private_GetValidAccessToken();
-            SignIn(systemName, MemProfile.FindUser(MemSystem.Open(systemName), credential.private_GetUsername()), string.IsNullOrEmpty(token));
+            bool refused = string.IsNullOrEmpty(token) || new global::Pivotal.Authentication.Client.TokenManager(null, token, null, false).ExpiresUtc <= DateTimeOffset.UtcNow;
+            SignIn(systemName, MemProfile.FindUser(MemSystem.Open(systemName), credential.private_GetUsername()), refused);
         }
 
         IRUserSecurity IPrivate_SysClnt.GetUserSecurity() => m_profile ?? throw new COMException("The client is not initialised.", unchecked((int)0x8000FFFF));

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using Pivotal.Interop.ADODBLib;
 using Pivotal.Interop.Com;
 using Pivotal.Interop.Com.InMemory;
 using Pivotal.Private.Core;
@@ -32,7 +33,7 @@ namespace Pivotal.ProxyServer
         {
             MemSystem sys = p.System;
             var w = new StreamWriterHelper();
-            w.Write(0);
+            w.Write(ConfigurationVersion(sys));
             foreach (string schema in new[] { "BM", "ED" })
             {
                 List<IRSystemFlag> flags = new MemSystemFlags(sys, schema).Items;
@@ -287,6 +288,97 @@ namespace Pivotal.ProxyServer
                 result.Columns.Add(c.MemName, MemSearchCriteria.ClrType(((MemDataType)FieldOf(c).DataDictionary).Type));
             foreach (DataRow row in rows)
                 result.Rows.Add(columns.Select(c => MemSearchCriteria.Cell(row, FieldOf(c))).ToArray());
+            return result;
+        }
+
+        /// <summary>The system's configuration version (System.Configuration_Version, 0 when none).</summary>
+        internal static int ConfigurationVersion(MemSystem sys) => MemSystem.Int(sys.Info, "Configuration_Version");
+
+        // SecurityGroupCollection: count, then id, name, display name, description.
+        internal static byte[] SecurityGroups(IEnumerable<MemGroup> groups)
+        {
+            var w = new StreamWriterHelper();
+            List<MemGroup> list = groups.ToList();
+            w.Write(list.Count);
+            foreach (MemGroup g in list)
+            {
+                Id(w, g.MemId);
+                w.WriteAsCRString(g.MemName);
+                w.WriteAsCRString(g.Str("Display_Name") ?? g.MemName);
+                w.WriteAsCRString(g.Str("Description"));
+            }
+            return Done(w);
+        }
+
+        // DescriptorDictionary: count, then id and label.
+        internal static byte[] Descriptors(IRItems items)
+        {
+            var w = new StreamWriterHelper();
+            w.Write(items.Count);
+            foreach (IRItem item in items)
+            {
+                Id(w, item.ItemId);
+                w.WriteAsCRString(item.ItemName);
+            }
+            return Done(w);
+        }
+
+        /// <summary>A recordset's rows as a table (its columns typed as the recordset's fields); deleted rows left out.</summary>
+        internal static DataTable ToTable(Recordset recordset, string name)
+        {
+            var table = new DataTable(name ?? "Data");
+            for (int i = 0; i < recordset.Fields.Count; i++)
+                table.Columns.Add(recordset.Fields[i].Name, AdoHelpers.AdoTypeToManagedType(recordset.Fields[i].Type));
+            if (recordset.RecordCount > 0)
+            {
+                recordset.MoveFirst();
+                var values = (object[,])recordset.GetRows(int.MaxValue, BookmarkEnum.adBookmarkCurrent, Type.Missing);
+                for (int r = 0; r < values.GetLength(1); r++)
+                    table.Rows.Add(Enumerable.Range(0, values.GetLength(0)).Select(f => values[f, r] ?? DBNull.Value).ToArray());
+            }
+            table.AcceptChanges();
+            return table;
+        }
+
+        /// <summary>A section's columns, typed as their fields, with no rows: what a new secondary row is added to.</summary>
+        internal static DataTable EmptySection(MemSegment s) => Records(s, Enumerable.Empty<DataRow>());
+
+        /// <summary>
+        /// The tables of a form's data set as they came over the wire, made recordsets for the form: the primary row is
+        /// an update (a new one when its id is temporary or none); a secondary row is new when its id is temporary,
+        /// deleted when the deleted-secondary stream names it (per secondary: a count, then the ids), else an update.
+        /// </summary>
+        internal static object[] ToRecordsets(MemForm f, object[] tables, byte[] deletedSecondaryIds)
+        {
+            var deleted = new HashSet<string>();
+            if (deletedSecondaryIds != null)
+                using (var reader = new StreamReaderHelper(deletedSecondaryIds))
+                    for (int i = 1; i < tables.Length; i++)
+                        for (int n = reader.ReadInt(); n > 0; n--)
+                            deleted.Add(BitConverter.ToString(reader.ReadBytes(8)));
+            var segments = new List<MemSegment> { (MemSegment)f.private_PrimarySection };
+            segments.AddRange(((MemSegments)f.private_SecondarySections).Items.Cast<MemSegment>());
+            var result = new object[tables.Length];
+            for (int i = 0; i < tables.Length; i++)
+            {
+                var sent = (DataTable)tables[i];
+                string pk = ((MemTable)segments[i].Table).PrimaryKeyField.FieldName;
+                DataTable table = sent.Clone();
+                foreach (DataRow row in sent.Rows)
+                {
+                    object id = sent.Columns.Contains(pk) ? row[pk] : DBNull.Value;
+                    bool isNew = id is DBNull || DordeLix.Pivotal.Engine.Id.IsIdTemporary(id);
+                    DataRow copy = table.Rows.Add(row.ItemArray);
+                    if (isNew)
+                        continue;
+                    copy.AcceptChanges();
+                    if (id is byte[] bytes && deleted.Contains(BitConverter.ToString(bytes)))
+                        copy.Delete();
+                    else
+                        copy.SetModified();
+                }
+                result[i] = new Recordset(table);
+            }
             return result;
         }
     }

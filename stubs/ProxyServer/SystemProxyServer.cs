@@ -1,11 +1,11 @@
-// Stands in for the business server's HTTP endpoint (/epower/rmtre.dll) that SystemProxy calls, over the in-memory system.
+// Stands in for the business server's HTTP endpoints that the engine calls (/epower/rmtre.dll, RNoteSE.dll, SearchService/api), over the in-memory system.
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using Pivotal.Authentication.Client;
 using Pivotal.Interop.Com.InMemory;
 using Pivotal.Private.Core;
 
@@ -14,12 +14,20 @@ namespace Pivotal.ProxyServer
     /// <summary>
     /// A loopback listener answering the "CR" method calls of HTTPProxy: POST /epower/rmtre.dll?{C}{P}.{Class}.{Method},
     /// body: class, method, the arguments as variants (the connection info last); answer: the arguments back, a bool
-    /// count, the return value and the error block. The caller signs in with a bearer token naming a user of the system.
+    /// count, the return value and the error block. Also WebPing (POST rmtre.dll?WebPing), the notification long poll
+    /// (GET /ePower/RNoteSE/RNoteSE.dll?{queueId}&amp;{seconds}) and the insight search (SearchService/api/{table}?text=).
     /// </summary>
     public sealed class SystemProxyServer : IDisposable
     {
         private const int E_NOTIMPL = unchecked((int)0x80004001), E_FAIL = unchecked((int)0x80004005);
         private readonly HttpListener m_listener = new HttpListener();
+        private readonly ProxySignIn m_signIn = new ProxySignIn();
+
+        /// <summary>Listens on the port of the AppSettings key or environment variable "ProxyServer.Port" (ProxyServer_Port).</summary>
+        public SystemProxyServer()
+            : this(int.Parse(ConfigurationManager.AppSettings["ProxyServer.Port"] ?? Environment.GetEnvironmentVariable("ProxyServer_Port") ?? "8081"))
+        {
+        }
 
         public SystemProxyServer(int port)
         {
@@ -53,7 +61,12 @@ namespace Pivotal.ProxyServer
                 {
                     try
                     {
-                        Answer(context);
+                        using (HttpListenerResponse response = context.Response)
+                        {
+                            // Each answer closes its connection: a kept one can be dropped between calls while the client still counts on it.
+                            response.KeepAlive = false;
+                            Answer(context.Request, response);
+                        }
                     }
                     catch (Exception)
                     {
@@ -63,102 +76,129 @@ namespace Pivotal.ProxyServer
             }
         }
 
-        private static void Answer(HttpListenerContext context)
+        private void Answer(HttpListenerRequest request, HttpListenerResponse response)
         {
-            using (HttpListenerResponse response = context.Response)
+            string path = request.Url.AbsolutePath;
+            string query = request.Url.Query.TrimStart('?');
+            var body = new MemoryStream();
+            request.InputStream.CopyTo(body);
+            body.Position = 0;
+
+            if (path.Equals("/epower/rmtre.dll", StringComparison.OrdinalIgnoreCase) && query.Equals("WebPing", StringComparison.OrdinalIgnoreCase))
+                Write(response, WebPing(body.ToArray()), "application/octet-stream");
+            else if (path.Equals("/epower/rmtre.dll", StringComparison.OrdinalIgnoreCase) && query.Length >= 2)
+                MethodCall(request, response, query[0] == '1', body);
+            else if (path.Equals("/epower/RNoteSE/RNoteSE.dll", StringComparison.OrdinalIgnoreCase))
+                Write(response, Encoding.UTF8.GetBytes(ProxyNotifications.Wait(query)), "text/xml");
+            else if (path.StartsWith("/SearchService/api/", StringComparison.OrdinalIgnoreCase))
             {
-                string query = context.Request.Url.Query.TrimStart('?');
-                if (!context.Request.Url.AbsolutePath.Equals("/epower/rmtre.dll", StringComparison.OrdinalIgnoreCase) || query.Length < 2)
-                {
-                    response.StatusCode = 404;
-                    return;
-                }
-                bool compressed = query[0] == '1';
-                var body = new MemoryStream();
-                context.Request.InputStream.CopyTo(body);
-                body.Position = 0;
-
-                string method;
-                object[] args;
-                using (var reader = new StreamReaderHelper(body, compressed))
-                {
-                    reader.ReadAsCRString(); // RDReadAccess or RDWriteAccess
-                    method = reader.ReadAsCRString();
-                    args = new object[reader.ReadInt()];
-                    for (int i = 0; i < args.Length; i++)
-                        args[i] = reader.ReadAsObject();
-                }
-
-                object result = null;
-                Exception error = null;
                 try
                 {
-                    MemProfile user = SignIn(context.Request);
-                    lock (user.System.SyncRoot)
-                        result = Call(user, method, args);
+                    MemProfile user = m_signIn.User(request, request.Headers["systemName"], request.Headers["userName"], response);
+                    if (user != null)
+                        lock (user.System.SyncRoot)
+                            Write(response, Encoding.UTF8.GetBytes(ProxyInsight.Search(user, path.Substring(19), request.QueryString["text"])), "application/json");
                 }
-                catch (Exception e)
+                catch (COMException e)
                 {
-                    error = e;
-                }
-                if (args.Length > 0)
-                    args[args.Length - 1] = null; // the connection info slot: no server statistics
-
-                using (var writer = new StreamWriterHelper())
-                {
-                    writer.Write(args.Length);
-                    foreach (object arg in args)
-                        writer.WriteAsVariant(arg, false);
-                    writer.Write(1);
-                    writer.WriteAsVariant(result, false);
-                    writer.Write(error != null);
-                    if (error != null)
-                    {
-                        writer.Write(error is COMException ? ((COMException)error).ErrorCode : error is NotSupportedException ? E_NOTIMPL : E_FAIL);
-                        writer.WriteAsCRString(error.Source);
-                        writer.WriteAsCRString(error.Message);
-                    }
-                    byte[] bytes = writer.ToArray(compressed);
-                    response.ContentType = "application/octet-stream";
-                    response.OutputStream.Write(bytes, 0, bytes.Length);
+                    // Refused, or no such table for this user.
+                    response.StatusCode = e.ErrorCode == MemSystem.E_ACCESSDENIED ? 401 : 404;
                 }
             }
+            else
+                response.StatusCode = 404;
         }
 
-        /// <summary>The system named by the CRM_SYSTEM_NAME header (Base64 of UTF-16), the user named by a valid bearer token.</summary>
-        private static MemProfile SignIn(HttpListenerRequest request)
+        private static void Write(HttpListenerResponse response, byte[] bytes, string contentType)
+        {
+            response.ContentType = contentType;
+            response.ContentLength64 = bytes.Length;
+            response.OutputStream.Write(bytes, 0, bytes.Length);
+        }
+
+        /// <summary>WebPing: each byte of the body back XORed with 0x96.</summary>
+        private static byte[] WebPing(byte[] bytes)
+        {
+            for (int i = 0; i < bytes.Length; i++)
+                bytes[i] ^= 0x96;
+            return bytes;
+        }
+
+        private void MethodCall(HttpListenerRequest request, HttpListenerResponse response, bool compressed, MemoryStream body)
         {
             string header = request.Headers["CRM_SYSTEM_NAME"];
-            MemSystem system = MemSystem.Open(string.IsNullOrWhiteSpace(header) ? header : Encoding.Unicode.GetString(Convert.FromBase64String(header)));
-            string authorization = request.Headers["Authorization"] ?? string.Empty;
-            string token = authorization.StartsWith("bearer ", StringComparison.OrdinalIgnoreCase) ? authorization.Substring(7).Trim() : null;
-            var claims = string.IsNullOrEmpty(token) ? null : new TokenManager(null, token, null, false);
-            System.Data.DataRow row = claims == null || claims.ExpiresUtc <= DateTimeOffset.UtcNow ? null : MemProfile.FindUser(system, claims.UserName);
-            if (row == null)
-                throw new COMException("Logon failed: no valid token for a user of this system.", MemSystem.E_ACCESSDENIED);
-            return new MemProfile(system, row);
+            string systemName = string.IsNullOrWhiteSpace(header) ? header : Encoding.Unicode.GetString(Convert.FromBase64String(header));
+            if (body.Length == 0)
+            {
+                // An NTLM negotiation step carries no call.
+                if (m_signIn.User(request, systemName, null, response) != null)
+                    response.StatusCode = 400;
+                return;
+            }
+            string method;
+            object[] args;
+            using (var reader = new StreamReaderHelper(body, compressed))
+            {
+                reader.ReadAsCRString(); // RDReadAccess or RDWriteAccess
+                method = reader.ReadAsCRString();
+                args = new object[reader.ReadInt()];
+                for (int i = 0; i < args.Length; i++)
+                    args[i] = reader.ReadAsObject();
+            }
+            ConnectionInfo connection = args.Length > 0 && args[args.Length - 1] is byte[] ci ? new ConnectionInfo(ci) : null;
+
+            object result = null;
+            Exception error = null;
+            try
+            {
+                MemProfile user = m_signIn.User(request, systemName, connection?.UserName, response);
+                if (user == null)
+                    return; // challenged or refused
+                lock (user.System.SyncRoot)
+                    result = ProxyCalls.Call(user, method, args);
+            }
+            catch (Exception e)
+            {
+                error = e;
+            }
+            if (args.Length > 0)
+                args[args.Length - 1] = null; // the connection info slot: no server statistics
+
+            using (var writer = new StreamWriterHelper())
+            {
+                writer.Write(args.Length);
+                foreach (object arg in args)
+                    writer.WriteAsVariant(arg, false);
+                writer.Write(1);
+                writer.WriteAsVariant(result, false);
+                writer.Write(error != null);
+                if (error != null)
+                {
+                    writer.Write(error is COMException ? ((COMException)error).ErrorCode : error is NotSupportedException ? E_NOTIMPL : E_FAIL);
+                    writer.WriteAsCRString(error.Source);
+                    writer.WriteAsCRString(error.Message);
+                }
+                Write(response, writer.ToArray(compressed), "application/octet-stream");
+            }
         }
 
-        // Arguments arrive in wire order, the connection info last (see SystemProxyHelper and ClientDataService).
-        private static object Call(MemProfile user, string method, object[] args)
+        /// <summary>The fields of the connection info that the stand-in uses (SystemProxyHelper.ConnectionInfoToStream).</summary>
+        private sealed class ConnectionInfo
         {
-            switch (method)
+            internal ConnectionInfo(byte[] bytes)
             {
-                case "GetServerVersion":
-                    return MemSystem.Int(user.System.Info, "Server_Version");
-                case "GetProxyStartupInfo":
-                    return ProxyStreams.StartupInfo(user);
-                case "GetUserProfile":
-                    return ProxyStreams.UserProfile(user);
-                case "GetTable":
-                    return ProxyStreams.Table((MemTable)((MemTables)user.Tables)[args[0]]);
-                case "GetForm":
-                    return ProxyStreams.Form((MemForm)((MemForms)user.Forms)[args[0]]);
-                case "LoadFormData2":
-                    // (*direct, *parameters, rowId, templateId, ci): the by-ref slots go back as they came.
-                    return ProxyStreams.FormData((MemForm)((MemForms)user.Forms)[args[3]], (byte[])args[2]);
+                using (var reader = new StreamReaderHelper(bytes))
+                {
+                    UserName = reader.ReadAsCRString();
+                    reader.ReadAsCRString(); // password: always empty
+                    SystemName = reader.ReadAsCRString();
+                    LoginType = reader.ReadAsCRString();
+                }
             }
-            throw new NotSupportedException("The stand-in server does not serve " + method + ".");
+
+            internal string UserName { get; }
+            internal string SystemName { get; }
+            internal string LoginType { get; }
         }
     }
 }

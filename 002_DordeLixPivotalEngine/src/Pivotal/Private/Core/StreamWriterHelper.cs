@@ -85,6 +85,13 @@ namespace Pivotal.Private.Core
                 foreach (object item in array)
                     WriteAsVariant(item, false);
             }
+            else if (value is DataSet)
+            {
+                // A data set (AddFormData2, SaveFormData2) travels as the array of its tables.
+                var tables = new DataTable[((DataSet)value).Tables.Count];
+                ((DataSet)value).Tables.CopyTo(tables, 0);
+                WriteAsVariant(tables, byRef);
+            }
             else if (value is DataTable)
             {
                 m_writer.Write((ushort)(VT_UNKNOWN | flag));

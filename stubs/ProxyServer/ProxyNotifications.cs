@@ -33,7 +33,7 @@ namespace Pivotal.ProxyServer
                 .ToDictionary(r => MemSystem.Str(r, key), r => string.Join("\u0001", r.ItemArray.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))), StringComparer.OrdinalIgnoreCase);
         }
 
-        /// <summary>Opens a queue on the table (its key column named Table_Id); the caller holds the system's lock.</summary>
+        /// <summary>Opens a queue on the table (key: its primary key column), for LoadSearchResults2 to hand out; the caller holds the system's lock.</summary>
         internal static string Watch(MemSystem sys, string table, string key)
         {
             string id = Guid.NewGuid().ToString("N");

@@ -87,7 +87,7 @@ namespace Pivotal.ProxyServer
             if (path.Equals("/epower/rmtre.dll", StringComparison.OrdinalIgnoreCase) && query.Equals("WebPing", StringComparison.OrdinalIgnoreCase))
                 Write(response, WebPing(body.ToArray()), "application/octet-stream");
             else if (path.Equals("/epower/rmtre.dll", StringComparison.OrdinalIgnoreCase) && query.Length >= 2)
-                MethodCall(request, response, query[0] == '1', body);
+                MethodCall(request, response, query[0] == '1', query[1] == '1', body);
             else if (path.Equals("/epower/RNoteSE/RNoteSE.dll", StringComparison.OrdinalIgnoreCase))
                 Write(response, Encoding.UTF8.GetBytes(ProxyNotifications.Wait(query)), "text/xml");
             else if (path.StartsWith("/SearchService/api/", StringComparison.OrdinalIgnoreCase))
@@ -124,8 +124,9 @@ namespace Pivotal.ProxyServer
             return bytes;
         }
 
-        private void MethodCall(HttpListenerRequest request, HttpListenerResponse response, bool compressed, MemoryStream body)
+        private void MethodCall(HttpListenerRequest request, HttpListenerResponse response, bool compressed, bool profiled, MemoryStream body)
         {
+            var served = System.Diagnostics.Stopwatch.StartNew();
             string header = request.Headers["CRM_SYSTEM_NAME"];
             string systemName = string.IsNullOrWhiteSpace(header) ? header : Encoding.Unicode.GetString(Convert.FromBase64String(header));
             if (body.Length == 0)
@@ -149,20 +150,23 @@ namespace Pivotal.ProxyServer
 
             object result = null;
             Exception error = null;
+            var called = System.Diagnostics.Stopwatch.StartNew();
             try
             {
                 MemProfile user = m_signIn.User(request, systemName, connection?.UserName, response);
                 if (user == null)
                     return; // challenged or refused
+                called.Restart();
                 lock (user.System.SyncRoot)
                     result = ProxyCalls.Call(user, method, args);
+                called.Stop();
             }
             catch (Exception e)
             {
                 error = e;
             }
             if (args.Length > 0)
-                args[args.Length - 1] = null; // the connection info slot: no server statistics
+                args[args.Length - 1] = profiled ? ServerCallStatisticsSlot.Write((int)body.Length, served.ElapsedMilliseconds, called.ElapsedMilliseconds) : null; // the connection info slot: the server's statistics when the caller profiles
 
             using (var writer = new StreamWriterHelper())
             {

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using DordeLix.Iaf.SmartClient.Cab;
 using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
 using DordeLix.Pivotal.Engine.Client.Services.InternalInterfaces;
+using DordeLix.Pivotal.Engine.UI;
 
 namespace DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjects
 {
@@ -27,7 +28,11 @@ namespace DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjects
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;
             var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
-            ok.Click += (s, e) => { if (!Apply()) DialogResult = DialogResult.None; };
+            ok.Click += (s, e) =>
+            {
+                try { if (!Apply()) DialogResult = DialogResult.None; }
+                catch (Exception ex) { DialogResult = DialogResult.None; MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            };
             Controls.Add(DescriptionBox);
             Controls.Add(NameBox);
             Controls.Add(ok);
@@ -38,6 +43,16 @@ namespace DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjects
         }
 
         protected static IActionObjectInternalService Service => CabContext.RootWorkItem?.Services.Get<IActionObjectInternalService>();
+
+        // A test's answer (ModalAnswers) stands in for the user: a name and description, or a DialogResult.
+        public new DialogResult ShowDialog()
+        {
+            if (!ModalAnswers.TryTake(Text, out object answer)) return base.ShowDialog();
+            if (!(answer is string[] entry)) return (DialogResult)answer;
+            NameBox.Text = entry[0];
+            if (entry.Length > 1) DescriptionBox.Text = entry[1];
+            return Apply() ? DialogResult.OK : DialogResult.Cancel;
+        }
 
         protected virtual bool Apply() => false;
     }

@@ -53,10 +53,26 @@ namespace DordeLix.Pivotal.Engine.UI
     public static class PivotalMessageBox
     {
         public static DialogResult Show(string text, MessageBoxButtons buttons, MessageBoxIcon icon)
-            => MessageBox.Show(text, Application.ProductName, buttons, icon);
+            => ModalAnswers.TryTake(text, out object answer) ? (DialogResult)answer : MessageBox.Show(text, Application.ProductName, buttons, icon);
 
         public static DialogResult Show(string text, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton)
-            => MessageBox.Show(text, Application.ProductName, buttons, icon, defaultButton);
+            => ModalAnswers.TryTake(text, out object answer) ? (DialogResult)answer : MessageBox.Show(text, Application.ProductName, buttons, icon, defaultButton);
+    }
+
+    // Answers a test gives in place of the user to the next modal dialogs, in order: a DialogResult for a message box
+    // or to cancel a dialog, a string[] { name, description } for a name dialog. The running shell never sets any.
+    public static class ModalAnswers
+    {
+        public static Queue<object> Pending { get; } = new Queue<object>();
+        // The text of each dialog answered from Pending.
+        public static List<string> Asked { get; } = new List<string>();
+
+        public static bool TryTake(string text, out object answer)
+        {
+            answer = Pending.Count > 0 ? Pending.Dequeue() : null;
+            if (answer != null) Asked.Add(text);
+            return answer != null;
+        }
     }
 }
 
@@ -218,7 +234,7 @@ namespace DordeLix.Pivotal.Engine.UI.DataTypes.Navigation
         public ButtonBarButtonCollection Buttons { get; } = new ButtonBarButtonCollection();
 
         public void AddSeparatorButton() => Buttons.Add(new ButtonBarButton { IsSeparator = true });
-        // The shell draws no button bar, so there is no one to notify of changes.
+        // The shell reads the buttons' states again when it is idle, so changes need no notification.
         public void SuspendNotifications() { }
         public void ResumeNotifications() { }
     }

@@ -1,7 +1,9 @@
-// Stands in for the smart-client shell's host services: data access, language dictionary, notifications, actions and the action-object search catalog.
+// Stands in for the smart-client shell's host services: data access, language dictionary, notifications, actions, the action-object search catalog, static lists, the action-object dialogs' work and sign-in settings.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Practices.CompositeUI;
@@ -16,7 +18,11 @@ using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
 using DordeLix.Pivotal.Engine.Client.Services.InternalInterfaces;
 using DordeLix.Pivotal.Engine.ServerProxy;
 using DordeLix.Pivotal.Engine.Types.Database;
+using DordeLix.Pivotal.Engine.Common;
 using DordeLix.Pivotal.Engine.Types.Localization;
+using DordeLix.Pivotal.Engine.Types.MailMerges;
+using DordeLix.Pivotal.Engine.Types.Reports;
+using DordeLix.Pivotal.Engine.Types.StaticLists;
 using DordeLix.Pivotal.Engine.Types.Searches;
 using DordeLix.Pivotal.Engine.Types.ServerTasks;
 
@@ -171,10 +177,140 @@ namespace DordeLix.Iaf.SmartClient.Services
         public IAction CreateAction(string name, ActionCommand command, ActionContent contentType, object target)
             => new PivotalAction(name, command, contentType, target);
 
+        // The host's own programs, for the actions no add-in takes.
+        public HostActionHandlers Handlers => _handlers ?? (_handlers = new HostActionHandlers(WorkItem));
+        private HostActionHandlers _handlers;
+
         public void ExecuteAction(IAction action)
         {
             foreach (PivotalApplicationAddin addin in PivotalApplicationAddin.Addins)
                 if (addin.WorkItem == WorkItem && addin.ExecuteAction(action)) return;
+            Handlers.Handle(action);
+        }
+    }
+
+    public class StaticListInternalService : IStaticListInternalService
+    {
+        private readonly IDataAccessService _dataAccess;
+        public StaticListInternalService(IDataAccessService dataAccess) { _dataAccess = dataAccess; }
+
+        public bool DeleteStaticList(Id staticListId)
+        {
+            _dataAccess.SystemClient.UserProfile.DeleteMetaItem<StaticList>(staticListId);
+            return true;
+        }
+    }
+
+    // The duplicate and properties dialogs' work: a user's copy of an item, or a new name and description, saved through the user profile.
+    public class ActionObjectInternalService : IActionObjectInternalService
+    {
+        private readonly IDataAccessService _dataAccess;
+        public ActionObjectInternalService(IDataAccessService dataAccess) { _dataAccess = dataAccess; }
+        private UserProfile Profile => _dataAccess.SystemClient.UserProfile;
+
+        public string GetName(MetaQueryTarget target, Id id, out string description)
+        {
+            description = null;
+            switch (target)
+            {
+                case MetaQueryTarget.Filters: return (id.IsSystemId ? (Search)Profile.GetMetaItem<SystemSearch>(id) : Profile.GetMetaItem<UserSearch>(id)).Name;
+                case MetaQueryTarget.Reports:
+                    Report report = id.IsSystemId ? (Report)Profile.GetMetaItem<SystemReport>(id) : Profile.GetMetaItem<UserReport>(id);
+                    description = report.Description;
+                    return report.Name;
+                case MetaQueryTarget.LetterExpress: return (id.IsSystemId ? (MailMerge)Profile.GetMetaItem<SystemMailMerge>(id) : Profile.GetMetaItem<UserMailMerge>(id)).Name;
+                case MetaQueryTarget.Actions:
+                    StaticList list = Profile.GetMetaItem<StaticList>(id);
+                    description = list.Comments;
+                    return list.Name;
+                default: throw new ArgumentOutOfRangeException(nameof(target), target, null);
+            }
+        }
+
+        public bool Duplicate(MetaQueryTarget target, Id id, string newName, string description)
+        {
+            switch (target)
+            {
+                case MetaQueryTarget.Filters:
+                    UserSearch search = Profile.NewMetaItem<UserSearch>(id.IsSystemId ? (Search)Profile.GetMetaItem<SystemSearch>(id) : Profile.GetMetaItem<UserSearch>(id));
+                    search.Name = newName;
+                    Profile.SaveMetaItem(search);
+                    return true;
+                case MetaQueryTarget.Reports:
+                    UserReport report = Profile.NewMetaItem<UserReport>(id.IsSystemId ? (Report)Profile.GetMetaItem<SystemReport>(id) : Profile.GetMetaItem<UserReport>(id));
+                    report.Name = newName;
+                    report.Description = description;
+                    Profile.SaveMetaItem(report);
+                    return true;
+                case MetaQueryTarget.LetterExpress:
+                    UserMailMerge merge = Profile.NewMetaItem<UserMailMerge>(id.IsSystemId ? (MailMerge)Profile.GetMetaItem<SystemMailMerge>(id) : Profile.GetMetaItem<UserMailMerge>(id));
+                    merge.Name = newName;
+                    Profile.SaveMetaItem(merge);
+                    return true;
+                case MetaQueryTarget.Actions:
+                    StaticList list = Profile.NewMetaItem<StaticList>(Profile.GetMetaItem<StaticList>(id));
+                    list.Name = newName;
+                    list.Comments = description;
+                    Profile.SaveMetaItem(list);
+                    return true;
+                default: return false;
+            }
+        }
+
+        public bool SaveProperties(MetaQueryTarget target, Id id, string name, string description)
+        {
+            switch (target)
+            {
+                case MetaQueryTarget.Filters:
+                    UserSearch search = Profile.GetMetaItem<UserSearch>(id);
+                    search.Name = name;
+                    Profile.SaveMetaItem(search);
+                    return true;
+                case MetaQueryTarget.Reports:
+                    UserReport report = Profile.GetMetaItem<UserReport>(id);
+                    report.Name = name;
+                    report.Description = description;
+                    Profile.SaveMetaItem(report);
+                    return true;
+                case MetaQueryTarget.LetterExpress:
+                    UserMailMerge merge = Profile.GetMetaItem<UserMailMerge>(id);
+                    merge.Name = name;
+                    Profile.SaveMetaItem(merge);
+                    return true;
+                case MetaQueryTarget.Actions:
+                    StaticList list = Profile.GetMetaItem<StaticList>(id);
+                    list.Name = name;
+                    list.Comments = description;
+                    Profile.SaveMetaItem(list);
+                    return true;
+                default: return false;
+            }
+        }
+    }
+
+    // The signed-in user's sign-in settings, kept in a file of the user's (one line: AutoLogin=True|False) and read back at the next start.
+    public class AuthenticationService : IAuthenticationServiceInternal
+    {
+        private readonly string _path;
+
+        public AuthenticationService(string userName, string path)
+        {
+            _path = path;
+            bool autoLogin = true;
+            if (File.Exists(path))
+                foreach (string line in File.ReadAllLines(path))
+                    if (line.StartsWith("AutoLogin=", StringComparison.Ordinal)) autoLogin = bool.Parse(line.Substring("AutoLogin=".Length));
+            ArchivedUser = new AuthenticationUserInfo { UserName = userName, AutoLogin = autoLogin };
+            LoggedInUser = new AuthenticationUserInfo { UserName = userName, AutoLogin = autoLogin };
+        }
+
+        public AuthenticationUserInfo LoggedInUser { get; }
+        public AuthenticationUserInfo ArchivedUser { get; }
+
+        public void UpdateUserInfo()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
+            File.WriteAllText(_path, "AutoLogin=" + ArchivedUser.AutoLogin + Environment.NewLine);
         }
     }
 
@@ -197,10 +333,24 @@ namespace DordeLix.Iaf.SmartClient.Services
 
         public void AddParametersToNamedFilterNode(ref FilterNode filterNode, IParamCollection parameters) => filterNode.Parameters = parameters;
 
+        // One shortcut file per selected item (its kind and id), dropped as files.
         public IDataObject CreateDropFileForSelections(IEnumerable<IDomainObject> selections, ActionContent contentType)
         {
-            var ids = selections.Select(s => s.GetAttribute(s.Metadata.PrimaryKeyFieldNames[0])?.Value).Select(v => v == null ? "" : Id.Create(v).ToString());
-            return new DataObject(DataFormats.Text, contentType + Environment.NewLine + string.Join(Environment.NewLine, ids));
+            string folder = Path.Combine(Path.GetTempPath(), "PivotalShortcuts");
+            Directory.CreateDirectory(folder);
+            var files = new StringCollection();
+            foreach (IDomainObject selection in selections)
+            {
+                object value = selection.GetAttribute(selection.Metadata.PrimaryKeyFieldNames[0])?.Value;
+                if (value == null) continue;
+                string id = Id.Create(value).ToString();
+                string path = Path.Combine(folder, contentType + "_" + id + ".si");
+                File.WriteAllText(path, contentType + Environment.NewLine + id);
+                files.Add(path);
+            }
+            var data = new DataObject();
+            data.SetFileDropList(files);
+            return data;
         }
 
         public bool IsSearchHasCustomSQL(Id searchId) => GetSearch(searchId)?.AdvancedDefinition != null;

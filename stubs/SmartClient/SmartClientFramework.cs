@@ -85,8 +85,15 @@ namespace DordeLix.Iaf.SmartClient.Cab
         protected virtual void OnControlMessageReceived(object sender, ControlMessage m) => HandleControlMessage(m);
         public virtual ISmartClientAddInOptionsPage OptionsPage => null;
 
-        // Shell entry point.
+        // Shell entry points: actions, button-bar and context commands, and the main menu's Refresh, Copy and Delete.
         public bool ExecuteAction(IAction action) => HandleAction(action);
+        public void SendCommand(CommandMessage msg) => HandleCommandMessage(msg);
+        public void SendRefresh(CommandMessage msg) => HandleRefreshCommand(msg);
+        public void SendCopy() => HandleCopyCommand();
+        public void SendDelete() => HandleDeleteCommand();
+
+        // The work item that serves a panel, whose ButtonBar the shell shows.
+        public PivotalWorkItem GetPanelWorkItem(string panelName) => panelName == null ? null : RootWorkItem?.Items.Get(panelName) as PivotalWorkItem;
 
         // Sends a control message to every running add-in of the same shell.
         public void FireMessage(ControlMessage msg)
@@ -136,8 +143,9 @@ namespace DordeLix.Iaf.SmartClient.Cab
             return ActivePanelName != null && _panelWindows.TryGetValue(ActivePanelName, out ActionTargetWindow w) && Array.IndexOf(windows, w) >= 0;
         }
 
-        // The shell shows no main menu.
-        public void EnableMainMenuItem(string name, bool enabled) { }
+        // The main-menu states the add-in sets (SC_Refresh, SC_Copy, SC_Delete, ...); the shell's menu follows them.
+        public IDictionary<string, bool> MainMenuStates { get; } = new Dictionary<string, bool>();
+        public void EnableMainMenuItem(string name, bool enabled) => MainMenuStates[name] = enabled;
     }
 
     public abstract class PivotalApplicationAddinGeneric<TRootWorkItem> : PivotalApplicationAddin where TRootWorkItem : PivotalRootWorkItem

@@ -5,35 +5,107 @@ using System.Activities.XamlIntegration;
 using System.Data;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using DordeLix.Iaf.SmartClient.Cab;
 using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
 using DordeLix.Pivotal.Engine.ServerProxy;
+using DordeLix.Pivotal.Engine.Types.Database;
+using DordeLix.Pivotal.Engine.Types.DataTemplates;
+using DordeLix.Pivotal.Engine.Types.Searches;
+using DordeLix.Pivotal.Engine.Types.ServerTasks;
+using DordeLix.Pivotal.Engine.UI;
 using DordeLix.Pivotal.Engine.UI.Infrastructure;
 
 namespace DordeLix.Pivotal.Engine.Client.Workflow.UserWorkflow
 {
-    // User workflows (table User_Workflows) read and written through the system client.
+    // User workflows (table User_Workflows) read and written through the system client's data service: rows are read by
+    // a search over the table, written through the table's data template (form User_Workflows). The definition is kept as
+    // XAML text; callers get and give it compressed.
     public class Workflow
     {
+        private const string TableName = "User_Workflows";
         private readonly SystemClient _systemClient;
 
         public Workflow(SystemClient systemClient) { _systemClient = systemClient; }
 
-        // Not written yet: these need the User_Workflows records read and written through a data template.
-        public DataTable GetWorkflowProperties(Id workflowId) => throw new NotSupportedException("Workflow records are not written yet.");
-        public byte[] LoadWorkflowDefinition(Id workflowId) => throw new NotSupportedException("Workflow records are not written yet.");
-        public bool ModifyWorkflow(Id workflowId, string title, string description, byte[] xaml) => throw new NotSupportedException("Workflow records are not written yet.");
-        public Id AddWorkflow(string title, string description, byte[] xaml) => throw new NotSupportedException("Workflow records are not written yet.");
-        public bool DeleteWorkflow(Id workflowId) => throw new NotSupportedException("Workflow records are not written yet.");
+        // One row: Rn_Descriptor (the title), Comments and Name.
+        public DataTable GetWorkflowProperties(Id workflowId)
+        {
+            var properties = new DataTable(TableName);
+            properties.Columns.Add("Rn_Descriptor");
+            properties.Columns.Add("Comments");
+            properties.Columns.Add("Name");
+            DataRow row = LoadRow(workflowId);
+            if (row != null) properties.Rows.Add(row["Rn_Descriptor"], row["Comments"], row["Workflow_Name"]);
+            return properties;
+        }
+
+        public byte[] LoadWorkflowDefinition(Id workflowId)
+        {
+            DataRow row = LoadRow(workflowId);
+            return row == null || row.IsNull("Definition") ? null : ClientUtils.ConvertStringToCompressedByteArray((string)row["Definition"]);
+        }
+
+        // A null definition leaves the stored one as it is.
+        public bool ModifyWorkflow(Id workflowId, string title, string description, byte[] xaml)
+        {
+            DataTemplate template = Template;
+            DataSet data = _systemClient.DataService.LoadData(template, workflowId, new ParameterList());
+            Fill(data.Tables[0].Rows[0], title, description, xaml);
+            _systemClient.DataService.SaveData(template, data, new ParameterList());
+            return true;
+        }
+
+        public Id AddWorkflow(string title, string description, byte[] xaml)
+        {
+            DataTemplate template = Template;
+            DataSet data = _systemClient.DataService.NewData(template, new ParameterList());
+            DataRow row = data.Tables[0].Rows.Count > 0 ? data.Tables[0].Rows[0] : data.Tables[0].Rows.Add();
+            Fill(row, title, description, xaml);
+            row["Workflow_Name"] = title;
+            return _systemClient.DataService.AddData(template, data, new ParameterList());
+        }
+
+        public bool DeleteWorkflow(Id workflowId)
+        {
+            _systemClient.DataService.DeleteData(Template, workflowId, new ParameterList());
+            return true;
+        }
+
+        private DataTemplate Template => _systemClient.UserProfile.GetMetaItem<DataTemplate>(TableName);
+
+        private static void Fill(DataRow row, string title, string description, byte[] xaml)
+        {
+            row["Rn_Descriptor"] = title;
+            row["Comments"] = description;
+            if (xaml != null) row["Definition"] = ClientUtils.ConvertCompressedByteArrayToString(xaml);
+        }
+
+        private DataRow LoadRow(Id workflowId)
+        {
+            UserSearch search = _systemClient.UserProfile.NewMetaItem<UserSearch, Table>(TableName);
+            return _systemClient.DataService.LoadData(search.CreateSearchCriteria()).Rows.Cast<DataRow>()
+                .FirstOrDefault(r => !r.IsNull(TableName + "_Id") && Id.Create(r[TableName + "_Id"]) == workflowId);
+        }
 
         internal static Workflow ForRootWorkItem() => new Workflow(CabContext.RootWorkItem.Services.Get<IDataAccessService>().SystemClient);
     }
 
     public static class WorkflowRuntime
     {
-        // Loads the activity from its XAML and runs it to completion.
+        // Runs the activity of the XAML to completion where System.Activities is there; Mono has none, which the user is told.
         public static void RunWorkflow(string xaml)
+        {
+            if (Type.GetType("System.Activities.WorkflowInvoker, System.Activities, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") == null)
+            {
+                PivotalMessageBox.Show("Running a workflow needs System.Activities, which this runtime does not have.", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            Invoke(xaml);
+        }
+
+        private static void Invoke(string xaml)
         {
             using (var reader = new StringReader(xaml))
             {
@@ -73,6 +145,16 @@ namespace DordeLix.Pivotal.Engine.Client.Workflow.UserWorkflow
         {
             get { return _nameBox.Text; }
             set { _nameBox.Text = value; _duplicate = true; }
+        }
+
+        // A test's answer (ModalAnswers) stands in for the user: a name and description, or a DialogResult.
+        public new DialogResult ShowDialog()
+        {
+            if (!ModalAnswers.TryTake(Text, out object answer)) return base.ShowDialog();
+            if (!(answer is string[] entry)) return (DialogResult)answer;
+            _nameBox.Text = entry[0];
+            if (entry.Length > 1) _descriptionBox.Text = entry[1];
+            return Apply() ? DialogResult.OK : DialogResult.Cancel;
         }
 
         public string ListName { get; private set; }
@@ -129,7 +211,16 @@ namespace DordeLix.Pivotal.Engine.Client.Workflow.UserWorkflow.Designer
             return window;
         }
 
-        private void Save()
+        // The XAML as shown and edited.
+        public string Xaml
+        {
+            get { return _xamlBox.Text; }
+            set { _xamlBox.Text = value; }
+        }
+
+        public Id WorkflowId => _workflowId;
+
+        public void Save()
         {
             Workflow workflow = Workflow.ForRootWorkItem();
             byte[] xaml = ClientUtils.ConvertStringToCompressedByteArray(_xamlBox.Text);

@@ -1,0 +1,187 @@
+// Stands in for the host programs that handle the actions the add-in dispatches (search results and designer, report viewer, letter wizard, static list view): each does its part through the engine and shows a plain view.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Practices.CompositeUI;
+using DordeLix.Pivotal.Engine;
+using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
+using DordeLix.Pivotal.Engine.ServerProxy;
+using DordeLix.Pivotal.Engine.Types.Database;
+using DordeLix.Pivotal.Engine.Types.MailMerges;
+using DordeLix.Pivotal.Engine.Types.Reports;
+using DordeLix.Pivotal.Engine.Types.Searches;
+using DordeLix.Pivotal.Engine.Types.StaticLists;
+
+namespace DordeLix.Iaf.SmartClient.Services
+{
+    // What a handled action shows: a text, and the rows it read when there are any.
+    public class HostView
+    {
+        public HostView(string key, string text, DataTable rows, ActionTargetWindow window)
+        {
+            Key = key; Text = text; Rows = rows; Window = window;
+        }
+        public string Key { get; }
+        public string Text { get; }
+        public DataTable Rows { get; }
+        public ActionTargetWindow Window { get; }
+
+        public Control CreateControl()
+        {
+            var panel = new Panel { Dock = DockStyle.Fill, Name = Key };
+            if (Rows != null)
+                panel.Controls.Add(new DataGridView { Dock = DockStyle.Fill, DataSource = Rows, ReadOnly = true, AllowUserToAddRows = false });
+            panel.Controls.Add(new Label { Dock = DockStyle.Top, Text = Text, AutoSize = false, Height = 40 });
+            return panel;
+        }
+    }
+
+    public class HostActionHandlers
+    {
+        private const string EditorPrefix = "PivotalCreateNewSearchInternalUseOnly_";
+        private readonly WorkItem _workItem;
+
+        public HostActionHandlers(WorkItem workItem) { _workItem = workItem; }
+
+        // The open views; the shell shows each as it opens and closes it when it goes.
+        public List<HostView> Views { get; } = new List<HostView>();
+        public event Action<HostView> ViewOpened;
+        public event Action<HostView> ViewClosed;
+        // Where exported reports are written.
+        public string ExportFolder { get; set; } = Path.Combine(Path.GetTempPath(), "PivotalExports");
+
+        private SystemClient Client => _workItem.Services.Get<IDataAccessService>().SystemClient;
+
+        public bool Handle(IAction action)
+        {
+            switch (action.Target)
+            {
+                case ISearchActionTarget search: Search(action, search); return true;
+                case IReportActionTarget report: Report(action, report); return true;
+                case ILetterExpressActionTarget letter: Letter(action, letter); return true;
+                case IStaticListActionTarget list: StaticList(action, list); return true;
+                default: return false;
+            }
+        }
+
+        private void Search(IAction action, ISearchActionTarget target)
+        {
+            string key = target.Search?.ToString();
+            switch (action.Command)
+            {
+                case ActionCommand.Run:
+                    Search search = GetSearch((Id)target.Search);
+                    DataTable rows = Client.DataService.LoadData(search.CreateSearchCriteria());
+                    Open(new HostView(key, "Search " + search.Name + ": " + rows.Rows.Count + " rows", rows, action.TargetWindow));
+                    break;
+                case ActionCommand.New:
+                    string from = target.Search is Id id ? " from " + GetSearch(id).Name : "";
+                    Open(new HostView(EditorPrefix + key, "New search" + from + " on table " + TableName(target.Table), null, action.TargetWindow));
+                    break;
+                case ActionCommand.Edit:
+                    UserSearch edited = Client.UserProfile.GetMetaItem<UserSearch>(Id.Create(key.Substring(EditorPrefix.Length)));
+                    Open(new HostView(key, "Edit search " + edited.Name + " on table " + TableName(target.Table), null, action.TargetWindow));
+                    break;
+                case ActionCommand.Close:
+                    foreach (HostView view in Views.Where(v => v.Key == key).ToList()) Close(view);
+                    break;
+            }
+        }
+
+        private void Report(IAction action, IReportActionTarget target)
+        {
+            string table = target.TableName ?? TableName(target.Table);
+            switch (action.Command)
+            {
+                case ActionCommand.Execute:
+                    Report report = GetReport(target.RecordId);
+                    byte[] output = RunReport(report);
+                    Open(new HostView(target.RecordId.ToString(), "Report " + report.Name + " on table " + table + ": " + output.Length + " bytes", null, action.TargetWindow));
+                    break;
+                case ActionCommand.Export:
+                    Report exported = GetReport(target.RecordId);
+                    Directory.CreateDirectory(ExportFolder);
+                    string path = Path.Combine(ExportFolder, exported.Name + ".rpt");
+                    File.WriteAllBytes(path, RunReport(exported));
+                    Open(new HostView(path, "Report " + exported.Name + " exported to " + path, null, action.TargetWindow));
+                    break;
+                case ActionCommand.Import:
+                    Open(new HostView("ImportReport" + table, "Import a report on table " + (table ?? "(any table)"), null, action.TargetWindow));
+                    break;
+                case ActionCommand.Delete:
+                    Client.UserProfile.DeleteMetaItem<UserReport>(target.RecordId);
+                    break;
+            }
+        }
+
+        private void Letter(IAction action, ILetterExpressActionTarget target)
+        {
+            switch (action.Command)
+            {
+                case ActionCommand.Edit:
+                    MailMerge merge = GetMailMerge(target.RecordId);
+                    DataTable data = Client.DataService.LoadData(merge, MailMergeFilterType.None, null, null);
+                    // The host's letter program reaches the merger the engine keeps for it.
+                    var merger = (MailMerger)typeof(MailMerge).GetMethod("GetMailMerger", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(merge, null);
+                    merger.Run(data);
+                    Open(new HostView(target.RecordId.ToString(), "Letter " + merge.Name + ": " + data.Rows.Count + " documents merged by the letter server ("
+                        + (merger.MailMergeOptions?.GetType().Name ?? "default output") + ")", null, action.TargetWindow));
+                    break;
+                case ActionCommand.EditOrCreate:
+                    MailMerge edited = GetMailMerge(target.RecordId);
+                    Open(new HostView("EditLetter" + target.RecordId, "Edit letter " + edited.Name + " on table " + edited.Table.Name, null, action.TargetWindow));
+                    break;
+                case ActionCommand.Create:
+                    Open(new HostView("NewLetter" + target.Table, "New letter on table " + (TableName(target.Table) ?? "(any table)"), null, action.TargetWindow));
+                    break;
+                case ActionCommand.Delete:
+                    Client.UserProfile.DeleteMetaItem<UserMailMerge>(target.RecordId);
+                    break;
+            }
+        }
+
+        // Shows the records of a static list.
+        private void StaticList(IAction action, IStaticListActionTarget target)
+        {
+            if (action.Command != ActionCommand.Find) return;
+            StaticList list = Client.UserProfile.GetMetaItem<StaticList>(target.StaticList);
+            Table table = list.Table;
+            DataTable rows = Client.DataService.LoadData(Client.UserProfile.NewMetaItem<UserSearch, Table>(table.Name).CreateSearchCriteria());
+            string pk = table.PrimaryKeyColumn.Name;
+            foreach (DataRow row in rows.Rows.Cast<DataRow>().ToList())
+                if (row.IsNull(pk) || !list.Items.Contains(Id.Create(row[pk]))) row.Delete();
+            rows.AcceptChanges();
+            Open(new HostView(target.StaticList.ToString(), "Static list " + list.Name + " on table " + table.Name + ": " + rows.Rows.Count + " records", rows, action.TargetWindow));
+        }
+
+        // The client has no public way to a ReportRunner (it runs beside the server's system object); until one is
+        // wired, running a report says so.
+        public Func<Report, byte[]> ReportRunner { get; set; } = report => throw new NotSupportedException("Running report " + report.Name + " needs the server's ReportRunner, which the client cannot reach yet.");
+
+        private byte[] RunReport(Report report) => ReportRunner(report);
+
+        private void Open(HostView view)
+        {
+            // The same window replaces the view of the same item.
+            if (view.Window != ActionTargetWindow.NewWindow)
+                foreach (HostView open in Views.Where(v => v.Key == view.Key).ToList()) Close(open);
+            Views.Add(view);
+            ViewOpened?.Invoke(view);
+        }
+
+        private void Close(HostView view)
+        {
+            Views.Remove(view);
+            ViewClosed?.Invoke(view);
+        }
+
+        private Search GetSearch(Id id) => id.IsSystemId ? (Search)Client.UserProfile.GetMetaItem<SystemSearch>(id) : Client.UserProfile.GetMetaItem<UserSearch>(id);
+        private Report GetReport(Id id) => id.IsSystemId ? (Report)Client.UserProfile.GetMetaItem<SystemReport>(id) : Client.UserProfile.GetMetaItem<UserReport>(id);
+        private MailMerge GetMailMerge(Id id) => id.IsSystemId ? (MailMerge)Client.UserProfile.GetMetaItem<SystemMailMerge>(id) : Client.UserProfile.GetMetaItem<UserMailMerge>(id);
+        private string TableName(Id tableId) => tableId == null ? null : Client.UserProfile.GetMetaItem<Table>(tableId).Name;
+    }
+}

@@ -1,19 +1,24 @@
 // The start: the host's part of the smart client, hosting the action-objects add-in (001) and the conversion service (003).
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Practices.CompositeUI;
 using DordeLix.Iaf.Ios.UI;
 using DordeLix.Iaf.SmartClient.Cab;
+using DordeLix.Iaf.SmartClient.Core;
 using DordeLix.Iaf.SmartClient.Framework.WorkItems;
+using DordeLix.Iaf.SmartClient.Message;
 using DordeLix.Iaf.SmartClient.Services;
 using DordeLix.Pivotal.Engine.Client.Services.Conversion;
 using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
 using DordeLix.Pivotal.Engine.Client.Services.InternalInterfaces;
 using DordeLix.Pivotal.Engine.ServerProxy;
 using DordeLix.Pivotal.Engine.UI.ActionObjects;
+using DordeLix.Pivotal.Engine.UI.DataTypes.Navigation;
 
 namespace DordeLix.Shell
 {
@@ -43,6 +48,9 @@ namespace DordeLix.Shell
         public PivotalWinFormPanel LastPanel { get; private set; }
         public event Action<PivotalWinFormPanel, ActionTargetWindow> PanelRequested;
 
+        // The user's sign-in settings file, read back at each start.
+        public static string SignInSettingsPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DordeLix", "SignIn.txt");
+
         public static ShellHost Start(SystemClient systemClient)
         {
             var host = new ShellHost { SystemClient = systemClient };
@@ -55,6 +63,9 @@ namespace DordeLix.Shell
             root.Services.Add<INotificationService>(host.NotificationService);
             root.Services.Add<IActionService>(host.ActionService);
             root.Services.Add<ISearchInternalService>(new SearchInternalService(dataAccess));
+            root.Services.Add<IStaticListInternalService>(new StaticListInternalService(dataAccess));
+            root.Services.Add<IActionObjectInternalService>(new ActionObjectInternalService(dataAccess));
+            root.Services.Add<IAuthenticationServiceInternal>(new AuthenticationService(Environment.UserName, SignInSettingsPath));
             ModuleLoader.Load(root, typeof(ActionObjectsModuleInit).Assembly);
             ModuleLoader.Load(root, typeof(ConversionService).Assembly);
             host.AddIn = PivotalApplicationAddin.Addins.Last(a => a.WorkItem == root);
@@ -74,6 +85,16 @@ namespace DordeLix.Shell
             ActionService.ExecuteAction(action);
             if (LastPanel != null) AddIn.ActivatePanel(LastPanel.Name);
             return LastPanel;
+        }
+
+        // The button bar of the active panel.
+        public ButtonBar ActiveButtonBar => AddIn.GetPanelWorkItem(AddIn.ActivePanelName)?.ButtonBar;
+
+        // The options dialog's Save: each page applies, then the add-ins are told to save.
+        public void SaveOptions()
+        {
+            AddIn.OptionsPage?.OnOK();
+            AddIn.FireMessage(new ControlMessage("SaveOptions"));
         }
     }
 
@@ -101,11 +122,136 @@ namespace DordeLix.Shell
                 buttons.Controls.Add(button);
             }
             Controls.Add(Content);
+            Controls.Add(ButtonBarStrip);
             Controls.Add(buttons);
+            Controls.Add(CreateMenu());
             host.PanelRequested += ShowPanel;
+            host.ActionService.Handlers.ViewOpened += ShowView;
+            host.ActionService.Handlers.ViewClosed += CloseView;
+            Content.SelectedIndexChanged += (s, e) => ActivateSelected();
+            Application.Idle += OnIdle;
+            FormClosed += (s, e) => Application.Idle -= OnIdle;
         }
 
         public TabControl Content { get; }
+        public ToolStrip ButtonBarStrip { get; } = new ToolStrip { Dock = DockStyle.Top };
+        public ToolStripMenuItem RefreshItem { get; } = new ToolStripMenuItem("Refresh") { Name = "SC_Refresh" };
+        public ToolStripMenuItem CopyItem { get; } = new ToolStripMenuItem("Copy") { Name = "SC_Copy" };
+        public ToolStripMenuItem DeleteItem { get; } = new ToolStripMenuItem("Delete") { Name = "SC_Delete" };
+        private ButtonBar _shownBar;
+
+        private MenuStrip CreateMenu()
+        {
+            RefreshItem.Click += (s, e) => Run(() => _host.AddIn.SendRefresh(new CommandMessage(_host.AddIn.Name, "SC_Refresh")));
+            CopyItem.Click += (s, e) => Run(_host.AddIn.SendCopy);
+            DeleteItem.Click += (s, e) => Run(_host.AddIn.SendDelete);
+            var edit = new ToolStripMenuItem("Edit");
+            edit.DropDownItems.AddRange(new ToolStripItem[] { RefreshItem, CopyItem, DeleteItem });
+            var options = new ToolStripMenuItem("Options...");
+            options.Click += (s, e) => ShowOptions();
+            var tools = new ToolStripMenuItem("Tools");
+            tools.DropDownItems.Add(options);
+            var menu = new MenuStrip { Dock = DockStyle.Top };
+            menu.Items.AddRange(new ToolStripItem[] { edit, tools });
+            return menu;
+        }
+
+        private void Run(Action command)
+        {
+            try { command(); }
+            catch (Exception e) { MessageBox.Show(this, e.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
+        }
+
+        private void ActivateSelected()
+        {
+            if (Content.SelectedIndex >= 0 && Content.SelectedIndex < Content.TabCount
+                && Content.TabPages[Content.SelectedIndex].Controls.OfType<PivotalWinFormPanel>().FirstOrDefault() is PivotalWinFormPanel panel)
+                _host.AddIn.ActivatePanel(panel.Name);
+        }
+
+        // Shows the active panel's button bar, and follows the enabled states the add-in sets.
+        public void UpdateCommands()
+        {
+            TabPage selected = Content.SelectedIndex >= 0 && Content.SelectedIndex < Content.TabCount ? Content.TabPages[Content.SelectedIndex] : null;
+            ButtonBar bar = selected?.Controls.OfType<PivotalWinFormPanel>().Any() == true ? _host.ActiveButtonBar : null;
+            if (bar != _shownBar)
+            {
+                _shownBar = bar;
+                ButtonBarStrip.Items.Clear();
+                foreach (ButtonBarButton button in bar?.Buttons ?? Enumerable.Empty<ButtonBarButton>())
+                    ButtonBarStrip.Items.Add(CreateButton(button));
+            }
+            foreach (ToolStripItem item in ButtonBarStrip.Items)
+            {
+                if (!(item.Tag is ButtonBarButton button)) continue;
+                item.Enabled = button.Enabled;
+                if (item is ToolStripSplitButton split)
+                    foreach (ToolStripItem choice in split.DropDownItems) choice.Enabled = ((ButtonBarButtonChoice)choice.Tag).Enabled;
+            }
+            IDictionary<string, bool> states = _host.AddIn.MainMenuStates;
+            foreach (ToolStripMenuItem item in new[] { RefreshItem, CopyItem, DeleteItem })
+                item.Enabled = bar != null && (!states.TryGetValue(item.Name, out bool enabled) || enabled);
+        }
+
+        private ToolStripItem CreateButton(ButtonBarButton button)
+        {
+            if (button.IsSeparator) return new ToolStripSeparator();
+            if (button.ButtonChoices.Count == 0)
+                return new ToolStripButton(button.DisplayName, null, (s, e) => Run(() => _host.AddIn.SendCommand(button.Action))) { Name = button.Name, Tag = button };
+            var split = new ToolStripSplitButton(button.DisplayName, null, (s, e) => Run(() => _host.AddIn.SendCommand(button.Action))) { Name = button.Name, Tag = button };
+            foreach (ButtonBarButtonChoice choice in button.ButtonChoices)
+                split.DropDownItems.Add(new ToolStripMenuItem(choice.DisplayName, null, (s, e) => Run(() => _host.AddIn.SendCommand(choice.Action))) { Name = choice.Name, Tag = choice });
+            return split;
+        }
+
+        private void OnIdle(object sender, EventArgs e) => UpdateCommands();
+
+        // The options dialog: the add-in's options page, its panels, and Save.
+        public Form CreateOptionsDialog()
+        {
+            ISmartClientAddInOptionsPage page = _host.AddIn.OptionsPage;
+            var dialog = new Form { Text = page.FriendlyName ?? page.Name, ClientSize = new Size(420, 240), StartPosition = FormStartPosition.CenterParent };
+            foreach (AddInOptionsPanel panel in page.OptionsPagePanels)
+            {
+                Control control = panel.OptionsPanel.Control;
+                control.Dock = DockStyle.Fill;
+                dialog.Controls.Add(control);
+            }
+            dialog.Controls.Add(new Label { Text = page.Description, Dock = DockStyle.Top });
+            var save = new Button { Text = "Save", Dock = DockStyle.Bottom, DialogResult = DialogResult.OK };
+            save.Click += (s, e) => _host.SaveOptions();
+            dialog.Controls.Add(save);
+            dialog.AcceptButton = save;
+            return dialog;
+        }
+
+        private void ShowOptions()
+        {
+            using (Form dialog = CreateOptionsDialog()) dialog.ShowDialog(this);
+        }
+
+        // A host program's view: a tab of the window, or a window of its own.
+        private void ShowView(HostView view)
+        {
+            Control control = view.CreateControl();
+            if (view.Window == ActionTargetWindow.NewWindow)
+            {
+                var form = new Form { Text = view.Text, Name = view.Key, ClientSize = new Size(700, 450) };
+                form.Controls.Add(control);
+                form.Show(this);
+                return;
+            }
+            var page = new TabPage(view.Text) { Name = view.Key };
+            page.Controls.Add(control);
+            Content.TabPages.Add(page);
+            Content.SelectedTab = page;
+        }
+
+        private void CloseView(HostView view)
+        {
+            foreach (TabPage page in Content.TabPages.Cast<TabPage>().Where(p => p.Name == view.Key).ToList()) { Content.TabPages.Remove(page); page.Dispose(); }
+            foreach (Form form in OwnedForms.Where(f => f.Name == view.Key)) form.Close();
+        }
 
         public PivotalWinFormPanel OpenList(MetaQueryTarget target)
         {

@@ -13,6 +13,7 @@ using Xunit;
 namespace DordeLix.Pivotal.Engine.Tests
 {
     // The shell's own start-up on the sample system, signed in as the process user (admin, user A1).
+    [Collection("Shell")]
     public class ShellTests
     {
         private static ShellHost Start() => ShellHost.Start(new SystemClient(new Uri("http://localhost:8080/"), "Sample"));

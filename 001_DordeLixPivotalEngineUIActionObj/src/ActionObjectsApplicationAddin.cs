@@ -206,17 +206,14 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
       if (msg.Properties.Contains("Context"))
       {
         panelName = msg.Properties["Context"] as string;
-        // The trailing space is kept even when no table id follows, so the name matches panel
-        // names built elsewhere.
-        panelName += " "; // need to match the behavior of the add-in on the other side.
 
         if (msg.Properties.Contains("ContextScopeTable"))
         {
           var value = msg.Properties["ContextScopeTable"] as string;
           if (value != null)
           {
-            // A value that is already a hex id is appended unchanged by neither branch; only a
-            // table name is resolved to its id.
+            // A table name is resolved to its id; a value that is already a hex id is appended as
+            // it is.
             if (!ClientUtils.IsIdHexString(value))
             {
               try
@@ -224,7 +221,6 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 var service = this.PivotalRootWorkItem.Services.Get<IDataAccessService>(true);
                 Table table = service.SystemClient.UserProfile.GetMetaItem<Table>(value);
                 value = table.Id.ToString();
-                panelName += value;
               }
               catch (Exception e)
               {
@@ -233,6 +229,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 return null;
               }
             }
+            panelName += value;
           }
         }
       }

@@ -58,7 +58,7 @@ namespace DordeLix.Pivotal.CommonControls
                 else if (c.Width > 0) _grid.Columns[i].Width = c.Width;
             }
             _grid.CellMouseDoubleClick += (s, e) => { if (e.RowIndex >= 0) CellMouseDoubleClick?.Invoke(this, new IafMessageEventArgs(e)); };
-            _grid.SelectionChanged += (s, e) => { if (!Disposing && !IsDisposed) SelectionChanged?.Invoke(this, new IafMessageEventArgs(e)); };
+            _grid.SelectionChanged += (s, e) => { if (!Disposing && !IsDisposed && !_removing) SelectionChanged?.Invoke(this, new IafMessageEventArgs(e)); };
             _grid.KeyDown += OnGridKeyDown;
             _grid.MouseDown += OnGridMouseDown;
             Controls.Add(_grid);
@@ -107,13 +107,19 @@ namespace DordeLix.Pivotal.CommonControls
             }
         }
 
+        // The selection moves once the row is gone from both the grid and the loaded items.
         public void RemoveSelection(IDomainObject item)
         {
             int i = _rows.IndexOf(item);
             if (i < 0) return;
             _rows.RemoveAt(i);
-            _grid.Rows.RemoveAt(i);
+            _removing = true;
+            try { _grid.Rows.RemoveAt(i); }
+            finally { _removing = false; }
+            SelectionChanged?.Invoke(this, new IafMessageEventArgs(EventArgs.Empty));
         }
+
+        private bool _removing;
 
         public void SetCustomSingleDataRowContextMenuCommands(IList<ContextMenuCommandMessage> commands, DataRowContextMenuCommandInvoker commandInvoker, ContextMenuDisplayingInvoker displayingInvoker)
         {

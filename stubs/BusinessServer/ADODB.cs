@@ -6,11 +6,15 @@ using System.Linq;
 
 namespace Pivotal.Interop.ADODBLib
 {
-    /// <summary>A disconnected recordset over the rows of a DataTable; a bookmark is a record's 1-based place among all records ever held.</summary>
-    public class Recordset
+    /// <summary>
+    /// A disconnected recordset over the rows of a DataTable; a bookmark is a record's 1-based place among all records ever held.
+    /// Its batch (added, changed and deleted rows, and the ids of deleted records) is what the server saves.
+    /// </summary>
+    public class Recordset : Pivotal.Interop.Com.IPrivate_Recordset
     {
         private readonly DataTable m_table;
         private readonly List<DataRow> m_rows;
+        private readonly List<object> m_deletedIds = new List<object>();
         private int m_current;
 
         public Recordset(DataTable table)
@@ -23,6 +27,8 @@ namespace Pivotal.Interop.ADODBLib
 
         private static bool Live(DataRow row) => row.RowState != DataRowState.Deleted && row.RowState != DataRowState.Detached;
         private List<int> LiveIndexes => Enumerable.Range(0, m_rows.Count).Where(i => Live(m_rows[i])).ToList();
+
+        internal DataTable Table => m_table;
 
         internal DataRow Current => m_current >= 0 && m_current < m_rows.Count && Live(m_rows[m_current]) ? m_rows[m_current] : throw new InvalidOperationException("No current record.");
 
@@ -101,8 +107,26 @@ namespace Pivotal.Interop.ADODBLib
         public void MoveNext() => m_current = LiveIndexes.Where(i => i > m_current).DefaultIfEmpty(m_rows.Count).First();
         public void MovePrevious() => m_current = LiveIndexes.Where(i => i < m_current).DefaultIfEmpty(-1).Last();
 
-        // Writing records back through the server belongs to the record-data issue.
-        public void UpdateBatch(AffectEnum affectRecords) => throw new NotSupportedException();
+        /// <summary>Commits the current record's values into the batch as its baseline: later assignments are its changes.</summary>
+        public void UpdateBatch(AffectEnum affectRecords) => Current.AcceptChanges();
+
+        public System.Collections.ICollection DeletedRecordIds => m_deletedIds;
+
+        public void AddDeletedRecordId(object id)
+        {
+            if (!m_deletedIds.Any(d => ((byte[])d).SequenceEqual((byte[])id)))
+                m_deletedIds.Add(id);
+        }
+
+        /// <summary>The batch is saved: its changes become the records' values and no deleted ids remain.</summary>
+        internal void ClearBatch()
+        {
+            m_table.AcceptChanges();
+            m_deletedIds.Clear();
+        }
+
+        // The stand-in computes no formulas while fields change: nothing changes besides what the caller set.
+        public void private_GetFieldChanged(out object[] fieldChanged) => fieldChanged = null;
     }
 
     public class Fields

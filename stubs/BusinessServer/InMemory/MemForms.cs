@@ -131,7 +131,7 @@ namespace Pivotal.Interop.Com.InMemory
         public byte[] private_WorkflowGroupId => Bin("Workflow_Group_Id");
         public object private_DocumentationComments => Str("Documentation");
         public object private_WorkflowCompatibleMethods => (Str("Workflow_Methods") ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-        public object private_System => Sys.Name;
+        public object private_System => (object)P.Server ?? Sys.Name;
         public bool private_ImplementsDataTemplateMethod(string methodName) => (Str("Methods") ?? string.Empty).Split('|').Contains(methodName);
 
         /// <summary>An instance of the task's .NET type, found in the loaded assemblies.</summary>

@@ -12,6 +12,8 @@ namespace Pivotal.Interop.Com.InMemory
     {
         internal readonly MemSystem System;
         internal readonly List<byte[]> GroupIds;
+        // The server-side system when this profile is a server task's (MemServer); its scripts run on it.
+        internal IPrivate_System Server;
 
         internal MemProfile(MemSystem system, DataRow user)
             : base(null, user, "Users_Id", "Login_Name")

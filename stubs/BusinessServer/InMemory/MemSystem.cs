@@ -23,6 +23,9 @@ namespace Pivotal.Interop.Com.InMemory
         internal readonly DataSet Data;
         internal readonly object SyncRoot = new object();
 
+        /// <summary>The tickles of the server side (NotificationService), oldest first, for the notification long-poll to dequeue.</summary>
+        internal readonly System.Collections.Concurrent.ConcurrentQueue<MemTickle> Notifications = new System.Collections.Concurrent.ConcurrentQueue<MemTickle>();
+
         private MemSystem(string name, DataSet data)
         {
             Name = name;
@@ -166,6 +169,28 @@ namespace Pivotal.Interop.Com.InMemory
         {
             return new COMException("Item not found: " + (index is byte[] ? Id.Create((byte[])index).ToString() : Convert.ToString(index)), E_INVALIDARG);
         }
+    }
+
+    internal enum MemTickleKind
+    {
+        Row,
+        Table,
+        PartialTable
+    }
+
+    /// <summary>One tickle: the table's id, the row's id (null when the whole table is tickled) and its kind.</summary>
+    internal sealed class MemTickle
+    {
+        internal MemTickle(byte[] tableId, byte[] rowId, MemTickleKind kind)
+        {
+            TableId = tableId;
+            RowId = rowId;
+            Kind = kind;
+        }
+
+        internal byte[] TableId { get; }
+        internal byte[] RowId { get; }
+        internal MemTickleKind Kind { get; }
     }
 
     internal static class Bytes

@@ -132,7 +132,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                 {
                     // Released in finally so the COM dataset is freed even when BuildNewRecordset
                     // throws; the recordset it produced lives on inside the CoreDataTable.
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(dataset);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(dataset)) System.Runtime.InteropServices.Marshal.ReleaseComObject(dataset);
                 }
 
                 // Return the data retrieved.
@@ -646,7 +646,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                 {
                     // The dataset is released whether or not the build succeeded; the recordset is
                     // now owned by dataTable.
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(dataset);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(dataset)) System.Runtime.InteropServices.Marshal.ReleaseComObject(dataset);
                 }
 
                 // Return the data retrieved.
@@ -828,7 +828,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                     {
                         // The dataset is released even when the save throws, and the table keeps
                         // any pending changes in that case.
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(dataset);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(dataset)) System.Runtime.InteropServices.Marshal.ReleaseComObject(dataset);
                     }
                 }
                 catch (System.Runtime.InteropServices.COMException ex)
@@ -932,7 +932,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                     finally
                     {
                         // The scratch table is disposed by the using block after this release.
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(dataset);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(dataset)) System.Runtime.InteropServices.Marshal.ReleaseComObject(dataset);
                     }
                 }
             }
@@ -1111,7 +1111,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                 }
                 finally
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(dataset);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(dataset)) System.Runtime.InteropServices.Marshal.ReleaseComObject(dataset);
                 }
             }
             catch (System.Runtime.InteropServices.COMException ex)

@@ -22,11 +22,25 @@ namespace Pivotal.Private.Server
             m_system = (IPrivate_System)system;
 
             // Begin a transaction context if one does not exist already.
-            if (ContextUtil.IsInTransaction == false)
+            if (IsInComPlusTransaction() == false)
             {
                 // A timeout of 0 is passed when no explicit timeout is given.
                 m_system.private_Enter(0);
                 m_activeContext = true;
+            }
+        }
+
+        // Outside COM+ (a server run in-process) there is no transaction to join: Mono does not
+        // implement ContextUtil, and .NET throws CONTEXT_E_NOCONTEXT as a COMException.
+        private static bool IsInComPlusTransaction()
+        {
+            try
+            {
+                return ContextUtil.IsInTransaction;
+            }
+            catch (Exception e) when (e is NotImplementedException || e is System.Runtime.InteropServices.COMException)
+            {
+                return false;
             }
         }
 

@@ -26,7 +26,7 @@ namespace Pivotal.Interop.Com.InMemory
     internal sealed class MemServer : IPrivate_System
     {
         // The licence server's refusal: an error of the business server's own range (the engine reports it as an EngineException).
-        internal const int E_LICENSEREFUSED = unchecked((int)0x8004B420);
+        internal const int E_LICENSEREFUSED = unchecked((int)0x8004C020);
 
         private readonly MemStatistics m_statistics = new MemStatistics();
         // One entry per open transaction scope: whether it completed. Touched only while the scope holds the system's lock.
@@ -171,7 +171,7 @@ namespace Pivotal.Interop.Com.InMemory
             }
         }
 
-        /// <summary>Runs a formula stream with the project's formula code; workflow variables become constants of their values.</summary>
+        /// <summary>Runs a formula stream with the project's formula code; workflow variables and the row's fields become constants of their values.</summary>
         internal object Evaluate(byte[] stream, int offset, DataRow row, IDictionary<string, object> variables)
         {
             var context = new FormulaContext(UserProfile, null) { CurrentDataRow = row };
@@ -186,6 +186,11 @@ namespace Pivotal.Interop.Com.InMemory
                         if (variables == null || !variables.TryGetValue(variable.VariableName, out value))
                             throw new COMException("Unknown workflow variable '" + variable.VariableName + "'.", MemSystem.E_INVALIDARG);
                         node = Constant(value);
+                    }
+                    else if (node is ColumnRefNode column && row != null)
+                    {
+                        // The engine resolves column references by table only on the proxy path: the row's cell is the value.
+                        node = Constant(row[MemSystem.Str(Sys.RowById("Table_Fields", column.ColumnId.ToByteArray()), "Field_Name")]);
                     }
                     node.DataEvaluate(context);
                 }
@@ -228,7 +233,7 @@ namespace Pivotal.Interop.Com.InMemory
     {
         internal const string FloatEditDate = "Rn_Float_Edit_Date";
         // Another user saved the record after it was read (its Rn_Edit_Date moved on).
-        internal const int E_RECORDCHANGED = unchecked((int)0x8004B421);
+        internal const int E_RECORDCHANGED = unchecked((int)0x8004C021);
 
         private readonly MemServer m_server;
         private readonly List<byte[]> m_fields = new List<byte[]>();
@@ -294,7 +299,15 @@ namespace Pivotal.Interop.Com.InMemory
             return row == null || !Bytes.Equal(MemSystem.Bin(row, "Table_Id"), table.TableId) ? throw MemSystem.NotFound(id) : new MemField(P, row);
         }
 
-        /// <summary>The recordset's columns: the appended fields, a descriptor per descriptor column, and the edit-date stamp when asked.</summary>
+        /// <summary>The appended fields, after the table's primary key when it is not among them: a saved record needs its id.</summary>
+        private List<MemField> RecordFields(MemTable table)
+        {
+            List<MemField> fields = m_fields.Select(f => Field(table, f)).ToList();
+            var pk = (MemField)table.PrimaryKeyField;
+            return fields.Any(f => Bytes.Equal(f.FieldId, pk.FieldId)) ? fields : new[] { pk }.Concat(fields).ToList();
+        }
+
+        /// <summary>The recordset's columns: the fields, a descriptor per descriptor column, and the edit-date stamp when asked.</summary>
         private DataTable Schema(MemTable table, List<MemField> fields, List<MemField> descriptors)
         {
             var schema = new DataTable(table.TableName) { Locale = CultureInfo.InvariantCulture };
@@ -315,7 +328,7 @@ namespace Pivotal.Interop.Com.InMemory
         public Recordset BuildNewRecordset()
         {
             MemTable table = Table;
-            return new Recordset(Schema(table, m_fields.Select(f => Field(table, f)).ToList(), new List<MemField>()));
+            return new Recordset(Schema(table, RecordFields(table), new List<MemField>()));
         }
 
         public Recordset private_BuildRecordset(object parameter, bool disableLockHintReadCommittedLock) => BuildRecordset(parameter);
@@ -324,7 +337,7 @@ namespace Pivotal.Interop.Com.InMemory
         {
             MemTable table = Table;
             Demand(table, EnumTablePermissions.igtPerm_Query);
-            List<MemField> fields = m_fields.Select(f => Field(table, f)).ToList();
+            List<MemField> fields = RecordFields(table);
             List<MemField> descriptors = (m_descriptorColumns ?? new object[0]).Select(c => Field(table, c)).ToList();
             List<DataRow> rows = Sort(table, Matching(table, Bytes.Of(parameter))).ToList();
             CountOfMatchingRecords = rows.Count;

@@ -2,8 +2,18 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization.Formatters.Binary;
+using DordeLix.Pivotal.Engine;
+using DordeLix.Pivotal.Engine.DataServices;
+using DordeLix.Pivotal.Engine.Types.Database;
+using DordeLix.Pivotal.Engine.Types.DataTemplates;
+using DordeLix.Pivotal.Engine.Types.ServerTasks;
 using Pivotal.Interop.ADODBLib;
+using Pivotal.Private.Common;
 
 namespace Pivotal.Interop.Com.InMemory
 {
@@ -52,27 +62,307 @@ namespace Pivotal.Interop.Com.InMemory
         public IRSegments private_SecondarySections => new MemSegments(Segments.Where(s => s.IsSecondary));
         public IRServerScript ServerScript => Bin("Server_Task_Id") == null ? null : ((MemServerScripts)P.private_ServerTasks)[Bin("Server_Task_Id")];
 
-        // Record data through the form is a later issue's work.
-        public object AddFormData(object recordsets, ref object variantParameters) => throw new NotSupportedException();
-        public void DeleteFormData(byte[] rowId, ref object variantParameters) => throw new NotSupportedException();
-        public object DoAddFormData(object recordsets, ref object variantParameters) => throw new NotSupportedException();
-        public void DoDeleteFormData(byte[] rowId, ref object variantParameters) => throw new NotSupportedException();
-        public object DoLoadFormData(byte[] rowId, ref object variantParameters) => throw new NotSupportedException();
-        public object DoNewFormData(ref object variantParameters) => throw new NotSupportedException();
-        public void DoNewSecondaryData(string secondaryName, ref object variantParameters, Recordset recordset) => throw new NotSupportedException();
-        public void DoSaveFormData(object recordsets, ref object variantParameters) => throw new NotSupportedException();
-        public object LoadFormData(byte[] rowId, ref object variantParameters) => throw new NotSupportedException();
-        public object NewFormData(ref object variantParameters) => throw new NotSupportedException();
-        public void NewSecondaryData(string secondaryName, ref object variantParameters, Recordset recordset) => throw new NotSupportedException();
-        public void SaveFormData(object recordsets, ref object variantParameters) => throw new NotSupportedException();
-        public void LoadFormAttachment(object arg0, object byteArray, object filterColumnValue) => throw new NotSupportedException();
-        public byte[] private_AddData(object irRecordsets, ref object irFormDataParameters, ref object irException) => throw new NotSupportedException();
-        public void private_DeleteData(byte[] rowId, ref object irFormDataParameters, ref object irException) => throw new NotSupportedException();
+        // Record data: one Recordset per segment (primary first) over the rows of the segment's table.
+        public object AddFormData(object recordsets, ref object variantParameters) => DoAddFormData(recordsets, ref variantParameters);
+        public void DeleteFormData(byte[] rowId, ref object variantParameters) => DoDeleteFormData(rowId, ref variantParameters);
+        public object LoadFormData(byte[] rowId, ref object variantParameters) => DoLoadFormData(rowId, ref variantParameters);
+        public object NewFormData(ref object variantParameters) => DoNewFormData(ref variantParameters);
+        public void NewSecondaryData(string secondaryName, ref object variantParameters, Recordset recordset) => DoNewSecondaryData(secondaryName, ref variantParameters, recordset);
+        public void SaveFormData(object recordsets, ref object variantParameters) => DoSaveFormData(recordsets, ref variantParameters);
+        public object DoAddFormData(object recordsets, ref object variantParameters) => MemRecords.Store(this, recordsets, true);
+        public void DoDeleteFormData(byte[] rowId, ref object variantParameters) => MemRecords.Delete(this, rowId);
+        public object DoLoadFormData(byte[] rowId, ref object variantParameters) => MemRecords.Load(this, rowId);
+        public object DoNewFormData(ref object variantParameters) => MemRecords.New(this);
+        public void DoNewSecondaryData(string secondaryName, ref object variantParameters, Recordset recordset) => MemRecords.NewSecondary(this, secondaryName, recordset);
+        public void DoSaveFormData(object recordsets, ref object variantParameters) => MemRecords.Store(this, recordsets, false);
+        public void LoadFormAttachment(object recordsets, object columnId, object secondaryRowId) => MemRecords.LoadAttachment(this, recordsets, Bytes.Of(columnId), Bytes.Of(secondaryRowId));
         public void private_Execute(string methodName, ref object parameterObject, ref object exceptionObject) => RSysClntClass.ExecuteFormTask(P, this, methodName, ref parameterObject, ref exceptionObject);
-        public object private_LoadData(byte[] rowId, ref object irFormDataParameters, ref object irException) => throw new NotSupportedException();
-        public object private_NewData(ref object irFormDataParameters, ref object irException) => throw new NotSupportedException();
-        public void private_NewSecondaryData(string secondaryName, ref object irFormDataParameters, Recordset recordset, ref object irException) => throw new NotSupportedException();
-        public void private_SaveData(object irRecordsets, ref object irFormDataParameters, ref object irException) => throw new NotSupportedException();
+
+        // The client's calls: the form's server task (DataTemplateServerTask) when it names one, else the form's own work;
+        // an error of the task comes back serialized in the exception argument.
+        public byte[] private_AddData(object irRecordsets, ref object irFormDataParameters, ref object irException)
+            => Run(ref irFormDataParameters, ref irException, (t, d, p) => t.AddData(d, Data(d, irRecordsets), p).ToByteArray(), (ref object p) => (byte[])DoAddFormData(irRecordsets, ref p));
+
+        public void private_DeleteData(byte[] rowId, ref object irFormDataParameters, ref object irException)
+            => Run(ref irFormDataParameters, ref irException, (t, d, p) => { t.DeleteData(d, Id.Create(rowId), p); return true; }, (ref object p) => { DoDeleteFormData(rowId, ref p); return true; });
+
+        public object private_LoadData(byte[] rowId, ref object irFormDataParameters, ref object irException)
+            => Run(ref irFormDataParameters, ref irException, (t, d, p) => Recordsets(t.LoadData(d, Id.Create(rowId), p)), (ref object p) => DoLoadFormData(rowId, ref p));
+
+        public object private_NewData(ref object irFormDataParameters, ref object irException)
+            => Run(ref irFormDataParameters, ref irException, (t, d, p) => Recordsets(t.NewData(d, p)), (ref object p) => DoNewFormData(ref p));
+
+        public void private_NewSecondaryData(string secondaryName, ref object irFormDataParameters, Recordset recordset, ref object irException)
+            => Run(ref irFormDataParameters, ref irException,
+                (t, d, p) => { t.NewSecondaryData(d, secondaryName, new CoreDataTable(recordset, secondaryName, ((MemTable)MemRecords.Section(this, secondaryName).Table).PrimaryKeyField.FieldName), p); return true; },
+                (ref object p) => { DoNewSecondaryData(secondaryName, ref p, recordset); return true; });
+
+        public void private_SaveData(object irRecordsets, ref object irFormDataParameters, ref object irException)
+            => Run(ref irFormDataParameters, ref irException, (t, d, p) => { t.SaveData(d, Data(d, irRecordsets), p); return true; }, (ref object p) => { DoSaveFormData(irRecordsets, ref p); return true; });
+
+        private delegate T Direct<T>(ref object parameters);
+
+        private T Run<T>(ref object parameters, ref object exception, Func<DataTemplateServerTask, DataTemplate, ParameterList, T> task, Direct<T> direct)
+        {
+            DataTemplateServerTask serverTask = RSysClntClass.FormTask(P, this);
+            if (serverTask == null)
+                return direct(ref parameters);
+            using (serverTask)
+            {
+                try
+                {
+                    var list = new ParameterList(parameters);
+                    T result = task(serverTask, DataTemplate.Create(this), list);
+                    parameters = list.ParameterListObject;
+                    return result;
+                }
+                catch (Exception e) when (!(e is COMException))
+                {
+                    using (var buffer = new MemoryStream())
+                    {
+                        new BinaryFormatter().Serialize(buffer, e);
+                        exception = buffer.ToArray();
+                    }
+                    return default(T);
+                }
+            }
+        }
+
+        private static DataSet Data(DataTemplate template, object recordsets) => DataService.FormRecordsetsToDataSet(template, recordsets);
+
+        /// <summary>A task's data set as recordsets: its own when it wraps them, else one over each table.</summary>
+        private static object Recordsets(DataSet data)
+        {
+            return data is CoreDataSet core ? core.ToRecordsets() : data.Tables.Cast<DataTable>().Select(t => (object)new Recordset(t)).ToArray();
+        }
+    }
+
+    /// <summary>
+    /// Record data of a form: one Recordset per segment (primary, then secondaries) over the rows of its table, a
+    /// secondary's rows being those whose link field holds the primary's id; saving writes the recordsets' added,
+    /// changed and deleted rows back into the system's tables. Attachments (binary columns) load on demand.
+    /// </summary>
+    internal static class MemRecords
+    {
+        // The table under each recordset made here (a recordset shows only its live rows; saving needs the deleted ones too).
+        private static readonly ConditionalWeakTable<Recordset, DataTable> s_tables = new ConditionalWeakTable<Recordset, DataTable>();
+
+        internal static List<MemSegment> Sections(MemForm form)
+        {
+            return new[] { (MemSegment)form.private_PrimarySection }.Concat(((MemSegments)form.private_SecondarySections).Items.Cast<MemSegment>()).ToList();
+        }
+
+        internal static MemSegment Section(MemForm form, string name) => ((MemSegments)form.private_SecondarySections).Find(name) as MemSegment ?? throw MemSystem.NotFound(name);
+
+        /// <summary>The section's columns: its form fields of the table, plus the table's key and the link field when the form lacks them.</summary>
+        private static List<KeyValuePair<string, MemField>> Columns(MemSegment s)
+        {
+            var columns = ((MemFormFields)s.private_DataSectionColumns).Items.Cast<MemFormField>().Where(c => c.Field2 != null)
+                .Select(c => new KeyValuePair<string, MemField>(c.MemName, (MemField)c.Field2)).ToList();
+            foreach (MemField key in new[] { (MemField)s.Table.PrimaryKeyField, s.IsSecondary ? (MemField)s.LinkField : null })
+                if (key != null && !columns.Any(c => Bytes.Equal(c.Value.FieldId, key.FieldId)))
+                    columns.Add(new KeyValuePair<string, MemField>(key.FieldName, key));
+            return columns;
+        }
+
+        private static bool IsAttachment(MemField field) => ((MemDataType)field.DataDictionary).Type == BaseType.Binary || ((MemDataType)field.DataDictionary).Type == BaseType.Graphic;
+
+        private static Recordset Records(MemSegment s, IEnumerable<DataRow> rows, bool addNew)
+        {
+            List<KeyValuePair<string, MemField>> columns = Columns(s);
+            var table = new DataTable(s.SegmentName) { Locale = System.Globalization.CultureInfo.InvariantCulture };
+            foreach (KeyValuePair<string, MemField> c in columns)
+            {
+                var type = (MemDataType)c.Value.DataDictionary;
+                DataColumn column = table.Columns.Add(c.Key, MemSearchCriteria.ClrType(type.Type));
+                if (column.DataType == typeof(string) && type.Length > 0)
+                    column.MaxLength = type.Length;
+            }
+            foreach (DataRow row in rows)
+                table.Rows.Add(columns.Select(c => IsAttachment(c.Value) ? DBNull.Value : MemSearchCriteria.Cell(row, c.Value)).ToArray());
+            table.AcceptChanges();
+            if (addNew)
+                table.Rows.Add(table.NewRow());
+            var recordset = new Recordset(table);
+            s_tables.Add(recordset, table);
+            return recordset;
+        }
+
+        private static DataTable TableOf(object recordset)
+        {
+            var rs = (Recordset)recordset;
+            if (s_tables.TryGetValue(rs, out DataTable table))
+                return table;
+            if (rs.RecordCount == 0)
+                return null;
+            rs.MoveFirst();
+            return rs.Current.Table;
+        }
+
+        private static MemField Key(MemSegment s) => (MemField)s.Table.PrimaryKeyField;
+
+        private static void Need(MemProfile p, MemTable table, EnumTablePermissions permission, string verb)
+        {
+            if ((p.Permissions(table.TableId) & permission) == 0)
+                throw new COMException("No permission to " + verb + " " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
+        }
+
+        /// <summary>A secondary's rows: its link field holds the primary's id; ordered by its sort field.</summary>
+        private static IEnumerable<DataRow> Linked(MemSegment s, byte[] primaryId)
+        {
+            IEnumerable<DataRow> rows = s.Sys.Rows(s.Table.TableName, ((MemField)s.LinkField).FieldName, primaryId);
+            var sort = (MemField)s.SortField;
+            if (sort == null)
+                return rows;
+            return s.SortDescending ? rows.OrderByDescending(r => MemSearchCriteria.Cell(r, sort), CellComparer.Instance) : rows.OrderBy(r => MemSearchCriteria.Cell(r, sort), CellComparer.Instance);
+        }
+
+        internal static object New(MemForm form)
+        {
+            return Sections(form).Select((s, i) => (object)Records(s, Enumerable.Empty<DataRow>(), i == 0)).ToArray();
+        }
+
+        internal static object Load(MemForm form, byte[] rowId)
+        {
+            List<MemSegment> sections = Sections(form);
+            var table = (MemTable)sections[0].Table;
+            Need(form.P, table, EnumTablePermissions.igtPerm_Query, "read");
+            DataRow record = form.Sys.RowById(table.TableName, rowId, Key(sections[0]).FieldName) ?? throw MemSystem.NotFound(rowId);
+            return sections.Select((s, i) => (object)Records(s, i == 0 ? new[] { record } : Linked(s, rowId), false)).ToArray();
+        }
+
+        internal static void NewSecondary(MemForm form, string secondaryName, Recordset recordset)
+        {
+            MemSegment s = Section(form, secondaryName);
+            if (s.AddProhibited || s.ReadOnly)
+                throw new COMException("The section " + secondaryName + " takes no new rows.", MemSystem.E_ACCESSDENIED);
+            recordset.AddNew();
+        }
+
+        /// <summary>Writes the recordsets' changes (checked first, then applied); returns the primary record's id.</summary>
+        internal static byte[] Store(MemForm form, object recordsets, bool adding)
+        {
+            var sets = (object[])recordsets;
+            List<MemSegment> sections = Sections(form);
+            List<DataTable> tables = sets.Take(sections.Count).Select(TableOf).ToList();
+            DataRow primary = tables[0]?.Rows.Cast<DataRow>().FirstOrDefault(r => r.RowState != DataRowState.Deleted);
+            if (primary == null || adding != (primary.RowState == DataRowState.Added))
+                throw new COMException(adding ? "No new record to add." : "No stored record to save.", MemSystem.E_INVALIDARG);
+            lock (form.Sys.SyncRoot)
+            {
+                for (int i = 0; i < tables.Count; i++)
+                    if (tables[i] != null)
+                        Write(form.P, sections[i], tables[i], null, false);
+                byte[] primaryId = Write(form.P, sections[0], tables[0], null, true);
+                for (int i = 1; i < tables.Count; i++)
+                    if (tables[i] != null)
+                        Write(form.P, sections[i], tables[i], primaryId, true);
+                return primaryId;
+            }
+        }
+
+        private static byte[] Write(MemProfile p, MemSegment s, DataTable t, byte[] parentId, bool apply)
+        {
+            var table = (MemTable)s.Table;
+            string pk = Key(s).FieldName;
+            List<KeyValuePair<string, MemField>> columns = Columns(s).Where(c => c.Key != pk && t.Columns.Contains(c.Key)).ToList();
+            string link = s.IsSecondary ? ((MemField)s.LinkField).FieldName : null;
+            MemSystem sys = s.Sys;
+            foreach (DataRow r in t.Rows.Cast<DataRow>().ToList())
+            {
+                switch (r.RowState)
+                {
+                    case DataRowState.Added:
+                        Need(p, table, EnumTablePermissions.igtPerm_Insert, "add to");
+                        if (!apply)
+                            break;
+                        if (link != null && t.Columns.Contains(link) && r.IsNull(link))
+                            r[link] = parentId;
+                        byte[] id = sys.NewRecordId(table.TableName);
+                        DataRow added = sys.Table(table.TableName).NewRow();
+                        MemSystem.Set(added, pk, id);
+                        Copy(columns, r, added, false);
+                        sys.Table(table.TableName).Rows.Add(added);
+                        r[pk] = id;
+                        break;
+                    case DataRowState.Modified:
+                        Need(p, table, EnumTablePermissions.igtPerm_Update, "change");
+                        DataRow stored = sys.RowById(table.TableName, (byte[])r[pk], pk) ?? throw MemSystem.NotFound(r[pk]);
+                        if (apply)
+                            Copy(columns, r, stored, true);
+                        break;
+                    case DataRowState.Deleted:
+                        Need(p, table, EnumTablePermissions.igtPerm_Delete, "delete from");
+                        if (apply)
+                            sys.RowById(table.TableName, (byte[])r[pk, DataRowVersion.Original], pk)?.Delete();
+                        break;
+                }
+                if (apply && parentId == null && r.RowState != DataRowState.Deleted)
+                    parentId = (byte[])r[pk];
+            }
+            if (apply)
+                t.AcceptChanges();
+            return parentId;
+        }
+
+        /// <summary>Copies the row's values (a changed row: its changed values only) into the stored row.</summary>
+        private static void Copy(List<KeyValuePair<string, MemField>> columns, DataRow from, DataRow to, bool changedOnly)
+        {
+            foreach (KeyValuePair<string, MemField> c in columns)
+            {
+                object value = from[c.Key];
+                object original = changedOnly ? from[c.Key, DataRowVersion.Original] : null;
+                if (changedOnly && (value.Equals(original) || value is byte[] a && original is byte[] b && a.SequenceEqual(b)))
+                    continue;
+                if (!changedOnly && value == DBNull.Value)
+                    continue;
+                MemSystem.Set(to, c.Value.FieldName, value == DBNull.Value ? null : IsAttachment(c.Value) ? Convert.ToBase64String((byte[])value) : value);
+            }
+        }
+
+        /// <summary>Deletes the record; rows that refer to it follow their foreign key's delete action.</summary>
+        internal static void Delete(MemForm form, byte[] rowId)
+        {
+            MemSegment primary = Sections(form)[0];
+            var table = (MemTable)primary.Table;
+            Need(form.P, table, EnumTablePermissions.igtPerm_Delete, "delete from");
+            MemSystem sys = form.Sys;
+            lock (sys.SyncRoot)
+            {
+                DataRow record = sys.RowById(table.TableName, rowId, Key(primary).FieldName) ?? throw MemSystem.NotFound(rowId);
+                foreach (MemField f in ((MemFields)table.private_ReferencingForeignKeyColumns).Items.Cast<MemField>())
+                {
+                    List<DataRow> referring = sys.Rows(f.Table.TableName, f.FieldName, rowId).ToList();
+                    if (referring.Count > 0 && f.private_ForeignKeyDeleteAction == (int)ForeignKeyDeleteAction.Restrict)
+                        throw new COMException(f.Table.TableName + " rows still refer to this record.", MemSystem.E_ACCESSDENIED);
+                    foreach (DataRow r in referring)
+                        if (f.private_ForeignKeyDeleteAction == (int)ForeignKeyDeleteAction.SetNull)
+                            MemSystem.Set(r, f.FieldName, null);
+                        else if (f.private_ForeignKeyDeleteAction == (int)ForeignKeyDeleteAction.Cascade)
+                            r.Delete();
+                }
+                record.Delete();
+            }
+        }
+
+        /// <summary>Fills the attachment column of the primary row (or of the secondary row given) with the stored bytes.</summary>
+        internal static void LoadAttachment(MemForm form, object recordsets, byte[] columnId, byte[] secondaryRowId)
+        {
+            List<MemSegment> sections = Sections(form);
+            int i = sections.FindIndex(s => (secondaryRowId != null) == s.IsSecondary && Columns(s).Any(c => Bytes.Equal(c.Value.FieldId, columnId)));
+            if (i < 0)
+                throw MemSystem.NotFound(columnId);
+            KeyValuePair<string, MemField> column = Columns(sections[i]).First(c => Bytes.Equal(c.Value.FieldId, columnId));
+            string pk = Key(sections[i]).FieldName;
+            DataTable t = TableOf(((object[])recordsets)[i]);
+            DataRow target = t?.Rows.Cast<DataRow>().FirstOrDefault(r => r.RowState != DataRowState.Deleted && (secondaryRowId == null || Bytes.Equal(r[pk] as byte[], secondaryRowId)))
+                ?? throw MemSystem.NotFound(secondaryRowId);
+            DataRow stored = form.Sys.RowById(sections[i].Table.TableName, (byte[])target[pk], pk) ?? throw MemSystem.NotFound(target[pk]);
+            bool unchanged = target.RowState == DataRowState.Unchanged;
+            target[column.Key] = MemSearchCriteria.Cell(stored, column.Value);
+            if (unchanged)
+                target.AcceptChanges();
+        }
     }
 
     internal sealed class MemSegment : MemItem, IPrivate_Segment, IRSegment4

@@ -5,9 +5,12 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Xml.Linq;
 using DordeLix.Pivotal.Engine;
+using DordeLix.Pivotal.Engine.Common;
 using DordeLix.Pivotal.Engine.Types.Searches;
 using Pivotal.Interop.ADODBLib;
+using Pivotal.Private.Core;
 using SearchOperator = DordeLix.Pivotal.Engine.Types.Searches.ConditionOperator;
 
 namespace Pivotal.Interop.Com.InMemory
@@ -34,10 +37,10 @@ namespace Pivotal.Interop.Com.InMemory
             ListView = search.ObtainListView();
         }
 
-        /// <summary>The criteria of a stored search as its own rows give them (for refinements).</summary>
+        /// <summary>The criteria of a stored search as its own rows give them (for refinements and descriptors).</summary>
         private static MemSearchCriteria Stored(MemSearch search)
         {
-            var criteria = new MemSearchCriteria(search) { m_or = search.OrCondition };
+            var criteria = new MemSearchCriteria(search) { m_or = search.OrCondition, m_queryBlob = (byte[])search.private_GetBlob(search.MemId) };
             for (int i = 0; i < search.NumberConditions; i++)
             {
                 IRSearchCondition c = search.GetCondition(i);
@@ -50,6 +53,21 @@ namespace Pivotal.Interop.Com.InMemory
         }
 
         private MemProfile P => m_search.P;
+
+        /// <summary>The ids (as Id text) of the rows a stored search selects with the parameter values given.</summary>
+        internal static HashSet<string> Ids(MemProfile profile, byte[] searchId, object[] parameters)
+        {
+            DataRow row = profile.System.RowById("Saved_Lookups", searchId) ?? throw MemSystem.NotFound(searchId);
+            return Values(profile, row, ((IPrivate_Table)new MemSearch(profile, row).Table).PrimaryKeyField.FieldName, parameters);
+        }
+
+        /// <summary>The values (as text, ids as Id text) of one column over the rows a stored search selects.</summary>
+        internal static HashSet<string> Values(MemProfile profile, DataRow search, string column, object[] parameters)
+        {
+            MemSearchCriteria criteria = Stored(new MemSearch(profile, search));
+            criteria.m_parameters.AddRange(parameters ?? new object[0]);
+            return new HashSet<string>(criteria.Run().Rows.Cast<DataRow>().Select(x => Text(x[column])), StringComparer.OrdinalIgnoreCase);
+        }
 
         public IRSearchConditions Conditions => new MemCriteriaConditions(m_conditions);
         public int CountOfMatchingRecords => m_count;
@@ -83,9 +101,40 @@ namespace Pivotal.Interop.Com.InMemory
         public Recordset LoadSearchResults() => new Recordset(Run());
         public Recordset private_LoadSearchResults(bool disableLockHintReadCommittedLock) => LoadSearchResults();
 
-        // Active searches (notification queues) and criteria text for mail merges belong to their own issues.
-        public Recordset LoadSearchResults2(out string queueId) => throw new NotSupportedException();
-        public string Serialize() => throw new NotSupportedException();
+        /// <summary>An active search's results, with the id of a new notification queue for its later changes.</summary>
+        public Recordset LoadSearchResults2(out string queueId)
+        {
+            if (!private_IsActive)
+                throw new COMException("The search " + m_search.SearchName + " is not active.", MemSystem.E_INVALIDARG);
+            queueId = Guid.NewGuid().ToString("N");
+            return LoadSearchResults();
+        }
+
+        /// <summary>The criteria as text (for reports and letters): the search, its conditions, parameters and options as XML.</summary>
+        public string Serialize()
+        {
+            var root = new XElement("searchCriteria", new XAttribute("searchId", Id.Create(m_search.MemId).ToString()), new XAttribute("or", m_or),
+                new XAttribute("orRefinements", m_orRefinements));
+            root.Add(m_conditions.Select(c => new XElement("condition", new XAttribute("fieldId", Id.Create(c.FieldId).ToString()), new XAttribute("operation", c.Operation), Text(c.Value))));
+            root.Add(m_parameters.Select(v => new XElement("parameter", Text(v))));
+            root.Add(m_refinements.Select(r => new XElement("refinement", Id.Create(r).ToString())));
+            if (m_queryBlob != null)
+                root.Add(new XElement("queryTree", Convert.ToBase64String(m_queryBlob)));
+            if (!string.IsNullOrEmpty(private_SelectionList))
+                root.Add(new XElement("selection", private_SelectionList));
+            if (StaticListId != null)
+                root.Add(new XElement("staticList", Id.Create(StaticListId).ToString()));
+            if (!string.IsNullOrEmpty(QuickSearchString))
+                root.Add(new XElement("quick", new XAttribute("type", QuickSearchType), QuickSearchString));
+            if (!string.IsNullOrEmpty(FullTextSearchString))
+                root.Add(new XElement("fullText", new XAttribute("type", FullTextSearchType), FullTextSearchString));
+            return root.ToString(SaveOptions.DisableFormatting);
+        }
+
+        internal static string Text(object value)
+        {
+            return value == DBNull.Value ? null : value is byte[] b ? Id.Create(b).ToString() : value is DateTime d ? d.ToString("s", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
 
         /// <summary>The matching rows as a table of the search table's fields, ordered by the list view's sort columns.</summary>
         private DataTable Run()
@@ -127,8 +176,6 @@ namespace Pivotal.Interop.Com.InMemory
 
         private IEnumerable<object[]> Matching(IPrivate_Table table, List<MemField> fields)
         {
-            if (m_queryBlob != null)
-                throw new NotSupportedException("Running a query tree belongs to the query-tree issue.");
             if (!m_ignorePermissions && !P.CanRead(table.TableId))
                 throw new COMException("No permission to read " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
             MemSystem sys = P.System;
@@ -145,6 +192,7 @@ namespace Pivotal.Interop.Com.InMemory
                 rows = rows.Where(r => items.Any(id => Bytes.Equal(id, MemSystem.Bin(r, pk))));
             }
             List<MemCriteriaCondition> conditions = Bound();
+            Func<Func<byte[], object>, bool> tree = m_queryBlob == null ? null : MemQueryTree.Compile(P, m_queryBlob, new Queue<object>(m_parameters));
             List<HashSet<string>> refinements = m_refinements.Select(id => sys.RowById("Saved_Lookups", id) ?? throw MemSystem.NotFound(id))
                 .Select(r => new HashSet<string>(Stored(new MemSearch(P, r)).Run().Rows.Cast<DataRow>().Select(x => Id.Create(x[pk])?.ToString()))).ToList();
             foreach (DataRow row in rows)
@@ -152,6 +200,8 @@ namespace Pivotal.Interop.Com.InMemory
                 object[] values = fields.Select(f => Cell(row, f)).ToArray();
                 Func<MemCriteriaCondition, bool> test = c => c.Test(fields.FindIndex(f => Bytes.Equal(f.FieldId, c.FieldId)) is int i && i >= 0 ? values[i] : null);
                 if (conditions.Count > 0 && !(m_or ? conditions.Any(test) : conditions.All(test)))
+                    continue;
+                if (tree != null && !tree(id => fields.FindIndex(f => Bytes.Equal(f.FieldId, id)) is int i && i >= 0 ? values[i] : null))
                     continue;
                 string key = Id.Create(MemSystem.Bin(row, pk)).ToString();
                 if (refinements.Count > 0 && !(m_orRefinements ? refinements.Any(s => s.Contains(key)) : refinements.All(s => s.Contains(key))))
@@ -227,6 +277,108 @@ namespace Pivotal.Interop.Com.InMemory
             if (type == BaseType.Boolean)
                 return MemSystem.Bool(row, name);
             return Convert.ChangeType(MemSystem.Str(row, name), ClrType(type), CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>
+    /// A stored query tree (the engine's CArchive form), read back by the engine's own classes over the user's profile and
+    /// made a row test. Nodes join their preceding sibling by their And/Or, a node's children follow its own test; a
+    /// condition other than Fixed takes the next parameter value (in the engine's parameter order), else its stored
+    /// value, and drops out when optional and given none.
+    /// </summary>
+    internal static class MemQueryTree
+    {
+        internal static Func<Func<byte[], object>, bool> Compile(MemProfile profile, byte[] blob, Queue<object> parameters)
+        {
+            QueryRootRNode root;
+            using (var stream = new System.IO.MemoryStream(blob))
+                root = new QueryRootRNode(new CArchiveReader(stream), UserProfile.Create(profile, null, null, null));
+            return Fold(profile, root.ChildNodes, parameters);
+        }
+
+        private static Func<Func<byte[], object>, bool> Fold(MemProfile profile, QueryChildRNodeCollection nodes, Queue<object> parameters)
+        {
+            var tests = new List<KeyValuePair<LogicalOperatorType, Func<Func<byte[], object>, bool>>>();
+            foreach (QueryChildRNode node in nodes)
+            {
+                Func<Func<byte[], object>, bool> own = Node(profile, node, parameters);
+                Func<Func<byte[], object>, bool> children = node.ChildNodes.Count == 0 ? null : Fold(profile, node.ChildNodes, parameters);
+                Func<Func<byte[], object>, bool> test = own == null ? children : children == null ? own : cell => own(cell) && children(cell);
+                if (test != null)
+                    tests.Add(new KeyValuePair<LogicalOperatorType, Func<Func<byte[], object>, bool>>(node.NodeType, test));
+            }
+            return cell =>
+            {
+                bool? result = null;
+                foreach (var t in tests)
+                    result = result == null ? t.Value(cell) : t.Key == LogicalOperatorType.Or ? result.Value || t.Value(cell) : result.Value && t.Value(cell);
+                return result ?? true;
+            };
+        }
+
+        private static Func<Func<byte[], object>, bool> Node(MemProfile profile, QueryChildRNode node, Queue<object> parameters)
+        {
+            if (node is FunctionChildRNode function)
+            {
+                byte[] column = function.Column.Id.ToByteArray();
+                switch (function.Operation)
+                {
+                    case FunctionChildRNodeOperation.Empty: return Condition(profile, column, SearchOperator.IsEmpty, null);
+                    case FunctionChildRNodeOperation.NotEmpty: return Condition(profile, column, SearchOperator.IsNotEmpty, null);
+                    case FunctionChildRNodeOperation.Defined: return Condition(profile, column, SearchOperator.IsDefined, null);
+                    case FunctionChildRNodeOperation.NotDefined: return Condition(profile, column, SearchOperator.IsNotDefined, null);
+                    case FunctionChildRNodeOperation.CurrentUser: return Condition(profile, column, SearchOperator.Equal, profile.UserId);
+                    case FunctionChildRNodeOperation.NotCurrentUser: return Condition(profile, column, SearchOperator.NotEqual, profile.UserId);
+                    case FunctionChildRNodeOperation.CurrentContact: return Condition(profile, column, SearchOperator.Equal, profile.ContactId);
+                    case FunctionChildRNodeOperation.NotCurrentContact: return Condition(profile, column, SearchOperator.NotEqual, profile.ContactId);
+                    default: throw new COMException("Unknown function " + function.Operation + ".", MemSystem.E_INVALIDARG);
+                }
+            }
+            var condition = node as ConditionChildRNode;
+            if (condition == null)
+                return null;
+            object value = condition.ParameterValue;
+            ConditionChildRNodeParameterType type = condition.ParameterType;
+            if (type != ConditionChildRNodeParameterType.Fixed)
+            {
+                object given = parameters.Count > 0 ? parameters.Dequeue() : null;
+                bool takesDefault = type == ConditionChildRNodeParameterType.Default || type == ConditionChildRNodeParameterType.OptionalWithDefault;
+                value = given ?? (takesDefault ? value : null);
+                if (value == null && (type == ConditionChildRNodeParameterType.Optional || type == ConditionChildRNodeParameterType.OptionalWithDefault))
+                    return null;
+            }
+            if (value is ConditionChildRNodeParameter && (ConditionChildRNodeParameter)value == ConditionChildRNodeParameter.Today)
+                value = DateTime.Today;
+            byte[] id = condition.Column.Id.ToByteArray();
+            switch (condition.Operation)
+            {
+                case ConditionChildRNodeOperation.Equal: return Condition(profile, id, SearchOperator.Equal, value);
+                case ConditionChildRNodeOperation.NotEqual: return Condition(profile, id, SearchOperator.NotEqual, value);
+                case ConditionChildRNodeOperation.LessThan: return Condition(profile, id, SearchOperator.Less, value);
+                case ConditionChildRNodeOperation.LessThanOrEqual: return Condition(profile, id, SearchOperator.LessOrEqual, value);
+                case ConditionChildRNodeOperation.GreaterThan: return Condition(profile, id, SearchOperator.Greater, value);
+                case ConditionChildRNodeOperation.GreaterThanOrEqual: return Condition(profile, id, SearchOperator.GreaterOrEqual, value);
+                case ConditionChildRNodeOperation.BeginsWith: return Condition(profile, id, SearchOperator.StartsWith, value);
+                case ConditionChildRNodeOperation.NotBeginsWith: return Condition(profile, id, SearchOperator.NotStartsWith, value);
+                case ConditionChildRNodeOperation.Contains: return Condition(profile, id, SearchOperator.Contains, value);
+                case ConditionChildRNodeOperation.NotContains: return Condition(profile, id, SearchOperator.NotContains, value);
+                case ConditionChildRNodeOperation.In:
+                case ConditionChildRNodeOperation.NotIn:
+                    // The values of the reference's column over its search's rows.
+                    var reference = value as SearchReferenceParameter ?? throw new COMException("An In condition needs a search reference.", MemSystem.E_INVALIDARG);
+                    DataRow search = profile.System.RowById("Saved_Lookups", reference.Search.Id.ToByteArray()) ?? throw MemSystem.NotFound(reference.Search.Id.ToByteArray());
+                    HashSet<string> values = MemSearchCriteria.Values(profile, search, reference.Column.Name, null);
+                    bool inside = condition.Operation == ConditionChildRNodeOperation.In;
+                    return cell => values.Contains(MemSearchCriteria.Text(cell(id) ?? DBNull.Value) ?? string.Empty) == inside;
+                default:
+                    throw new COMException("Unknown condition " + condition.Operation + ".", MemSystem.E_INVALIDARG);
+            }
+        }
+
+        private static Func<Func<byte[], object>, bool> Condition(MemProfile profile, byte[] column, SearchOperator operation, object value)
+        {
+            var test = new MemCriteriaCondition(profile, column, (int)operation - 1, value);
+            return cell => test.Test(cell(column));
         }
     }
 

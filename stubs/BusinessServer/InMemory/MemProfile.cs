@@ -239,11 +239,113 @@ namespace Pivotal.Interop.Com.InMemory
             return new MemSearch(this, row);
         }
 
-        // Saving searches, reports and letters belongs to their own issues.
-        public IRReport private_CreateNewUserReport() => throw new NotSupportedException();
-        public IRSearch private_DuplicateSearch(IRSearch iRSearch) => throw new NotSupportedException();
-        public object private_SaveUserMailMerge(string name, byte[] arg1, byte[] arg2, byte[] arg3, string subject, int joinType, byte[] arg6, AccessType defaultPermissions) => throw new NotSupportedException();
-        public byte[] private_SaveUserReport(string arg0, object idBytes, object tableBytes, bool arg3, byte[] arg4, string arg5, object sourceIdBytes, AccessType defaultPermissions, int reportDefinitionType, string arg9, object private_EditDate) => throw new NotSupportedException();
-        public IRSearch private_SaveUserSearch(string name, AccessType defaultPermissions, IRSearchCriteria criteriaComObj) => throw new NotSupportedException();
+        /// <summary>A new user report of the signed-in user: a Reports row not yet in the file.</summary>
+        public IRReport private_CreateNewUserReport()
+        {
+            DataRow row = System.Table("Reports").NewRow();
+            MemSystem.Set(row, "Rn_Create_User", MemId);
+            return new MemReport(this, row);
+        }
+
+        /// <summary>An unsaved copy of a search: its row's values and, once saved, its conditions come with the criteria.</summary>
+        public IRSearch private_DuplicateSearch(IRSearch iRSearch)
+        {
+            var source = (MemSearch)iRSearch;
+            DataRow row = System.Table("Saved_Lookups").NewRow();
+            foreach (DataColumn c in source.Row.Table.Columns)
+                if (c.ColumnName != "Saved_Lookups_Id" && row.Table.Columns.Contains(c.ColumnName))
+                    row[c.ColumnName] = source.Row[c];
+            MemSystem.Set(row, "Rn_Create_User", MemId);
+            MemSystem.Set(row, "Query_Tree", source.private_GetBlob(source.MemId) is byte[] tree ? Convert.ToBase64String(tree) : null);
+            return new MemSearch(this, row);
+        }
+
+        /// <summary>
+        /// Stores a user item of the signed-in user: the user's own item of that id (or, with no id, of that name) is
+        /// replaced, else a new row (id byte 0 = 0x00) is added; another user's item is changed only when public read-write.
+        /// </summary>
+        private DataRow SaveOwn(string table, string nameColumn, string name, byte[] id)
+        {
+            DataRow row = id != null ? System.RowById(table, id)
+                : System.Rows(table, nameColumn, name).FirstOrDefault(r => IsOwner(r) && (MemSystem.Bin(r, table + "_Id")[0] & 0x80) == 0);
+            if (id != null && (row == null || (id[0] & 0x80) != 0))
+                throw MemSystem.NotFound(id);
+            if (row != null && !IsOwner(row) && Access(row) != AccessType.PublicReadWrite)
+                throw new COMException("Only the owner may change this item.", MemSystem.E_ACCESSDENIED);
+            if (row == null)
+            {
+                row = System.Table(table).NewRow();
+                MemSystem.Set(row, table + "_Id", System.NewRecordId(table));
+                MemSystem.Set(row, "Rn_Create_User", MemId);
+                MemSystem.Set(row, "Rn_Create_Date", DateTime.Now);
+                System.Table(table).Rows.Add(row);
+            }
+            MemSystem.Set(row, nameColumn, name);
+            MemSystem.Set(row, "Rn_Edit_User", MemId);
+            MemSystem.Set(row, "Rn_Edit_Date", DateTime.Now);
+            return row;
+        }
+
+        private static void RequireName(string name)
+        {
+            if (string.IsNullOrEmpty(name))
+                throw new COMException("An item needs a name.", MemSystem.E_INVALIDARG);
+        }
+
+        public object private_SaveUserMailMerge(string name, byte[] arg1, byte[] arg2, byte[] arg3, string subject, int joinType, byte[] arg6, AccessType defaultPermissions)
+        {
+            RequireName(name);
+            lock (System.SyncRoot)
+            {
+                DataRow row = SaveOwn("Mail_Merges", "Mail_Merge_Name", name, arg1);
+                MemSystem.Set(row, "Title", name);
+                MemSystem.Set(row, "Display_Title", name);
+                MemSystem.Set(row, "Table_Id", arg2);
+                MemSystem.Set(row, "Definition", arg3 == null ? null : Convert.ToBase64String(arg3));
+                MemSystem.Set(row, "Subject", subject);
+                MemSystem.Set(row, "Join_Type", joinType);
+                MemSystem.Set(row, "Filter_Id", arg6);
+                MemSystem.Set(row, "Access_Type", defaultPermissions);
+                return MemSystem.Bin(row, "Mail_Merges_Id");
+            }
+        }
+
+        /// <summary>A user report; "source" packs destination*4096 + join*256 + filter, stored as the letters the reports read.</summary>
+        public byte[] private_SaveUserReport(string arg0, object idBytes, object tableBytes, bool arg3, byte[] arg4, string arg5, object sourceIdBytes, AccessType defaultPermissions, int reportDefinitionType, string arg9, object private_EditDate)
+        {
+            RequireName(arg0);
+            int packed = int.Parse(arg5, global::System.Globalization.CultureInfo.InvariantCulture);
+            lock (System.SyncRoot)
+            {
+                DataRow row = SaveOwn("Reports", "Report_Name", arg0, Bytes.Of(idBytes));
+                MemSystem.Set(row, "Title", arg0);
+                MemSystem.Set(row, "Display_Title", arg0);
+                MemSystem.Set(row, "Description", arg9);
+                MemSystem.Set(row, "Table_Id", Bytes.Of(tableBytes));
+                MemSystem.Set(row, "Destination", "AWDP".Substring(packed / 4096 % 4, 1));
+                MemSystem.Set(row, "Join_Type", "IO".Substring(packed / 256 % 2, 1));
+                MemSystem.Set(row, "Source", "EQSAIR".Substring(packed % 256 % 6, 1));
+                MemSystem.Set(row, "Source_Id", Bytes.Of(sourceIdBytes));
+                if (arg4 != null)
+                    MemSystem.Set(row, "Report_Definition", Convert.ToBase64String(arg4));
+                MemSystem.Set(row, "Report_Definition_Type", reportDefinitionType);
+                MemSystem.Set(row, "Access_Type", defaultPermissions);
+                return MemSystem.Bin(row, "Reports_Id");
+            }
+        }
+
+        /// <summary>A user search from criteria: its table, conditions, refinements, query tree and options (see MemSearchCriteria.Store).</summary>
+        public IRSearch private_SaveUserSearch(string name, AccessType defaultPermissions, IRSearchCriteria criteriaComObj)
+        {
+            RequireName(name);
+            lock (System.SyncRoot)
+            {
+                DataRow row = SaveOwn("Saved_Lookups", "Saved_Lookup_Name", name, null);
+                MemSystem.Set(row, "Title", name);
+                MemSystem.Set(row, "Access_Type", defaultPermissions);
+                ((MemSearchCriteria)criteriaComObj).Store(row);
+                return new MemSearch(this, row);
+            }
+        }
     }
 }

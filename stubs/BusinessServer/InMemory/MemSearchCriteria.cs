@@ -101,6 +101,36 @@ namespace Pivotal.Interop.Com.InMemory
         public Recordset LoadSearchResults() => new Recordset(Run());
         public Recordset private_LoadSearchResults(bool disableLockHintReadCommittedLock) => LoadSearchResults();
 
+        /// <summary>Stores the criteria into a search row (Saved_Lookups) and its Search_Conditions rows.</summary>
+        internal void Store(DataRow search)
+        {
+            MemSystem sys = P.System;
+            byte[] id = MemSystem.Bin(search, "Saved_Lookups_Id");
+            MemSystem.Set(search, "Table_Id", ((IPrivate_Table)m_search.Table).TableId);
+            MemSystem.Set(search, "Results_List_Id", (ListView as IPrivate_ListView)?.private_ListViewId);
+            MemSystem.Set(search, "Or_Conditions", m_or);
+            MemSystem.Set(search, "Or_Refinements", m_orRefinements);
+            MemSystem.Set(search, "Refinements", m_refinements.Count == 0 ? null : string.Join("|", m_refinements.Select(r => Id.Create(r).ToString("H"))));
+            MemSystem.Set(search, "Query_Tree", m_queryBlob == null ? null : Convert.ToBase64String(m_queryBlob));
+            MemSystem.Set(search, "Quick_Search_Type", string.IsNullOrEmpty(QuickSearchString) ? (object)null : QuickSearchType);
+            MemSystem.Set(search, "Quick_Search_Value", QuickSearchString);
+            MemSystem.Set(search, "Full_Text_Search_Type", string.IsNullOrEmpty(FullTextSearchString) ? (object)null : FullTextSearchType);
+            MemSystem.Set(search, "Full_Text_Search_Value", FullTextSearchString);
+            foreach (DataRow old in sys.Rows("Search_Conditions", "Saved_Lookups_Id", id).ToList())
+                old.Delete();
+            DataTable conditions = sys.Table("Search_Conditions");
+            for (int i = 0; i < m_conditions.Count; i++)
+            {
+                DataRow c = conditions.NewRow();
+                MemSystem.Set(c, "Saved_Lookups_Id", id);
+                MemSystem.Set(c, "Ordinal", i);
+                MemSystem.Set(c, "Field_Id", m_conditions[i].FieldId);
+                MemSystem.Set(c, "Operation", ((SearchOperator)(m_conditions[i].Operation + 1)).ToString());
+                MemSystem.Set(c, "Value", m_conditions[i].Value);
+                conditions.Rows.Add(c);
+            }
+        }
+
         /// <summary>An active search's results, with the id of a new notification queue for its later changes.</summary>
         public Recordset LoadSearchResults2(out string queueId)
         {

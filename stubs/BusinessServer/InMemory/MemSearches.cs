@@ -185,9 +185,20 @@ namespace Pivotal.Interop.Com.InMemory
             }
         }
 
-        // Report blobs and attachments are served with reports and record data (later issues).
+        // Report blobs are served with reports (a later issue).
         public object private_MakeReportBlob() => throw new NotSupportedException();
-        public object private_LoadSearchAttachmentForField(IRResultsListField_ iRResultsListField, byte[] rowId) => throw new NotSupportedException();
+
+        /// <summary>The bytes of an attachment column of one row of the list's table.</summary>
+        public object private_LoadSearchAttachmentForField(IRResultsListField_ iRResultsListField, byte[] rowId)
+        {
+            var field = (MemField)((IPrivate_ResultsListField)iRResultsListField).Field;
+            var table = (MemTable)field.Table;
+            if (!P.CanRead(table.TableId))
+                throw new System.Runtime.InteropServices.COMException("No permission to read " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
+            DataRow row = Sys.RowById(table.TableName, rowId, table.PrimaryKeyField.FieldName) ?? throw MemSystem.NotFound(rowId);
+            object cell = MemSearchCriteria.Cell(row, field);
+            return cell == DBNull.Value ? null : cell;
+        }
     }
 
     internal sealed class MemResultsListField : MemItem, IPrivate_ResultsListField

@@ -256,7 +256,6 @@ namespace Pivotal.Interop.Com.InMemory
                 if (c.ColumnName != "Saved_Lookups_Id" && row.Table.Columns.Contains(c.ColumnName))
                     row[c.ColumnName] = source.Row[c];
             MemSystem.Set(row, "Rn_Create_User", MemId);
-            MemSystem.Set(row, "Query_Tree", source.private_GetBlob(source.MemId) is byte[] tree ? Convert.ToBase64String(tree) : null);
             return new MemSearch(this, row);
         }
 

@@ -35,12 +35,14 @@ namespace Pivotal.Interop.Com.InMemory
         {
             m_search = search;
             ListView = search.ObtainListView();
+            // A stored query tree applies unless the engine sends its own (QueryBLOB).
+            m_queryBlob = search.QueryTree;
         }
 
         /// <summary>The criteria of a stored search as its own rows give them (for refinements and descriptors).</summary>
         private static MemSearchCriteria Stored(MemSearch search)
         {
-            var criteria = new MemSearchCriteria(search) { m_or = search.OrCondition, m_queryBlob = (byte[])search.private_GetBlob(search.MemId) };
+            var criteria = new MemSearchCriteria(search) { m_or = search.OrCondition };
             for (int i = 0; i < search.NumberConditions; i++)
             {
                 IRSearchCondition c = search.GetCondition(i);

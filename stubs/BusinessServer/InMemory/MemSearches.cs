@@ -72,6 +72,8 @@ namespace Pivotal.Interop.Com.InMemory
             set => m_table = value;
         }
 
+        internal byte[] QueryTree => string.IsNullOrEmpty(Str("Query_Tree")) ? null : Convert.FromBase64String(Str("Query_Tree"));
+
         /// <summary>The stored query tree (base64 in Query_Tree), or null when the search has none.</summary>
         public object private_GetBlob(byte[] searchId)
         {

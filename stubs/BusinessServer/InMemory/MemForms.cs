@@ -1,4 +1,4 @@
-// Stand-in for the business server: forms (data templates), segments, server tasks and mail stores of the in-memory system.
+// Stand-in for the business server: forms (data templates), segments and their record data, server tasks and mail stores of the in-memory system.
 using System;
 using System.Collections.Generic;
 using System.Data;

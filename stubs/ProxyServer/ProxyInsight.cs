@@ -23,7 +23,7 @@ namespace Pivotal.ProxyServer
                     continue;
                 var json = new JObject();
                 for (int i = 0; i < fields.Count; i++)
-                    json[fields[i].FieldName] = cells[i] is byte[] id ? (JToken)DordeLix.Pivotal.Engine.Id.Create(id).ToString() : cells[i] is DBNull ? JValue.CreateNull() : new JValue(cells[i]);
+                    json[fields[i].FieldName] = cells[i] is byte[] bytes ? (JToken)(bytes.Length == 8 ? DordeLix.Pivotal.Engine.Id.Create(bytes).ToString() : Convert.ToBase64String(bytes)) : cells[i] is DBNull ? JValue.CreateNull() : new JValue(cells[i]);
                 rows.Add(json);
             }
             return new JObject { ["table"] = table.TableName, ["text"] = text, ["count"] = rows.Count, ["rows"] = rows }.ToString();

@@ -1,6 +1,8 @@
 // Stands in for the report renderer (Pivotal.ReportManager): a loaded report that renders what it was given
 // (title, parameters, formulas, data rows) as plain text, tab-separated text, HTML, XML, RTF or a one-page PDF.
 // Word and the Excel formats get RTF and tab-separated text; CrystalReport gives back the loaded definition bytes.
+// A definition that names its columns and a record selection (see PivotalReportManager) lays out only those columns,
+// and only the rows whose selection column holds one of the selection parameter's values.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -17,6 +19,9 @@ namespace Pivotal.ReportManager
         internal string Title;
         internal byte[] Definition;
         internal DataTable Data;
+        internal List<string> Columns;
+        internal string SelectColumn;
+        internal string SelectParameter;
         internal readonly List<KeyValuePair<string, object>> Parameters = new List<KeyValuePair<string, object>>();
         internal readonly List<KeyValuePair<string, object>> Formulas = new List<KeyValuePair<string, object>>();
 
@@ -45,6 +50,8 @@ namespace Pivotal.ReportManager
             Title = null;
             Definition = null;
             Data = null;
+            Columns = null;
+            SelectColumn = SelectParameter = null;
             Parameters.Clear();
             Formulas.Clear();
         }
@@ -57,14 +64,19 @@ namespace Pivotal.ReportManager
         private IEnumerable<string[]> Rows()
         {
             if (Data == null) yield break;
-            string[] header = new string[Data.Columns.Count];
-            for (int i = 0; i < header.Length; i++) header[i] = Data.Columns[i].ColumnName;
-            yield return header;
+            List<string> header = new List<string>();
+            foreach (DataColumn column in Data.Columns)
+                if (Columns == null || Columns.Contains(column.ColumnName)) header.Add(column.ColumnName);
+            yield return header.ToArray();
+            List<string> selected = new List<string>();
+            foreach (KeyValuePair<string, object> p in Parameters)
+                if (string.Equals(p.Key, SelectParameter, StringComparison.OrdinalIgnoreCase)) selected.Add(Text(p.Value));
             foreach (DataRow row in Data.Rows)
             {
                 if (row.RowState == DataRowState.Deleted) continue;
-                string[] cells = new string[header.Length];
-                for (int i = 0; i < cells.Length; i++) cells[i] = Text(row[i]);
+                if (SelectColumn != null && !selected.Exists(v => string.Equals(v, Text(row[SelectColumn]), StringComparison.OrdinalIgnoreCase))) continue;
+                string[] cells = new string[header.Count];
+                for (int i = 0; i < cells.Length; i++) cells[i] = Text(row[header[i]]);
                 yield return cells;
             }
         }

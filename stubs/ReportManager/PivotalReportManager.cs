@@ -2,12 +2,15 @@
 // context's values. The context is typed object here (its interfaces live in the engine): parameters are read from an
 // IDictionary (name -> value or values) that is the context or one of its public properties; standard formulas are
 // the context's public scalar properties; the data source may be a DataTable, a DataSet (first table) or an IEnumerable.
+// A definition file in XML (<Report Title="…"><Column Name="…"/>…<Selection Column="…" Parameter="…"/></Report>) gives the
+// title, the columns laid out and the record selection; any other definition lays out every column.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Reflection;
+using System.Xml;
 
 namespace Pivotal.ReportManager
 {
@@ -19,6 +22,20 @@ namespace Pivotal.ReportManager
             report.Definition = File.ReadAllBytes(fileName);
             report.Title = Path.GetFileNameWithoutExtension(fileName);
             report.Data = ToTable(reportContextInterface);
+            if (report.Definition.Length == 0 || report.Definition[0] != (byte)'<') return;
+            XmlDocument definition = new XmlDocument();
+            definition.Load(new MemoryStream(report.Definition));
+            XmlElement root = definition.DocumentElement;
+            if (root.HasAttribute("Title")) report.Title = root.GetAttribute("Title");
+            XmlNodeList columns = root.SelectNodes("Column");
+            if (columns.Count > 0) report.Columns = new List<string>();
+            foreach (XmlElement column in columns) report.Columns.Add(column.GetAttribute("Name"));
+            XmlElement selection = root.SelectSingleNode("Selection") as XmlElement;
+            if (selection != null && report.Data != null && report.Data.Columns.Contains(selection.GetAttribute("Column")))
+            {
+                report.SelectColumn = selection.GetAttribute("Column");
+                report.SelectParameter = selection.GetAttribute("Parameter");
+            }
         }
 
         public static void SetCrystalParameters(PivotalReport report, object reportContext)

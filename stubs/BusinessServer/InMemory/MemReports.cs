@@ -1,10 +1,17 @@
-// Stand-in for the business server: reports (Reports rows) and letters (Mail_Merges rows) of the in-memory system.
+// Stand-in for the business server: reports (Reports rows) and letters (Mail_Merges rows) of the in-memory system,
+// a report's run (its context) and a letter's merge recordset over the system's rows.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using DordeLix.Pivotal.Engine;
 using DordeLix.Pivotal.Engine.Types;
+using DordeLix.Pivotal.Engine.Types.MailMerges;
+using DordeLix.Pivotal.Engine.Types.Reports;
 using Pivotal.Interop.ADODBLib;
 
 namespace Pivotal.Interop.Com.InMemory
@@ -39,7 +46,7 @@ namespace Pivotal.Interop.Com.InMemory
     internal sealed class MemReport : MemItem, IPrivate_Report, IPrivate_ReportDescription
     {
         /// <summary>The report's context (definition, parameters, rows), for the server-side system's CreateReportContext2.</summary>
-        internal IRReportContext CreateContext() => throw new NotSupportedException();
+        internal IRReportContext CreateContext() => new MemReportContext(this);
 
         private global::Pivotal.Metadata.Database.ReportOrigin m_origin;
 
@@ -71,7 +78,9 @@ namespace Pivotal.Interop.Com.InMemory
         public string private_EditedByEmployeeName => UserName("Rn_Edit_User");
         public object private_EditDate => MemSystem.Date(Row, "Rn_Edit_Date");
         public IRTable private_Table => new MemTable(P, Sys.RowById("Tables", Bin("Table_Id")));
-        public object private_ReportDefinitionBytes => Str("Report_Definition") == null ? null : Convert.FromBase64String(Str("Report_Definition"));
+        /// <summary>The definition: base64 in Report_Definition, else the file Definition_File names beside the system file.</summary>
+        public object private_ReportDefinitionBytes => Str("Report_Definition") != null ? Convert.FromBase64String(Str("Report_Definition"))
+            : Str("Definition_File") == null ? null : File.ReadAllBytes(MemRecords.FileBeside(Sys, Str("Definition_File")));
         public IRCrystalParameters CrystalParameters => new MemCrystalParameters(Sys.Rows("Report_Parameters", "Reports_Id", MemId).Select(r => new MemCrystalParameter(P, r)));
 
         public global::Pivotal.Metadata.Database.ReportOrigin ReportOrigin
@@ -120,6 +129,92 @@ namespace Pivotal.Interop.Com.InMemory
         }
     }
 
+    /// <summary>
+    /// One run of a report: the runner's filter, join type and parameter values, and the report's rows when the renderer
+    /// asks for them. Its public properties are what the renderer reads: the parameter values and the standard formulas.
+    /// </summary>
+    internal sealed class MemReportContext : IPrivate_ReportContext
+    {
+        private readonly MemReport m_report;
+        private readonly Dictionary<string, List<object>> m_values = new Dictionary<string, List<object>>(StringComparer.OrdinalIgnoreCase);
+        private ReportFilter m_filter;
+        private ReportJoinType m_joinType;
+        private object m_recordId;
+        private object[] m_queryParameters;
+
+        internal MemReportContext(MemReport report)
+        {
+            m_report = report;
+            m_recordId = report.GetRecordId();
+        }
+
+        public string ReportDisplayName => m_report.GetDisplayName();
+        public string PrintedBy => m_report.P.private_EmployeeName;
+        public IDictionary Parameters => m_values;
+
+        bool IPrivate_ReportContext.IsInternal => m_report.ReportOrigin != global::Pivotal.Metadata.Database.ReportOrigin.ExternalReport;
+        object IPrivate_ReportContext.private_ReportDefinition => m_report.private_ReportDefinitionBytes;
+        string IPrivate_ReportContext.private_ReportDisplayName => ReportDisplayName;
+
+        // An external report's file is handed out as a copy: the engine deletes the file it loaded.
+        string IPrivate_ReportContext.private_FileName
+        {
+            get
+            {
+                string file = Path.GetTempFileName();
+                File.WriteAllBytes(file, (byte[])m_report.private_ReportDefinitionBytes);
+                return file;
+            }
+        }
+
+        void IPrivate_ReportContext.private_SetContextInformation(ReportDestination destination, ReportFilter filter, ReportJoinType joinType, object recordId, object queryParameters)
+        {
+            m_filter = filter;
+            m_joinType = joinType;
+            m_recordId = recordId ?? m_report.GetRecordId();
+            m_queryParameters = queryParameters as object[];
+        }
+
+        // The string form and the 6.2-style parameter strings come only from the engine's string SetContextInformation, which nothing calls.
+        void IPrivate_ReportContext.private_SetContextInformation2(string destination, string filter, string joinType, object recordId, string searchCriteria, string queryParameters, string[] queryParametersArray) => throw new NotSupportedException();
+        void IPrivate_ReportContext.PassCrystalParameters(string reportParameters) => throw new NotSupportedException();
+        void IPrivate_ReportContext.PassInCrystalParameter(string reportParameter) => throw new NotSupportedException();
+
+        void IPrivate_ReportContext.SetCrystalParameter(string name, object value) => Values(name).Add(Parameter(name).ConvertValue(value));
+
+        void IPrivate_ReportContext.SetCrystalRange(string name, object minValue, object maxValue, bool includeMin, bool includeMax)
+        {
+            MemCrystalParameter parameter = Parameter(name);
+            Values(name).Add(string.Format(CultureInfo.InvariantCulture, "{0}{1}..{2}{3}", includeMin ? "[" : "(", parameter.ConvertValue(minValue), parameter.ConvertValue(maxValue), includeMax ? "]" : ")"));
+        }
+
+        /// <summary>The report's rows; a parameter that is not optional must have a value by now.</summary>
+        object IPrivate_ReportContext.private_GetReportContextInterface(bool inProcess)
+        {
+            foreach (MemCrystalParameter parameter in ((MemCrystalParameters)m_report.CrystalParameters).Items)
+            {
+                if (!parameter.private_IsOptional && !m_values.ContainsKey(parameter.ParameterName))
+                    throw new COMException("The report parameter '" + parameter.ParameterName + "' has no value.", MemSystem.E_INVALIDARG);
+            }
+            var table = (MemTable)m_report.private_Table;
+            return MemRecords.Table(m_report.P, table, MemRecords.Select(m_report.P, table, m_filter, m_recordId, m_queryParameters), m_joinType == ReportJoinType.Outer);
+        }
+
+        private List<object> Values(string name)
+        {
+            List<object> values;
+            if (!m_values.TryGetValue(name, out values))
+                m_values[name] = values = new List<object>();
+            return values;
+        }
+
+        private MemCrystalParameter Parameter(string name)
+        {
+            return (MemCrystalParameter)((MemCrystalParameters)m_report.CrystalParameters).Find(name)
+                ?? throw new COMException("The report has no parameter '" + name + "'.", MemSystem.E_INVALIDARG);
+        }
+    }
+
     /// <summary>A letter (mail merge) with its fields from Mail_Merge_Fields (Alias, Word_Alias, Field_Id, Kind).</summary>
     internal sealed class MemLetterExpress : MemItem, IPrivate_LetterExpress
     {
@@ -153,12 +248,32 @@ namespace Pivotal.Interop.Com.InMemory
         public IRTable private_Table => new MemTable(P, Sys.RowById("Tables", Bin("Table_Id")));
         public string private_BinaryDocColumnName => Str("Binary_Doc_Column");
         public string private_TextDocColumnName => Str("Text_Doc_Column");
-        public object WordDocument => Str("Word_Document") == null ? null : Convert.FromBase64String(Str("Word_Document"));
 
-        // Building merge data and running a merge belong to the mail-merge issue.
-        public Recordset BuildRecordset(object filterType, byte[] rowId, object parms) => throw new NotSupportedException();
-        public Recordset BuildRecordset2(IRSearchCriteria4 iRSearchCriteria) => throw new NotSupportedException();
-        public IRStealthLESvr GetStealthLESvr() => throw new NotSupportedException();
+        internal IEnumerable<MemLEField> AllFields => Sys.Rows("Mail_Merge_Fields", "Mail_Merges_Id", MemId).OrderBy(r => MemSystem.Int(r, "Sort_Index")).Select(r => new MemLEField(P, r));
+
+        /// <summary>The template: base64 in Word_Document, else the text of the file Template_File names beside the system file.</summary>
+        public object WordDocument => Str("Word_Document") != null ? Convert.FromBase64String(Str("Word_Document"))
+            : Str("Template_File") == null ? null : File.ReadAllBytes(MemRecords.FileBeside(Sys, Str("Template_File")));
+
+        /// <summary>The merge rows of a filter (none, a static list, a search with its parameter values, one row).</summary>
+        public Recordset BuildRecordset(object filterType, byte[] rowId, object parms)
+        {
+            var filter = (MailMergeFilterType)Convert.ToInt32(filterType, CultureInfo.InvariantCulture);
+            ReportFilter rows = filter == MailMergeFilterType.StaticList ? ReportFilter.StaticList
+                : filter == MailMergeFilterType.Search ? ReportFilter.QueryResult
+                : filter == MailMergeFilterType.SingleRow ? ReportFilter.SingleRow : ReportFilter.AllRows;
+            var table = (MemTable)private_Table;
+            return MemRecords.MergeRecordset(P, AllFields, MemRecords.Select(P, table, rows, rowId, parms as object[]), FilterType == 1, this);
+        }
+
+        /// <summary>The merge rows of a search's criteria.</summary>
+        public Recordset BuildRecordset2(IRSearchCriteria4 iRSearchCriteria)
+        {
+            var table = (MemTable)private_Table;
+            return MemRecords.MergeRecordset(P, AllFields, MemRecords.ById(P, table, MemRecords.Ids(iRSearchCriteria, MemRecords.Key(table))), FilterType == 1, this);
+        }
+
+        public IRStealthLESvr GetStealthLESvr() => new MemStealthLESvr(this);
     }
 
     internal sealed class MemLEField : MemItem, IPrivate_LEField
@@ -173,5 +288,138 @@ namespace Pivotal.Interop.Com.InMemory
         public int private_SortIndex => Int("Sort_Index");
         public IRFields private_LinkPath => new MemFields((Str("Link_Path") ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
             .Select(s => new MemField(P, Sys.RowById("Table_Fields", Id.Create(s).ToByteArray()))));
+    }
+
+    /// <summary>The records a report or a letter runs over: a table's rows chosen by a filter, laid out as a table.</summary>
+    internal static class MemRecords
+    {
+        internal static string FileBeside(MemSystem system, string name) => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(MemSystem.FileFor(system.Name))), name);
+
+        internal static string Key(MemTable table) => ((IPrivate_Field)table.PrimaryKeyField).FieldName;
+
+        private static List<MemField> Fields(IRTable table) => ((MemFields)((IPrivate_Table)table).Fields).Items.Cast<MemField>().ToList();
+
+        private static Type ClrType(MemField field) => MemSearchCriteria.ClrType(((MemDataType)field.DataDictionary).Type);
+
+        /// <summary>All rows, one row or the rows of given ids (Prompt), a static list's rows, or a stored search's results (with its parameter values).</summary>
+        internal static IEnumerable<DataRow> Select(MemProfile p, MemTable table, ReportFilter filter, object id, object[] parameters)
+        {
+            if (!p.CanRead(table.TableId))
+                throw new COMException("No permission to read " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
+            switch (filter)
+            {
+                case ReportFilter.AllRows:
+                    return p.System.Rows(table.TableName).ToList();
+                case ReportFilter.SingleRow:
+                case ReportFilter.Prompt:
+                    return ById(p, table, (id as object[] ?? new[] { id }).Select(Bytes.Of).ToList());
+                case ReportFilter.StaticList:
+                    return ById(p, table, p.System.Rows("Saved_List_Items", "Saved_Lists_Id", Bytes.Of(id)).Select(r => MemSystem.Bin(r, "Record_Id")).ToList());
+                default:
+                    DataRow search = p.System.RowById("Saved_Lookups", Bytes.Of(id)) ?? throw MemSystem.NotFound(id);
+                    var stored = new MemSearch(p, search);
+                    var criteria = new MemSearchCriteria(stored);
+                    criteria.OrCondition = stored.OrCondition;
+                    for (int i = 0; i < stored.NumberConditions; i++)
+                    {
+                        IRSearchCondition condition = stored.GetCondition(i);
+                        criteria.set_Condition(((IPrivate_Field)condition.Field).FieldId, condition.Operation, condition.Value);
+                    }
+                    foreach (object value in parameters ?? new object[0])
+                        criteria.Parameter = value;
+                    return ById(p, table, Ids(criteria, Key(table)));
+            }
+        }
+
+        /// <summary>The rows of the ids, in their order.</summary>
+        internal static IEnumerable<DataRow> ById(MemProfile p, MemTable table, List<byte[]> ids)
+        {
+            string key = Key(table);
+            return ids.Select(id => p.System.RowById(table.TableName, id, key)).Where(r => r != null).ToList();
+        }
+
+        internal static List<byte[]> Ids(IRSearchCriteria criteria, string key)
+        {
+            var ids = new List<byte[]>();
+            Recordset results = criteria.LoadSearchResults();
+            for (results.MoveFirst(); !results.EOF; results.MoveNext())
+                ids.Add(Bytes.Of(results.Fields[key].Value));
+            return ids;
+        }
+
+        /// <summary>
+        /// A report's rows: the table's fields, then the fields of each table a foreign key refers to ("Company.Company_Name").
+        /// An inner join drops a row whose foreign key finds no row; an outer join keeps it with empty cells.
+        /// </summary>
+        internal static DataTable Table(MemProfile p, MemTable table, IEnumerable<DataRow> rows, bool outer)
+        {
+            List<MemField> fields = Fields(table);
+            List<MemField> links = fields.Where(f => f.ForeignField != null).ToList();
+            var result = new DataTable(table.TableName) { Locale = CultureInfo.InvariantCulture };
+            foreach (MemField f in fields)
+                result.Columns.Add(f.FieldName, ClrType(f));
+            foreach (MemField link in links)
+            {
+                var target = (MemTable)((MemField)link.ForeignField).Table;
+                foreach (MemField f in Fields(target))
+                    result.Columns.Add(target.TableName + "." + f.FieldName, ClrType(f));
+            }
+            foreach (DataRow row in rows)
+            {
+                var values = fields.Select(f => MemSearchCriteria.Cell(row, f)).ToList();
+                bool unmatched = false;
+                foreach (MemField link in links)
+                {
+                    DataRow target = Follow(p, row, link);
+                    unmatched |= target == null;
+                    values.AddRange(Fields(((MemField)link.ForeignField).Table).Select(f => target == null ? DBNull.Value : MemSearchCriteria.Cell(target, f)));
+                }
+                if (outer || !unmatched)
+                    result.Rows.Add(values.ToArray());
+            }
+            result.AcceptChanges();
+            return result;
+        }
+
+        /// <summary>The row a foreign key field of a row refers to, or null.</summary>
+        private static DataRow Follow(MemProfile p, DataRow row, MemField link)
+        {
+            var target = (MemField)link.ForeignField;
+            return row == null ? null : p.System.RowById(((IPrivate_Table)target.Table).TableName, MemSystem.Bin(row, link.FieldName), target.FieldName);
+        }
+
+        /// <summary>
+        /// A letter's merge rows: one column per letter field (its alias), read from the record, or from the signed-in user's
+        /// row for a current-user field, along the field's link path; then the letter's body, message-id and document columns.
+        /// An inner join (the letter's filter type 0) drops a record whose link path finds no row.
+        /// </summary>
+        internal static Recordset MergeRecordset(MemProfile p, IEnumerable<MemLEField> letterFields, IEnumerable<DataRow> rows, bool outer, IPrivate_LetterExpress letter)
+        {
+            List<MemLEField> fields = letterFields.ToList();
+            var result = new DataTable("LetterExpress") { Locale = CultureInfo.InvariantCulture };
+            foreach (MemLEField f in fields)
+                result.Columns.Add(f.Alias, ClrType((MemField)f.private_Field));
+            foreach (string name in new[] { letter.EmailBodyAlias, letter.MessageIdAlias, letter.private_TextDocColumnName }.Where(n => n != null))
+                result.Columns.Add(name, typeof(string));
+            if (letter.private_BinaryDocColumnName != null)
+                result.Columns.Add(letter.private_BinaryDocColumnName, typeof(byte[]));
+            foreach (DataRow row in rows)
+            {
+                var values = new List<object>();
+                bool unmatched = false;
+                foreach (MemLEField f in fields)
+                {
+                    DataRow source = f.private_CurrentUser ? p.Row : row;
+                    foreach (MemField link in ((MemFields)f.private_LinkPath).Items.Cast<MemField>())
+                        source = Follow(p, source, link);
+                    unmatched |= source == null;
+                    values.Add(source == null ? DBNull.Value : MemSearchCriteria.Cell(source, (MemField)f.private_Field));
+                }
+                if (outer || !unmatched)
+                    result.Rows.Add(values.Concat(Enumerable.Repeat((object)DBNull.Value, result.Columns.Count - values.Count)).ToArray());
+            }
+            result.AcceptChanges();
+            return new Recordset(result);
+        }
     }
 }

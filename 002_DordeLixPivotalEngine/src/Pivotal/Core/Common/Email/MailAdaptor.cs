@@ -8,7 +8,7 @@ namespace Pivotal.Core.Common.Email
 {
     /// <summary>
     /// Sends e-mail over SMTP for the system proxy, which has no server-side send object. The SMTP
-    /// host and default sender come from the application's system.net/mailSettings.
+    /// host and default sender come from the application's system.net/mailSettings; with no host, messages go to the outbox folder.
     /// </summary>
     [CLSCompliant(false)]
     public class MailAdaptor : IDisposable
@@ -110,6 +110,12 @@ namespace Pivotal.Core.Common.Email
 
                 using (SmtpClient client = new SmtpClient())
                 {
+                    // With no SMTP host set, the message goes as an .eml file to the stand-in business server's outbox.
+                    if (string.IsNullOrEmpty(client.Host) && client.DeliveryMethod == SmtpDeliveryMethod.Network)
+                    {
+                        client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+                        client.PickupDirectoryLocation = global::Pivotal.Interop.Com.InMemory.MemOutbox.Folder;
+                    }
                     client.Send(message);
                 }
                 m_messageId = messageId;

@@ -101,7 +101,7 @@ namespace Pivotal.Interop.Com.InMemory
 
         public void private_RunLetterExpress(Recordset recordset)
         {
-            byte[] template = (byte[])m_letter.WordDocument ?? throw new COMException("The letter " + m_letter.private_Name + " has no template.", MemSystem.E_INVALIDARG);
+            var template = (byte[])m_letter.WordDocument;
             List<MemLEField> fields = m_letter.AllFields.ToList();
             MailMergeOutputFormat format = Destination == MailMergeDestination.TextDocument ? MailMergeOutputFormat.Text
                 : Destination == MailMergeDestination.BinaryDocument ? m_outputFormat : MailMergeOutputFormat.Word;

@@ -251,19 +251,16 @@ namespace Pivotal.Interop.Com.InMemory
 
         internal IEnumerable<MemLEField> AllFields => Sys.Rows("Mail_Merge_Fields", "Mail_Merges_Id", MemId).OrderBy(r => MemSystem.Int(r, "Sort_Index")).Select(r => new MemLEField(P, r));
 
-        /// <summary>The template: base64 in Word_Document, else the text of the file Template_File names beside the system file.</summary>
+        /// <summary>The template: base64 in Word_Document, else the file Template_File names beside the system file, else empty.</summary>
         public object WordDocument => Str("Word_Document") != null ? Convert.FromBase64String(Str("Word_Document"))
-            : Str("Template_File") == null ? null : File.ReadAllBytes(MemRecords.FileBeside(Sys, Str("Template_File")));
+            : Str("Template_File") == null ? new byte[0] : File.ReadAllBytes(MemRecords.FileBeside(Sys, Str("Template_File")));
 
         /// <summary>The merge rows of a filter (none, a static list, a search with its parameter values, one row).</summary>
         public Recordset BuildRecordset(object filterType, byte[] rowId, object parms)
         {
-            var filter = (MailMergeFilterType)Convert.ToInt32(filterType, CultureInfo.InvariantCulture);
-            ReportFilter rows = filter == MailMergeFilterType.StaticList ? ReportFilter.StaticList
-                : filter == MailMergeFilterType.Search ? ReportFilter.QueryResult
-                : filter == MailMergeFilterType.SingleRow ? ReportFilter.SingleRow : ReportFilter.AllRows;
             var table = (MemTable)private_Table;
-            return MemRecords.MergeRecordset(P, AllFields, MemRecords.Select(P, table, rows, rowId, parms as object[]), FilterType == 1, this);
+            ReportFilter filter = MemRecords.Filter((MailMergeFilterType)Convert.ToInt32(filterType, CultureInfo.InvariantCulture));
+            return MemRecords.MergeRecordset(P, AllFields, MemRecords.Select(P, table, filter, rowId, parms as object[]), FilterType == 1, this);
         }
 
         /// <summary>The merge rows of a search's criteria.</summary>
@@ -294,6 +291,14 @@ namespace Pivotal.Interop.Com.InMemory
     internal static class MemRecords
     {
         internal static string FileBeside(MemSystem system, string name) => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(MemSystem.FileFor(system.Name))), name);
+
+        /// <summary>The rows a letter's filter type chooses, as a report filter.</summary>
+        internal static ReportFilter Filter(MailMergeFilterType filter)
+        {
+            return filter == MailMergeFilterType.StaticList ? ReportFilter.StaticList
+                : filter == MailMergeFilterType.Search ? ReportFilter.QueryResult
+                : filter == MailMergeFilterType.SingleRow ? ReportFilter.SingleRow : ReportFilter.AllRows;
+        }
 
         internal static string Key(MemTable table) => ((IPrivate_Field)table.PrimaryKeyField).FieldName;
 
@@ -399,9 +404,9 @@ namespace Pivotal.Interop.Com.InMemory
             var result = new DataTable("LetterExpress") { Locale = CultureInfo.InvariantCulture };
             foreach (MemLEField f in fields)
                 result.Columns.Add(f.Alias, ClrType((MemField)f.private_Field));
-            foreach (string name in new[] { letter.EmailBodyAlias, letter.MessageIdAlias, letter.private_TextDocColumnName }.Where(n => n != null))
+            foreach (string name in new[] { letter?.EmailBodyAlias, letter?.MessageIdAlias, letter?.private_TextDocColumnName }.Where(n => n != null))
                 result.Columns.Add(name, typeof(string));
-            if (letter.private_BinaryDocColumnName != null)
+            if (letter?.private_BinaryDocColumnName != null)
                 result.Columns.Add(letter.private_BinaryDocColumnName, typeof(byte[]));
             foreach (DataRow row in rows)
             {

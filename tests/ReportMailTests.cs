@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using DordeLix.Pivotal.Engine.Mail;
+using DordeLix.Pivotal.Engine.ServerProxy;
+using DordeLix.Pivotal.Engine.Types.MailMerges;
+using DordeLix.Pivotal.Engine.Types.Reports;
+using Xunit;
+
+namespace DordeLix.Pivotal.Engine.Tests
+{
+    // Reports (out of process: the in-process runner needs the server-side system object), letters and e-mail on the
+    // sample system; the stand-in's outbox and merge output go to fresh folders through their environment settings.
+    public class ReportMailTests
+    {
+        private static SystemClient Jane() => new SystemClient(new Uri("http://localhost:8080/"), "Sample", "SAMPLE\\jane", "secret");
+
+        private static string Folder(string setting)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable(setting, folder);
+            return folder;
+        }
+
+        // The "Company List" report, its definition file selecting rows by the Type parameter.
+        private static ReportContext CompanyList(ReportManagerOutProc manager, string password, params string[] types)
+        {
+            ReportContext context = manager.CreateReportContext("Sample", "jane", password, "Client", string.Empty, "8000000000000A01");
+            var parameters = new List<ReportParameterValue>();
+            if (types.Length > 0)
+            {
+                var type = new ReportParameterValue("Type");
+                types.ToList().ForEach(type.Values.Add);
+                parameters.Add(type);
+            }
+            context.SetContextInformation(ReportDestination.Window, ReportFilter.AllRows, ReportJoinType.Inner, null, null, parameters);
+            return context;
+        }
+
+        [Fact]
+        public void RunsAReportToBytesHoldingItsRows()
+        {
+            ReportManagerOutProc manager = ReportManagerOutProc.Create("Sample");
+            byte[] bytes = manager.OpenReport(CompanyList(manager, "secret", "Customer")).Export(ReportOutputFormat.TabSeparatedText);
+            string text = Encoding.UTF8.GetString(bytes);
+            Assert.StartsWith("Company List", text);
+            Assert.Contains("Company_Name\tType", text);
+            Assert.Contains("Acme Ltd\tCustomer", text);
+            Assert.DoesNotContain("Globex", text);
+        }
+
+        [Fact]
+        public void MergesALetterForTwoRecordsIntoTwoDocuments()
+        {
+            string output = Folder("BusinessServer_MergeOutput");
+            SystemClient client = Jane();
+            SystemMailMerge letter = client.UserProfile.GetMetaItem<SystemMailMerge>("Welcome Letter");
+            // The static list "Key Contacts": Ada Admin and Hank Scorpio.
+            DataTable rows = client.DataService.LoadData(letter, MailMergeFilterType.StaticList, Id.Create("0000000000000011"), null);
+            MailMerger merger = letter.GetMailMerger();
+            merger.Destination = MailMergeDestination.TextDocument;
+            merger.Run(rows);
+            string[] documents = Directory.GetFiles(Path.Combine(output, "TextDocument")).OrderBy(f => f).Select(File.ReadAllText).ToArray();
+            Assert.Equal(2, documents.Length);
+            Assert.StartsWith("Dear Ada Admin,", documents[0]);
+            Assert.Contains("write to you at hank@globex.example.", documents[1]);
+        }
+
+        [Fact]
+        public void SendsAnEmailWithAnAttachmentToTheOutbox()
+        {
+            string outbox = Folder("BusinessServer_Outbox");
+            EmailMessage message = Jane().CreateMessage();
+            message.To.Add("hank@globex.example");
+            message.To.Add("ada@sample.example");
+            message.Subject = "Price list";
+            message.Body = "The price list is attached.";
+            message.Attachments.Add(new EmailMessageAttachment(Encoding.UTF8.GetBytes("Widget;9.99"), "prices.csv"));
+            message.Send();
+            string mail = File.ReadAllText(Assert.Single(Directory.GetFiles(outbox, "*.eml")));
+            Assert.Contains("From: jane@sample.example", mail);
+            Assert.Contains("To: hank@globex.example, ada@sample.example", mail);
+            Assert.Contains("Subject: Price list", mail);
+            Assert.Contains("Message-ID: " + message.MessageId, mail);
+            Assert.Contains("The price list is attached.", mail);
+            Assert.Contains("filename=prices.csv", mail);
+            Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("Widget;9.99")), mail);
+        }
+
+        [Fact]
+        public void RefusesABadPasswordAndAReportParameterWithoutValue()
+        {
+            ReportManagerOutProc manager = ReportManagerOutProc.Create("Sample");
+            Assert.Equal(unchecked((int)0x80070005), Assert.Throws<COMException>(() => CompanyList(manager, "wrong", "Customer")).ErrorCode);
+            COMException missing = Assert.Throws<COMException>(() => manager.OpenReport(CompanyList(manager, "secret")));
+            Assert.Contains("'Type'", missing.Message);
+        }
+
+        [Fact]
+        public void RefusesMergeOptionsOfAnotherDestination()
+        {
+            SystemClient client = Jane();
+            SystemMailMerge letter = client.UserProfile.GetMetaItem<SystemMailMerge>("Welcome Letter");
+            DataTable rows = client.DataService.LoadData(letter, MailMergeFilterType.SingleRow, Id.Create("00000000000000C2"), null);
+            MailMerger merger = letter.GetMailMerger();
+            merger.Destination = MailMergeDestination.Mail;
+            merger.MailMergeOptions = new FaxMailMergeOptions();
+            Assert.Contains("'Mail'", Assert.Throws<InvalidOperationException>(() => merger.Run(rows)).Message);
+        }
+    }
+}

@@ -57,9 +57,9 @@ namespace Pivotal.Interop.Com
             descriptorColumns = new MemLEFields(Enumerable.Empty<IRLEField>());
             keyColumns = new MemLEFields(new IRLEField[] { letterFields.Last() });
             var kind = (MailMergeFilterType)Convert.ToInt32(filter ?? 0, CultureInfo.InvariantCulture);
-            IEnumerable<DataRow> rows = searchCriteria != null ? MemRecords.ById(profile, table, MemRecords.Ids(searchCriteria, key.FieldName))
-                : MemRecords.Select(profile, table, MemRecords.Filter(kind), rowId, parameters);
-            return MemRecords.MergeRecordset(profile, letterFields, rows, joinType == (int)MailMergeJoinType.Outer, null);
+            IEnumerable<DataRow> rows = searchCriteria != null ? MemReportRows.ById(profile, table, MemReportRows.Ids(searchCriteria, key.FieldName))
+                : MemReportRows.Select(profile, table, MemReportRows.Filter(kind), rowId, parameters);
+            return MemReportRows.MergeRecordset(profile, letterFields, rows, joinType == (int)MailMergeJoinType.Outer, null);
         }
     }
 

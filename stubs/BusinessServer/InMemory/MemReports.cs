@@ -80,7 +80,7 @@ namespace Pivotal.Interop.Com.InMemory
         public IRTable private_Table => new MemTable(P, Sys.RowById("Tables", Bin("Table_Id")));
         /// <summary>The definition: base64 in Report_Definition, else the file Definition_File names beside the system file.</summary>
         public object private_ReportDefinitionBytes => Str("Report_Definition") != null ? Convert.FromBase64String(Str("Report_Definition"))
-            : Str("Definition_File") == null ? null : File.ReadAllBytes(MemRecords.FileBeside(Sys, Str("Definition_File")));
+            : Str("Definition_File") == null ? null : File.ReadAllBytes(MemReportRows.FileBeside(Sys, Str("Definition_File")));
         public IRCrystalParameters CrystalParameters => new MemCrystalParameters(Sys.Rows("Report_Parameters", "Reports_Id", MemId).Select(r => new MemCrystalParameter(P, r)));
 
         public global::Pivotal.Metadata.Database.ReportOrigin ReportOrigin
@@ -197,7 +197,7 @@ namespace Pivotal.Interop.Com.InMemory
                     throw new COMException("The report parameter '" + parameter.ParameterName + "' has no value.", MemSystem.E_INVALIDARG);
             }
             var table = (MemTable)m_report.private_Table;
-            return MemRecords.Table(m_report.P, table, MemRecords.Select(m_report.P, table, m_filter, m_recordId, m_queryParameters), m_joinType == ReportJoinType.Outer);
+            return MemReportRows.Table(m_report.P, table, MemReportRows.Select(m_report.P, table, m_filter, m_recordId, m_queryParameters), m_joinType == ReportJoinType.Outer);
         }
 
         private List<object> Values(string name)
@@ -253,21 +253,21 @@ namespace Pivotal.Interop.Com.InMemory
 
         /// <summary>The template: base64 in Word_Document, else the file Template_File names beside the system file, else empty.</summary>
         public object WordDocument => Str("Word_Document") != null ? Convert.FromBase64String(Str("Word_Document"))
-            : Str("Template_File") == null ? new byte[0] : File.ReadAllBytes(MemRecords.FileBeside(Sys, Str("Template_File")));
+            : Str("Template_File") == null ? new byte[0] : File.ReadAllBytes(MemReportRows.FileBeside(Sys, Str("Template_File")));
 
         /// <summary>The merge rows of a filter (none, a static list, a search with its parameter values, one row).</summary>
         public Recordset BuildRecordset(object filterType, byte[] rowId, object parms)
         {
             var table = (MemTable)private_Table;
-            ReportFilter filter = MemRecords.Filter((MailMergeFilterType)Convert.ToInt32(filterType, CultureInfo.InvariantCulture));
-            return MemRecords.MergeRecordset(P, AllFields, MemRecords.Select(P, table, filter, rowId, parms as object[]), FilterType == 1, this);
+            ReportFilter filter = MemReportRows.Filter((MailMergeFilterType)Convert.ToInt32(filterType, CultureInfo.InvariantCulture));
+            return MemReportRows.MergeRecordset(P, AllFields, MemReportRows.Select(P, table, filter, rowId, parms as object[]), FilterType == 1, this);
         }
 
         /// <summary>The merge rows of a search's criteria.</summary>
         public Recordset BuildRecordset2(IRSearchCriteria4 iRSearchCriteria)
         {
             var table = (MemTable)private_Table;
-            return MemRecords.MergeRecordset(P, AllFields, MemRecords.ById(P, table, MemRecords.Ids(iRSearchCriteria, MemRecords.Key(table))), FilterType == 1, this);
+            return MemReportRows.MergeRecordset(P, AllFields, MemReportRows.ById(P, table, MemReportRows.Ids(iRSearchCriteria, MemReportRows.Key(table))), FilterType == 1, this);
         }
 
         public IRStealthLESvr GetStealthLESvr() => new MemStealthLESvr(this);
@@ -288,7 +288,7 @@ namespace Pivotal.Interop.Com.InMemory
     }
 
     /// <summary>The records a report or a letter runs over: a table's rows chosen by a filter, laid out as a table.</summary>
-    internal static class MemRecords
+    internal static class MemReportRows
     {
         internal static string FileBeside(MemSystem system, string name) => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(MemSystem.FileFor(system.Name))), name);
 

@@ -74,18 +74,22 @@ namespace DordeLix.Pivotal.Engine.Tests
         public void SendsAnEmailWithAnAttachmentToTheOutbox()
         {
             string outbox = Folder("BusinessServer_Outbox");
-            EmailMessage message = Jane().CreateMessage();
-            message.To.Add("hank@globex.example");
-            message.To.Add("ada@sample.example");
-            message.Subject = "Price list";
-            message.Body = "The price list is attached.";
-            message.Attachments.Add(new EmailMessageAttachment(Encoding.UTF8.GetBytes("Widget;9.99"), "prices.csv"));
-            message.Send();
+            string messageId;
+            using (EmailMessage message = Jane().CreateMessage())
+            {
+                message.To.Add("hank@globex.example");
+                message.To.Add("ada@sample.example");
+                message.Subject = "Price list";
+                message.Body = "The price list is attached.";
+                message.Attachments.Add(new EmailMessageAttachment(Encoding.UTF8.GetBytes("Widget;9.99"), "prices.csv"));
+                message.Send();
+                messageId = message.MessageId;
+            }
             string mail = File.ReadAllText(Assert.Single(Directory.GetFiles(outbox, "*.eml")));
             Assert.Contains("From: jane@sample.example", mail);
             Assert.Contains("To: hank@globex.example, ada@sample.example", mail);
             Assert.Contains("Subject: Price list", mail);
-            Assert.Contains("Message-ID: " + message.MessageId, mail);
+            Assert.Contains("Message-ID: " + messageId, mail);
             Assert.Contains("The price list is attached.", mail);
             Assert.Contains("filename=prices.csv", mail);
             Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("Widget;9.99")), mail);

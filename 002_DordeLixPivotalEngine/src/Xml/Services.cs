@@ -1121,7 +1121,7 @@ public class EmailMessage : IDisposable
         {
           // This releases every reference the runtime wrapper holds. Clearing the field keeps a
           // second Dispose call from releasing it again.
-          Marshal.FinalReleaseComObject(m_send);
+          if (Marshal.IsComObject(m_send)) Marshal.FinalReleaseComObject(m_send);
           m_send = null;
         }
         if (m_tempAttachmentDir is not null)

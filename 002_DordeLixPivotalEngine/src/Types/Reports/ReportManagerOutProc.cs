@@ -128,7 +128,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
                     {
                         // The COM object is released right away instead of waiting for the
                         // finalizer. After this, CreateReportContext returns null.
-                        Marshal.ReleaseComObject(m_baseSystem);
+                        if (Marshal.IsComObject(m_baseSystem)) Marshal.ReleaseComObject(m_baseSystem);
                         m_baseSystem = null;
                     }
                 }

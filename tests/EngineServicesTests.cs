@@ -12,6 +12,7 @@ using Microsoft.Win32;
 using Pivotal.Authentication.Client;
 using Pivotal.Authentication.Common.Models;
 using Pivotal.ProxyServer;
+using Pivotal.Interop.Com.InMemory;
 using Xunit;
 
 namespace DordeLix.Pivotal.Engine.Tests
@@ -188,13 +189,15 @@ namespace DordeLix.Pivotal.Engine.Tests
         }
 
         [Fact]
-        public void BothClientsReadTheSystemInformationOfTheSystemFile()
+        public void ClientsAndServerReadTheSystemInformationOfTheSystemFile()
         {
             WithProxyServer(url =>
             {
                 var token = TokenCredential.Create(SignIn, Jwt("jane", DateTimeOffset.UtcNow.AddHours(1)), null, false);
                 var proxy = new SystemProxy(url, "Sample", UserInfo.CreateUser("Client", token));
-                foreach (SystemInformation info in new[] { new SystemClient(Server, "Sample").SystemInformation, proxy.SystemInformation })
+                MemSystem system = MemSystem.Open("Sample");
+                var server = DordeLix.Pivotal.Engine.Server.SystemServer.Create(new MemServer(new MemProfile(system, MemProfile.FindUser(system, "jane"))));
+                foreach (SystemInformation info in new[] { new SystemClient(Server, "Sample").SystemInformation, proxy.SystemInformation, server.SystemInformation })
                 {
                     Assert.Equal("Sample", info.SystemName);
                     Assert.Equal(new DateTime(2020, 6, 30), info.BuildDate);

@@ -9,11 +9,13 @@ using DordeLix.Pivotal.Engine.Mail;
 using DordeLix.Pivotal.Engine.ServerProxy;
 using DordeLix.Pivotal.Engine.Types.MailMerges;
 using DordeLix.Pivotal.Engine.Types.Reports;
+using DordeLix.Pivotal.Engine.Types.Searches;
+using Pivotal.Interop.Com.InMemory;
 using Xunit;
 
 namespace DordeLix.Pivotal.Engine.Tests
 {
-    // Reports (out of process: the in-process runner needs the server-side system object), letters and e-mail on the
+    // Reports (out of process, and in process through the server-side system object), letters and e-mail on the
     // sample system; the stand-in's outbox and merge output go to fresh folders through their environment settings.
     public class ReportMailTests
     {
@@ -51,6 +53,24 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.Contains("Company_Name\tType", text);
             Assert.Contains("Acme Ltd\tCustomer", text);
             Assert.DoesNotContain("Globex", text);
+        }
+
+        [Fact]
+        public void ReportRunnerRunsAUserReportMadeFromAResultsList()
+        {
+            SystemClient client = Jane();
+            UserReport report = client.UserProfile.NewMetaItem<UserReport>(client.UserProfile.GetMetaItem<SystemSearchResultsList>("Companies"));
+            report.Name = "Jane Company Names";
+            client.UserProfile.SaveMetaItem(report);
+            MemSystem system = MemSystem.Open("Sample");
+            ReportRunner runner = ReportRunner.Create(new MemServer(new MemProfile(system, MemProfile.FindUser(system, "jane"))), report.Id);
+            runner.ReportOutputFormat = ReportOutputFormat.TabSeparatedText;
+            string text = Encoding.UTF8.GetString(runner.Run(ReportFilter.AllRows, null, null));
+            client.UserProfile.DeleteMetaItem<UserReport>(report.Id);
+            Assert.StartsWith("Jane Company Names", text);
+            Assert.Contains("Acme Ltd", text);
+            Assert.Contains("Globex", text);
+            Assert.Contains("Company_Name\tType\tLogo", text);
         }
 
         [Fact]

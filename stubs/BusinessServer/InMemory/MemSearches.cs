@@ -187,8 +187,17 @@ namespace Pivotal.Interop.Com.InMemory
             }
         }
 
-        // Report blobs are served with reports (a later issue).
-        public object private_MakeReportBlob() => throw new NotSupportedException();
+        /// <summary>A report definition laying out the list's visible columns, in the form the report renderer stand-in reads (see CompanyList.rpt).</summary>
+        public object private_MakeReportBlob()
+        {
+            var report = new System.Xml.Linq.XElement("Report", new System.Xml.Linq.XAttribute("Title", MemName));
+            foreach (IPrivate_ResultsListField column in ((MemResultsListFields)Columns).Items)
+            {
+                var field = (MemField)column.Field;
+                report.Add(new System.Xml.Linq.XElement("Column", new System.Xml.Linq.XAttribute("Name", column.private_IsMultiTable ? ((MemTable)field.Table).TableName + "." + field.FieldName : field.FieldName)));
+            }
+            return System.Text.Encoding.UTF8.GetBytes(report.ToString());
+        }
 
         /// <summary>The bytes of an attachment column of one row of the list's table.</summary>
         public object private_LoadSearchAttachmentForField(IRResultsListField_ iRResultsListField, byte[] rowId)

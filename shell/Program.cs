@@ -73,13 +73,13 @@ namespace DordeLix.Shell
             return host;
         }
 
-        // Opens the list of one kind of action object for every table, as the shell's navigation does.
-        public PivotalWinFormPanel OpenList(MetaQueryTarget target)
+        // Opens the list of one kind of action object for every table, as the shell's navigation does; the filter names the tab it opens on.
+        public PivotalWinFormPanel OpenList(MetaQueryTarget target, MetaQueryAdditionalFilter filter = MetaQueryAdditionalFilter.AllActionObjects)
         {
             LastPanel = null;
             var actionTarget = ActionService.CreateActionTarget<IMetaQueryActionTarget>();
             actionTarget.TargetType = target;
-            actionTarget.AdditionalFilter = MetaQueryAdditionalFilter.AllActionObjects;
+            actionTarget.AdditionalFilter = filter;
             IAction action = ActionService.CreateAction(target.ToString(), ActionCommand.Show, ActionContent.PivotalObject, actionTarget);
             action.TargetWindow = ActionTargetWindow.Content;
             ActionService.ExecuteAction(action);
@@ -139,6 +139,8 @@ namespace DordeLix.Shell
         public ToolStripMenuItem CopyItem { get; } = new ToolStripMenuItem("Copy") { Name = "SC_Copy" };
         public ToolStripMenuItem DeleteItem { get; } = new ToolStripMenuItem("Delete") { Name = "SC_Delete" };
         private ButtonBar _shownBar;
+        // While a requested panel is placed: the add-in has not filled it yet, so it is activated once the action is done.
+        private bool _placing;
 
         private MenuStrip CreateMenu()
         {
@@ -164,7 +166,7 @@ namespace DordeLix.Shell
 
         private void ActivateSelected()
         {
-            if (Content.SelectedIndex >= 0 && Content.SelectedIndex < Content.TabCount
+            if (!_placing && Content.SelectedIndex >= 0 && Content.SelectedIndex < Content.TabCount
                 && Content.TabPages[Content.SelectedIndex].Controls.OfType<PivotalWinFormPanel>().FirstOrDefault() is PivotalWinFormPanel panel)
                 _host.AddIn.ActivatePanel(panel.Name);
         }
@@ -253,9 +255,9 @@ namespace DordeLix.Shell
             foreach (Form form in OwnedForms.Where(f => f.Name == view.Key)) form.Close();
         }
 
-        public PivotalWinFormPanel OpenList(MetaQueryTarget target)
+        public PivotalWinFormPanel OpenList(MetaQueryTarget target, MetaQueryAdditionalFilter filter = MetaQueryAdditionalFilter.AllActionObjects)
         {
-            try { return _host.OpenList(target); }
+            try { return _host.OpenList(target, filter); }
             catch (Exception e) { MessageBox.Show(this, e.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); return null; }
         }
 
@@ -267,15 +269,23 @@ namespace DordeLix.Shell
             {
                 var form = new Form { Text = panel.Name, ClientSize = new Size(800, 500) };
                 form.Controls.Add(panel);
+                form.Activated += (s, e) => _host.AddIn.ActivatePanel(panel.Name);
                 form.FormClosed += (s, e) => _host.AddIn.ClosePanel(panel.Name);
+                // The add-in closes a picking panel itself once a row is picked.
+                panel.Disposed += (s, e) => { if (!form.IsDisposed) form.Close(); };
                 form.Show(this);
                 return;
             }
             var page = new TabPage(panel.Name);
             panel.TextChanged += (s, e) => page.Text = panel.Text;
             page.Controls.Add(panel);
-            Content.TabPages.Add(page);
-            Content.SelectedTab = page;
+            _placing = true;
+            try
+            {
+                Content.TabPages.Add(page);
+                Content.SelectedTab = page;
+            }
+            finally { _placing = false; }
         }
     }
 }

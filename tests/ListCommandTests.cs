@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using DordeLix.Iaf.DomainObjects;
 using DordeLix.Iaf.Ios.UI;
@@ -28,8 +29,10 @@ namespace DordeLix.Pivotal.Engine.Tests
         {
             string system = "T" + Guid.NewGuid().ToString("N");
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), system)).FullName;
-            string sample = File.ReadAllText(Path.Combine(Path.GetDirectoryName(new Uri(typeof(SystemClient).Assembly.CodeBase).LocalPath), "SampleSystem.xml"));
+            string shipped = Path.GetDirectoryName(new Uri(typeof(SystemClient).Assembly.CodeBase).LocalPath);
+            string sample = File.ReadAllText(Path.Combine(shipped, "SampleSystem.xml"));
             File.WriteAllText(Path.Combine(folder, "System.xml"), sample.Replace("<Name>Sample</Name>", "<Name>" + system + "</Name>"));
+            foreach (string file in new[] { "CompanyList.rpt", "WelcomeLetter.txt" }) File.Copy(Path.Combine(shipped, file), Path.Combine(folder, file));
             Environment.SetEnvironmentVariable("BusinessServer_System_" + system, Path.Combine(folder, "System.xml"));
             ShellHost.SignInSettingsPath = Path.Combine(folder, "SignIn.txt");
             _host = ShellHost.Start(new SystemClient(new Uri("http://localhost:8080/"), system));
@@ -151,13 +154,17 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.Equal("Import a report on table (any table)", Handlers.Views.Single().Text);
         }
 
-        [Fact(Skip = "Waits on the merge: report running (ReportRunner) and a way from the client to it")]
+        [Fact]
         public void ReportsRunAndExport()
         {
             ResultsViewControl all = Tab(MetaQueryTarget.Reports, 2);
             Select(all, "Report_Name", "Company List");
             Command("OpenRecord");
-            Assert.StartsWith("Report Company List on table Company", Handlers.Views.Single().Text);
+            // The Type parameter takes its first default value, Customer.
+            string shown = Handlers.Views.Single().Text;
+            Assert.StartsWith("Report Company List on table Company", shown);
+            Assert.Contains("Acme Ltd", shown);
+            Assert.DoesNotContain("Globex", shown);
             Command("ExportReport");
             Assert.True(File.Exists(Handlers.Views.Last().Key));
         }
@@ -170,6 +177,12 @@ namespace DordeLix.Pivotal.Engine.Tests
             Command("AO_New");
             Command("AO_Edit");
             Assert.Equal(new[] { "New letter on table (any table)", "Edit letter Follow Up on table Contact" }, Handlers.Views.Select(v => v.Text));
+
+            // Start merge: one document per contact, in the folder the view names.
+            Command("OpenRecord");
+            string[] merged = Handlers.Views.Last().Text.Split(new[] { ": ", " documents merged into " }, StringSplitOptions.None);
+            Assert.Equal("Letter Follow Up", merged[0]);
+            Assert.True(File.Exists(Path.Combine(merged[2], "Follow Up " + merged[1] + ".rtf")));
 
             ModalAnswers.Pending.Enqueue(DialogResult.Yes);
             Command("AO_Delete");
@@ -190,7 +203,7 @@ namespace DordeLix.Pivotal.Engine.Tests
         }
 
         // Duplicate and properties of each list go through the user profile's saves.
-        [Theory(Skip = "Waits on the merge: user item saves and duplicates (MemProfile private_DuplicateSearch, private_SaveUserSearch, ...)")]
+        [Theory]
         [InlineData(MetaQueryTarget.Filters, "Saved_Lookup_Name", "My Prospects")]
         [InlineData(MetaQueryTarget.Reports, "Report_Name", "Company List")]
         [InlineData(MetaQueryTarget.LetterExpress, "Mail_Merge_Name", "Follow Up")]
@@ -206,6 +219,27 @@ namespace DordeLix.Pivotal.Engine.Tests
             ModalAnswers.Pending.Enqueue(new[] { "Renamed", "described" });
             Command("AO_Properties");
             Assert.Contains("Renamed", Names(all, field));
+        }
+
+        // A legacy caller's modal pick: Enter on a row hands back the row's id and closes the panel.
+        [Fact]
+        public void LegacyModalPickReturnsThePickedId()
+        {
+            var target = _host.ActionService.CreateActionTarget<IMetaQueryActionTarget>();
+            target.TargetType = MetaQueryTarget.Filters;
+            var pick = (PivotalAction)_host.ActionService.CreateAction("Pick", ActionCommand.Show, ActionContent.PivotalObject, target);
+            pick.TargetWindow = ActionTargetWindow.Modal;
+            pick.IsLegacyModal = true;
+            _host.ActionService.ExecuteAction(pick);
+            _panel = _host.LastPanel;
+            _host.AddIn.ActivatePanel(_panel.Name);
+            ResultsViewControl all = Tab(MetaQueryTarget.Filters, 2);
+            Select(all, "Saved_Lookup_Name", "My Prospects");
+
+            DataGridView rows = all.Controls.OfType<DataGridView>().Single();
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(rows, new object[] { new KeyEventArgs(Keys.Enter) });
+            Assert.Equal(new object[] { Id.Create("0000000000000902").ToByteArray(), false }, (object[])pick.ModalReturnValue);
+            Assert.True(_panel.IsDisposed);
         }
 
         [Fact]
@@ -224,7 +258,7 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.Contains("System.Activities", ModalAnswers.Asked.Single());
         }
 
-        [Fact(Skip = "Waits on the merge: record data through forms (MemForms LoadFormData, SaveFormData, DeleteFormData)")]
+        [Fact]
         public void WorkflowsSaveFromTheDesignerAndDelete()
         {
             ResultsViewControl all = Tab(MetaQueryTarget.Workflows, 1);

@@ -65,6 +65,23 @@ namespace DordeLix.Pivotal.Engine.Tests
             }
         }
 
+        // The tab a list opens on follows the caller's filter; an empty My or Recent tab gives way to the next.
+        [Theory]
+        [InlineData(MetaQueryTarget.Filters, MetaQueryAdditionalFilter.MyRecentlyModifiedActionObjects, 1)]
+        [InlineData(MetaQueryTarget.Reports, MetaQueryAdditionalFilter.MyRecentlyModifiedActionObjects, 0)]
+        [InlineData(MetaQueryTarget.Filters, MetaQueryAdditionalFilter.AllRecentlyUsedActionObjects, 0)]
+        [InlineData(MetaQueryTarget.Reports, MetaQueryAdditionalFilter.AllActionObjects, 2)]
+        public void OpensOnTheTabOfTheFilter(MetaQueryTarget target, MetaQueryAdditionalFilter filter, int tab)
+        {
+            using (var form = new ShellForm(Start()))
+            {
+                form.Show();
+                TabControl tabs = form.OpenList(target, filter).Controls.OfType<TabControlWithStyle>().Single();
+                Application.DoEvents();
+                Assert.Equal(tab, tabs.SelectedIndex);
+            }
+        }
+
         [Fact]
         public void ConversionServiceRoundTrip()
         {

@@ -44,11 +44,11 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects {
       // If the panel has returned a modal action result.
       ActionObjectBaseWorkItem workItem = this.Items.Get<ActionObjectBaseWorkItem>(panelName);
       // Stores the selected item as the return value only when the closing panel served a modal
-      // action.
+      // action; a legacy modal pick has already set its own.
       if (workItem != null)
       {
         IAction action = this.AppAddin.ActiveCommand as IAction;
-        if (action != null && action.TargetWindow == ActionTargetWindow.Modal && workItem.GetSelectedItem() != null)
+        if (action != null && action.TargetWindow == ActionTargetWindow.Modal && !((Client.Services.InternalInterfaces.IActionInternal)action).IsLegacyModal && workItem.GetSelectedItem() != null)
         {
           action.ModalReturnValue = workItem.GetSelectedItem().ToString();
         }

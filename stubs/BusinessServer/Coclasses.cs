@@ -46,6 +46,9 @@ namespace Pivotal.Interop.Com
             SignIn(systemName, MemProfile.FindUser(MemSystem.Open(systemName), credential.private_GetUsername()), refused);
         }
 
+        /// <summary>The server-side system object of the signed-in user, for what runs beside it (a report's runner).</summary>
+        internal IRSystem ServerSystem => new MemServer(m_profile ?? throw new COMException("The client is not initialised.", unchecked((int)0x8000FFFF)));
+
         IRUserSecurity IPrivate_SysClnt.GetUserSecurity() => m_profile ?? throw new COMException("The client is not initialised.", unchecked((int)0x8000FFFF));
         IRStatisticsControl IPrivate_SysClnt.GetStatisticsControl() => m_statistics;
         string IPrivate_SysClnt.private_GetReleaseVersion() => MemSystem.Str(System.Info, "Release_Version");

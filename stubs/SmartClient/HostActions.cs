@@ -4,7 +4,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using System.Configuration;
+using System.Text;
 using System.Windows.Forms;
 using Microsoft.Practices.CompositeUI;
 using DordeLix.Pivotal.Engine;
@@ -15,6 +16,7 @@ using DordeLix.Pivotal.Engine.Types.MailMerges;
 using DordeLix.Pivotal.Engine.Types.Reports;
 using DordeLix.Pivotal.Engine.Types.Searches;
 using DordeLix.Pivotal.Engine.Types.StaticLists;
+using Pivotal.Interop.Com;
 
 namespace DordeLix.Iaf.SmartClient.Services
 {
@@ -99,14 +101,15 @@ namespace DordeLix.Iaf.SmartClient.Services
             {
                 case ActionCommand.Execute:
                     Report report = GetReport(target.RecordId);
-                    byte[] output = RunReport(report);
-                    Open(new HostView(target.RecordId.ToString(), "Report " + report.Name + " on table " + table + ": " + output.Length + " bytes", null, action.TargetWindow));
+                    byte[] output = RunReport(report, ReportOutputFormat.Text);
+                    Open(new HostView(target.RecordId.ToString(), "Report " + report.Name + " on table " + table + ": " + output.Length + " bytes"
+                        + Environment.NewLine + Encoding.UTF8.GetString(output), null, action.TargetWindow));
                     break;
                 case ActionCommand.Export:
                     Report exported = GetReport(target.RecordId);
                     Directory.CreateDirectory(ExportFolder);
-                    string path = Path.Combine(ExportFolder, exported.Name + ".rpt");
-                    File.WriteAllBytes(path, RunReport(exported));
+                    string path = Path.Combine(ExportFolder, exported.Name + ".pdf");
+                    File.WriteAllBytes(path, RunReport(exported, ReportOutputFormat.Pdf));
                     Open(new HostView(path, "Report " + exported.Name + " exported to " + path, null, action.TargetWindow));
                     break;
                 case ActionCommand.Import:
@@ -125,11 +128,10 @@ namespace DordeLix.Iaf.SmartClient.Services
                 case ActionCommand.Edit:
                     MailMerge merge = GetMailMerge(target.RecordId);
                     DataTable data = Client.DataService.LoadData(merge, MailMergeFilterType.None, null, null);
-                    // The host's letter program reaches the merger the engine keeps for it.
-                    var merger = (MailMerger)typeof(MailMerge).GetMethod("GetMailMerger", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(merge, null);
+                    MailMerger merger = merge.GetMailMerger();
                     merger.Run(data);
-                    Open(new HostView(target.RecordId.ToString(), "Letter " + merge.Name + ": " + data.Rows.Count + " documents merged by the letter server ("
-                        + (merger.MailMergeOptions?.GetType().Name ?? "default output") + ")", null, action.TargetWindow));
+                    Open(new HostView(target.RecordId.ToString(), "Letter " + merge.Name + ": " + data.Rows.Count + " documents merged into "
+                        + MergeFolder(merger.Destination), null, action.TargetWindow));
                     break;
                 case ActionCommand.EditOrCreate:
                     MailMerge edited = GetMailMerge(target.RecordId);
@@ -158,11 +160,27 @@ namespace DordeLix.Iaf.SmartClient.Services
             Open(new HostView(target.StaticList.ToString(), "Static list " + list.Name + " on table " + table.Name + ": " + rows.Rows.Count + " records", rows, action.TargetWindow));
         }
 
-        // The client has no public way to a ReportRunner (it runs beside the server's system object); until one is
-        // wired, running a report says so.
-        public Func<Report, byte[]> ReportRunner { get; set; } = report => throw new NotSupportedException("Running report " + report.Name + " needs the server's ReportRunner, which the client cannot reach yet.");
+        // The report viewer runs the report beside the signed-in user's server-side system object, each parameter
+        // taking its first default value, as the viewer's parameter prompt offers it.
+        private byte[] RunReport(Report report, ReportOutputFormat format)
+        {
+            var client = Client.IRSysClnt as RSysClntClass ?? throw new NotSupportedException("Running report " + report.Name + " needs the in-process business server.");
+            ReportRunner runner = ReportRunner.Create(client.ServerSystem, report.Id);
+            runner.ReportOutputFormat = format;
+            foreach (ReportParameter parameter in report.ReportParameters)
+                if (parameter.DefaultValues.Count > 0)
+                    runner.ReportParameterValues.Add(new ReportParameterValue(parameter.ParameterName) { Value = parameter.DefaultValues[0] });
+            return runner.Run(ReportFilter.AllRows, null, null);
+        }
 
-        private byte[] RunReport(Report report) => ReportRunner(report);
+        // Where the letter server writes a destination's documents: the merge output setting's subfolder of that name.
+        private static string MergeFolder(MailMergeDestination destination)
+        {
+            const string key = "BusinessServer.MergeOutput";
+            string folder = ConfigurationManager.AppSettings[key] ?? Environment.GetEnvironmentVariable(key.Replace('.', '_'));
+            folder = string.IsNullOrEmpty(folder) ? Path.Combine(Path.GetTempPath(), "BusinessServer", "MergeOutput") : Path.GetFullPath(folder);
+            return Path.Combine(folder, destination.ToString());
+        }
 
         private void Open(HostView view)
         {

@@ -97,7 +97,8 @@ namespace Pivotal.Interop.Com.InMemory
         public bool private_IsOwnedByCurrentUser => Row == null || P.IsOwner(Row);
         public IRTable private_IRTable => m_tableId == null ? null : new MemTable(P, Sys.RowById("Tables", m_tableId));
         public int private_Count => m_items.Count;
-        public byte[] private_ElementAt(int i) => m_items[i];
+        // Past the last item the enumerator is told by DISP_E_BADINDEX.
+        public byte[] private_ElementAt(int i) => i < m_items.Count ? m_items[i] : throw new System.Runtime.InteropServices.COMException("Invalid index.", unchecked((int)0x8002000B));
         public bool private_Contains(byte[] item) => m_items.Any(i => Bytes.Equal(i, item));
         public void private_Clear() => m_items.Clear();
         public void private_Remove(byte[] item) => m_items.RemoveAll(i => Bytes.Equal(i, item));

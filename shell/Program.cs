@@ -200,7 +200,8 @@ namespace DordeLix.Shell
             if (button.IsSeparator) return new ToolStripSeparator();
             if (button.ButtonChoices.Count == 0)
                 return new ToolStripButton(button.DisplayName, null, (s, e) => Run(() => _host.AddIn.SendCommand(button.Action))) { Name = button.Name, Tag = button };
-            var split = new ToolStripSplitButton(button.DisplayName, null, (s, e) => Run(() => _host.AddIn.SendCommand(button.Action))) { Name = button.Name, Tag = button };
+            var split = new ToolStripSplitButton(button.DisplayName) { Name = button.Name, Tag = button };
+            split.ButtonClick += (s, e) => Run(() => _host.AddIn.SendCommand(button.Action));
             foreach (ButtonBarButtonChoice choice in button.ButtonChoices)
                 split.DropDownItems.Add(new ToolStripMenuItem(choice.DisplayName, null, (s, e) => Run(() => _host.AddIn.SendCommand(choice.Action))) { Name = choice.Name, Tag = choice });
             return split;

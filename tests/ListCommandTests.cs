@@ -93,7 +93,7 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.Equal("Edit search My Prospects on table Company", Handlers.Views.Last().Text);
 
             _host.AddIn.SendCopy();
-            Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "PivotalShortcuts", "Search_" + run.Key + ".si")));
+            Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "PivotalShortcuts", "Search_0000000000000902.si")));
 
             // Delete from the main menu, confirmed: the row goes and the search's views close.
             _form.Content.SelectedTab = (TabPage)_panel.Parent;
@@ -202,7 +202,7 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.DoesNotContain("Target Companies", Names(all, "Saved_List_Name"));
         }
 
-        // Duplicate and properties of each list go through the user profile's saves.
+        // Duplicate and properties of each list go through the user profile's saves; the copy is the user's to delete.
         [Theory]
         [InlineData(MetaQueryTarget.Filters, "Saved_Lookup_Name", "My Prospects")]
         [InlineData(MetaQueryTarget.Reports, "Report_Name", "Company List")]
@@ -219,6 +219,10 @@ namespace DordeLix.Pivotal.Engine.Tests
             ModalAnswers.Pending.Enqueue(new[] { "Renamed", "described" });
             Command("AO_Properties");
             Assert.Contains("Renamed", Names(all, field));
+            Select(all, field, "Renamed");
+            ModalAnswers.Pending.Enqueue(DialogResult.Yes);
+            Command("AO_Delete");
+            Assert.DoesNotContain("Renamed", Names(all, field));
         }
 
         // A legacy caller's modal pick: Enter on a row hands back the row's id and closes the panel.

@@ -30,7 +30,7 @@ namespace DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjects
             var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
             ok.Click += (s, e) =>
             {
-                try { if (!Apply()) DialogResult = DialogResult.None; }
+                try { if (!Apply() && !NameBox.ReadOnly) DialogResult = DialogResult.None; }
                 catch (Exception ex) { DialogResult = DialogResult.None; MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
             };
             Controls.Add(DescriptionBox);
@@ -70,15 +70,19 @@ namespace DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjects
         }
     }
 
+    // A system item's properties are shown, not changed.
     public class ActionObjectPropertiesDialog : ActionObjectNameDialog
     {
-        public ActionObjectPropertiesDialog(Id id, MetaQueryTarget target) : base(target, id, "Properties") { }
+        public ActionObjectPropertiesDialog(Id id, MetaQueryTarget target) : base(target, id, "Properties")
+        {
+            NameBox.ReadOnly = DescriptionBox.ReadOnly = id.IsSystemId;
+        }
 
         public bool IsPropertiesSaved { get; private set; }
 
         protected override bool Apply()
         {
-            if (NameBox.Text.Trim().Length == 0 || Service == null) return false;
+            if (ItemId.IsSystemId || NameBox.Text.Trim().Length == 0 || Service == null) return false;
             return IsPropertiesSaved = Service.SaveProperties(Target, ItemId, NameBox.Text.Trim(), DescriptionBox.Text);
         }
     }

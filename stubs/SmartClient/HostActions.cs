@@ -82,7 +82,7 @@ namespace DordeLix.Iaf.SmartClient.Services
                     break;
                 case ActionCommand.New:
                     string from = target.Search is Id id ? " from " + GetSearch(id).Name : "";
-                    Open(new HostView(EditorPrefix + key, "New search" + from + " on table " + TableName(target.Table), null, action.TargetWindow));
+                    Open(new HostView(EditorPrefix + key, "New search" + from + " on table " + (TableName(target.Table) ?? "(any table)"), null, action.TargetWindow));
                     break;
                 case ActionCommand.Edit:
                     UserSearch edited = Client.UserProfile.GetMetaItem<UserSearch>(Id.Create(key.Substring(EditorPrefix.Length)));

@@ -343,8 +343,8 @@ namespace DordeLix.Iaf.SmartClient.Services
             {
                 object value = selection.GetAttribute(selection.Metadata.PrimaryKeyFieldNames[0])?.Value;
                 if (value == null) continue;
-                string id = Id.Create(value).ToString();
-                string path = Path.Combine(folder, contentType + "_" + id + ".si");
+                Id id = Id.Create(value);
+                string path = Path.Combine(folder, contentType + "_" + id.ToString("H") + ".si");
                 File.WriteAllText(path, contentType + Environment.NewLine + id);
                 files.Add(path);
             }

@@ -126,6 +126,7 @@ namespace DordeLix.Pivotal.Engine.Client.Workflow.UserWorkflow
         public WorkflowProperties(Id workflowId, string name, string description)
         {
             _workflowId = workflowId;
+            Text = "Properties";
             ListName = name;
             ListDescription = description;
             _nameBox.Text = name;

@@ -161,10 +161,10 @@ namespace DordeLix.Pivotal.Engine.Tests
             Select(all, "Report_Name", "Company List");
             Command("OpenRecord");
             // The Type parameter takes its first default value, Customer.
-            string shown = Handlers.Views.Single().Text;
-            Assert.StartsWith("Report Company List on table Company", shown);
-            Assert.Contains("Acme Ltd", shown);
-            Assert.DoesNotContain("Globex", shown);
+            HostView shown = Handlers.Views.Single();
+            Assert.StartsWith("Report Company List on table Company", shown.Text);
+            Assert.Contains("Acme Ltd", shown.Body);
+            Assert.DoesNotContain("Globex", shown.Body);
             Command("ExportReport");
             Assert.True(File.Exists(Handlers.Views.Last().Key));
         }

@@ -20,23 +20,26 @@ using Pivotal.Interop.Com;
 
 namespace DordeLix.Iaf.SmartClient.Services
 {
-    // What a handled action shows: a text, and the rows it read when there are any.
+    // What a handled action shows: a text, and the rows it read or the document it made when there are any.
     public class HostView
     {
-        public HostView(string key, string text, DataTable rows, ActionTargetWindow window)
+        public HostView(string key, string text, DataTable rows, ActionTargetWindow window, string body = null)
         {
-            Key = key; Text = text; Rows = rows; Window = window;
+            Key = key; Text = text; Rows = rows; Window = window; Body = body;
         }
         public string Key { get; }
         public string Text { get; }
         public DataTable Rows { get; }
         public ActionTargetWindow Window { get; }
+        public string Body { get; }
 
         public Control CreateControl()
         {
             var panel = new Panel { Dock = DockStyle.Fill, Name = Key };
             if (Rows != null)
                 panel.Controls.Add(new DataGridView { Dock = DockStyle.Fill, DataSource = Rows, ReadOnly = true, AllowUserToAddRows = false });
+            if (Body != null)
+                panel.Controls.Add(new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Text = Body });
             panel.Controls.Add(new Label { Dock = DockStyle.Top, Text = Text, AutoSize = false, Height = 40 });
             return panel;
         }
@@ -102,8 +105,8 @@ namespace DordeLix.Iaf.SmartClient.Services
                 case ActionCommand.Execute:
                     Report report = GetReport(target.RecordId);
                     byte[] output = RunReport(report, ReportOutputFormat.Text);
-                    Open(new HostView(target.RecordId.ToString(), "Report " + report.Name + " on table " + table + ": " + output.Length + " bytes"
-                        + Environment.NewLine + Encoding.UTF8.GetString(output), null, action.TargetWindow));
+                    Open(new HostView(target.RecordId.ToString(), "Report " + report.Name + " on table " + table + ": " + output.Length + " bytes",
+                        null, action.TargetWindow, Encoding.UTF8.GetString(output)));
                     break;
                 case ActionCommand.Export:
                     Report exported = GetReport(target.RecordId);

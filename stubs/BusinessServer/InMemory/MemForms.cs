@@ -282,6 +282,8 @@ namespace Pivotal.Interop.Com.InMemory
                         DataRow added = sys.Table(table.TableName).NewRow();
                         MemSystem.Set(added, pk, id);
                         Copy(columns, r, added, false);
+                        MemSystem.Set(added, "Rn_Create_User", p.MemId);
+                        MemSystem.Set(added, "Rn_Create_Date", DateTime.Now);
                         sys.Table(table.TableName).Rows.Add(added);
                         r[pk] = id;
                         break;
@@ -289,7 +291,11 @@ namespace Pivotal.Interop.Com.InMemory
                         Need(p, table, EnumTablePermissions.igtPerm_Update, "change");
                         DataRow stored = sys.RowById(table.TableName, (byte[])r[pk], pk) ?? throw MemSystem.NotFound(r[pk]);
                         if (apply)
+                        {
                             Copy(columns, r, stored, true);
+                            MemSystem.Set(stored, "Rn_Edit_User", p.MemId);
+                            MemSystem.Set(stored, "Rn_Edit_Date", DateTime.Now);
+                        }
                         break;
                     case DataRowState.Deleted:
                         Need(p, table, EnumTablePermissions.igtPerm_Delete, "delete from");

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using DordeLix.Pivotal.Engine;
+using DordeLix.Pivotal.Engine.Types;
 using Pivotal.Interop.ADODBLib;
 using Pivotal.Interop.Com;
 using Pivotal.Interop.Com.InMemory;
@@ -95,8 +96,11 @@ namespace Pivotal.ProxyServer
                         return Recordsets(form, FormCall(args, 0, (ref object p, ref object e) => form.private_NewData(ref p, ref e)));
                     }
                 case "LoadFormData2":
-                    // (*direct/exception, *parameters, rowId, templateId): the record read through the form's sections.
-                    return ProxyStreams.FormData(Form(user, args[3]), (byte[])args[2]);
+                    // (*direct/exception, *parameters, rowId, templateId)
+                    {
+                        MemForm form = Form(user, args[3]);
+                        return Recordsets(form, FormCall(args, 0, (ref object p, ref object e) => form.private_LoadData((byte[])args[2], ref p, ref e)));
+                    }
                 case "DeleteFormData2":
                     {
                         MemForm form = Form(user, args[3]);
@@ -130,6 +134,172 @@ namespace Pivotal.ProxyServer
                 case "BuildLERecordset":
                     // (params, rowId, filterType, mailMergeId)
                     return ProxyStreams.ToTable(LetterExpress(user, args[3]).BuildRecordset(args[2], args[1] as byte[], args[0]), "Data");
+                case "BuildLERecordset2":
+                    // (criteria, mailMergeId)
+                    return ProxyStreams.ToTable(LetterExpress(user, args[1]).BuildRecordset2(ProxyItems.Criteria(user, (byte[])args[0])), "Data");
+                case "BuildLERecordset3":
+                    // (*letter columns, params, rowId, filterType, criteria, filterId, tableId, joinType, definition): an unsaved letter's rows;
+                    // its descriptor and key columns come back in the first slot as a letter stream.
+                    {
+                        Recordset rows = RSysClntClass.BuildLERecordset3(user, (byte[])args[8], (int)args[7], (byte[])args[6], args[5] as byte[],
+                            args[4] is byte[] criteria ? ProxyItems.Criteria(user, criteria) : null, args[3], args[2] as byte[], args[1] as object[], out IRLEFields descriptors, out IRLEFields keys);
+                        args[0] = ProxyItems.One(user, (w, u) => ProxyItems.Letter(w, null, (byte[])args[6], new MemLEFields(Enumerable.Empty<IRLEField>()), descriptors, keys));
+                        return ProxyStreams.ToTable(rows, "Data");
+                    }
+                case "LoadLetterExpressDocument":
+                    return LetterExpress(user, args[0]).WordDocument;
+                case "GetLetterExpress":
+                    return ProxyItems.One(LetterExpress(user, args[0]), ProxyItems.Letter);
+                case "GetSystemMailMerges":
+                case "GetUserMailMerges":
+                    // (tableId or null)
+                    {
+                        bool system = method == "GetSystemMailMerges";
+                        IRLetterExpresses letters = args[0] == null ? (system ? user.private_SystemMailMerges : user.private_UserMailMerges)
+                            : system ? Table(user, args[0]).private_GetSystemMailMerges() : Table(user, args[0]).private_GetUserMailMerges();
+                        return ProxyItems.List(((MemLetterExpresses)letters).Items.Cast<MemLetterExpress>(), ProxyItems.Letter);
+                    }
+                case "SaveUserMailMerge":
+                    // (access, filterId, joinType, subject, definition, tableId, id, name) → the saved letter's id.
+                    return ProxyItems.One((byte[])user.private_SaveUserMailMerge((string)args[7], args[6] as byte[], args[5] as byte[], args[4] as byte[], (string)args[3],
+                        (int)args[2], args[1] as byte[], (AccessType)(int)args[0]), (w, id) => w.Write(id));
+
+                case "GetSystemReportDescriptions":
+                case "GetUserReportDescriptions":
+                    {
+                        bool system = method == "GetSystemReportDescriptions";
+                        IRReportDescriptions reports = args[0] == null ? (system ? user.private_GetSystemReportDescriptions() : user.private_GetUserReportDescriptions())
+                            : system ? Table(user, args[0]).private_GetSystemReportDescriptions(0) : Table(user, args[0]).private_GetUserReportDescriptions(0);
+                        return ProxyItems.List(((MemReportDescriptions)reports).Items.Cast<MemReport>(), ProxyItems.ReportDescription);
+                    }
+                case "GetReport":
+                    // (*, isSystem, id or name)
+                    return ProxyItems.One((MemReport)((MemReports)((bool)args[1] ? user.private_SystemReports : user.private_UserReports))[args[2]], ProxyItems.Report);
+
+                case "GetSearch":
+                    return ProxyItems.One((MemSearch)((MemSearches)user.Searches)[args[0]], ProxyItems.Search);
+                case "GetUserSearch":
+                    return ProxyItems.One((MemSearch)user.private_GetUserSearch(args[0]), ProxyItems.Search);
+                case "GetSystemSearches":
+                    return ProxyItems.List(((MemSearches)user.Searches).Items.Cast<MemSearch>(), ProxyItems.Search);
+                case "GetSystemSearchDescriptions":
+                case "GetUserSearchDescriptions":
+                    {
+                        bool system = method == "GetSystemSearchDescriptions";
+                        IRSearchDescriptions searches = args[0] == null ? (system ? user.private_GetSystemSearchDescriptions(0) : user.private_GetUserSearchDescriptions(0))
+                            : system ? Table(user, args[0]).private_GetSystemSearchDescriptions(0) : Table(user, args[0]).private_GetUserSearchDescriptions(0);
+                        return ProxyItems.List(((MemSearchDescriptions)searches).Items.Cast<MemSearch>(), ProxyItems.SearchDescription);
+                    }
+                case "SaveUserSearch":
+                    // (access, criteria, name) → the saved search.
+                    return ProxyItems.One((MemSearch)user.private_SaveUserSearch((string)args[2], (AccessType)(int)args[0], ProxyItems.Criteria(user, (byte[])args[1])), ProxyItems.Search);
+                case "LoadSearchResults":
+                    return Rows(ProxyItems.Criteria(user, (byte[])args[0]).LoadSearchResults());
+                case "LoadSearchResults2":
+                    // (*queueId, *count, criteria): an active search's results open a notification queue on its table.
+                    {
+                        MemSearchCriteria criteria = ProxyItems.Criteria(user, (byte[])args[2]);
+                        string queueId = null;
+                        Recordset rows = criteria.private_IsActive ? criteria.LoadSearchResults2(out queueId) : criteria.LoadSearchResults();
+                        args[0] = queueId;
+                        args[1] = criteria.CountOfMatchingRecords;
+                        return Rows(rows);
+                    }
+                case "SQLSearch":
+                    // (returnColumnId, value, searchColumnId): the return column of the first row whose search column holds the value.
+                    {
+                        var column = (MemField)user.private_GetFieldInfo((byte[])args[2]);
+                        DataRow row = user.System.Rows(((IPrivate_Table)column.Table).TableName).FirstOrDefault(r => MemSystem.Same(r, column.FieldName, args[1]));
+                        return row == null ? null : Cell(row, (MemField)user.private_GetFieldInfo((byte[])args[0]));
+                    }
+                case "LoadSearchAttachment":
+                    // (columnId, rowId, tableId)
+                    return Attachment(user, (byte[])args[0], (byte[])args[1]);
+                case "LoadFormAttachment":
+                    // (secondaryRowId, columnId, primaryRowId, templateId)
+                    Form(user, args[3]);
+                    return Attachment(user, (byte[])args[1], args[0] as byte[] ?? (byte[])args[2]);
+
+                case "GetSearchResultsList":
+                    return ProxyItems.One((MemSearchResultsList)user.private_GetSystemSearchResultsList(args[0]), ProxyItems.ResultsList);
+                case "GetSystemSearchList":
+                    return ProxyItems.List(((MemSearchResultsLists)user.private_SystemSearchResultLists).Items.Cast<MemSearchResultsList>(), ProxyItems.ResultsList);
+                case "GetSearchResultsListForTable":
+                    return user.get_SearchResultsList((byte[])args[0]) is MemSearchResultsList srl ? ProxyItems.One(srl, ProxyItems.ResultsList) : new byte[0];
+                case "GetUserListView":
+                    return ProxyItems.One((MemSearchResultsList)user.private_GetUserSearchResultList((byte[])args[0]), ProxyItems.ListView);
+                case "GetUserListViewForTable":
+                    return UserListView(user.private_GetDefaultListViewForTable((byte[])args[0]));
+                case "GetUserListViewForSearch":
+                    return UserListView(new MemSearch(user, user.System.RowById("Saved_Lookups", (byte[])args[0]) ?? throw MemSystem.NotFound(args[0])).ObtainListView());
+                case "GetUserListViewForStaticList":
+                    return UserListView(((MemStaticList)user.private_GetStaticList(args[0])).private_ObtainListView());
+                case "SaveListViewAsDefault":
+                    using (var reader = new StreamReaderHelper((byte[])args[0]))
+                        return ProxyItems.One(new ProxyItems.ListViewRecord(user, reader).Save(user), (w, id) => w.Write(id));
+
+                case "GetStaticListsRecordSet":
+                    // (retrieval, DBNull or id or name, tableId or null)
+                    return ProxyItems.StaticLists(user, args[1], args[2] as byte[]);
+                case "LoadStaticListItems":
+                    {
+                        var list = (MemStaticList)user.private_GetStaticList(args[0]);
+                        return Enumerable.Range(0, list.private_Count).Select(i => (object)list.private_ElementAt(i)).ToArray();
+                    }
+                case "CreateStaticList":
+                    // (items, comments, access, tableId, name)
+                    {
+                        var list = (MemStaticList)user.private_CreateEmptyStaticList();
+                        list.StaticListName = (string)args[4];
+                        list.Comments = (string)args[1];
+                        list.AccessType = (StaticListAccessTypeEnum)(int)args[2];
+                        list.private_SetTable((byte[])args[3], null);
+                        foreach (byte[] item in (object[])args[0])
+                            list.private_Add(item);
+                        return ProxyItems.StaticList((MemStaticList)list.private_SaveCreatedList());
+                    }
+                case "SaveStaticList":
+                    // (*, *, *, *, *list): the list stream in, the saved list back in the same slot.
+                    args[4] = ProxyItems.StaticList(ProxyItems.SaveStaticList(user, (byte[])args[4]));
+                    return null;
+
+                case "GetServerTasks":
+                    return ProxyItems.List(((MemServerScripts)user.private_ServerTasks).Items.Cast<MemServerScript>(), ProxyItems.ServerTask);
+                case "GetTablesAndSearchResults":
+                    // (searches, tableIds): the tables' streams.
+                    return ((object[])args[1]).Select(id => (object)ProxyStreams.Table((MemTable)((MemTables)user.Tables)[id])).ToArray();
+                case "GetLDGroup":
+                    {
+                        MemLangDict group;
+                        try
+                        {
+                            group = (MemLangDict)user.private_GetLDGroup(args[0]);
+                        }
+                        catch (COMException e)
+                        {
+                            throw new COMException(e.Message, NoGroup); // the engine reads this code as "no such group"
+                        }
+                        return ProxyItems.One(group, ProxyItems.Bundle);
+                    }
+                case "GetUserChoices":
+                    // A user choices list: User_Choices rows (List_Name, Value, Ordinal).
+                    {
+                        List<DataRow> choices = user.System.Rows("User_Choices", "List_Name", args[0]).OrderBy(r => MemSystem.Int(r, "Ordinal")).ToList();
+                        if (choices.Count == 0)
+                            throw new COMException("No user choices list " + args[0] + ".", NoUserChoices);
+                        return ProxyItems.One(choices, (w, rows) =>
+                        {
+                            w.Write((short)1);
+                            w.WriteAsCRString((string)args[0]);
+                            w.Write(rows.Count);
+                            foreach (DataRow r in rows)
+                            {
+                                w.WriteAsCRString(MemSystem.Str(r, "Value"));
+                                w.Write(MemSystem.Int(r, "Ordinal"));
+                            }
+                        });
+                    }
+
                 case "GetConfigurationVersion":
                     return ProxyStreams.ConfigurationVersion(user.System);
                 case "GetDelegatedSecurityData":
@@ -149,7 +319,35 @@ namespace Pivotal.ProxyServer
             throw new NotSupportedException("The stand-in server does not serve " + method + ".");
         }
 
+        private const int NoGroup = -2147172336, NoUserChoices = unchecked((int)0x80131509);
+
         private static MemForm Form(MemProfile user, object idOrName) => (MemForm)((MemForms)user.Forms)[idOrName];
+
+        private static MemTable Table(MemProfile user, object id) => (MemTable)user.private_GetTable(id);
+
+        private static object Cell(DataRow row, MemField field)
+        {
+            object cell = MemSearchCriteria.Cell(row, field);
+            return cell == DBNull.Value ? null : cell;
+        }
+
+        /// <summary>An attachment: the cell of a column (that the user may read) in one row of its table.</summary>
+        private static object Attachment(MemProfile user, byte[] columnId, byte[] rowId)
+        {
+            var column = (MemField)user.private_GetFieldInfo(columnId);
+            var table = (MemTable)column.Table;
+            return Cell(user.System.RowById(table.TableName, rowId, table.PrimaryKeyField.FieldName) ?? throw MemSystem.NotFound(rowId), column);
+        }
+
+        /// <summary>A search's rows as the table variant LoadDataRequest reads.</summary>
+        private static byte[] Rows(Recordset rows) => ProxyItems.One(rows, (w, r) => w.WriteAsVariant(ProxyStreams.ToTable(r, null), false));
+
+        /// <summary>A user's list view, or nothing when there is none or it is the system's list.</summary>
+        private static byte[] UserListView(IRListView view)
+        {
+            var list = view as MemSearchResultsList;
+            return list == null || list.IsSystem ? new byte[0] : ProxyItems.One(list, ProxyItems.ListView);
+        }
 
         private static MemLetterExpress LetterExpress(MemProfile user, object id)
         {
@@ -173,6 +371,8 @@ namespace Pivotal.ProxyServer
 
         private static object Recordsets(MemForm form, object recordsets)
         {
+            if (recordsets == null)
+                return null; // the task's exception is in its slot
             var w = new StreamWriterHelper();
             foreach (object recordset in (object[])recordsets)
                 w.WriteAsVariant(ProxyStreams.ToTable((Recordset)recordset, null), false);

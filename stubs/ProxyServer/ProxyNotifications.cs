@@ -1,84 +1,62 @@
-// Stands in for the business server's notification queues (RNoteSE.dll): what changed in the rows of a watched search's table.
+// Stands in for the business server's notification queues (RNoteSE.dll): the server side's tickles of a watched search's table.
 using System;
-using System.Collections.Generic;
 using System.Data;
-using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
+using DordeLix.Pivotal.Engine;
 using Pivotal.Interop.Com.InMemory;
 
 namespace Pivotal.ProxyServer
 {
     /// <summary>
-    /// A queue watches one table of a system: it keeps the rows as they stood when it opened (or last told), and a long
-    /// poll answers the first row added, changed or removed since, as &lt;noteAdd|noteUpdate|noteDelete&gt;&lt;table&gt;&lt;id&gt;,
-    /// or &lt;noteNone/&gt; when the wait ends with no change, &lt;noteError/&gt; for an unknown queue.
+    /// A queue (MemSystem.Watches, opened by a search's LoadSearchResults2) watches one table. The tickles the server
+    /// side queues on its system (MemSystem.Notifications) go to every queue watching their table, a whole-table tickle
+    /// as one per row of the table; a long poll answers its queue's first one as &lt;noteUpdate&gt; for a row that
+    /// stands, &lt;noteDelete&gt; for one gone (&lt;note…&gt;&lt;table&gt;name&lt;/table&gt;&lt;id&gt;row id&lt;/id&gt;),
+    /// &lt;noteNone/&gt; when the wait ends with none, &lt;noteError/&gt; for an unknown queue.
     /// </summary>
     internal static class ProxyNotifications
     {
-        private sealed class Queue
-        {
-            internal MemSystem System;
-            internal string Table;
-            internal string Key;
-            internal Dictionary<string, string> Rows;
-        }
-
-        private static readonly Dictionary<string, Queue> s_queues = new Dictionary<string, Queue>();
-
-        private static Dictionary<string, string> Snapshot(MemSystem sys, string table, string key)
-        {
-            return sys.Rows(table).Where(r => MemSystem.Str(r, key) != null)
-                .ToDictionary(r => MemSystem.Str(r, key), r => string.Join("\u0001", r.ItemArray.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))), StringComparer.OrdinalIgnoreCase);
-        }
-
-        /// <summary>Opens a queue on the table (key: its primary key column), for LoadSearchResults2 to hand out; the caller holds the system's lock.</summary>
-        internal static string Watch(MemSystem sys, string table, string key)
-        {
-            string id = Guid.NewGuid().ToString("N");
-            lock (s_queues)
-                s_queues[id] = new Queue { System = sys, Table = table, Key = key, Rows = Snapshot(sys, table, key) };
-            return id;
-        }
-
-        /// <summary>"{queueId}&amp;{seconds}": waits up to the seconds for a change of the queue's table.</summary>
+        /// <summary>"{queueId}&amp;{seconds}": waits up to the seconds for a tickle of the queue's table.</summary>
         internal static string Wait(string query)
         {
             string[] parts = query.Split('&');
-            Queue queue;
-            lock (s_queues)
-                s_queues.TryGetValue(parts[0], out queue);
-            if (queue == null)
+            if (!MemSystem.Watches.TryGetValue(parts[0], out MemWatch watch))
                 return "<noteError/>";
             int seconds = parts.Length > 1 && int.TryParse(parts[1], out int s) ? s : 60;
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            MemSystem system = watch.System;
             do
             {
-                lock (queue.System.SyncRoot)
+                lock (system.SyncRoot)
                 {
-                    Dictionary<string, string> now = Snapshot(queue.System, queue.Table, queue.Key);
-                    string note = null, id = null;
-                    id = now.Keys.FirstOrDefault(k => !queue.Rows.ContainsKey(k));
-                    if (id != null)
-                        note = "noteAdd";
-                    else if ((id = now.Keys.FirstOrDefault(k => queue.Rows[k] != now[k])) != null)
-                        note = "noteUpdate";
-                    else if ((id = queue.Rows.Keys.FirstOrDefault(k => !now.ContainsKey(k))) != null)
-                        note = "noteDelete";
-                    if (note != null)
+                    while (system.Notifications.TryDequeue(out MemTickle tickle))
                     {
-                        if (now.ContainsKey(id))
-                            queue.Rows[id] = now[id];
-                        else
-                            queue.Rows.Remove(id);
-                        return new XElement(note, new XElement("table", queue.Table), new XElement("id", id)).ToString(SaveOptions.DisableFormatting);
+                        string table = Table(system, tickle.TableId, out string key);
+                        foreach (byte[] row in tickle.RowId != null ? new[] { tickle.RowId } : system.Rows(table).Select(r => MemSystem.Bin(r, key)).ToArray())
+                            foreach (MemWatch w in MemSystem.Watches.Values.Where(x => x.System == system && Bytes.Equal(x.TableId, tickle.TableId)))
+                                w.Pending.Enqueue(new MemTickle(tickle.TableId, row, tickle.Kind));
+                    }
+                    if (watch.Pending.Count > 0)
+                    {
+                        MemTickle next = watch.Pending.Dequeue();
+                        string table = Table(system, next.TableId, out string key);
+                        return new XElement(system.RowById(table, next.RowId, key) == null ? "noteDelete" : "noteUpdate",
+                            new XElement("table", table), new XElement("id", Id.Create(next.RowId).ToString())).ToString(SaveOptions.DisableFormatting);
                     }
                 }
                 Thread.Sleep(100);
             }
             while (DateTime.UtcNow < end);
             return "<noteNone/>";
+        }
+
+        /// <summary>The table's name and its primary key column.</summary>
+        private static string Table(MemSystem system, byte[] tableId, out string key)
+        {
+            key = MemSystem.Str(system.Rows("Table_Fields", "Table_Id", tableId).FirstOrDefault(r => MemSystem.Int(r, "Primary_Key_Ordinal") == 1), "Field_Name");
+            return MemSystem.Str(system.RowById("Tables", tableId), "Table_Name");
         }
     }
 }

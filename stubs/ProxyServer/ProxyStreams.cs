@@ -12,7 +12,7 @@ namespace Pivotal.ProxyServer
 {
     internal static class ProxyStreams
     {
-        private static void Id(StreamWriterHelper w, byte[] id) => w.Write(id ?? new byte[8]);
+        internal static void Id(StreamWriterHelper w, byte[] id) => w.Write(id ?? new byte[8]);
 
         /// <summary>A compiled formula: its length, then the node stream (base64 in the system file); 0 for none.</summary>
         private static void Formula(StreamWriterHelper w, string compiled)
@@ -22,7 +22,7 @@ namespace Pivotal.ProxyServer
             w.Write(bytes);
         }
 
-        private static byte[] Done(StreamWriterHelper w)
+        internal static byte[] Done(StreamWriterHelper w)
         {
             using (w)
                 return w.ToArray(false);
@@ -265,19 +265,6 @@ namespace Pivotal.ProxyServer
             w.Write(s.DeleteProhibited);
             w.Write(s.ReadOnly);
             Id(w, (s.LogSecondaryTable as MemTable)?.TableId);
-        }
-
-        /// <summary>LoadFormData2: one table per section (primary, then secondaries), read by StreamReaderHelper.ReadAsDataTables.</summary>
-        internal static byte[] FormData(MemForm f, byte[] rowId)
-        {
-            var primary = (MemSegment)f.private_PrimarySection;
-            var table = (MemTable)primary.Table;
-            DataRow record = f.Sys.RowById(table.TableName, rowId, table.PrimaryKeyField.FieldName) ?? throw MemSystem.NotFound(rowId);
-            var w = new StreamWriterHelper();
-            w.WriteAsVariant(Records(primary, new[] { record }), false);
-            foreach (MemSegment secondary in ((MemSegments)f.private_SecondarySections).Items)
-                w.WriteAsVariant(Records(secondary, f.Sys.Rows(((MemTable)secondary.Table).TableName, ((MemField)secondary.LinkField).FieldName, rowId)), false);
-            return Done(w);
         }
 
         private static DataTable Records(MemSegment s, IEnumerable<DataRow> rows)

@@ -138,7 +138,7 @@ namespace Pivotal.Interop.Com.InMemory
         {
             if (!private_IsActive)
                 throw new COMException("The search " + m_search.SearchName + " is not active.", MemSystem.E_INVALIDARG);
-            queueId = Guid.NewGuid().ToString("N");
+            queueId = P.System.Watch(((IPrivate_Table)m_search.Table).TableId);
             return LoadSearchResults();
         }
 

@@ -26,6 +26,17 @@ namespace Pivotal.Interop.Com.InMemory
         /// <summary>The tickles of the server side (NotificationService), oldest first, for the notification long-poll to dequeue.</summary>
         internal readonly System.Collections.Concurrent.ConcurrentQueue<MemTickle> Notifications = new System.Collections.Concurrent.ConcurrentQueue<MemTickle>();
 
+        /// <summary>The notification queues by id: the system and table a search watches (LoadSearchResults2), for the long poll.</summary>
+        internal static readonly System.Collections.Concurrent.ConcurrentDictionary<string, MemWatch> Watches = new System.Collections.Concurrent.ConcurrentDictionary<string, MemWatch>();
+
+        /// <summary>Opens a notification queue on one table of this system.</summary>
+        internal string Watch(byte[] tableId)
+        {
+            string id = Guid.NewGuid().ToString("N");
+            Watches[id] = new MemWatch(this, tableId);
+            return id;
+        }
+
         private MemSystem(string name, DataSet data)
         {
             Name = name;
@@ -191,6 +202,20 @@ namespace Pivotal.Interop.Com.InMemory
         internal byte[] TableId { get; }
         internal byte[] RowId { get; }
         internal MemTickleKind Kind { get; }
+    }
+
+    /// <summary>A notification queue: the watched table and the tickles of it not yet polled.</summary>
+    internal sealed class MemWatch
+    {
+        internal MemWatch(MemSystem system, byte[] tableId)
+        {
+            System = system;
+            TableId = tableId;
+        }
+
+        internal MemSystem System { get; }
+        internal byte[] TableId { get; }
+        internal Queue<MemTickle> Pending { get; } = new Queue<MemTickle>();
     }
 
     internal static class Bytes

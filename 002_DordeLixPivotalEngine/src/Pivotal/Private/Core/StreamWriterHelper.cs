@@ -50,6 +50,8 @@ namespace Pivotal.Private.Core
         public void WriteAsVariant(object value, bool byRef)
         {
             ushort flag = byRef ? VT_BYREF : (ushort)0;
+            if (value is System.Reflection.Missing)
+                value = null; // an omitted optional argument (Type.Missing) travels as empty
             if (value != null && value.GetType().IsEnum)
                 value = Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType()));
 

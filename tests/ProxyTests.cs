@@ -1,23 +1,45 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using DordeLix.Pivotal.Engine.Common;
+using DordeLix.Pivotal.Engine.DataServices.ServerProxy;
 using DordeLix.Pivotal.Engine.SecurityServices;
+using DordeLix.Pivotal.Engine.Server;
 using DordeLix.Pivotal.Engine.ServerProxy;
+using DordeLix.Pivotal.Engine.Types;
 using DordeLix.Pivotal.Engine.Types.Database;
 using DordeLix.Pivotal.Engine.Types.DataTemplates;
+using DordeLix.Pivotal.Engine.Types.Localization;
+using DordeLix.Pivotal.Engine.Types.MailMerges;
+using DordeLix.Pivotal.Engine.Types.Searches;
+using DordeLix.Pivotal.Engine.Types.ServerTasks;
+using DordeLix.Pivotal.Engine.Types.StaticLists;
+using Pivotal.Interop.Com.InMemory;
 using Pivotal.ProxyServer;
 using Xunit;
 
 namespace DordeLix.Pivotal.Engine.Tests
 {
-    // SystemProxy and the engine's other HTTP clients against the loopback stand-in over the shipped sample system.
+    // SystemProxy and the engine's other HTTP clients against the loopback stand-in, over a copy of the shipped sample
+    // system named "Proxy" (its "All Companies" search active), so that its writes stay apart from other tests.
     public class ProxyTests
     {
         // One stand-in for the class: a port freed by a disposed one could come back with the client's stale connections to it.
         private static readonly SystemProxyServer Server = new SystemProxyServer(FreePort());
+
+        static ProxyTests()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "ProxyTests-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(path, File.ReadAllText(MemSystem.FileFor("Sample")).Replace("<Name>Sample</Name>", "<Name>Proxy</Name>")
+                .Replace("<Saved_Lookup_Name>All Companies</Saved_Lookup_Name>", "<Saved_Lookup_Name>All Companies</Saved_Lookup_Name><Is_Active>true</Is_Active>"));
+            Environment.SetEnvironmentVariable("BusinessServer_System_Proxy", path);
+        }
 
         private static int FreePort()
         {
@@ -31,7 +53,7 @@ namespace DordeLix.Pivotal.Engine.Tests
         private static TokenCredential Token(string user) =>
             TokenCredential.Create(new Uri("http://localhost:9000/"), "h." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"" + user + "\"}")).TrimEnd('=') + ".s", "refresh", false);
 
-        private SystemProxy Proxy(UserInfo user) => new SystemProxy(Server.Url, "Sample", user);
+        private SystemProxy Proxy(UserInfo user) => new SystemProxy(Server.Url, "Proxy", user);
 
         [Fact]
         public void StartUp_SignsInWithEachUserInfoForm_AndGivesTheSystemsTables()
@@ -79,20 +101,20 @@ namespace DordeLix.Pivotal.Engine.Tests
         [Fact]
         public void WebPing_EchoComesBack()
         {
-            Assert.True(new SystemClient(Server.Url, "Sample").DiagnosticsService.WebPing.Send(4096) >= 0);
+            Assert.True(new SystemClient(Server.Url, "Proxy").DiagnosticsService.WebPing.Send(4096) >= 0);
         }
 
         [Fact]
         public void InsightSearch_ReturnsTheMatchingRows()
         {
-            var result = new InsightSearchSystemClient(new SystemClient(Server.Url, "Sample")).DoRequest("/Company", "text=acme", "GET");
+            var result = new InsightSearchSystemClient(new SystemClient(Server.Url, "Proxy")).DoRequest("/Company", "text=acme", "GET");
             Assert.Equal("Acme Ltd", (string)result["rows"].Single()["Company_Name"]);
         }
 
-        [Fact(Skip = "Waits for the merge: the form's record data (MemForm.private_NewData/AddData/SaveData/DeleteData).")]
+        [Fact]
         public void FormData_RecordAddedSavedAndDeletedOverHttp_ReadsBack()
         {
-            SystemProxy proxy = Proxy(UserInfo.CreateUser("Client", Token("admin")));
+            SystemProxy proxy = Admin();
             DataTemplate person = proxy.UserProfile.GetMetaItem<DataTemplate>("Person");
             DataSet data = proxy.DataService.NewData(person, null, false);
             data.Tables["Person"].Rows[0]["First_Name"] = "Alan";
@@ -106,6 +128,157 @@ namespace DordeLix.Pivotal.Engine.Tests
 
             proxy.DataService.DeleteData(person, id, null, false);
             Assert.ThrowsAny<Exception>(() => proxy.DataService.LoadData(person, id, null, false));
+        }
+
+        private static SystemProxy Admin() => new SystemProxy(Server.Url, "Proxy", UserInfo.CreateUser("Client", Token("admin")));
+
+        private static string[] Keys(DataTable rows) => rows.Rows.Cast<DataRow>().Select(r => Id.Create(r[0]).ToString()).ToArray();
+
+        [Fact]
+        public void Search_OverHttp_GivesTheSameRowsAsThroughSystemClient()
+        {
+            SystemProxy proxy = Admin();
+            var client = new SystemClient(Server.Url, "Proxy");
+            // A stored query tree with its parameter, a stored search with its default, a new search with a condition.
+            Func<UserProfile, SearchCriteria>[] searches =
+            {
+                p => { SearchCriteria c = p.GetMetaItem<SystemSearch>("Contacts By Name Or Hank").CreateSearchCriteria(); c.ParameterValues.Add("D"); return c; },
+                p => p.GetMetaItem<SystemSearch>("Contacts By Last Name").CreateSearchCriteria(),
+                p =>
+                {
+                    UserSearch s = p.NewMetaItem<UserSearch, Table>("Contact");
+                    s.Conditions.Add(new SearchCondition(s.Table.Columns["Company_Id"], ConditionOperator.Equal, Id.Create("00000000000000B1")));
+                    return s.CreateSearchCriteria();
+                },
+            };
+            foreach (Func<UserProfile, SearchCriteria> search in searches)
+            {
+                string[] expected = Keys(client.DataService.LoadData(search(client.UserProfile)));
+                Assert.NotEmpty(expected);
+                Assert.Equal(expected, Keys(proxy.DataService.LoadData(search(proxy.UserProfile))));
+            }
+        }
+
+        [Fact]
+        public void SavedUserItems_OverHttp_ReadBack()
+        {
+            UserProfile profile = Admin().UserProfile;
+            UserSearch search = profile.NewMetaItem<UserSearch, Table>("Contact");
+            search.Name = "Doe Over Http";
+            search.Conditions.Add(new SearchCondition(search.Table.Columns["Last_Name"], ConditionOperator.Equal, "Doe"));
+            profile.SaveMetaItem(search);
+            UserSearch stored = profile.GetMetaItem<UserSearch>("Doe Over Http");
+            Assert.Equal("Doe", Assert.Single(Admin().DataService.LoadData(stored.CreateSearchCriteria()).Rows.Cast<DataRow>())["Last_Name"]);
+            Assert.Contains(profile.GetMetaCollection<UserSearchDescriptionCollection>(), d => d.Id == stored.Id);
+
+            StaticList list = profile.NewMetaItem<StaticList>();
+            list.Name = "Http List";
+            list.Table = profile.GetMetaItem<Table>("Contact");
+            list.Items.Add(Id.Create("00000000000000C3"));
+            profile.SaveMetaItem(list);
+            list.Items.Add(Id.Create("00000000000000C1"));
+            profile.SaveMetaItem(list);
+            Assert.Equal(2, profile.GetMetaItem<StaticList>("Http List").Items.Count);
+
+            UserMailMerge letter = profile.NewMetaItem<UserMailMerge>();
+            letter.Name = "Http Letter";
+            letter.Subject = "Hi";
+            letter.Table = profile.GetMetaItem<Table>("Contact");
+            profile.SaveMetaItem(letter);
+            Assert.Equal("Hi", profile.GetMetaItem<UserMailMerge>("Http Letter").Subject);
+
+            profile.DeleteMetaItem<UserSearch>(stored.Id);
+            profile.DeleteMetaItem<StaticList>(list.Id);
+            profile.DeleteMetaItem<UserMailMerge>(letter.Id);
+            Assert.Throws<ArgumentException>(() => profile.GetMetaItem<StaticList>("Http List"));
+        }
+
+        [Fact]
+        public void ServerTask_OverHttp_RunsByNameAndTyped()
+        {
+            SystemProxy proxy = Admin();
+            Assert.Equal("Company Task", proxy.UserProfile.GetMetaItem<ServerTask>("Company").DisplayName);
+            var parameters = new ParameterList(new object[] { Id.Create("00000000000000B2").ToByteArray(), "Partner" });
+            proxy.ExecuteServerTask("Company", "SetType", parameters);
+            proxy.ExecuteServerTask("Company", "SetType", parameters = new ParameterList(new object[] { Id.Create("00000000000000B2").ToByteArray(), "Prospect" }));
+            Assert.Equal("Partner", parameters[2]);
+            object[] arguments = { Id.Create("00000000000000B2"), "Globex Inc", null };
+            Type[] types = { typeof(Id), typeof(string), typeof(string).MakeByRefType() };
+            proxy.ExecuteServerTask("Company", "Rename", types, arguments);
+            proxy.ExecuteServerTask("Company", "Rename", types, arguments = new object[] { Id.Create("00000000000000B2"), "Globex", null });
+            Assert.Equal("Globex Inc", arguments[2]);
+        }
+
+        [Fact]
+        public void MailMergeData_OverHttp_ComesFromTheLettersFilterAndFromCriteria()
+        {
+            SystemProxy proxy = Admin();
+            var client = new SystemClient(Server.Url, "Proxy");
+            SystemMailMerge letter = proxy.UserProfile.GetMetaItem<SystemMailMerge>("Welcome Letter");
+            Id keyContacts = Id.Create("0000000000000011");
+            DataTable rows = proxy.DataService.LoadData(letter, MailMergeFilterType.StaticList, keyContacts, null);
+            DataTable expected = client.DataService.LoadData(client.UserProfile.GetMetaItem<SystemMailMerge>("Welcome Letter"), MailMergeFilterType.StaticList, keyContacts, null);
+            Assert.Equal(2, rows.Rows.Count);
+            Func<DataTable, IEnumerable<string>> cells = t => t.Rows.Cast<DataRow>().Select(r => string.Join("|", rows.Columns.Cast<DataColumn>().Select(c => Convert.ToString(r[c.ColumnName]))));
+            Assert.Equal(cells(expected), cells(rows));
+            SearchCriteria criteria = proxy.UserProfile.GetMetaItem<SystemSearch>("Contacts By Last Name").CreateSearchCriteria();
+            criteria.ParameterValues.Add("S");
+            Assert.Equal("Scorpio", Assert.Single(proxy.DataService.LoadData(letter, criteria).Rows.Cast<DataRow>()).ItemArray.OfType<string>().First(v => v == "Scorpio"));
+        }
+
+        [Fact]
+        public void Tickle_ReachesEachNotificationRequestsHandler()
+        {
+            Id acme = Id.Create("00000000000000B1");
+            var updated = new List<string>();
+            var both = new CountdownEvent(2);
+            EventHandler<NotificationEventArgs> handler = (sender, e) =>
+            {
+                lock (updated)
+                    if (e.UpdatedRows != null && Keys(e.UpdatedRows).Contains(acme.ToString()))
+                    {
+                        updated.Add((string)e.UpdatedRows.Rows[0]["Company_Name"]);
+                        if (!both.IsSet)
+                            both.Signal();
+                    }
+            };
+            // One watcher over HTTP, one through the in-process client (its queue polled at the same stand-in).
+            // The requests' operations never complete: no test context may wait for them.
+            SynchronizationContext.SetSynchronizationContext(null);
+            var overHttp = new NotificationRequest(handler);
+            var inProcess = new NotificationRequest(handler);
+            Admin().DataService.LoadData(Admin().UserProfile.GetMetaItem<SystemSearch>("All Companies").CreateSearchCriteria(), overHttp);
+            var client = new SystemClient(Server.Url, "Proxy");
+            client.DataService.LoadData(client.UserProfile.GetMetaItem<SystemSearch>("All Companies").CreateSearchCriteria(), inProcess);
+
+            MemSystem system = MemSystem.Open("Proxy");
+            SystemServer server = SystemServer.Create(new MemServer(new MemProfile(system, MemProfile.FindUser(system, "admin"))));
+            server.NotificationService.TickleRows(server.UserProfile.GetMetaItem<Table>("Company"), acme);
+            Assert.True(both.Wait(TimeSpan.FromSeconds(20)));
+            overHttp.Cancel();
+            inProcess.Cancel();
+            Assert.Equal(new[] { "Acme Ltd", "Acme Ltd" }, updated);
+        }
+
+        [Fact]
+        public void ErrorPaths_TheEngineChecks_OverHttp()
+        {
+            SystemProxy proxy = Admin();
+            UserProfile profile = proxy.UserProfile;
+            // Notifications only for an active search.
+            Assert.Throws<ArgumentException>(() => proxy.DataService.LoadData(profile.GetMetaItem<SystemSearch>("Contacts By Last Name").CreateSearchCriteria(), new NotificationRequest((s, e) => { })));
+            // No such language group reads as none; a static list or server task of no such name.
+            Assert.Null(profile.GetMetaItem<ResourceBundle>("No Such Group"));
+            Assert.Equal("You have no permission to read Contact.", profile.GetMetaItem<ResourceBundle>("SC_FORM").GetString("Error_NoReadPermission", new[] { "Contact" }));
+            Assert.Throws<ArgumentException>(() => profile.GetMetaItem<StaticList>("No Such List"));
+            Assert.Null(profile.GetMetaItem<ServerTask>("No Such Task"));
+            // A user search needs a name; another user's private list is not found.
+            UserSearch unnamed = profile.NewMetaItem<UserSearch, Table>("Contact");
+            Assert.Throws<ArgumentException>(() => profile.SaveMetaItem(unnamed));
+            Assert.Throws<ArgumentException>(() => Proxy(UserInfo.CreateUser("Client", Token("jane"))).UserProfile.GetMetaItem<StaticList>("Target Companies"));
+            // After ReloadCache a new proxy starts up again.
+            proxy.ReloadCache();
+            Assert.Equal("admin", Admin().UserProfile.UserName);
         }
     }
 }

@@ -280,7 +280,7 @@ namespace Pivotal.Interop.Com
 
     public enum ConditionOperator
     {
-        equal
+        equal = 4 // the engine's ConditionOperator.Equal less one, as conditions travel
     }
 
     public enum private_SearchParameterType

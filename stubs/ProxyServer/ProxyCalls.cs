@@ -373,9 +373,19 @@ namespace Pivotal.ProxyServer
         {
             if (recordsets == null)
                 return null; // the task's exception is in its slot
+            var sections = new List<MemSegment> { (MemSegment)form.private_PrimarySection };
+            sections.AddRange(((MemSegments)form.private_SecondarySections).Items.Cast<MemSegment>());
             var w = new StreamWriterHelper();
-            foreach (object recordset in (object[])recordsets)
-                w.WriteAsVariant(ProxyStreams.ToTable((Recordset)recordset, null), false);
+            object[] all = (object[])recordsets;
+            for (int i = 0; i < all.Length; i++)
+            {
+                // A new row gets a temporary key, as the client's own new rows do.
+                DataTable table = ProxyStreams.ToTable((Recordset)all[i], null);
+                string key = i < sections.Count ? ((MemTable)sections[i].Table).PrimaryKeyField.FieldName : null;
+                foreach (DataRow row in table.Rows.Cast<DataRow>().Where(r => key != null && table.Columns.Contains(key) && r.IsNull(key)))
+                    row[key] = Id.CreateTemporaryIdByteArray();
+                w.WriteAsVariant(table, false);
+            }
             using (w)
                 return w.ToArray(false);
         }

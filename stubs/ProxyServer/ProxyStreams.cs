@@ -334,6 +334,8 @@ namespace Pivotal.ProxyServer
         /// The tables of a form's data set as they came over the wire, made recordsets for the form: the primary row is
         /// an update (a new one when its id is temporary or none); a secondary row is new when its id is temporary,
         /// deleted when the deleted-secondary stream names it (per secondary: a count, then the ids), else an update.
+        /// An update's original values are the record's as the form loads it now, so that only what the client changed
+        /// counts as changed.
         /// </summary>
         internal static object[] ToRecordsets(MemForm f, object[] tables, byte[] deletedSecondaryIds)
         {
@@ -345,6 +347,7 @@ namespace Pivotal.ProxyServer
                             deleted.Add(BitConverter.ToString(reader.ReadBytes(8)));
             var segments = new List<MemSegment> { (MemSegment)f.private_PrimarySection };
             segments.AddRange(((MemSegments)f.private_SecondarySections).Items.Cast<MemSegment>());
+            object[] loaded = null;
             var result = new object[tables.Length];
             for (int i = 0; i < tables.Length; i++)
             {
@@ -358,10 +361,19 @@ namespace Pivotal.ProxyServer
                     DataRow copy = table.Rows.Add(row.ItemArray);
                     if (isNew)
                         continue;
+                    object none = null;
+                    loaded = loaded ?? (object[])f.DoLoadFormData((byte[])id, ref none);
+                    DataTable before = i < loaded.Length ? ToTable((Recordset)loaded[i], null) : null;
+                    DataRow original = before?.Rows.Cast<DataRow>().FirstOrDefault(r => r[pk] is byte[] b && b.SequenceEqual((byte[])id));
+                    foreach (DataColumn c in table.Columns)
+                        if (original != null && before.Columns.Contains(c.ColumnName))
+                            copy[c] = original[c.ColumnName];
                     copy.AcceptChanges();
                     if (id is byte[] bytes && deleted.Contains(BitConverter.ToString(bytes)))
                         copy.Delete();
                     else
+                        copy.ItemArray = row.ItemArray;
+                    if (copy.RowState == DataRowState.Unchanged)
                         copy.SetModified();
                 }
                 result[i] = new Recordset(table);

@@ -52,6 +52,8 @@ namespace Pivotal.Private.Core
             ushort flag = byRef ? VT_BYREF : (ushort)0;
             if (value is System.Reflection.Missing)
                 value = null; // an omitted optional argument (Type.Missing) travels as empty
+            if (value is DordeLix.Pivotal.Engine.Id)
+                value = ((DordeLix.Pivotal.Engine.Id)value).ToByteArray(); // an id travels as its bytes
             if (value != null && value.GetType().IsEnum)
                 value = Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType()));
 

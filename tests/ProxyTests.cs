@@ -128,6 +128,14 @@ namespace DordeLix.Pivotal.Engine.Tests
 
             proxy.DataService.DeleteData(person, id, null, false);
             Assert.ThrowsAny<Exception>(() => proxy.DataService.LoadData(person, id, null, false));
+
+            // An attachment, loaded into a form's row and from a results list's column.
+            DataTemplate company = proxy.UserProfile.GetMetaItem<DataTemplate>("Company");
+            DataRow acme = proxy.DataService.LoadData(company, Id.Create("00000000000000B1"), null, false).Tables["Company"].Rows[0];
+            proxy.DataService.LoadAttachment(company, company.PrimaryDataSection.DataSectionColumns["Logo"], acme);
+            SystemSearchResultsList list = proxy.UserProfile.GetMetaItem<SystemSearchResultsList>("Companies");
+            SearchColumn logo = Enumerable.Range(0, list.Columns.Count).Select(i => list.Columns[i]).Single(c => c.Column.Name == "Logo");
+            Assert.Equal((byte[])acme["Logo"], proxy.DataService.LoadAttachment(list, logo, Id.Create("00000000000000B1")));
         }
 
         private static SystemProxy Admin() => new SystemProxy(Server.Url, "Proxy", UserInfo.CreateUser("Client", Token("admin")));
@@ -187,8 +195,15 @@ namespace DordeLix.Pivotal.Engine.Tests
             profile.SaveMetaItem(letter);
             Assert.Equal("Hi", profile.GetMetaItem<UserMailMerge>("Http Letter").Subject);
 
+            Table contact = profile.GetMetaItem<Table>("Contact");
+            UserSearchResultsList view = profile.NewMetaItem<UserSearchResultsList>(profile.GetMetaItem<SystemSearchResultsList>("Contacts"));
+            view.Columns[1].SortType = SortType.Descending;
+            profile.SaveMetaItemForItem(view, contact);
+            Assert.Equal(SortType.Descending, profile.GetMetaItemForItem<UserSearchResultsList>(contact).Columns[1].SortType);
+
             profile.DeleteMetaItem<UserSearch>(stored.Id);
             profile.DeleteMetaItem<StaticList>(list.Id);
+            profile.DeleteMetaItem<UserSearchResultsList>(view.Id);
             profile.DeleteMetaItem<UserMailMerge>(letter.Id);
             Assert.Throws<ArgumentException>(() => profile.GetMetaItem<StaticList>("Http List"));
         }
@@ -221,9 +236,15 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.Equal(2, rows.Rows.Count);
             Func<DataTable, IEnumerable<string>> cells = t => t.Rows.Cast<DataRow>().Select(r => string.Join("|", rows.Columns.Cast<DataColumn>().Select(c => Convert.ToString(r[c.ColumnName]))));
             Assert.Equal(cells(expected), cells(rows));
+            // A search's rows; an unsaved letter's rows over a static list.
             SearchCriteria criteria = proxy.UserProfile.GetMetaItem<SystemSearch>("Contacts By Last Name").CreateSearchCriteria();
             criteria.ParameterValues.Add("S");
-            Assert.Equal("Scorpio", Assert.Single(proxy.DataService.LoadData(letter, criteria).Rows.Cast<DataRow>()).ItemArray.OfType<string>().First(v => v == "Scorpio"));
+            Assert.Contains("Scorpio", Assert.Single(proxy.DataService.LoadData(letter, criteria).Rows.Cast<DataRow>()).ItemArray);
+            UserMailMerge unsaved = proxy.UserProfile.NewMetaItem<UserMailMerge>();
+            unsaved.Table = proxy.UserProfile.GetMetaItem<Table>("Contact");
+            unsaved.MailMergeColumns.Add(new UserMailMergeColumn(unsaved.Table.Columns["Last_Name"]));
+            Assert.Equal(new object[] { "Admin", "Scorpio" }, proxy.DataService.LoadData(unsaved, MailMergeFilterType.StaticList, keyContacts, null).Rows.Cast<DataRow>().Select(r => r[0]));
+            Assert.Equal("Contact_Id", Assert.Single(unsaved.KeyColumns).Column.Name);
         }
 
         [Fact]

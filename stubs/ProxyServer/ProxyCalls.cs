@@ -206,11 +206,14 @@ namespace Pivotal.ProxyServer
                         return Rows(rows);
                     }
                 case "SQLSearch":
-                    // (returnColumnId, value, searchColumnId): the return column of the first row whose search column holds the value.
+                    // (returnColumnId, value, searchColumnId): the return column of the first row whose search column holds the value
+                    // (an empty Rn_Descriptor: the row's descriptor, as the descriptors are made).
                     {
                         var column = (MemField)user.private_GetFieldInfo((byte[])args[2]);
-                        DataRow row = user.System.Rows(((IPrivate_Table)column.Table).TableName).FirstOrDefault(r => MemSystem.Same(r, column.FieldName, args[1]));
-                        return row == null ? null : Cell(row, (MemField)user.private_GetFieldInfo((byte[])args[0]));
+                        var table = (MemTable)column.Table;
+                        var result = (MemField)user.private_GetFieldInfo((byte[])args[0]);
+                        DataRow row = user.System.Rows(table.TableName).FirstOrDefault(r => MemSystem.Same(r, column.FieldName, args[1]));
+                        return row == null ? null : Cell(row, result) ?? (result.FieldName == "Rn_Descriptor" ? RSysClntClass.Descriptor(table, row) : null);
                     }
                 case "LoadSearchAttachment":
                     // (columnId, rowId, tableId)

@@ -258,10 +258,10 @@ namespace Pivotal.ProxyServer
                     MemSystem.Set(row, "Results_Lists_Id", sys.NewRecordId("Results_Lists"));
                     MemSystem.Set(row, "Rn_Create_User", user.MemId);
                     MemSystem.Set(row, "Access_Type", AccessType.Private);
+                    MemSystem.Set(row, "Results_List_Name", Base.SearchResultsListName);
                     sys.Table("Results_Lists").Rows.Add(row);
                 }
                 byte[] id = MemSystem.Bin(row, "Results_Lists_Id");
-                MemSystem.Set(row, "Results_List_Name", Base.SearchResultsListName);
                 MemSystem.Set(row, "Table_Id", Base.Bin("Table_Id"));
                 MemSystem.Set(row, "Base_Results_List_Id", Base.MemId);
                 MemSystem.Set(row, "Saved_Lookups_Id", SearchId);

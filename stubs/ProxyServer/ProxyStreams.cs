@@ -12,7 +12,7 @@ namespace Pivotal.ProxyServer
 {
     internal static class ProxyStreams
     {
-        private static void Id(StreamWriterHelper w, byte[] id) => w.Write(id ?? new byte[8]);
+        internal static void Id(StreamWriterHelper w, byte[] id) => w.Write(id ?? new byte[8]);
 
         /// <summary>A compiled formula: its length, then the node stream (base64 in the system file); 0 for none.</summary>
         private static void Formula(StreamWriterHelper w, string compiled)
@@ -22,7 +22,7 @@ namespace Pivotal.ProxyServer
             w.Write(bytes);
         }
 
-        private static byte[] Done(StreamWriterHelper w)
+        internal static byte[] Done(StreamWriterHelper w)
         {
             using (w)
                 return w.ToArray(false);
@@ -267,19 +267,6 @@ namespace Pivotal.ProxyServer
             Id(w, (s.LogSecondaryTable as MemTable)?.TableId);
         }
 
-        /// <summary>LoadFormData2: one table per section (primary, then secondaries), read by StreamReaderHelper.ReadAsDataTables.</summary>
-        internal static byte[] FormData(MemForm f, byte[] rowId)
-        {
-            var primary = (MemSegment)f.private_PrimarySection;
-            var table = (MemTable)primary.Table;
-            DataRow record = f.Sys.RowById(table.TableName, rowId, table.PrimaryKeyField.FieldName) ?? throw MemSystem.NotFound(rowId);
-            var w = new StreamWriterHelper();
-            w.WriteAsVariant(Records(primary, new[] { record }), false);
-            foreach (MemSegment secondary in ((MemSegments)f.private_SecondarySections).Items)
-                w.WriteAsVariant(Records(secondary, f.Sys.Rows(((MemTable)secondary.Table).TableName, ((MemField)secondary.LinkField).FieldName, rowId)), false);
-            return Done(w);
-        }
-
         private static DataTable Records(MemSegment s, IEnumerable<DataRow> rows)
         {
             List<MemFormField> columns = Fields(s).ToList();
@@ -347,6 +334,8 @@ namespace Pivotal.ProxyServer
         /// The tables of a form's data set as they came over the wire, made recordsets for the form: the primary row is
         /// an update (a new one when its id is temporary or none); a secondary row is new when its id is temporary,
         /// deleted when the deleted-secondary stream names it (per secondary: a count, then the ids), else an update.
+        /// An update's original values are the record's as the form loads it now, so that only what the client changed
+        /// counts as changed.
         /// </summary>
         internal static object[] ToRecordsets(MemForm f, object[] tables, byte[] deletedSecondaryIds)
         {
@@ -358,6 +347,7 @@ namespace Pivotal.ProxyServer
                             deleted.Add(BitConverter.ToString(reader.ReadBytes(8)));
             var segments = new List<MemSegment> { (MemSegment)f.private_PrimarySection };
             segments.AddRange(((MemSegments)f.private_SecondarySections).Items.Cast<MemSegment>());
+            object[] loaded = null;
             var result = new object[tables.Length];
             for (int i = 0; i < tables.Length; i++)
             {
@@ -371,10 +361,19 @@ namespace Pivotal.ProxyServer
                     DataRow copy = table.Rows.Add(row.ItemArray);
                     if (isNew)
                         continue;
+                    object none = null;
+                    loaded = loaded ?? (object[])f.DoLoadFormData((byte[])id, ref none);
+                    DataTable before = i < loaded.Length ? ToTable((Recordset)loaded[i], null) : null;
+                    DataRow original = before?.Rows.Cast<DataRow>().FirstOrDefault(r => r[pk] is byte[] b && b.SequenceEqual((byte[])id));
+                    foreach (DataColumn c in table.Columns)
+                        if (original != null && before.Columns.Contains(c.ColumnName))
+                            copy[c] = original[c.ColumnName];
                     copy.AcceptChanges();
                     if (id is byte[] bytes && deleted.Contains(BitConverter.ToString(bytes)))
                         copy.Delete();
                     else
+                        copy.ItemArray = row.ItemArray;
+                    if (copy.RowState == DataRowState.Unchanged)
                         copy.SetModified();
                 }
                 result[i] = new Recordset(table);

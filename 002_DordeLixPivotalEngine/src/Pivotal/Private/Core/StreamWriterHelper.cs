@@ -50,6 +50,10 @@ namespace Pivotal.Private.Core
         public void WriteAsVariant(object value, bool byRef)
         {
             ushort flag = byRef ? VT_BYREF : (ushort)0;
+            if (value is System.Reflection.Missing)
+                value = null; // an omitted optional argument (Type.Missing) travels as empty
+            if (value is DordeLix.Pivotal.Engine.Id)
+                value = ((DordeLix.Pivotal.Engine.Id)value).ToByteArray(); // an id travels as its bytes
             if (value != null && value.GetType().IsEnum)
                 value = Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType()));
 

@@ -6,6 +6,7 @@ using DordeLix.Pivotal.Engine.DataServices;
 using DordeLix.Pivotal.Engine.DataServices.ServerProxy;
 using DordeLix.Pivotal.Engine.ServerProxy;
 using DordeLix.Pivotal.Engine.Types;
+using DordeLix.Pivotal.Engine.Types.ClientFiles;
 using DordeLix.Pivotal.Engine.Types.Database;
 using DordeLix.Pivotal.Engine.Types.DataTemplates;
 using DordeLix.Pivotal.Engine.Types.MailMerges;
@@ -149,6 +150,15 @@ namespace DordeLix.Pivotal.Engine.Tests
 
             profile.DeleteMetaItem<UserReport>(report.Id);
             profile.DeleteMetaItem<UserMailMerge>(letter.Id);
+        }
+
+        [Fact]
+        public void ClientFilesComeFromTheMetadataCollectionOfClientSideCodeFiles()
+        {
+            var profile = Jane().UserProfile;
+            using (var reader = new System.IO.StreamReader(profile.GetMetaItem<ClientFile>("Hello.js").Data))
+                Assert.Equal("alert('hello');", reader.ReadToEnd());
+            Assert.Equal(new[] { "Hello.js" }, profile.GetMetaCollection<ClientFileInfoCollection>().Cast<ClientFileInfo>().Select(f => f.Name));
         }
 
         [Fact]

@@ -79,12 +79,12 @@ namespace DordeLix.Iaf.SmartClient.Services
             switch (action.Command)
             {
                 case ActionCommand.Run:
-                    Search search = GetSearch((Id)target.Search);
+                    Search search = Client.UserProfile.GetSearch((Id)target.Search);
                     DataTable rows = Client.DataService.LoadData(search.CreateSearchCriteria());
                     Open(new HostView(key, "Search " + search.Name + ": " + rows.Rows.Count + " rows", rows, action.TargetWindow));
                     break;
                 case ActionCommand.New:
-                    string from = target.Search is Id id ? " from " + GetSearch(id).Name : "";
+                    string from = target.Search is Id id ? " from " + Client.UserProfile.GetSearch(id).Name : "";
                     Open(new HostView(EditorPrefix + key, "New search" + from + " on table " + (TableName(target.Table) ?? "(any table)"), null, action.TargetWindow));
                     break;
                 case ActionCommand.Edit:
@@ -103,13 +103,13 @@ namespace DordeLix.Iaf.SmartClient.Services
             switch (action.Command)
             {
                 case ActionCommand.Execute:
-                    Report report = GetReport(target.RecordId);
+                    Report report = Client.UserProfile.GetReport(target.RecordId);
                     byte[] output = RunReport(report, ReportOutputFormat.Text);
                     Open(new HostView(target.RecordId.ToString(), "Report " + report.Name + " on table " + table + ": " + output.Length + " bytes",
                         null, action.TargetWindow, Encoding.UTF8.GetString(output)));
                     break;
                 case ActionCommand.Export:
-                    Report exported = GetReport(target.RecordId);
+                    Report exported = Client.UserProfile.GetReport(target.RecordId);
                     Directory.CreateDirectory(ExportFolder);
                     string path = Path.Combine(ExportFolder, exported.Name + ".pdf");
                     File.WriteAllBytes(path, RunReport(exported, ReportOutputFormat.Pdf));
@@ -129,7 +129,7 @@ namespace DordeLix.Iaf.SmartClient.Services
             switch (action.Command)
             {
                 case ActionCommand.Edit:
-                    MailMerge merge = GetMailMerge(target.RecordId);
+                    MailMerge merge = Client.UserProfile.GetMailMerge(target.RecordId);
                     DataTable data = Client.DataService.LoadData(merge, MailMergeFilterType.None, null, null);
                     MailMerger merger = merge.GetMailMerger();
                     merger.Run(data);
@@ -137,7 +137,7 @@ namespace DordeLix.Iaf.SmartClient.Services
                         + MergeFolder(merger.Destination), null, action.TargetWindow));
                     break;
                 case ActionCommand.EditOrCreate:
-                    MailMerge edited = GetMailMerge(target.RecordId);
+                    MailMerge edited = Client.UserProfile.GetMailMerge(target.RecordId);
                     Open(new HostView("EditLetter" + target.RecordId, "Edit letter " + edited.Name + " on table " + edited.Table.Name, null, action.TargetWindow));
                     break;
                 case ActionCommand.Create:
@@ -200,9 +200,6 @@ namespace DordeLix.Iaf.SmartClient.Services
             ViewClosed?.Invoke(view);
         }
 
-        private Search GetSearch(Id id) => id.IsSystemId ? (Search)Client.UserProfile.GetMetaItem<SystemSearch>(id) : Client.UserProfile.GetMetaItem<UserSearch>(id);
-        private Report GetReport(Id id) => id.IsSystemId ? (Report)Client.UserProfile.GetMetaItem<SystemReport>(id) : Client.UserProfile.GetMetaItem<UserReport>(id);
-        private MailMerge GetMailMerge(Id id) => id.IsSystemId ? (MailMerge)Client.UserProfile.GetMetaItem<SystemMailMerge>(id) : Client.UserProfile.GetMetaItem<UserMailMerge>(id);
         private string TableName(Id tableId) => tableId == null ? null : Client.UserProfile.GetMetaItem<Table>(tableId).Name;
     }
 }

@@ -17,6 +17,7 @@ using DordeLix.Pivotal.Engine;
 using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
 using DordeLix.Pivotal.Engine.Client.Services.InternalInterfaces;
 using DordeLix.Pivotal.Engine.ServerProxy;
+using DordeLix.Pivotal.Engine.Types;
 using DordeLix.Pivotal.Engine.Types.Database;
 using DordeLix.Pivotal.Engine.Common;
 using DordeLix.Pivotal.Engine.Types.Localization;
@@ -210,82 +211,56 @@ namespace DordeLix.Iaf.SmartClient.Services
 
         public string GetName(MetaQueryTarget target, Id id, out string description)
         {
-            description = null;
-            switch (target)
-            {
-                case MetaQueryTarget.Filters: return (id.IsSystemId ? (Search)Profile.GetMetaItem<SystemSearch>(id) : Profile.GetMetaItem<UserSearch>(id)).Name;
-                case MetaQueryTarget.Reports:
-                    Report report = id.IsSystemId ? (Report)Profile.GetMetaItem<SystemReport>(id) : Profile.GetMetaItem<UserReport>(id);
-                    description = report.Description;
-                    return report.Name;
-                case MetaQueryTarget.LetterExpress: return (id.IsSystemId ? (MailMerge)Profile.GetMetaItem<SystemMailMerge>(id) : Profile.GetMetaItem<UserMailMerge>(id)).Name;
-                case MetaQueryTarget.Actions:
-                    StaticList list = Profile.GetMetaItem<StaticList>(id);
-                    description = list.Comments;
-                    return list.Name;
-                default: throw new ArgumentOutOfRangeException(nameof(target), target, null);
-            }
+            IMetadataItem item = Get(target, id) ?? throw new ArgumentOutOfRangeException(nameof(target), target, null);
+            description = (item as Report)?.Description ?? (item as StaticList)?.Comments;
+            return item.Name;
         }
 
         public bool Duplicate(MetaQueryTarget target, Id id, string newName, string description)
         {
-            switch (target)
-            {
-                case MetaQueryTarget.Filters:
-                    UserSearch search = Profile.NewMetaItem<UserSearch>(id.IsSystemId ? (Search)Profile.GetMetaItem<SystemSearch>(id) : Profile.GetMetaItem<UserSearch>(id));
-                    search.Name = newName;
-                    Profile.SaveMetaItem(search);
-                    return true;
-                case MetaQueryTarget.Reports:
-                    UserReport report = Profile.NewMetaItem<UserReport>(id.IsSystemId ? (Report)Profile.GetMetaItem<SystemReport>(id) : Profile.GetMetaItem<UserReport>(id));
-                    report.Name = newName;
-                    report.Description = description;
-                    Profile.SaveMetaItem(report);
-                    return true;
-                case MetaQueryTarget.LetterExpress:
-                    UserMailMerge merge = Profile.NewMetaItem<UserMailMerge>(id.IsSystemId ? (MailMerge)Profile.GetMetaItem<SystemMailMerge>(id) : Profile.GetMetaItem<UserMailMerge>(id));
-                    merge.Name = newName;
-                    Profile.SaveMetaItem(merge);
-                    return true;
-                case MetaQueryTarget.Actions:
-                    StaticList list = Profile.NewMetaItem<StaticList>(Profile.GetMetaItem<StaticList>(id));
-                    list.Name = newName;
-                    list.Comments = description;
-                    Profile.SaveMetaItem(list);
-                    return true;
-                default: return false;
-            }
+            IMetadataItem item = Get(target, id);
+            IMetadataItem copy = item is Search ? Profile.NewMetaItem<UserSearch>(item) : item is Report ? Profile.NewMetaItem<UserReport>(item)
+                : item is MailMerge ? Profile.NewMetaItem<UserMailMerge>(item) : item is StaticList ? (IMetadataItem)Profile.NewMetaItem<StaticList>(item) : null;
+            return Save(copy, newName, description);
         }
 
-        public bool SaveProperties(MetaQueryTarget target, Id id, string name, string description)
+        public bool SaveProperties(MetaQueryTarget target, Id id, string name, string description) => Save(Get(target, id), name, description);
+
+        // The item of a list: a system or a user's search, report or letter, or a static list.
+        private IMetadataItem Get(MetaQueryTarget target, Id id)
         {
             switch (target)
             {
-                case MetaQueryTarget.Filters:
-                    UserSearch search = Profile.GetMetaItem<UserSearch>(id);
-                    search.Name = name;
-                    Profile.SaveMetaItem(search);
-                    return true;
-                case MetaQueryTarget.Reports:
-                    UserReport report = Profile.GetMetaItem<UserReport>(id);
-                    report.Name = name;
-                    report.Description = description;
-                    Profile.SaveMetaItem(report);
-                    return true;
-                case MetaQueryTarget.LetterExpress:
-                    UserMailMerge merge = Profile.GetMetaItem<UserMailMerge>(id);
-                    merge.Name = name;
-                    Profile.SaveMetaItem(merge);
-                    return true;
-                case MetaQueryTarget.Actions:
-                    StaticList list = Profile.GetMetaItem<StaticList>(id);
-                    list.Name = name;
-                    list.Comments = description;
-                    Profile.SaveMetaItem(list);
-                    return true;
-                default: return false;
+                case MetaQueryTarget.Filters: return Profile.GetSearch(id);
+                case MetaQueryTarget.Reports: return Profile.GetReport(id);
+                case MetaQueryTarget.LetterExpress: return Profile.GetMailMerge(id);
+                case MetaQueryTarget.Actions: return Profile.GetMetaItem<StaticList>(id);
+                default: return null;
             }
         }
+
+        // A user's item takes the name, and the description where it keeps one, and is saved; a system item is not.
+        private bool Save(IMetadataItem item, string name, string description)
+        {
+            switch (item)
+            {
+                case UserSearch search: search.Name = name; break;
+                case UserReport report: report.Name = name; report.Description = description; break;
+                case UserMailMerge merge: merge.Name = name; break;
+                case StaticList list: list.Name = name; list.Comments = description; break;
+                default: return false;
+            }
+            Profile.SaveMetaItem(item);
+            return true;
+        }
+    }
+
+    // A system or a user's search, report or letter by its id.
+    internal static class ProfileItems
+    {
+        public static Search GetSearch(this UserProfile profile, Id id) => id.IsSystemId ? (Search)profile.GetMetaItem<SystemSearch>(id) : profile.GetMetaItem<UserSearch>(id);
+        public static Report GetReport(this UserProfile profile, Id id) => id.IsSystemId ? (Report)profile.GetMetaItem<SystemReport>(id) : profile.GetMetaItem<UserReport>(id);
+        public static MailMerge GetMailMerge(this UserProfile profile, Id id) => id.IsSystemId ? (MailMerge)profile.GetMetaItem<SystemMailMerge>(id) : profile.GetMetaItem<UserMailMerge>(id);
     }
 
     // The signed-in user's sign-in settings, kept in a file of the user's (one line: AutoLogin=True|False) and read back at the next start.
@@ -365,11 +340,7 @@ namespace DordeLix.Iaf.SmartClient.Services
             return true;
         }
 
-        private Search GetSearch(Id id)
-        {
-            if (id == null) return null;
-            return id.IsSystemId ? (Search)Client.UserProfile.GetMetaItem<SystemSearch>(id) : Client.UserProfile.GetMetaItem<UserSearch>(id);
-        }
+        private Search GetSearch(Id id) => id == null ? null : Client.UserProfile.GetSearch(id);
 
         // Every row of the table, as a search over the table gives it.
         internal DataTable LoadTable(string tableName)

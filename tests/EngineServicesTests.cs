@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using DordeLix.Pivotal.Engine.Common;
@@ -12,7 +10,6 @@ using Microsoft.Win32;
 using Pivotal.Authentication.Client;
 using Pivotal.Authentication.Common.Models;
 using Pivotal.ProxyServer;
-using Pivotal.Interop.Com.InMemory;
 using Xunit;
 
 namespace DordeLix.Pivotal.Engine.Tests
@@ -39,11 +36,7 @@ namespace DordeLix.Pivotal.Engine.Tests
 
         private static void WithProxyServer(Action<Uri> act)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            using (var server = new SystemProxyServer(port))
+            using (var server = new SystemProxyServer(TestSystems.FreePort()))
                 act(server.Url);
         }
 
@@ -195,8 +188,7 @@ namespace DordeLix.Pivotal.Engine.Tests
             {
                 var token = TokenCredential.Create(SignIn, Jwt("jane", DateTimeOffset.UtcNow.AddHours(1)), null, false);
                 var proxy = new SystemProxy(url, "Sample", UserInfo.CreateUser("Client", token));
-                MemSystem system = MemSystem.Open("Sample");
-                var server = DordeLix.Pivotal.Engine.Server.SystemServer.Create(new MemServer(new MemProfile(system, MemProfile.FindUser(system, "jane"))));
+                var server = DordeLix.Pivotal.Engine.Server.SystemServer.Create(TestSystems.ServerSystem("Sample", "jane"));
                 foreach (SystemInformation info in new[] { new SystemClient(Server, "Sample").SystemInformation, proxy.SystemInformation, server.SystemInformation })
                 {
                     Assert.Equal("Sample", info.SystemName);

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using DordeLix.Pivotal.Engine.Common;
 using DordeLix.Pivotal.Engine.ServerProxy;
@@ -154,11 +152,7 @@ namespace DordeLix.Pivotal.Engine.Tests
         [Fact]
         public void AFieldChangeOnATrackedDataSetRecomputesTheDependentColumn()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            using (var server = new SystemProxyServer(port))
+            using (var server = new SystemProxyServer(TestSystems.FreePort()))
             {
                 string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"jane\"}")).TrimEnd('=');
                 var token = TokenCredential.Create(new Uri("http://localhost:9000/"), "h." + payload + ".s", "refresh", false);

@@ -28,13 +28,7 @@ namespace DordeLix.Pivotal.Engine.Tests
         public ListCommandTests()
         {
             string system = "T" + Guid.NewGuid().ToString("N");
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), system)).FullName;
-            string shipped = Path.GetDirectoryName(new Uri(typeof(SystemClient).Assembly.CodeBase).LocalPath);
-            string sample = File.ReadAllText(Path.Combine(shipped, "SampleSystem.xml"));
-            File.WriteAllText(Path.Combine(folder, "System.xml"), sample.Replace("<Name>Sample</Name>", "<Name>" + system + "</Name>"));
-            foreach (string file in new[] { "CompanyList.rpt", "WelcomeLetter.txt" }) File.Copy(Path.Combine(shipped, file), Path.Combine(folder, file));
-            Environment.SetEnvironmentVariable("BusinessServer_System_" + system, Path.Combine(folder, "System.xml"));
-            ShellHost.SignInSettingsPath = Path.Combine(folder, "SignIn.txt");
+            ShellHost.SignInSettingsPath = Path.Combine(TestSystems.CopySample(system), "SignIn.txt");
             _host = ShellHost.Start(new SystemClient(new Uri("http://localhost:8080/"), system));
             _form = new ShellForm(_host);
             _form.Show();

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using DordeLix.Pivotal.Engine.Common;
@@ -20,7 +18,6 @@ using DordeLix.Pivotal.Engine.Types.MailMerges;
 using DordeLix.Pivotal.Engine.Types.Searches;
 using DordeLix.Pivotal.Engine.Types.ServerTasks;
 using DordeLix.Pivotal.Engine.Types.StaticLists;
-using Pivotal.Interop.Com.InMemory;
 using Pivotal.ProxyServer;
 using Xunit;
 
@@ -31,24 +28,10 @@ namespace DordeLix.Pivotal.Engine.Tests
     public class ProxyTests
     {
         // One stand-in for the class: a port freed by a disposed one could come back with the client's stale connections to it.
-        private static readonly SystemProxyServer Server = new SystemProxyServer(FreePort());
+        private static readonly SystemProxyServer Server = new SystemProxyServer(TestSystems.FreePort());
 
-        static ProxyTests()
-        {
-            string path = Path.Combine(Path.GetTempPath(), "ProxyTests-" + Guid.NewGuid().ToString("N") + ".xml");
-            File.WriteAllText(path, File.ReadAllText(MemSystem.FileFor("Sample")).Replace("<Name>Sample</Name>", "<Name>Proxy</Name>")
-                .Replace("<Saved_Lookup_Name>All Companies</Saved_Lookup_Name>", "<Saved_Lookup_Name>All Companies</Saved_Lookup_Name><Is_Active>true</Is_Active>"));
-            Environment.SetEnvironmentVariable("BusinessServer_System_Proxy", path);
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
+        static ProxyTests() => TestSystems.CopySample("Proxy", xml => xml.Replace("<Saved_Lookup_Name>All Companies</Saved_Lookup_Name>",
+            "<Saved_Lookup_Name>All Companies</Saved_Lookup_Name><Is_Active>true</Is_Active>"));
 
         private static TokenCredential Token(string user) =>
             TokenCredential.Create(new Uri("http://localhost:9000/"), "h." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"" + user + "\"}")).TrimEnd('=') + ".s", "refresh", false);
@@ -272,8 +255,7 @@ namespace DordeLix.Pivotal.Engine.Tests
             var client = new SystemClient(Server.Url, "Proxy");
             client.DataService.LoadData(client.UserProfile.GetMetaItem<SystemSearch>("All Companies").CreateSearchCriteria(), inProcess);
 
-            MemSystem system = MemSystem.Open("Proxy");
-            SystemServer server = SystemServer.Create(new MemServer(new MemProfile(system, MemProfile.FindUser(system, "admin"))));
+            SystemServer server = SystemServer.Create(TestSystems.ServerSystem("Proxy", "admin"));
             server.NotificationService.TickleRows(server.UserProfile.GetMetaItem<Table>("Company"), acme);
             Assert.True(both.Wait(TimeSpan.FromSeconds(20)));
             overHttp.Cancel();

@@ -10,7 +10,6 @@ using DordeLix.Pivotal.Engine.ServerProxy;
 using DordeLix.Pivotal.Engine.Types.MailMerges;
 using DordeLix.Pivotal.Engine.Types.Reports;
 using DordeLix.Pivotal.Engine.Types.Searches;
-using Pivotal.Interop.Com.InMemory;
 using Xunit;
 
 namespace DordeLix.Pivotal.Engine.Tests
@@ -62,8 +61,7 @@ namespace DordeLix.Pivotal.Engine.Tests
             UserReport report = client.UserProfile.NewMetaItem<UserReport>(client.UserProfile.GetMetaItem<SystemSearchResultsList>("Companies"));
             report.Name = "Jane Company Names";
             client.UserProfile.SaveMetaItem(report);
-            MemSystem system = MemSystem.Open("Sample");
-            ReportRunner runner = ReportRunner.Create(new MemServer(new MemProfile(system, MemProfile.FindUser(system, "jane"))), report.Id);
+            ReportRunner runner = ReportRunner.Create(TestSystems.ServerSystem("Sample", "jane"), report.Id);
             runner.ReportOutputFormat = ReportOutputFormat.TabSeparatedText;
             string text = Encoding.UTF8.GetString(runner.Run(ReportFilter.AllRows, null, null));
             client.UserProfile.DeleteMetaItem<UserReport>(report.Id);

@@ -26,20 +26,9 @@ namespace DordeLix.Pivotal.Engine.Tests
         private static readonly Id Acme = Id.Create("00000000000000B1");
         private static readonly Id Globex = Id.Create("00000000000000B2");
 
-        static ServerSideTests()
-        {
-            string sample = File.ReadAllText(MemSystem.FileFor("Sample"));
-            string path = Path.Combine(Path.GetTempPath(), "ServerSideTests-" + Guid.NewGuid().ToString("N") + ".xml");
-            File.WriteAllText(path, sample.Replace("<Name>Sample</Name>", "<Name>ServerSide</Name>"));
-            Environment.SetEnvironmentVariable("BusinessServer_System_ServerSide", path);
-        }
+        static ServerSideTests() => TestSystems.CopySample("ServerSide");
 
-        // The business server's side for a signed-in user, as it hands it to managed code.
-        private static SystemServer Server(string user)
-        {
-            MemSystem system = MemSystem.Open("ServerSide");
-            return SystemServer.Create(new MemServer(new MemProfile(system, MemProfile.FindUser(system, user))));
-        }
+        private static SystemServer Server(string user) => SystemServer.Create(TestSystems.ServerSystem("ServerSide", user));
 
         private static SystemClient Client() => new SystemClient(new Uri("http://localhost:8080/"), "ServerSide", "jane", "secret");
 

@@ -241,7 +241,7 @@ namespace DordeLix.Pivotal.Engine.Tests
         }
 
         [Fact]
-        public void WorkflowsEditShowsTheDefinitionAndRunSaysWhatIsMissing()
+        public void WorkflowsEditSaveFromTheDesignerRunAndDelete()
         {
             ResultsViewControl all = Tab(MetaQueryTarget.Workflows, 1);
             Select(all, "Workflow_Name", "Assign Company");
@@ -249,25 +249,16 @@ namespace DordeLix.Pivotal.Engine.Tests
             DesignerWindow designer = Application.OpenForms.OfType<DesignerWindow>().Last();
             Assert.Equal("Assign Company", designer.Text);
             Assert.Contains("x:Class=\"AssignCompany\"", designer.Xaml);
-            designer.Close();
-
-            ModalAnswers.Pending.Enqueue(DialogResult.OK);
-            Command("WF_Run");
-            Assert.Contains("System.Activities", ModalAnswers.Asked.Single());
-        }
-
-        [Fact]
-        public void WorkflowsSaveFromTheDesignerAndDelete()
-        {
-            ResultsViewControl all = Tab(MetaQueryTarget.Workflows, 1);
-            Select(all, "Workflow_Name", "Assign Company");
-            Command("OpenRecord");
-            DesignerWindow designer = Application.OpenForms.OfType<DesignerWindow>().Last();
             designer.Xaml = "<Activity x:Class=\"Changed\" />";
             designer.Save();
             designer.Close();
             Assert.Contains("Changed", DordeLix.Pivotal.Engine.UI.Infrastructure.ClientUtils.ConvertCompressedByteArrayToString(
                 new DordeLix.Pivotal.Engine.Client.Workflow.UserWorkflow.Workflow(_host.SystemClient).LoadWorkflowDefinition(designer.WorkflowId)));
+
+            // Running says what is missing.
+            ModalAnswers.Pending.Enqueue(DialogResult.OK);
+            Command("WF_Run");
+            Assert.Contains("System.Activities", ModalAnswers.Asked.Single());
 
             ModalAnswers.Pending.Enqueue(DialogResult.Yes);
             Command("AO_Delete");

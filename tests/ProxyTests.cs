@@ -57,7 +57,7 @@ namespace DordeLix.Pivotal.Engine.Tests
         }
 
         [Fact]
-        public void DelegatedSecurity_LoadsGroups_AddsAndRemovesAUser()
+        public void DelegatedSecurity_LoadsGroups_AddsAndRemovesAUser_AndSaves()
         {
             DelegatedSecurityService security = Proxy(UserInfo.CreateUser("Client", Token("admin"))).DelegatedSecurityService;
             DataSet data = security.LoadDelegateSecurityData(SecurityType.Intranet);
@@ -68,13 +68,8 @@ namespace DordeLix.Pivotal.Engine.Tests
             security.RemoveUserFromGroup(SecurityType.Intranet, "jane", "Auditors");
             Assert.Equal(GroupMember.NotMember, security.IsUserInGroup(SecurityType.Intranet, "jane", "Auditors"));
             Assert.Equal(GroupMember.Unknown, security.IsUserInGroup(SecurityType.Intranet, "jane", "No Such Group"));
-        }
 
-        [Fact]
-        public void DelegatedSecurity_SaveSetsMembershipsAsTheDataSetHoldsThem()
-        {
-            DelegatedSecurityService security = Proxy(UserInfo.CreateUser("Client", Token("admin"))).DelegatedSecurityService;
-            DataSet data = security.LoadDelegateSecurityData(SecurityType.Intranet);
+            // A save sets the memberships as the data set holds them.
             data.Tables["Group_Membership"].Rows.Add("jane", "Auditors");
             security.SaveDelegateSecurityData(SecurityType.Intranet, data);
             Assert.Equal(GroupMember.Member, security.IsUserInGroup(SecurityType.Intranet, "jane", "Auditors"));

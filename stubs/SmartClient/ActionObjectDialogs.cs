@@ -45,14 +45,7 @@ namespace DordeLix.Pivotal.Engine.UI.DataTypes.ActionObjects
         protected static IActionObjectInternalService Service => CabContext.RootWorkItem?.Services.Get<IActionObjectInternalService>();
 
         // A test's answer (ModalAnswers) stands in for the user: a name and description, or a DialogResult.
-        public new DialogResult ShowDialog()
-        {
-            if (!ModalAnswers.TryTake(Text, out object answer)) return base.ShowDialog();
-            if (!(answer is string[] entry)) return (DialogResult)answer;
-            NameBox.Text = entry[0];
-            if (entry.Length > 1) DescriptionBox.Text = entry[1];
-            return Apply() ? DialogResult.OK : DialogResult.Cancel;
-        }
+        public new DialogResult ShowDialog() => ModalAnswers.AnswerNameDialog(Text, NameBox, DescriptionBox, Apply) ?? base.ShowDialog();
 
         protected virtual bool Apply() => false;
     }

@@ -73,6 +73,16 @@ namespace DordeLix.Pivotal.Engine.UI
             if (answer != null) Asked.Add(text);
             return answer != null;
         }
+
+        // A name dialog's answer: its boxes filled from a string[] and applied, or the DialogResult given; null where none waits.
+        public static DialogResult? AnswerNameDialog(string text, TextBox name, TextBox description, Func<bool> apply)
+        {
+            if (!TryTake(text, out object answer)) return null;
+            if (!(answer is string[] entry)) return (DialogResult)answer;
+            name.Text = entry[0];
+            if (entry.Length > 1) description.Text = entry[1];
+            return apply() ? DialogResult.OK : DialogResult.Cancel;
+        }
     }
 }
 

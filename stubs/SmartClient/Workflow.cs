@@ -149,14 +149,7 @@ namespace DordeLix.Pivotal.Engine.Client.Workflow.UserWorkflow
         }
 
         // A test's answer (ModalAnswers) stands in for the user: a name and description, or a DialogResult.
-        public new DialogResult ShowDialog()
-        {
-            if (!ModalAnswers.TryTake(Text, out object answer)) return base.ShowDialog();
-            if (!(answer is string[] entry)) return (DialogResult)answer;
-            _nameBox.Text = entry[0];
-            if (entry.Length > 1) _descriptionBox.Text = entry[1];
-            return Apply() ? DialogResult.OK : DialogResult.Cancel;
-        }
+        public new DialogResult ShowDialog() => ModalAnswers.AnswerNameDialog(Text, _nameBox, _descriptionBox, Apply) ?? base.ShowDialog();
 
         public string ListName { get; private set; }
         public string ListDescription { get; private set; }

@@ -28,13 +28,7 @@ namespace DordeLix.Pivotal.Engine.Tests
         public ListCommandTests()
         {
             string system = "T" + Guid.NewGuid().ToString("N");
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), system)).FullName;
-            string shipped = Path.GetDirectoryName(new Uri(typeof(SystemClient).Assembly.CodeBase).LocalPath);
-            string sample = File.ReadAllText(Path.Combine(shipped, "SampleSystem.xml"));
-            File.WriteAllText(Path.Combine(folder, "System.xml"), sample.Replace("<Name>Sample</Name>", "<Name>" + system + "</Name>"));
-            foreach (string file in new[] { "CompanyList.rpt", "WelcomeLetter.txt" }) File.Copy(Path.Combine(shipped, file), Path.Combine(folder, file));
-            Environment.SetEnvironmentVariable("BusinessServer_System_" + system, Path.Combine(folder, "System.xml"));
-            ShellHost.SignInSettingsPath = Path.Combine(folder, "SignIn.txt");
+            ShellHost.SignInSettingsPath = Path.Combine(TestSystems.CopySample(system), "SignIn.txt");
             _host = ShellHost.Start(new SystemClient(new Uri("http://localhost:8080/"), system));
             _form = new ShellForm(_host);
             _form.Show();
@@ -247,7 +241,7 @@ namespace DordeLix.Pivotal.Engine.Tests
         }
 
         [Fact]
-        public void WorkflowsEditShowsTheDefinitionAndRunSaysWhatIsMissing()
+        public void WorkflowsEditSaveFromTheDesignerRunAndDelete()
         {
             ResultsViewControl all = Tab(MetaQueryTarget.Workflows, 1);
             Select(all, "Workflow_Name", "Assign Company");
@@ -255,25 +249,16 @@ namespace DordeLix.Pivotal.Engine.Tests
             DesignerWindow designer = Application.OpenForms.OfType<DesignerWindow>().Last();
             Assert.Equal("Assign Company", designer.Text);
             Assert.Contains("x:Class=\"AssignCompany\"", designer.Xaml);
-            designer.Close();
-
-            ModalAnswers.Pending.Enqueue(DialogResult.OK);
-            Command("WF_Run");
-            Assert.Contains("System.Activities", ModalAnswers.Asked.Single());
-        }
-
-        [Fact]
-        public void WorkflowsSaveFromTheDesignerAndDelete()
-        {
-            ResultsViewControl all = Tab(MetaQueryTarget.Workflows, 1);
-            Select(all, "Workflow_Name", "Assign Company");
-            Command("OpenRecord");
-            DesignerWindow designer = Application.OpenForms.OfType<DesignerWindow>().Last();
             designer.Xaml = "<Activity x:Class=\"Changed\" />";
             designer.Save();
             designer.Close();
             Assert.Contains("Changed", DordeLix.Pivotal.Engine.UI.Infrastructure.ClientUtils.ConvertCompressedByteArrayToString(
                 new DordeLix.Pivotal.Engine.Client.Workflow.UserWorkflow.Workflow(_host.SystemClient).LoadWorkflowDefinition(designer.WorkflowId)));
+
+            // Running says what is missing.
+            ModalAnswers.Pending.Enqueue(DialogResult.OK);
+            Command("WF_Run");
+            Assert.Contains("System.Activities", ModalAnswers.Asked.Single());
 
             ModalAnswers.Pending.Enqueue(DialogResult.Yes);
             Command("AO_Delete");

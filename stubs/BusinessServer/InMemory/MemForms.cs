@@ -326,29 +326,13 @@ namespace Pivotal.Interop.Com.InMemory
             }
         }
 
-        /// <summary>Deletes the record; rows that refer to it follow their foreign key's delete action.</summary>
+        /// <summary>Deletes the record as a dataset does.</summary>
         internal static void Delete(MemForm form, byte[] rowId)
         {
-            MemSegment primary = Sections(form)[0];
-            var table = (MemTable)primary.Table;
+            var table = (MemTable)Sections(form)[0].Table;
             Need(form.P, table, EnumTablePermissions.igtPerm_Delete, "delete from");
-            MemSystem sys = form.Sys;
-            lock (sys.SyncRoot)
-            {
-                DataRow record = sys.RowById(table.TableName, rowId, Key(primary).FieldName) ?? throw MemSystem.NotFound(rowId);
-                foreach (MemField f in ((MemFields)table.private_ReferencingForeignKeyColumns).Items.Cast<MemField>())
-                {
-                    List<DataRow> referring = sys.Rows(f.Table.TableName, f.FieldName, rowId).ToList();
-                    if (referring.Count > 0 && f.private_ForeignKeyDeleteAction == (int)ForeignKeyDeleteAction.Restrict)
-                        throw new COMException(f.Table.TableName + " rows still refer to this record.", MemSystem.E_ACCESSDENIED);
-                    foreach (DataRow r in referring)
-                        if (f.private_ForeignKeyDeleteAction == (int)ForeignKeyDeleteAction.SetNull)
-                            MemSystem.Set(r, f.FieldName, null);
-                        else if (f.private_ForeignKeyDeleteAction == (int)ForeignKeyDeleteAction.Cascade)
-                            r.Delete();
-                }
-                record.Delete();
-            }
+            lock (form.Sys.SyncRoot)
+                MemDataset.Delete(form.Sys, table, rowId);
         }
 
         /// <summary>Fills the attachment column of the primary row (or of the secondary row given) with the stored bytes.</summary>

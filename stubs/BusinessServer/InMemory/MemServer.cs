@@ -475,7 +475,7 @@ namespace Pivotal.Interop.Com.InMemory
                             row[column] = MemSystem.Date(stored, column == FloatEditDate ? "Rn_Edit_Date" : column) ?? DBNull.Value;
                 }
                 foreach (byte[] id in deleted)
-                    Delete(table, id);
+                    Delete(Sys, table, id);
                 recordset.ClearBatch();
             }
         }
@@ -485,22 +485,22 @@ namespace Pivotal.Interop.Com.InMemory
             MemTable table = Table;
             Demand(table, EnumTablePermissions.igtPerm_Delete);
             lock (Sys.SyncRoot)
-                Delete(table, rowId);
+                Delete(Sys, table, rowId);
         }
 
-        // Rows of other tables that refer to the deleted one follow their foreign key's delete action.
-        private void Delete(MemTable table, byte[] id)
+        // Rows of other tables that refer to the deleted one follow their foreign key's delete action (also for a form's record).
+        internal static void Delete(MemSystem sys, MemTable table, byte[] id)
         {
-            DataRow stored = Sys.Row(table.TableName, table.PrimaryKeyField.FieldName, id) ?? throw MemSystem.NotFound(id);
+            DataRow stored = sys.Row(table.TableName, table.PrimaryKeyField.FieldName, id) ?? throw MemSystem.NotFound(id);
             foreach (MemField reference in ((MemFields)table.private_ReferencingForeignKeyColumns).Items.Cast<MemField>())
             {
                 var referencing = (MemTable)reference.Table;
-                foreach (DataRow row in Sys.Rows(referencing.TableName, reference.FieldName, id).ToList())
+                foreach (DataRow row in sys.Rows(referencing.TableName, reference.FieldName, id).ToList())
                 {
                     switch ((ForeignKeyDeleteAction)reference.private_ForeignKeyDeleteAction)
                     {
                         case ForeignKeyDeleteAction.SetNull: MemSystem.Set(row, reference.FieldName, null); break;
-                        case ForeignKeyDeleteAction.Cascade: case ForeignKeyDeleteAction.JointCascade: Delete(referencing, MemSystem.Bin(row, referencing.PrimaryKeyField.FieldName)); break;
+                        case ForeignKeyDeleteAction.Cascade: case ForeignKeyDeleteAction.JointCascade: Delete(sys, referencing, MemSystem.Bin(row, referencing.PrimaryKeyField.FieldName)); break;
                         case ForeignKeyDeleteAction.Restrict: throw new COMException("The " + table.TableName + " record is referred to by " + referencing.TableName + ".", MemSystem.E_ACCESSDENIED);
                     }
                 }

@@ -322,7 +322,7 @@ namespace Pivotal.Interop.Com.InMemory
                     continue;
                 if (!changedOnly && value == DBNull.Value)
                     continue;
-                MemSystem.Set(to, c.Value.FieldName, value == DBNull.Value ? null : IsAttachment(c.Value) ? Convert.ToBase64String((byte[])value) : value);
+                MemServer.Store(to, c.Value, value);
             }
         }
 

@@ -172,12 +172,7 @@ namespace Pivotal.Interop.Com.InMemory
             List<KeyValuePair<string, MemField>> columns = Columns(s);
             var table = new DataTable(s.SegmentName) { Locale = System.Globalization.CultureInfo.InvariantCulture };
             foreach (KeyValuePair<string, MemField> c in columns)
-            {
-                var type = (MemDataType)c.Value.DataDictionary;
-                DataColumn column = table.Columns.Add(c.Key, MemSearchCriteria.ClrType(type.Type));
-                if (column.DataType == typeof(string) && type.Length > 0)
-                    column.MaxLength = type.Length;
-            }
+                MemSearchCriteria.AddColumn(table, c.Key, c.Value);
             foreach (DataRow row in rows)
                 table.Rows.Add(columns.Select(c => IsAttachment(c.Value) ? DBNull.Value : MemSearchCriteria.Cell(row, c.Value)).ToArray());
             table.AcceptChanges();

@@ -175,12 +175,7 @@ namespace Pivotal.Interop.Com.InMemory
             List<MemField> fields = ((MemFields)table.Fields).Items.Cast<MemField>().ToList();
             var result = new DataTable(table.TableName) { Locale = CultureInfo.InvariantCulture };
             foreach (MemField f in fields)
-            {
-                var type = (MemDataType)f.DataDictionary;
-                DataColumn column = result.Columns.Add(f.FieldName, ClrType(type.Type));
-                if (column.DataType == typeof(string) && type.Length > 0)
-                    column.MaxLength = type.Length;
-            }
+                AddColumn(result, f.FieldName, f);
             List<object[]> rows = Matching(table, fields).ToList();
             m_count = rows.Count;
 
@@ -293,6 +288,15 @@ namespace Pivotal.Interop.Com.InMemory
                 case BaseType.Date: case BaseType.Time: case BaseType.DateTime: return typeof(DateTime);
                 default: return typeof(string);
             }
+        }
+
+        /// <summary>Adds a column of the field's type, text no longer than the field's length.</summary>
+        internal static void AddColumn(DataTable table, string name, MemField field)
+        {
+            var type = (MemDataType)field.DataDictionary;
+            DataColumn column = table.Columns.Add(name, ClrType(type.Type));
+            if (column.DataType == typeof(string) && type.Length > 0)
+                column.MaxLength = type.Length;
         }
 
         /// <summary>A cell of the system file as its field's type: ids from hex, binaries from base64.</summary>

@@ -312,12 +312,7 @@ namespace Pivotal.Interop.Com.InMemory
         {
             var schema = new DataTable(table.TableName) { Locale = CultureInfo.InvariantCulture };
             foreach (MemField f in fields)
-            {
-                var type = (MemDataType)f.DataDictionary;
-                DataColumn column = schema.Columns.Add(f.FieldName, MemSearchCriteria.ClrType(type.Type));
-                if (column.DataType == typeof(string) && type.Length > 0)
-                    column.MaxLength = type.Length;
-            }
+                MemSearchCriteria.AddColumn(schema, f.FieldName, f);
             foreach (MemField f in descriptors)
                 schema.Columns.Add(f.DescriptorName, typeof(string));
             if (m_includeFloatEditDate)

@@ -322,14 +322,7 @@ namespace Pivotal.Interop.Com.InMemory
                     return ById(p, table, p.System.Rows("Saved_List_Items", "Saved_Lists_Id", Bytes.Of(id)).Select(r => MemSystem.Bin(r, "Record_Id")).ToList());
                 default:
                     DataRow search = p.System.RowById("Saved_Lookups", Bytes.Of(id)) ?? throw MemSystem.NotFound(id);
-                    var stored = new MemSearch(p, search);
-                    var criteria = new MemSearchCriteria(stored);
-                    criteria.OrCondition = stored.OrCondition;
-                    for (int i = 0; i < stored.NumberConditions; i++)
-                    {
-                        IRSearchCondition condition = stored.GetCondition(i);
-                        criteria.set_Condition(((IPrivate_Field)condition.Field).FieldId, condition.Operation, condition.Value);
-                    }
+                    MemSearchCriteria criteria = MemSearchCriteria.Stored(new MemSearch(p, search));
                     foreach (object value in parameters ?? new object[0])
                         criteria.Parameter = value;
                     return ById(p, table, Ids(criteria, Key(table)));

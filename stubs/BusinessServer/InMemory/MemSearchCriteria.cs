@@ -39,8 +39,8 @@ namespace Pivotal.Interop.Com.InMemory
             m_queryBlob = search.QueryTree;
         }
 
-        /// <summary>The criteria of a stored search as its own rows give them (for refinements and descriptors).</summary>
-        private static MemSearchCriteria Stored(MemSearch search)
+        /// <summary>The criteria of a stored search as its own rows give them (for refinements, descriptors, datasets, reports and letters).</summary>
+        internal static MemSearchCriteria Stored(MemSearch search)
         {
             var criteria = new MemSearchCriteria(search) { m_or = search.OrCondition };
             for (int i = 0; i < search.NumberConditions; i++)

@@ -357,14 +357,7 @@ namespace Pivotal.Interop.Com.InMemory
             if (m_query != null)
             {
                 DataRow stored = Sys.RowById("Saved_Lookups", m_query.QueryId) ?? Sys.Table("Saved_Lookups").NewRow();
-                var search = new MemSearch(P, stored) { Table = table };
-                var criteria = new MemSearchCriteria(search);
-                criteria.OrCondition = search.OrCondition;
-                for (int i = 0; i < search.NumberConditions; i++)
-                {
-                    IRSearchCondition c = search.GetCondition(i);
-                    criteria.set_Condition(((IPrivate_Field)c.Field).FieldId, c.Operation, c.Value);
-                }
+                MemSearchCriteria criteria = MemSearchCriteria.Stored(new MemSearch(P, stored) { Table = table });
                 foreach (object value in m_parameters.Values)
                     criteria.Parameter = value;
                 if (m_queryBlob != null)

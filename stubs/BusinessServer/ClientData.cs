@@ -32,8 +32,7 @@ namespace Pivotal.Interop.Com
         internal static IRItems LoadDescriptors(MemProfile profile, byte[] id, object priorId, string startPrefix, int maxCount, SortDirectionEnum sortDirection, bool succeeding, object searchId, object[] searchParameterValues)
         {
             var table = (MemTable)profile.private_GetTable(id);
-            if (!profile.CanRead(table.TableId))
-                throw new COMException("No permission to read " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
+            profile.Demand(table);
             string pk = table.PrimaryKeyField.FieldName;
             IEnumerable<DataRow> rows = profile.System.Rows(table.TableName);
             byte[] search = Bytes.Of(searchId);

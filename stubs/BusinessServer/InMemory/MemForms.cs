@@ -196,12 +196,6 @@ namespace Pivotal.Interop.Com.InMemory
 
         private static MemField Key(MemSegment s) => (MemField)s.Table.PrimaryKeyField;
 
-        private static void Need(MemProfile p, MemTable table, EnumTablePermissions permission, string verb)
-        {
-            if ((p.Permissions(table.TableId) & permission) == 0)
-                throw new COMException("No permission to " + verb + " " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
-        }
-
         /// <summary>A secondary's rows: its link field holds the primary's id; ordered by its sort field.</summary>
         private static IEnumerable<DataRow> Linked(MemSegment s, byte[] primaryId)
         {
@@ -221,7 +215,7 @@ namespace Pivotal.Interop.Com.InMemory
         {
             List<MemSegment> sections = Sections(form);
             var table = (MemTable)sections[0].Table;
-            Need(form.P, table, EnumTablePermissions.igtPerm_Query, "read");
+            form.P.Demand(table);
             DataRow record = form.Sys.RowById(table.TableName, rowId, Key(sections[0]).FieldName) ?? throw MemSystem.NotFound(rowId);
             return sections.Select((s, i) => (object)Records(s, i == 0 ? new[] { record } : Linked(s, rowId), false)).ToArray();
         }
@@ -268,7 +262,7 @@ namespace Pivotal.Interop.Com.InMemory
                 switch (r.RowState)
                 {
                     case DataRowState.Added:
-                        Need(p, table, EnumTablePermissions.igtPerm_Insert, "add to");
+                        p.Demand(table, EnumTablePermissions.igtPerm_Insert);
                         if (!apply)
                             break;
                         if (link != null && t.Columns.Contains(link) && r.IsNull(link))
@@ -283,7 +277,7 @@ namespace Pivotal.Interop.Com.InMemory
                         r[pk] = id;
                         break;
                     case DataRowState.Modified:
-                        Need(p, table, EnumTablePermissions.igtPerm_Update, "change");
+                        p.Demand(table, EnumTablePermissions.igtPerm_Update);
                         DataRow stored = sys.RowById(table.TableName, (byte[])r[pk], pk) ?? throw MemSystem.NotFound(r[pk]);
                         if (apply)
                         {
@@ -293,7 +287,7 @@ namespace Pivotal.Interop.Com.InMemory
                         }
                         break;
                     case DataRowState.Deleted:
-                        Need(p, table, EnumTablePermissions.igtPerm_Delete, "delete from");
+                        p.Demand(table, EnumTablePermissions.igtPerm_Delete);
                         if (apply)
                             sys.RowById(table.TableName, (byte[])r[pk, DataRowVersion.Original], pk)?.Delete();
                         break;
@@ -325,7 +319,7 @@ namespace Pivotal.Interop.Com.InMemory
         internal static void Delete(MemForm form, byte[] rowId)
         {
             var table = (MemTable)Sections(form)[0].Table;
-            Need(form.P, table, EnumTablePermissions.igtPerm_Delete, "delete from");
+            form.P.Demand(table, EnumTablePermissions.igtPerm_Delete);
             lock (form.Sys.SyncRoot)
                 MemDataset.Delete(form.Sys, table, rowId);
         }

@@ -70,6 +70,16 @@ namespace Pivotal.Interop.Com.InMemory
 
         internal bool CanRead(byte[] tableId) => (Permissions(tableId) & EnumTablePermissions.igtPerm_Query) != 0;
 
+        /// <summary>Refuses (access denied) what the user has no permission for on the table.</summary>
+        internal void Demand(IPrivate_Table table, EnumTablePermissions permission = EnumTablePermissions.igtPerm_Query)
+        {
+            if ((Permissions(table.TableId) & permission) != 0)
+                return;
+            string verb = permission == EnumTablePermissions.igtPerm_Insert ? "add to" : permission == EnumTablePermissions.igtPerm_Update ? "change"
+                : permission == EnumTablePermissions.igtPerm_Delete ? "delete from" : "read";
+            throw new COMException("No permission to " + verb + " " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
+        }
+
         /// <summary>Whether the user sees an item: its table is readable and it is public or the user's own.</summary>
         internal bool Sees(DataRow row)
         {

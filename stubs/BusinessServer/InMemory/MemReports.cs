@@ -309,8 +309,7 @@ namespace Pivotal.Interop.Com.InMemory
         /// <summary>All rows, one row or the rows of given ids (Prompt), a static list's rows, or a stored search's results (with its parameter values).</summary>
         internal static IEnumerable<DataRow> Select(MemProfile p, MemTable table, ReportFilter filter, object id, object[] parameters)
         {
-            if (!p.CanRead(table.TableId))
-                throw new COMException("No permission to read " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
+            p.Demand(table);
             switch (filter)
             {
                 case ReportFilter.AllRows:

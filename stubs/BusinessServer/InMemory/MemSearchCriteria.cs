@@ -203,8 +203,8 @@ namespace Pivotal.Interop.Com.InMemory
 
         private IEnumerable<object[]> Matching(IPrivate_Table table, List<MemField> fields)
         {
-            if (!m_ignorePermissions && !P.CanRead(table.TableId))
-                throw new COMException("No permission to read " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
+            if (!m_ignorePermissions)
+                P.Demand(table);
             MemSystem sys = P.System;
             string pk = table.PrimaryKeyField.FieldName;
             IEnumerable<DataRow> rows = sys.Rows(table.TableName);

@@ -204,8 +204,7 @@ namespace Pivotal.Interop.Com.InMemory
         {
             var field = (MemField)((IPrivate_ResultsListField)iRResultsListField).Field;
             var table = (MemTable)field.Table;
-            if (!P.CanRead(table.TableId))
-                throw new System.Runtime.InteropServices.COMException("No permission to read " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
+            P.Demand(table);
             DataRow row = Sys.RowById(table.TableName, rowId, table.PrimaryKeyField.FieldName) ?? throw MemSystem.NotFound(rowId);
             object cell = MemSearchCriteria.Cell(row, field);
             return cell == DBNull.Value ? null : cell;

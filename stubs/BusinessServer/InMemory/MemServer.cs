@@ -289,8 +289,8 @@ namespace Pivotal.Interop.Com.InMemory
 
         private void Demand(MemTable table, EnumTablePermissions permission)
         {
-            if (!m_ignorePermissions && (P.Permissions(table.TableId) & permission) == 0)
-                throw new COMException("No " + permission + " permission on " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
+            if (!m_ignorePermissions)
+                P.Demand(table, permission);
         }
 
         private MemField Field(MemTable table, object id)

@@ -363,9 +363,7 @@ namespace Pivotal.Interop.Com.InMemory
                 if (m_queryBlob != null)
                     criteria.QueryBLOB = m_queryBlob;
                 criteria.private_IgnorePermissions = m_ignorePermissions;
-                Recordset found = criteria.LoadSearchResults();
-                List<byte[]> ids = found.Table.Rows.Cast<DataRow>().Select(r => Bytes.Of(r[pk])).ToList();
-                return ids.Select(id => Sys.Row(table.TableName, pk, id)).Where(r => r != null);
+                return MemReportRows.ById(P, table, MemReportRows.Ids(criteria, pk));
             }
             if (key == null)
                 return rows;

@@ -172,12 +172,7 @@ namespace Pivotal.Interop.Com.InMemory
             List<KeyValuePair<string, MemField>> columns = Columns(s);
             var table = new DataTable(s.SegmentName) { Locale = System.Globalization.CultureInfo.InvariantCulture };
             foreach (KeyValuePair<string, MemField> c in columns)
-            {
-                var type = (MemDataType)c.Value.DataDictionary;
-                DataColumn column = table.Columns.Add(c.Key, MemSearchCriteria.ClrType(type.Type));
-                if (column.DataType == typeof(string) && type.Length > 0)
-                    column.MaxLength = type.Length;
-            }
+                MemSearchCriteria.AddColumn(table, c.Key, c.Value);
             foreach (DataRow row in rows)
                 table.Rows.Add(columns.Select(c => IsAttachment(c.Value) ? DBNull.Value : MemSearchCriteria.Cell(row, c.Value)).ToArray());
             table.AcceptChanges();
@@ -201,12 +196,6 @@ namespace Pivotal.Interop.Com.InMemory
 
         private static MemField Key(MemSegment s) => (MemField)s.Table.PrimaryKeyField;
 
-        private static void Need(MemProfile p, MemTable table, EnumTablePermissions permission, string verb)
-        {
-            if ((p.Permissions(table.TableId) & permission) == 0)
-                throw new COMException("No permission to " + verb + " " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
-        }
-
         /// <summary>A secondary's rows: its link field holds the primary's id; ordered by its sort field.</summary>
         private static IEnumerable<DataRow> Linked(MemSegment s, byte[] primaryId)
         {
@@ -226,7 +215,7 @@ namespace Pivotal.Interop.Com.InMemory
         {
             List<MemSegment> sections = Sections(form);
             var table = (MemTable)sections[0].Table;
-            Need(form.P, table, EnumTablePermissions.igtPerm_Query, "read");
+            form.P.Demand(table);
             DataRow record = form.Sys.RowById(table.TableName, rowId, Key(sections[0]).FieldName) ?? throw MemSystem.NotFound(rowId);
             return sections.Select((s, i) => (object)Records(s, i == 0 ? new[] { record } : Linked(s, rowId), false)).ToArray();
         }
@@ -273,7 +262,7 @@ namespace Pivotal.Interop.Com.InMemory
                 switch (r.RowState)
                 {
                     case DataRowState.Added:
-                        Need(p, table, EnumTablePermissions.igtPerm_Insert, "add to");
+                        p.Demand(table, EnumTablePermissions.igtPerm_Insert);
                         if (!apply)
                             break;
                         if (link != null && t.Columns.Contains(link) && r.IsNull(link))
@@ -288,7 +277,7 @@ namespace Pivotal.Interop.Com.InMemory
                         r[pk] = id;
                         break;
                     case DataRowState.Modified:
-                        Need(p, table, EnumTablePermissions.igtPerm_Update, "change");
+                        p.Demand(table, EnumTablePermissions.igtPerm_Update);
                         DataRow stored = sys.RowById(table.TableName, (byte[])r[pk], pk) ?? throw MemSystem.NotFound(r[pk]);
                         if (apply)
                         {
@@ -298,7 +287,7 @@ namespace Pivotal.Interop.Com.InMemory
                         }
                         break;
                     case DataRowState.Deleted:
-                        Need(p, table, EnumTablePermissions.igtPerm_Delete, "delete from");
+                        p.Demand(table, EnumTablePermissions.igtPerm_Delete);
                         if (apply)
                             sys.RowById(table.TableName, (byte[])r[pk, DataRowVersion.Original], pk)?.Delete();
                         break;
@@ -322,33 +311,17 @@ namespace Pivotal.Interop.Com.InMemory
                     continue;
                 if (!changedOnly && value == DBNull.Value)
                     continue;
-                MemSystem.Set(to, c.Value.FieldName, value == DBNull.Value ? null : IsAttachment(c.Value) ? Convert.ToBase64String((byte[])value) : value);
+                MemServer.Store(to, c.Value, value);
             }
         }
 
-        /// <summary>Deletes the record; rows that refer to it follow their foreign key's delete action.</summary>
+        /// <summary>Deletes the record as a dataset does.</summary>
         internal static void Delete(MemForm form, byte[] rowId)
         {
-            MemSegment primary = Sections(form)[0];
-            var table = (MemTable)primary.Table;
-            Need(form.P, table, EnumTablePermissions.igtPerm_Delete, "delete from");
-            MemSystem sys = form.Sys;
-            lock (sys.SyncRoot)
-            {
-                DataRow record = sys.RowById(table.TableName, rowId, Key(primary).FieldName) ?? throw MemSystem.NotFound(rowId);
-                foreach (MemField f in ((MemFields)table.private_ReferencingForeignKeyColumns).Items.Cast<MemField>())
-                {
-                    List<DataRow> referring = sys.Rows(f.Table.TableName, f.FieldName, rowId).ToList();
-                    if (referring.Count > 0 && f.private_ForeignKeyDeleteAction == (int)ForeignKeyDeleteAction.Restrict)
-                        throw new COMException(f.Table.TableName + " rows still refer to this record.", MemSystem.E_ACCESSDENIED);
-                    foreach (DataRow r in referring)
-                        if (f.private_ForeignKeyDeleteAction == (int)ForeignKeyDeleteAction.SetNull)
-                            MemSystem.Set(r, f.FieldName, null);
-                        else if (f.private_ForeignKeyDeleteAction == (int)ForeignKeyDeleteAction.Cascade)
-                            r.Delete();
-                }
-                record.Delete();
-            }
+            var table = (MemTable)Sections(form)[0].Table;
+            form.P.Demand(table, EnumTablePermissions.igtPerm_Delete);
+            lock (form.Sys.SyncRoot)
+                MemDataset.Delete(form.Sys, table, rowId);
         }
 
         /// <summary>Fills the attachment column of the primary row (or of the secondary row given) with the stored bytes.</summary>

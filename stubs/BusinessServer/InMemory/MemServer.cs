@@ -289,8 +289,8 @@ namespace Pivotal.Interop.Com.InMemory
 
         private void Demand(MemTable table, EnumTablePermissions permission)
         {
-            if (!m_ignorePermissions && (P.Permissions(table.TableId) & permission) == 0)
-                throw new COMException("No " + permission + " permission on " + table.TableName + ".", MemSystem.E_ACCESSDENIED);
+            if (!m_ignorePermissions)
+                P.Demand(table, permission);
         }
 
         private MemField Field(MemTable table, object id)
@@ -312,12 +312,7 @@ namespace Pivotal.Interop.Com.InMemory
         {
             var schema = new DataTable(table.TableName) { Locale = CultureInfo.InvariantCulture };
             foreach (MemField f in fields)
-            {
-                var type = (MemDataType)f.DataDictionary;
-                DataColumn column = schema.Columns.Add(f.FieldName, MemSearchCriteria.ClrType(type.Type));
-                if (column.DataType == typeof(string) && type.Length > 0)
-                    column.MaxLength = type.Length;
-            }
+                MemSearchCriteria.AddColumn(schema, f.FieldName, f);
             foreach (MemField f in descriptors)
                 schema.Columns.Add(f.DescriptorName, typeof(string));
             if (m_includeFloatEditDate)
@@ -362,22 +357,13 @@ namespace Pivotal.Interop.Com.InMemory
             if (m_query != null)
             {
                 DataRow stored = Sys.RowById("Saved_Lookups", m_query.QueryId) ?? Sys.Table("Saved_Lookups").NewRow();
-                var search = new MemSearch(P, stored) { Table = table };
-                var criteria = new MemSearchCriteria(search);
-                criteria.OrCondition = search.OrCondition;
-                for (int i = 0; i < search.NumberConditions; i++)
-                {
-                    IRSearchCondition c = search.GetCondition(i);
-                    criteria.set_Condition(((IPrivate_Field)c.Field).FieldId, c.Operation, c.Value);
-                }
+                MemSearchCriteria criteria = MemSearchCriteria.Stored(new MemSearch(P, stored) { Table = table });
                 foreach (object value in m_parameters.Values)
                     criteria.Parameter = value;
                 if (m_queryBlob != null)
                     criteria.QueryBLOB = m_queryBlob;
                 criteria.private_IgnorePermissions = m_ignorePermissions;
-                Recordset found = criteria.LoadSearchResults();
-                List<byte[]> ids = found.Table.Rows.Cast<DataRow>().Select(r => Bytes.Of(r[pk])).ToList();
-                return ids.Select(id => Sys.Row(table.TableName, pk, id)).Where(r => r != null);
+                return MemReportRows.ById(P, table, MemReportRows.Ids(criteria, pk));
             }
             if (key == null)
                 return rows;
@@ -475,7 +461,7 @@ namespace Pivotal.Interop.Com.InMemory
                             row[column] = MemSystem.Date(stored, column == FloatEditDate ? "Rn_Edit_Date" : column) ?? DBNull.Value;
                 }
                 foreach (byte[] id in deleted)
-                    Delete(table, id);
+                    Delete(Sys, table, id);
                 recordset.ClearBatch();
             }
         }
@@ -485,22 +471,22 @@ namespace Pivotal.Interop.Com.InMemory
             MemTable table = Table;
             Demand(table, EnumTablePermissions.igtPerm_Delete);
             lock (Sys.SyncRoot)
-                Delete(table, rowId);
+                Delete(Sys, table, rowId);
         }
 
-        // Rows of other tables that refer to the deleted one follow their foreign key's delete action.
-        private void Delete(MemTable table, byte[] id)
+        // Rows of other tables that refer to the deleted one follow their foreign key's delete action (also for a form's record).
+        internal static void Delete(MemSystem sys, MemTable table, byte[] id)
         {
-            DataRow stored = Sys.Row(table.TableName, table.PrimaryKeyField.FieldName, id) ?? throw MemSystem.NotFound(id);
+            DataRow stored = sys.Row(table.TableName, table.PrimaryKeyField.FieldName, id) ?? throw MemSystem.NotFound(id);
             foreach (MemField reference in ((MemFields)table.private_ReferencingForeignKeyColumns).Items.Cast<MemField>())
             {
                 var referencing = (MemTable)reference.Table;
-                foreach (DataRow row in Sys.Rows(referencing.TableName, reference.FieldName, id).ToList())
+                foreach (DataRow row in sys.Rows(referencing.TableName, reference.FieldName, id).ToList())
                 {
                     switch ((ForeignKeyDeleteAction)reference.private_ForeignKeyDeleteAction)
                     {
                         case ForeignKeyDeleteAction.SetNull: MemSystem.Set(row, reference.FieldName, null); break;
-                        case ForeignKeyDeleteAction.Cascade: case ForeignKeyDeleteAction.JointCascade: Delete(referencing, MemSystem.Bin(row, referencing.PrimaryKeyField.FieldName)); break;
+                        case ForeignKeyDeleteAction.Cascade: case ForeignKeyDeleteAction.JointCascade: Delete(sys, referencing, MemSystem.Bin(row, referencing.PrimaryKeyField.FieldName)); break;
                         case ForeignKeyDeleteAction.Restrict: throw new COMException("The " + table.TableName + " record is referred to by " + referencing.TableName + ".", MemSystem.E_ACCESSDENIED);
                     }
                 }

@@ -310,19 +310,11 @@ namespace Pivotal.ProxyServer
             return Done(w);
         }
 
-        /// <summary>A recordset's rows as a table (its columns typed as the recordset's fields); deleted rows left out.</summary>
+        /// <summary>A copy of the table under a recordset, its current values accepted (deleted rows left out).</summary>
         internal static DataTable ToTable(Recordset recordset, string name)
         {
-            var table = new DataTable(name ?? "Data");
-            for (int i = 0; i < recordset.Fields.Count; i++)
-                table.Columns.Add(recordset.Fields[i].Name, AdoHelpers.AdoTypeToManagedType(recordset.Fields[i].Type));
-            if (recordset.RecordCount > 0)
-            {
-                recordset.MoveFirst();
-                var values = (object[,])recordset.GetRows(int.MaxValue, BookmarkEnum.adBookmarkCurrent, Type.Missing);
-                for (int r = 0; r < values.GetLength(1); r++)
-                    table.Rows.Add(Enumerable.Range(0, values.GetLength(0)).Select(f => values[f, r] ?? DBNull.Value).ToArray());
-            }
+            DataTable table = recordset.Table.Copy();
+            table.TableName = name ?? "Data";
             table.AcceptChanges();
             return table;
         }

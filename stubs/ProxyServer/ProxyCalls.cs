@@ -111,8 +111,7 @@ namespace Pivotal.ProxyServer
                     // (*direct/exception, *parameters, secondaryName, templateId) → the new rows of the secondary.
                     {
                         MemForm form = Form(user, args[3]);
-                        MemSegment segment = ((MemSegments)form.private_SecondarySections).Items.Cast<MemSegment>().First(s => s.SegmentName == (string)args[2]);
-                        DataTable table = ProxyStreams.EmptySection(segment);
+                        DataTable table = ProxyStreams.EmptySection(MemRecords.Section(form, (string)args[2]));
                         FormCall(args, 0, (ref object p, ref object e) => { form.private_NewSecondaryData((string)args[2], ref p, new Recordset(table), ref e); return null; });
                         return table;
                     }
@@ -376,8 +375,7 @@ namespace Pivotal.ProxyServer
         {
             if (recordsets == null)
                 return null; // the task's exception is in its slot
-            var sections = new List<MemSegment> { (MemSegment)form.private_PrimarySection };
-            sections.AddRange(((MemSegments)form.private_SecondarySections).Items.Cast<MemSegment>());
+            List<MemSegment> sections = MemRecords.Sections(form);
             var w = new StreamWriterHelper();
             object[] all = (object[])recordsets;
             for (int i = 0; i < all.Length; i++)
@@ -389,8 +387,7 @@ namespace Pivotal.ProxyServer
                     row[key] = Id.CreateTemporaryIdByteArray();
                 w.WriteAsVariant(table, false);
             }
-            using (w)
-                return w.ToArray(false);
+            return ProxyStreams.Done(w);
         }
 
         private static Guid ModuleVersionId(string typeName)

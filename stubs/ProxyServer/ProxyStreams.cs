@@ -337,8 +337,7 @@ namespace Pivotal.ProxyServer
                     for (int i = 1; i < tables.Length; i++)
                         for (int n = reader.ReadInt(); n > 0; n--)
                             deleted.Add(BitConverter.ToString(reader.ReadBytes(8)));
-            var segments = new List<MemSegment> { (MemSegment)f.private_PrimarySection };
-            segments.AddRange(((MemSegments)f.private_SecondarySections).Items.Cast<MemSegment>());
+            List<MemSegment> segments = MemRecords.Sections(f);
             object[] loaded = null;
             var result = new object[tables.Length];
             for (int i = 0; i < tables.Length; i++)

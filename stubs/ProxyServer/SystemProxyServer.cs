@@ -146,14 +146,14 @@ namespace Pivotal.ProxyServer
                 for (int i = 0; i < args.Length; i++)
                     args[i] = reader.ReadAsObject();
             }
-            ConnectionInfo connection = args.Length > 0 && args[args.Length - 1] is byte[] ci ? new ConnectionInfo(ci) : null;
+            string claimedName = args.Length > 0 && args[args.Length - 1] is byte[] ci ? UserNameOf(ci) : null;
 
             object result = null;
             Exception error = null;
             var called = System.Diagnostics.Stopwatch.StartNew();
             try
             {
-                MemProfile user = m_signIn.User(request, systemName, connection?.UserName, response);
+                MemProfile user = m_signIn.User(request, systemName, claimedName, response);
                 if (user == null)
                     return; // challenged or refused
                 called.Restart();
@@ -186,23 +186,11 @@ namespace Pivotal.ProxyServer
             }
         }
 
-        /// <summary>The fields of the connection info that the stand-in uses (SystemProxyHelper.ConnectionInfoToStream).</summary>
-        private sealed class ConnectionInfo
+        /// <summary>The user name of the connection info, its first field (SystemProxyHelper.ConnectionInfoToStream).</summary>
+        private static string UserNameOf(byte[] connectionInfo)
         {
-            internal ConnectionInfo(byte[] bytes)
-            {
-                using (var reader = new StreamReaderHelper(bytes))
-                {
-                    UserName = reader.ReadAsCRString();
-                    reader.ReadAsCRString(); // password: always empty
-                    SystemName = reader.ReadAsCRString();
-                    LoginType = reader.ReadAsCRString();
-                }
-            }
-
-            internal string UserName { get; }
-            internal string SystemName { get; }
-            internal string LoginType { get; }
+            using (var reader = new StreamReaderHelper(connectionInfo))
+                return reader.ReadAsCRString();
         }
     }
 }

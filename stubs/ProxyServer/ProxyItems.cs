@@ -201,7 +201,7 @@ namespace Pivotal.ProxyServer
         internal sealed class ListViewRecord
         {
             internal MemSearchResultsList Base;
-            internal byte[] SearchId, StaticListId, Id;
+            internal byte[] SearchId, StaticListId;
             internal bool SortByFtsRank;
             internal List<DataRow> Columns = new List<DataRow>();
 
@@ -235,7 +235,7 @@ namespace Pivotal.ProxyServer
                     MemSystem.Set(copy, "Width", r.ReadInt());
                     Columns.Add(copy);
                 }
-                Id = Bin(r);
+                r.ReadBytes(8); // the view's own id
             }
 
             /// <summary>The base list showing these columns (the system's rows untouched).</summary>

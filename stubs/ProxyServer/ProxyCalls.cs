@@ -37,7 +37,7 @@ namespace Pivotal.ProxyServer
                 case "GetForm":
                     return ProxyStreams.Form(Form(user, args[0]));
                 case "GetSecurityGroups":
-                    return ProxyStreams.SecurityGroups(((MemGroups)user.SecurityGroups).Items.Cast<MemGroup>());
+                    return ProxyItems.List(((MemGroups)user.SecurityGroups).Items.Cast<MemGroup>(), ProxyStreams.SecurityGroup);
                 case "GetClientFile":
                     return user.private_GetClientFile((byte[])args[0]);
                 case "DeleteSearch":

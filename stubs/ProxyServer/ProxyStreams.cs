@@ -281,20 +281,13 @@ namespace Pivotal.ProxyServer
         /// <summary>The system's configuration version (System.Configuration_Version, 0 when none).</summary>
         internal static int ConfigurationVersion(MemSystem sys) => MemSystem.Int(sys.Info, "Configuration_Version");
 
-        // SecurityGroupCollection: count, then id, name, display name, description.
-        internal static byte[] SecurityGroups(IEnumerable<MemGroup> groups)
+        // A group of SecurityGroupCollection: id, name, display name, description.
+        internal static void SecurityGroup(StreamWriterHelper w, MemGroup g)
         {
-            var w = new StreamWriterHelper();
-            List<MemGroup> list = groups.ToList();
-            w.Write(list.Count);
-            foreach (MemGroup g in list)
-            {
-                Id(w, g.MemId);
-                w.WriteAsCRString(g.MemName);
-                w.WriteAsCRString(g.Str("Display_Name") ?? g.MemName);
-                w.WriteAsCRString(g.Str("Description"));
-            }
-            return Done(w);
+            Id(w, g.MemId);
+            w.WriteAsCRString(g.MemName);
+            w.WriteAsCRString(g.Str("Display_Name") ?? g.MemName);
+            w.WriteAsCRString(g.Str("Description"));
         }
 
         // DescriptorDictionary: count, then id and label.

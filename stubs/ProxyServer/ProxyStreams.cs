@@ -347,7 +347,7 @@ namespace Pivotal.ProxyServer
                         continue;
                     object none = null;
                     loaded = loaded ?? (object[])f.DoLoadFormData((byte[])id, ref none);
-                    DataTable before = i < loaded.Length ? ToTable((Recordset)loaded[i], null) : null;
+                    DataTable before = i < loaded.Length ? ((Recordset)loaded[i]).Table : null;
                     DataRow original = before?.Rows.Cast<DataRow>().FirstOrDefault(r => r[pk] is byte[] b && b.SequenceEqual((byte[])id));
                     foreach (DataColumn c in table.Columns)
                         if (original != null && before.Columns.Contains(c.ColumnName))

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using DordeLix.Pivotal.Engine;
@@ -20,8 +19,6 @@ namespace Pivotal.ProxyServer
     /// </summary>
     internal static class ProxyCalls
     {
-        private const string Direct = "DIRECT";
-
         internal static object Call(MemProfile user, string method, object[] args)
         {
             switch (method)

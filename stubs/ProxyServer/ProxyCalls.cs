@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using DordeLix.Pivotal.Engine;
@@ -20,8 +19,6 @@ namespace Pivotal.ProxyServer
     /// </summary>
     internal static class ProxyCalls
     {
-        private const string Direct = "DIRECT";
-
         internal static object Call(MemProfile user, string method, object[] args)
         {
             switch (method)
@@ -37,7 +34,7 @@ namespace Pivotal.ProxyServer
                 case "GetForm":
                     return ProxyStreams.Form(Form(user, args[0]));
                 case "GetSecurityGroups":
-                    return ProxyStreams.SecurityGroups(((MemGroups)user.SecurityGroups).Items.Cast<MemGroup>());
+                    return ProxyItems.List(((MemGroups)user.SecurityGroups).Items.Cast<MemGroup>(), ProxyStreams.SecurityGroup);
                 case "GetClientFile":
                     return user.private_GetClientFile((byte[])args[0]);
                 case "DeleteSearch":
@@ -111,8 +108,7 @@ namespace Pivotal.ProxyServer
                     // (*direct/exception, *parameters, secondaryName, templateId) → the new rows of the secondary.
                     {
                         MemForm form = Form(user, args[3]);
-                        MemSegment segment = ((MemSegments)form.private_SecondarySections).Items.Cast<MemSegment>().First(s => s.SegmentName == (string)args[2]);
-                        DataTable table = ProxyStreams.EmptySection(segment);
+                        DataTable table = ProxyStreams.EmptySection(MemRecords.Section(form, (string)args[2]));
                         FormCall(args, 0, (ref object p, ref object e) => { form.private_NewSecondaryData((string)args[2], ref p, new Recordset(table), ref e); return null; });
                         return table;
                     }
@@ -376,8 +372,7 @@ namespace Pivotal.ProxyServer
         {
             if (recordsets == null)
                 return null; // the task's exception is in its slot
-            var sections = new List<MemSegment> { (MemSegment)form.private_PrimarySection };
-            sections.AddRange(((MemSegments)form.private_SecondarySections).Items.Cast<MemSegment>());
+            List<MemSegment> sections = MemRecords.Sections(form);
             var w = new StreamWriterHelper();
             object[] all = (object[])recordsets;
             for (int i = 0; i < all.Length; i++)
@@ -389,8 +384,7 @@ namespace Pivotal.ProxyServer
                     row[key] = Id.CreateTemporaryIdByteArray();
                 w.WriteAsVariant(table, false);
             }
-            using (w)
-                return w.ToArray(false);
+            return ProxyStreams.Done(w);
         }
 
         private static Guid ModuleVersionId(string typeName)

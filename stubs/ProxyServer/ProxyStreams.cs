@@ -281,20 +281,13 @@ namespace Pivotal.ProxyServer
         /// <summary>The system's configuration version (System.Configuration_Version, 0 when none).</summary>
         internal static int ConfigurationVersion(MemSystem sys) => MemSystem.Int(sys.Info, "Configuration_Version");
 
-        // SecurityGroupCollection: count, then id, name, display name, description.
-        internal static byte[] SecurityGroups(IEnumerable<MemGroup> groups)
+        // A group of SecurityGroupCollection: id, name, display name, description.
+        internal static void SecurityGroup(StreamWriterHelper w, MemGroup g)
         {
-            var w = new StreamWriterHelper();
-            List<MemGroup> list = groups.ToList();
-            w.Write(list.Count);
-            foreach (MemGroup g in list)
-            {
-                Id(w, g.MemId);
-                w.WriteAsCRString(g.MemName);
-                w.WriteAsCRString(g.Str("Display_Name") ?? g.MemName);
-                w.WriteAsCRString(g.Str("Description"));
-            }
-            return Done(w);
+            Id(w, g.MemId);
+            w.WriteAsCRString(g.MemName);
+            w.WriteAsCRString(g.Str("Display_Name") ?? g.MemName);
+            w.WriteAsCRString(g.Str("Description"));
         }
 
         // DescriptorDictionary: count, then id and label.
@@ -310,19 +303,11 @@ namespace Pivotal.ProxyServer
             return Done(w);
         }
 
-        /// <summary>A recordset's rows as a table (its columns typed as the recordset's fields); deleted rows left out.</summary>
+        /// <summary>A copy of the table under a recordset, its current values accepted (deleted rows left out).</summary>
         internal static DataTable ToTable(Recordset recordset, string name)
         {
-            var table = new DataTable(name ?? "Data");
-            for (int i = 0; i < recordset.Fields.Count; i++)
-                table.Columns.Add(recordset.Fields[i].Name, AdoHelpers.AdoTypeToManagedType(recordset.Fields[i].Type));
-            if (recordset.RecordCount > 0)
-            {
-                recordset.MoveFirst();
-                var values = (object[,])recordset.GetRows(int.MaxValue, BookmarkEnum.adBookmarkCurrent, Type.Missing);
-                for (int r = 0; r < values.GetLength(1); r++)
-                    table.Rows.Add(Enumerable.Range(0, values.GetLength(0)).Select(f => values[f, r] ?? DBNull.Value).ToArray());
-            }
+            DataTable table = recordset.Table.Copy();
+            table.TableName = name ?? "Data";
             table.AcceptChanges();
             return table;
         }
@@ -345,8 +330,7 @@ namespace Pivotal.ProxyServer
                     for (int i = 1; i < tables.Length; i++)
                         for (int n = reader.ReadInt(); n > 0; n--)
                             deleted.Add(BitConverter.ToString(reader.ReadBytes(8)));
-            var segments = new List<MemSegment> { (MemSegment)f.private_PrimarySection };
-            segments.AddRange(((MemSegments)f.private_SecondarySections).Items.Cast<MemSegment>());
+            List<MemSegment> segments = MemRecords.Sections(f);
             object[] loaded = null;
             var result = new object[tables.Length];
             for (int i = 0; i < tables.Length; i++)
@@ -363,7 +347,7 @@ namespace Pivotal.ProxyServer
                         continue;
                     object none = null;
                     loaded = loaded ?? (object[])f.DoLoadFormData((byte[])id, ref none);
-                    DataTable before = i < loaded.Length ? ToTable((Recordset)loaded[i], null) : null;
+                    DataTable before = i < loaded.Length ? ((Recordset)loaded[i]).Table : null;
                     DataRow original = before?.Rows.Cast<DataRow>().FirstOrDefault(r => r[pk] is byte[] b && b.SequenceEqual((byte[])id));
                     foreach (DataColumn c in table.Columns)
                         if (original != null && before.Columns.Contains(c.ColumnName))

@@ -107,8 +107,15 @@ namespace DordeLix.Pivotal.Engine.Tests
             proxy.DataService.DeleteData(person, id, null, false);
             Assert.ThrowsAny<Exception>(() => proxy.DataService.LoadData(person, id, null, false));
 
-            // An attachment, loaded into a form's row and from a results list's column.
+            // A new contact added to a company through its secondary section, read back.
             DataTemplate company = proxy.UserProfile.GetMetaItem<DataTemplate>("Company");
+            DataSet globex = proxy.DataService.LoadData(company, Id.Create("00000000000000B2"), null, false);
+            proxy.DataService.NewSecondaryData(company, "Contacts", globex.Tables["Contacts"], null, false);
+            globex.Tables["Contacts"].Rows.Cast<DataRow>().Last()["Last_Name"] = "Lumbergh";
+            proxy.DataService.SaveData(company, globex, null, false);
+            Assert.Contains(proxy.DataService.LoadData(company, Id.Create("00000000000000B2"), null, false).Tables["Contacts"].Rows.Cast<DataRow>(), r => "Lumbergh".Equals(r["Last_Name"]));
+
+            // An attachment, loaded into a form's row and from a results list's column.
             DataRow acme = proxy.DataService.LoadData(company, Id.Create("00000000000000B1"), null, false).Tables["Company"].Rows[0];
             proxy.DataService.LoadAttachment(company, company.PrimaryDataSection.DataSectionColumns["Logo"], acme);
             SystemSearchResultsList list = proxy.UserProfile.GetMetaItem<SystemSearchResultsList>("Companies");

@@ -136,7 +136,7 @@ namespace Pivotal.ReportManager
             return stream.ToArray();
         }
 
-        private static string ToRtf(IEnumerable<string> lines)
+        internal static string ToRtf(IEnumerable<string> lines)
         {
             StringBuilder rtf = new StringBuilder(@"{\rtf1\ansi\deff0{\fonttbl{\f0 Arial;}}\f0\fs20 ");
             foreach (string line in lines)
@@ -153,7 +153,7 @@ namespace Pivotal.ReportManager
             return rtf.Append('}').ToString();
         }
 
-        private static byte[] ToPdf(List<string> lines)
+        internal static byte[] ToPdf(List<string> lines)
         {
             StringBuilder content = new StringBuilder("BT /F1 10 Tf 40 800 Td 12 TL\n");
             foreach (string line in lines)

@@ -162,44 +162,13 @@ namespace Pivotal.Interop.Com.InMemory
 
         private static string Extension(MailMergeOutputFormat format) => format == MailMergeOutputFormat.Text ? ".txt" : format == MailMergeOutputFormat.Pdf ? ".pdf" : ".rtf";
 
+        // Text as it is; Pdf and the rich-text formats laid out by the report renderer stand-in's writers.
         private static byte[] Document(string text, MailMergeOutputFormat format)
         {
-            string[] lines = text.Replace("\r\n", "\n").Split('\n');
-            if (format == MailMergeOutputFormat.Text)
-                return Encoding.UTF8.GetBytes(text);
-            if (format != MailMergeOutputFormat.Pdf)
-            {
-                var rtf = new StringBuilder(@"{\rtf1\ansi\deff0{\fonttbl{\f0 Times New Roman;}}\f0\fs24 ");
-                foreach (char c in string.Join("\n", lines))
-                    rtf.Append(c == '\\' || c == '{' || c == '}' ? "\\" + c : c == '\n' ? @"\par " : c > 127 ? @"\u" + (int)(short)c + "?" : c.ToString());
-                return Encoding.ASCII.GetBytes(rtf.Append('}').ToString());
-            }
-            // One page of Helvetica text.
-            var content = new StringBuilder("BT /F1 11 Tf 50 790 Td 14 TL\n");
-            foreach (string line in lines)
-                content.Append('(').Append(string.Concat(line.Select(c => c == '(' || c == ')' || c == '\\' ? "\\" + c : c > 126 ? "?" : c.ToString()))).Append(") '\n");
-            content.Append("ET");
-            string[] objects =
-            {
-                "<< /Type /Catalog /Pages 2 0 R >>",
-                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
-                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
-                "<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream"
-            };
-            var pdf = new StringBuilder("%PDF-1.4\n");
-            var offsets = new List<int>();
-            for (int i = 0; i < objects.Length; i++)
-            {
-                offsets.Add(pdf.Length);
-                pdf.Append(i + 1).Append(" 0 obj\n").Append(objects[i]).Append("\nendobj\n");
-            }
-            int xref = pdf.Length;
-            pdf.Append("xref\n0 ").Append(objects.Length + 1).Append("\n0000000000 65535 f \n");
-            foreach (int offset in offsets)
-                pdf.Append(offset.ToString("D10", CultureInfo.InvariantCulture)).Append(" 00000 n \n");
-            pdf.Append("trailer\n<< /Size ").Append(objects.Length + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF");
-            return Encoding.ASCII.GetBytes(pdf.ToString());
+            List<string> lines = text.Replace("\r\n", "\n").Split('\n').ToList();
+            return format == MailMergeOutputFormat.Text ? Encoding.UTF8.GetBytes(text)
+                : format == MailMergeOutputFormat.Pdf ? global::Pivotal.ReportManager.PivotalReport.ToPdf(lines)
+                : Encoding.ASCII.GetBytes(global::Pivotal.ReportManager.PivotalReport.ToRtf(lines));
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Configuration;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.Practices.CompositeUI;
@@ -176,14 +175,8 @@ namespace DordeLix.Iaf.SmartClient.Services
             return runner.Run(ReportFilter.AllRows, null, null);
         }
 
-        // Where the letter server writes a destination's documents: the merge output setting's subfolder of that name.
-        private static string MergeFolder(MailMergeDestination destination)
-        {
-            const string key = "BusinessServer.MergeOutput";
-            string folder = ConfigurationManager.AppSettings[key] ?? Environment.GetEnvironmentVariable(key.Replace('.', '_'));
-            folder = string.IsNullOrEmpty(folder) ? Path.Combine(Path.GetTempPath(), "BusinessServer", "MergeOutput") : Path.GetFullPath(folder);
-            return Path.Combine(folder, destination.ToString());
-        }
+        // Where the letter server writes a destination's documents: the merge output folder's subfolder of that name.
+        private static string MergeFolder(MailMergeDestination destination) => Path.Combine(global::Pivotal.Interop.Com.InMemory.MemOutbox.MergeOutputFolder, destination.ToString());
 
         private void Open(HostView view)
         {

@@ -6,6 +6,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using DordeLix.Pivotal.Engine.Common;
+using DordeLix.Pivotal.Engine.DataServices;
 using DordeLix.Pivotal.Engine.DataServices.ServerProxy;
 using DordeLix.Pivotal.Engine.SecurityServices;
 using DordeLix.Pivotal.Engine.Server;
@@ -121,6 +122,47 @@ namespace DordeLix.Pivotal.Engine.Tests
             SystemSearchResultsList list = proxy.UserProfile.GetMetaItem<SystemSearchResultsList>("Companies");
             SearchColumn logo = Enumerable.Range(0, list.Columns.Count).Select(i => list.Columns[i]).Single(c => c.Column.Name == "Logo");
             Assert.Equal((byte[])acme["Logo"], proxy.DataService.LoadAttachment(list, logo, Id.Create("00000000000000B1")));
+        }
+
+        [Fact]
+        public void Descriptors_OverHttp_ComeInTheOrderTheyDoInProcess()
+        {
+            SystemProxy proxy = Admin();
+            var client = new SystemClient(Server.Url, "Proxy");
+            foreach (SortDirection direction in new[] { SortDirection.Ascending, SortDirection.Descending })
+                foreach (var (table, prefix) in new[] { ("Company", (string)null), ("Contact", "H") })
+                {
+                    Func<UserProfile, DescriptorRequest> request = p => new DescriptorRequest(p.GetMetaItem<Table>(table), null, prefix, 5) { SortDirection = direction };
+                    Assert.Equal(client.DataService.LoadDescriptors(request(client.UserProfile)).Values, proxy.DataService.LoadDescriptors(request(proxy.UserProfile)).Values);
+                }
+        }
+
+        [Fact]
+        public void LastSecondaryRow_DeletedAndSavedOverHttp_IsGone()
+        {
+            SystemProxy proxy = Admin();
+            DataTemplate company = proxy.UserProfile.GetMetaItem<DataTemplate>("Company");
+            DataSet data = proxy.DataService.NewData(company, null, false);
+            data.Tables["Company"].Rows[0]["Company_Name"] = "Initrode";
+            proxy.DataService.NewSecondaryData(company, "Contacts", data.Tables["Contacts"], null, false);
+            data.Tables["Contacts"].Rows[0]["Last_Name"] = "Bolton";
+            Id id = proxy.DataService.AddData(company, data, null, false);
+            DataSet loaded = proxy.DataService.LoadData(company, id, null, false);
+            loaded.Tables["Contacts"].Rows.Cast<DataRow>().Single().Delete();
+            proxy.DataService.SaveData(company, loaded, null, false);
+            Assert.Empty(proxy.DataService.LoadData(company, id, null, false).Tables["Contacts"].Rows);
+        }
+
+        [Fact]
+        public void ContactForm_OverHttp_LoadsAndSaves()
+        {
+            SystemProxy proxy = Admin();
+            DataTemplate contact = proxy.UserProfile.GetMetaItem<DataTemplate>("Contact");
+            Id hank = Id.Create("00000000000000C3");
+            DataSet data = proxy.DataService.LoadData(contact, hank, null, false);
+            data.Tables["Contact"].Rows[0]["Email"] = "hank@cypress.example";
+            proxy.DataService.SaveData(contact, data, null, false);
+            Assert.Equal("hank@cypress.example", proxy.DataService.LoadData(contact, hank, null, false).Tables["Contact"].Rows[0]["Email"]);
         }
 
         private static SystemProxy Admin() => new SystemProxy(Server.Url, "Proxy", UserInfo.CreateUser("Client", Token("admin")));

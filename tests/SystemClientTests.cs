@@ -56,7 +56,7 @@ namespace DordeLix.Pivotal.Engine.Tests
             var profile = Jane().UserProfile;
             Table contact = profile.GetMetaItem<Table>("Contact");
             Assert.Equal(contact.Id, profile.GetMetaItem<Table>(contact.Id).Id);
-            Assert.Equal(new[] { "Contact_Id", "First_Name", "Last_Name", "Email", "Company_Id" }, contact.Columns.Cast<Column>().Select(c => c.Name));
+            Assert.Equal(new[] { "Contact_Id", "First_Name", "Last_Name", "Email", "Company_Id", "Rn_Descriptor" }, contact.Columns.Cast<Column>().Select(c => c.Name));
             Assert.True(contact.Columns["Contact_Id"].IsPrimaryKey);
             Assert.Equal(BaseType.Id, contact.Columns["Company_Id"].DataType.BaseType);
             Assert.Equal("Company", contact.Columns["Company_Id"].ForeignKey.ReferencedColumn.Table.Name);

@@ -55,9 +55,9 @@ namespace Pivotal.ProxyServer
                     // (typeIsCollection, type.FullName): the COM client sends "{FullName} {ModuleVersionId}".
                     return RSysClntClass.GetMetaCollection(user, args[1] + " " + ModuleVersionId((string)args[1]), (bool)args[0]);
                 case "LoadDescriptors":
-                    // (params, searchId, succeeding, sortDir, maxCount, prefix, priorId, tableId)
+                    // (params, searchId, succeeding, sortDir (1 ascending, 2 descending), maxCount, prefix, priorId, tableId)
                     return ProxyStreams.Descriptors(RSysClntClass.LoadDescriptors(user, (byte[])args[7], args[6], (string)args[5], (int)args[4],
-                        (SortDirectionEnum)(int)args[3], (bool)args[2], args[1], args[0] as object[]));
+                        (int)args[3] == 2 ? SortDirectionEnum.SortDirectionDescending : SortDirectionEnum.SortDirectionAscending, (bool)args[2], args[1], args[0] as object[]));
 
                 case "Execute2":
                     // (*exception, *parameters, method, templateId)

@@ -360,7 +360,10 @@ namespace Pivotal.ProxyServer
                     if (copy.RowState == DataRowState.Unchanged)
                         copy.SetModified();
                 }
-                result[i] = new Recordset(table);
+                var recordset = new Recordset(table);
+                foreach (DataRow row in table.Rows.Cast<DataRow>().Where(r => r.RowState == DataRowState.Deleted))
+                    recordset.AddDeletedRecordId(row[pk, DataRowVersion.Original]);
+                result[i] = recordset;
             }
             return result;
         }

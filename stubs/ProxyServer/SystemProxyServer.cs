@@ -22,6 +22,7 @@ namespace Pivotal.ProxyServer
         private const int E_NOTIMPL = unchecked((int)0x80004001), E_FAIL = unchecked((int)0x80004005);
         private readonly HttpListener m_listener = new HttpListener();
         private readonly ProxySignIn m_signIn = new ProxySignIn();
+        private volatile bool m_disposed;
 
         /// <summary>Listens on the port of the AppSettings key or environment variable "ProxyServer.Port" (ProxyServer_Port).</summary>
         public SystemProxyServer()
@@ -41,6 +42,7 @@ namespace Pivotal.ProxyServer
 
         public void Dispose()
         {
+            m_disposed = true; // Mono's listener still says it is listening once closed
             m_listener.Close();
         }
 
@@ -53,7 +55,7 @@ namespace Pivotal.ProxyServer
                 {
                     context = m_listener.GetContext();
                 }
-                catch (Exception) when (!m_listener.IsListening)
+                catch (Exception) when (m_disposed)
                 {
                     return;
                 }

@@ -186,12 +186,7 @@ namespace Pivotal.Interop.Com.InMemory
         private static DataTable TableOf(object recordset)
         {
             var rs = (Recordset)recordset;
-            if (s_tables.TryGetValue(rs, out DataTable table))
-                return table;
-            if (rs.RecordCount == 0)
-                return null;
-            rs.MoveFirst();
-            return rs.Current.Table;
+            return s_tables.TryGetValue(rs, out DataTable table) ? table : rs.Table;
         }
 
         private static MemField Key(MemSegment s) => (MemField)s.Table.PrimaryKeyField;

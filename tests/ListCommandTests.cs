@@ -94,7 +94,7 @@ namespace DordeLix.Pivotal.Engine.Tests
             Select(all, "Saved_Lookup_Name", "My Prospects");
             ModalAnswers.Pending.Enqueue(DialogResult.Yes);
             _form.DeleteItem.PerformClick();
-            Assert.Single(ModalAnswers.Asked);
+            Assert.Equal("Delete the selected search?", Assert.Single(ModalAnswers.Asked));
             Assert.DoesNotContain("My Prospects", Names(all, "Saved_Lookup_Name"));
             Assert.Empty(Handlers.Views);
 
@@ -213,6 +213,7 @@ namespace DordeLix.Pivotal.Engine.Tests
             ModalAnswers.Pending.Enqueue(new[] { "Renamed", "described" });
             Command("AO_Properties");
             Assert.Contains("Renamed", Names(all, field));
+            Assert.DoesNotContain("Copy of it", Names(all, field));
             Select(all, field, "Renamed");
             ModalAnswers.Pending.Enqueue(DialogResult.Yes);
             Command("AO_Delete");

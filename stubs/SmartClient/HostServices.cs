@@ -224,7 +224,14 @@ namespace DordeLix.Iaf.SmartClient.Services
             return Save(copy, newName, description);
         }
 
-        public bool SaveProperties(MetaQueryTarget target, Id id, string name, string description) => Save(Get(target, id), name, description);
+        // A user search is saved by name: under a new name it is saved as a new search, and the old one is deleted.
+        public bool SaveProperties(MetaQueryTarget target, Id id, string name, string description)
+        {
+            IMetadataItem item = Get(target, id);
+            bool saved = Save(item, name, description);
+            if (item is UserSearch && item.Id != id) Profile.DeleteMetaItem<UserSearch>(id);
+            return saved;
+        }
 
         // The item of a list: a system or a user's search, report or letter, or a static list.
         private IMetadataItem Get(MetaQueryTarget target, Id id)

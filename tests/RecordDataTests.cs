@@ -60,6 +60,24 @@ namespace DordeLix.Pivotal.Engine.Tests
         }
 
         [Fact]
+        public void FormulaFieldFollowsAChangedFieldInProcessAndIsStoredOnAdd()
+        {
+            TestSystems.CopySample("Formulas");
+            var client = new SystemClient(Server, "Formulas");
+            DataTemplate person = client.UserProfile.GetMetaItem<DataTemplate>("Person");
+            DataRow grace = client.DataService.LoadData(person, Id.Create("00000000000000D1"), null).Tables["Person"].Rows[0];
+            grace["First_Name"] = "Amazing Grace";
+            Assert.Equal("Amazing Grace Hopper", grace["Full_Name"]);
+
+            DataSet data = client.DataService.NewData(person, null);
+            data.Tables["Person"].Rows[0]["First_Name"] = "Ada";
+            data.Tables["Person"].Rows[0]["Last_Name"] = "Lovelace";
+            Id id = client.DataService.AddData(person, data, null);
+            Assert.Equal("Ada Lovelace", data.Tables["Person"].Rows[0]["Full_Name"]);
+            Assert.Equal("Ada Lovelace", client.DataService.LoadData(person, id, null).Tables["Person"].Rows[0]["Full_Name"]);
+        }
+
+        [Fact]
         public void StoredQueryTreeSelectsItsRowsWithTheParameterGiven()
         {
             var client = Admin();

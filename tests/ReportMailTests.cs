@@ -89,6 +89,20 @@ namespace DordeLix.Pivotal.Engine.Tests
         }
 
         [Fact]
+        public void DuplicatedLetterMergesWithItsFields()
+        {
+            TestSystems.CopySample("Letters");
+            var client = new SystemClient(new Uri("http://localhost:8080/"), "Letters", "SAMPLE\\jane", "secret");
+            var profile = client.UserProfile;
+            UserMailMerge copy = profile.NewMetaItem<UserMailMerge>(profile.GetMetaItem<SystemMailMerge>("Welcome Letter"));
+            copy.Name = "Welcome Copy";
+            profile.SaveMetaItem(copy);
+            MailMerge stored = profile.GetMetaItem<UserMailMerge>(copy.Id);
+            DataRow row = client.DataService.LoadData(stored, MailMergeFilterType.SingleRow, Id.Create("00000000000000C2"), null).Rows[0];
+            Assert.Equal(new[] { "First_Name=Jane", "Last_Name=Doe" }, stored.MailMergeColumns.Cast<MailMergeColumn>().Select(c => c.Column.Name + "=" + row[c.Alias]));
+        }
+
+        [Fact]
         public void SendsAnEmailWithAnAttachmentToTheOutbox()
         {
             string outbox = Folder("BusinessServer_Outbox");

@@ -226,6 +226,18 @@ namespace DordeLix.Pivotal.Engine.Tests
         }
 
         [Fact]
+        public void LoadsTheRowsOfAUserSearchWhoseOnlyConditionIsNotEmpty()
+        {
+            // A copy in which Jane Doe has no e-mail.
+            TestSystems.CopySample("NoMail", xml => xml.Replace("<Email>jane@sample.example</Email>", string.Empty));
+            SystemServer server = SystemServer.Create(TestSystems.ServerSystem("NoMail", "jane"));
+            UserSearch search = server.UserProfile.NewMetaItem<UserSearch, Table>("Contact");
+            search.Conditions.Add(new SearchCondition(search.Table.Columns["Email"], ConditionOperator.IsNotEmpty, null));
+            DataTable rows = server.DataService.LoadData(Request(server, "Contact", new FilterCondition(search), "Last_Name"));
+            Assert.Equal(new[] { "Admin", "Scorpio" }, rows.Rows.Cast<DataRow>().Select(r => (string)r["Last_Name"]).OrderBy(n => n));
+        }
+
+        [Fact]
         public void RefusesAStaleSaveAndUnpermittedOrUnsupportedRequests()
         {
             SystemServer jane = Server("jane");

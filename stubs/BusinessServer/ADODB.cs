@@ -15,6 +15,7 @@ namespace Pivotal.Interop.ADODBLib
         private readonly DataTable m_table;
         private readonly List<DataRow> m_rows;
         private readonly List<object> m_deletedIds = new List<object>();
+        private readonly List<object[]> m_fieldChanged = new List<object[]>();
         private int m_current;
 
         public Recordset(DataTable table)
@@ -29,6 +30,9 @@ namespace Pivotal.Interop.ADODBLib
         private List<int> LiveIndexes => Enumerable.Range(0, m_rows.Count).Where(i => Live(m_rows[i])).ToList();
 
         internal DataTable Table => m_table;
+
+        /// <summary>Computes a record's formula columns from its other cells, as the server does; none when not set.</summary>
+        internal Action<DataRow> Recalculate;
 
         internal DataRow Current => m_current >= 0 && m_current < m_rows.Count && Live(m_rows[m_current]) ? m_rows[m_current] : throw new InvalidOperationException("No current record.");
 
@@ -125,8 +129,23 @@ namespace Pivotal.Interop.ADODBLib
             m_deletedIds.Clear();
         }
 
-        // The stand-in computes no formulas while fields change: nothing changes besides what the caller set.
-        public void private_GetFieldChanged(out object[] fieldChanged) => fieldChanged = null;
+        // The formula columns a field's change recomputed, as [column, bookmark] entries, until read.
+        public void private_GetFieldChanged(out object[] fieldChanged)
+        {
+            fieldChanged = m_fieldChanged.Count > 0 ? m_fieldChanged.ToArray() : null;
+            m_fieldChanged.Clear();
+        }
+
+        /// <summary>Sets a field of the current record, then recomputes the record's formula columns (Recalculate), noting those that change.</summary>
+        internal void SetValue(DataColumn column, object value)
+        {
+            object[] before = Current.ItemArray;
+            Current[column] = value;
+            Recalculate?.Invoke(Current);
+            foreach (DataColumn c in m_table.Columns)
+                if (c != column && !Equals(before[c.Ordinal], Current[c]))
+                    m_fieldChanged.Add(new object[] { c.ColumnName, Bookmark });
+        }
     }
 
     public class Fields
@@ -177,7 +196,7 @@ namespace Pivotal.Interop.ADODBLib
         public object Value
         {
             get => m_recordset.Current[m_column];
-            set => m_recordset.Current[m_column] = value ?? DBNull.Value;
+            set => m_recordset.SetValue(m_column, value ?? DBNull.Value);
         }
     }
 

@@ -19,13 +19,10 @@ namespace Pivotal.Interop.Com
         Recordset IPrivate_SysClnt.private_BuildLERecordset3(byte[] mergeDef, int joinType, byte[] tableId, byte[] filterId, IRSearchCriteria4 iRSearchCriteria, object filter, byte[] rowId, object[] parameters, out IRLEFields irDescriptorColumns, out IRLEFields irKeyColumns)
             => BuildLERecordset3(m_profile, mergeDef, joinType, tableId, filterId, iRSearchCriteria, filter, rowId, parameters, out irDescriptorColumns, out irKeyColumns);
 
-        // Shared with the server-side system object.
-        // An unsaved letter's merge rows: its definition (the engine's letter tree archive) gives, per child node, the field
-        // (the node's second id) and whether it is the current user's; its columns are named le000, le001, … as the engine
-        // names them, then the table's key. The rows are the search's, else the filter's (a MailMergeFilterType).
-        internal static Recordset BuildLERecordset3(MemProfile profile, byte[] mergeDef, int joinType, byte[] tableId, byte[] filterId, IRSearchCriteria4 searchCriteria, object filter, byte[] rowId, object[] parameters, out IRLEFields descriptorColumns, out IRLEFields keyColumns)
+        // A letter's fields from its definition (the engine's letter tree archive): per child node, the field (the node's
+        // second id) and whether it is the current user's; named le000, le001, … as the engine names them.
+        internal static DataTable LetterFields(byte[] mergeDef)
         {
-            var table = new MemTable(profile, profile.System.RowById("Tables", tableId) ?? throw MemSystem.NotFound(tableId));
             var fields = new DataTable("Mail_Merge_Fields");
             foreach (string column in new[] { "Alias", "Field_Id", "Current_User" })
                 fields.Columns.Add(column);
@@ -51,6 +48,16 @@ namespace Pivotal.Interop.Com
                         fields.Rows.Add((node - 1).ToString("'le'000", CultureInfo.InvariantCulture), Id.Create(ids[1]).ToString(), ints.Length > 2 && ints[2] == 1);
                 }
             }
+            return fields;
+        }
+
+        // Shared with the server-side system object.
+        // An unsaved letter's merge rows: the columns are its definition's fields, then the table's key. The rows are the
+        // search's, else the filter's (a MailMergeFilterType).
+        internal static Recordset BuildLERecordset3(MemProfile profile, byte[] mergeDef, int joinType, byte[] tableId, byte[] filterId, IRSearchCriteria4 searchCriteria, object filter, byte[] rowId, object[] parameters, out IRLEFields descriptorColumns, out IRLEFields keyColumns)
+        {
+            var table = new MemTable(profile, profile.System.RowById("Tables", tableId) ?? throw MemSystem.NotFound(tableId));
+            DataTable fields = LetterFields(mergeDef);
             var key = (MemField)table.PrimaryKeyField;
             fields.Rows.Add(key.FieldName, Id.Create(key.FieldId).ToString(), false);
             List<MemLEField> letterFields = fields.Rows.Cast<DataRow>().Select(r => new MemLEField(profile, r)).ToList();

@@ -178,7 +178,8 @@ namespace Pivotal.Interop.Com.InMemory
             table.AcceptChanges();
             if (addNew)
                 table.Rows.Add(table.NewRow());
-            var recordset = new Recordset(table);
+            var server = new MemServer(s.P);
+            var recordset = new Recordset(table) { Recalculate = row => server.Recalculate(row, columns.Select(c => c.Value)) };
             s_tables.Add(recordset, table);
             return recordset;
         }
@@ -274,6 +275,7 @@ namespace Pivotal.Interop.Com.InMemory
                         MemSystem.Set(added, "Rn_Create_User", p.MemId);
                         MemSystem.Set(added, "Rn_Create_Date", DateTime.Now);
                         sys.Table(table.TableName).Rows.Add(added);
+                        new MemServer(p).RecalculateRecord(table.TableName, id);
                         r[pk] = id;
                         break;
                     case DataRowState.Modified:
@@ -284,6 +286,7 @@ namespace Pivotal.Interop.Com.InMemory
                             Copy(columns, r, stored, true);
                             MemSystem.Set(stored, "Rn_Edit_User", p.MemId);
                             MemSystem.Set(stored, "Rn_Edit_Date", DateTime.Now);
+                            new MemServer(p).RecalculateRecord(table.TableName, (byte[])r[pk]);
                         }
                         break;
                     case DataRowState.Deleted:

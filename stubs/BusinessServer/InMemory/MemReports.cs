@@ -220,9 +220,12 @@ namespace Pivotal.Interop.Com.InMemory
     {
         internal MemLetterExpress(MemProfile profile, DataRow row) : base(profile, row, "Mail_Merges_Id", "Mail_Merge_Name") { }
 
-        private IRLEFields Fields(string kind) => new MemLEFields(Sys.Rows("Mail_Merge_Fields", "Mail_Merges_Id", MemId)
-            .Where(r => string.Equals(MemSystem.Str(r, "Kind") ?? "Template", kind, StringComparison.OrdinalIgnoreCase))
-            .OrderBy(r => MemSystem.Int(r, "Sort_Index")).Select(r => new MemLEField(P, r)));
+        // A letter saved with a definition (a user letter) has the fields of its definition, else its Mail_Merge_Fields rows.
+        private IEnumerable<DataRow> FieldRows => Str("Definition") != null ? RSysClntClass.LetterFields(Convert.FromBase64String(Str("Definition"))).Rows.Cast<DataRow>()
+            : Sys.Rows("Mail_Merge_Fields", "Mail_Merges_Id", MemId).OrderBy(r => MemSystem.Int(r, "Sort_Index"));
+
+        private IRLEFields Fields(string kind) => new MemLEFields(FieldRows
+            .Where(r => string.Equals(MemSystem.Str(r, "Kind") ?? "Template", kind, StringComparison.OrdinalIgnoreCase)).Select(r => new MemLEField(P, r)));
 
         private IRLEField Field(string kind) => ((MemLEFields)Fields(kind)).Items.FirstOrDefault();
 
@@ -249,7 +252,7 @@ namespace Pivotal.Interop.Com.InMemory
         public string private_BinaryDocColumnName => Str("Binary_Doc_Column");
         public string private_TextDocColumnName => Str("Text_Doc_Column");
 
-        internal IEnumerable<MemLEField> AllFields => Sys.Rows("Mail_Merge_Fields", "Mail_Merges_Id", MemId).OrderBy(r => MemSystem.Int(r, "Sort_Index")).Select(r => new MemLEField(P, r));
+        internal IEnumerable<MemLEField> AllFields => FieldRows.Select(r => new MemLEField(P, r));
 
         /// <summary>The template: base64 in Word_Document, else the file Template_File names beside the system file, else empty.</summary>
         public object WordDocument => Str("Word_Document") != null ? Convert.FromBase64String(Str("Word_Document"))

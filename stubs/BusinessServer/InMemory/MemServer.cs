@@ -162,16 +162,21 @@ namespace Pivotal.Interop.Com.InMemory
                 foreach (MemField f in fields)
                     data.Columns.Add(f.FieldName, MemSearchCriteria.ClrType(((MemDataType)f.DataDictionary).Type));
                 DataRow row = data.Rows.Add(fields.Select(f => MemSearchCriteria.Cell(stored, f)).ToArray());
-                foreach (MemField f in fields.Where(f => f.Str("Compiled_Formula") != null))
-                {
-                    object value = Evaluate(Convert.FromBase64String(f.Str("Compiled_Formula")), 0, row, null);
-                    row[f.FieldName] = value ?? DBNull.Value;
-                    Store(stored, f, value);
-                }
+                foreach (MemField f in Recalculate(row, fields))
+                    Store(stored, f, row[f.FieldName]);
             }
         }
 
-        /// <summary>Runs a formula stream with the project's formula code; workflow variables and the row's fields become constants of their values.</summary>
+        /// <summary>Computes the row's formula fields (its columns named as the fields) from its other cells; returns them.</summary>
+        internal List<MemField> Recalculate(DataRow row, IEnumerable<MemField> fields)
+        {
+            List<MemField> formulas = fields.Where(f => f.Str("Compiled_Formula") != null).ToList();
+            foreach (MemField f in formulas)
+                row[f.FieldName] = Evaluate(Convert.FromBase64String(f.Str("Compiled_Formula")), 0, row, null) ?? DBNull.Value;
+            return formulas;
+        }
+
+        /// <summary>Runs a formula stream with the project's formula code; workflow variables become constants of their values, the row's fields operands of their fields' types.</summary>
         internal object Evaluate(byte[] stream, int offset, DataRow row, IDictionary<string, object> variables)
         {
             var context = new FormulaContext(UserProfile, null) { CurrentDataRow = row };
@@ -189,8 +194,11 @@ namespace Pivotal.Interop.Com.InMemory
                     }
                     else if (node is ColumnRefNode column && row != null)
                     {
-                        // The engine resolves column references by table only on the proxy path: the row's cell is the value.
-                        node = Constant(row[MemSystem.Str(Sys.RowById("Table_Fields", column.ColumnId.ToByteArray()), "Field_Name")]);
+                        // The engine resolves column references by table only on the proxy path: the row's cell, of its field's type, is the value.
+                        var field = new MemField(P, Sys.RowById("Table_Fields", column.ColumnId.ToByteArray()));
+                        BaseType type = ((MemDataType)field.DataDictionary).Type;
+                        context.ValueStack.Push(new FormulaOperand { Value = FormulaContext.GetDataValue(row, field.FieldName, type), OperandType = (FormulaOperandType)type });
+                        continue;
                     }
                     node.DataEvaluate(context);
                 }

@@ -448,6 +448,14 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                                     condNode.Column = cond.Column;
                                     changed = true;
                                     var tempOp = cond.Operator;
+                                    // The root is created lazily here as well, before any branch
+                                    // below adds its node to it.
+                                    if (userSearch.AdvancedDefinition == null)
+                                    {
+                                        Engine.Types.Searches.QueryRootRNode qRootRNode = new Engine.Types.Searches.QueryRootRNode();
+                                        qRootRNode.Table = userSearch.Table;
+                                        userSearch.AdvancedDefinition = qRootRNode;
+                                    }
                                     // Comparison operators become a fixed-parameter condition node
                                     // that holds cond.Value.
                                     switch (tempOp)
@@ -512,8 +520,6 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                                         // and continue skips the condition node, so each condition
                                         // yields exactly one node.
                                         case ConditionOperator.IsEmpty:
-                                            // Adds directly to AdvancedDefinition without the lazy
-                                            // root creation used below.
                                             var node = new Engine.Types.Searches.FunctionChildRNode();
                                             node.Column = condNode.Column;
                                             node.Operation = Engine.Types.Searches.FunctionChildRNodeOperation.Empty;
@@ -541,14 +547,6 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                                             node3.NodeType = Engine.Types.Searches.LogicalOperatorType.And;
                                             userSearch.AdvancedDefinition.ChildNodes.Add(node3);
                                             continue;
-                                    }
-                                    // The root is created lazily here as well, for a search whose
-                                    // first node is a comparison condition.
-                                    if (userSearch.AdvancedDefinition == null)
-                                    {
-                                        Engine.Types.Searches.QueryRootRNode qRootRNode = new Engine.Types.Searches.QueryRootRNode();
-                                        qRootRNode.Table = userSearch.Table;
-                                        userSearch.AdvancedDefinition = qRootRNode;
                                     }
                                     userSearch.AdvancedDefinition.ChildNodes.Add(condNode);
                                 }

@@ -98,8 +98,13 @@ namespace DordeLix.Pivotal.Engine.Tests
             copy.Name = "Welcome Copy";
             profile.SaveMetaItem(copy);
             MailMerge stored = profile.GetMetaItem<UserMailMerge>(copy.Id);
-            DataRow row = client.DataService.LoadData(stored, MailMergeFilterType.SingleRow, Id.Create("00000000000000C2"), null).Rows[0];
-            Assert.Equal(new[] { "First_Name=Jane", "Last_Name=Doe" }, stored.MailMergeColumns.Cast<MailMergeColumn>().Select(c => c.Column.Name + "=" + row[c.Alias]));
+            DataTable rows = client.DataService.LoadData(stored, MailMergeFilterType.SingleRow, Id.Create("00000000000000C2"), null);
+            Assert.Equal(new[] { "First_Name=Jane", "Last_Name=Doe" }, stored.MailMergeColumns.Cast<MailMergeColumn>().Select(c => c.Column.Name + "=" + rows.Rows[0][c.Alias]));
+            string output = Folder("BusinessServer_MergeOutput");
+            MailMerger merger = stored.GetMailMerger();
+            merger.Destination = MailMergeDestination.TextDocument;
+            merger.Run(rows);
+            Assert.StartsWith("Dear Jane Doe,", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(output, "TextDocument")))));
         }
 
         [Fact]

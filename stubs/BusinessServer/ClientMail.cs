@@ -20,7 +20,8 @@ namespace Pivotal.Interop.Com
             => BuildLERecordset3(m_profile, mergeDef, joinType, tableId, filterId, iRSearchCriteria, filter, rowId, parameters, out irDescriptorColumns, out irKeyColumns);
 
         // A letter's fields from its definition (the engine's letter tree archive): per child node, the field (the node's
-        // second id) and whether it is the current user's; named le000, le001, … as the engine names them.
+        // second id) and whether it is the current user's; named le000, le001, … as the engine names them. The template that
+        // follows the tree is the table's extended property "Template".
         internal static DataTable LetterFields(byte[] mergeDef)
         {
             var fields = new DataTable("Mail_Merge_Fields");
@@ -47,6 +48,7 @@ namespace Pivotal.Interop.Com
                     else
                         fields.Rows.Add((node - 1).ToString("'le'000", CultureInfo.InvariantCulture), Id.Create(ids[1]).ToString(), ints.Length > 2 && ints[2] == 1);
                 }
+                fields.ExtendedProperties["Template"] = reader.ReadBytes(reader.ReadInt32());
             }
             return fields;
         }

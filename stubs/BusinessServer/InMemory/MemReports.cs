@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using DordeLix.Pivotal.Engine;
 using DordeLix.Pivotal.Engine.Types;
 using DordeLix.Pivotal.Engine.Types.MailMerges;
@@ -254,8 +255,9 @@ namespace Pivotal.Interop.Com.InMemory
 
         internal IEnumerable<MemLEField> AllFields => FieldRows.Select(r => new MemLEField(P, r));
 
-        /// <summary>The template: base64 in Word_Document, else the file Template_File names beside the system file, else empty.</summary>
-        public object WordDocument => Str("Word_Document") != null ? Convert.FromBase64String(Str("Word_Document"))
+        /// <summary>The template: the one its definition holds, base64 in Word_Document, else the file Template_File names beside the system file, else empty.</summary>
+        public object WordDocument => Str("Definition") != null ? RSysClntClass.LetterFields(Convert.FromBase64String(Str("Definition"))).ExtendedProperties["Template"]
+            : Str("Word_Document") != null ? Convert.FromBase64String(Str("Word_Document"))
             : Str("Template_File") == null ? new byte[0] : File.ReadAllBytes(MemReportRows.FileBeside(Sys, Str("Template_File")));
 
         /// <summary>The merge rows of a filter (none, a static list, a search with its parameter values, one row).</summary>
@@ -281,7 +283,13 @@ namespace Pivotal.Interop.Com.InMemory
         internal MemLEField(MemProfile profile, DataRow row) : base(profile, row, "Mail_Merge_Fields_Id", "Alias") { }
 
         public string Alias => MemName;
-        public string WordAlias => Str("Word_Alias") ?? MemName;
+        // As the engine names a letter's column in a template: the current user's label, else its table and field name, without the characters Word refuses.
+        public string WordAlias => Str("Word_Alias") ?? (private_CurrentUser ? "Current_User_" + Word(Column.UntranslatedFieldLabel, "").Replace('.', '_').Replace(' ', '_')
+            : Regex.Replace(Column.Table.TableName, "^Rn_", "", RegexOptions.IgnoreCase) + "_" + Word(Column.FieldName, "."));
+
+        private MemField Column => (MemField)private_Field;
+        private static string Word(string name, string refused) => new string(name.Where(c => (",!#$%&()*+-/:;<=>\\?@[]^_`{}|~" + refused).IndexOf(c) < 0).ToArray());
+
         public IRField private_Field => new MemField(P, Sys.RowById("Table_Fields", Bin("Field_Id")));
         public bool private_CurrentUser => Bool("Current_User");
         public bool private_SortDescending => Bool("Sort_Descending");

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Formatters.Binary;
 using DordeLix.Pivotal.Engine;
@@ -144,9 +143,6 @@ namespace Pivotal.Interop.Com.InMemory
     /// </summary>
     internal static class MemRecords
     {
-        // The table under each recordset made here (a recordset shows only its live rows; saving needs the deleted ones too).
-        private static readonly ConditionalWeakTable<Recordset, DataTable> s_tables = new ConditionalWeakTable<Recordset, DataTable>();
-
         internal static List<MemSegment> Sections(MemForm form)
         {
             return new[] { (MemSegment)form.private_PrimarySection }.Concat(((MemSegments)form.private_SecondarySections).Items.Cast<MemSegment>()).ToList();
@@ -179,16 +175,11 @@ namespace Pivotal.Interop.Com.InMemory
             if (addNew)
                 table.Rows.Add(table.NewRow());
             var server = new MemServer(s.P);
-            var recordset = new Recordset(table) { Recalculate = row => server.Recalculate(row, columns.Select(c => c.Value)) };
-            s_tables.Add(recordset, table);
-            return recordset;
+            return new Recordset(table) { Recalculate = row => server.Recalculate(row, columns.Select(c => c.Value)) };
         }
 
-        private static DataTable TableOf(object recordset)
-        {
-            var rs = (Recordset)recordset;
-            return s_tables.TryGetValue(rs, out DataTable table) ? table : rs.Table;
-        }
+        // The table under a recordset: a recordset shows only its live rows, saving needs the deleted ones too.
+        private static DataTable TableOf(object recordset) => ((Recordset)recordset).Table;
 
         private static MemField Key(MemSegment s) => (MemField)s.Table.PrimaryKeyField;
 
@@ -253,6 +244,7 @@ namespace Pivotal.Interop.Com.InMemory
             List<KeyValuePair<string, MemField>> columns = Columns(s).Where(c => c.Key != pk && t.Columns.Contains(c.Key)).ToList();
             string link = s.IsSecondary ? ((MemField)s.LinkField).FieldName : null;
             MemSystem sys = s.Sys;
+            var server = new MemServer(p);
             foreach (DataRow r in t.Rows.Cast<DataRow>().ToList())
             {
                 switch (r.RowState)
@@ -270,7 +262,7 @@ namespace Pivotal.Interop.Com.InMemory
                         MemSystem.Set(added, "Rn_Create_User", p.MemId);
                         MemSystem.Set(added, "Rn_Create_Date", DateTime.Now);
                         sys.Table(table.TableName).Rows.Add(added);
-                        new MemServer(p).RecalculateRecord(table.TableName, id);
+                        server.RecalculateRecord(table.TableName, id);
                         r[pk] = id;
                         break;
                     case DataRowState.Modified:
@@ -281,7 +273,7 @@ namespace Pivotal.Interop.Com.InMemory
                             Copy(columns, r, stored, true);
                             MemSystem.Set(stored, "Rn_Edit_User", p.MemId);
                             MemSystem.Set(stored, "Rn_Edit_Date", DateTime.Now);
-                            new MemServer(p).RecalculateRecord(table.TableName, (byte[])r[pk]);
+                            server.RecalculateRecord(table.TableName, (byte[])r[pk]);
                         }
                         break;
                     case DataRowState.Deleted:

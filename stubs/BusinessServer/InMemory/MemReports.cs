@@ -221,8 +221,13 @@ namespace Pivotal.Interop.Com.InMemory
     {
         internal MemLetterExpress(MemProfile profile, DataRow row) : base(profile, row, "Mail_Merges_Id", "Mail_Merge_Name") { }
 
+        private DataTable m_definition;
+
+        // A user letter's definition, read once: its fields, with its template as the extended property "Template"; null for a system letter.
+        private DataTable Definition => m_definition ?? (Str("Definition") == null ? null : m_definition = RSysClntClass.LetterFields(Convert.FromBase64String(Str("Definition"))));
+
         // A letter saved with a definition (a user letter) has the fields of its definition, else its Mail_Merge_Fields rows.
-        private IEnumerable<DataRow> FieldRows => Str("Definition") != null ? RSysClntClass.LetterFields(Convert.FromBase64String(Str("Definition"))).Rows.Cast<DataRow>()
+        private IEnumerable<DataRow> FieldRows => Definition != null ? Definition.Rows.Cast<DataRow>()
             : Sys.Rows("Mail_Merge_Fields", "Mail_Merges_Id", MemId).OrderBy(r => MemSystem.Int(r, "Sort_Index"));
 
         private IRLEFields Fields(string kind) => new MemLEFields(FieldRows
@@ -256,7 +261,7 @@ namespace Pivotal.Interop.Com.InMemory
         internal IEnumerable<MemLEField> AllFields => FieldRows.Select(r => new MemLEField(P, r));
 
         /// <summary>The template: the one its definition holds, base64 in Word_Document, else the file Template_File names beside the system file, else empty.</summary>
-        public object WordDocument => Str("Definition") != null ? RSysClntClass.LetterFields(Convert.FromBase64String(Str("Definition"))).ExtendedProperties["Template"]
+        public object WordDocument => Definition != null ? Definition.ExtendedProperties["Template"]
             : Str("Word_Document") != null ? Convert.FromBase64String(Str("Word_Document"))
             : Str("Template_File") == null ? new byte[0] : File.ReadAllBytes(MemReportRows.FileBeside(Sys, Str("Template_File")));
 

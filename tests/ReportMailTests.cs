@@ -71,6 +71,40 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.Contains("Company_Name\tType\tLogo", text);
         }
 
+        // A report runs beside the user's server-side system object, each parameter taking its first default value, as the shell runs it.
+        private static string Run(string system, Report report)
+        {
+            ReportRunner runner = ReportRunner.Create(TestSystems.ServerSystem(system, "jane"), report.Id);
+            runner.ReportOutputFormat = ReportOutputFormat.TabSeparatedText;
+            foreach (ReportParameter parameter in report.ReportParameters)
+                runner.ReportParameterValues.Add(new ReportParameterValue(parameter.ParameterName) { Value = parameter.DefaultValues[0] });
+            return Encoding.UTF8.GetString(runner.Run(ReportFilter.AllRows, null, null));
+        }
+
+        [Fact]
+        public void RunsTheSampleReportOfContacts()
+        {
+            string text = Run("Sample", Jane().UserProfile.GetMetaItem<SystemReport>("Contact Phone List"));
+            Assert.StartsWith("Contact Phone List", text);
+            Assert.Contains("First_Name\tLast_Name\tEmail\tCompany.Company_Name", text);
+            Assert.Contains("Hank\tScorpio\thank@globex.example\tGlobex", text);
+        }
+
+        [Fact]
+        public void CopiedReportRunsWithItsSourcesParameter()
+        {
+            TestSystems.CopySample("Reports");
+            var profile = new SystemClient(new Uri("http://localhost:8080/"), "Reports", "SAMPLE\\jane", "secret").UserProfile;
+            UserReport copy = profile.NewMetaItem<UserReport>(profile.GetMetaItem<SystemReport>("Company List"));
+            copy.Name = "Company Sheet";
+            profile.SaveMetaItem(copy);
+            Report stored = profile.GetMetaItem<UserReport>(copy.Id);
+            Assert.Equal("Type", Assert.Single(stored.ReportParameters.Cast<ReportParameter>()).ParameterName);
+            string text = Run("Reports", stored);
+            Assert.Contains("Acme Ltd\tCustomer", text);
+            Assert.DoesNotContain("Globex", text);
+        }
+
         [Fact]
         public void MergesALetterForTwoRecordsIntoTwoDocuments()
         {
@@ -99,12 +133,45 @@ namespace DordeLix.Pivotal.Engine.Tests
             profile.SaveMetaItem(copy);
             MailMerge stored = profile.GetMetaItem<UserMailMerge>(copy.Id);
             DataTable rows = client.DataService.LoadData(stored, MailMergeFilterType.SingleRow, Id.Create("00000000000000C2"), null);
-            Assert.Equal(new[] { "First_Name=Jane", "Last_Name=Doe" }, stored.MailMergeColumns.Cast<MailMergeColumn>().Select(c => c.Column.Name + "=" + rows.Rows[0][c.Alias]));
+            Assert.Equal(new[] { "First_Name=Jane", "Last_Name=Doe", "Email=jane@sample.example" }, stored.MailMergeColumns.Cast<MailMergeColumn>().Select(c => c.Column.Name + "=" + rows.Rows[0][c.Alias]));
             string output = Folder("BusinessServer_MergeOutput");
             MailMerger merger = stored.GetMailMerger();
             merger.Destination = MailMergeDestination.TextDocument;
             merger.Run(rows);
             Assert.StartsWith("Dear Jane Doe,", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(output, "TextDocument")))));
+        }
+
+        [Fact]
+        public void DuplicatedLetterMergedToEmailSendsToItsAddress()
+        {
+            TestSystems.CopySample("Mailing");
+            var client = new SystemClient(new Uri("http://localhost:8080/"), "Mailing", "SAMPLE\\jane", "secret");
+            UserMailMerge copy = client.UserProfile.NewMetaItem<UserMailMerge>(client.UserProfile.GetMetaItem<SystemMailMerge>("Welcome Letter"));
+            copy.Name = "Welcome Copy";
+            client.UserProfile.SaveMetaItem(copy);
+            MailMerge stored = client.UserProfile.GetMetaItem<UserMailMerge>(copy.Id);
+            string outbox = Folder("BusinessServer_Outbox");
+            MailMerger merger = stored.GetMailMerger();
+            merger.Destination = MailMergeDestination.Mail;
+            merger.MailMergeOptions = new EmailMailMergeOptions();
+            merger.Run(client.DataService.LoadData(stored, MailMergeFilterType.SingleRow, Id.Create("00000000000000C2"), null));
+            string mail = File.ReadAllText(Assert.Single(Directory.GetFiles(outbox, "*.eml")));
+            Assert.Contains("To: jane@sample.example", mail);
+            Assert.Contains("write to you at jane@sample.example.", mail);
+        }
+
+        [Fact]
+        public void FollowUpMergesWithEachLastName()
+        {
+            string output = Folder("BusinessServer_MergeOutput");
+            var client = new SystemClient(new Uri("http://localhost:8080/"), "Sample", "SAMPLE\\admin", "admin");
+            MailMerge letter = client.UserProfile.GetMetaItem<UserMailMerge>("Follow Up");
+            MailMerger merger = letter.GetMailMerger();
+            merger.Destination = MailMergeDestination.TextDocument;
+            merger.Run(client.DataService.LoadData(letter, MailMergeFilterType.None, null, null));
+            string[] documents = Directory.GetFiles(Path.Combine(output, "TextDocument")).Select(File.ReadAllText).ToArray();
+            Assert.Equal(3, documents.Length);
+            Assert.Contains(documents, d => d.StartsWith("Dear Scorpio,", StringComparison.Ordinal));
         }
 
         [Fact]

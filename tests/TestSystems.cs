@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Pivotal.Interop.Com.InMemory;
@@ -17,7 +18,7 @@ namespace DordeLix.Pivotal.Engine.Tests
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N"))).FullName;
             string xml = File.ReadAllText(sample).Replace("<Name>Sample</Name>", "<Name>" + name + "</Name>");
             File.WriteAllText(Path.Combine(folder, "System.xml"), edit == null ? xml : edit(xml));
-            foreach (string file in new[] { "CompanyList.rpt", "WelcomeLetter.txt" }) File.Copy(Path.Combine(Path.GetDirectoryName(sample), file), Path.Combine(folder, file));
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(sample), "*.rpt").Concat(Directory.GetFiles(Path.GetDirectoryName(sample), "*.txt"))) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             Environment.SetEnvironmentVariable("BusinessServer_System_" + name, Path.Combine(folder, "System.xml"));
             return folder;
         }

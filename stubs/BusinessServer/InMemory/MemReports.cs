@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using System.Xml;
 using DordeLix.Pivotal.Engine;
 using DordeLix.Pivotal.Engine.Types;
 using DordeLix.Pivotal.Engine.Types.MailMerges;
@@ -82,7 +83,8 @@ namespace Pivotal.Interop.Com.InMemory
         /// <summary>The definition: base64 in Report_Definition, else the file Definition_File names beside the system file.</summary>
         public object private_ReportDefinitionBytes => Str("Report_Definition") != null ? Convert.FromBase64String(Str("Report_Definition"))
             : Str("Definition_File") == null ? null : File.ReadAllBytes(MemReportRows.FileBeside(Sys, Str("Definition_File")));
-        public IRCrystalParameters CrystalParameters => new MemCrystalParameters(Sys.Rows("Report_Parameters", "Reports_Id", MemId).Select(r => new MemCrystalParameter(P, r)));
+        /// <summary>The parameters, part of the definition as in a report file: its Parameter elements, whose attributes are a parameter's columns.</summary>
+        public IRCrystalParameters CrystalParameters => new MemCrystalParameters(MemReportRows.Parameters(private_ReportDefinitionBytes as byte[]).Select(r => new MemCrystalParameter(P, r)));
 
         public global::Pivotal.Metadata.Database.ReportOrigin ReportOrigin
         {
@@ -91,7 +93,7 @@ namespace Pivotal.Interop.Com.InMemory
         }
     }
 
-    /// <summary>A report parameter row: Parameter_Name, Prompt, Base_Type, Default_Values ("a|b"), Minimum, Maximum, flags.</summary>
+    /// <summary>A report parameter, a Parameter element of its definition: Parameter_Name, Prompt, Base_Type, Default_Values ("a|b"), Minimum, Maximum, flags.</summary>
     internal sealed class MemCrystalParameter : MemItem, IPrivate_CrystalParameter
     {
         internal MemCrystalParameter(MemProfile profile, DataRow row) : base(profile, row, "Report_Parameters_Id", "Parameter_Name") { }
@@ -233,7 +235,10 @@ namespace Pivotal.Interop.Com.InMemory
         private IRLEFields Fields(string kind) => new MemLEFields(FieldRows
             .Where(r => string.Equals(MemSystem.Str(r, "Kind") ?? "Template", kind, StringComparison.OrdinalIgnoreCase)).Select(r => new MemLEField(P, r)));
 
-        private IRLEField Field(string kind) => ((MemLEFields)Fields(kind)).Items.FirstOrDefault();
+        // A user letter's e-mail (fax) field is its first character field of the Mail (Fax) subtype, as the engine finds its columns.
+        private IRLEField Field(string kind) => Definition == null ? ((MemLEFields)Fields(kind)).Items.FirstOrDefault()
+            : AllFields.FirstOrDefault(f => ((MemDataType)((MemField)f.private_Field).DataDictionary).Type == BaseType.String
+                && ((MemDataType)((MemField)f.private_Field).DataDictionary).DataAttribute == (kind == "Email" ? SubType.Mail : SubType.Fax));
 
         public byte[] MailMergeId => MemId;
         public string private_Name => MemName;
@@ -314,6 +319,21 @@ namespace Pivotal.Interop.Com.InMemory
             return filter == MailMergeFilterType.StaticList ? ReportFilter.StaticList
                 : filter == MailMergeFilterType.Search ? ReportFilter.QueryResult
                 : filter == MailMergeFilterType.SingleRow ? ReportFilter.SingleRow : ReportFilter.AllRows;
+        }
+
+        /// <summary>A definition's Parameter elements as rows, one column per attribute; none for a definition that is not XML.</summary>
+        internal static IEnumerable<DataRow> Parameters(byte[] definition)
+        {
+            var parameters = new DataTable("Report_Parameters") { Locale = CultureInfo.InvariantCulture };
+            var document = new XmlDocument();
+            if (definition != null && definition.Length > 0 && definition[0] == (byte)'<')
+                document.Load(new MemoryStream(definition));
+            List<XmlElement> elements = document.DocumentElement?.SelectNodes("Parameter").Cast<XmlElement>().ToList() ?? new List<XmlElement>();
+            foreach (string name in elements.SelectMany(e => e.Attributes.Cast<XmlAttribute>()).Select(a => a.Name).Distinct())
+                parameters.Columns.Add(name);
+            foreach (XmlElement element in elements)
+                parameters.Rows.Add(parameters.Columns.Cast<DataColumn>().Select(c => element.HasAttribute(c.ColumnName) ? (object)element.GetAttribute(c.ColumnName) : DBNull.Value).ToArray());
+            return parameters.Rows.Cast<DataRow>().ToList();
         }
 
         internal static string Key(MemTable table) => ((IPrivate_Field)table.PrimaryKeyField).FieldName;

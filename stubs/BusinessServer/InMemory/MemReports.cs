@@ -237,8 +237,8 @@ namespace Pivotal.Interop.Com.InMemory
 
         // A user letter's e-mail (fax) field is its first character field of the Mail (Fax) subtype, as the engine finds its columns.
         private IRLEField Field(string kind) => Definition == null ? ((MemLEFields)Fields(kind)).Items.FirstOrDefault()
-            : AllFields.FirstOrDefault(f => ((MemDataType)((MemField)f.private_Field).DataDictionary).Type == BaseType.String
-                && ((MemDataType)((MemField)f.private_Field).DataDictionary).DataAttribute == (kind == "Email" ? SubType.Mail : SubType.Fax));
+            : AllFields.FirstOrDefault(f => ((MemField)f.private_Field).DataDictionary is MemDataType type && type.Type == BaseType.String
+                && type.DataAttribute == (kind == "Email" ? SubType.Mail : SubType.Fax));
 
         public byte[] MailMergeId => MemId;
         public string private_Name => MemName;

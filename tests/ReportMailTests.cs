@@ -122,16 +122,21 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.Contains("write to you at hank@globex.example.", documents[1]);
         }
 
+        // Jane's copy of "Welcome Letter", saved as "Welcome Copy" in a fresh copy of the sample system, as she reads it back.
+        private static MailMerge CopyOfWelcomeLetter(string system, out SystemClient client)
+        {
+            TestSystems.CopySample(system);
+            client = new SystemClient(new Uri("http://localhost:8080/"), system, "SAMPLE\\jane", "secret");
+            UserMailMerge copy = client.UserProfile.NewMetaItem<UserMailMerge>(client.UserProfile.GetMetaItem<SystemMailMerge>("Welcome Letter"));
+            copy.Name = "Welcome Copy";
+            client.UserProfile.SaveMetaItem(copy);
+            return client.UserProfile.GetMetaItem<UserMailMerge>(copy.Id);
+        }
+
         [Fact]
         public void DuplicatedLetterMergesWithItsFields()
         {
-            TestSystems.CopySample("Letters");
-            var client = new SystemClient(new Uri("http://localhost:8080/"), "Letters", "SAMPLE\\jane", "secret");
-            var profile = client.UserProfile;
-            UserMailMerge copy = profile.NewMetaItem<UserMailMerge>(profile.GetMetaItem<SystemMailMerge>("Welcome Letter"));
-            copy.Name = "Welcome Copy";
-            profile.SaveMetaItem(copy);
-            MailMerge stored = profile.GetMetaItem<UserMailMerge>(copy.Id);
+            MailMerge stored = CopyOfWelcomeLetter("Letters", out SystemClient client);
             DataTable rows = client.DataService.LoadData(stored, MailMergeFilterType.SingleRow, Id.Create("00000000000000C2"), null);
             Assert.Equal(new[] { "First_Name=Jane", "Last_Name=Doe", "Email=jane@sample.example" }, stored.MailMergeColumns.Cast<MailMergeColumn>().Select(c => c.Column.Name + "=" + rows.Rows[0][c.Alias]));
             string output = Folder("BusinessServer_MergeOutput");
@@ -144,12 +149,7 @@ namespace DordeLix.Pivotal.Engine.Tests
         [Fact]
         public void DuplicatedLetterMergedToEmailSendsToItsAddress()
         {
-            TestSystems.CopySample("Mailing");
-            var client = new SystemClient(new Uri("http://localhost:8080/"), "Mailing", "SAMPLE\\jane", "secret");
-            UserMailMerge copy = client.UserProfile.NewMetaItem<UserMailMerge>(client.UserProfile.GetMetaItem<SystemMailMerge>("Welcome Letter"));
-            copy.Name = "Welcome Copy";
-            client.UserProfile.SaveMetaItem(copy);
-            MailMerge stored = client.UserProfile.GetMetaItem<UserMailMerge>(copy.Id);
+            MailMerge stored = CopyOfWelcomeLetter("Mailing", out SystemClient client);
             string outbox = Folder("BusinessServer_Outbox");
             MailMerger merger = stored.GetMailMerger();
             merger.Destination = MailMergeDestination.Mail;

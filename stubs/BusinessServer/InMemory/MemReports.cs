@@ -83,8 +83,11 @@ namespace Pivotal.Interop.Com.InMemory
         /// <summary>The definition: base64 in Report_Definition, else the file Definition_File names beside the system file.</summary>
         public object private_ReportDefinitionBytes => Str("Report_Definition") != null ? Convert.FromBase64String(Str("Report_Definition"))
             : Str("Definition_File") == null ? null : File.ReadAllBytes(MemReportRows.FileBeside(Sys, Str("Definition_File")));
-        /// <summary>The parameters, part of the definition as in a report file: its Parameter elements, whose attributes are a parameter's columns.</summary>
-        public IRCrystalParameters CrystalParameters => new MemCrystalParameters(MemReportRows.Parameters(private_ReportDefinitionBytes as byte[]).Select(r => new MemCrystalParameter(P, r)));
+        private IRCrystalParameters m_parameters;
+
+        /// <summary>The parameters, part of the definition as in a report file: its Parameter elements, whose attributes are a parameter's columns; read once.</summary>
+        public IRCrystalParameters CrystalParameters => m_parameters
+            ?? (m_parameters = new MemCrystalParameters(MemReportRows.Parameters(private_ReportDefinitionBytes as byte[]).Select(r => new MemCrystalParameter(P, r))));
 
         public global::Pivotal.Metadata.Database.ReportOrigin ReportOrigin
         {

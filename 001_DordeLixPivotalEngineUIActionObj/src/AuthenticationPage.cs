@@ -46,6 +46,10 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         protected void LocalizeStrings()
         {
             var LanguageDictionaryService = _addin.LanguageDictionaryService;
+            if (LanguageDictionaryService == null)
+            {
+                return;
+            }
             _autoLogon.Text = LanguageDictionaryService.GetText("SC_AUTHENTICATIONPAGE", "TurnOffAutologon");
             _LogDescription.Text = LanguageDictionaryService.GetText("SC_AUTHENTICATIONPAGE", "AuthenticationPadHelpText");
         }

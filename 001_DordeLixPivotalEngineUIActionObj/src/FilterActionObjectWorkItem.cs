@@ -1198,9 +1198,17 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             {
                 targetPanel = selectedTabPage.Controls[TAB_TABLE_LAYOUT] as TableLayoutPanel;
             }
+            else if (_findListTabPage != null)
+            {
+                targetPanel = _findListTabPage.Controls[TAB_TABLE_LAYOUT] as TableLayoutPanel;
+            }
 
-            // targetPanel is set only when the Find tab is selected, so this line depends on the
-            // Find tab being active when the shortcut message arrives.
+            // targetPanel is taken from the Find tab whether or not it is the selected tab; when
+            // that panel is missing nothing is shown.
+            if (targetPanel == null)
+            {
+                return;
+            }
             FindSearchResultView searchResultView = targetPanel.Controls["SearchResultView"] as FindSearchResultView;
             if (searchResultView == null)
             {

@@ -173,7 +173,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects.Units.WorkUnits
         {
 
             _isOnlySystemSearch = false;
-            if (_createdByComboBox.SelectedIndex == 1)
+            if (object.Equals(_createdByComboBox.SelectedItem, _value))
             {
                 _isOnlySystemSearch = true;
             }

@@ -586,7 +586,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     // The network figure passed here is the timer's total since its last Restart,
                     // because StartServerCallNetworkTimer restarts it from zero when it is not
                     // running, so it covers only the current server call.
-                    m_serverCallStatistics.MergeStatistics(m_serverCallNetworkTimer.ElapsedMilliseconds, m_webServerSerializationTime, serverStatisticsReader);
+                    m_serverCallStatistics.MergeStatistics(m_serverCallNetworkTimer != null ? m_serverCallNetworkTimer.ElapsedMilliseconds : 0, m_webServerSerializationTime, serverStatisticsReader);
                     m_operationStatistics.AddServerCallStatistics(m_serverCallStatistics);
                     // Clearing this ends collection: the network and serialization properties then
                     // read 0 and ignore writes until the next StartCollectingServerCallStatistics.

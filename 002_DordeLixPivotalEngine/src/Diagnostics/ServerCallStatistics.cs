@@ -503,6 +503,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                 // applied.
                 if (serverStatisticsReader != null)
                 {
+                    long priorServerTime = m_isapiTime + m_comPlusTime + m_middleTierTime + m_serverTaskTime + m_databaseTime + m_activeNotificationTime;
                     // The stream fields must be read in exactly this order; skipped values are
                     // still read so that every later field lines up with the right position.
                     serverStatisticsReader.ReadInt();  // Request Size
@@ -524,16 +525,16 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     m_networkDataSent += serverStatisticsReader.ReadInt();      // NetworkDataSent
                     m_networkDataReceived += serverStatisticsReader.ReadInt();  // NetworkDataReceived
 
-                    // These subtractions use the accumulated totals, not only this call's values,
-                    // so after several merges earlier server times are subtracted again. For
-                    // example, two merges that each bring 100 network and 10 ISAPI leave 90 after
-                    // the first and 100 + 90 + 100 - 20 = 270 after the second.
+                    // These subtractions use the accumulated totals, so the server time held before
+                    // this call is added back afterwards, leaving only this call's server time
+                    // removed from network time.
                     m_networkTime -= m_isapiTime;
                     m_networkTime -= m_comPlusTime;
                     m_networkTime -= m_middleTierTime;
                     m_networkTime -= m_serverTaskTime;
                     m_networkTime -= m_databaseTime;
                     m_networkTime -= m_activeNotificationTime;
+                    m_networkTime += priorServerTime;
                 }
 
                 // Serialization time counts as time in the web server extension, so it is moved

@@ -675,10 +675,16 @@ namespace Pivotal.Private.Common
 				// Set in case the recordset reports the new record back, so
 				// NewDataRowFromRecordset ignores it.
 				m_selfRowAdd = true;
-				// Passes Type.Missing when there are no values, which adds an empty record.
-				m_recordset.AddNew(newFields.Count > 0 ? newFields.ToArray() : Type.Missing,
-                    newValues.Count > 0 ? newValues.ToArray() : Type.Missing);
-				m_selfRowAdd = false;
+				try
+				{
+					// Passes Type.Missing when there are no values, which adds an empty record.
+					m_recordset.AddNew(newFields.Count > 0 ? newFields.ToArray() : Type.Missing,
+                        newValues.Count > 0 ? newValues.ToArray() : Type.Missing);
+				}
+				finally
+				{
+					m_selfRowAdd = false;
+				}
 
                 // The bookmark only becomes known after AddNew. Writing it with m_selfUpdate set
                 // queues the column event instead of writing back to the recordset.
@@ -710,15 +716,21 @@ namespace Pivotal.Private.Common
 
                 m_recordset.Bookmark = row[m_bookmarkColumn, rowVersion];
                 m_selfRowDelete = true;
-                DataColumn primaryKeyColumn = GetPrimaryKeyColumn(this);
-                // A temporary id was never in the database, so it is not recorded as a deleted
-                // record.
-                if (m_rsWrapper != null && primaryKeyColumn != null && !row.IsNull(primaryKeyColumn, rowVersion) && !Id.IsIdTemporary((byte[])row[primaryKeyColumn, rowVersion])) // Transient records should not be treated as deletions
+                try
                 {
-                    m_rsWrapper.AddDeletedRecordId(row[primaryKeyColumn, rowVersion]);
+                    m_recordset.Delete(AffectEnum.adAffectCurrent);
+                    DataColumn primaryKeyColumn = GetPrimaryKeyColumn(this);
+                    // A temporary id was never in the database, so it is not recorded as a deleted
+                    // record.
+                    if (m_rsWrapper != null && primaryKeyColumn != null && !row.IsNull(primaryKeyColumn, rowVersion) && !Id.IsIdTemporary((byte[])row[primaryKeyColumn, rowVersion])) // Transient records should not be treated as deletions
+                    {
+                        m_rsWrapper.AddDeletedRecordId(row[primaryKeyColumn, rowVersion]);
+                    }
                 }
-                m_recordset.Delete(AffectEnum.adAffectCurrent);
-                m_selfRowDelete = false;
+                finally
+                {
+                    m_selfRowDelete = false;
+                }
 
                 // A position below 1 is one of the negative ADO markers (unknown, BOF, EOF), and
                 // it is restored as it was. Any position before the last stays valid after the
@@ -785,63 +797,67 @@ namespace Pivotal.Private.Common
                         // Writes made below are values coming from the recordset. Their column
                         // events are queued, and nothing is written back.
                         m_selfUpdate = true;
-
-                        // Save the current record position
-                        PositionEnum position = m_recordset.AbsolutePosition;
+                        try
+                        {
+                            // Save the current record position
+                            PositionEnum position = m_recordset.AbsolutePosition;
                         
-                        // Grouping by bookmark moves the cursor once per record, and the sorted
-                        // order visits records in bookmark order.
-                        SortedDictionary<double, List<Field>> fieldsByBookmark = new SortedDictionary<double, List<Field>>(); 
-                        foreach (object[] change in fieldChanged)
-                        {
-                            Field field = m_columnsToFields[this.Columns[(string)change[0]]];
-                            for (int i = 1; i < change.Length; i++)
+                            // Grouping by bookmark moves the cursor once per record, and the sorted
+                            // order visits records in bookmark order.
+                            SortedDictionary<double, List<Field>> fieldsByBookmark = new SortedDictionary<double, List<Field>>(); 
+                            foreach (object[] change in fieldChanged)
                             {
-                                double bookmark = (double)change[i];
-                                if (!fieldsByBookmark.ContainsKey(bookmark))
+                                Field field = m_columnsToFields[this.Columns[(string)change[0]]];
+                                for (int i = 1; i < change.Length; i++)
                                 {
-                                    fieldsByBookmark.Add(bookmark, new List<Field>());
-                                }
-
-                                fieldsByBookmark[bookmark].Add(field);
-                            }
-                        }
-
-                        DataColumn primaryKeyColumn = GetPrimaryKeyColumn(this);
-
-                        foreach (KeyValuePair<double, List<Field>> fieldsToSync in fieldsByBookmark)
-                        {
-                            double bookmark = fieldsToSync.Key;
-                            m_recordset.Bookmark = bookmark;
-
-                            // Assumes that every changed record already has a row with that
-                            // bookmark.
-                            DataRow row = this.Select(string.Format(CultureInfo.InvariantCulture, "@Bookmark = {0}", bookmark))[0];
-                            
-                            foreach (Field field in fieldsToSync.Value)
-                            {
-                                DataColumn column = m_fieldsToColumns[field];
-                                object value = field.Value;
-                                object originalValue = row[column];
-                                
-                                if (!value.Equals(originalValue) && !ValuesEqual(value, originalValue))
-                                {
-                                    if (!(column == primaryKeyColumn && value == DBNull.Value))
+                                    double bookmark = (double)change[i];
+                                    if (!fieldsByBookmark.ContainsKey(bookmark))
                                     {
-                                        // Avoid newly committed recordset records with non-temporary PK creating duplicate
-                                        // DataRows for the same recordset record.
-                                        row[column] = value;
+                                        fieldsByBookmark.Add(bookmark, new List<Field>());
                                     }
+
+                                    fieldsByBookmark[bookmark].Add(field);
                                 }
+                            }
+
+                            DataColumn primaryKeyColumn = GetPrimaryKeyColumn(this);
+
+                            foreach (KeyValuePair<double, List<Field>> fieldsToSync in fieldsByBookmark)
+                            {
+                                double bookmark = fieldsToSync.Key;
+                                m_recordset.Bookmark = bookmark;
+
+                                // Assumes that every changed record already has a row with that
+                                // bookmark.
+                                DataRow row = this.Select(string.Format(CultureInfo.InvariantCulture, "@Bookmark = {0}", bookmark))[0];
+                            
+                                foreach (Field field in fieldsToSync.Value)
+                                {
+                                    DataColumn column = m_fieldsToColumns[field];
+                                    object value = field.Value;
+                                    object originalValue = row[column];
+                                
+                                    if (!value.Equals(originalValue) && !ValuesEqual(value, originalValue))
+                                    {
+                                        if (!(column == primaryKeyColumn && value == DBNull.Value))
+                                        {
+                                            // Avoid newly committed recordset records with non-temporary PK creating duplicate
+                                            // DataRows for the same recordset record.
+                                            row[column] = value;
+                                        }
+                                    }
+								}
 							}
-						}
 
-                        // Restore the original position
-                        SetRecordsetPosition(position);
-
-                        // Cleared before the flush so that handlers can make their own edits,
-                        // which are then written to the recordset.
-                        m_selfUpdate = false;
+                            // Restore the original position
+                            SetRecordsetPosition(position);
+                        }
+                        finally
+                        {
+                            // Cleared before the flush so that handlers can make their own edits,
+                            // which are then written to the recordset.
+                            m_selfUpdate = false;
+                        }
                         CallPendingEventHandlers();
                     }
                 }
@@ -864,98 +880,104 @@ namespace Pivotal.Private.Common
                 // Every value Resync writes comes from the recordset. The flag stops those writes
                 // from going back and queues their events.
                 m_selfUpdate = true;
-                int count = m_recordset.RecordCount;
-                if (count > 0)
+                try
                 {
-                    PositionEnum position = m_recordset.AbsolutePosition;
-                    DataColumn primaryKeyColumn = GetPrimaryKeyColumn(this);
-
-                    // Holds every bookmark still in the recordset. The value records whether the
-                    // bookmark already had a row.
-                    SortedList<double, bool> bookmarks = new SortedList<double, bool>(count); 
-                    m_recordset.MoveFirst();
-                    for (int i = 0; i < count; i++)
+                    int count = m_recordset.RecordCount;
+                    if (count > 0)
                     {
-                        double bookmark = (double)m_recordset.Bookmark;
-                        DataRow[] rows = this.Select(string.Format(CultureInfo.InvariantCulture, "@Bookmark = {0}", bookmark));
-                        if (rows.Length == 0)
-                        {
-                            bookmarks.Add(bookmark, false);
-                            m_recordset.MoveNext();
-                            continue;
-                        }
+                        PositionEnum position = m_recordset.AbsolutePosition;
+                        DataColumn primaryKeyColumn = GetPrimaryKeyColumn(this);
 
-                        // Update existing rows
-                        bookmarks.Add(bookmark, true);
-                        DataRow row = rows[0];
-                        // GetRows advances the cursor, so this branch needs no MoveNext, unlike
-                        // the branch above.
-                        object[,] serverRow = (object[,])m_recordset.GetRows(1, BookmarkEnum.adBookmarkCurrent, Type.Missing);
-                        for (int j = 0; j < serverRow.Length; j++)
+                        // Holds every bookmark still in the recordset. The value records whether the
+                        // bookmark already had a row.
+                        SortedList<double, bool> bookmarks = new SortedList<double, bool>(count); 
+                        m_recordset.MoveFirst();
+                        for (int i = 0; i < count; i++)
                         {
-                            DataColumn column = m_fieldOrdinalsToColumns[j];
-                            object value = serverRow[j, 0];
-                            object originalValue = row[column];
-                            if (!value.Equals(originalValue) && !ValuesEqual(value, originalValue))
+                            double bookmark = (double)m_recordset.Bookmark;
+                            DataRow[] rows = this.Select(string.Format(CultureInfo.InvariantCulture, "@Bookmark = {0}", bookmark));
+                            if (rows.Length == 0)
                             {
-                                if (!(column == primaryKeyColumn && value == DBNull.Value))
+                                bookmarks.Add(bookmark, false);
+                                m_recordset.MoveNext();
+                                continue;
+                            }
+
+                            // Update existing rows
+                            bookmarks.Add(bookmark, true);
+                            DataRow row = rows[0];
+                            // GetRows advances the cursor, so this branch needs no MoveNext, unlike
+                            // the branch above.
+                            object[,] serverRow = (object[,])m_recordset.GetRows(1, BookmarkEnum.adBookmarkCurrent, Type.Missing);
+                            for (int j = 0; j < serverRow.Length; j++)
+                            {
+                                DataColumn column = m_fieldOrdinalsToColumns[j];
+                                object value = serverRow[j, 0];
+                                object originalValue = row[column];
+                                if (!value.Equals(originalValue) && !ValuesEqual(value, originalValue))
                                 {
-                                    // Avoid newly committed recordset records with non-temporary PK creating duplicate
-                                    // DataRows for the same recordset record.
-                                    row[column] = value;
+                                    if (!(column == primaryKeyColumn && value == DBNull.Value))
+                                    {
+                                        // Avoid newly committed recordset records with non-temporary PK creating duplicate
+                                        // DataRows for the same recordset record.
+                                        row[column] = value;
+                                    }
                                 }
                             }
                         }
-                    }
 						    
-                    // Add new rows
-                    foreach (KeyValuePair<double, bool> bmEntry in bookmarks)
-                    {
-                        // New records are added only after the scan. Adding them during the scan
-                        // would move the cursor the loop relies on.
-                        if (!bmEntry.Value)
+                        // Add new rows
+                        foreach (KeyValuePair<double, bool> bmEntry in bookmarks)
                         {
-                            NewDataRowFromRecordset(bmEntry.Key);
-                        }
-                    }
-
-                    // Delete rows
-                    List<DataRow> deletedRows = new List<DataRow>();
-                    // Rows to delete are collected first, because Rows cannot change while it is
-                    // being enumerated.
-                    foreach (DataRow row in this.Rows)
-                    {
-                        if (row.RowState != DataRowState.Deleted)
-                        {
-                            double bookmark = (double)row[m_bookmarkColumn];
-                            if (!bookmarks.ContainsKey(bookmark))
+                            // New records are added only after the scan. Adding them during the scan
+                            // would move the cursor the loop relies on.
+                            if (!bmEntry.Value)
                             {
-                                deletedRows.Add(row);
+                                NewDataRowFromRecordset(bmEntry.Key);
                             }
                         }
+
+                        // Delete rows
+                        List<DataRow> deletedRows = new List<DataRow>();
+                        // Rows to delete are collected first, because Rows cannot change while it is
+                        // being enumerated.
+                        foreach (DataRow row in this.Rows)
+                        {
+                            if (row.RowState != DataRowState.Deleted)
+                            {
+                                double bookmark = (double)row[m_bookmarkColumn];
+                                if (!bookmarks.ContainsKey(bookmark))
+                                {
+                                    deletedRows.Add(row);
+                                }
+                            }
+                        }
+                        // Stops DeleteDataRowToRecordset from deleting records that are already gone
+                        // from the recordset.
+                        m_selfRowDelete = true;
+                        foreach (DataRow row in deletedRows)
+                        {
+                            row.Delete();
+                        }
+                        m_selfRowDelete = false;
+
+                        // Restore recordset position
+                        SetRecordsetPosition(position);
                     }
-                    // Stops DeleteDataRowToRecordset from deleting records that are already gone
-                    // from the recordset.
-                    m_selfRowDelete = true;
-                    foreach (DataRow row in deletedRows)
+
+                    // Sync the cache in case it is brought up to date.
+                    if (m_rsWrapper != null)
                     {
-                        row.Delete();
+                        object[] fieldChanged;
+                        // The rows were just read in full, so the changed-field list is fetched only
+                        // to empty it. A later FormulaResync then does not apply it a second time.
+                        m_rsWrapper.private_GetFieldChanged(out fieldChanged);
                     }
-                    m_selfRowDelete = false;
-
-                    // Restore recordset position
-                    SetRecordsetPosition(position);
                 }
-
-                // Sync the cache in case it is brought up to date.
-                if (m_rsWrapper != null)
+                finally
                 {
-                    object[] fieldChanged;
-                    // The rows were just read in full, so the changed-field list is fetched only
-                    // to empty it. A later FormulaResync then does not apply it a second time.
-                    m_rsWrapper.private_GetFieldChanged(out fieldChanged);
+                    m_selfUpdate = false;
                 }
-                m_selfUpdate = false;
                 CallPendingEventHandlers();
             }
             catch (COMException ex)

@@ -452,7 +452,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
 
          if (userProfile.ProfilerService.HasActiveOperation)
          {
-            string callType = "Execute2(" + template.ServerTask.Name + "." + methodName + ")";
+            string callType = "Execute2(" + template.ServerTask?.Name + "." + methodName + ")";
             userProfile.ProfilerService.ActiveOperation.StartCollectingServerCallStatistics(callType);
          }
 
@@ -514,7 +514,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
 
          if (userProfile.ProfilerService.HasActiveOperation)
          {
-            string callType = "Execute2(" + template.ServerTask.Name + "." + methodName + ")";
+            string callType = "Execute2(" + template.ServerTask?.Name + "." + methodName + ")";
             userProfile.ProfilerService.ActiveOperation.StartCollectingServerCallStatistics(callType);
          }
 

@@ -234,9 +234,9 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
         }
 
         /// <summary>
-        /// The default delimiter is a verbatim string, so it is two backslash characters, not one.
+        /// The default delimiter is a verbatim string, so it is a single backslash character.
         /// </summary>
-        public string GetQualifiedIdentity(string delimiter = @"\\")
+        public string GetQualifiedIdentity(string delimiter = @"\")
         {
             return m_manager.GetQualifiedIdentity(delimiter);
         }

@@ -221,7 +221,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     #region Integer to Time Conversion
 
     /// <summary>
-    /// Only DBNull is skipped, and NonNull is not consulted, so empty values are never defaulted.
+    /// Null and DBNull are skipped, and NonNull is not consulted, so empty values are never defaulted.
     /// </summary>
     internal class Integer2Time : Type2Type
     {
@@ -245,8 +245,8 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         {
             CheckOperandType(operand);
 
-            // A null value is not caught by this test, and the cast to int below would then throw.
-            if (operand.Value != DBNull.Value)
+            // Null and DBNull values are both skipped, so the cast to int below only sees a value.
+            if ((operand.Value != null) && (operand.Value != DBNull.Value))
             {
                 //  The source datetime value is relative number of seconds from a given "zero" time point.
                 operand.Value = new DateTime(1900, 1, 1).AddSeconds((int)operand.Value);
@@ -334,7 +334,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         {
             CheckOperandType(operand);
 
-            if (operand.Value != DBNull.Value)
+            if ((operand.Value != null) && (operand.Value != DBNull.Value))
             {
                 DateTime temp = (DateTime)operand.Value;
 

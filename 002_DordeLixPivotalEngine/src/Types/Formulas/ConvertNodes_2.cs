@@ -68,9 +68,9 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                     // The DBNull branch cannot be taken here because DBNull was excluded above;
                     // the cast relies on TryCoerce leaving a boxed double.
                     double value = operand1.Value != DBNull.Value ? (double)operand1.Value : 0.0;                    
-                    // "F" uses the culture's decimal separator and its default number of decimal
-                    // digits, so 1234.5 in en-US gives "1234.50".
-                    operand.Value = value.ToString("F", context.UserProfile.CultureInfo);
+                    // "G" uses the culture's decimal separator and keeps the significant
+                    // digits, so 1234.5 in en-US gives "1234.5".
+                    operand.Value = value.ToString("G", context.UserProfile.CultureInfo);
                 }
                 else
                 {

@@ -85,10 +85,10 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// <exclude />
         public override int GetHashCode()
         {
-            // The node list and the set give reference-based hash codes, so two instances that are
-            // equal by Equals can still produce different hash codes.
-            return Name.GetHashCode() + BaseType.GetHashCode() + FormulaNodes.GetHashCode() +
-                   TrackedColumns.GetHashCode();
+            // Only the counts of the node list and the set are used, so two instances that are
+            // equal by Equals produce the same hash code.
+            return Name.GetHashCode() + BaseType.GetHashCode() + FormulaNodes.Count +
+                   TrackedColumns.Count;
         }
         #endregion // Public methods
     }

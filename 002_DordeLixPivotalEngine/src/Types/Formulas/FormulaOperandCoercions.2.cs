@@ -429,7 +429,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 				s_binaryCoercions[operatorType].Add(new BinaryOperandCoercion(date2Text, text2Text, FormulaOperandType.Logical));
 				s_binaryCoercions[operatorType].Add(new BinaryOperandCoercion(time2Text, text2Text, FormulaOperandType.Logical));
 				s_binaryCoercions[operatorType].Add(new BinaryOperandCoercion(dateTime2Text, text2Text, FormulaOperandType.Logical));
-				s_binaryCoercions[operatorType].Add(new BinaryOperandCoercion(choice2Choice, text2Text, FormulaOperandType.Logical));
+				s_binaryCoercions[operatorType].Add(new BinaryOperandCoercion(choice2Choice, text2Choice, FormulaOperandType.Logical));
 				s_binaryCoercions[operatorType].Add(new BinaryOperandCoercion(logical2Text, text2Text, FormulaOperandType.Logical));
 				s_binaryCoercions[operatorType].Add(new BinaryOperandCoercion(null2Null, text2Text, FormulaOperandType.Logical));
 				s_binaryCoercions[operatorType].Add(new BinaryOperandCoercion(memo2Text, memo2Text, FormulaOperandType.Logical));

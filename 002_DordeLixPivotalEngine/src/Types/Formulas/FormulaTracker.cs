@@ -411,7 +411,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         /// <param name="e"></param>
         private static void ColumnChanged(DataColumnChangeEventArgs e, FormulaContext context, FormulaTracker formulaTracker)
         {
-            // The catch only rethrows, so exceptions reach the code that raised the data event.
+            // The catch empties the event queue and rethrows, so exceptions reach the code that raised the data event.
             try
             {
                 // Ignore this event because we are creating new rows
@@ -471,8 +471,9 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             }
             catch (Exception)
             {
-                // The queue is not cleared here, so after an exception any events still pending
-                // remain queued and the next event only adds to the queue.
+                // The queue is cleared here, so after an exception the next event starts handling
+                // from an empty queue.
+                context.PendingEventArgs.Clear();
                 throw;
             }
         }
@@ -553,6 +554,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             }
             catch (Exception)
             {
+                context.PendingEventArgs.Clear();
                 throw;
             }
         }

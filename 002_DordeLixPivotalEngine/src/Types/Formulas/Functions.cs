@@ -771,7 +771,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                 // Dates outside the range the Japanese calendar supports give an empty string
                 // rather than letting the format call throw, so older dates such as those before
                 // the first supported era yield no era name.
-                if (dt >= s_jaCultureInfo.Calendar.MinSupportedDateTime && dt <= s_jaCultureInfo.Calendar.MaxSupportedDateTime)
+                if (dt >= s_jaCultureInfo.DateTimeFormat.Calendar.MinSupportedDateTime && dt <= s_jaCultureInfo.DateTimeFormat.Calendar.MaxSupportedDateTime)
                 {
                     // "gg" formats only the era name of the date, using the shared
                     // Japanese-calendar culture rather than the user's culture.
@@ -863,7 +863,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
                 // Dates outside the calendar's supported range give an empty string instead of
                 // letting the format call throw.
-                if (dt >= s_jaCultureInfo.Calendar.MinSupportedDateTime && dt <= s_jaCultureInfo.Calendar.MaxSupportedDateTime)
+                if (dt >= s_jaCultureInfo.DateTimeFormat.Calendar.MinSupportedDateTime && dt <= s_jaCultureInfo.DateTimeFormat.Calendar.MaxSupportedDateTime)
                 {
                     // Under the Japanese calendar "yyyy" gives the year within the era, not the
                     // Gregorian year. The result is text, so it keeps the culture's digit

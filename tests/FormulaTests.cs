@@ -126,6 +126,7 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.Equal(10.0, Evaluate(row, qty, price, new TimesOperatorNode()).Value);
             Assert.Equal(-4, Evaluate(row, qty, new UnaryMinusOperatorNode()).Value);
             Assert.Equal(4.0, Evaluate(row, qty, Int(0), new DivideOperatorNode()).Value);
+            Assert.Equal(-2, Evaluate(row, price, new UnaryMinusOperatorNode(), new TruncateFunctionNode()).Value);
             // text
             Assert.Equal("Wid", Evaluate(row, name, Int(3), new LeftFunctionNode()).Value);
             Assert.Equal(6, Evaluate(row, name, new LengthFunctionNode()).Value);

@@ -109,9 +109,9 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
       FormulaOperand result = new FormulaOperand();
       if ( FormulaOperand.TryChangeValueType( operand1.Value, typeof( double ), context.UserProfile.CultureInfo, out object d ) )
       {
-        // Math.Floor rounds toward negative infinity, so -2.5 gives -3, not -2. The int cast gives
+        // Math.Truncate rounds toward zero, so -2.5 gives -2. The int cast gives
         // an unspecified value for results outside the int range.
-        result.Value = ( int )Math.Floor( ( double )d );
+        result.Value = ( int )Math.Truncate( ( double )d );
       }
       else
       {

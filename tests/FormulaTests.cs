@@ -130,6 +130,7 @@ namespace DordeLix.Pivotal.Engine.Tests
             // text
             Assert.Equal("Wid", Evaluate(row, name, Int(3), new LeftFunctionNode()).Value);
             Assert.Equal(6, Evaluate(row, name, new LengthFunctionNode()).Value);
+            Assert.Equal("WiDGet", Evaluate(row, Str("dg"), Str("DG"), name, new ReplaceFunctionNode()).Value);
             Assert.Equal("2,5", Evaluate(row, price, new ConvertFloatNode()).Value);
             Assert.Equal(true, Evaluate(row, name, Str("DGE"), new ContainsOperatorNode()).Value);
             Assert.Equal("Ｗガ", Evaluate(row, Str("Wｶﾞ"), new BooleanNode(), new HanToZenFunctionNode()).Value);

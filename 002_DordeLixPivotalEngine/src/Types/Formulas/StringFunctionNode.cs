@@ -572,8 +572,8 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     internal override void DataEvaluate( FormulaContext context )
     {
       // Per the signature, operand1 is the old text, operand2 the new text and operand3 the
-      // string. The code below uses operand1 as the text searched, operand2 as the text to find
-      // and operand3 as the replacement.
+      // string. The code below uses operand3 as the text searched, operand1 as the text to find
+      // and operand2 as the replacement.
       FormulaOperand operand3 = context.ValueStack.Pop();
       FormulaOperand operand2 = context.ValueStack.Pop();
       FormulaOperand operand1 = context.ValueStack.Pop();
@@ -586,13 +586,13 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
       }
       else
       {
-        string x1 = ( string )operand1.Value;
+        string x1 = ( string )operand3.Value;
         // Only the first ordinal match is replaced, not every occurrence. An empty search text
         // matches at 0 and inserts the replacement at the front.
-        int x4 = x1.IndexOf( ( string )operand2.Value, StringComparison.Ordinal );
+        int x4 = x1.IndexOf( ( string )operand1.Value, StringComparison.Ordinal );
         if ( x4 >= 0 )
         {
-          x1 = x1.Substring( 0, x4 ) + ( ( string )operand3.Value ) + x1.Substring( x4 + ( ( string )operand2.Value ).Length );
+          x1 = x1.Substring( 0, x4 ) + ( ( string )operand2.Value ) + x1.Substring( x4 + ( ( string )operand1.Value ).Length );
         }
         result.Value = x1;
       }

@@ -1222,9 +1222,9 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 		{
 			CheckOperandType(operand);
 
-			// Only DBNull is skipped; a null Value reaches the double cast. The number is read as
+			// Null and DBNull values are left empty. The number is read as
 			// seconds past 1 Jan 1900, so 3723.0 becomes 01:02:03 on 1900-01-01.
-			if (operand.Value != DBNull.Value)
+			if (operand.Value != DBNull.Value && operand.Value != null)
 				operand.Value = new DateTime(1900,1,1).AddSeconds((double)operand.Value);
 			operand.OperandType = TargetType;
 
@@ -1300,10 +1300,10 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 		{
 			CheckOperandType(operand);
 
-			// Only DBNull is skipped; a null Value reaches the DateTime cast. The time of day is
+			// Null and DBNull values are left empty. The time of day is
 			// dropped, so 2024-03-05 14:30 becomes 2024-03-05 00:00 with DateTimeKind left
 			// Unspecified.
-			if (operand.Value != DBNull.Value)
+			if (operand.Value != DBNull.Value && operand.Value != null)
 			{
 				DateTime dt = (DateTime)operand.Value;
 				operand.Value = new DateTime(dt.Year, dt.Month, dt.Day);

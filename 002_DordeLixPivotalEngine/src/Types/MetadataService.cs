@@ -21,7 +21,7 @@ namespace DordeLix.Pivotal.Engine.Types
 		#region Private static members
 
 		/// <summary>
-		/// One service per system name, shared across the process. Only Remove takes a lock on this
+		/// One service per system name, shared across the process. Every access takes a lock on this
 		/// map.
 		/// </summary>
 		private static Dictionary<String, MetadataService> s_metaServiceMap = new Dictionary<String, MetadataService>();
@@ -29,16 +29,25 @@ namespace DordeLix.Pivotal.Engine.Types
 		#region Static methods
 		internal static bool TryGetMetadataService(String systemName, out MetadataService metaService)
 		{
-			return s_metaServiceMap.TryGetValue(systemName, out metaService);
+			lock (s_metaServiceMap)
+			{
+				return s_metaServiceMap.TryGetValue(systemName, out metaService);
+			}
 		}
 		internal static MetadataService CreateMetadataService(String systemName, GetUserProfile getUserProfile)
 		{
 			// Replaces any service already registered under that name.
-			return s_metaServiceMap[systemName] = new MetadataService(getUserProfile);
+			lock (s_metaServiceMap)
+			{
+				return s_metaServiceMap[systemName] = new MetadataService(getUserProfile);
+			}
 		}
 		internal static MetadataService GetMetadataService(String systemName)
 		{
-			return s_metaServiceMap[systemName];
+			lock (s_metaServiceMap)
+			{
+				return s_metaServiceMap[systemName];
+			}
 		}
 
 		internal static void Remove(String systemNamePrefix)

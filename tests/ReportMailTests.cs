@@ -106,6 +106,17 @@ namespace DordeLix.Pivotal.Engine.Tests
         }
 
         [Fact]
+        public void AnExternalReportKeepsItsOwnFileAndRunsAgain()
+        {
+            string folder = TestSystems.CopySample("External", xml => xml.Replace("<Definition_File>ContactPhoneList.rpt", "<Report_Origin>1</Report_Origin><Definition_File>ContactPhoneList.rpt"));
+            var profile = new SystemClient(new Uri("http://localhost:8080/"), "External", "SAMPLE\\jane", "secret").UserProfile;
+            Report report = profile.GetMetaItem<SystemReport>("Contact Phone List");
+            Assert.Contains("Hank\tScorpio", Run("External", report));
+            Assert.True(File.Exists(Path.Combine(folder, "ContactPhoneList.rpt")));
+            Assert.Contains("Hank\tScorpio", Run("External", report));
+        }
+
+        [Fact]
         public void MergesALetterForTwoRecordsIntoTwoDocuments()
         {
             string output = Folder("BusinessServer_MergeOutput");

@@ -82,7 +82,8 @@ namespace Pivotal.Interop.Com.InMemory
         public IRTable private_Table => new MemTable(P, Sys.RowById("Tables", Bin("Table_Id")));
         /// <summary>The definition: base64 in Report_Definition, else the file Definition_File names beside the system file.</summary>
         public object private_ReportDefinitionBytes => Str("Report_Definition") != null ? Convert.FromBase64String(Str("Report_Definition"))
-            : Str("Definition_File") == null ? null : File.ReadAllBytes(MemReportRows.FileBeside(Sys, Str("Definition_File")));
+            : DefinitionFile == null ? null : File.ReadAllBytes(DefinitionFile);
+        internal string DefinitionFile => Str("Definition_File") == null ? null : MemReportRows.FileBeside(Sys, Str("Definition_File"));
         private IRCrystalParameters m_parameters;
 
         /// <summary>The parameters, part of the definition as in a report file: its Parameter elements, whose attributes are a parameter's columns; read once.</summary>
@@ -162,16 +163,8 @@ namespace Pivotal.Interop.Com.InMemory
         object IPrivate_ReportContext.private_ReportDefinition => m_report.private_ReportDefinitionBytes;
         string IPrivate_ReportContext.private_ReportDisplayName => ReportDisplayName;
 
-        // An external report's file is handed out as a copy: the engine deletes the file it loaded.
-        string IPrivate_ReportContext.private_FileName
-        {
-            get
-            {
-                string file = Path.GetTempFileName();
-                File.WriteAllBytes(file, (byte[])m_report.private_ReportDefinitionBytes);
-                return file;
-            }
-        }
+        // An external report names its own definition file.
+        string IPrivate_ReportContext.private_FileName => m_report.DefinitionFile;
 
         void IPrivate_ReportContext.private_SetContextInformation(ReportDestination destination, ReportFilter filter, ReportJoinType joinType, object recordId, object queryParameters)
         {

@@ -85,10 +85,13 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
                 // Delete the report file.
                 try
                 {
-                    // Whichever file was loaded is deleted, including the external report's own
-                    // file in the non-internal branch. IO errors are ignored, so a locked file
+                    // Only the locally written definition of an internal report is deleted; an
+                    // external report's own file is kept. IO errors are ignored, so a locked file
                     // stays in place.
-                    File.Delete(reportFileName);
+                    if (reportContext.IRReportContext.IsInternal)
+                    {
+                        File.Delete(reportFileName);
+                    }
                 }
                 catch (IOException)
                 {

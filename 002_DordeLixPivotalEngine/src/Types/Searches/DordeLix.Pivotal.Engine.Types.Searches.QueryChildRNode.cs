@@ -170,9 +170,9 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
                     break;
             }
 
-            // This throws when the node has no column, for example on table-based nodes that do
-            // not operate on a column.
-            logicalOperator = this.m_internalNode.Column.UntranslatedDisplayName + this.m_internalNode.Operation;
+            // A node with no column, for example a table-based node that does not operate on a
+            // column, prints no column name.
+            logicalOperator = (this.m_internalNode.Column != null ? this.m_internalNode.Column.UntranslatedDisplayName : string.Empty) + this.m_internalNode.Operation;
             switch (this.m_internalNode.ParameterType)
             {
                 // Parameter types 1 and 4 print as "?", and 2 and 3 print the stored value unless

@@ -262,6 +262,16 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
                     // Returns null when the stream names a column that the system list does not
                     // have.
                     UserSearchColumn column = GetItemById(column_id);
+                    if (column == null)
+                    {
+                        reader.ReadInt();
+                        reader.ReadBool();
+                        reader.ReadBool();
+                        reader.ReadByte();
+                        reader.ReadInt();
+                        reader.ReadInt();
+                        continue;
+                    }
                     column.Ordinal = reader.ReadInt();
                     // The flag written from SearchColumnType != 0 is read and not kept.
                     reader.ReadBool();
@@ -1158,9 +1168,10 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
             /// </summary>
             public void Save(Searches.Search search, DordeLix.Pivotal.Engine.Common.UserProfile userProfile)
             {
-                // Only the search id is set here; a static list id left from an earlier call is
-                // not cleared.
+                // The search id is set here; a static list id left from an earlier call is
+                // cleared.
                 m_listView.private_SearchId = search.Id.ToByteArray();
+                m_listView.private_StaticListId = null;
                 try
                 {
                     m_listView.MakeDefault();
@@ -1176,8 +1187,9 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
             /// </summary>
             public void Save(Types.StaticLists.StaticList staticList, DordeLix.Pivotal.Engine.Common.UserProfile userProfile)
             {
-                // Only the static list id is set here; a search id left from an earlier call is
-                // not cleared.
+                // The static list id is set here; a search id left from an earlier call is
+                // cleared.
+                m_listView.private_SearchId = null;
                 m_listView.private_StaticListId = staticList.Id.ToByteArray();
                 try
                 {

@@ -50,6 +50,13 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.Equal(ConditionChildRNodeOperation.GreaterThan, second.Operation);
             Assert.Equal(LogicalOperatorType.Or, second.NodeType);
             Assert.Equal(written, Write(back));
+
+            // A fixed date condition whose value was left empty still reads back.
+            var empty = new QueryRootRNode { Table = company };
+            empty.ChildNodes.Add(new ConditionChildRNode { Column = company.Columns["Rn_Create_Date"], Operation = ConditionChildRNodeOperation.LessThan,
+                ParameterType = ConditionChildRNodeParameterType.Fixed });
+            var emptyBack = new QueryRootRNode(new CArchiveReader(new MemoryStream(Write(empty))), profile);
+            Assert.Equal("Rn_Create_Date", Assert.IsType<ConditionChildRNode>(Assert.Single(emptyBack.ChildNodes)).Column.Name);
         }
     }
 }

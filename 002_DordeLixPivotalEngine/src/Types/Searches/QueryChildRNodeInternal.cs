@@ -1243,6 +1243,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 			{
 				if (this.m_value == null)
 				{
+					writer.Write(0);
 					return;
 				}
 

@@ -25,14 +25,15 @@ using Xunit;
 namespace DordeLix.Pivotal.Engine.Tests
 {
     // SystemProxy and the engine's other HTTP clients against the loopback stand-in, over a copy of the shipped sample
-    // system named "Proxy" (its "All Companies" search active), so that its writes stay apart from other tests.
+    // system named "Proxy" (its "All Companies" search active, its Auditors group without a description), so that its
+    // writes stay apart from other tests.
     public class ProxyTests
     {
         // One stand-in for the class: a port freed by a disposed one could come back with the client's stale connections to it.
         private static readonly SystemProxyServer Server = new SystemProxyServer(TestSystems.FreePort());
 
         static ProxyTests() => TestSystems.CopySample("Proxy", xml => xml.Replace("<Saved_Lookup_Name>All Companies</Saved_Lookup_Name>",
-            "<Saved_Lookup_Name>All Companies</Saved_Lookup_Name><Is_Active>true</Is_Active>"));
+            "<Saved_Lookup_Name>All Companies</Saved_Lookup_Name><Is_Active>true</Is_Active>").Replace("<Description>No rights of their own</Description>", ""));
 
         private static TokenCredential Token(string user) =>
             TokenCredential.Create(new Uri("http://localhost:9000/"), "h." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"" + user + "\"}")).TrimEnd('=') + ".s", "refresh", false);

@@ -259,8 +259,8 @@ public class DelegatedSecurityService : IDisposable
       object[] group = new object[4];
       group[0] = Id.Create(groupDataRow["Group_Id"]).ToByteArray();
       group[1] = (string)groupDataRow["Group_Name"];
-      group[2] = (string)groupDataRow["Display_Name"];
-      group[3] = (string)groupDataRow["Description"];
+      group[2] = groupDataRow["Display_Name"] as string;
+      group[3] = groupDataRow["Description"] as string;
       groups[groupIndex] = group;
     }
     securityDataArray[0] = groups;

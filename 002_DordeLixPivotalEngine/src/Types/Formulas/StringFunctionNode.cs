@@ -98,13 +98,13 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
       }
       else
       {
-        string x1 = ( string )operand1.Value;
-        int x2 = ( int )operand2.Value;
+        string text = ( string )operand1.Value;
+        int count = ( int )operand2.Value;
         // The count is clamped to 0..length so Substring never throws. A negative count gives an
         // empty string, and a count past the end gives the whole string.
-        if ( x2 < 0 ) { x2 = 0; }
-        if ( x2 > x1.Length ) { x2 = x1.Length; }
-        result.Value = x1.Substring( 0, x2 );
+        if ( count < 0 ) { count = 0; }
+        if ( count > text.Length ) { count = text.Length; }
+        result.Value = text.Substring( 0, count );
       }
       result.OperandType = FormulaOperandType.Text;
       context.ValueStack.Push( result );
@@ -161,13 +161,13 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
       }
       else
       {
-        string x1 = ( string )operand1.Value;
+        string text = ( string )operand1.Value;
         // This is the start index, length minus count. It is clamped so a count larger than the
         // string returns the whole string and a negative count returns an empty string.
-        int x2 = x1.Length - ( int )operand2.Value;
-        if ( x2 < 0 ) { x2 = 0; }
-        if ( x2 > x1.Length ) { x2 = x1.Length; }
-        result.Value = x1.Substring( x2 );
+        int start = text.Length - ( int )operand2.Value;
+        if ( start < 0 ) { start = 0; }
+        if ( start > text.Length ) { start = text.Length; }
+        result.Value = text.Substring( start );
       }
       result.OperandType = FormulaOperandType.Text;
       context.ValueStack.Push( result );
@@ -416,10 +416,10 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
       }
       else
       {
-        string x2 = ( string )operand2.Value;
+        string text = ( string )operand2.Value;
         // The match is ordinal and case-sensitive, and the result is 1-based; 0 means not found.
         // Note that the argument order is (substring, string).
-        result.Value = x2.IndexOf( ( string )operand1.Value, StringComparison.Ordinal ) + 1;
+        result.Value = text.IndexOf( ( string )operand1.Value, StringComparison.Ordinal ) + 1;
       }
       result.OperandType = FormulaOperandType.Integer;
       context.ValueStack.Push( result );
@@ -586,15 +586,15 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
       }
       else
       {
-        string x1 = ( string )operand3.Value;
+        string text = ( string )operand3.Value;
         // Only the first ordinal match is replaced, not every occurrence. An empty search text
         // matches at 0 and inserts the replacement at the front.
-        int x4 = x1.IndexOf( ( string )operand1.Value, StringComparison.Ordinal );
-        if ( x4 >= 0 )
+        int position = text.IndexOf( ( string )operand1.Value, StringComparison.Ordinal );
+        if ( position >= 0 )
         {
-          x1 = x1.Substring( 0, x4 ) + ( ( string )operand2.Value ) + x1.Substring( x4 + ( ( string )operand1.Value ).Length );
+          text = text.Substring( 0, position ) + ( ( string )operand2.Value ) + text.Substring( position + ( ( string )operand1.Value ).Length );
         }
-        result.Value = x1;
+        result.Value = text;
       }
       result.OperandType = FormulaOperandType.Text;
       context.ValueStack.Push( result );

@@ -1940,11 +1940,11 @@ namespace DordeLix.Pivotal.Engine.Common
 
                 // These reads must follow the server's field order exactly. Each id is 8 bytes,
                 // and reading one field out of order shifts every field after it.
-                m_userId = Id.Create(reader.ReadBytes(8));
+                m_userId = Id.Create(reader.ReadBytes(Id.IdLength));
                 m_userName = reader.ReadAsCRString();
-                m_employeeId = Id.Create(reader.ReadBytes(8));
+                m_employeeId = Id.Create(reader.ReadBytes(Id.IdLength));
                 m_employeeName = reader.ReadAsCRString();
-                m_contactId = Id.Create(reader.ReadBytes(8));
+                m_contactId = Id.Create(reader.ReadBytes(Id.IdLength));
                 m_timeZone = TimeZoneInformation.FromTziString(reader.ReadAsCRString());
                 // The culture is stored as an integer identifier. An unknown one makes
                 // construction throw, so no profile is created.

@@ -35,7 +35,7 @@ namespace DordeLix.Pivotal.Engine.DataServices
             m_dict = new OrderedDictionary<Id, string>(capacity);
             for (int i = 0; i < capacity; i++)
             {
-                Id id = Id.Create(reader.ReadBytes(8));
+                Id id = Id.Create(reader.ReadBytes(Id.IdLength));
                 string value = reader.ReadAsCRString();
                 // Add rejects a duplicate identifier, so a stream repeating a key fails partway
                 // through construction.

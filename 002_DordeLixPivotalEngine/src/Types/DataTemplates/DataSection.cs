@@ -479,12 +479,12 @@ namespace DordeLix.Pivotal.Engine.Types.DataTemplates
 
                 // Ids are always stored as 8 bytes; Id.Create can return null, and the checks
                 // below treat that as an absent reference.
-                m_id = Id.Create(reader.ReadBytes(8));
+                m_id = Id.Create(reader.ReadBytes(Id.IdLength));
                 m_name = reader.ReadAsCRString();
 
                 m_secondarySegment = reader.ReadBool();
 
-                Id tableId = Id.Create(reader.ReadBytes(8));
+                Id tableId = Id.Create(reader.ReadBytes(Id.IdLength));
                 if (tableId != null)
                 {
                     m_table = userProfile.GetTable(tableId);
@@ -494,7 +494,7 @@ namespace DordeLix.Pivotal.Engine.Types.DataTemplates
                 // its own bytes for the fields after it to line up.
                 m_dataSectionColumns = DataSectionColumnCollection.Create(reader, userProfile);
 
-                Id fkColumnId = Id.Create(reader.ReadBytes(8));
+                Id fkColumnId = Id.Create(reader.ReadBytes(Id.IdLength));
                 if (fkColumnId != null)
                 {
                     m_foreignKeyColumn = userProfile.GetColumn(fkColumnId);
@@ -502,7 +502,7 @@ namespace DordeLix.Pivotal.Engine.Types.DataTemplates
 
                 // The sort column id is read here but resolved only after the log flag and sort
                 // direction, because those two values come next in the stream.
-                Id sortColumnId = Id.Create(reader.ReadBytes(8));
+                Id sortColumnId = Id.Create(reader.ReadBytes(Id.IdLength));
                 
                 m_logSecondary = reader.ReadBool();
 
@@ -522,7 +522,7 @@ namespace DordeLix.Pivotal.Engine.Types.DataTemplates
                 m_deleteProhibited = reader.ReadBool();
                 m_readOnly = reader.ReadBool();
     
-                Id logSecondaryTableId = Id.Create(reader.ReadBytes(8));
+                Id logSecondaryTableId = Id.Create(reader.ReadBytes(Id.IdLength));
                 if (logSecondaryTableId != null)
                 {
                     m_logSecondaryTable = userProfile.GetTable(logSecondaryTableId);

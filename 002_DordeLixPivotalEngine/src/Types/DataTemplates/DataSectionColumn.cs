@@ -343,7 +343,7 @@ namespace DordeLix.Pivotal.Engine.Types.DataTemplates
             /// </summary>
             internal ProxyHelper(StreamReaderHelper reader, UserProfile userProfile)
             {
-                Id columnId = Id.Create(reader.ReadBytes(8)); 
+                Id columnId = Id.Create(reader.ReadBytes(Id.IdLength)); 
                 m_name =  reader.ReadAsCRString();
                 // The sort order is read only to advance the stream; its value is discarded.
                 reader.ReadInt(); // sort order
@@ -363,10 +363,10 @@ namespace DordeLix.Pivotal.Engine.Types.DataTemplates
                 m_foreignKeySearchParameters = new ReadOnlyCollection<string>(mappings);
 
                 bool createdByProxy = reader.ReadBool();
-                Id baseDataTypeId = Id.Create(reader.ReadBytes(8));
+                Id baseDataTypeId = Id.Create(reader.ReadBytes(Id.IdLength));
                 Formula formula = Formula.Create(reader, userProfile);
 
-                Id dbColumnId = Id.Create(reader.ReadBytes(8));
+                Id dbColumnId = Id.Create(reader.ReadBytes(Id.IdLength));
                 // The table name is serialized only for disconnected columns, and the column name
                 // only for those or for proxy-created columns. Reading either one unconditionally
                 // would misalign the stream.
@@ -375,7 +375,7 @@ namespace DordeLix.Pivotal.Engine.Types.DataTemplates
 
                 // The column's own id comes last, after the column data, while the id read first
                 // refers to the bound database column.
-                m_id = Id.Create(reader.ReadBytes(8));
+                m_id = Id.Create(reader.ReadBytes(Id.IdLength));
 
                 // A base data type marks the column as disconnected; a proxy-created column with
                 // no base type is still reported as database-bound.

@@ -852,15 +852,15 @@ namespace DordeLix.Pivotal.Engine.Types.Database
 				// The reads below must follow the writer's field order and widths exactly. Values
 				// this class does not keep are still read so that the reader stays aligned for the
 				// next field and the next column record.
-				m_columnId = Id.Create(reader.ReadBytes(8));
-				m_dataType = m_userProfile.SystemProxyHelper.DataDictionary[Id.Create(reader.ReadBytes(8))];
-				m_foreignKeyColumnId = Id.Create(reader.ReadBytes(8));
+				m_columnId = Id.Create(reader.ReadBytes(Id.IdLength));
+				m_dataType = m_userProfile.SystemProxyHelper.DataDictionary[Id.Create(reader.ReadBytes(Id.IdLength))];
+				m_foreignKeyColumnId = Id.Create(reader.ReadBytes(Id.IdLength));
 				// The owning table id is read only when a foreign key id is present. Reading it
 				// unconditionally would misalign every later field.
 				if (m_foreignKeyColumnId != null)
 				{
 					// check for security if needed, if we don't have security then this id is not valid 
-					Id tableId = Id.Create(reader.ReadBytes(8));
+					Id tableId = Id.Create(reader.ReadBytes(Id.IdLength));
 					// Without table security settings for the referenced table, the foreign key is
 					// dropped. IsForeignKey then reports false and ForeignKey returns null for
 					// this user.
@@ -905,7 +905,7 @@ namespace DordeLix.Pivotal.Engine.Types.Database
 				reader.ReadByte(); // Spare3
 				m_globallyFindable = reader.ReadBool();
 				m_systemDefined = reader.ReadBool();
-				m_utcColumnId = Id.Create(reader.ReadBytes(8));
+				m_utcColumnId = Id.Create(reader.ReadBytes(Id.IdLength));
 				m_fullTextIndexed = reader.ReadBool();
 				// The byte is cast without range checking, so a value outside the enum's defined
 				// members passes through unchanged.

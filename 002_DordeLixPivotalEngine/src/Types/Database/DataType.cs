@@ -334,7 +334,7 @@ namespace DordeLix.Pivotal.Engine.Types.Database
             /// </summary>
             internal ProxyHelper(StreamReaderHelper reader)
             {
-                m_id = Id.Create(reader.ReadBytes(8));
+                m_id = Id.Create(reader.ReadBytes(Id.IdLength));
                 m_name = reader.ReadAsCRString();
                 // These byte values are cast to enums without range checks, so an unknown byte
                 // becomes an undefined enum value rather than an error.

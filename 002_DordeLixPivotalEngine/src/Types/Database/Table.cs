@@ -367,14 +367,14 @@ namespace DordeLix.Pivotal.Engine.Types.Database
                     throw new InvalidDataException(CoreResource.InvalidSerializedVersion);
                 }
 
-                m_tableId = Id.Create(reader.ReadBytes(8));
+                m_tableId = Id.Create(reader.ReadBytes(Id.IdLength));
 
                 // The parent Table is passed so each column can refer back to its table; columns
                 // must be read before the primary key id because that id is looked up in this
                 // collection.
                 m_columns = ColumnCollection.Create(reader, userProfile, m_parent);
 
-                Id primaryKeyColumnId = Id.Create(reader.ReadBytes(8));
+                Id primaryKeyColumnId = Id.Create(reader.ReadBytes(Id.IdLength));
                 // When Id.Create yields null for the key bytes, PrimaryKeyColumn stays null.
                 if (primaryKeyColumnId != null)
                 {

@@ -35,7 +35,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         {
             // The column id is stored as exactly 8 bytes, matching what Write emits; reading any
             // other length would shift every following node in the stream.
-            return new ConvertToChoiceNode() { ColumnId = Id.Create(reader.ReadBytes(8)) };
+            return new ConvertToChoiceNode() { ColumnId = Id.Create(reader.ReadBytes(Id.IdLength)) };
         }
         /// <summary>
         /// Writes the Node contents.

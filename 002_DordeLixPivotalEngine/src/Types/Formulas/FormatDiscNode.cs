@@ -34,7 +34,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal static FormatDiscNode CreateNode(BinaryReader reader)
         {
             // Reads the fixed 8-byte column id written by Write.
-            return new FormatDiscNode() { ColumnId = Id.Create(reader.ReadBytes(8)) };
+            return new FormatDiscNode() { ColumnId = Id.Create(reader.ReadBytes(Id.IdLength)) };
         }
         /// <summary>
         /// Writes the Node contents.

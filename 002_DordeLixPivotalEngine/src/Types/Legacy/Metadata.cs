@@ -973,7 +973,7 @@ namespace DordeLix.Pivotal.Engine.Types.DataTemplates
 					throw new InvalidDataException(CoreResource.InvalidSerializedVersion);
 
 				// Read template ID
-				m_templateId = Id.Create(reader.ReadBytes(8));
+				m_templateId = Id.Create(reader.ReadBytes(Id.IdLength));
 
 				// Read template name
 				m_name = reader.ReadAsCRString();

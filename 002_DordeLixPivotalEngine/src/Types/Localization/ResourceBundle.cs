@@ -973,13 +973,13 @@ namespace DordeLix.Pivotal.Engine.Types.Localization
                 }
                 // Ids are stored as 8 raw bytes. The record order is version, bundle id, name,
                 // id/text pairs, then name/id pairs.
-                m_id = Id.Create(reader.ReadBytes(8));
+                m_id = Id.Create(reader.ReadBytes(Id.IdLength));
                 m_name = reader.ReadAsCRString();
                 Int32 count = reader.ReadInt();
                 m_id2translation = new Dictionary<Id, String>(count);
                 for (Int32 i = 0; i < count; i++)
                 {
-                    Id id = Id.Create(reader.ReadBytes(8));
+                    Id id = Id.Create(reader.ReadBytes(Id.IdLength));
                     String translation = reader.ReadAsCRString();
                     // Add throws on a duplicate id or name, so a stream with repeated keys fails
                     // to load.
@@ -990,7 +990,7 @@ namespace DordeLix.Pivotal.Engine.Types.Localization
                 for (Int32 i = 0; i < count; i++)
                 {
                     String name = reader.ReadAsCRString();
-                    Id id = Id.Create(reader.ReadBytes(8));
+                    Id id = Id.Create(reader.ReadBytes(Id.IdLength));
                     m_name2id.Add(name, id);
                 }
             }

@@ -743,13 +743,13 @@ namespace DordeLix.Pivotal.Engine.Types.MailMerges
 			private void LoadFromStreamBasic(StreamReaderHelper reader)
 			{
 				// Ids in the stream are 8 bytes long.
-				m_mailMergeId = Id.Create(reader.ReadBytes(8));
+				m_mailMergeId = Id.Create(reader.ReadBytes(Id.IdLength));
 				m_name = reader.ReadAsCRString();
 				m_displayName = reader.ReadAsCRString();
 				m_subject = reader.ReadAsCRString();
-				m_table = m_userProfile.GetMetaItem<Database.Table>(Id.Create(reader.ReadBytes(8)));
+				m_table = m_userProfile.GetMetaItem<Database.Table>(Id.Create(reader.ReadBytes(Id.IdLength)));
 				m_permissions = (EnumObjectPermissions)reader.ReadInt();
-				m_createdByUserId = Id.Create(reader.ReadBytes(8));
+				m_createdByUserId = Id.Create(reader.ReadBytes(Id.IdLength));
 				m_accessType = (AccessType)reader.ReadInt();
 				m_editedByEmployeeName = reader.ReadAsCRString();
 				m_createdByEmployeeName = reader.ReadAsCRString();
@@ -768,7 +768,7 @@ namespace DordeLix.Pivotal.Engine.Types.MailMerges
 				LoadFromStreamBasic(reader);
 
 				m_joinType = (MailMergeJoinType)reader.ReadInt();
-				m_filterId = Id.Create(reader.ReadBytes(8));
+				m_filterId = Id.Create(reader.ReadBytes(Id.IdLength));
 				m_mailMergeColumns = SystemMailMergeColumnCollection.Create(reader, m_userProfile);
 				m_descriptorColumns = SystemMailMergeColumnCollection.Create(reader, m_userProfile);
 				m_keyColumns = SystemMailMergeColumnCollection.Create(reader, m_userProfile);

@@ -354,7 +354,7 @@ namespace DordeLix.Pivotal.Engine.Types.MailMerges
 
                 // Reads the column id from the first 8 bytes; the column is looked up only when
                 // Id.Create gives an id back, so a null id leaves the column null.
-                Id id = Id.Create(reader.ReadBytes(8));
+                Id id = Id.Create(reader.ReadBytes(Id.IdLength));
                 if (id != null)
                     m_column = userProfile.GetColumn(id);
 
@@ -369,7 +369,7 @@ namespace DordeLix.Pivotal.Engine.Types.MailMerges
                 Int32 linkPathCount = reader.ReadInt();
                 m_linkPathIds = new List<Id>(linkPathCount);
                 for (Int32 i = 0; i < linkPathCount; i++)
-                    m_linkPathIds.Add(Id.Create(reader.ReadBytes(8)));
+                    m_linkPathIds.Add(Id.Create(reader.ReadBytes(Id.IdLength)));
 
                 // The field order here must match the stream layout: column id, 8 skipped bytes,
                 // alias, word alias, link path, current-user flag, sort index, descending flag.

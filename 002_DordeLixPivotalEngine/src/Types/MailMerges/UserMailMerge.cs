@@ -586,7 +586,7 @@ namespace DordeLix.Pivotal.Engine.Types.MailMerges
                 {
                     // The first 8 bytes of the reply are the saved merge's id, which is used to
                     // fetch the stored merge back.
-                    id = Id.Create(reader.ReadBytes(8));
+                    id = Id.Create(reader.ReadBytes(Id.IdLength));
                 }
 
                 using (StreamReaderHelper reader = new StreamReaderHelper(userProfile.SystemProxyHelper.CallServerMethod(true, userProfile, "GetLetterExpress", id.ToByteArray()) as byte[]))

@@ -213,12 +213,12 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
       {
         // Fixed layout: 8-byte id, 8 skipped bytes, name, display name, description, 8-byte
         // creator id, access type as int, creator name. The skip keeps later fields aligned.
-        m_id = Engine.Id.Create(reader.ReadBytes(8));
+        m_id = Engine.Id.Create(reader.ReadBytes(Id.IdLength));
         reader.ReadBytes(8);
         m_name = reader.ReadAsCRString();
         m_displayName = reader.ReadAsCRString();
         m_description = reader.ReadAsCRString();
-        m_createdByUserId = Engine.Id.Create(reader.ReadBytes(8));
+        m_createdByUserId = Engine.Id.Create(reader.ReadBytes(Id.IdLength));
         m_accessType = (AccessType)reader.ReadInt();
         m_createdByEmployeeName = reader.ReadAsCRString();
         // Ownership is worked out once, against the profile given at read time; it does not follow

@@ -647,11 +647,11 @@ namespace DordeLix.Pivotal.Engine.Types.Reports {
                 // The read order here is the stream format: three 8-byte IDs, name, four ints, an
                 // 8-byte ID, the definition-type int, two strings, parameters, then two names.
                 // Changing the order or a field size misreads every field after it.
-                m_id = Id.Create(reader.ReadBytes(8));
+                m_id = Id.Create(reader.ReadBytes(Id.IdLength));
                 // The table is looked up in the user's metadata from its 8-byte ID instead of
                 // being read from the stream.
-                m_table = userProfile.GetMetaItem<Table>(Id.Create(reader.ReadBytes(8)));
-                m_sourceId = Id.Create(reader.ReadBytes(8));
+                m_table = userProfile.GetMetaItem<Table>(Id.Create(reader.ReadBytes(Id.IdLength)));
+                m_sourceId = Id.Create(reader.ReadBytes(Id.IdLength));
                 m_name = reader.ReadAsCRString();
                 // The enum ints are cast without range checks, so an unknown value in the stream
                 // becomes an undefined enum value rather than an error.
@@ -659,7 +659,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports {
                 m_source = (ReportFilter)reader.ReadInt();
                 m_joinType = (ReportJoinType)reader.ReadInt();
                 m_accessType = (AccessType)reader.ReadInt();
-                m_createdByUserId = Id.Create(reader.ReadBytes(8));
+                m_createdByUserId = Id.Create(reader.ReadBytes(Id.IdLength));
                 // Only the value 1 means External; every other int, including 0, reads as
                 // Internal.
                 m_reportDefinitionType = (reader.ReadInt()) == 1

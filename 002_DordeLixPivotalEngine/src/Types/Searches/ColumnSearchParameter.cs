@@ -123,7 +123,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
                 }
 
                 // The column id is always an 8-byte value at the end of the record.
-                Id colId = Id.Create(reader.ReadBytes(8));
+                Id colId = Id.Create(reader.ReadBytes(Id.IdLength));
                 Column column = userProfile.GetColumn(colId);
 
                 // Deserialized parameters never have a value-change delegate.

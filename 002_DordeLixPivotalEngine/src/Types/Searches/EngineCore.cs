@@ -258,7 +258,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
                 for (int ix = 0; ix < num_columns; ++ix)
                 {
                     //read these elements - even though we don't need some
-                    Id column_id = Id.Create(reader.ReadBytes(8));
+                    Id column_id = Id.Create(reader.ReadBytes(Id.IdLength));
                     // Returns null when the stream names a column that the system list does not
                     // have.
                     UserSearchColumn column = GetItemById(column_id);
@@ -1239,7 +1239,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
                 if (reader.ReadShort() != LIST_VIEW_VERSION)
                     throw new System.IO.InvalidDataException(global::Pivotal.Core.CoreResource.InvalidSerializedVersion);
                 //get the information we need for looking up the system srl
-                Id system_Srl_Id = Id.Create(reader.ReadBytes(8));
+                Id system_Srl_Id = Id.Create(reader.ReadBytes(Id.IdLength));
 
                 //get the system srl
                 m_baseSystemSrl = userProfile.GetMetaItem<Types.Searches.SystemSearchResultsList>(system_Srl_Id);
@@ -1247,8 +1247,8 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
                 // so the system list id has to be read before everything else that follows it.
                 m_table = m_baseSystemSrl.Table;
                 //get the remaining information for the user defined list
-                m_searchId = Id.Create(reader.ReadBytes(8));
-                m_staticListId = Id.Create(reader.ReadBytes(8));
+                m_searchId = Id.Create(reader.ReadBytes(Id.IdLength));
+                m_staticListId = Id.Create(reader.ReadBytes(Id.IdLength));
                 m_partlyInvalid = reader.ReadBool();
                 m_systemDefined = reader.ReadBool();
                 // A stream field that is read and dropped; it must still be consumed to keep the
@@ -1267,7 +1267,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
                 // per-column data in the stream, so the column data sits between the flags and the
                 // trailing id.
                 m_columns = UserSearchColumnCollection.Create(reader, m_baseSystemSrl.Columns);
-                m_id = Id.Create(reader.ReadBytes(8));
+                m_id = Id.Create(reader.ReadBytes(Id.IdLength));
             }
 
             /// <summary>
@@ -1312,7 +1312,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
                 {
                     // The server replies with the id it stored the list under; the reply is read
                     // as an 8-byte id, which becomes this list's id from now on.
-                    m_id = Id.Create(reader.ReadBytes(8));
+                    m_id = Id.Create(reader.ReadBytes(Id.IdLength));
                     m_partlyInvalid = false;
                 }
                 // Only reached when the server call returned without throwing, so a failed save

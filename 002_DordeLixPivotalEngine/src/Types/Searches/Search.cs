@@ -695,7 +695,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
 				while (refinementCount > 0)
 				{
-					m_refinements.Add(Id.Create(reader.ReadBytes(8)));
+					m_refinements.Add(Id.Create(reader.ReadBytes(Id.IdLength)));
 					refinementCount--;
 				}
 
@@ -707,7 +707,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
 				while (conditionCount > 0)
 				{
-					Column column = userProfile.GetColumn(Id.Create(reader.ReadBytes(8)));
+					Column column = userProfile.GetColumn(Id.Create(reader.ReadBytes(Id.IdLength)));
 					// The stored operator is offset by one from ConditionOperator, the same shift
 					// used when conditions are read from the COM search. For example, a stored 0
 					// becomes ConditionOperator value 1.
@@ -725,7 +725,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
 				while (permissionsCount > 0)
 				{
-					Id refinementId = Id.Create(reader.ReadBytes(8));
+					Id refinementId = Id.Create(reader.ReadBytes(Id.IdLength));
 					string searchName = reader.ReadAsCRString();
 					bool visible = reader.ReadBool();
 					bool scriptable = reader.ReadBool();
@@ -1384,7 +1384,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 					throw new InvalidDataException(CoreResource.InvalidSerializedVersion);
 				}
 
-				m_id = Id.Create(reader.ReadBytes(8));
+				m_id = Id.Create(reader.ReadBytes(Id.IdLength));
 				// The eight bytes read here are discarded, but they must still be consumed so that
 				// every later field starts at the right offset.
 				reader.ReadBytes(8);  // Sort Expression Reference no longer used, but needs to be read to maintain alignment.
@@ -1397,7 +1397,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 				// aligned.
 				try
 				{
-					m_table = m_userProfile.GetMetaItem<Table>(Id.Create(reader.ReadBytes(8)));
+					m_table = m_userProfile.GetMetaItem<Table>(Id.Create(reader.ReadBytes(Id.IdLength)));
 				}
 				catch (System.Exception)
 				{
@@ -1407,12 +1407,12 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 				// set. Otherwise they keep their defaults.
 				if (reader.ReadBool())
 				{
-					m_sandbox.m_baseSearchId = Id.Create(reader.ReadBytes(8));
+					m_sandbox.m_baseSearchId = Id.Create(reader.ReadBytes(Id.IdLength));
 					m_createdByEmployeeName = reader.ReadAsCRString();
 					m_editedByEmployeeName = reader.ReadAsCRString();
 				}
 
-				m_defaultTableSrlId = Id.Create(reader.ReadBytes(8));
+				m_defaultTableSrlId = Id.Create(reader.ReadBytes(Id.IdLength));
 				m_searchResultsLimit = reader.ReadShort();
 
 				// The sandbox fields sit between the search results limit and the active flag in
@@ -1422,7 +1422,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 				m_active = reader.ReadBool();
 				m_sandbox.m_accessType = (AccessType)reader.ReadInt();
 				m_isOwnedByCurrentUser = reader.ReadBool();
-				m_createdByUserId = Id.Create(reader.ReadBytes(8));
+				m_createdByUserId = Id.Create(reader.ReadBytes(Id.IdLength));
 				m_refinement = reader.ReadBool();
 			}
 

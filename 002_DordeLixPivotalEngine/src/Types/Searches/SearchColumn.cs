@@ -369,7 +369,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
         // The fields must be read in exactly this order and with these sizes, and each Id takes 8
         // bytes; reordering would misread every field after it.
-        m_id = DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(8));
+        m_id = DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(Id.IdLength));
         m_ordinal = reader.ReadInt();
         m_visible = reader.ReadBool();
         m_default = reader.ReadBool();
@@ -381,10 +381,10 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
         m_displayName = reader.ReadAsCRString();
         m_name = reader.ReadAsCRString();
         m_tableSearchColumn = userProfile.GetColumn(
-          DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(8)));
+          DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(Id.IdLength)));
         m_width = reader.ReadInt();
-        m_styleId = DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(8));
-        m_baseSrlId = DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(8));
+        m_styleId = DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(Id.IdLength));
+        m_baseSrlId = DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(Id.IdLength));
 
         // Multi-table columns get an alias column built from the table column and the name;
         // otherwise the alias is the table column itself.

@@ -74,7 +74,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
             /// </summary>
             internal ProxyHelper(StreamReaderHelper reader)
             {
-                m_searchId = Id.Create(reader.ReadBytes(8));
+                m_searchId = Id.Create(reader.ReadBytes(Id.IdLength));
 
                 m_name = reader.ReadAsCRString();
 
@@ -111,7 +111,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
                 m_ownedByCurrentUser = reader.ReadBool();
 
-                m_createdByUserId = Id.Create(reader.ReadBytes(8));
+                m_createdByUserId = Id.Create(reader.ReadBytes(Id.IdLength));
 
                 m_createdByEmployeeName = reader.ReadAsCRString();
 

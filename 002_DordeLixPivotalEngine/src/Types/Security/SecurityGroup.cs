@@ -206,7 +206,7 @@ namespace DordeLix.Pivotal.Engine.Types.Security
 			#region Constructors
 			internal ProxyHelper(StreamReaderHelper reader)
 			{
-				m_id = Id.Create(reader.ReadBytes(8));
+				m_id = Id.Create(reader.ReadBytes(Id.IdLength));
 				m_name = reader.ReadAsCRString();
 				m_displayName = reader.ReadAsCRString();
 				m_description = reader.ReadAsCRString();

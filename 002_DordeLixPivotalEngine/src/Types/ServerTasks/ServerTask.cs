@@ -640,7 +640,7 @@ namespace DordeLix.Pivotal.Engine.Types.ServerTasks
 			ServerTask serverTask = null;
 			if (reader != null)
 			{
-				Id serverTaskId = Engine.Id.Create(reader.ReadBytes(8));
+				Id serverTaskId = Engine.Id.Create(reader.ReadBytes(Id.IdLength));
 				if (serverTaskId != null)
 				{
 					serverTask = new ServerTask(reader, serverTaskId, readExtended);

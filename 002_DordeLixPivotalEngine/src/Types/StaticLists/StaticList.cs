@@ -1140,11 +1140,11 @@ namespace DordeLix.Pivotal.Engine.Types.StaticLists
 
           int itemCount = reader.ReadInt();
           for (int i = 0; i < itemCount; i++)
-            m_itemsToAdd.Add(DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(8)));
+            m_itemsToAdd.Add(DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(Id.IdLength)));
 
           itemCount = reader.ReadInt();
           for (int i = 0; i < itemCount; i++)
-            m_itemsToDelete.Add(DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(8)));
+            m_itemsToDelete.Add(DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(Id.IdLength)));
         }
 
         /// <summary>
@@ -1251,20 +1251,20 @@ namespace DordeLix.Pivotal.Engine.Types.StaticLists
       /// </summary>
       private void LoadFromStream(global::Pivotal.Private.Core.StreamReaderHelper reader)
       {
-        m_id = DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(8));
+        m_id = DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(Id.IdLength));
         m_name = reader.ReadAsCRString();
         m_initialName = reader.ReadAsCRString();
-        m_table = m_userProfile.GetMetaItem<DordeLix.Pivotal.Engine.Types.Database.Table>(DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(8)));
+        m_table = m_userProfile.GetMetaItem<DordeLix.Pivotal.Engine.Types.Database.Table>(DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(Id.IdLength)));
         reader.ReadAsCRString(); // table name not used yet
         m_accessType = (AccessType)reader.ReadInt();
         m_initialAccessType = (AccessType)reader.ReadInt();
         m_comments = reader.ReadAsCRString();
         m_initialComments = reader.ReadAsCRString();
         m_createDate = reader.ReadAsObject() as System.Nullable<System.DateTime>;
-        m_createdByUserId = DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(8));
+        m_createdByUserId = DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(Id.IdLength));
         m_descriptor = reader.ReadAsCRString();
         m_editDate = reader.ReadAsObject() as System.Nullable<System.DateTime>;
-        m_editedByUserId = DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(8));
+        m_editedByUserId = DordeLix.Pivotal.Engine.Id.Create(reader.ReadBytes(Id.IdLength));
         reader.ReadInt(); //filter Id
         m_savedMemberCount = reader.ReadInt();
         m_dirty = reader.ReadBool();

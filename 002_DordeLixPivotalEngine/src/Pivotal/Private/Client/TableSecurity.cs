@@ -21,11 +21,11 @@ namespace Pivotal.Private.Client
         private TableSecurity(StreamReaderHelper reader)
         {
             // Ids are read as 8 raw bytes.
-            m_tableId = Id.Create(reader.ReadBytes(8));
+            m_tableId = Id.Create(reader.ReadBytes(Id.IdLength));
             m_tablePermissions = (Pivotal.Interop.Com.EnumTablePermissions)reader.ReadInt();
             m_quickSearchAllowed = reader.ReadBool();
             m_fullTextSearchAllowed = reader.ReadBool();
-            m_defaultSrlId = Id.Create(reader.ReadBytes(8));
+            m_defaultSrlId = Id.Create(reader.ReadBytes(Id.IdLength));
         }
 
         internal static TableSecurity Create(StreamReaderHelper reader)

@@ -403,21 +403,21 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
             int metaTables = reader.ReadInt();
             for (int i = 0; i < metaTables; ++i)
             {
-               Id tableId = Id.Create(reader.ReadBytes(8));
+               Id tableId = Id.Create(reader.ReadBytes(Id.IdLength));
                string tableName = reader.ReadAsCRString();
                m_tableNamesMap.Add(tableName, tableId);
                int metaColumns = reader.ReadInt();
                for (int j = 0; j < metaColumns; ++j)
                {
-                  Id columnId = Id.Create(reader.ReadBytes(8));
+                  Id columnId = Id.Create(reader.ReadBytes(Id.IdLength));
 
                   m_column2TableMap.Add(columnId, tableId);
                }
 
             }
-            m_usersTableKeyId = Id.Create(reader.ReadBytes(8));
-            m_webContactsTableKeyId = Id.Create(reader.ReadBytes(8));
-            m_contactsTableKeyId = Id.Create(reader.ReadBytes(8));
+            m_usersTableKeyId = Id.Create(reader.ReadBytes(Id.IdLength));
+            m_webContactsTableKeyId = Id.Create(reader.ReadBytes(Id.IdLength));
+            m_contactsTableKeyId = Id.Create(reader.ReadBytes(Id.IdLength));
          }
       }
 
@@ -731,8 +731,8 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
 
          using (MemoryStream paramBuffer = new MemoryStream(httpParameters[1] as byte[]))
          {
-            var ex = (bool)formatter.Deserialize(paramBuffer);
-            if (ex)
+            bool hasException = (bool)formatter.Deserialize(paramBuffer);
+            if (hasException)
             {
                // Another think about Exceptions - if the Server actually ran
                // the script, but threw an Exception, we still might need to read
@@ -745,13 +745,13 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
                throw exception;
             }
 
-            bool byRefCalled = (bool)formatter.Deserialize(paramBuffer);
-            object result = byRefCalled ? null : formatter.Deserialize(paramBuffer);
+            bool isNull = (bool)formatter.Deserialize(paramBuffer);
+            object result = isNull ? null : formatter.Deserialize(paramBuffer);
             for (int i = 0; i < parameterTypes.Length; ++i)
                if (parameterTypes[i].IsByRef)
                {
-                  byRefCalled = (bool)formatter.Deserialize(paramBuffer);
-                  parameters[i] = byRefCalled ? null : formatter.Deserialize(paramBuffer);
+                  isNull = (bool)formatter.Deserialize(paramBuffer);
+                  parameters[i] = isNull ? null : formatter.Deserialize(paramBuffer);
                }
             return result;
          }
@@ -833,8 +833,8 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
 
          using (MemoryStream paramBuffer = new MemoryStream(callParams[1] as byte[]))
          {
-            var ex = (bool)formatter.Deserialize(paramBuffer);
-            if (ex)
+            bool hasException = (bool)formatter.Deserialize(paramBuffer);
+            if (hasException)
             {
                // Another think about Exceptions - if the Server actually ran
                // the script, but threw an Exception, we still might need to read
@@ -847,13 +847,13 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
                throw logicalServerMethodResults.exception;
             }
 
-            bool byRefCalled = (bool)formatter.Deserialize(paramBuffer);
-            object result = byRefCalled ? null : formatter.Deserialize(paramBuffer);
+            bool isNull = (bool)formatter.Deserialize(paramBuffer);
+            object result = isNull ? null : formatter.Deserialize(paramBuffer);
             for (int i = 0; i < parameterTypes.Length; ++i)
                if (parameterTypes[i].IsByRef)
                {
-                  byRefCalled = (bool)formatter.Deserialize(paramBuffer);
-                  parameters[i] = byRefCalled ? null : formatter.Deserialize(paramBuffer);
+                  isNull = (bool)formatter.Deserialize(paramBuffer);
+                  parameters[i] = isNull ? null : formatter.Deserialize(paramBuffer);
                }
             return result;
          }
@@ -940,8 +940,8 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
 
          using (MemoryStream paramBuffer = new MemoryStream(httpParameters[1] as byte[]))
          {
-            var ex = (bool)formatter.Deserialize(paramBuffer);
-            if (ex)
+            bool hasException = (bool)formatter.Deserialize(paramBuffer);
+            if (hasException)
             {
                // Another think about Exceptions - if the Server actually ran
                // the script, but threw an Exception, we still might need to read
@@ -954,13 +954,13 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
                throw exception;
             }
 
-            bool byRefCalled = (bool)formatter.Deserialize(paramBuffer);
-            object result = byRefCalled ? null : formatter.Deserialize(paramBuffer);
+            bool isNull = (bool)formatter.Deserialize(paramBuffer);
+            object result = isNull ? null : formatter.Deserialize(paramBuffer);
             for (int i = 0; i < parameterTypes.Length; ++i)
                if (parameterTypes[i].IsByRef)
                {
-                  byRefCalled = (bool)formatter.Deserialize(paramBuffer);
-                  parameters[i] = byRefCalled ? null : formatter.Deserialize(paramBuffer);
+                  isNull = (bool)formatter.Deserialize(paramBuffer);
+                  parameters[i] = isNull ? null : formatter.Deserialize(paramBuffer);
                }
             return result;
          }
@@ -1048,8 +1048,8 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
 
          using (MemoryStream paramBuffer = new MemoryStream(callParams[1] as byte[]))
          {
-            var ex = (bool)formatter.Deserialize(paramBuffer);
-            if (ex)
+            bool hasException = (bool)formatter.Deserialize(paramBuffer);
+            if (hasException)
             {
                // Another think about Exceptions - if the Server actually ran
                // the script, but threw an Exception, we still might need to read
@@ -1062,13 +1062,13 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
                throw logicalServerMethodResults.exception;
             }
 
-            bool byRefCalled = (bool)formatter.Deserialize(paramBuffer);
-            object result = byRefCalled ? null : formatter.Deserialize(paramBuffer);
+            bool isNull = (bool)formatter.Deserialize(paramBuffer);
+            object result = isNull ? null : formatter.Deserialize(paramBuffer);
             for (int i = 0; i < parameterTypes.Length; ++i)
                if (parameterTypes[i].IsByRef)
                {
-                  byRefCalled = (bool)formatter.Deserialize(paramBuffer);
-                  parameters[i] = byRefCalled ? null : formatter.Deserialize(paramBuffer);
+                  isNull = (bool)formatter.Deserialize(paramBuffer);
+                  parameters[i] = isNull ? null : formatter.Deserialize(paramBuffer);
                }
             return result;
          }

@@ -1748,7 +1748,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
 
                 bool retrievalDirectionSucceeding = request.RetrievalDirection == RetrievalDirection.Succeeding;
 
-                int sortDirection = (request.SortDirection == SortDirection.Ascending) ? 1 : 2;
+                int sortDirection = (request.SortDirection == SortDirection.Ascending) ? (int)SortDirection.Ascending : (int)SortDirection.Descending;
 
                 string startPrefix = String.IsNullOrEmpty(request.StartPrefix) ? String.Empty : request.StartPrefix;
 
@@ -1766,9 +1766,9 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
                    request.Table.Id.ToByteArray()
                 };
 
-                bool[] retVal = new bool[8];
+                bool[] byRefParameters = new bool[8];
                 using (var stream = new StreamReaderHelper(this.m_userProfile.SystemProxyHelper.CallServerMethod(true,
-                    this.m_userProfile, "LoadDescriptors", callParams, retVal) as byte[]))
+                    this.m_userProfile, "LoadDescriptors", callParams, byRefParameters) as byte[]))
                 {
                     return new DescriptorDictionary(stream);
                 }
@@ -1964,9 +1964,9 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
                     (int)mailMerge.JoinType,
                     mailMerge.GetMailMergeDefinition()
                 };
-                var retVal = new bool[] { true, false, false, false, false, false, false, false, false };
+                var byRefParameters = new bool[] { true, false, false, false, false, false, false, false, false };
                 var dataTable = m_userProfile.SystemProxyHelper.CallServerMethod(true, m_userProfile, "BuildLERecordset3",
-                    callParams, retVal) as DataTable;
+                    callParams, byRefParameters) as DataTable;
                 dataTable.TableName = mailMerge.Table.Name;
                 using (StreamReaderHelper stream = new StreamReaderHelper(callParams[0] as byte[]))
                 {
@@ -2000,9 +2000,9 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
                     (int)mailMerge.JoinType,
                     mailMerge.GetMailMergeDefinition()
                 };
-                var retVal = new bool[] { true, false, false, false, false, false, false, false, false };
+                var byRefParameters = new bool[] { true, false, false, false, false, false, false, false, false };
                 var dataTable = (await m_userProfile.SystemProxyHelper.CallServerMethodAsync(true, m_userProfile, "BuildLERecordset3",
-                    callParams, retVal).ConfigureAwait(false)).Item1 as DataTable;
+                    callParams, byRefParameters).ConfigureAwait(false)).Item1 as DataTable;
                 dataTable.TableName = mailMerge.Table.Name;
                 using (StreamReaderHelper stream = new StreamReaderHelper(callParams[0] as byte[]))
                 {
@@ -2032,7 +2032,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
                     null,  // out param for Descriptor Columns
                     Type.Missing, // no LE parameter values array
                     null, // no last ID of the row (for Detail filter)
-                    (int)0, // LEfilter.filterByNone
+                    (int)LEFilterType.filterByNone,
                     searchCriteriaBytes,
                     mailMerge.FilterId == null ? null : mailMerge.FilterId.ToByteArray(),
                     mailMerge.Table.Id.ToByteArray(),
@@ -2071,7 +2071,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
                     null,  // out param for Descriptor Columns
                     Type.Missing, // no LE parameter values array
                     null, // no last ID of the row (for Detail filter)
-                    (int)0, // LEfilter.filterByNone
+                    (int)LEFilterType.filterByNone,
                     searchCriteriaBytes,
                     mailMerge.FilterId == null ? null : mailMerge.FilterId.ToByteArray(),
                     mailMerge.Table.Id.ToByteArray(),
@@ -2222,7 +2222,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
                         null,
                         searchCriteriaBytes
                     };
-                    var retVal = new[] { false, true, false };
+                    var byRefParameters = new[] { false, true, false };
                     if (_processActiveNotifications)
                     {
                         matchingRows = 0;
@@ -2233,25 +2233,25 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
                             matchingRows,
                             searchCriteriaBytes
                         };
-                        retVal = new[] { true, true, false };
+                        byRefParameters = new[] { true, true, false };
                     }
                     serverResults = m_userProfile.SystemProxyHelper.CallServerMethod(true,
-                        m_userProfile, "LoadSearchResults2", callParams, retVal);
+                        m_userProfile, "LoadSearchResults2", callParams, byRefParameters);
                     queueId = (string)callParams[0];
                     matchingRows = (int)callParams[1];
                 }
                 else
                 {
                     var callParams = new object[] { searchCriteriaBytes };
-                    var retVal = new[] { false };
+                    var byRefParameters = new[] { false };
                     serverResults = m_userProfile.SystemProxyHelper.CallServerMethod(true,
-                        m_userProfile, "LoadSearchResults", callParams, retVal);
+                        m_userProfile, "LoadSearchResults", callParams, byRefParameters);
                 }
 
                 using (StreamReaderHelper stream = new StreamReaderHelper(serverResults as byte[]))
                 {
-                    var table = searchCriteria.SearchResultsList.Table.PrimaryKeyColumn;
-                    return stream.ReadAsDataTable(searchCriteria.SearchResultsList.Table.Name, table == null ? string.Empty : table.Name);
+                    var primaryKeyColumn = searchCriteria.SearchResultsList.Table.PrimaryKeyColumn;
+                    return stream.ReadAsDataTable(searchCriteria.SearchResultsList.Table.Name, primaryKeyColumn == null ? string.Empty : primaryKeyColumn.Name);
                 }
             }
 
@@ -2280,7 +2280,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
                         null,
                         searchCriteriaBytes
                     };
-                    var retVal = new[] { false, true, false };
+                    var byRefParameters = new[] { false, true, false };
                     if (_processActiveNotifications)
                     {
                         matchedRows = 0;
@@ -2291,26 +2291,26 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
                             matchedRows,
                             searchCriteriaBytes
                         };
-                        retVal = new[] { true, true, false };
+                        byRefParameters = new[] { true, true, false };
                     }
 
                     results = await m_userProfile.SystemProxyHelper.CallServerMethodAsync(true,
-                        m_userProfile, "LoadSearchResults2", callParams, retVal).ConfigureAwait(false);
+                        m_userProfile, "LoadSearchResults2", callParams, byRefParameters).ConfigureAwait(false);
                     queueId = (string)callParams[0];
                     matchedRows = (int)callParams[1];
                 }
                 else
                 {
                     var callParams = new object[] { searchCriteriaBytes };
-                    var retVal = new[] { false };
+                    var byRefParameters = new[] { false };
                     results = await m_userProfile.SystemProxyHelper.CallServerMethodAsync(true,
-                        m_userProfile, "LoadSearchResults", callParams, retVal).ConfigureAwait(false);
+                        m_userProfile, "LoadSearchResults", callParams, byRefParameters).ConfigureAwait(false);
                 }
 
                 using (StreamReaderHelper stream = new StreamReaderHelper(results.Value as byte[]))
                 {
-                    var table = searchCriteria.SearchResultsList.Table.PrimaryKeyColumn;
-                    return (stream.ReadAsDataTable(searchCriteria.SearchResultsList.Table.Name, table == null ? string.Empty : table.Name), matchedRows);
+                    var primaryKeyColumn = searchCriteria.SearchResultsList.Table.PrimaryKeyColumn;
+                    return (stream.ReadAsDataTable(searchCriteria.SearchResultsList.Table.Name, primaryKeyColumn == null ? string.Empty : primaryKeyColumn.Name), matchedRows);
                 }
             }
             #endregion
@@ -2343,7 +2343,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
                 }
                 var callParams = new object[]
                     {
-                    (bool)false,
+                    false,
                     null,
                     methodName,
                     taskName,
@@ -2405,7 +2405,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
                 }
                 var callParams = new object[]
                     {
-                    (bool)false,
+                    false,
                     null,
                     methodName,
                     taskName,
@@ -3030,14 +3030,14 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
             /// <returns>The binary large object (BLOB).</returns>
             public byte[] LoadAttachmentHelper(SearchResultsList searchResultsList, SearchColumn column, Id rowId)
             {
-                var tableId = searchResultsList.Table;
+                var table = searchResultsList.Table;
                 if (column.IsMultiTable)
-                    tableId = column.Column.Table;
+                    table = column.Column.Table;
                 var callParams = new object[]
                 {
                     column.Column.Id.ToByteArray(),
                     rowId.ToByteArray(),
-                    tableId.Id.ToByteArray(),
+                    table.Id.ToByteArray(),
                 };
                 var hasRetval = new bool[3];
                 return (m_userProfile.SystemProxyHelper.CallServerMethod(true,
@@ -3053,14 +3053,14 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
             /// <returns>A task resulting in the binary large object (BLOB).</returns>
             public async Task<byte[]> LoadAttachmentHelperAsync(SearchResultsList searchResultsList, SearchColumn column, Id rowId)
             {
-                var tableId = searchResultsList.Table;
+                var table = searchResultsList.Table;
                 if (column.IsMultiTable)
-                    tableId = column.Column.Table;
+                    table = column.Column.Table;
                 var callParams = new object[]
                 {
                     column.Column.Id.ToByteArray(),
                     rowId.ToByteArray(),
-                    tableId.Id.ToByteArray(),
+                    table.Id.ToByteArray(),
                 };
                 var hasRetval = new bool[3];
                 var result = await m_userProfile.SystemProxyHelper.CallServerMethodAsync(true,

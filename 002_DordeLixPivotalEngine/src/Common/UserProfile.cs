@@ -1982,16 +1982,16 @@ namespace DordeLix.Pivotal.Engine.Common
                 Table value;
                 // This is a fast path. Concurrent readers can hit the cache without blocking one
                 // another.
-                using (ReadLockManager manager1 = new ReadLockManager(m_tablesMapLock))
+                using (ReadLockManager readLock = new ReadLockManager(m_tablesMapLock))
                 {
-                    manager1.Lock();
+                    readLock.Lock();
                     if (m_tablesMap.TryGetValue(tableId, out value))
                         return value;
                 }
 
-                using (UpgradeableLockManager manager2 = new UpgradeableLockManager(m_tablesMapLock))
+                using (UpgradeableLockManager upgradeableLock = new UpgradeableLockManager(m_tablesMapLock))
                 {
-                    manager2.Lock();
+                    upgradeableLock.Lock();
                     // The check is repeated because another thread may have loaded the table
                     // between releasing the read lock and taking the upgradeable one. Only one
                     // thread holds the upgradeable lock at a time, so only one fetch happens per
@@ -1999,9 +1999,9 @@ namespace DordeLix.Pivotal.Engine.Common
                     if (m_tablesMap.TryGetValue(tableId, out value))
                         return value;
 
-                    using (WriteLockManager manager3 = new WriteLockManager(m_tablesMapLock))
+                    using (WriteLockManager writeLock = new WriteLockManager(m_tablesMapLock))
                     {
-                        manager3.Lock();
+                        writeLock.Lock();
 
                         // The server call runs under the write lock, so every reader of the table
                         // map waits for it.
@@ -2028,9 +2028,9 @@ namespace DordeLix.Pivotal.Engine.Common
                 List<Table> result = new List<Table>();
                 // The upgradeable lock is held across the scan and the fetch, so no other table
                 // loader can fill the map in between.
-                using (UpgradeableLockManager manager1 = new UpgradeableLockManager(m_tablesMapLock))
+                using (UpgradeableLockManager upgradeableLock = new UpgradeableLockManager(m_tablesMapLock))
                 {
-                    manager1.Lock();
+                    upgradeableLock.Lock();
                     foreach (Id tableId in tableIds)
                     {
                         if (m_tablesMap.ContainsKey(tableId))
@@ -2044,17 +2044,17 @@ namespace DordeLix.Pivotal.Engine.Common
                     if (tableIdsWithoutCache.Count == 0)
                         return result;
 
-                    using (WriteLockManager manager2 = new WriteLockManager(m_tablesMapLock))
+                    using (WriteLockManager writeLock = new WriteLockManager(m_tablesMapLock))
                     {
-                        manager2.Lock();
+                        writeLock.Lock();
 
                         // The first argument is an empty array and the second holds the ids not
                         // yet cached, each as a byte array.
                         Object[] parameters = new Object[] { new Object[0], tableIdsWithoutCache.ToArray<Object>() };
-                        Boolean[] byValFlags = new Boolean[2];
+                        Boolean[] byRefParameters = new Boolean[2];
                         // Every returned table is added to the map. A duplicate id in the server
                         // reply would make Add throw.
-                        foreach (Object objResult in m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetTablesAndSearchResults", parameters, byValFlags) as Object[])
+                        foreach (Object objResult in m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetTablesAndSearchResults", parameters, byRefParameters) as Object[])
                         {
                             using (StreamReaderHelper reader = new StreamReaderHelper((Byte[])objResult))
                             {
@@ -2087,9 +2087,9 @@ namespace DordeLix.Pivotal.Engine.Common
                 using (StreamReaderHelper reader = new StreamReaderHelper(m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetForm", id.ToByteArray()) as Byte[]))
                 {
                     DataTemplate dataTemplate = DataTemplate.Create(reader, m_parentClass);
-                    using (WriteLockManager manager2 = new WriteLockManager(m_dataTemplatesCacheLock))
+                    using (WriteLockManager writeLock = new WriteLockManager(m_dataTemplatesCacheLock))
                     {
-                        manager2.Lock();
+                        writeLock.Lock();
                         // If another thread cached the template during the fetch, that copy is
                         // returned and this one discarded, so all callers share one instance.
                         if (m_dataTemplatesCache.Contains(id))
@@ -2113,9 +2113,9 @@ namespace DordeLix.Pivotal.Engine.Common
                 using (StreamReaderHelper reader = new StreamReaderHelper(m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetForm", name) as Byte[]))
                 {
                     DataTemplate dataTemplate = DataTemplate.Create(reader, m_parentClass);
-                    using (WriteLockManager manager2 = new WriteLockManager(m_dataTemplatesCacheLock))
+                    using (WriteLockManager writeLock = new WriteLockManager(m_dataTemplatesCacheLock))
                     {
-                        manager2.Lock();
+                        writeLock.Lock();
                         if (m_dataTemplatesCache.Contains(name))//check if someone added to the cache in the name when our guy was trying to access it.
                             return m_dataTemplatesCache[name];
 
@@ -2146,9 +2146,9 @@ namespace DordeLix.Pivotal.Engine.Common
                     if (m_dataTemplateFormulaTrackers.ContainsKey(dataTemplate.Id))
                         return;
 
-                    using (WriteLockManager manager2 = new WriteLockManager(m_dataTemplateFormulaTrackersLock))
+                    using (WriteLockManager writeLock = new WriteLockManager(m_dataTemplateFormulaTrackersLock))
                     {
-                        manager2.Lock();
+                        writeLock.Lock();
                         m_dataTemplateFormulaTrackers.Add(dataTemplate.Id, formulaTracker);
                         return;
                     }
@@ -2309,9 +2309,9 @@ namespace DordeLix.Pivotal.Engine.Common
                             // null for no table filter.
                             Object[] parameters = new Object[] { (Int32)StaticListRetrievalEnum.retrieveKeysAndDescriptions, DBNull.Value, null };
                             // Three flags match the three arguments, and all of them are false.
-                            Boolean[] byValFlags = new Boolean[3];
+                            Boolean[] byRefParameters = new Boolean[3];
                             DataTable staticListsRecordSet = m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetStaticListsRecordSet",
-                                                                                                  parameters, byValFlags) as DataTable;
+                                                                                                  parameters, byRefParameters) as DataTable;
                             return (TCollection)(object)StaticListCollection.Create(staticListsRecordSet, m_parentClass);
                         }
                     case "DordeLix.Pivotal.Engine.Types.Searches.SystemSearchResultsListCollection":
@@ -2370,10 +2370,10 @@ namespace DordeLix.Pivotal.Engine.Common
                         if (id.IsSystemId)
                         {
                             // The arguments are an output slot, the system flag and the id. Only
-                            // the first is flagged true in byValFlags.
+                            // the first is flagged true in byRefParameters.
                             Object[] parameters = new Object[] { null, true, id.ToByteArray() };
-                            Boolean[] byValFlags = new Boolean[] { true, false, false };
-                            using (StreamReaderHelper reader = new StreamReaderHelper(m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetReport", parameters, byValFlags) as Byte[]))
+                            Boolean[] byRefParameters = new Boolean[] { true, false, false };
+                            using (StreamReaderHelper reader = new StreamReaderHelper(m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetReport", parameters, byRefParameters) as Byte[]))
                                 return (TItem)(object)SystemReport.Create(reader, m_parentClass);
                         }
                         else
@@ -2382,8 +2382,8 @@ namespace DordeLix.Pivotal.Engine.Common
                         if (!id.IsSystemId)
                         {
                             Object[] parameters = new Object[] { null, false, id.ToByteArray() };
-                            Boolean[] byValFlags = new Boolean[] { true, false, false };
-                            using (StreamReaderHelper reader = new StreamReaderHelper(m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetReport", parameters, byValFlags) as Byte[]))
+                            Boolean[] byRefParameters = new Boolean[] { true, false, false };
+                            using (StreamReaderHelper reader = new StreamReaderHelper(m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetReport", parameters, byRefParameters) as Byte[]))
                                 return (TItem)(object)UserReport.Create(reader, m_parentClass);
                         }
                         else
@@ -2421,9 +2421,9 @@ namespace DordeLix.Pivotal.Engine.Common
                     case "DordeLix.Pivotal.Engine.Types.StaticLists.StaticList":
                         {
                             Object[] parameters = new Object[] { (Int32)StaticListRetrievalEnum.retrieveKeysAndDescriptions, id.ToByteArray(), null };
-                            Boolean[] byValFlags = new Boolean[3];
+                            Boolean[] byRefParameters = new Boolean[3];
                             DataTable staticListsRecordSet = m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetStaticListsRecordSet",
-                                                                                                  parameters, byValFlags) as DataTable;
+                                                                                                  parameters, byRefParameters) as DataTable;
                             // The record set must contain exactly one row. Zero rows, or more than
                             // one, throw ArgumentException.
                             if (staticListsRecordSet.Rows.Count != 1)
@@ -2489,10 +2489,10 @@ namespace DordeLix.Pivotal.Engine.Common
                             // This has the same layout as the id case, with the name in place of
                             // the id and the system flag set to true.
                             Object[] parameters = new Object[] { null, true, name };
-                            Boolean[] byValFlags = new Boolean[] { true, false, false };
+                            Boolean[] byRefParameters = new Boolean[] { true, false, false };
                             SystemReport systemReport;
                             using (StreamReaderHelper reader = new StreamReaderHelper(m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetReport",
-                                                                                                                            parameters, byValFlags) as Byte[]))
+                                                                                                                            parameters, byRefParameters) as Byte[]))
                                 systemReport = SystemReport.Create(reader, m_parentClass);
                             if (!systemReport.Id.IsSystemId)
                                 throw new ArgumentException(CoreResource.ItemIdNotFound, "name");
@@ -2501,10 +2501,10 @@ namespace DordeLix.Pivotal.Engine.Common
                     case "DordeLix.Pivotal.Engine.Types.Reports.UserReport":
                         {
                             Object[] parameters = new Object[] { null, false, name };
-                            Boolean[] byValFlags = new Boolean[] { true, false, false };
+                            Boolean[] byRefParameters = new Boolean[] { true, false, false };
                             UserReport userReport;
                             using (StreamReaderHelper reader = new StreamReaderHelper(m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetReport",
-                                                                                                                            parameters, byValFlags) as Byte[]))
+                                                                                                                            parameters, byRefParameters) as Byte[]))
                                 userReport = UserReport.Create(reader, m_parentClass);
                             if (userReport.Id.IsSystemId)
                                 throw new ArgumentException(CoreResource.ItemIdNotFound, "name");
@@ -2525,8 +2525,8 @@ namespace DordeLix.Pivotal.Engine.Common
                     case "DordeLix.Pivotal.Engine.Types.StaticLists.StaticList":
                         {
                             Object[] parameters = new Object[] { (Int32)StaticListRetrievalEnum.retrieveKeysAndDescriptions, name, null };
-                            Boolean[] byValFlags = new Boolean[3];
-                            DataTable staticListsRecordSet = m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetStaticListsRecordSet", parameters, byValFlags) as DataTable;
+                            Boolean[] byRefParameters = new Boolean[3];
+                            DataTable staticListsRecordSet = m_systemProxyHelper.CallServerMethod(true, m_parentClass, "GetStaticListsRecordSet", parameters, byRefParameters) as DataTable;
                             if (staticListsRecordSet.Rows.Count != 1)
                                 throw new ArgumentException(CoreResource.ItemNameNotFound, "name");
                             return (TItem)(object)StaticList.Create(staticListsRecordSet.Rows[0], m_parentClass);
@@ -2593,10 +2593,10 @@ namespace DordeLix.Pivotal.Engine.Common
                                     // filter, and the table's id as the table filter.
                                     Object[] parameters = new Object[] { (Int32)StaticListRetrievalEnum.retrieveKeysAndDescriptions, DBNull.Value, 
                                                                               table.Id.ToByteArray() };
-                                    Boolean[] byValFlags = new Boolean[3];
+                                    Boolean[] byRefParameters = new Boolean[3];
                                     DataTable staticListsRecordSet = m_systemProxyHelper.CallServerMethod(true, m_parentClass,
                                                                                                           "GetStaticListsRecordSet",
-                                                                                                          parameters, byValFlags) as DataTable;
+                                                                                                          parameters, byRefParameters) as DataTable;
                                     return (TCollection)(object)StaticListCollection.Create(staticListsRecordSet, m_parentClass);
                                 }
                             default:

@@ -326,15 +326,15 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
         internal void WriteTimeZone(StreamWriterHelper writer)
         {
             TimeZoneInfo.AdjustmentRule[] adjustmentRules = m_timeZoneInfo.GetAdjustmentRules();
-            TimeZoneInfo.AdjustmentRule lastRule = null;
+            TimeZoneInfo.AdjustmentRule currentRule = null;
             // The range check compares this value against the rule's DateStart and DateEnd. The
             // break keeps the first matching rule if ranges overlap.
-            DateTime utcNow = DateTime.Now;
+            DateTime now = DateTime.Now;
             foreach (TimeZoneInfo.AdjustmentRule rule in adjustmentRules)
             {
-                if ((rule.DateStart <= utcNow) && (utcNow <= rule.DateEnd))
+                if ((rule.DateStart <= now) && (now <= rule.DateEnd))
                 {
-                    lastRule = rule;
+                    currentRule = rule;
                     break;
                 }
             }
@@ -345,23 +345,23 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
             int timeZoneBias = -(int)timeOffset.TotalMinutes;
             SystemTime daylightDate;
             SystemTime standardDate;
-            if (lastRule != null)
+            if (currentRule != null)
             {
-                var daylightBias = lastRule.DaylightDelta;
+                var daylightBias = currentRule.DaylightDelta;
                 // A daylight delta of one hour gives -60, using the same sign convention as
                 // timeZoneBias. This value is stored only on standardDate, and daylightDate keeps
                 // a bias of 0.
                 int daylightTimeZoneBias = -(int)daylightBias.TotalMinutes;
                 // daylightDate is built from the transition that ends daylight time. standardDate
                 // below is built from the transition that starts it.
-                var endDate = lastRule.DaylightTransitionEnd;
+                var endDate = currentRule.DaylightTransitionEnd;
                 // A fixed-date rule stores a real day of month, marks dayOfWeek as -1, and takes
                 // its year from the rule's end date.
                 if (endDate.IsFixedDateRule)
                 {
                     daylightDate = new SystemTime()
                     {
-                        year = (short)lastRule.DateEnd.Year,
+                        year = (short)currentRule.DateEnd.Year,
                         month = (short)endDate.Month,
                         day = (short)endDate.Day,
                         dayOfWeek = -1,
@@ -389,14 +389,14 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
                         milliseconds = (short)endDate.TimeOfDay.Millisecond
                     };
                 }
-                var startDate = lastRule.DaylightTransitionStart;
+                var startDate = currentRule.DaylightTransitionStart;
                 // This mirrors the end-date branch, except that the fixed-date year comes from the
                 // rule's DateStart.
                 if (startDate.IsFixedDateRule)
                 {
                     standardDate = new SystemTime()
                     {
-                        year = (short)lastRule.DateStart.Year,
+                        year = (short)currentRule.DateStart.Year,
                         month = (short)startDate.Month,
                         day = (short)startDate.Day,
                         dayOfWeek = -1,

@@ -267,20 +267,20 @@ public class DelegatedSecurityService : IDisposable
     object[] users = new object[userTable.Rows.Count];
     for (int index = 0; index < users.Length; index++)
     {
-      groupDataRow = userTable.Rows[index];
+      DataRow userDataRow = userTable.Rows[index];
       object[] user = new object[3];
-      user[0] = Id.Create(groupDataRow["User_Id"]).ToByteArray();
-      user[1] = (string)groupDataRow["User_Name"];
+      user[0] = Id.Create(userDataRow["User_Id"]).ToByteArray();
+      user[1] = (string)userDataRow["User_Name"];
       // This reads membership through the UserToGroupMembership relation, so the caller's data set
       // must keep the relation names and table layout that LoadDelegateSecurityData creates.
-      var membershipDataRows = groupDataRow.GetChildRows("UserToGroupMembership");
+      var membershipDataRows = userDataRow.GetChildRows("UserToGroupMembership");
       object[] membership = new object[groupTable.Rows.Count];
       for (int membershipIndex = 0; membershipIndex < membership.Length; membershipIndex++)
       {
         membership[membershipIndex] = 0;
         // Flags are sent back as 1 for a member and 2 for a non-member, one per group in the Group
         // table's row order. The server pairs them with the groups by position.
-        membership[membershipIndex] = GroupInArray(groupName: (string)groupTable.Rows[membershipIndex]["Group_Name"], currentUserRights: membershipDataRows) ? 1 : 2;
+        membership[membershipIndex] = GroupInArray(groupName: (string)groupTable.Rows[membershipIndex]["Group_Name"], currentUserRights: membershipDataRows) ? (int)DelegatedSecurityGroupMemberFlag.Member : (int)DelegatedSecurityGroupMemberFlag.NotMember;
       }
       user[2] = membership;
       users[index] = user;

@@ -170,7 +170,7 @@ namespace DordeLix.Pivotal.Engine.DataServices
                 object filterColumnValue = null;
                 // The attachment column is identified to the form engine by its Id bytes, not by
                 // its name.
-                object byteArray = column.Column.Id.ToByteArray();
+                object columnId = column.Column.Id.ToByteArray();
 
                 // if this table is the primary data section table:
                 if (template.PrimaryDataSection.Name.Equals(tableName))
@@ -208,7 +208,7 @@ namespace DordeLix.Pivotal.Engine.DataServices
                 // load the attachment:
                 ((IPrivate_Form)template.IRForm).LoadFormAttachment(
                     coreDataSet.ToRecordsets(), 
-                    byteArray, 
+                    columnId, 
                     filterColumnValue);
 
                 // Resync tells the data adapter that there could be new rows, if the attachment
@@ -845,7 +845,7 @@ namespace DordeLix.Pivotal.Engine.DataServices
             try
             {
                 // Call mail merge's LetterExpress object to build recordset:
-                IRLetterExpress recordsets = mailMerge.IRLetterExpress;
+                IRLetterExpress letterExpress = mailMerge.IRLetterExpress;
 
                 Table table = mailMerge.Table;
                 // A null parameter array becomes Type.Missing, so the COM call sees an omitted
@@ -853,13 +853,12 @@ namespace DordeLix.Pivotal.Engine.DataServices
                 object parms = (parameters != null) ? parameters : Type.Missing;
 
                 // convert DataSet to DataTable before returning it to the client:
-                CoreDataTable coreResult = new CoreDataTable(recordsets.BuildRecordset(filterType,
+                result = new CoreDataTable(letterExpress.BuildRecordset(filterType,
                                                                       ((id != null) ? id.ToByteArray() : null),
                                                                       parms),
                                                    table.Name,
                                                    // null primary column: it is the output of a SP in a mail merge predecessor
                                                    null);
-                result = coreResult;
             }
             catch (COMException comException)
             {
@@ -935,10 +934,10 @@ namespace DordeLix.Pivotal.Engine.DataServices
                 // Call mail merge's LetterExpress object to build recordset:
                 searchCriteria.DumpToUnmanaged();
 
-                IRLetterExpress recordsets = mailMerge.IRLetterExpress;
+                IRLetterExpress letterExpress = mailMerge.IRLetterExpress;
                 Table table = mailMerge.Table;
 
-                return new CoreDataTable(((IPrivate_LetterExpress)recordsets).
+                return new CoreDataTable(((IPrivate_LetterExpress)letterExpress).
                     BuildRecordset2((IRSearchCriteria4)searchCriteria.IRSearchCriteria),
                                   table.Name,
                                   // null primary column: it is the output of a SP in a mail merge predecessor

@@ -147,9 +147,9 @@ namespace Pivotal.Private.Client
                         // Add up web call stats from profiling within each web call.
                         if (resultException == null && parameters[parameters.Length - 1] != null)
                         {
-                            using (var dewrapper = new StreamReaderHelper(parameters[parameters.Length - 1] as byte[]))
+                            using (var statisticsReader = new StreamReaderHelper(parameters[parameters.Length - 1] as byte[]))
                             {
-                                profilerService.ActiveOperation.StopCollectingServerCallStatistics(dewrapper);
+                                profilerService.ActiveOperation.StopCollectingServerCallStatistics(statisticsReader);
                             }
                         }
                         else
@@ -258,9 +258,9 @@ namespace Pivotal.Private.Client
                         if (resultException == null && parameters[parameters.Length - 1] != null)
                         {
                             // A non-byte[] last parameter becomes null through the as cast.
-                            using (var dewrapper = new StreamReaderHelper(parameters[parameters.Length - 1] as byte[]))
+                            using (var statisticsReader = new StreamReaderHelper(parameters[parameters.Length - 1] as byte[]))
                             {
-                                profilerService.ActiveOperation.StopCollectingServerCallStatistics(dewrapper);
+                                profilerService.ActiveOperation.StopCollectingServerCallStatistics(statisticsReader);
                             }
                         }
                         else
@@ -340,10 +340,8 @@ namespace Pivotal.Private.Client
         // Service method overload to enable both local integrated and tokenized authentication.
         private static HttpWebRequest GetHttpWebRequest(string serverName, NetworkCredential authenticationAccount, TokenCredential tokenAuthenticationAccount, string systemName, string query)
         {
-            string serverUri = serverName;
-
             // serverName must be a form UriBuilder accepts; its path and query are replaced.
-            var uriBuilder = new UriBuilder(serverUri);
+            var uriBuilder = new UriBuilder(serverName);
             uriBuilder.Path = "/epower/rmtre.dll";
             uriBuilder.Query = query;
 
@@ -353,14 +351,14 @@ namespace Pivotal.Private.Client
             httpWebRequest.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
             httpWebRequest.KeepAlive = true;
 
-            var usac = true;
+            var unsafeAuthenticatedConnectionSharing = true;
 
             if (ConfigurationManager.AppSettings["UnsafeAuthenticatedConnectionSharing"] != null)
             {
                 try
                 {
-                    // A malformed value leaves sharing on, since usac keeps its default of true.
-                    usac = Convert.ToBoolean(ConfigurationManager.AppSettings["UnsafeAuthenticatedConnectionSharing"]);
+                    // A malformed value leaves sharing on, since unsafeAuthenticatedConnectionSharing keeps its default of true.
+                    unsafeAuthenticatedConnectionSharing = Convert.ToBoolean(ConfigurationManager.AppSettings["UnsafeAuthenticatedConnectionSharing"]);
                 }
                 catch (Exception)
                 {
@@ -370,7 +368,7 @@ namespace Pivotal.Private.Client
                 }
             }
 
-            httpWebRequest.UnsafeAuthenticatedConnectionSharing = usac;
+            httpWebRequest.UnsafeAuthenticatedConnectionSharing = unsafeAuthenticatedConnectionSharing;
 
             // Sent in whole minutes, e.g. UTC+05:30 gives "Offset 330".
             var gmtOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);

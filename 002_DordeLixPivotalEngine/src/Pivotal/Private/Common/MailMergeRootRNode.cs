@@ -175,16 +175,16 @@ namespace Pivotal.Private.Common
             if (m_documentTemplate != null)
             {
                 ((BinaryWriter)writer).Write((int)m_documentTemplate.Length);               // 1
-                byte[] index = new byte[m_documentTemplate.Length];
+                byte[] templateBytes = new byte[m_documentTemplate.Length];
                 // Rewinds first, because writing into the stream leaves its position at the end.
                 m_documentTemplate.Seek(0, SeekOrigin.Begin);
                 // A single Read may return fewer bytes; if so this throws rather than save a
                 // cut-off template.
-                if (m_documentTemplate.Read(index, 0, (int)m_documentTemplate.Length) != m_documentTemplate.Length)
+                if (m_documentTemplate.Read(templateBytes, 0, (int)m_documentTemplate.Length) != m_documentTemplate.Length)
                 {
                     throw new InvalidOperationException();
                 }
-                ((BinaryWriter)writer).Write(index);                        // 2
+                ((BinaryWriter)writer).Write(templateBytes);                        // 2
             }
             else
             {

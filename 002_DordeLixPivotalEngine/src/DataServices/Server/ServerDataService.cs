@@ -423,9 +423,9 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                                 // Each refinement's top-level child nodes are appended to the user
                                 // search's tree, so they apply together with the user's own
                                 // criteria.
-                                foreach (Engine.Types.Searches.SystemSearch srch in refinementSearches)
+                                foreach (Engine.Types.Searches.SystemSearch refinementSearch in refinementSearches)
                                 {
-                                    foreach (Engine.Types.Searches.QueryChildRNode QNode in srch.AdvancedDefinition.ChildNodes)
+                                    foreach (Engine.Types.Searches.QueryChildRNode childNode in refinementSearch.AdvancedDefinition.ChildNodes)
                                     {
                                         // The root node is created on first need and bound to the
                                         // search's table, so a search without an advanced
@@ -436,7 +436,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                                             qRootRNode.Table = userSearch.Table;
                                             userSearch.AdvancedDefinition = qRootRNode;
                                         }
-                                        userSearch.AdvancedDefinition.ChildNodes.Add(QNode);
+                                        userSearch.AdvancedDefinition.ChildNodes.Add(childNode);
                                     }
                                 }
                                 // Each simple condition becomes a child node of the advanced tree.
@@ -447,7 +447,6 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                                     var condNode = new Engine.Types.Searches.ConditionChildRNode();
                                     condNode.Column = cond.Column;
                                     changed = true;
-                                    var tempOp = cond.Operator;
                                     // The root is created lazily here as well, before any branch
                                     // below adds its node to it.
                                     if (userSearch.AdvancedDefinition == null)
@@ -458,7 +457,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                                     }
                                     // Comparison operators become a fixed-parameter condition node
                                     // that holds cond.Value.
-                                    switch (tempOp)
+                                    switch (cond.Operator)
                                     {
                                         // None keeps the operation but sets no parameter type or
                                         // value.
@@ -520,32 +519,32 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                                         // and continue skips the condition node, so each condition
                                         // yields exactly one node.
                                         case ConditionOperator.IsEmpty:
-                                            var node = new Engine.Types.Searches.FunctionChildRNode();
-                                            node.Column = condNode.Column;
-                                            node.Operation = Engine.Types.Searches.FunctionChildRNodeOperation.Empty;
-                                            node.NodeType = Engine.Types.Searches.LogicalOperatorType.And;
-                                            userSearch.AdvancedDefinition.ChildNodes.Add(node);
+                                            var emptyNode = new Engine.Types.Searches.FunctionChildRNode();
+                                            emptyNode.Column = condNode.Column;
+                                            emptyNode.Operation = Engine.Types.Searches.FunctionChildRNodeOperation.Empty;
+                                            emptyNode.NodeType = Engine.Types.Searches.LogicalOperatorType.And;
+                                            userSearch.AdvancedDefinition.ChildNodes.Add(emptyNode);
                                             continue;
                                         case ConditionOperator.IsNotEmpty:
-                                            var node1 = new Engine.Types.Searches.FunctionChildRNode();
-                                            node1.Column = condNode.Column;
-                                            node1.Operation = Engine.Types.Searches.FunctionChildRNodeOperation.NotEmpty;
-                                            node1.NodeType = Engine.Types.Searches.LogicalOperatorType.And;
-                                            userSearch.AdvancedDefinition.ChildNodes.Add(node1);
+                                            var notEmptyNode = new Engine.Types.Searches.FunctionChildRNode();
+                                            notEmptyNode.Column = condNode.Column;
+                                            notEmptyNode.Operation = Engine.Types.Searches.FunctionChildRNodeOperation.NotEmpty;
+                                            notEmptyNode.NodeType = Engine.Types.Searches.LogicalOperatorType.And;
+                                            userSearch.AdvancedDefinition.ChildNodes.Add(notEmptyNode);
                                             continue;
                                         case ConditionOperator.IsDefined:
-                                            var node2 = new Engine.Types.Searches.FunctionChildRNode();
-                                            node2.Column = condNode.Column;
-                                            node2.Operation = Engine.Types.Searches.FunctionChildRNodeOperation.Defined;
-                                            node2.NodeType = Engine.Types.Searches.LogicalOperatorType.And;
-                                            userSearch.AdvancedDefinition.ChildNodes.Add(node2);
+                                            var definedNode = new Engine.Types.Searches.FunctionChildRNode();
+                                            definedNode.Column = condNode.Column;
+                                            definedNode.Operation = Engine.Types.Searches.FunctionChildRNodeOperation.Defined;
+                                            definedNode.NodeType = Engine.Types.Searches.LogicalOperatorType.And;
+                                            userSearch.AdvancedDefinition.ChildNodes.Add(definedNode);
                                             continue;
                                         case ConditionOperator.IsNotDefined:
-                                            var node3 = new Engine.Types.Searches.FunctionChildRNode();
-                                            node3.Column = condNode.Column;
-                                            node3.Operation = Engine.Types.Searches.FunctionChildRNodeOperation.NotDefined;
-                                            node3.NodeType = Engine.Types.Searches.LogicalOperatorType.And;
-                                            userSearch.AdvancedDefinition.ChildNodes.Add(node3);
+                                            var notDefinedNode = new Engine.Types.Searches.FunctionChildRNode();
+                                            notDefinedNode.Column = condNode.Column;
+                                            notDefinedNode.Operation = Engine.Types.Searches.FunctionChildRNodeOperation.NotDefined;
+                                            notDefinedNode.NodeType = Engine.Types.Searches.LogicalOperatorType.And;
+                                            userSearch.AdvancedDefinition.ChildNodes.Add(notDefinedNode);
                                             continue;
                                     }
                                     userSearch.AdvancedDefinition.ChildNodes.Add(condNode);
@@ -670,15 +669,15 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
 
                         // The same lock-hint choice as the main load is kept for this second
                         // query.
-                        DataTable dataTableSftText = disableLockHintReadCommittedLock ? this.LoadDataHelper(searchCriteria, disableLockHintReadCommittedLock) : this.LoadData(searchCriteria);
+                        DataTable keywordResults = disableLockHintReadCommittedLock ? this.LoadDataHelper(searchCriteria, disableLockHintReadCommittedLock) : this.LoadData(searchCriteria);
 
                         // Clone copies the schema only; Clear makes sure the buffer starts empty.
                         DataTable newTable = dtResult.Clone();
                         newTable.Clear();
 
                         // Find primary key columns for both tables
-                        DataColumn pkColumn1 = null;
-                        DataColumn pkColumn2 = null;
+                        DataColumn resultKeyColumn = null;
+                        DataColumn keywordKeyColumn = null;
 
                         // The key column of each table is the first column marked Unique, so both
                         // tables must carry a unique key column for the match to work.
@@ -686,16 +685,16 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                         {
                             if (column.Unique)
                             {
-                                pkColumn1 = column;
+                                resultKeyColumn = column;
                                 break;
                             }
                         }
 
-                        foreach (DataColumn column in dataTableSftText.Columns)
+                        foreach (DataColumn column in keywordResults.Columns)
                         {
                             if (column.Unique)
                             {
-                                pkColumn2 = column;
+                                keywordKeyColumn = column;
                                 break;
                             }
                         }
@@ -703,19 +702,19 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                         // Nested loop: rows are kept in keyword-result order, and rows of the main
                         // result that the keyword search did not return are dropped. Cost grows as
                         // keyword rows times main rows.
-                        foreach (DataRow row in dataTableSftText.Rows)
+                        foreach (DataRow row in keywordResults.Rows)
                         {
-                            foreach (DataRow row1 in dtResult.Rows)
+                            foreach (DataRow resultRow in dtResult.Rows)
                             {
                                 // Both keys go through Id.Create and ToString so that byte-array
                                 // and Id values compare equal.
-                                if (Id.Create(row[pkColumn2]).ToString() == Id.Create(row1[pkColumn1]).ToString())
+                                if (Id.Create(row[keywordKeyColumn]).ToString() == Id.Create(resultRow[resultKeyColumn]).ToString())
                                 {
-                                    newTable.ImportRow(row1);
+                                    newTable.ImportRow(resultRow);
                                     // The matched row is deleted and committed at once so it
                                     // cannot match a later keyword row, and later scans get
                                     // shorter.
-                                    row1.Delete();
+                                    resultRow.Delete();
                                     dtResult.AcceptChanges();
                                     break;
                                 }
@@ -1273,7 +1272,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
         /// <exception cref="ArgumentNullException">searchCriteria is a null reference.</exception>
         private DataTable LoadDataRequestHelper(SearchCriteria searchCriteria, bool ignorePermissions, ref int? matchingRows, bool disableLockHintReadCommittedLock)
         {
-            bool executionCancelPending;
+            bool ignorePermissionsResetPending;
 
             // Only the permission-ignoring path is handled here. Otherwise the work goes to the
             // base class or the lock-hint helper.
@@ -1284,7 +1283,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                     throw new ArgumentNullException(nameof(searchCriteria));
                 }
 
-                executionCancelPending = false;
+                ignorePermissionsResetPending = false;
                 try
                 {
                     // DumpToUnmanaged ensures that languageId is up-to-date.
@@ -1294,7 +1293,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                     // Set right after the flag goes on, so the catch block knows to switch it off.
                     // The flag stays on the shared criteria object and would affect later loads if
                     // it were left set.
-                    executionCancelPending = true;
+                    ignorePermissionsResetPending = true;
 
                     // We use the CountOfMatchingRecordsRequestFlag here rather than calling IRSearchCriteria::IsRecordCountExceeded, which
                     // determines the count of matching records in a separate operation.
@@ -1304,7 +1303,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
 
                     ((IPrivate_SearchCriteria)searchCriteria.IRSearchCriteria).private_IgnorePermissions = false;
                     // The flag is off again, so a later failure needs no reset.
-                    executionCancelPending = false;
+                    ignorePermissionsResetPending = false;
 
                     // Table name and key field come from the criteria's result list, not from the
                     // caller.
@@ -1319,7 +1318,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                 catch (System.Runtime.InteropServices.COMException ex)
                 {
                     // We should never forget to reset this flag!
-                    if (executionCancelPending)
+                    if (ignorePermissionsResetPending)
                     {
                         try
                         {
@@ -1416,7 +1415,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
         /// <exception cref="ArgumentNullException"><paramref name="searchCriteria"/> is a null reference.</exception>
         public DataTable LoadData(MailMerge mailMerge, SearchCriteria searchCriteria, bool ignorePermissions)
         {
-            bool executionCancelPending;
+            bool ignorePermissionsResetPending;
 
             // Validate the arguments.
             if (ignorePermissions)
@@ -1431,7 +1430,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                     throw new ArgumentNullException(nameof(searchCriteria));
                 }
 
-                executionCancelPending = false;
+                ignorePermissionsResetPending = false;
                 try
                 {
                     // DumpToUnmanaged ensures that languageId is up-to-date.
@@ -1439,7 +1438,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
 
                     ((IPrivate_SearchCriteria)searchCriteria.IRSearchCriteria).private_IgnorePermissions = true;
                     // Same flag guard as the search-criteria load.
-                    executionCancelPending = true;
+                    ignorePermissionsResetPending = true;
 
                     IRLetterExpress letterExpress = mailMerge.IRLetterExpress;
                     Table table = mailMerge.Table;
@@ -1448,14 +1447,14 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                     Recordset recordset = ((IPrivate_LetterExpress)letterExpress).BuildRecordset2((IRSearchCriteria4)searchCriteria.IRSearchCriteria);
 
                     ((IPrivate_SearchCriteria)searchCriteria.IRSearchCriteria).private_IgnorePermissions = false;
-                    executionCancelPending = false;
+                    ignorePermissionsResetPending = false;
 
                     return new CoreDataTable(recordset, table.Name, null);
                 }
                 catch (System.Runtime.InteropServices.COMException ex)
                 {
                     // We should never forget to reset this flag!
-                    if (executionCancelPending)
+                    if (ignorePermissionsResetPending)
                     {
                         try
                         {

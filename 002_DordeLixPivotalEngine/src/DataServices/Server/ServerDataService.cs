@@ -814,11 +814,11 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
 
                         // Synchronize the rows, columns and values of the recordset with those of the data table.
                         // We don't have to do this, but it's an extra step to make sure that the DataTable didn't get out
-                        // of sync with the Recordset for some unknown bug.  See TFS work item [18551].
+                        // of sync with the Recordset through some unknown bug.
                         coreDataTable.Resync();
 
                         // Accept the changes made to the data table; this step is required since we don't call Merge here (which
-                        // implicitly calls AcceptChanges [see TFS work item [19515]).
+                        // implicitly calls AcceptChanges).
                         data.AcceptChanges();
                     }
                     finally
@@ -859,7 +859,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
 
                     // Synchronize the metadata with the scratch recordset so that when we save the recordset,
                     // the field metadata will match the database-side recordset.
-                    ((CoreDataTable)scratchTable).Resync();
+                    scratchTable.Resync();
 
                     // We use IPrivate_Dataset instead of our wrapper class here because ISystemServices::SaveData does not
                     // require the "request" parameter to contain all of the relevant data, or any data at all, really.
@@ -882,13 +882,13 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
 
                         // Synchronize the rows, columns and values of the recordset with those of the data table.
                         // We don't have to do this, but it's an extra step to make sure that the DataTable didn't get out
-                        // of sync with the Recordset for some unknown bug.  See TFS work item [18551].
+                        // of sync with the Recordset through some unknown bug.
                         scratchTable.Resync();
 
                         // Accept the changes made to the scratch table.
                         scratchTable.AcceptChanges();
 
-                        // Remove the added rows from the submitted table (see bug [30652]).
+                        // Remove the added rows from the submitted table.
                         List<DataRow> addedRows = new List<DataRow>();
 
                         // Iterate the rows in a non-re-entrant manner.
@@ -1024,7 +1024,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                     recordset.UpdateBatch(AffectEnum.adAffectCurrent);
 
                     // Set column values to approriate values. Setting column values after the update will allow the column
-                    // values to replace any default values from the database (see bug #13704).
+                    // values to replace any default values from the database.
                     foreach (KeyValuePair<DataColumn, Field> columnFieldPair in columnFieldMap)
                     {
                         // Don't set the primary key value if it's temporary.
@@ -1389,10 +1389,9 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                     object parametersObject = (parameters == null) ? Type.Missing : parameters;
 
                     // Build the recordset.
-                    IPrivate_System privateSystem = m_system as IPrivate_System;
                     // Mail-merge tables have no primary key column.
                     return new CoreDataTable(
-                        privateSystem.private_BuildMailMergeRecordset(letterExpress, filterType, id == null ? null : id.ToByteArray(), parametersObject),
+                        m_system.private_BuildMailMergeRecordset(letterExpress, filterType, id == null ? null : id.ToByteArray(), parametersObject),
                         table.Name, null);
                 }
                 catch (System.Runtime.InteropServices.COMException ex)
@@ -1832,8 +1831,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                     }
 
                     // Convert the recordsets into a data set.
-                    DataSet output = DataService.FormRecordsetsToDataSet(template, recordsets);
-                    return output;
+                    return DataService.FormRecordsetsToDataSet(template, recordsets);
                 }
                 catch (System.Runtime.InteropServices.COMException ex)
                 {
@@ -1843,8 +1841,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
 
             using (DataTemplateServerTask serverTask = (DataTemplateServerTask)template.ServerTask.CreateInstance())
             {
-                DataSet result = serverTask.LoadData(template, rowId, parameters);
-                return result;
+                return serverTask.LoadData(template, rowId, parameters);
             }
         }
 
@@ -2022,7 +2019,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
         /// the server task is called.
         ///
         /// We perform the reverse lookup for IRForm properties and methods, since, otherwise, the
-        /// IRForm.HasServerTask and IRForm.IsNewEntry "has" properties become wrong (TFS #67252).
+        /// IRForm.HasServerTask and IRForm.IsNewEntry "has" properties become wrong.
         /// </remarks>
         private ServerTaskCallType GetServerTaskCallType(DataTemplate template, string methodName)
         {
@@ -2040,8 +2037,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.Server
                         {
                             if (serverTask.ImplementsDataTemplateMethod(methodName))
                             {
-                                IPrivate_System system = (IPrivate_System)m_system;
-                                if (system.private_UntypedServerTaskMethodExceptions)
+                                if (m_system.private_UntypedServerTaskMethodExceptions)
                                 {
                                     return ServerTaskCallType.Managed;
                                 }

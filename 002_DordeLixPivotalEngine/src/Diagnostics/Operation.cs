@@ -231,7 +231,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                 throw new NotImplementedException();
             }
 
-            public long GetElapsedMilliseconds(TimedComponent componenet)
+            public long GetElapsedMilliseconds(TimedComponent component)
             {
                 throw new NotImplementedException();
             }
@@ -545,12 +545,12 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
             /// Returns 0 for a component that was never started, so totals for unused components
             /// add nothing.
             /// </summary>
-            public long GetElapsedMilliseconds(TimedComponent componenet)
+            public long GetElapsedMilliseconds(TimedComponent component)
             {
                 long result = 0;
 
                 Stopwatch timer;
-                if (m_componentTimerMap.TryGetValue(componenet, out timer))
+                if (m_componentTimerMap.TryGetValue(component, out timer))
                 {
                     result = timer.ElapsedMilliseconds;
                 }
@@ -622,7 +622,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
 
             void StopServerCallNetworkTimer(bool startPreviousTimer);
 
-            long GetElapsedMilliseconds(TimedComponent componenet);
+            long GetElapsedMilliseconds(TimedComponent component);
 
             void StartCollectingServerCallStatistics(string serverCallName);
 

@@ -53,9 +53,9 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
         /// Counts the call against the active operation before starting its timer; with no active
         /// operation, nothing is counted and null is returned.
         /// </summary>
-        internal static WorkType Create(ProfilerService profilerServie, TimedComponent component)
+        internal static WorkType Create(ProfilerService profilerService, TimedComponent component)
         {
-            Operation op = profilerServie.ActiveOperation;
+            Operation op = profilerService.ActiveOperation;
             if (op != null)
             {
                 if (component == TimedComponent.ClientTask)
@@ -71,7 +71,7 @@ namespace DordeLix.Pivotal.Engine.Diagnostics
                     op.DatabaseCallCount += 1;
                 }
                 op.StartTimer(component);
-                return new WorkType(profilerServie, component);
+                return new WorkType(profilerService, component);
             }
             return null;
         }

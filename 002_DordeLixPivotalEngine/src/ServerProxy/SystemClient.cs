@@ -577,8 +577,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
             var password = new SecureString();
 
             // Create SecureString password
-            string orignalPassword = value;
-            foreach (char c in orignalPassword)
+            foreach (char c in value)
             {
                 password.AppendChar(c);
             }

@@ -52,7 +52,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
                 });
             }
 
-            public Task<(DataSet Data, object[] UpatedCalculationParameters, DataTemplate CalculatedTemplate)> RetrieveDataAndTemplateAsync(string taskName, string methodName, object[] calculationParameters,
+            public Task<(DataSet Data, object[] UpdatedCalculationParameters, DataTemplate CalculatedTemplate)> RetrieveDataAndTemplateAsync(string taskName, string methodName, object[] calculationParameters,
                 ParameterList templateParameters)
             {
                 return Task.Factory.StartNew(() =>

@@ -832,7 +832,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
             /// or an <see cref="LookupQueryCalculation"/> to calculate a dynamic <see cref="DataTemplate"/> based
             /// on the optional data template parameters.</param>
             /// <returns>A task resulting in the calculated data set.</returns>
-            Task<(DataSet Data, object[] UpatedCalculationParameters, DataTemplate CalculatedTemplate)> RetrieveDataAndTemplateAsync(string taskName, string methodName, object[] calculationParameters,
+            Task<(DataSet Data, object[] UpdatedCalculationParameters, DataTemplate CalculatedTemplate)> RetrieveDataAndTemplateAsync(string taskName, string methodName, object[] calculationParameters,
                 ParameterList templateParameters);
 
             /// <summary>
@@ -2390,7 +2390,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
             /// or an <see cref="LookupQueryCalculation"/> to calculate a dynamic <see cref="DataTemplate"/> based
             /// on the optional data template parameters.</param>
             /// <returns>A task resulting in the calculated data set.</returns>
-            public async Task<(DataSet Data, object[] UpatedCalculationParameters, DataTemplate CalculatedTemplate)> RetrieveDataAndTemplateAsync(string taskName, string methodName,
+            public async Task<(DataSet Data, object[] UpdatedCalculationParameters, DataTemplate CalculatedTemplate)> RetrieveDataAndTemplateAsync(string taskName, string methodName,
                 object[] calculationParameters, ParameterList templateParameters)
             {
                 object irFormDataParameters = ((templateParameters == null) || (templateParameters.Count == 0)) ? null : templateParameters.ParameterListObject;

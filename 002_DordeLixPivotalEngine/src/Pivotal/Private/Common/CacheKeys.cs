@@ -155,7 +155,7 @@ namespace Pivotal.Private.Common
     const string PAGE_ID = "Portal_Page_Id";
     const string PAGE_NAME = "Portal_Page_Name";
     const string PAGE_ADDRESS = "Address";
-    const string PAGE_IS_PATH_ASBOLUTE = "Is_Path_Absolute";
+    const string PAGE_IS_PATH_ABSOLUTE = "Is_Path_Absolute";
     const string PAGE_CONTENT = "Page_Content";
     const string PAGE_TASKPAD = "Taskpad_Id";
     const string PAGE_DISPLAY_NAME = "Display_Name";
@@ -177,7 +177,7 @@ namespace Pivotal.Private.Common
       pageTableSpec.ColumnNames.Add(PAGE_ID);
       pageTableSpec.ColumnNames.Add(PAGE_NAME);
       pageTableSpec.ColumnNames.Add(PAGE_ADDRESS);
-      pageTableSpec.ColumnNames.Add(PAGE_IS_PATH_ASBOLUTE);
+      pageTableSpec.ColumnNames.Add(PAGE_IS_PATH_ABSOLUTE);
       pageTableSpec.ColumnNames.Add(PAGE_CONTENT);
       pageTableSpec.ColumnNames.Add(PAGE_TASKPAD);
       pageTableSpec.ColumnNames.Add(PAGE_DISPLAY_NAME);
@@ -222,7 +222,7 @@ namespace Pivotal.Private.Common
         Id id = Id.Create(rowPage[PAGE_ID]);
         string name = (string)rowPage[PAGE_NAME];
         string address = (rowPage[PAGE_ADDRESS] == DBNull.Value) ? "" : (string)rowPage[PAGE_ADDRESS];
-        bool isPathAbsolute = (rowPage[PAGE_IS_PATH_ASBOLUTE] == DBNull.Value) ? false : (bool)rowPage[PAGE_IS_PATH_ASBOLUTE];
+        bool isPathAbsolute = (rowPage[PAGE_IS_PATH_ABSOLUTE] == DBNull.Value) ? false : (bool)rowPage[PAGE_IS_PATH_ABSOLUTE];
         string content = (rowPage[PAGE_CONTENT] == DBNull.Value) ? "" : (string)rowPage[PAGE_CONTENT];
         Id taskpadId = Id.Create(rowPage[PAGE_TASKPAD]);
         string displayName = (rowPage[PAGE_DISPLAY_NAME] == DBNull.Value) ? "" : (string)rowPage[PAGE_DISPLAY_NAME];

@@ -346,7 +346,7 @@ namespace Pivotal.Private.Common
 		{
 			#region Private member variables
 			private string m_leftTableAlias;
-			private DordeLix.Pivotal.Engine.Types.Database.Column m_leftColum;
+			private DordeLix.Pivotal.Engine.Types.Database.Column m_leftColumn;
 			private string m_rightTableAlias;
 			private DordeLix.Pivotal.Engine.Types.Database.Column m_rightColumn;
 			#endregion
@@ -383,11 +383,11 @@ namespace Pivotal.Private.Common
 			{
 				get
 				{
-					return m_leftColum;
+					return m_leftColumn;
 				}
 				set
 				{
-					m_leftColum = value;
+					m_leftColumn = value;
 				}
 			}
 

@@ -156,7 +156,7 @@ namespace Pivotal.Private.Common
                     string untransDisplayName = Column.UntranslatedDisplayName;
                     // The list below has no period, so periods reach the branch that turns them
                     // into underscores.
-                    var builer = new StringBuilder(untransDisplayName.Length);
+                    var builder = new StringBuilder(untransDisplayName.Length);
 
                     for (int i = 0; i < untransDisplayName.Length; i++)
                     {
@@ -167,17 +167,17 @@ namespace Pivotal.Private.Common
                             // Replace period and space characters with underscore.
                             if (c == '.' || c == ' ')
                             {
-                                builer.Append('_');
+                                builder.Append('_');
                             }
                             else
                             {
-                                builer.Append(c);
+                                builder.Append(c);
                             }
 
                         }
                     }
 
-                    name = LE_CURRENT_USER + "_" + builer.ToString();
+                    name = LE_CURRENT_USER + "_" + builder.ToString();
                 }
 
                 return name;

@@ -368,17 +368,17 @@ namespace Pivotal.Private.Common
     {
       // Base nodes write empty id, int and string sections as a zero count so readers can still
       // skip them.
-      writer.Write((int)0);
+      writer.Write(0);
     } // SerializeIds
 
     internal virtual void SerializeInts(CArchiveWriter writer)
     {
-      writer.Write((int)0);
+      writer.Write(0);
     } // SerializeInts
 
     internal virtual void SerializeStrings(CArchiveWriter writer)
     {
-      writer.Write((int)0);
+      writer.Write(0);
     } // SerializeStrings
 
     internal virtual void SerializeChildNodes(CArchiveWriter writer)
@@ -395,7 +395,7 @@ namespace Pivotal.Private.Common
       }
       else
       {
-        writer.Write((int)0);
+        writer.Write(0);
       }
     } // SerializeChildNodes
 
@@ -425,7 +425,7 @@ namespace Pivotal.Private.Common
       int count = reader.ReadInt32();
       for (int i = 0; i < count; i++)
       {
-        byte[] idb = reader.ReadBytes(8);
+        reader.ReadBytes(Id.IdLength);
       }
     } // LoadIds
 
@@ -468,8 +468,8 @@ namespace Pivotal.Private.Common
     /// </summary>
     int m_version = 2;
     string m_label = "";
-    int m_closedImage = 6;
-    int m_openImage = 6;
+    int m_closedImage = (int)RNodeImage.ImageDefault;
+    int m_openImage = (int)RNodeImage.ImageDefault;
     int m_level = 1;
     IList < ChildRNode > m_childNodes;
 
@@ -674,12 +674,12 @@ namespace Pivotal.Private.Common
       int count = reader.ReadInt32();
       for (int i = 0; i < count; i++)
       {
-        byte[] idb = reader.ReadBytes(8);
+        byte[] idBytes = reader.ReadBytes(Id.IdLength);
         // Only the first id names the table; any further 8-byte ids are read and discarded so
         // later sections stay aligned.
         if (i == 0)
         {
-          m_table = profile.GetMetaItem < DordeLix.Pivotal.Engine.Types.Database.Table >(Id.Create(idb));
+          m_table = profile.GetMetaItem < DordeLix.Pivotal.Engine.Types.Database.Table >(Id.Create(idBytes));
         }
       }
     } // LoadIds

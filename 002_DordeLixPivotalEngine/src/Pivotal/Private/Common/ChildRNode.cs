@@ -91,16 +91,16 @@ namespace Pivotal.Private.Common
 			if (this.m_column == null)
 				throw new InvalidOperationException(CoreResource.ColumnNotSet);
 
-			writer.Write((int)2); //ID count
+			writer.Write(2); //ID count
 								  //m_parent will be serialized at the parent level
-			for (int i = 0; i < 8; ++i) //the first byte is the type of the ID, it must be zeros (RootNode implies TableIds - can potentially save 7 bytes if enough RNodes are serialized)
+			for (int i = 0; i < Id.IdLength; ++i) //the first byte is the type of the ID, it must be zeros (RootNode implies TableIds - can potentially save 7 bytes if enough RNodes are serialized)
 				writer.Write((byte)0);
 			writer.Write(this.m_column.Id.ToByteArray());
 		}
 
 		internal override void SerializeStrings(Private.Core.CArchiveWriter writer)
 		{
-			writer.Write((int)1); //String count
+			writer.Write(1); //String count
 			writer.Write(this.BuildJoinString());
 		}
 
@@ -113,7 +113,7 @@ namespace Pivotal.Private.Common
 			int IDcount = reader.ReadInt32();
 			for (int i = 0; i < IDcount; ++i)
 			{
-				byte[] id = reader.ReadBytes(8);
+				byte[] id = reader.ReadBytes(Id.IdLength);
 				//m_parent will be loaded in the parent deserialization routine
 				if (i == 1)
 					this.m_columnId = Id.Create(id);

@@ -37,7 +37,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         {
             // Node code 49 must match this node's slot in the non-function factory list; no
             // payload follows.
-            writer.Write(49u);
+            writer.Write((uint)FormulaNodeType.ConvertFloat);
         }
         /// <summary>
         /// Render this node into text.
@@ -141,7 +141,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             // Node code 50 is the last slot of the non-function factory list; no payload follows.
-            writer.Write(50u);
+            writer.Write((uint)FormulaNodeType.ConvertCurrency);
         }
         /// <summary>
         /// Render this node into text.

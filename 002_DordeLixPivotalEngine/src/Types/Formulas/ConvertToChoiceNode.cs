@@ -45,7 +45,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         {
             // Node code 44 is this node's position in the non-function factory list, so the number
             // and the list order must stay in step.
-            writer.Write(44u);
+            writer.Write((uint)FormulaNodeType.ConvertToChoice);
             // A missing column is written as the zero id so the record keeps its fixed 8-byte
             // length for CreateNode.
             writer.Write(ColumnId != null ? ColumnId.ToByteArray() : s_zeroId);

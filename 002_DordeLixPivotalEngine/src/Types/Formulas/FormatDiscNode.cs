@@ -43,7 +43,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             // Node code 45 must equal this node's index in the non-function factory list.
-            writer.Write(45u);
+            writer.Write((uint)FormulaNodeType.FormatDisc);
             // The zero id stands in for a null column so the record length stays at 8 bytes.
             writer.Write(this.ColumnId != null ? this.ColumnId.ToByteArray() : s_zeroId);
         }

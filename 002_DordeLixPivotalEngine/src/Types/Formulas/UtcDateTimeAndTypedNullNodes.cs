@@ -35,7 +35,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             // Node code 46 is tied to this node's slot in the factory list.
-            writer.Write(46u);
+            writer.Write((uint)FormulaNodeType.UTCDate);
         }
         /// <summary>
         /// Render this node into text.
@@ -95,7 +95,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             // Node code 47 is tied to this node's slot in the factory list; no payload follows.
-            writer.Write(47u);
+            writer.Write((uint)FormulaNodeType.UTCTime);
         }
         /// <summary>
         /// Render this node into text.
@@ -170,7 +170,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void Write(BinaryWriter writer)
         {
             // Node code 48 is followed by the 4-byte operand type that CreateNode reads.
-            writer.Write(48u);
+            writer.Write((uint)FormulaNodeType.TypedNull);
             writer.Write((int)this.OperandType);
         }
         /// <summary>

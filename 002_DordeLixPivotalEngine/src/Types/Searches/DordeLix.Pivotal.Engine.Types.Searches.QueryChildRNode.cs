@@ -175,14 +175,14 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
             logicalOperator = (this.m_internalNode.Column != null ? this.m_internalNode.Column.UntranslatedDisplayName : string.Empty) + this.m_internalNode.Operation;
             switch (this.m_internalNode.ParameterType)
             {
-                // Parameter types 1 and 4 print as "?", and 2 and 3 print the stored value unless
-                // the node has a subquery.
-                case 1:
-                case 4:
+                // User and Date parameters print as "?", and Normal and List parameters print the
+                // stored value unless the node has a subquery.
+                case (int)QueryParameterType.User:
+                case (int)QueryParameterType.Date:
                     logicalOperator += "?";
                     break;
-                case 2:
-                case 3:
+                case (int)QueryParameterType.Normal:
+                case (int)QueryParameterType.List:
                     if (!this.m_internalNode.HasSubquery)
                     {
                         // This throws when ParameterValue is null, because that case is not

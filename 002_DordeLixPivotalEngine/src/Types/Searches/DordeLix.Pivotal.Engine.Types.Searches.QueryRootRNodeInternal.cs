@@ -61,14 +61,14 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
             // Empty strings are used here so the header writer never receives null.
             this.m_tableString = string.Empty;
             this.m_customSQL = string.Empty;
-            // Open and closed images both start as 6 for a new query root.
-            this.OpenImage = 6;
-            this.ClosedImage = 6;
+            // Open and closed images both start as the default image for a new query root.
+            this.OpenImage = (int)RNodeImage.ImageDefault;
+            this.ClosedImage = (int)RNodeImage.ImageDefault;
             this.Level = this.m_level;            
             this.m_subqueries = new List<SearchReferenceParameter>();
             // 1281 is at least 1280, so a new root writes and reads the eight extra bytes in the
             // id block.
-            this.NodeVersion = 1281;
+            this.NodeVersion = (int)QueryBinaryVersions.ElmerFuddUnicode;
         }
         
         /// <summary>
@@ -176,7 +176,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
             // These eight zero bytes are written only for node versions from 1280 up, and LoadIds
             // skips eight bytes under the same condition.
-            if (NodeVersion >= 1280)
+            if (NodeVersion >= (int)QueryBinaryVersions.ElmerFudd)
             {
                 for (int i = 0; i < 8; i++)
                 {
@@ -200,7 +200,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
             int idCount = reader.ReadInt32();
             byte[] idToLoad;
 
-            if (NodeVersion >= 1280)
+            if (NodeVersion >= (int)QueryBinaryVersions.ElmerFudd)
             {
                 // These eight bytes are a leading block that is skipped; it pairs with the zeros
                 // that SerializeIds writes.

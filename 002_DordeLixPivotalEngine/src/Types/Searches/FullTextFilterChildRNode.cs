@@ -17,7 +17,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
             InternalNode.Signature = QueryChildRNodeSignature.FullTextFilter;
             // The node version and the fixed operation string are set only on new nodes. Nodes
             // wrapped from stored data keep their own values.
-            InternalNode.NodeVersion = 1538;
+            InternalNode.NodeVersion = (int)QueryBinaryVersions.SednaSP2;
             InternalNode.Operation = " FullText Search ";
         }
 

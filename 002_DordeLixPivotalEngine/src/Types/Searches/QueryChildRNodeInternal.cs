@@ -29,10 +29,10 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
 		internal QueryChildRNodeInternal()
 		{
-			this.NodeVersion = 1281;
+			this.NodeVersion = (int)QueryBinaryVersions.ElmerFuddUnicode;
 			this.m_type = QueryChildRNodeSignature.None;
 			this.m_parameterValue = new QueryParameterValue();
-			this.ClosedImage = 4;
+			this.ClosedImage = (int)RNodeImage.ImageAnd;
 		}
 
 		#region Internal Properties
@@ -229,7 +229,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 		{
 			// Nodes older than 1280 hold no date/default/list flags, and Load skips them under the
 			// same test.
-			if (this.NodeVersion >= 1280)
+			if (this.NodeVersion >= (int)QueryBinaryVersions.ElmerFudd)
 			{
 				if (this.m_parameterType == (int)QueryParameterType.Date ||
 					this.m_parameterType == (int)QueryParameterType.ListDate)
@@ -261,7 +261,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
 		private void LoadParameterValue(CArchiveReader reader)
 		{
-			if (this.NodeVersion >= 1280)
+			if (this.NodeVersion >= (int)QueryBinaryVersions.ElmerFudd)
 			{
 				bool isDate = false;
 				isDate = reader.ReadBoolean();
@@ -278,7 +278,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 					this.m_parameterType = isDate ? (int)QueryParameterType.ListDate : (int)QueryParameterType.List;
 					// Strings are read in the wide form only from version 1281 on; older nodes are
 					// read in the narrow form.
-					this.m_parameterValue.Load(reader, true, this.NodeVersion >= 1281);
+					this.m_parameterValue.Load(reader, true, this.NodeVersion >= (int)QueryBinaryVersions.ElmerFuddUnicode);
 				}
 			}
 		}
@@ -287,7 +287,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 		{
 			// Operators are stored as numbers only from version 1538; older nodes recover the
 			// operator by scanning the label text.
-			if (this.NodeVersion >= 1538)
+			if (this.NodeVersion >= (int)QueryBinaryVersions.SednaSP2)
 			{
 				int operatorValue = 0;
 				int compareType = 0;
@@ -334,7 +334,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
 		private void LoadOperator(CArchiveReader reader)
 		{
-			if (this.NodeVersion >= 1538)
+			if (this.NodeVersion >= (int)QueryBinaryVersions.SednaSP2)
 			{
 				// Cleared first because only the sub-search condition operators set it back to
 				// true.
@@ -637,7 +637,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 			bool operatorYes = false;
 			int pos = 0;
 
-			if (this.NodeVersion >= 1538)
+			if (this.NodeVersion >= (int)QueryBinaryVersions.SednaSP2)
 			{
 				pos = label.IndexOf(this.Operation, StringComparison.Ordinal);
 				// Position 0 is required unless ignoreStartPos is set; when set, the first match

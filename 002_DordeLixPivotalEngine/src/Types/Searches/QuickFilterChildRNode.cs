@@ -23,7 +23,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
       // internal constructor wraps an existing node and sets none of these fields.
       InternalNode = new QueryChildRNodeInternal();
       InternalNode.Signature = QueryChildRNodeSignature.QuickFilter;
-      InternalNode.NodeVersion = 1538;
+      InternalNode.NodeVersion = (int)QueryBinaryVersions.SednaSP2;
       // The operation text keeps its leading and trailing spaces, so a trimmed string would not be
       // the same value.
       InternalNode.Operation = " Quick Search ";  // Yes, with Spaces around

@@ -687,9 +687,9 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     {
       // The next uint selects the concrete operator factory by index; an unknown id makes the
       // array lookup throw IndexOutOfRangeException, and a non-unary factory fails the cast.
-      FormulaOperatorType functionId = (FormulaOperatorType)reader.ReadUInt32();
+      FormulaOperatorType operatorId = (FormulaOperatorType)reader.ReadUInt32();
 
-      return (UnaryPrefixOperatorNode)FormulaNodeDelegates.CreateOperator[(int)functionId].Invoke(reader);
+      return (UnaryPrefixOperatorNode)FormulaNodeDelegates.CreateOperator[(int)operatorId].Invoke(reader);
     }
     #endregion
 

@@ -63,16 +63,16 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
     {
       // Entries are popped in reverse order and then re-added in argument order, followed by this
       // node, keeping postfix order.
-      FormulaStackEntry x3 = context.FormulaStack.Pop();
-      FormulaStackEntry x2 = context.FormulaStack.Pop();
-      FormulaStackEntry x1 = context.FormulaStack.Pop();
+      FormulaStackEntry falseBranch = context.FormulaStack.Pop();
+      FormulaStackEntry trueBranch = context.FormulaStack.Pop();
+      FormulaStackEntry condition = context.FormulaStack.Pop();
       FormulaStackEntry entry = new FormulaStackEntry();
-      entry.FormulaNodes.AddRange( x1.FormulaNodes );
-      entry.FormulaNodes.AddRange( x2.FormulaNodes );
-      entry.FormulaNodes.AddRange( x3.FormulaNodes );
+      entry.FormulaNodes.AddRange( condition.FormulaNodes );
+      entry.FormulaNodes.AddRange( trueBranch.FormulaNodes );
+      entry.FormulaNodes.AddRange( falseBranch.FormulaNodes );
       entry.FormulaNodes.Add( this );
       // The analysed type comes from the true branch only; the false branch's type is not checked.
-      entry.ResultType = x2.ResultType;
+      entry.ResultType = trueBranch.ResultType;
       context.FormulaStack.Push( entry );
     }
   } // end class IfFunctionNode 

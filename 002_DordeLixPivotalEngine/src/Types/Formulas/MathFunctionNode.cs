@@ -68,12 +68,12 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                                            FormulaColumn formulaColumn,
                                            bool isLastNode )
     {
-      FormulaStackEntry x1 = context.FormulaStack.Pop();
+      FormulaStackEntry operandEntry = context.FormulaStack.Pop();
       FormulaStackEntry entry = new FormulaStackEntry();
-      entry.FormulaNodes.AddRange( x1.FormulaNodes );
+      entry.FormulaNodes.AddRange( operandEntry.FormulaNodes );
       entry.FormulaNodes.Add( this );
       // The analysed type is the argument's own, matching the pass-through in DataEvaluate.
-      entry.ResultType = x1.ResultType;
+      entry.ResultType = operandEntry.ResultType;
       context.FormulaStack.Push( entry );
     }
   } // end class AbsFunctionNode 

@@ -207,7 +207,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
       private Engine.Id m_createdByUserId;
       private AccessType m_accessType;
       private string m_createdByEmployeeName;
-      private bool m_owendByCurrentUser;
+      private bool m_ownedByCurrentUser;
 
       internal ProxyHelper(global::Pivotal.Private.Core.StreamReaderHelper reader, Engine.Common.UserProfile userProfile)
       {
@@ -223,7 +223,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
         m_createdByEmployeeName = reader.ReadAsCRString();
         // Ownership is worked out once, against the profile given at read time; it does not follow
         // later changes to the current user.
-        m_owendByCurrentUser = userProfile.UserId == m_createdByUserId;
+        m_ownedByCurrentUser = userProfile.UserId == m_createdByUserId;
       }
       public global::Pivotal.Interop.Com.IRReportDescription IRReportDescription
       {
@@ -234,7 +234,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
       {
         // Same rule as the live helper: writable if owned by the current user or if public
         // read-write. For example, not owned and PublicReadWrite gives false.
-        get { return !m_owendByCurrentUser && m_accessType != AccessType.PublicReadWrite; }
+        get { return !m_ownedByCurrentUser && m_accessType != AccessType.PublicReadWrite; }
       }
 
       public Engine.Id CreatedByUserId

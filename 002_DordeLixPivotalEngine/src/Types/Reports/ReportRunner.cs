@@ -63,12 +63,12 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
         context.SetContextInformation(ReportDestination.Window, filterType, ReportJoinType, 
           filterId == null ? null : filterId.ToByteArray(), reportFilterParameters, m_reportParameterValues);
         ReportInstance openedReport = null;
-        byte[] reportByes = null;
+        byte[] reportBytes = null;
         // Close runs even when Export throws, so an opened report is never left open.
         try
         {
           openedReport = reportManager.OpenReport(context);
-          reportByes = openedReport.Export(ReportOutputFormat);
+          reportBytes = openedReport.Export(ReportOutputFormat);
         }
         finally
         {
@@ -79,7 +79,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
         }
         // If OpenReport or Export throws, nothing is returned and the exception carries on, after
         // a COMException is converted.
-        return reportByes;
+        return reportBytes;
       }
       catch (System.Runtime.InteropServices.COMException exception)
       {

@@ -146,40 +146,40 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
         /// <returns>A query in string format.</returns>
         internal string GetStringRepresentation(int index)
         {
-            string returnMethod = string.Empty;
-            string temp = string.Empty;
-            string logicalOperator;
+            string representation = string.Empty;
+            string indent = string.Empty;
+            string conditionText;
             int count;
 
             for (count = 0; count < index; count++)
             {
-                temp = temp + "    ";
+                indent = indent + "    ";
             }
 
-            returnMethod = temp;
+            representation = indent;
 
             // Only And and Or add a prefix; any other node type prints its indent and nothing
             // else.
             switch (this.NodeType)
             {
                 case LogicalOperatorType.And:
-                    returnMethod = returnMethod + "AND";
+                    representation = representation + "AND";
                     break;
                 case LogicalOperatorType.Or:
-                    returnMethod = returnMethod + "OR";
+                    representation = representation + "OR";
                     break;
             }
 
             // A node with no column, for example a table-based node that does not operate on a
             // column, prints no column name.
-            logicalOperator = (this.m_internalNode.Column != null ? this.m_internalNode.Column.UntranslatedDisplayName : string.Empty) + this.m_internalNode.Operation;
+            conditionText = (this.m_internalNode.Column != null ? this.m_internalNode.Column.UntranslatedDisplayName : string.Empty) + this.m_internalNode.Operation;
             switch (this.m_internalNode.ParameterType)
             {
                 // User and Date parameters print as "?", and Normal and List parameters print the
                 // stored value unless the node has a subquery.
                 case (int)QueryParameterType.User:
                 case (int)QueryParameterType.Date:
-                    logicalOperator += "?";
+                    conditionText += "?";
                     break;
                 case (int)QueryParameterType.Normal:
                 case (int)QueryParameterType.List:
@@ -187,24 +187,24 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
                     {
                         // This throws when ParameterValue is null, because that case is not
                         // checked the way it is below.
-                        logicalOperator += this.m_internalNode.ParameterValue.ToString();
+                        conditionText += this.m_internalNode.ParameterValue.ToString();
                     }
 
                     break;
             }
 
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, " {0}\n", logicalOperator);
+            representation = representation + string.Format(CultureInfo.InvariantCulture, " {0}\n", conditionText);
 
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "-->{0}Closed Image: {1}\n", temp, this.m_internalNode.ClosedImage.ToString(CultureInfo.InvariantCulture));
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "-->{0}Default Condition Value: {1}\n", temp, this.m_internalNode.DefaultQueryNodeValue.ToString());
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "-->{0}Has Subquery: {1}\n", temp, this.m_internalNode.HasSubquery.ToString());
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "-->{0}Join Path: {1}\n", temp, this.m_internalNode.BuildJoinString());
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "-->{0}Label: {1}\n", temp, this.m_internalNode.Label);
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "-->{0}Level: {1}\n", temp, this.m_internalNode.Level.ToString(CultureInfo.InvariantCulture));
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "-->{0}Node Version: {1}\n", temp, this.m_internalNode.NodeVersion.ToString(CultureInfo.InvariantCulture));
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "-->{0}Open Image: {1}\n", temp, this.m_internalNode.OpenImage.ToString(CultureInfo.InvariantCulture));
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "-->{0}Operation: {1}\n", temp, this.m_internalNode.Operation);
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "-->{0}Parameter Type: {1}\n", temp, this.m_internalNode.ParameterType.ToString(CultureInfo.InvariantCulture));
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "-->{0}Closed Image: {1}\n", indent, this.m_internalNode.ClosedImage.ToString(CultureInfo.InvariantCulture));
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "-->{0}Default Condition Value: {1}\n", indent, this.m_internalNode.DefaultQueryNodeValue.ToString());
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "-->{0}Has Subquery: {1}\n", indent, this.m_internalNode.HasSubquery.ToString());
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "-->{0}Join Path: {1}\n", indent, this.m_internalNode.BuildJoinString());
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "-->{0}Label: {1}\n", indent, this.m_internalNode.Label);
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "-->{0}Level: {1}\n", indent, this.m_internalNode.Level.ToString(CultureInfo.InvariantCulture));
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "-->{0}Node Version: {1}\n", indent, this.m_internalNode.NodeVersion.ToString(CultureInfo.InvariantCulture));
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "-->{0}Open Image: {1}\n", indent, this.m_internalNode.OpenImage.ToString(CultureInfo.InvariantCulture));
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "-->{0}Operation: {1}\n", indent, this.m_internalNode.Operation);
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "-->{0}Parameter Type: {1}\n", indent, this.m_internalNode.ParameterType.ToString(CultureInfo.InvariantCulture));
 
             // The parameter value is only displayed for condition and filter nodes
             if (this.m_internalNode.Signature == QueryChildRNodeSignature.Condition 
@@ -212,19 +212,19 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
             {
                 if (this.m_internalNode.ParameterValue != null)
                 {
-                    returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "-->{0}Parameter Value: {1}\n", temp, this.m_internalNode.ParameterValue.ToString());
+                    representation = representation + string.Format(CultureInfo.InvariantCulture, "-->{0}Parameter Value: {1}\n", indent, this.m_internalNode.ParameterValue.ToString());
                 }
             }
 
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "-->{0}Signature: {1}\n", temp, this.m_internalNode.Signature.ToString());
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "-->{0}Signature: {1}\n", indent, this.m_internalNode.Signature.ToString());
 
             foreach (QueryChildRNode childnode in ChildNodes)
             {
                 // Each nesting level adds four more spaces of indent.
-                returnMethod = returnMethod + childnode.GetStringRepresentation(index + 1);
+                representation = representation + childnode.GetStringRepresentation(index + 1);
             }
 
-            return returnMethod;
+            return representation;
         }
         #endregion
     }

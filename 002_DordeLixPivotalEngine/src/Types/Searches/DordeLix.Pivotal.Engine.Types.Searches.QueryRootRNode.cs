@@ -124,23 +124,23 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
         /// <returns>A query in a string format.</returns>
         internal string GetStringRepresentation()
         {
-            string returnMethod;
-            returnMethod = "\nQuery definition begin.\n";
+            string representation;
+            representation = "\nQuery definition begin.\n";
             // This throws NullReferenceException when no table has been set.
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "Table: {0}\n", this.m_internalRoot.Table.Name);
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "Level: {0}\n", this.m_internalRoot.Level);
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "Node Version: {0}\n", this.m_internalRoot.NodeVersion);
-            returnMethod = returnMethod + string.Format(CultureInfo.InvariantCulture, "Open Image: {0}\n", this.m_internalRoot.OpenImage);
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "Table: {0}\n", this.m_internalRoot.Table.Name);
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "Level: {0}\n", this.m_internalRoot.Level);
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "Node Version: {0}\n", this.m_internalRoot.NodeVersion);
+            representation = representation + string.Format(CultureInfo.InvariantCulture, "Open Image: {0}\n", this.m_internalRoot.OpenImage);
 
             // Display the child nodes
             foreach (QueryChildRNode childRNode in ChildNodes)
             {
                 // Top-level children start at indent level 1, which is four spaces.
-                returnMethod = returnMethod + childRNode.GetStringRepresentation(1);
+                representation = representation + childRNode.GetStringRepresentation(1);
             }
 
-            returnMethod = returnMethod + "Query definition end.\n";
-            return returnMethod;
+            representation = representation + "Query definition end.\n";
+            return representation;
         }
     }
 }

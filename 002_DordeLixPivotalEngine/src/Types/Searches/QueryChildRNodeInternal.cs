@@ -340,8 +340,8 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 				// true.
 				this.m_hasSubquery = false;
 
-				LookupOperatorType operand = (LookupOperatorType)reader.ReadInt32();
-				if (operand == LookupOperatorType.QuickSearch)
+				LookupOperatorType lookupOperator = (LookupOperatorType)reader.ReadInt32();
+				if (lookupOperator == LookupOperatorType.QuickSearch)
 				{
 					this.Signature = QueryChildRNodeSignature.QuickFilter;
 					// The surrounding spaces are part of the operation text, which is matched
@@ -349,25 +349,25 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 					this.Operation = " Quick Search ";
 					this.m_parameterValue.ParameterType = BaseType.Unknown;
 				}
-				else if (operand == LookupOperatorType.FullTextSearch)
+				else if (lookupOperator == LookupOperatorType.FullTextSearch)
 				{
 					this.Signature = QueryChildRNodeSignature.FullTextFilter;
 					this.Operation = " FullText Search ";
 					this.m_parameterValue.ParameterType = BaseType.Unknown;
 				}
-				else if ((ConditionChildRNodeOperation)TypeDescriptor.GetConverter(typeof(ConditionChildRNodeOperation)).ConvertFrom(operand) != ConditionChildRNodeOperation.None)
+				else if ((ConditionChildRNodeOperation)TypeDescriptor.GetConverter(typeof(ConditionChildRNodeOperation)).ConvertFrom(lookupOperator) != ConditionChildRNodeOperation.None)
 				{
 					this.Signature = QueryChildRNodeSignature.Condition;
-					this.Operation = (string)TypeDescriptor.GetConverter(typeof(ConditionChildRNodeOperation)).ConvertTo(operand, typeof(string));
-					if (operand == LookupOperatorType.Subquery1 || operand == LookupOperatorType.Subquery2)
+					this.Operation = (string)TypeDescriptor.GetConverter(typeof(ConditionChildRNodeOperation)).ConvertTo(lookupOperator, typeof(string));
+					if (lookupOperator == LookupOperatorType.Subquery1 || lookupOperator == LookupOperatorType.Subquery2)
 					{
 						this.m_hasSubquery = true;
 					}
 				}
-				else if ((FunctionChildRNodeOperation)TypeDescriptor.GetConverter(typeof(FunctionChildRNodeOperation)).ConvertFrom(operand) != FunctionChildRNodeOperation.None)
+				else if ((FunctionChildRNodeOperation)TypeDescriptor.GetConverter(typeof(FunctionChildRNodeOperation)).ConvertFrom(lookupOperator) != FunctionChildRNodeOperation.None)
 				{
 					this.Signature = QueryChildRNodeSignature.Function;
-					this.Operation = (string)TypeDescriptor.GetConverter(typeof(FunctionChildRNodeOperation)).ConvertTo(operand, typeof(string));
+					this.Operation = (string)TypeDescriptor.GetConverter(typeof(FunctionChildRNodeOperation)).ConvertTo(lookupOperator, typeof(string));
 				}
 
 				// The compare type is always read, even when the operand matched no known kind, to
@@ -600,9 +600,9 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 				{
 					this.LoadLabel(label, true);   // Should not occur; force check defined
 				}
-				catch (Exception Ex)
+				catch (Exception ex)
 				{
-					throw new InvalidOperationException(CoreResource.InvalidAdvancedSearchDefinition, Ex);
+					throw new InvalidOperationException(CoreResource.InvalidAdvancedSearchDefinition, ex);
 				}
 			}
 		}
@@ -634,7 +634,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
 		private bool LoadOperator(Column column, bool ignoreStartPos, string label, bool forceCheckIsDefined)
 		{
-			bool operatorYes = false;
+			bool operatorFound = false;
 			int pos = 0;
 
 			if (this.NodeVersion >= (int)QueryBinaryVersions.SednaSP2)
@@ -645,7 +645,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 				if (pos == 0 || (ignoreStartPos && pos > 0))
 				{
 					label = label.Substring(pos + this.Operation.Length);
-					operatorYes = true;
+					operatorFound = true;
 					if (label.Equals("?", StringComparison.Ordinal))
 					{
 						this.m_parameterType = this.m_hasSubquery ? (int)QueryParameterType.Normal : (int)QueryParameterType.User;
@@ -688,19 +688,19 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 			}
 			else
 			{
-				operatorYes = this.LoadConditionOperator(column, ignoreStartPos, label);
-				if (operatorYes == false)
+				operatorFound = this.LoadConditionOperator(column, ignoreStartPos, label);
+				if (operatorFound == false)
 				{
-					operatorYes = this.LoadFunctionOperator(ignoreStartPos, label, forceCheckIsDefined);
+					operatorFound = this.LoadFunctionOperator(ignoreStartPos, label, forceCheckIsDefined);
 				}
 			}
 
-			return operatorYes;
+			return operatorFound;
 		}
 
 		private bool LoadConditionOperator(Column column, bool ignoreStartPos, string label)
 		{
-			bool operatorYes = false;
+			bool operatorFound = false;
 			int pos = 0;
 
 			var operators = ConditionChildRNode.GetAvailableOperators(column);
@@ -712,7 +712,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 				pos = label.IndexOf(value, StringComparison.Ordinal);
 				if (pos == 0 || (ignoreStartPos && pos > 0))
 				{
-					operatorYes = true;
+					operatorFound = true;
 					this.m_operation = value;
 					this.m_type = QueryChildRNodeSignature.Condition;
 					// In and NotIn are the only condition operators that take a sub-search.
@@ -758,12 +758,12 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 				}
 			}
 
-			return operatorYes;
+			return operatorFound;
 		}
 
 		private bool LoadFunctionOperator(bool ignoreStartPos, string label, bool forceCheckIsDefined)
 		{
-			bool operatorYes = false;
+			bool operatorFound = false;
 			int pos = 0;
 
 			var operators = FunctionChildRNode.GetAvailableOperators(this.Column);
@@ -788,12 +788,12 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 					this.m_operation = value;
 					this.m_type = QueryChildRNodeSignature.Function;
 					label = label.Substring(pos + value.Length);
-					operatorYes = true;
+					operatorFound = true;
 					break;
 				}
 			}
 
-			return operatorYes;
+			return operatorFound;
 		}
 		#endregion Internal Methods
 
@@ -1001,17 +1001,17 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 							writer.Write(6);
 							if (typeof(ConditionChildRNodeParameter).IsInstanceOfType(this.m_value))
 							{
-								string myString = ((ConditionChildRNodeParameter)this.m_value).ToString();
+								string parameterText = ((ConditionChildRNodeParameter)this.m_value).ToString();
 								// A named parameter takes the place of the date bytes and is
 								// padded with zeros to the fixed 6-byte size; a longer name cannot
 								// fit and is rejected.
-								int size = Encoding.ASCII.GetByteCount(myString);
+								int size = Encoding.ASCII.GetByteCount(parameterText);
 								if (size > 6)
 								{
 									throw new InvalidOperationException(CoreResource.InvalidAdvancedSearchDefinition);
 								}
 
-								writer.Write(Encoding.ASCII.GetBytes(myString));
+								writer.Write(Encoding.ASCII.GetBytes(parameterText));
 								for (int i = 0; i < (6 - size); i++)
 								{
 									writer.Write((byte)0);
@@ -1031,14 +1031,14 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 							writer.Write(16);
 							if (typeof(ConditionChildRNodeParameter).IsInstanceOfType(this.m_value))
 							{
-								string myString = ((ConditionChildRNodeParameter)this.m_value).ToString();
-								int size = Encoding.ASCII.GetByteCount(myString);
+								string parameterText = ((ConditionChildRNodeParameter)this.m_value).ToString();
+								int size = Encoding.ASCII.GetByteCount(parameterText);
 								if (size > 16)
 								{
 									throw new InvalidOperationException(CoreResource.InvalidAdvancedSearchDefinition);
 								}
 
-								writer.Write(Encoding.ASCII.GetBytes(myString));
+								writer.Write(Encoding.ASCII.GetBytes(parameterText));
 								for (int i = 0; i < (16 - size); i++)
 								{
 									writer.Write((byte)0);
@@ -1142,13 +1142,13 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 							}
 
 							bytes = reader.ReadBytes(size);
-							string myString = Encoding.ASCII.GetString(bytes);
-							string myString2 = ConditionChildRNodeParameter.Today.ToString();
+							string storedText = Encoding.ASCII.GetString(bytes);
+							string todayText = ConditionChildRNodeParameter.Today.ToString();
 
 							// A value is taken as Today when the read bytes start with that
 							// parameter's text; otherwise the bytes are read as three 16-bit
 							// fields: year, month, day.
-							if (myString.IndexOf(myString2, StringComparison.Ordinal) == 0)
+							if (storedText.IndexOf(todayText, StringComparison.Ordinal) == 0)
 							{
 								this.m_value = ConditionChildRNodeParameter.Today;
 							}
@@ -1168,10 +1168,10 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 							}
 
 							bytes = reader.ReadBytes(size);
-							string myString = Encoding.ASCII.GetString(bytes);
-							string myString2 = ConditionChildRNodeParameter.Today.ToString();
+							string storedText = Encoding.ASCII.GetString(bytes);
+							string todayText = ConditionChildRNodeParameter.Today.ToString();
 
-							if (myString.IndexOf(myString2, StringComparison.Ordinal) == 0)
+							if (storedText.IndexOf(todayText, StringComparison.Ordinal) == 0)
 							{
 								this.m_value = ConditionChildRNodeParameter.Today;
 							}

@@ -212,18 +212,18 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
             // Conditions are rebuilt as new objects, so later edits on either search do not affect
             // the other. Column and value references are still shared.
-            foreach (SearchCondition search in source.Conditions)
+            foreach (SearchCondition condition in source.Conditions)
             {
                 Conditions.Add(
-                    new SearchCondition(search.Column, search.Operator, search.Value));
+                    new SearchCondition(condition.Column, condition.Operator, condition.Value));
             }
 
             RefinementsOperator = source.RefinementsOperator;
             // Refinement IDs are added to the target's existing list without clearing it first, so
             // any entries already there are kept.
-            foreach (Id refin in source.Refinements)
+            foreach (Id refinementId in source.Refinements)
             {
-                Refinements.Add(refin);
+                Refinements.Add(refinementId);
             }
 
             BaseSearchId = source.BaseSearchId;

@@ -992,24 +992,24 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
       FormulaOperand operand2 = context.ValueStack.Pop();
       FormulaOperand operand1 = context.ValueStack.Pop();
 
-      bool b1 = FormulaOperandCoercions.TryCoerce(operand1, FormulaOperandType.Integer, context);
-      bool b2 = FormulaOperandCoercions.TryCoerce(operand2, FormulaOperandType.Integer, context);
-      bool b3 = FormulaOperandCoercions.TryCoerce(operand3, FormulaOperandType.Integer, context);
+      bool monthOk = FormulaOperandCoercions.TryCoerce(operand1, FormulaOperandType.Integer, context);
+      bool dayOk = FormulaOperandCoercions.TryCoerce(operand2, FormulaOperandType.Integer, context);
+      bool yearOk = FormulaOperandCoercions.TryCoerce(operand3, FormulaOperandType.Integer, context);
 
       FormulaOperand resultOperand = new FormulaOperand();
 
       // Any operand that cannot be coerced to Integer, or that is DBNull, makes the result DBNull
       // rather than an error.
-      if (b1 && b2 && b3 && (operand1.Value != System.DBNull.Value) && (operand2.Value != System.DBNull.Value) && (operand3.Value != System.DBNull.Value))
+      if (monthOk && dayOk && yearOk && (operand1.Value != System.DBNull.Value) && (operand2.Value != System.DBNull.Value) && (operand3.Value != System.DBNull.Value))
       {
-        int yy = (Int32)operand3.Value;
+        int year = (Int32)operand3.Value;
         // Years of 100 and above are used as given; 0 to 99 go through the Gregorian calendar's
         // two-digit year window, so 25 maps to a four-digit year chosen by the calendar's
         // TwoDigitYearMax setting.
-        yy = yy >= 100 ? yy : s_calendar.ToFourDigitYear(yy);
+        year = year >= 100 ? year : s_calendar.ToFourDigitYear(year);
         // The DateTime constructor throws ArgumentOutOfRangeException when the month or day is out
         // of range (month 13, day 31 in a 30-day month); nothing here catches it.
-        resultOperand.Value = new System.DateTime(yy, (Int32)operand1.Value, (Int32)operand2.Value);
+        resultOperand.Value = new System.DateTime(year, (Int32)operand1.Value, (Int32)operand2.Value);
       }
       else
       {

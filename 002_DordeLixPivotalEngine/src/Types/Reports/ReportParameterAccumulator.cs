@@ -189,37 +189,37 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
         /// </summary>
         private MemoryStream Deflate()
         {
-            MemoryStream deflateStream = null;
+            MemoryStream outputStream = null;
             try
             {
-                deflateStream = new MemoryStream();
+                outputStream = new MemoryStream();
 
-                using (BinaryWriter writer = new BinaryWriter(deflateStream))
+                using (BinaryWriter writer = new BinaryWriter(outputStream))
                 {
                     // NOTE: We're disposing this, it will close the underlying stream. Make
                     //       sure we don't also try to dispose it.            
-                    deflateStream = null;
+                    outputStream = null;
 
                     m_storeWriter.Flush();
                     // The writer is flushed and the stream rewound first, so every accumulated
                     // byte is read and compressed.
                     m_store.Seek(0, SeekOrigin.Begin);
 
-                    byte[] checksumBytes = new byte[m_store.Length];
+                    byte[] storeBytes = new byte[m_store.Length];
 
-                    m_store.Read(checksumBytes, 0, checksumBytes.Length);
+                    m_store.Read(storeBytes, 0, storeBytes.Length);
 
                     // Lengths over 0x10000000 would collide with the flag bit. They get a separate
                     // 0x20000000 marker and then the full length. Smaller ones carry the flag bit
                     // ORed in, so 100 bytes gives 0x10000064.
-                    if (checksumBytes.Length > 0x10000000) // Cross the 256 MB barrier?
+                    if (storeBytes.Length > 0x10000000) // Cross the 256 MB barrier?
                     {
                         writer.Write(0x20000000);        // Then we set both flags.
-                        writer.Write(checksumBytes.Length);
+                        writer.Write(storeBytes.Length);
                     }
                     else
                     {
-                        writer.Write(checksumBytes.Length | 0x10000000);  // Pivotal compression flag.
+                        writer.Write(storeBytes.Length | 0x10000000);  // Pivotal compression flag.
                     }
 
                     // The bytes 0x58 and 0x09 make a zlib header, since DeflateStream writes raw
@@ -234,15 +234,15 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
                     // deflater closes.
                     using (DeflateStream deflater = new DeflateStream(writer.BaseStream, CompressionMode.Compress, true))
                     {
-                        deflater.Write(checksumBytes, 0, checksumBytes.Length);
+                        deflater.Write(storeBytes, 0, storeBytes.Length);
                     }
 
-                    byte[] checksumInt = BitConverter.GetBytes(ComputeAdler(checksumBytes));
+                    byte[] adlerBytes = BitConverter.GetBytes(ComputeAdler(storeBytes));
 
                     // Write the Adler32 checksum LSB-MSB.
-                    for (int index = checksumInt.Length - 1; index >= 0; index--)
+                    for (int index = adlerBytes.Length - 1; index >= 0; index--)
                     {
-                        writer.Write(checksumInt[index]);
+                        writer.Write(adlerBytes[index]);
                     }
                     
                     writer.Flush();
@@ -256,9 +256,9 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
             {
                 // This is only non-null if building the writer failed. Once the using block owns
                 // the stream it is set to null.
-                if (deflateStream != null)
+                if (outputStream != null)
                 {
-                    deflateStream.Dispose();
+                    outputStream.Dispose();
                 }
             }
         }
@@ -278,7 +278,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
             uint sum2 = 0;
 
             int length = bytes.Length;
-            int byteFlag = 0;
+            int byteIndex = 0;
             int localMax;
 
             while (length > 0)
@@ -289,7 +289,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
 
                 while ((--localMax) >= 0)
                 {
-                    sum1 += bytes[byteFlag++];
+                    sum1 += bytes[byteIndex++];
                     sum2 += sum1;
                 }
 

@@ -119,7 +119,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
                 // These trailing 8 bytes are read so the reader finishes at the end of this
                 // record.
-                byte[] m_id = reader.ReadBytes(8);
+                reader.ReadBytes(Id.IdLength);
             }
 
             #region Properties

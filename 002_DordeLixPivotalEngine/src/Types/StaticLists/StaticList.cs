@@ -1412,7 +1412,7 @@ namespace DordeLix.Pivotal.Engine.Types.StaticLists
 
           // commit added and removed items
           m_items.Commit();
-          // these are the same after the transaction (ref AUSDEV-7116)
+          // these are the same after the transaction
           m_initialAccessType = m_accessType;
           m_initialComments = m_comments;
           m_initialName = m_name;
@@ -1433,7 +1433,7 @@ namespace DordeLix.Pivotal.Engine.Types.StaticLists
           bool[] isOutputParameter = new bool[5];
 
           // make the server call
-          object smashedStaticList = m_userProfile.SystemProxyHelper.CallServerMethod(
+          object serializedStaticList = m_userProfile.SystemProxyHelper.CallServerMethod(
             // do not use user profile as the caller
             false,
             // user profile argument, null ok
@@ -1447,7 +1447,7 @@ namespace DordeLix.Pivotal.Engine.Types.StaticLists
 
           // deserialize static list object
           using (global::Pivotal.Private.Core.StreamReaderHelper reader =
-            new global::Pivotal.Private.Core.StreamReaderHelper(smashedStaticList as byte[]))
+            new global::Pivotal.Private.Core.StreamReaderHelper(serializedStaticList as byte[]))
           {
             LoadFromStream(reader);
           }

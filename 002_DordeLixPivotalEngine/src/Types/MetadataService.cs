@@ -243,17 +243,17 @@ namespace DordeLix.Pivotal.Engine.Types
 		/// <returns></returns>
 		internal IMetadataCollection GetMetaCollectionByMetaType(Type type, int loginType, ICollection<Id> groupIds)
 		{
-			Type metaTypeType;
+			Type metaCollectionType;
 			try
 			{
-				metaTypeType = m_metaTypeToMetaCollectionType[type];
+				metaCollectionType = m_metaTypeToMetaCollectionType[type];
 			}
 			catch (KeyNotFoundException)
 			{
 				throw new InvalidOperationException(String.Format(CultureInfo.InvariantCulture, CoreResource.UnknownMetaItemType, type.FullName));
 			}
 
-			return GetMetaCollection(metaTypeType, loginType, groupIds);
+			return GetMetaCollection(metaCollectionType, loginType, groupIds);
 		}
 
 		/// <summary>

@@ -456,7 +456,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             }
 
             int numTotal = 0;
-            double dgroupSum = 0;
+            double doubleTotal = 0;
             int numRows = 0;
 
             foreach (DataRow dataRow in dataTable.Rows)
@@ -478,7 +478,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                         }
                         else if (columnType == typeof(double))
                         {
-                            dgroupSum += (double)dataValue;
+                            doubleTotal += (double)dataValue;
                         }
                         else if (columnType == typeof(bool))
                         {
@@ -491,7 +491,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             if (columnType == typeof(double))
             {
                 result.Value = (numRows > 0)
-                    ? (double)(dgroupSum / numRows)
+                    ? doubleTotal / numRows
                     : 0.00;
             }
             else
@@ -499,7 +499,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                 // Integer division truncates. For example, values 1, 2 and 2 give 5 / 3 = 1. With
                 // no matching rows the result is 0.
                 result.Value = (numRows > 0)
-                    ? (int)(numTotal / numRows)
+                    ? numTotal / numRows
                     : 0;
             }
         }
@@ -864,7 +864,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             }
 
             int numTotal = 0;
-            double dgroupSum = 0;
+            double doubleTotal = 0;
 
             foreach (DataRow dataRow in dataTable.Rows)
             {
@@ -884,7 +884,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                         }
                         else if (columnType == typeof(double))
                         {
-                            dgroupSum += (double)dataValue;
+                            doubleTotal += (double)dataValue;
                         }
                         else if (columnType == typeof(bool))
                         {
@@ -896,11 +896,11 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
             if (columnType == typeof(double))
             {
-                result.Value = (double)dgroupSum;
+                result.Value = doubleTotal;
             }
             else
             {
-                result.Value = (int)numTotal;
+                result.Value = numTotal;
             }
         }
 

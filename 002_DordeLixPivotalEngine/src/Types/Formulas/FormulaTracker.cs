@@ -774,11 +774,11 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
             foreach (KeyValuePair<string, Dictionary<string, FormulaColumn>> tableColumnPair in formulaTracker.TableFormulaColumns)
             {
-                string dataTableName2 = tableColumnPair.Key;
+                string trackedTableName = tableColumnPair.Key;
                 Dictionary<string, FormulaColumn> tableColumns = tableColumnPair.Value;
                 // This assumes every table in the tracker has a table of the same name in the
                 // event's data set.
-                DataTable dataTable = e.Row.Table.DataSet.Tables[dataTableName2];
+                DataTable dataTable = e.Row.Table.DataSet.Tables[trackedTableName];
 
                 foreach (DataRow dataRow in dataTable.Rows)
                 {

@@ -116,12 +116,12 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                 string colName = string.Format(CultureInfo.InvariantCulture, "{0}@trk{1:D3}", formulaColumn.ShortName, ++context.TrackCount);
                 formulaTracker.AddTrackFormula(newFse.FormulaNodes, dataTableName, colName, (BaseType)resultType, context);
 
-                TrackColumnNode fcn = new TrackColumnNode();
-                fcn.ColumnName = colName;
-                fcn.ColumnType = resultType;
+                TrackColumnNode trackColumnNode = new TrackColumnNode();
+                trackColumnNode.ColumnName = colName;
+                trackColumnNode.ColumnType = resultType;
 
                 newFse = new FormulaStackEntry();
-                newFse.FormulaNodes.Add(fcn);
+                newFse.FormulaNodes.Add(trackColumnNode);
                 newFse.ResultType = resultType;
             }
 
@@ -238,12 +238,12 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
                 string colName = string.Format(CultureInfo.InvariantCulture, "{0}@trk{1:D3}", formulaColumn.ShortName, ++context.TrackCount);
                 formulaTracker.AddTrackFormula(newFse.FormulaNodes, dataTableName, colName, (BaseType)resultType, context);
 
-                TrackColumnNode fcn = new TrackColumnNode();
-                fcn.ColumnName = colName;
-                fcn.ColumnType = resultType;
+                TrackColumnNode trackColumnNode = new TrackColumnNode();
+                trackColumnNode.ColumnName = colName;
+                trackColumnNode.ColumnType = resultType;
 
                 newFse = new FormulaStackEntry();
-                newFse.FormulaNodes.Add(fcn);
+                newFse.FormulaNodes.Add(trackColumnNode);
                 newFse.ResultType = resultType;
             }
 

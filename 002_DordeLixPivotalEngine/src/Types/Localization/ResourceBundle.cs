@@ -301,7 +301,7 @@ namespace DordeLix.Pivotal.Engine.Types.Localization
             // overloads cannot serve it.
             try
             {
-                object[] coms_ids = new object[ids.Count];
+                object[] idBytes = new object[ids.Count];
                 for (int i = 0; i < ids.Count; i++)
                 {
                     if (ids[i] == null)
@@ -310,10 +310,10 @@ namespace DordeLix.Pivotal.Engine.Types.Localization
                     }
                     // Each id is passed to COM as its byte array, boxed into an object array, in
                     // the same order as the input list.
-                    coms_ids[i] = ids[i].ToByteArray();
+                    idBytes[i] = ids[i].ToByteArray();
                 }
 
-                return ((global::Pivotal.Interop.Com.IPrivate_LangDict)m_helper.ILangDict).private_GetTextArrayByIdForLang(languageName, coms_ids);
+                return ((global::Pivotal.Interop.Com.IPrivate_LangDict)m_helper.ILangDict).private_GetTextArrayByIdForLang(languageName, idBytes);
             }
             catch (COMException ex)
             {
@@ -390,17 +390,17 @@ namespace DordeLix.Pivotal.Engine.Types.Localization
 
             try
             {
-                object[] coms_ids = new object[ids.Count];
+                object[] idBytes = new object[ids.Count];
                 for (int i = 0; i < ids.Count; i++)
                 {
                     if (ids[i] == null)
                     {
                         throw new ArgumentNullException("ids");
                     }
-                    coms_ids[i] = ids[i].ToByteArray();
+                    idBytes[i] = ids[i].ToByteArray();
                 }
 
-                return ((global::Pivotal.Interop.Com.IPrivate_LangDict)m_helper.ILangDict).private_GetTextArrayByIdForLang(languageId.ToByteArray(), coms_ids);
+                return ((global::Pivotal.Interop.Com.IPrivate_LangDict)m_helper.ILangDict).private_GetTextArrayByIdForLang(languageId.ToByteArray(), idBytes);
             }
             catch (COMException ex)
             {
@@ -853,7 +853,7 @@ namespace DordeLix.Pivotal.Engine.Types.Localization
             {
                 try
                 {
-                    object[] coms_ids = new object[ids.Count];
+                    object[] idBytes = new object[ids.Count];
                     for (int i = 0; i < ids.Count; i++)
                     {
                         if (ids[i] == null)
@@ -861,10 +861,10 @@ namespace DordeLix.Pivotal.Engine.Types.Localization
                             throw new ArgumentNullException("ids");
                         }
 
-                        coms_ids[i] = ids[i].ToByteArray();
+                        idBytes[i] = ids[i].ToByteArray();
                     }
 
-                    return (IList<String>)m_langDict.GetTextArray(coms_ids);
+                    return (IList<String>)m_langDict.GetTextArray(idBytes);
                 }
                 catch (COMException ex)
                 {

@@ -63,7 +63,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
         private interface IHelper
         {
             void Save(UserProfile profile);
-            void LoadReportDefintionFromStream(Stream source);
+            void LoadReportDefinitionFromStream(Stream source);
             void WriteReportDefinitionToStream(Stream destination);
         }
 
@@ -80,7 +80,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
             }
 
             /// <summary>
-            /// True only after a definition has been loaded through LoadReportDefintionFromStream
+            /// True only after a definition has been loaded through LoadReportDefinitionFromStream
             /// and not yet saved. Save and Update clear the snapshot, which also clears this flag.
             /// </summary>
             private bool GetLoaded()
@@ -151,7 +151,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
                 }
             }
 
-            public void LoadReportDefintionFromStream(Stream source)
+            public void LoadReportDefinitionFromStream(Stream source)
             {
                 if (source == null)
                 {
@@ -218,7 +218,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
                 throw new NotSupportedException();
             }
 
-            public void LoadReportDefintionFromStream(Stream source)
+            public void LoadReportDefinitionFromStream(Stream source)
             {
                 throw new NotSupportedException();
             }
@@ -313,7 +313,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
                 // position and would otherwise get nothing.
                 report.WriteReportDefinitionToStream(m);
                 m.Seek(0, SeekOrigin.Begin);
-                createdReport.LoadReportDefintionFromStream(m);
+                createdReport.LoadReportDefinitionFromStream(m);
             }
 
             return createdReport;
@@ -337,7 +337,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
             using (MemoryStream reportStream =
                 new MemoryStream((byte[])((IPrivate_ListView)srl.IRListView).private_MakeReportBlob()))
             {
-                createdReport.LoadReportDefintionFromStream(reportStream);
+                createdReport.LoadReportDefinitionFromStream(reportStream);
             }
 
             return createdReport;
@@ -523,7 +523,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
                     CoreResource.UnsupportedForInternalReports, "ReadReportDefinition"));
             }
 
-            LoadReportDefintionFromStream(source);
+            LoadReportDefinitionFromStream(source);
         }
 
         #endregion ~Public methods~
@@ -550,9 +550,9 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
             m_helper.Save(profile);
         }
 
-        internal void LoadReportDefintionFromStream(Stream source)
+        internal void LoadReportDefinitionFromStream(Stream source)
         {
-            m_helper.LoadReportDefintionFromStream(source);
+            m_helper.LoadReportDefinitionFromStream(source);
         }
 
         /// <summary>

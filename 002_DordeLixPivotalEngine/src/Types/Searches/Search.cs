@@ -484,7 +484,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 				{
 					// The private interface is needed for the name, access type, refinements and
 					// XML settings, which the public IRSearch does not expose.
-					IPrivate_Search search2 = (IPrivate_Search)search;
+					IPrivate_Search privateSearch = (IPrivate_Search)search;
 					IRQuery query = search.Query;
 					
 					m_refinementPermissionsCollection = new RefinementPermissionsCollection();
@@ -496,15 +496,15 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 						m_baseSearchId = Id.Create(query.QueryId);
 					}
 
-					m_name = search2.SearchName;
+					m_name = privateSearch.SearchName;
 
-					m_accessType = search2.private_AccessType;
+					m_accessType = privateSearch.private_AccessType;
 
-					m_conditions = new List<SearchCondition>(search2.NumberConditions);
+					m_conditions = new List<SearchCondition>(privateSearch.NumberConditions);
 
-					for (int i = 0; i < search2.NumberConditions; i++)
+					for (int i = 0; i < privateSearch.NumberConditions; i++)
 					{
-						IRSearchCondition condition = search2.GetCondition(i);
+						IRSearchCondition condition = privateSearch.GetCondition(i);
 
 						// Null conditions returned by the COM object are skipped, so the list may
 						// hold fewer items than NumberConditions.
@@ -519,13 +519,13 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 
 					// A single flag selects the operator, so all conditions in a search share one
 					// operator.
-					m_conditionsOperator = search2.OrCondition ? LogicalOperatorType.Or : LogicalOperatorType.And;
+					m_conditionsOperator = privateSearch.OrCondition ? LogicalOperatorType.Or : LogicalOperatorType.And;
 
-					m_refinements = new List<Id>(search2.private_NumberRefinementSearches);
+					m_refinements = new List<Id>(privateSearch.private_NumberRefinementSearches);
 
-					for (int i = 0; i < search2.private_NumberRefinementSearches; i++)
+					for (int i = 0; i < privateSearch.private_NumberRefinementSearches; i++)
 					{
-						Id refinementId = Id.Create(search2.private_GetRefinementSearchId(i));
+						Id refinementId = Id.Create(privateSearch.private_GetRefinementSearchId(i));
 
 						// Refinement ids that convert to null are dropped, so the list can be
 						// shorter than the reported count.
@@ -535,24 +535,24 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 						}
 					}
 
-					m_refinementsOperator = search2.private_OrRefinements ? LogicalOperatorType.Or : LogicalOperatorType.And;
+					m_refinementsOperator = privateSearch.private_OrRefinements ? LogicalOperatorType.Or : LogicalOperatorType.And;
 
 					// Only the settings block for the active behavior is read. The unused compare
 					// types and the search string keep their defaults. A Normal search leaves the
 					// search string null here.
-					if (search2.Behavior == SearchBehaviorEnum.SearchQuick)
+					if (privateSearch.Behavior == SearchBehaviorEnum.SearchQuick)
 					{
 						m_searchType = SearchType.Quick;
 
-						QuickSearchSetting quickSearchSetting = search2.GetQuickSetting();
+						QuickSearchSetting quickSearchSetting = privateSearch.GetQuickSetting();
 						m_quickSearchCompare = quickSearchSetting.Type;
 						m_searchString = quickSearchSetting.Value;
 					}
-					else if (search2.Behavior == SearchBehaviorEnum.SearchInclude)
+					else if (privateSearch.Behavior == SearchBehaviorEnum.SearchInclude)
 					{
 						m_searchType = SearchType.FullText;
 
-						FullTextSearchSetting fullTextSetting = search2.GetFullTextSetting();
+						FullTextSearchSetting fullTextSetting = privateSearch.GetFullTextSetting();
 
 						m_includeChildTables = fullTextSetting.UsesSearchSource;
 						m_fullTextCompare = fullTextSetting.Type;
@@ -564,7 +564,7 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
 					}
 
 					// Newlines are removed from the XML settings before parsing.
-					string xmlString = search2.private_XMLSettings(true);
+					string xmlString = privateSearch.private_XMLSettings(true);
 					xmlString = xmlString.Replace("\n", "");
 
 					XmlDocument xmlDoc = new XmlDocument();

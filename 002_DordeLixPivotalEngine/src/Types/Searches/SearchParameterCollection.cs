@@ -27,12 +27,12 @@ namespace DordeLix.Pivotal.Engine.Types.Searches
                 // The 'as' cast gives null if the search does not implement IRSearch4, and the
                 // loop would then throw a NullReferenceException that the COMException catch does
                 // not handle.
-                IRSearch4 search2 = search as IRSearch4;
+                IRSearch4 search4 = search as IRSearch4;
 
                 // NumberParameters is read from COM again on every iteration.
-                for (int ix = 0; ix < search2.NumberParameters; ix++)
+                for (int ix = 0; ix < search4.NumberParameters; ix++)
                 {
-                    IPrivate_SearchParameter searchParameter = (IPrivate_SearchParameter)search2.GetParameter(ix);
+                    IPrivate_SearchParameter searchParameter = (IPrivate_SearchParameter)search4.GetParameter(ix);
 
                     // Table-type parameters become TableSearchParameter. Every other type becomes
                     // ColumnSearchParameter.

@@ -50,8 +50,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
             writer.Write((uint)FormulaNodeType.ColumnId);
             // The leading Id slot is always written as s_zeroId, matching the slot that CreateNode
             // skips.
-            byte[] minZeros = s_zeroId;
-            writer.Write(minZeros);
+            writer.Write(s_zeroId);
             writer.Write(ColumnId != null ? ColumnId.ToByteArray() : s_zeroId);
         }
 

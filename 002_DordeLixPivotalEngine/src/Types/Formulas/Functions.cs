@@ -18,8 +18,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
         internal static SqlFindFunctionNode CreateNode(BinaryReader reader)
         {
-            SqlFindFunctionNode sqlFindFunctionNode = new SqlFindFunctionNode();
-            return sqlFindFunctionNode;
+            return new SqlFindFunctionNode();
         }
 
         internal override void Write(BinaryWriter writer)
@@ -155,8 +154,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
         internal static SqlIndexFunctionNode CreateNode(BinaryReader reader)
         {
-            SqlIndexFunctionNode sqlIndexFunctionNode = new SqlIndexFunctionNode();
-            return sqlIndexFunctionNode;
+            return new SqlIndexFunctionNode();
         }
 
         internal override void Write(BinaryWriter writer)
@@ -276,8 +274,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
         internal static ByteLengthFunctionNode CreateNode(BinaryReader reader)
         {
-            ByteLengthFunctionNode byteLengthFunctionNode = new ByteLengthFunctionNode();
-            return byteLengthFunctionNode;
+            return new ByteLengthFunctionNode();
         }
 
         internal override void Write(BinaryWriter writer)
@@ -335,8 +332,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
         internal static IsAlphaFunctionNode CreateNode(BinaryReader reader)
         {
-            IsAlphaFunctionNode isAlphaFunctionNode = new IsAlphaFunctionNode();
-            return isAlphaFunctionNode;
+            return new IsAlphaFunctionNode();
         }
 
         internal override void Write(BinaryWriter writer)
@@ -426,8 +422,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
         internal static IsNumericFunctionNode CreateNode(BinaryReader reader)
         {
-            IsNumericFunctionNode isNumericFunctionNode = new IsNumericFunctionNode();
-            return isNumericFunctionNode;
+            return new IsNumericFunctionNode();
         }
 
         internal override void Write(BinaryWriter writer)
@@ -513,8 +508,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
         internal static IsAlphaNumericFunctionNode CreateNode(BinaryReader reader)
         {
-            IsAlphaNumericFunctionNode isAlphaNumericFunctionNode = new IsAlphaNumericFunctionNode();
-            return isAlphaNumericFunctionNode;
+            return new IsAlphaNumericFunctionNode();
         }
 
         internal override void Write(BinaryWriter writer)
@@ -598,8 +592,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
         internal static ShortDateFunctionNode CreateNode(BinaryReader reader)
         {
-            ShortDateFunctionNode shortDateFunctionNode = new ShortDateFunctionNode();
-            return shortDateFunctionNode;
+            return new ShortDateFunctionNode();
         }
 
         internal override void Write(BinaryWriter writer)
@@ -655,8 +648,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
         internal static LongDateFunctionNode CreateNode(BinaryReader reader)
         {
-            LongDateFunctionNode longDateFunctionNode = new LongDateFunctionNode();
-            return longDateFunctionNode;
+            return new LongDateFunctionNode();
         }
 
         internal override void Write(BinaryWriter writer)
@@ -730,8 +722,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
         internal static WarekiNameFunctionNode CreateNode(BinaryReader reader)
         {
-            WarekiNameFunctionNode warekiNameFunctionNode = new WarekiNameFunctionNode();
-            return warekiNameFunctionNode;
+            return new WarekiNameFunctionNode();
         }
 
         internal override void Write(BinaryWriter writer)
@@ -824,8 +815,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 
         internal static WarekiYearFunctionNode CreateNode(BinaryReader reader)
         {
-            WarekiYearFunctionNode warekiYearFunctionNode = new WarekiYearFunctionNode();
-            return warekiYearFunctionNode;
+            return new WarekiYearFunctionNode();
         }
 
         internal override void Write(BinaryWriter writer)

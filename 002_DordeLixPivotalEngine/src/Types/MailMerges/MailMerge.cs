@@ -905,8 +905,7 @@ namespace DordeLix.Pivotal.Engine.Types.MailMerges
 				// stream over the cached bytes.
 				if(m_wordDocumentTemplate == null)
 				{
-					object tmp = m_userProfile.SystemProxyHelper.CallServerMethod(true, m_userProfile, "LoadLetterExpressDocument", m_mailMergeId.ToByteArray());
-					m_wordDocumentTemplate = tmp as byte[];
+					m_wordDocumentTemplate = m_userProfile.SystemProxyHelper.CallServerMethod(true, m_userProfile, "LoadLetterExpressDocument", m_mailMergeId.ToByteArray()) as byte[];
 				}
 				return new MemoryStream(m_wordDocumentTemplate, false);
 			}

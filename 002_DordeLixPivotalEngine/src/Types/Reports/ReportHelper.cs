@@ -68,11 +68,11 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
         {
             get
             {
-                TimeZoneInformation systimezoneinfo;
+                TimeZoneInformation timeZoneInformation;
 
                 // A negative return is treated as failure and raised as an exception from the last
                 // Win32 error.
-                if (SafeNativeMethods.GetTimeZoneInformation(out systimezoneinfo) < 0)
+                if (SafeNativeMethods.GetTimeZoneInformation(out timeZoneInformation) < 0)
                 {
                     Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
                 }
@@ -80,23 +80,21 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
                 // This is a fixed-width concatenation: a 6-digit bias, and 4-digit biases and
                 // years. Most other fields get 2 digits. Negative formats use one fewer digit so
                 // the width stays the same, and -480 gives "-00480".
-                string TimeZoneString = systimezoneinfo.bias.ToString("000000;-00000", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.dayLightBias.ToString("0000;-000", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.dayLightDate.wYear.ToString("0000;-000", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.dayLightDate.wMonth.ToString("00;-0", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.dayLightDate.wDay.ToString("00;-0", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.dayLightDate.wDayOfWeek.ToString("00;-0", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.dayLightDate.wHour.ToString("00;-0", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.dayLightDate.wMinute.ToString("00;-0", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.standardBias.ToString("0000;-000", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.standardDate.wYear.ToString("0000;-000", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.standardDate.wMonth.ToString("00;-0", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.standardDate.wDay.ToString("00;-0", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.standardDate.wDayOfWeek.ToString("00;-0", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.standardDate.wHour.ToString("00;-0", CultureInfo.InvariantCulture)
-                                      + systimezoneinfo.standardDate.wMinute.ToString("00;-0", CultureInfo.InvariantCulture);
-
-                return TimeZoneString;
+                return timeZoneInformation.bias.ToString("000000;-00000", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.dayLightBias.ToString("0000;-000", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.dayLightDate.wYear.ToString("0000;-000", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.dayLightDate.wMonth.ToString("00;-0", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.dayLightDate.wDay.ToString("00;-0", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.dayLightDate.wDayOfWeek.ToString("00;-0", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.dayLightDate.wHour.ToString("00;-0", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.dayLightDate.wMinute.ToString("00;-0", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.standardBias.ToString("0000;-000", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.standardDate.wYear.ToString("0000;-000", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.standardDate.wMonth.ToString("00;-0", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.standardDate.wDay.ToString("00;-0", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.standardDate.wDayOfWeek.ToString("00;-0", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.standardDate.wHour.ToString("00;-0", CultureInfo.InvariantCulture)
+                                      + timeZoneInformation.standardDate.wMinute.ToString("00;-0", CultureInfo.InvariantCulture);
             }
         }
 

@@ -311,7 +311,7 @@ namespace DordeLix.Pivotal.Engine.Types.Reports
             {
                 // A single hex digit gets a leading zero so every byte takes exactly two
                 // characters. For example, 0x0A gives "0A".
-                string hex = ((byte)(buffer[index])).ToString("X", NumberFormatInfo.InvariantInfo);
+                string hex = buffer[index].ToString("X", NumberFormatInfo.InvariantInfo);
 
                 if (hex.Length == 1)
                 {

@@ -130,7 +130,7 @@ namespace DordeLix.Pivotal.Engine.Types.Security
 					try
 					{
                         // The underlying object takes the id as a raw byte array, not as an Id.
-                        return SecurityGroup.Create(m_groups[(byte[])id.ToByteArray()]);
+                        return SecurityGroup.Create(m_groups[id.ToByteArray()]);
 					}
 					catch(System.Runtime.InteropServices.COMException e)
 					{

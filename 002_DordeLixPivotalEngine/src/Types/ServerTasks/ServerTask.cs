@@ -338,8 +338,7 @@ namespace DordeLix.Pivotal.Engine.Types.ServerTasks
 									if (IsWorkflowCompatibleType(parameter.ParameterType, false))
 									{
 										string parameterDisplayName = GetParameterDisplayName(parameter);
-										bool dictionaryOutParameter = parameter.IsOut;
-										parametersInfo.Add(new ParameterInformation(parameter.Name, parameterDisplayName, parameter.ParameterType.FullName, parameter.IsOut == false, dictionaryOutParameter));
+										parametersInfo.Add(new ParameterInformation(parameter.Name, parameterDisplayName, parameter.ParameterType.FullName, parameter.IsOut == false, parameter.IsOut));
 									}
 									else
 									{

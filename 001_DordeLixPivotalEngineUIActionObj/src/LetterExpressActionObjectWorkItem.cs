@@ -315,11 +315,11 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 return false;
             }
 
-            ActionObjectsDuplicateDialog ADialog =
+            ActionObjectsDuplicateDialog duplicateDialog =
                 new ActionObjectsDuplicateDialog(MetaQueryTarget.LetterExpress, id);
             // True needs both an OK close and a successful duplicate reported by the dialog.
             // Cancelling returns false, so there is no refresh.
-            if (ADialog.ShowDialog() == DialogResult.OK && ADialog.IsDuplicateSucessful)
+            if (duplicateDialog.ShowDialog() == DialogResult.OK && duplicateDialog.IsDuplicateSucessful)
             {
                 return true;
             }
@@ -409,39 +409,39 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         {
             try
             {
-                bool boolSuccess = false;
+                bool isRefreshRequired = false;
 
                 ResultsViewControl currentListView = sender as ResultsViewControl;
 
                 ContextMenuCommandMessage command = eventArgs.SelectedCommand;
 
-                // Command names outside these three fall through with boolSuccess false.
+                // Command names outside these three fall through with isRefreshRequired false.
                 switch (command.Name)
                 {
                     case AO_PROPERTIES_BTN:
-                        // For multiple selected rows, boolSuccess keeps only the last item's
+                        // For multiple selected rows, isRefreshRequired keeps only the last item's
                         // result. An earlier success followed by a failure therefore skips the
                         // refresh.
                         foreach (IDomainObject domainObject in currentListView.SelectedItems)
                         {
-                            boolSuccess = ShowLetterExpressProperties(domainObject);
+                            isRefreshRequired = ShowLetterExpressProperties(domainObject);
                         }
                         break;
                     case AO_DUPLICATE_BTN:
                         foreach (IDomainObject domainObject in currentListView.SelectedItems)
                         {
-                            boolSuccess = DuplicateLetterExpress(domainObject);
+                            isRefreshRequired = DuplicateLetterExpress(domainObject);
                         }
                         break;
                     case AO_DELETE_BTN:
                         foreach (IDomainObject domainObject in currentListView.SelectedItems)
                         {
-                            boolSuccess = DeleteLetterExpress(domainObject, currentListView);
+                            isRefreshRequired = DeleteLetterExpress(domainObject, currentListView);
                         }
                         break;
                 }
 
-                if (boolSuccess)
+                if (isRefreshRequired)
                 {
                     this.RefreshResultViewControls();
                 }
@@ -461,18 +461,18 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 return;
             }
 
-            ContextMenuStrip plugContextMenuStrip = eventArgs.ContextMenu;
+            ContextMenuStrip gridContextMenuStrip = eventArgs.ContextMenu;
             ButtonBarButton buttonBarButton = null;
             ToolStripItem menuItem = null;
-            bool blnEnabled = true;
-            Dictionary<string, ToolStripMenuItem> dictPlugMenuItems = new Dictionary<string, ToolStripMenuItem>();
+            bool isEnabled = true;
+            Dictionary<string, ToolStripMenuItem> menuItemsByCommand = new Dictionary<string, ToolStripMenuItem>();
 
             // build dictionary of current menu commands
-            int menuItemCount = plugContextMenuStrip.Items.Count;
+            int menuItemCount = gridContextMenuStrip.Items.Count;
             // An empty menu has nothing to hide, so the handler returns before the lookups below.
             if (menuItemCount > 0)
             {
-                foreach (ToolStripMenuItem menuStripItem in plugContextMenuStrip.Items)
+                foreach (ToolStripMenuItem menuStripItem in gridContextMenuStrip.Items)
                 {
                     // Only items tagged with a command structure are indexed by command name. Any
                     // other tag type is skipped.
@@ -483,7 +483,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
 
                         // Add throws on a repeated command name, so each command may appear only
                         // once in the menu.
-                        dictPlugMenuItems.Add(cmdMsgStruct.CommandMessage.Name, menuStripItem);
+                        menuItemsByCommand.Add(cmdMsgStruct.CommandMessage.Name, menuStripItem);
                     }
                 }
             }
@@ -496,38 +496,38 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             buttonBarButton = GetButtonBarButtonFromCollection("_SC_Properties");
             if (buttonBarButton != null)
             {
-                blnEnabled = buttonBarButton.Enabled;
+                isEnabled = buttonBarButton.Enabled;
             }
             else
             {
-                blnEnabled = false;
+                isEnabled = false;
             }
             // The indexer throws if Properties is absent. AddContextMenuToGrid always adds it,
             // unlike Duplicate.
-            menuItem = dictPlugMenuItems[AO_PROPERTIES_BTN];
+            menuItem = menuItemsByCommand[AO_PROPERTIES_BTN];
             if (menuItem != null)
             {
-                menuItem.Visible = blnEnabled;
+                menuItem.Visible = isEnabled;
             }
 
             //DUPLICATE
             buttonBarButton = GetButtonBarButtonFromCollection("_SC_Duplicate");
             if (buttonBarButton != null)
             {
-                blnEnabled = buttonBarButton.Enabled;
+                isEnabled = buttonBarButton.Enabled;
             }
             else
             {
-                blnEnabled = false;
+                isEnabled = false;
             }
             // Duplicate is checked with ContainsKey because the recent list's menu is built
             // without it.
-            if (dictPlugMenuItems.ContainsKey(AO_DUPLICATE_BTN))
+            if (menuItemsByCommand.ContainsKey(AO_DUPLICATE_BTN))
             {
-                menuItem = dictPlugMenuItems[AO_DUPLICATE_BTN];
+                menuItem = menuItemsByCommand[AO_DUPLICATE_BTN];
                 if (menuItem != null)
                 {
-                    menuItem.Visible = blnEnabled;
+                    menuItem.Visible = isEnabled;
                 }
             }
 
@@ -535,18 +535,18 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             buttonBarButton = GetButtonBarButtonFromCollection("_SC_Delete");
             if (buttonBarButton != null)
             {
-                blnEnabled = buttonBarButton.Enabled;
+                isEnabled = buttonBarButton.Enabled;
             }
             else
             {
-                blnEnabled = false;
+                isEnabled = false;
             }
             // Delete is always added by AddContextMenuToGrid, so a direct lookup is used here as
             // with Properties.
-            menuItem = dictPlugMenuItems[AO_DELETE_BTN];
+            menuItem = menuItemsByCommand[AO_DELETE_BTN];
             if (menuItem != null)
             {
-                menuItem.Visible = blnEnabled;
+                menuItem.Visible = isEnabled;
             }
         }
 
@@ -568,69 +568,69 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
 
         protected override ButtonBar CreateButtonBar()
         {
-            ButtonBar MainNavButtonBar = new ButtonBar();
+            ButtonBar buttonBar = new ButtonBar();
 
             string btnName = string.Empty;
-            ButtonBarButton bbb = null;
+            ButtonBarButton button = null;
 
             //Start Mail Merge
             btnName = OPEN_BTN_NAME;
             CommandMessage cmdMsg = new CommandMessage("CRMActionObjectsApplication", "OpenRecord");
             // Start Merge, Properties, Delete and Refresh are created enabled. SelectionChanged
             // adjusts them once a selection message arrives.
-            bbb = CreateButton(btnName, true, cmdMsg);
-            bbb.ImageName = "LetterExpress";
-            bbb.Name = "_SC_StartMerge";
-            MainNavButtonBar.Buttons.Add(bbb);
+            button = CreateButton(btnName, true, cmdMsg);
+            button.ImageName = "LetterExpress";
+            button.Name = "_SC_StartMerge";
+            buttonBar.Buttons.Add(button);
 
             //New
             btnName = NEW_BTN_NAME;
             cmdMsg = new CommandMessage("CRMActionObjectsApplication", AO_NEW_BTN);
             // New, Edit and Duplicate start enabled only when the user holds the matching insert
             // or update right.
-            bbb = CreateButton(btnName, this._userHasInsertPermission, cmdMsg);
-            bbb.Name = "_SC_New";
-            MainNavButtonBar.Buttons.Add(bbb);
+            button = CreateButton(btnName, this._userHasInsertPermission, cmdMsg);
+            button.Name = "_SC_New";
+            buttonBar.Buttons.Add(button);
 
             btnName = EDIT_BTN_NAME;
             cmdMsg = new CommandMessage("CRMActionObjectsApplication", AO_EDIT_BTN);
-            bbb = CreateButton(btnName, this._userHasUpdatePermission, cmdMsg);
-            bbb.Name = "_SC_Edit";
-            MainNavButtonBar.Buttons.Add(bbb);
+            button = CreateButton(btnName, this._userHasUpdatePermission, cmdMsg);
+            button.Name = "_SC_Edit";
+            buttonBar.Buttons.Add(button);
 
             //Duplicate
             btnName = DUPLICATE_BTN_NAME;
             cmdMsg = new CommandMessage("CRMActionObjectsApplication", AO_DUPLICATE_BTN);
-            bbb = CreateButton(btnName, this._userHasInsertPermission, cmdMsg);
-            bbb.Name = "_SC_Duplicate";
-            MainNavButtonBar.Buttons.Add(bbb);
+            button = CreateButton(btnName, this._userHasInsertPermission, cmdMsg);
+            button.Name = "_SC_Duplicate";
+            buttonBar.Buttons.Add(button);
 
             //Properties
             btnName = PROPERTIES_BTN_NAME;
             cmdMsg = new CommandMessage("CRMActionObjectsApplication", AO_PROPERTIES_BTN);
-            bbb = CreateButton(btnName, true, cmdMsg);
-            bbb.Name = "_SC_Properties";
-            MainNavButtonBar.Buttons.Add(bbb);
+            button = CreateButton(btnName, true, cmdMsg);
+            button.Name = "_SC_Properties";
+            buttonBar.Buttons.Add(button);
 
             //Delete
             btnName = DELETE_BTN_NAME;
             cmdMsg = new CommandMessage("CRMActionObjectsApplication", AO_DELETE_BTN);
-            bbb = CreateButton(btnName, true, cmdMsg);
-            bbb.ImageName = "Delete";
-            bbb.Name = "_SC_Delete";
-            MainNavButtonBar.Buttons.Add(bbb);
+            button = CreateButton(btnName, true, cmdMsg);
+            button.ImageName = "Delete";
+            button.Name = "_SC_Delete";
+            buttonBar.Buttons.Add(button);
 
-            MainNavButtonBar.AddSeparatorButton();
+            buttonBar.AddSeparatorButton();
 
             // Refresh
             btnName = REFRESH_BTN_NAME;
             cmdMsg = new CommandMessage("CRMActionObjectsApplication", "SC_Refresh");
-            bbb = CreateButton(btnName, true, cmdMsg);
-            bbb.ImageName = "Refresh";
-            bbb.Name = "_SC_Refresh";
-            MainNavButtonBar.Buttons.Add(bbb);
+            button = CreateButton(btnName, true, cmdMsg);
+            button.ImageName = "Refresh";
+            button.Name = "_SC_Refresh";
+            buttonBar.Buttons.Add(button);
 
-            return MainNavButtonBar;
+            return buttonBar;
         }
 
         protected override EntityMetadata GetEntityMetaData(MetadataCatalog metadataCatalog)

@@ -442,7 +442,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             foreach (var domainObject in selectedItems)
             {
                 // only check the first one
-                return CanDeleteSelectedSearch(domainObject);
+                return CanDeleteSelectedWorkflow(domainObject);
             }
 
             return base.CanDeleteSelectedAO(selectedItems);
@@ -458,27 +458,27 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             IList<ContextMenuCommandMessage> commands = new List<ContextMenuCommandMessage>();
 
             // Edit
-            var commandMessage = new ContextMenuCommandMessage(AO_EDIT_BTN, LDService.GetText("SC_ACTIONOBJECTS", AO_EDIT_BTN));
-            commands.Add(commandMessage);
+            var editCommand = new ContextMenuCommandMessage(AO_EDIT_BTN, LDService.GetText("SC_ACTIONOBJECTS", AO_EDIT_BTN));
+            commands.Add(editCommand);
 
             // Open
-            var commandMessage2 = new ContextMenuCommandMessage(AO_OPEN_BTN, LDService.GetText("SC_ACTIONOBJECTS", AO_OPEN_BTN));
-            commands.Add(commandMessage2);
+            var openCommand = new ContextMenuCommandMessage(AO_OPEN_BTN, LDService.GetText("SC_ACTIONOBJECTS", AO_OPEN_BTN));
+            commands.Add(openCommand);
 
             // Duplicate
             if (!isRecentItems)
             {
-                var commandMessage4 = new ContextMenuCommandMessage(AO_DUPLICATE_BTN, LDService.GetText("SC_ACTIONOBJECTS", AO_DUPLICATE_BTN));
-                commands.Add(commandMessage4);
+                var duplicateCommand = new ContextMenuCommandMessage(AO_DUPLICATE_BTN, LDService.GetText("SC_ACTIONOBJECTS", AO_DUPLICATE_BTN));
+                commands.Add(duplicateCommand);
             }
 
             // Properties
-            var commandMessage5 = new ContextMenuCommandMessage(AO_PROPERTIES_BTN, LDService.GetText("SC_ACTIONOBJECTS", AO_PROPERTIES_BTN));
-            commands.Add(commandMessage5);
+            var propertiesCommand = new ContextMenuCommandMessage(AO_PROPERTIES_BTN, LDService.GetText("SC_ACTIONOBJECTS", AO_PROPERTIES_BTN));
+            commands.Add(propertiesCommand);
 
             // Delete
-            var commandMessage8 = new ContextMenuCommandMessage(AO_DELETE_BTN, LDService.GetText("SC_ACTIONOBJECTS", AO_DELETE_BTN));
-            commands.Add(commandMessage8);
+            var deleteCommand = new ContextMenuCommandMessage(AO_DELETE_BTN, LDService.GetText("SC_ACTIONOBJECTS", AO_DELETE_BTN));
+            commands.Add(deleteCommand);
 
             // The commands are registered for single data rows. ContextMenuDisplaying later hides
             // items whose matching toolbar button is disabled.
@@ -579,7 +579,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             ToolStripItem menu = null;
             var isEnabled = true;
 
-            var htCmdMsgMenuItem = new Dictionary<string, ToolStripMenuItem>();
+            var menuItemsByCommand = new Dictionary<string, ToolStripMenuItem>();
 
             int itemCount = gridContextMenuStrip.Items.Count;
             // An empty menu strip has nothing to toggle.
@@ -587,12 +587,12 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             {
                 // Only items whose Tag carries a command message are indexed, by command name. Add
                 // throws if two items share a name.
-                foreach (ToolStripMenuItem tempCMItem in gridContextMenuStrip.Items)
+                foreach (ToolStripMenuItem menuItem in gridContextMenuStrip.Items)
                 {
-                    if (tempCMItem.Tag is ResultsViewControl.ContextMenuCommandMessageTagStructure)
+                    if (menuItem.Tag is ResultsViewControl.ContextMenuCommandMessageTagStructure)
                     {
-                        var dataStructure = (ResultsViewControl.ContextMenuCommandMessageTagStructure)tempCMItem.Tag;
-                        htCmdMsgMenuItem.Add(dataStructure.CommandMessage.Name, tempCMItem);
+                        var dataStructure = (ResultsViewControl.ContextMenuCommandMessageTagStructure)menuItem.Tag;
+                        menuItemsByCommand.Add(dataStructure.CommandMessage.Name, menuItem);
                     }
                 }
             }
@@ -607,7 +607,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             // same "_SC_" name, so the menu and toolbar stay in step with permissions and
             // selection. A missing button hides the item.
             isEnabled = btnDefinition == null ? false : btnDefinition.Enabled;
-            menu = htCmdMsgMenuItem[AO_EDIT_BTN];
+            menu = menuItemsByCommand[AO_EDIT_BTN];
             if (menu != null)
             {
                 menu.Visible = isEnabled;
@@ -616,7 +616,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             // "Open" context menu command
             btnDefinition = GetButtonBarButtonFromCollection("_SC_OpenItem");
             isEnabled = btnDefinition == null ? false : btnDefinition.Enabled;
-            menu = htCmdMsgMenuItem[AO_OPEN_BTN];
+            menu = menuItemsByCommand[AO_OPEN_BTN];
             if (menu != null)
             {
                 menu.Visible = isEnabled;
@@ -625,7 +625,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             // "Properties" context menu command
             btnDefinition = GetButtonBarButtonFromCollection("_SC_Properties");
             isEnabled = btnDefinition == null ? false : btnDefinition.Enabled;
-            menu = htCmdMsgMenuItem[AO_PROPERTIES_BTN];
+            menu = menuItemsByCommand[AO_PROPERTIES_BTN];
             if (menu != null)
             {
                 menu.Visible = isEnabled;
@@ -637,9 +637,9 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             // Duplicate is only in the menu when the list is not Recent (see
             // AddContextMenuToGrid), so its key may be absent. The other commands are always
             // added, which is why they are looked up directly.
-            if (htCmdMsgMenuItem.ContainsKey(AO_DUPLICATE_BTN))
+            if (menuItemsByCommand.ContainsKey(AO_DUPLICATE_BTN))
             {
-                menu = htCmdMsgMenuItem[AO_DUPLICATE_BTN];
+                menu = menuItemsByCommand[AO_DUPLICATE_BTN];
                 if (menu != null)
                 {
                     menu.Visible = isEnabled;
@@ -649,7 +649,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             // "Delete" context menu command
             btnDefinition = GetButtonBarButtonFromCollection("_SC_Delete");
             isEnabled = btnDefinition == null ? false : btnDefinition.Enabled;
-            menu = htCmdMsgMenuItem[AO_DELETE_BTN];
+            menu = menuItemsByCommand[AO_DELETE_BTN];
             if (menu != null)
             {
                 menu.Visible = isEnabled;
@@ -779,7 +779,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         /// </summary>
         /// <param name="domainObject">DomainObject to delete search</param>
         /// <returns>true/false boolean value</returns>
-        private bool CanDeleteSelectedSearch(IDomainObject domainObject)
+        private bool CanDeleteSelectedWorkflow(IDomainObject domainObject)
         {
             // The domain object is not consulted; the answer depends only on the user's delete
             // permission for User_Workflows.
@@ -876,21 +876,21 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         /// <returns>true if the workflow could not be loaded, false otherwise</returns>
         private bool RunWorkflow(IDomainObject domainObject)
         {
-            string workFlowName = string.Empty;
+            string xaml = string.Empty;
 
             object workflowPropValue = ((DomainObjectAttribute)domainObject.GetAttribute("User_Workflows_Id")).Value;
             Id workflowId = Id.Create(workflowPropValue);
             // Running a workflow means passing its decompressed definition string to
             // WorkflowRuntime. An empty definition is treated as not loadable.
-            workFlowName = ClientUtils.ConvertCompressedByteArrayToString(Workflow.LoadWorkflowDefinition(workflowId));
-            if (string.IsNullOrEmpty(workFlowName))
+            xaml = ClientUtils.ConvertCompressedByteArrayToString(Workflow.LoadWorkflowDefinition(workflowId));
+            if (string.IsNullOrEmpty(xaml))
             {
                 PivotalMessageBox.Show(LDService.GetText("SC_WORKFLOW", "Error_InvalidName"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 // True here refreshes the list after a failed load, as with edit and properties.
                 return true;
             }
 
-            WorkflowRuntime.RunWorkflow(workFlowName);
+            WorkflowRuntime.RunWorkflow(xaml);
 
             return false;
         }

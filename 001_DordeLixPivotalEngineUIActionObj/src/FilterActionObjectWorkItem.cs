@@ -410,27 +410,27 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         /// <summary>
         /// Flow of each either from when we context menu button clicked
         /// </summary>
-        /// <param name="sender">resultsVeiw</param>
+        /// <param name="sender">resultsView</param>
         /// <param name="eventArgs">event Args instance</param>
         private void ResultsViewDataRowContextMenuClicked(object sender,DataRowContextMenuCommandEventArguments eventArgs)
         {
             try
             {
                 ContextMenuCommandMessage command = eventArgs.SelectedCommand;
-                ResultsViewControl resultsVeiw = sender as ResultsViewControl;
+                ResultsViewControl resultsView = sender as ResultsViewControl;
 
                 bool isRefreshRequired = false;
 
                 switch (command.Name)
                 {
                     case "AO_RunSearchInNewWindow":
-                        foreach (IDomainObject domainObject in resultsVeiw.SelectedItems)
+                        foreach (IDomainObject domainObject in resultsView.SelectedItems)
                         {
                             RunSearch(domainObject, true);
                         }
                         break;
                     case AO_EDIT_BTN:
-                        foreach (IDomainObject domainObject in resultsVeiw.SelectedItems)
+                        foreach (IDomainObject domainObject in resultsView.SelectedItems)
                         {
                             // With a multiple selection only the last item's result decides
                             // whether the lists are refreshed.
@@ -438,21 +438,21 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                         }
                         break;
                     case AO_PROPERTIES_BTN:
-                        foreach (IDomainObject domainObject in resultsVeiw.SelectedItems)
+                        foreach (IDomainObject domainObject in resultsView.SelectedItems)
                         {
                             isRefreshRequired = ShowSearchProperties(domainObject);
                         }
                         break;
                     case AO_DUPLICATE_BTN:
-                        foreach (IDomainObject domainObject in resultsVeiw.SelectedItems)
+                        foreach (IDomainObject domainObject in resultsView.SelectedItems)
                         {
                             isRefreshRequired = DuplicateSearch(domainObject);
                         }
                         break;
                     case AO_DELETE_BTN:
-                        foreach (IDomainObject domainObject in resultsVeiw.SelectedItems)
+                        foreach (IDomainObject domainObject in resultsView.SelectedItems)
                         {
-                            isRefreshRequired = DeleteSearch(domainObject, resultsVeiw);
+                            isRefreshRequired = DeleteSearch(domainObject, resultsView);
                         }
                         break;
                     default:
@@ -948,8 +948,8 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                     bool isReadOnlySearch = (bool)((DomainObjectAttribute)domainObject.GetAttribute("Is_ReadOnly")).Value;
 
                     // if Edit action is not allowd disable Edit in context menu in all cases
-                    Boolean propertyReadIn = (bool)((DomainObjectAttribute)domainObject.GetAttribute("CanEditWithDesigner")).Value;
-                    SetButtonStatus("_SC_Edit", propertyReadIn);
+                    Boolean canEditWithDesigner = (bool)((DomainObjectAttribute)domainObject.GetAttribute("CanEditWithDesigner")).Value;
+                    SetButtonStatus("_SC_Edit", canEditWithDesigner);
                 }
 
                 bool enableDelete = CanDeleteSelectedSearch(domainObject);
@@ -1189,7 +1189,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         {
             TableLayoutPanel targetPanel = null;
 
-            object findSearcParametersAsObject = msg.Properties["FindSearchParameters"];
+            object findSearchParameters = msg.Properties["FindSearchParameters"];
 
             TabPage selectedTabPage = _tabControl.SelectedTab as TabPage;
 
@@ -1220,7 +1220,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 searchResultView.ResultViewControl.Dispose();
             }
 
-            searchResultView.ResultViewControl = RunQueryAndCreateFindResultView(ActionObjectsFilter.Find, (FindSearchParameters)findSearcParametersAsObject);
+            searchResultView.ResultViewControl = RunQueryAndCreateFindResultView(ActionObjectsFilter.Find, (FindSearchParameters)findSearchParameters);
             AddContextMenuToGrid(searchResultView.ResultViewControl, false);
             searchResultView.InitializeControl();
             searchResultView.Dock = DockStyle.Fill;
@@ -1289,31 +1289,26 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             // regardless of the filter, unlike ModifyDisplayColumnProperties.
             ModifyFindSearchColumnProperties(ref displayColumnList, actionObjectFilter);
 
-            // Reference to DisplayColumnList to hold displayable columns in result view
-            DisplayColumnList columns = displayColumnList;
-            List<DisplayColumn> dataColumns = new List<DisplayColumn>();
+            List<DisplayColumn> hiddenColumns = new List<DisplayColumn>();
 
             // Finding hidden columns in display column list
             foreach (DisplayColumn col in displayColumnList.Columns)
             {
                 if (!col.IsVisible)
                 {
-                    dataColumns.Add(col);
+                    hiddenColumns.Add(col);
                 }
             }
 
             // Eliminating hidden columns from data column list
-            foreach (DisplayColumn removableItem in dataColumns)
+            foreach (DisplayColumn removableItem in hiddenColumns)
             {
-                columns.Columns.Remove(removableItem);
+                displayColumnList.Columns.Remove(removableItem);
             }
 
-            //Create dummy object instead of passing null value
-            // Bofore fixed this issue, if lookup dependency value passed as null that's cause issue in 
-            // RecordColectionType_IRecordCollectionType ,then the UI provides as Exception Dialog Page
-            // causing the many app flow issue,lets fixed only placing this dummy object                        
+            // An empty lookup text object is passed because the results view does not take null.
             LanguageDictionaryLookupText emptyLookupDic = new LanguageDictionaryLookupText();
-            ResultsViewControl listResultsView = new ResultsViewControl(columns, entityMetaData, query, emptyLookupDic);
+            ResultsViewControl listResultsView = new ResultsViewControl(displayColumnList, entityMetaData, query, emptyLookupDic);
             listResultsView.AutoSize = true;
             listResultsView.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             listResultsView.UseInMemorySorting = false;

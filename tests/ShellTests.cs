@@ -85,7 +85,7 @@ namespace DordeLix.Pivotal.Engine.Tests
         [Fact]
         public void ConversionServiceRoundTrip()
         {
-            var service = (IConversionService)Start().RootWorkItem.Services.Get<IConversionService>();
+            var service = Start().RootWorkItem.Services.Get<IConversionService>();
             var value = new Dictionary<string, int[]> { ["a"] = new[] { 1, 2 }, ["b"] = new int[0] };
             string text = service.ObjectToBinaryStringRep(value);
             Assert.Equal(value, Assert.IsType<Dictionary<string, int[]>>(service.BinaryStringRepToObject(text)));

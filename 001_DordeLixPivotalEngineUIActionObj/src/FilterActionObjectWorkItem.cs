@@ -870,7 +870,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 // The editor panel is keyed by this prefixed string rather than by the bare Id, so
                 // closing the editor needs the same prefix that CreateAndExecuteAction uses for
                 // Edit.
-                target.Search = (Object)("PivotalCreateNewSearchInternalUseOnly_" + searchIdString);
+                target.Search = "PivotalCreateNewSearchInternalUseOnly_" + searchIdString;
             }
             else
             {
@@ -1191,7 +1191,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
 
             object findSearchParameters = msg.Properties["FindSearchParameters"];
 
-            TabPage selectedTabPage = _tabControl.SelectedTab as TabPage;
+            TabPage selectedTabPage = _tabControl.SelectedTab;
 
             //Using findSearchResultView method which is causing our application flow, So using direct insted of this method
             if (selectedTabPage == _findListTabPage)

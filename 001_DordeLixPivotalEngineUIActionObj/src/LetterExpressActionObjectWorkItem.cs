@@ -197,8 +197,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 //Check for a system mail merge AO
                 if (ClientUtils.IsSystemId(id))
                 {
-                    systemMailMerge = (SystemMailMerge)
-                        this.DataAccessService.SystemClient.UserProfile.GetMetaItem<SystemMailMerge>(id);
+                    systemMailMerge = this.DataAccessService.SystemClient.UserProfile.GetMetaItem<SystemMailMerge>(id);
                     actionTarget.Table = systemMailMerge.Table.Id;
                 }
                 else

@@ -421,12 +421,12 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                     // built.
                     if (ClientUtils.IsSystemId(reportId))
                     {
-                        report = (Report)DataAccessService.SystemClient.UserProfile.GetMetaItem<SystemReport>(reportId);
+                        report = DataAccessService.SystemClient.UserProfile.GetMetaItem<SystemReport>(reportId);
                         target.Table = report.Table.Id;
                     }
                     else
                     {
-                        report = (Report)DataAccessService.SystemClient.UserProfile.GetMetaItem<UserReport>(reportId);
+                        report = DataAccessService.SystemClient.UserProfile.GetMetaItem<UserReport>(reportId);
                         target.Table = report.Table.Id;
                     }
                 }
@@ -719,7 +719,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             CommandMessage btnMsg = new CommandMessage("CRMActionObjectsApplication", "OpenRecord");
             // Run Report is a split button; its single choice opens the report in a new window,
             // and ContextMenuDisplaying looks that choice up by its name.
-            ButtonBarButton runReport = (ButtonBarButton)CreateButton(btnName, true, btnMsg);
+            ButtonBarButton runReport = CreateButton(btnName, true, btnMsg);
             runReport.ImageName = "Report";
             runReport.Name = "_SC_RunReport";
 
@@ -741,14 +741,14 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             btnMsg = new CommandMessage("CRMActionObjectsApplication", REPORT_IMPORT);
             // Import and Duplicate start enabled only when the user has insert permission.
             // SelectionChanged may change this state later.
-            btn = (ButtonBarButton)CreateButton(btnName, _userHasInsertPermission, btnMsg);
+            btn = CreateButton(btnName, _userHasInsertPermission, btnMsg);
             btn.Name = "_SC_ImportReports";
             buttonBar.Buttons.Add(btn);
 
             // Export Report
             btnName = LDService.GetText("SC_ACTIONOBJECTS", REPORT_EXPORT);
             btnMsg = new CommandMessage("CRMActionObjectsApplication", REPORT_EXPORT);
-            btn = (ButtonBarButton)CreateButtonEx(btnName, true, btnMsg);
+            btn = CreateButtonEx(btnName, true, btnMsg);
             btn.Name = "_SC_ExportReports";
             buttonBar.Buttons.Add(btn);
 
@@ -758,14 +758,14 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             // Duplicate
             btnName = DUPLICATE_BTN_NAME;
             btnMsg = new CommandMessage("CRMActionObjectsApplication", AO_DUPLICATE_BTN);
-            btn = (ButtonBarButton)CreateButton(btnName, _userHasInsertPermission, btnMsg);
+            btn = CreateButton(btnName, _userHasInsertPermission, btnMsg);
             btn.Name = "_SC_Duplicate";
             buttonBar.Buttons.Add(btn);
 
             // Properties
             btnName = PROPERTIES_BTN_NAME;
             btnMsg = new CommandMessage("CRMActionObjectsApplication", AO_PROPERTIES_BTN);
-            btn = (ButtonBarButton)CreateButton(btnName, true, btnMsg);
+            btn = CreateButton(btnName, true, btnMsg);
             btn.Name = "_SC_Properties";
             buttonBar.Buttons.Add(btn);
 
@@ -774,7 +774,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             btnMsg = new CommandMessage("CRMActionObjectsApplication", AO_DELETE_BTN);
             // Delete starts enabled. SelectionChanged narrows it through CanDeleteSelectedReport
             // once a row is selected.
-            btn = (ButtonBarButton)CreateButton(btnName, true, btnMsg);
+            btn = CreateButton(btnName, true, btnMsg);
             btn.ImageName = "Delete";
             btn.Name = "_SC_Delete";
             buttonBar.Buttons.Add(btn);
@@ -784,7 +784,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             // Refresh
             btnName = REFRESH_BTN_NAME;
             btnMsg = new CommandMessage("CRMActionObjectsApplication", "SC_Refresh");
-            btn = (ButtonBarButton)CreateButton(btnName, true, btnMsg);
+            btn = CreateButton(btnName, true, btnMsg);
             btn.ImageName = "Refresh";
             btn.Name = "_SC_Refresh";
             buttonBar.Buttons.Add(btn);

@@ -38,7 +38,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects.Units.WorkUnits
         {
             // Has to come before LayoutUserControls, which reads the collapse tooltip from
             // ldService.
-            this.ldService = (ILanguageDictionaryService)_workItem.Services.Get<ILanguageDictionaryService>();
+            this.ldService = _workItem.Services.Get<ILanguageDictionaryService>();
             _searchResultsPanelTitleLabel.Text = this.ldService.GetText("SC_SEARCH", "SearchResultsPaneTitle");
             LayoutUserControls();
             SetSegmentBackGround(_searchResultsPanelTitle);

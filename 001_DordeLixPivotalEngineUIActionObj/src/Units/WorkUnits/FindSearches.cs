@@ -37,20 +37,20 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects.Units.WorkUnits
 
         private IDataAccessService DataAccessService
         {
-            get { return (IDataAccessService)_workItem.Services.Get<IDataAccessService>(); }
+            get { return _workItem.Services.Get<IDataAccessService>(); }
 
         }
 
         public FindSearchesUserControl(PivotalWorkItem workItem)
         {
             _workItem = workItem;
-            _actionService = (IActionService)workItem.Services.Get<IActionService>();
+            _actionService = workItem.Services.Get<IActionService>();
             InitializeComponent();
         }
 
         internal void InitializeControl()
         {
-            ILanguageDictionaryService ldService = (ILanguageDictionaryService)_workItem.Services.Get<ILanguageDictionaryService>();
+            ILanguageDictionaryService ldService = _workItem.Services.Get<ILanguageDictionaryService>();
 
             _searchNameLabel.Text = ldService.GetText(ldGroup, "LabelSearchName");
             _toolTipComponent.SetToolTip(_searchNameLabel, _searchNameLabel.Text);

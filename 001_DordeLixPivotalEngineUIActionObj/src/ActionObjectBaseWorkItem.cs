@@ -770,13 +770,13 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         // Disabling always goes through. Enabling a ButtonBarButtonEx happens only when its
         // IsPlatformUpdateEnable is true, and the Enabled setter is touched only when the state
         // actually changes.
-        bool isEnableByReverseLogic = true;
+        bool canApplyStatus = true;
         if (status)
         {
-          isEnableByReverseLogic = buttonBarButtonEx.IsPlatformUpdateEnable;
+          canApplyStatus = buttonBarButtonEx.IsPlatformUpdateEnable;
         }
 
-        if (isEnableByReverseLogic && status != buttonBarButtonEx.Enabled)
+        if (canApplyStatus && status != buttonBarButtonEx.Enabled)
         {
           ButtonBar.Buttons[name].Enabled = status;
         }
@@ -1131,12 +1131,11 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
       ModifyDisplayColumnProperties(ref displayColumnList, actionObjectFilter);
 
       // Display only the visible columns
-      DisplayColumnList displayColumnList2 = displayColumnList;
 
       // Hidden columns are collected first and removed in a second pass, because removing them
       // while enumerating Columns would break the loop.
       List<DisplayColumn> invisibleColumnsList = new List<DisplayColumn>();
-      foreach (DisplayColumn displayColumn in displayColumnList2.Columns)
+      foreach (DisplayColumn displayColumn in displayColumnList.Columns)
       {
         if (!displayColumn.IsVisible)
         {
@@ -1145,11 +1144,11 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
       }
       foreach (DisplayColumn displayColumn in invisibleColumnsList)
       {
-        displayColumnList2.Columns.Remove(displayColumn);
+        displayColumnList.Columns.Remove(displayColumn);
       }
 
       LanguageDictionaryLookupText lookupText = new LanguageDictionaryLookupText();
-      ResultsViewControl listResultsView = new ResultsViewControl(displayColumnList2, entityMetaData, query, lookupText);
+      ResultsViewControl listResultsView = new ResultsViewControl(displayColumnList, entityMetaData, query, lookupText);
       // Sorting is not done in memory, so rows stay in the order set by the query above.
       listResultsView.UseInMemorySorting = false;
       listResultsView.Name = LIST_VIEW_CONTROL;
@@ -1218,35 +1217,35 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
     /// <returns></returns>
     private TableLayoutPanel LayoutUserControls(FindSearchesUserControl fc)
     {
-      TableLayoutPanel _tableLayoutPanel = new TableLayoutPanel();
-      if (_tableLayoutPanel != null)
+      TableLayoutPanel tableLayoutPanel = new TableLayoutPanel();
+      if (tableLayoutPanel != null)
       {
-        _tableLayoutPanel.Name = TAB_TABLE_LAYOUT;
-        _tableLayoutPanel.AutoScroll = true;
-        _tableLayoutPanel.AutoSize = true;
-        _tableLayoutPanel.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+        tableLayoutPanel.Name = TAB_TABLE_LAYOUT;
+        tableLayoutPanel.AutoScroll = true;
+        tableLayoutPanel.AutoSize = true;
+        tableLayoutPanel.AutoSizeMode = AutoSizeMode.GrowAndShrink;
         // One full-width column. Row 0 has a fixed height of 50 for the search parameters, and row
         // 1 sizes to its content.
-        _tableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        _tableLayoutPanel.RowCount = 2;
-        _tableLayoutPanel.ColumnCount = 1;
-        _tableLayoutPanel.BorderStyle = System.Windows.Forms.BorderStyle.None;
-        _tableLayoutPanel.Dock = DockStyle.Fill;
-        _tableLayoutPanel.BackColor = Office2007ExtendedColorTable.GridBackground();
+        tableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        tableLayoutPanel.RowCount = 2;
+        tableLayoutPanel.ColumnCount = 1;
+        tableLayoutPanel.BorderStyle = System.Windows.Forms.BorderStyle.None;
+        tableLayoutPanel.Dock = DockStyle.Fill;
+        tableLayoutPanel.BackColor = Office2007ExtendedColorTable.GridBackground();
 
         //For Row 0.
-        _tableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, SEARCH_PARAMS_USERCONTROL_HEIGHT));
+        tableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, SEARCH_PARAMS_USERCONTROL_HEIGHT));
 
         //For Row 1.
-        _tableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        tableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
-        _tableLayoutPanel.SuspendLayout();
+        tableLayoutPanel.SuspendLayout();
 
         
-        _tableLayoutPanel.Controls.Add(fc, 0, 0);
+        tableLayoutPanel.Controls.Add(fc, 0, 0);
       }
-      _tableLayoutPanel.ResumeLayout();
-      return _tableLayoutPanel;
+      tableLayoutPanel.ResumeLayout();
+      return tableLayoutPanel;
     }
     #endregion   
 

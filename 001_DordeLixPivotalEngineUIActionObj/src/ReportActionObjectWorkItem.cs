@@ -664,20 +664,20 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         /// <param name="selectedItems"></param>
         private void CopyObject(IEnumerable<IDomainObject> selectedItems)
         {
-            ISearchInternalService myService = Services.Get<ISearchInternalService>();
-            if (myService != null)
+            ISearchInternalService searchService = Services.Get<ISearchInternalService>();
+            if (searchService != null)
             {
-                IDataObject files = myService.CreateDropFileForSelections(selectedItems, ActionContent.Report);
-                if (files != null)
+                IDataObject shortcutDataObject = searchService.CreateDropFileForSelections(selectedItems, ActionContent.Report);
+                if (shortcutDataObject != null)
                 {
                     // The clipboard is cleared before the new data object is set, so any earlier
                     // content is gone even if setting the new data fails.
                     Clipboard.Clear();
-                    Clipboard.SetDataObject(files);
+                    Clipboard.SetDataObject(shortcutDataObject);
                     // This cast assumes CreateDropFileForSelections returns a DataObject; any
                     // other IDataObject implementation throws InvalidCastException here.
-                    StringCollection sc = ((DataObject)files).GetFileDropList();
-                    foreach (string fullName in sc)
+                    StringCollection copiedPaths = ((DataObject)shortcutDataObject).GetFileDropList();
+                    foreach (string fullName in copiedPaths)
                     {
                         // Every dropped file path is registered through AddShortcutFilePath.
                         AddShortcutFilePath(fullName);
@@ -967,13 +967,11 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         /// </returns>
         protected override bool CanDeleteSelectedAO(IEnumerable<IDomainObject> selectedItems)
         {
-            bool canDelete;
             // Only the first selected item decides whether deletion is allowed. The base class is
             // consulted only when nothing is selected.
             foreach (IDomainObject selectedObj in selectedItems)
             {
-                canDelete = CanDeleteSelectedReport(selectedObj);
-                return canDelete;
+                return CanDeleteSelectedReport(selectedObj);
             }
 
             return base.CanDeleteSelectedAO(selectedItems);

@@ -63,7 +63,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         {
             try
             {
-                bool isSelectionChanged = false;
+                bool isRefreshRequired = false;
                 var resultsViewControl = sender as ResultsViewControl;
                 ContextMenuCommandMessage commandMsg = eventArgs.SelectedCommand;
 
@@ -89,7 +89,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                             // Only the result for the last selected item survives the loop. If an
                             // earlier item's dialog changed something but the last one did not, no
                             // refresh happens.
-                            isSelectionChanged = ShowStaticListProperties(domainObject);
+                            isRefreshRequired = ShowStaticListProperties(domainObject);
                         }
 
                         break;
@@ -97,7 +97,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                     case ActionObjectBaseWorkItem.AO_DUPLICATE_BTN:
                         foreach (IDomainObject domainObject in resultsViewControl.SelectedItems)
                         {
-                            isSelectionChanged = DuplicateStaticList(domainObject);
+                            isRefreshRequired = DuplicateStaticList(domainObject);
                         }
 
                         break;
@@ -105,7 +105,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                     case ActionObjectBaseWorkItem.AO_DELETE_BTN:
                         foreach (IDomainObject domainObject in resultsViewControl.SelectedItems)
                         {
-                            isSelectionChanged = DeleteStaticList(domainObject, resultsViewControl);
+                            isRefreshRequired = DeleteStaticList(domainObject, resultsViewControl);
                         }
 
                         break;
@@ -113,7 +113,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
 
                 // The view refreshes once after the loop rather than once per item. Opening a list
                 // in a new window never sets the flag, so it never refreshes.
-                if (isSelectionChanged)
+                if (isRefreshRequired)
                 {
                     RefreshResultViewControls();
                 }
@@ -485,8 +485,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 return;
             }
 
-            string id = "Saved_Lists_Id";
-            object staticListId = ((DomainObjectAttribute)domainObject.GetAttribute(id)).Value;
+            object staticListId = ((DomainObjectAttribute)domainObject.GetAttribute("Saved_Lists_Id")).Value;
             Id theStaticListId = Id.Create(staticListId);
             
             if (theStaticListId == null)
@@ -495,14 +494,14 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                 return;
             }
 
-            IStaticListActionTarget lists = actionService.CreateActionTarget<IStaticListActionTarget>();
+            IStaticListActionTarget target = actionService.CreateActionTarget<IStaticListActionTarget>();
 
             // A known table name is used directly. Otherwise the table comes from the list's
             // metadata, and a lookup failure aborts the open instead of running the list without a
             // table.
             if (!String.IsNullOrEmpty(_tableName))
             {
-                lists.Table = _tableName;
+                target.Table = _tableName;
             }
             else
             {
@@ -517,21 +516,21 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
                     return;
                 }
 
-                // If the metadata lookup returns null, lists.Table is left unset and the action
+                // If the metadata lookup returns null, target.Table is left unset and the action
                 // still runs.
                 if (staticList != null)
                 {
-                    lists.Table = staticList.Table.Id;
+                    target.Table = staticList.Table.Id;
                 }
             }
 
-            lists.StaticList = theStaticListId;
+            target.StaticList = theStaticListId;
 
             IAction action;
-            action = actionService.CreateAction(string.Empty, ActionCommand.Find, lists.ActionContentType, lists);
+            action = actionService.CreateAction(string.Empty, ActionCommand.Find, target.ActionContentType, target);
 
             // The open is recorded in history. This is what can place the list among the recent
-            // lists.
+            // target.
             action.SaveInHistory = true;
             if (inNewWindow)
             {
@@ -596,8 +595,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             // Only the first selected item is used. An empty selection returns null.
             foreach (IDomainObject domainObject in selectedItems)
             {
-                object retValue = ((DomainObjectAttribute)domainObject.GetAttribute("Saved_Lists_Id")).Value;
-                return retValue;
+                return ((DomainObjectAttribute)domainObject.GetAttribute("Saved_Lists_Id")).Value;
             }
 
             return null;
@@ -621,7 +619,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
         /// <returns>True if command is handled else false.</returns>
         protected override bool HandleSpecificCommand(CommandMessage btnMsg, IEnumerable<IDomainObject> selectedItems, ResultsViewControl currentListView)
         {
-            int commandsHandled = 0;
+            int selectedItemCount = 0;
 
             // Refresh returns true with no per-item work, and true is what asks the caller to
             // refresh.
@@ -634,7 +632,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
             {
                 // Counting happens before the switch, so any selected item counts even if its
                 // command name is unmatched below.
-                ++commandsHandled;
+                ++selectedItemCount;
                 switch (btnMsg.Name)
                 {
                     // Every matched case returns on the first item, so multi-selection acts on
@@ -663,7 +661,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
 
             // A selection change with nothing selected never enters the loop, so buttons are reset
             // here with a null item.
-            if (commandsHandled == 0 && btnMsg.Name.Equals(AO_SELECTION_CHANGED, StringComparison.Ordinal))
+            if (selectedItemCount == 0 && btnMsg.Name.Equals(AO_SELECTION_CHANGED, StringComparison.Ordinal))
             {
                 SelectionChanged(null, currentListView);
                 return false;
@@ -671,7 +669,7 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects
 
             // Copy runs only when at least one item is selected. Because Copy matches no case in
             // the loop, control falls through to here.
-            if (commandsHandled > 0 && btnMsg.Name.Equals(ActionObjectBaseWorkItem.AO_COPY_OBJECT, StringComparison.Ordinal))
+            if (selectedItemCount > 0 && btnMsg.Name.Equals(ActionObjectBaseWorkItem.AO_COPY_OBJECT, StringComparison.Ordinal))
             {
                 this.CopyObject(selectedItems);
                 return false;

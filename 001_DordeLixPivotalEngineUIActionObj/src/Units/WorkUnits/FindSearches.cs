@@ -22,14 +22,13 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects.Units.WorkUnits
         private string _selectedSearchText;
         private string _createdBy;
         /// <summary>
-        /// Localized label of the second Created By entry, the one that asks for system searches
-        /// only.
+        /// Localized label of the Created By entry that asks for system searches only.
         /// </summary>
-        private string _value;
+        private string _systemSearchesOnlyLabel;
         /// <summary>
         /// Text shown when Find is pressed with no criteria set.
         /// </summary>
-        private string _message;
+        private string _noCriteriaMessage;
         private bool _isOnlySystemSearch;
 
         private readonly IActionService _actionService;
@@ -64,8 +63,8 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects.Units.WorkUnits
             _findButton.Text = ldService.GetText(ldGroup, "ButtonBar_Find");
             _toolTipComponent.SetToolTip(_findButton, _findButton.Text);
 
-            _value = ldService.GetText(ldGroup, "DefaultSystemCreatedBy");
-            _message = ldService.GetText(ldGroup, "FindSearchErrorMessage");
+            _systemSearchesOnlyLabel = ldService.GetText(ldGroup, "DefaultSystemCreatedBy");
+            _noCriteriaMessage = ldService.GetText(ldGroup, "FindSearchErrorMessage");
 
             _tableComboBox.Sorted = true;
             _createdByComboBox.Sorted = true;
@@ -85,28 +84,28 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects.Units.WorkUnits
             // still sorts first in a sorted list.
             _tableComboBox.Items.Insert(0, "");
             _createdByComboBox.Items.Insert(0, "");
-            _createdByComboBox.Items.Insert(1, _value);
+            _createdByComboBox.Items.Insert(1, _systemSearchesOnlyLabel);
 
             foreach (Table searchTable in tables)
             {
-                var SystemSearchCollection = DataAccessService.SystemClient.UserProfile.GetMetaCollectionForItem<SystemSearchDescriptionCollection>(searchTable);
+                var systemSearches = DataAccessService.SystemClient.UserProfile.GetMetaCollectionForItem<SystemSearchDescriptionCollection>(searchTable);
                 var searchCollection = DataAccessService.SystemClient.UserProfile.GetMetaCollectionForItem<UserSearchDescriptionCollection>(searchTable);
 
-                if (SystemSearchCollection != null)
+                if (systemSearches != null)
                 {
-                    foreach (SystemSearchDescription systemSearch in SystemSearchCollection)
+                    foreach (SystemSearchDescription systemSearch in systemSearches)
                     {
                         // Refinement searches do not count, so a table whose only system searches
                         // are refinements is listed only if it has user searches.
                         if (!systemSearch.Refinement)
                         {
-                            TableBindHelper SystemtableItem = new TableBindHelper(searchTable);
+                            TableBindHelper systemTableItem = new TableBindHelper(searchTable);
                             // Contains uses TableBindHelper.Equals, which compares table Ids, so
                             // each table appears once even when it is reached from both
                             // collections.
-                            if (!_tableComboBox.Items.Contains(SystemtableItem))
+                            if (!_tableComboBox.Items.Contains(systemTableItem))
                             {
-                                _tableComboBox.Items.Add(SystemtableItem);
+                                _tableComboBox.Items.Add(systemTableItem);
                                 // One non-refinement system search is enough to list the table, so
                                 // the loop stops after adding it.
                                 break;
@@ -173,14 +172,14 @@ namespace DordeLix.Pivotal.Engine.UI.ActionObjects.Units.WorkUnits
         {
 
             _isOnlySystemSearch = false;
-            if (object.Equals(_createdByComboBox.SelectedItem, _value))
+            if (object.Equals(_createdByComboBox.SelectedItem, _systemSearchesOnlyLabel))
             {
                 _isOnlySystemSearch = true;
             }
 
             if (string.IsNullOrEmpty(_selectedSearchText) && _selectedTableId == null && string.IsNullOrEmpty(_createdBy))
             {
-                PivotalMessageBox.Show(_message, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                PivotalMessageBox.Show(_noCriteriaMessage, MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
             else
             {

@@ -67,8 +67,8 @@ namespace Pivotal.Interop.Com
         IRSearch private_GetUserSearch(object id);
         IRSearchDescriptions private_GetUserSearchDescriptions(RetrievalTypeEnum arg0);
         IRListView private_GetUserSearchResultList(byte[] id);
-        object private_SaveUserMailMerge(string name, byte[] arg1, byte[] arg2, byte[] arg3, string subject, int joinType, byte[] arg6, AccessType defaultPermissions);
-        byte[] private_SaveUserReport(string arg0, object idBytes, object tableBytes, bool arg3, byte[] arg4, string arg5, object sourceIdBytes, AccessType defaultPermissions, int reportDefinitionType, string arg9, object editDate);
+        object private_SaveUserMailMerge(string name, byte[] id, byte[] tableId, byte[] definition, string subject, int joinType, byte[] filterId, AccessType defaultPermissions);
+        byte[] private_SaveUserReport(string name, object idBytes, object tableBytes, bool loaded, byte[] definition, string packedSource, object sourceIdBytes, AccessType defaultPermissions, int reportDefinitionType, string description, object editDate);
         IRSearch private_SaveUserSearch(string name, AccessType defaultPermissions, IRSearchCriteria criteriaComObj);
     }
 

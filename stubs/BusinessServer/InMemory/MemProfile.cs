@@ -303,42 +303,42 @@ namespace Pivotal.Interop.Com.InMemory
                 throw new COMException("An item needs a name.", MemSystem.E_INVALIDARG);
         }
 
-        public object private_SaveUserMailMerge(string name, byte[] arg1, byte[] arg2, byte[] arg3, string subject, int joinType, byte[] arg6, AccessType defaultPermissions)
+        public object private_SaveUserMailMerge(string name, byte[] id, byte[] tableId, byte[] definition, string subject, int joinType, byte[] filterId, AccessType defaultPermissions)
         {
             RequireName(name);
             lock (System.SyncRoot)
             {
-                DataRow row = SaveOwn("Mail_Merges", "Mail_Merge_Name", name, arg1);
+                DataRow row = SaveOwn("Mail_Merges", "Mail_Merge_Name", name, id);
                 MemSystem.Set(row, "Title", name);
                 MemSystem.Set(row, "Display_Title", name);
-                MemSystem.Set(row, "Table_Id", arg2);
-                MemSystem.Set(row, "Definition", arg3 == null ? null : Convert.ToBase64String(arg3));
+                MemSystem.Set(row, "Table_Id", tableId);
+                MemSystem.Set(row, "Definition", definition == null ? null : Convert.ToBase64String(definition));
                 MemSystem.Set(row, "Subject", subject);
                 MemSystem.Set(row, "Join_Type", joinType);
-                MemSystem.Set(row, "Filter_Id", arg6);
+                MemSystem.Set(row, "Filter_Id", filterId);
                 MemSystem.Set(row, "Access_Type", defaultPermissions);
                 return MemSystem.Bin(row, "Mail_Merges_Id");
             }
         }
 
         /// <summary>A user report; "source" packs destination*4096 + join*256 + filter, stored as the letters the reports read.</summary>
-        public byte[] private_SaveUserReport(string arg0, object idBytes, object tableBytes, bool arg3, byte[] arg4, string arg5, object sourceIdBytes, AccessType defaultPermissions, int reportDefinitionType, string arg9, object private_EditDate)
+        public byte[] private_SaveUserReport(string name, object idBytes, object tableBytes, bool loaded, byte[] definition, string packedSource, object sourceIdBytes, AccessType defaultPermissions, int reportDefinitionType, string description, object editDate)
         {
-            RequireName(arg0);
-            int packed = int.Parse(arg5, global::System.Globalization.CultureInfo.InvariantCulture);
+            RequireName(name);
+            int packed = int.Parse(packedSource, global::System.Globalization.CultureInfo.InvariantCulture);
             lock (System.SyncRoot)
             {
-                DataRow row = SaveOwn("Reports", "Report_Name", arg0, Bytes.Of(idBytes));
-                MemSystem.Set(row, "Title", arg0);
-                MemSystem.Set(row, "Display_Title", arg0);
-                MemSystem.Set(row, "Description", arg9);
+                DataRow row = SaveOwn("Reports", "Report_Name", name, Bytes.Of(idBytes));
+                MemSystem.Set(row, "Title", name);
+                MemSystem.Set(row, "Display_Title", name);
+                MemSystem.Set(row, "Description", description);
                 MemSystem.Set(row, "Table_Id", Bytes.Of(tableBytes));
                 MemSystem.Set(row, "Destination", "AWDP".Substring(packed / 4096 % 4, 1));
                 MemSystem.Set(row, "Join_Type", "IO".Substring(packed / 256 % 2, 1));
                 MemSystem.Set(row, "Source", "EQSAIR".Substring(packed % 256 % 6, 1));
                 MemSystem.Set(row, "Source_Id", Bytes.Of(sourceIdBytes));
-                if (arg4 != null)
-                    MemSystem.Set(row, "Report_Definition", Convert.ToBase64String(arg4));
+                if (definition != null)
+                    MemSystem.Set(row, "Report_Definition", Convert.ToBase64String(definition));
                 MemSystem.Set(row, "Report_Definition_Type", reportDefinitionType);
                 MemSystem.Set(row, "Access_Type", defaultPermissions);
                 return MemSystem.Bin(row, "Reports_Id");

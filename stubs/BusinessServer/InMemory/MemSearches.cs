@@ -216,7 +216,7 @@ namespace Pivotal.Interop.Com.InMemory
         internal MemResultsListField(MemProfile profile, DataRow row, IRSearchResultsList list) : base(profile, row, "Results_List_Fields_Id", "Field_Name")
         {
             ResultsList = list;
-            MemName = MemName ?? ((IRField)Field)?.FieldName;
+            MemName = MemName ?? Field?.FieldName;
         }
 
         public IRSearchResultsList ResultsList { get; }

@@ -15,7 +15,7 @@ namespace Pivotal.Interop.Com
 {
     public partial class RSysClntClass
     {
-        IRSend IPrivate_SysClnt.CreateEmail() => new MemSend(m_profile ?? throw new COMException("The client is not initialised.", unchecked((int)0x8000FFFF)));
+        IRSend IPrivate_SysClnt.CreateEmail() => new MemSend(m_profile ?? throw new COMException("The client is not initialised.", global::Pivotal.Private.Common.COMExceptionConverter.E_UNEXPECTED));
         Recordset IPrivate_SysClnt.private_BuildLERecordset3(byte[] mergeDef, int joinType, byte[] tableId, byte[] filterId, IRSearchCriteria4 iRSearchCriteria, object filter, byte[] rowId, object[] parameters, out IRLEFields irDescriptorColumns, out IRLEFields irKeyColumns)
             => BuildLERecordset3(m_profile, mergeDef, joinType, tableId, filterId, iRSearchCriteria, filter, rowId, parameters, out irDescriptorColumns, out irKeyColumns);
 

@@ -15,7 +15,7 @@ namespace Pivotal.Interop.Com
         private MemProfile m_profile;
         private readonly MemStatistics m_statistics = new MemStatistics();
 
-        private MemSystem System => m_system ?? throw new COMException("The client is not initialised.", unchecked((int)0x8000FFFF));
+        private MemSystem System => m_system ?? throw new COMException("The client is not initialised.", global::Pivotal.Private.Common.COMExceptionConverter.E_UNEXPECTED);
 
         private void SignIn(string systemName, DataRow user, bool refused)
         {
@@ -47,9 +47,9 @@ namespace Pivotal.Interop.Com
         }
 
         /// <summary>The server-side system object of the signed-in user, for what runs beside it (a report's runner).</summary>
-        internal IRSystem ServerSystem => new MemServer(m_profile ?? throw new COMException("The client is not initialised.", unchecked((int)0x8000FFFF)));
+        internal IRSystem ServerSystem => new MemServer(m_profile ?? throw new COMException("The client is not initialised.", global::Pivotal.Private.Common.COMExceptionConverter.E_UNEXPECTED));
 
-        IRUserSecurity IPrivate_SysClnt.GetUserSecurity() => m_profile ?? throw new COMException("The client is not initialised.", unchecked((int)0x8000FFFF));
+        IRUserSecurity IPrivate_SysClnt.GetUserSecurity() => m_profile ?? throw new COMException("The client is not initialised.", global::Pivotal.Private.Common.COMExceptionConverter.E_UNEXPECTED);
         IRStatisticsControl IPrivate_SysClnt.GetStatisticsControl() => m_statistics;
         string IPrivate_SysClnt.private_GetReleaseVersion() => MemSystem.Str(System.Info, "Release_Version");
         object IPrivate_SysClnt.private_GetServerBuildDate() => MemSystem.Date(System.Info, "Build_Date");

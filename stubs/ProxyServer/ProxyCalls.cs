@@ -57,7 +57,7 @@ namespace Pivotal.ProxyServer
                 case "LoadDescriptors":
                     // (params, searchId, succeeding, sortDir (1 ascending, 2 descending), maxCount, prefix, priorId, tableId)
                     return ProxyStreams.Descriptors(RSysClntClass.LoadDescriptors(user, (byte[])args[7], args[6], (string)args[5], (int)args[4],
-                        (int)args[3] == 2 ? SortDirectionEnum.SortDirectionDescending : SortDirectionEnum.SortDirectionAscending, (bool)args[2], args[1], args[0] as object[]));
+                        (int)args[3] == (int)DordeLix.Pivotal.Engine.DataServices.SortDirection.Descending ? SortDirectionEnum.SortDirectionDescending : SortDirectionEnum.SortDirectionAscending, (bool)args[2], args[1], args[0] as object[]));
 
                 case "Execute2":
                     // (*exception, *parameters, method, templateId)

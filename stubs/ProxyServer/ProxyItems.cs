@@ -19,7 +19,7 @@ namespace Pivotal.ProxyServer
     {
         private static void Id(StreamWriterHelper w, byte[] id) => ProxyStreams.Id(w, id);
 
-        private static byte[] Bin(StreamReaderHelper r) => DordeLix.Pivotal.Engine.Id.Create(r.ReadBytes(8))?.ToByteArray();
+        private static byte[] Bin(StreamReaderHelper r) => DordeLix.Pivotal.Engine.Id.Create(r.ReadBytes(DordeLix.Pivotal.Engine.Id.IdLength))?.ToByteArray();
 
         /// <summary>A count, then each item.</summary>
         internal static byte[] List<T>(IEnumerable<T> items, Action<StreamWriterHelper, T> item)
@@ -411,7 +411,7 @@ namespace Pivotal.ProxyServer
             w.Write((int)(l?.private_AccessType ?? AccessType.Private));
             w.WriteAsCRString(l?.private_EditedByEmployeeName);
             w.WriteAsCRString(l?.private_CreatedByEmployeeName);
-            w.Write(l?.FilterType == 1 ? 1 : 0);
+            w.Write(l?.FilterType == (int)DordeLix.Pivotal.Engine.Types.MailMerges.MailMergeJoinType.Outer ? 1 : 0);
             Id(w, l?.FilterId);
             foreach (IRLEFields fields in new[] { template, descriptors, keys })
             {

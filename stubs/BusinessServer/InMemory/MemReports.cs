@@ -271,14 +271,14 @@ namespace Pivotal.Interop.Com.InMemory
         {
             var table = (MemTable)private_Table;
             ReportFilter filter = MemReportRows.Filter((MailMergeFilterType)Convert.ToInt32(filterType, CultureInfo.InvariantCulture));
-            return MemReportRows.MergeRecordset(P, AllFields, MemReportRows.Select(P, table, filter, rowId, parms as object[]), FilterType == 1, this);
+            return MemReportRows.MergeRecordset(P, AllFields, MemReportRows.Select(P, table, filter, rowId, parms as object[]), FilterType == (int)MailMergeJoinType.Outer, this);
         }
 
         /// <summary>The merge rows of a search's criteria.</summary>
         public Recordset BuildRecordset2(IRSearchCriteria4 iRSearchCriteria)
         {
             var table = (MemTable)private_Table;
-            return MemReportRows.MergeRecordset(P, AllFields, MemReportRows.ById(P, table, MemReportRows.Ids(iRSearchCriteria, MemReportRows.Key(table))), FilterType == 1, this);
+            return MemReportRows.MergeRecordset(P, AllFields, MemReportRows.ById(P, table, MemReportRows.Ids(iRSearchCriteria, MemReportRows.Key(table))), FilterType == (int)MailMergeJoinType.Outer, this);
         }
 
         public IRStealthLESvr GetStealthLESvr() => new MemStealthLESvr(this);

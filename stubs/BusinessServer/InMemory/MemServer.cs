@@ -387,7 +387,7 @@ namespace Pivotal.Interop.Com.InMemory
             {
                 MemField field = Field(table, pair[0]);
                 Func<DataRow, object> key = r => MemSearchCriteria.Cell(r, field);
-                bool down = Convert.ToInt32(pair[1], CultureInfo.InvariantCulture) == 2;
+                bool down = Convert.ToInt32(pair[1], CultureInfo.InvariantCulture) == (int)DordeLix.Pivotal.Engine.DataServices.SortDirection.Descending;
                 ordered = ordered == null ? (down ? rows.OrderByDescending(key, CellComparer.Instance) : rows.OrderBy(key, CellComparer.Instance))
                     : (down ? ordered.ThenByDescending(key, CellComparer.Instance) : ordered.ThenBy(key, CellComparer.Instance));
             }

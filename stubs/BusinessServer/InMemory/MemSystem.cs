@@ -170,8 +170,8 @@ namespace Pivotal.Interop.Com.InMemory
                     max = Math.Max(max, b.Aggregate(0UL, (n, x) => (n << 8) | x) & 0x00FFFFFFFFFFFFFFUL);
             }
             ulong next = max + 1;
-            byte[] id = new byte[8];
-            for (int i = 7; i >= 0; i--, next >>= 8)
+            byte[] id = new byte[Id.IdLength];
+            for (int i = Id.IdLength - 1; i >= 0; i--, next >>= 8)
                 id[i] = (byte)next;
             return id;
         }

@@ -1053,17 +1053,17 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
             {
                 try
                 {
-                    IPrivate_SearchCriteria s = (IPrivate_SearchCriteria)searchCriteria.IRSearchCriteria;
+                    IPrivate_SearchCriteria privateCriteria = (IPrivate_SearchCriteria)searchCriteria.IRSearchCriteria;
                     searchCriteria.DumpToUnmanaged();
-                    if (!s.private_IsActive)
+                    if (!privateCriteria.private_IsActive)
                         throw new System.ArgumentException(global::Pivotal.Core.CoreResource.SearchCriteriaNotActive, "searchCriteria");
                     string queueId;
-                    Recordset recordset = s.LoadSearchResults2(out queueId);
-                    s.set_Condition(s.ListView.BaseSRL.Table.PrimaryKeyField.FieldId, global::Pivotal.Interop.Com.ConditionOperator.equal, null);
+                    Recordset recordset = privateCriteria.LoadSearchResults2(out queueId);
+                    privateCriteria.set_Condition(privateCriteria.ListView.BaseSRL.Table.PrimaryKeyField.FieldId, global::Pivotal.Interop.Com.ConditionOperator.equal, null);
                     AsyncOperation asyncOperation = AsyncOperationManager.CreateOperation(notificationRequest);
                     notificationRequest.Initialize(searchCriteria, queueId, asyncOperation);
                     new Thread(NotificationWorkerThread) { IsBackground = true }.Start(notificationRequest);
-                    IRTable table = s.ListView.BaseSRL.Table;
+                    IRTable table = privateCriteria.ListView.BaseSRL.Table;
                     return new CoreDataTable(recordset, table.TableName, table.PrimaryKeyField.FieldName);
                 }
                 catch (COMException ex)

@@ -127,13 +127,20 @@ namespace DordeLix.Pivotal.Engine.Tests
             Assert.Equal(-4, Evaluate(row, qty, new UnaryMinusOperatorNode()).Value);
             Assert.Equal(4.0, Evaluate(row, qty, Int(0), new DivideOperatorNode()).Value);
             Assert.Equal(-2, Evaluate(row, price, new UnaryMinusOperatorNode(), new TruncateFunctionNode()).Value);
+            Assert.Equal(DBNull.Value, Evaluate(row, qty, Int(0), new RemainderFunctionNode()).Value);
             // text
             Assert.Equal("Wid", Evaluate(row, name, Int(3), new LeftFunctionNode()).Value);
             Assert.Equal(6, Evaluate(row, name, new LengthFunctionNode()).Value);
             Assert.Equal("WiDGet", Evaluate(row, Str("dg"), Str("DG"), name, new ReplaceFunctionNode()).Value);
+            Assert.Equal("Widget", Evaluate(row, name, Str(""), Str("x"), new ReplaceAllFunctionNode()).Value);
             Assert.Equal("2,5", Evaluate(row, price, new ConvertFloatNode()).Value);
             Assert.Equal(true, Evaluate(row, name, Str("DGE"), new ContainsOperatorNode()).Value);
             Assert.Equal("Ｗガ", Evaluate(row, Str("Wｶﾞ"), new BooleanNode(), new HanToZenFunctionNode()).Value);
+            // a tracked WarekiYear is typed as the text it gives
+            var tracking = new FormulaContext(Jane, null);
+            tracking.FormulaStack.Push(new FormulaStackEntry());
+            new WarekiYearFunctionNode().AugmentFormula(tracking, null, "Order", null, false);
+            Assert.Equal(FormulaOperandType.Text, tracking.FormulaStack.Pop().ResultType);
             Assert.Equal(true, Evaluate(row, Str("abカナ"), Int(3), Int(2), new IsZenKanaFunctionNode()).Value);
             // date
             Assert.Equal(2024, Evaluate(row, due, new YearFunctionNode()).Value);

@@ -49,6 +49,8 @@ namespace DordeLix.Pivotal.Engine.Tests
             SystemProxy proxy = Proxy(UserInfo.CreateUser("Client", Token("jane")));
             Assert.Equal("jane", proxy.UserProfile.UserName);
             Assert.Equal("Company", proxy.UserProfile.GetMetaItem<Table>("Company").Name);
+            // The keys referencing a table are the other tables' keys to it.
+            Assert.Equal("Contact", Assert.Single(proxy.UserProfile.GetMetaItem<Table>("Company").ReferencingForeignKeys).Column.Table.Name);
         }
 
         [Fact]
@@ -210,11 +212,19 @@ namespace DordeLix.Pivotal.Engine.Tests
             StaticList list = profile.NewMetaItem<StaticList>();
             list.Name = "Http List";
             list.Table = profile.GetMetaItem<Table>("Contact");
+            Assert.False(list.IsReadOnly);
             list.Items.Add(Id.Create("00000000000000C3"));
             profile.SaveMetaItem(list);
             list.Items.Add(Id.Create("00000000000000C1"));
             profile.SaveMetaItem(list);
             Assert.Equal(2, profile.GetMetaItem<StaticList>("Http List").Items.Count);
+            // An item removed, or all cleared, before the list's items load stays out.
+            StaticList removed = profile.GetMetaItem<StaticList>("Http List");
+            removed.Items.Remove(Id.Create("00000000000000C1"));
+            Assert.Equal(new[] { Id.Create("00000000000000C3") }, removed.Items);
+            StaticList cleared = profile.GetMetaItem<StaticList>("Http List");
+            cleared.Items.Clear();
+            Assert.Empty(cleared.Items);
 
             UserMailMerge letter = profile.NewMetaItem<UserMailMerge>();
             letter.Name = "Http Letter";

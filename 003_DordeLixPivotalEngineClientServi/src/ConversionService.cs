@@ -7,6 +7,7 @@ using log4net;
 using DordeLix.Pivotal.Engine.Client.Services.Interfaces;
 using DordeLix.Pivotal.Engine.Client.Logging;
 using Newtonsoft.Json;
+using DordeLix.Pivotal.Engine.Server;
 
 using App_Services = DordeLix.Pivotal.Engine.Client.Services.Interfaces;
 using Engine_Types = DordeLix.Pivotal.Engine.Types;
@@ -140,7 +141,8 @@ namespace DordeLix.Pivotal.Engine.Client.Services.Conversion
 				
 				var settings = new JsonSerializerSettings
 				{
-					TypeNameHandling = TypeNameHandling.Auto
+					TypeNameHandling = TypeNameHandling.Auto,
+					Binder = SafeSerializationBinder.Instance
 				};
 				
 				return JsonConvert.DeserializeObject(jsonString, settings);

@@ -39,7 +39,7 @@ namespace DordeLix.Pivotal.Engine.Server
 			"System.Exception", "System.SystemException", "System.ApplicationException",
 			"System.ArgumentException", "System.ArgumentNullException", "System.ArgumentOutOfRangeException",
 			"System.InvalidOperationException", "System.InvalidCastException", "System.NotSupportedException",
-			"System.NotImplementedException", "System.NullReferenceException",
+			"System.NotImplementedException", "System.NullReferenceException", "System.MissingMethodException",
 			"System.IndexOutOfRangeException", "System.FormatException", "System.OverflowException",
 			"System.ArithmeticException", "System.DivideByZeroException", "System.OutOfMemoryException",
 			"System.StackOverflowException", "System.TimeoutException",

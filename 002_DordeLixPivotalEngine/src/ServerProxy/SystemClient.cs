@@ -10,6 +10,7 @@ using DordeLix.Pivotal.Engine.DataServices.ServerProxy;
 using DordeLix.Pivotal.Engine.Diagnostics;
 using DordeLix.Pivotal.Engine.Mail;
 using DordeLix.Pivotal.Engine.SecurityServices;
+using DordeLix.Pivotal.Engine.Server;
 using DordeLix.Pivotal.Engine.Types;
 using DordeLix.Pivotal.Engine.Types.DataTemplates;
 using DordeLix.Pivotal.Engine.Types.Legacy;
@@ -284,7 +285,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
             }
 
             byte[] payload;
-            BinaryFormatter serializer = new BinaryFormatter();
+            BinaryFormatter serializer = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
             using (MemoryStream buffer = new MemoryStream())
             {
                 serializer.Serialize(buffer, taskName);
@@ -357,7 +358,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
             }
 
             byte[] payload;
-            BinaryFormatter serializer = new BinaryFormatter();
+            BinaryFormatter serializer = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
             using (MemoryStream buffer = new MemoryStream())
             {
                 serializer.Serialize(buffer, fileName);
@@ -500,7 +501,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
 
             using (var metaMemStream = new MemoryStream(metaCollectionArray))
             {
-                BinaryFormatter serializer = new BinaryFormatter();
+                BinaryFormatter serializer = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
                 return (IMetadataCollection)serializer.Deserialize(metaMemStream);
             }
 
@@ -535,7 +536,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
         {
             using (MemoryStream buffer = new MemoryStream(exception))
             {
-                BinaryFormatter serializer = new BinaryFormatter();
+                BinaryFormatter serializer = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
                 return (Exception)serializer.Deserialize(buffer);
             }
         }

@@ -9,6 +9,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading.Tasks;
 using DordeLix.Pivotal.Engine.Common;
 using DordeLix.Pivotal.Engine.Diagnostics;
+using DordeLix.Pivotal.Engine.Server;
 using DordeLix.Pivotal.Engine.Types;
 using DordeLix.Pivotal.Engine.Types.Database;
 using DordeLix.Pivotal.Engine.Types.DataTemplates;
@@ -690,7 +691,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
          }
 
          byte[] paramBytes;
-         BinaryFormatter formatter = new BinaryFormatter();
+         BinaryFormatter formatter = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
          using (MemoryStream paramBuffer = new MemoryStream())
          {
             formatter.Serialize(paramBuffer, taskName);
@@ -791,7 +792,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
          }
 
          byte[] paramBytes;
-         BinaryFormatter formatter = new BinaryFormatter();
+         BinaryFormatter formatter = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
          using (MemoryStream paramBuffer = new MemoryStream())
          {
             formatter.Serialize(paramBuffer, taskName);
@@ -898,7 +899,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
          }
 
          byte[] paramBytes;
-         BinaryFormatter formatter = new BinaryFormatter();
+         BinaryFormatter formatter = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
          using (MemoryStream paramBuffer = new MemoryStream())
          {
             formatter.Serialize(paramBuffer, fileName);
@@ -1005,7 +1006,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
          }
 
          byte[] paramBytes;
-         BinaryFormatter formatter = new BinaryFormatter();
+         BinaryFormatter formatter = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
          using (MemoryStream paramBuffer = new MemoryStream())
          {
             formatter.Serialize(paramBuffer, fileName);
@@ -1139,7 +1140,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
 
          using (MemoryStream ms = new MemoryStream(result as byte[]))
          {
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
             return (IMetadataCollection)formatter.Deserialize(ms);
          }
       }
@@ -1290,7 +1291,7 @@ namespace DordeLix.Pivotal.Engine.ServerProxy
       {
          using (MemoryStream paramBuffer = new MemoryStream(exception))
          {
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
             return (Exception)formatter.Deserialize(paramBuffer);
          }
       }

@@ -18,6 +18,7 @@ using Pivotal.Interop.Com;
 using DordeLix.Pivotal.Engine.Common;
 using DordeLix.Pivotal.Engine.Diagnostics;
 using DordeLix.Pivotal.Engine.ServerProxy;
+using DordeLix.Pivotal.Engine.Server;
 using DordeLix.Pivotal.Engine.Types.Database;
 using DordeLix.Pivotal.Engine.Types.DataTemplates;
 using DordeLix.Pivotal.Engine.Types.MailMerges;
@@ -626,7 +627,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
         {
             using (MemoryStream stream = new MemoryStream(exception))
             {
-                BinaryFormatter formatter = new BinaryFormatter();
+                BinaryFormatter formatter = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
                 return (Exception)formatter.Deserialize(stream);
             }
         }
@@ -1359,7 +1360,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
             {
                 object irFormDataParameters = ((templateParameters == null) || (templateParameters.Count == 0)) ? null : templateParameters.ParameterListObject;
                 byte[] serializedCalcParams;
-                BinaryFormatter serializationFormatter = new BinaryFormatter();
+                BinaryFormatter serializationFormatter = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
                 using (MemoryStream serializedCalcParamsMS = new MemoryStream())
                 {
                     serializationFormatter.Serialize(serializedCalcParamsMS, taskName);
@@ -2333,7 +2334,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
             {
                 object irFormDataParameters = ((templateParameters == null) || (templateParameters.Count == 0)) ? null : templateParameters.ParameterListObject;
                 byte[] serializedCalcParams;
-                BinaryFormatter serializationFormatter = new BinaryFormatter();
+                BinaryFormatter serializationFormatter = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
                 using (MemoryStream serializedCalcParamsMS = new MemoryStream())
                 {
                     serializationFormatter.Serialize(serializedCalcParamsMS, taskName);
@@ -2395,7 +2396,7 @@ namespace DordeLix.Pivotal.Engine.DataServices.ServerProxy
             {
                 object irFormDataParameters = ((templateParameters == null) || (templateParameters.Count == 0)) ? null : templateParameters.ParameterListObject;
                 byte[] serializedCalcParams = null;
-                BinaryFormatter formatter = new BinaryFormatter();
+                BinaryFormatter formatter = new BinaryFormatter { Binder = SafeSerializationBinder.Instance };
                 using (var stream = new MemoryStream())
                 {
                     formatter.Serialize(stream, taskName);

@@ -347,6 +347,8 @@ namespace DordeLix.Pivotal.Engine.Types.Database
             private Column m_primaryKeyColumn;
             private TableType m_tableType;
             private ForeignKeyCollection m_foreignKeys;
+            private ForeignKeyCollection m_referencingForeignKeys;
+            private UserProfile m_userProfile;
             private Table m_parent;
 
             /// <summary>
@@ -356,6 +358,7 @@ namespace DordeLix.Pivotal.Engine.Types.Database
             internal ProxyHelper(StreamReaderHelper reader, UserProfile userProfile, Table parent)
             {
                 m_parent = parent;
+                m_userProfile = userProfile;
 
                 short version = reader.ReadShort();
 
@@ -487,21 +490,24 @@ namespace DordeLix.Pivotal.Engine.Types.Database
             {
                 get
                 {
-                    // This shares the m_foreignKeys cache and the same build as ForeignKeys, so in
-                    // the deserialized backend both properties return the same collection object.
-                    if (m_foreignKeys == null)
+                    // Built lazily from the foreign keys of every table the user sees whose
+                    // referenced column is in this table, then cached.
+                    if (m_referencingForeignKeys == null)
                     {
                         List<ForeignKey> fkCollection = new List<ForeignKey>();
-                        foreach (Column c in this.m_columns)
+                        foreach (Table t in m_userProfile.GetMetaCollection<TableCollection>())
                         {
-                            if (c.IsForeignKey)
+                            foreach (ForeignKey fk in t.ForeignKeys)
                             {
-                                fkCollection.Add(c.ForeignKey);
+                                if (fk.ReferencedColumn.Table.Id == m_tableId)
+                                {
+                                    fkCollection.Add(fk);
+                                }
                             }
                         }
-                        m_foreignKeys = ForeignKeyCollection.Create(fkCollection);
+                        m_referencingForeignKeys = ForeignKeyCollection.Create(fkCollection);
                     }
-                    return m_foreignKeys;
+                    return m_referencingForeignKeys;
                 }
             }
 

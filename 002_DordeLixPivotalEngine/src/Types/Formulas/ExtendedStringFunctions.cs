@@ -148,8 +148,8 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         }
 		
 		/// <summary>
-		/// Both operands must convert to int, or the result is DBNull. C# % takes the sign of the
-		/// dividend: -7 % 3 is -1 and 7 % -3 is 1.
+		/// Both operands must convert to int and the divisor must not be 0, or the result is DBNull.
+		/// C# % takes the sign of the dividend: -7 % 3 is -1 and 7 % -3 is 1.
 		/// </summary>
 		internal override void DataEvaluate(FormulaContext context)
         {
@@ -160,7 +160,8 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 			object dividendObject;
 			object divisorObject;
 			if (FormulaOperand.TryChangeValueType(dividend.Value, typeof(int), context.UserProfile.CultureInfo, out dividendObject) &&
-				FormulaOperand.TryChangeValueType(divisor.Value, typeof(int), context.UserProfile.CultureInfo, out divisorObject))
+				FormulaOperand.TryChangeValueType(divisor.Value, typeof(int), context.UserProfile.CultureInfo, out divisorObject) &&
+				(int)divisorObject != 0)
 			{
 				result.Value = (int)dividendObject % (int)divisorObject;
 			}
@@ -230,8 +231,8 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
 			else
 			{
 				// String.Replace matches ordinally and case-sensitively and replaces every
-				// occurrence.
-				result.Value = ((string)sourceStrings.Value).Replace((string)toReplace.Value, (string)with.Value);
+				// occurrence; an empty text to replace has no occurrence, so the text is kept.
+				result.Value = ((string)toReplace.Value).Length == 0 ? sourceStrings.Value : ((string)sourceStrings.Value).Replace((string)toReplace.Value, (string)with.Value);
 			}
 			
             result.OperandType = FormulaOperandType.Text;

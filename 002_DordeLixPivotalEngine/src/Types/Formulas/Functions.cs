@@ -874,7 +874,7 @@ namespace DordeLix.Pivotal.Engine.Types.Formulas
         internal override void AugmentFormula(FormulaContext context, FormulaTracker formulaTracker,
             string dataTableName, FormulaColumn formulaColumn, bool isLastNode)
         {
-            TrackCopyHelper1(context, FormulaOperandType.Integer);
+            TrackCopyHelper1(context, FormulaOperandType.Text);
         }
     }
 

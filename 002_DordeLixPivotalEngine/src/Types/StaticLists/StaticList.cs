@@ -973,11 +973,11 @@ namespace DordeLix.Pivotal.Engine.Types.StaticLists
 
         /// <summary>
         /// Adds a loaded item without marking it pending, so it is not written back as an addition
-        /// on save.
+        /// on save; an item removed before the load stays out.
         /// </summary>
         internal void InternalAdd(DordeLix.Pivotal.Engine.Id item)
         {
-          if (!m_items.Contains(item))
+          if (!m_items.Contains(item) && !m_itemsToDelete.Contains(item))
             m_items.Add(item);
         }
 
@@ -1028,9 +1028,10 @@ namespace DordeLix.Pivotal.Engine.Types.StaticLists
         /// </summary>
         public void Clear()
         {
-          // Clearing empties the pending queues but leaves the loaded flag set; the server is told
-          // through MemberItemsCleared rather than through a delete list. The dirty flag is not
-          // touched here.
+          // Clearing empties the pending queues and marks the items loaded, so the server's items
+          // are not fetched back in; the server is told through MemberItemsCleared rather than
+          // through a delete list. The dirty flag is not touched here.
+          m_staticList.m_itemsLoaded = true;
           m_items.Clear();
           m_itemsToAdd.Clear();
           m_itemsToDelete.Clear();
@@ -1203,6 +1204,7 @@ namespace DordeLix.Pivotal.Engine.Types.StaticLists
       {
         m_userProfile = userProfile;
         m_createdNotSaved = true;
+        m_isOwnedByCurrentUser = true;
         m_items = new StaticListItemCollection(this);
       }
 
